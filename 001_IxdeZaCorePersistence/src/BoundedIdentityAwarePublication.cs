@@ -1,0 +1,21 @@
+namespace IxdeZa.Core.Persistence
+{
+    /// <summary>
+    /// Values start at 1, so zero is not a defined read error.
+    /// </summary>
+    public enum IdentityAwareGenerationCandidateReadError
+    {
+        IoFailure = 1,
+        IdentityMismatch,
+        ChecksumMismatch,
+        SizeLimitExceeded,
+        InvalidData
+    }
+
+    public enum IdentityAwareGenerationPublishError
+    {
+        InvalidCandidate = 1,
+        WriterFaulted,
+        IoFailure
+    }
+}

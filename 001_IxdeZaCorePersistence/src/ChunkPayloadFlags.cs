@@ -1,0 +1,15 @@
+using System;
+
+namespace IxdeZa.Core.Persistence
+{
+    /// <summary>
+    /// Bits combine freely; None means neither flag is set.
+    /// </summary>
+    [Flags]
+    public enum ChunkPayloadFlags : ushort
+    {
+        None = 0,
+        VoxelProperties = 1 << 0,
+        MicroVoxels = 1 << 1
+    }
+}

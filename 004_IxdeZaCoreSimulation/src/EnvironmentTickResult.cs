@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using IxdeZa.Core.World;
+
+namespace IxdeZa.Core.Simulation
+{
+    public readonly struct EnvironmentTickResult
+    {
+        public IReadOnlyList<VoxelWrite> VoxelWrites { get; }
+        public IReadOnlyList<CropState> AdvancedCrops { get; }
+        public IReadOnlyList<TreeGrowthResult> MaturedTrees { get; }
+        /// <summary>
+        /// Requires all three lists to be non-null.
+        /// </summary>
+        public bool HasChanges => VoxelWrites.Count > 0 || AdvancedCrops.Count > 0 || MaturedTrees.Count > 0;
+    }
+}

@@ -1,0 +1,1 @@
+namespace IxdeZa.Core.Simulation;

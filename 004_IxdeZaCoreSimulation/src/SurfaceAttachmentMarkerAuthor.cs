@@ -1,0 +1,34 @@
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
+using IxdeZa.Core.World;
+
+namespace IxdeZa.Core.Simulation;
+
+public enum SurfaceAttachmentSupportState : int
+{
+    /// <summary>
+    /// Unavailable is 0, so a default state reads as Unavailable.
+    /// </summary>
+    Unavailable = 0,
+    NotFound,
+    Supported,
+    Unsupported
+}
+
+internal enum SourceIntentStatus : int
+{
+    Invalid = 0,
+    NotReady,
+    Conflict,
+    Described
+}
+
+public enum SurfaceAttachmentDebit : byte
+{
+    /// <summary>
+    /// Unknown is 0, so a default debit is neither Consumed nor NotConsumed.
+    /// </summary>
+    Unknown = 0,
+    Consumed,
+    NotConsumed
+}

@@ -1,0 +1,20 @@
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Entities;
+using IxdeZa.Core.Kernel;
+
+namespace IxdeZa.Core.Simulation;
+
+public enum SurvivalConsumptionStatus : int
+{
+    /// <summary>
+    /// Accepted is 0, so a default status reads as Accepted.
+    /// </summary>
+    Accepted = 0,
+    Rejected,
+    ActorNotFound,
+    InvalidSlot,
+    ItemMismatch,
+    NotConsumable,
+    StoreReserved,
+    NeedsAlreadyFull
+}

@@ -1,0 +1,27 @@
+using System.Security.Cryptography;
+
+namespace IxdeZa.Integrations.VoxelPlay4
+{
+    /// <summary>
+    /// Zero is None, so an unset fit imposes no requirement.
+    /// </summary>
+    public enum VoxelAuthoredDesignFit : byte
+    {
+        None = 0,
+        RequireFlatSurface = 1
+    }
+
+    public enum VoxelAuthoredDesignFoundation : byte
+    {
+        Surface = 0,
+        Absolute = 1
+    }
+
+    internal enum VoxelPrimitiveWriteRoute
+    {
+        Set = 0,
+        SetTinted = 1,
+        FastOpaque = 2,
+        FastWater = 3
+    }
+}

@@ -1,0 +1,27 @@
+using System.Security.Cryptography;
+using World.Content.Store;
+using World.Generation.Contracts;
+using World.Identity;
+using World.Integration.VoxelPlay4.AuthoringNative;
+using World.Kernel;
+using World.Runtime;
+
+namespace IxdeZa.Integrations.VoxelPlay4
+{
+    public enum VoxelAuthoredTreeAdmissionMode
+    {
+        NativeOrder = 0,
+        ExcludeIntersectingTreesV1 = 1
+    }
+
+    /// <summary>
+    /// Running is zero, so a default status reads as a capture still running.
+    /// </summary>
+    public enum VoxelDesignCaptureStatus
+    {
+        Running = 0,
+        Ready = 1,
+        Rejected = 2,
+        Cancelled = 3
+    }
+}

@@ -1,0 +1,11 @@
+namespace IxdeZa.Core.Entities
+{
+    /// <summary>
+    /// Spawned is 0, the default, so an unset kind reads as Spawned.
+    /// </summary>
+    public enum DroppedItemDeltaKind
+    {
+        Spawned,
+        Removed
+    }
+}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
+
+namespace IxdeZa.Core.World;
+
+/// <summary>
+/// NotAttempted is 0, so a default outcome reads as not attempted.
+/// </summary>
+public enum VoxelDurablePublicationOutcome
+{
+    NotAttempted,
+    Unknown,
+    PreviousCommitted,
+    SubmittedCommitted
+}
+
+public interface IVoxelPayloadProposalBackend : IVoxelBackend
+{
+    VoxelBackendResult TryCaptureProposed(
+        IReadOnlyList<VoxelWrite> writes,
+        out IReadOnlyList<VoxelChunkPayloadProposal> chunks);
+
+    VoxelBackendResult ValidateProposed(
+        IReadOnlyList<VoxelChunkPayloadProposal> chunks);
+}

@@ -1,0 +1,59 @@
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
+
+namespace IxdeZa.Core.World;
+
+public enum VoxelHitFace : byte
+{
+    NegativeX,
+    PositiveX,
+    NegativeY,
+    PositiveY,
+    NegativeZ,
+    PositiveZ
+}
+
+/// <summary>
+/// Numbering starts at 1, so the default value 0 names no placement kind.
+/// </summary>
+public enum VoxelShapePlacementKind : byte
+{
+    Slab = 1,
+    Stair = 2,
+    Fence = 3,
+    Wall = 4
+}
+
+public enum VoxelSlabHalf : byte
+{
+    Lower,
+    Upper
+}
+
+public enum VoxelStairShape : byte
+{
+    Straight,
+    InnerLeft,
+    InnerRight,
+    OuterLeft,
+    OuterRight
+}
+
+/// <summary>
+/// Starts at 1, so a default value of 0 is neither Open nor Close.
+/// </summary>
+public enum VoxelInteractionAction : byte
+{
+    Open = 1,
+    Close = 2
+}
+
+public enum VoxelStateInteractionStatus
+{
+    Accepted,
+    NotReady,
+    Invalid,
+    Conflict,
+    Unsupported,
+    BackendRejected
+}

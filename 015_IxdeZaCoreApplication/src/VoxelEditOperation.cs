@@ -1,0 +1,11 @@
+namespace IxdeZa.Core.Application
+{
+    /// <summary>
+    /// Byte-backed with explicit values, so the stored numbers stay fixed.
+    /// </summary>
+    public enum VoxelEditOperation : byte
+    {
+        Break = 0,
+        Place = 1
+    }
+}

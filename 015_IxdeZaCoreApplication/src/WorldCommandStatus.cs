@@ -1,0 +1,20 @@
+namespace IxdeZa.Core.Application
+{
+    /// <summary>
+    /// Explicit values keep status codes stable if members are reordered.
+    /// </summary>
+    public enum WorldCommandStatus : int
+    {
+        Accepted = 0,
+        QueueFull = 1,
+        UnknownCommand = 2,
+        Unauthorized = 3,
+        NotReady = 4,
+        Invalid = 5,
+        Conflict = 6,
+        NoChange = 7,
+        BackendRejected = 8,
+        InternalError = 9,
+        MiningProgress = 10
+    }
+}

@@ -1,0 +1,15 @@
+using FishNet.Broadcast;
+
+namespace IxdeZa.Integrations.FishNet;
+
+/// <summary>
+/// Members are unnumbered, so Accepted is 0 and reordering them changes the wire values. Malformed
+/// is 1 here but 2 in the melee, hitscan and projectile enums.
+/// </summary>
+public enum IxdeZaAbilityTransportStatus : byte
+{
+    Accepted,
+    Malformed,
+    Unauthenticated,
+    ServerUnavailable
+}

@@ -1,0 +1,16 @@
+namespace IxdeZa.Core.Content;
+
+/// <summary>
+/// Unknown is zero, so an unset value reads as Unknown.
+/// </summary>
+public enum AbilityEffectFamily : byte
+{
+    Unknown = 0,
+    Damage = 1,
+    Heal = 2,
+    ModifyStat = 3,
+    ApplyStatus = 4,
+    SpawnProjectile = 5,
+    AreaQuery = 6,
+    Knockback = 7,
+}

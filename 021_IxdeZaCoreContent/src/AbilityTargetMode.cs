@@ -1,0 +1,14 @@
+namespace IxdeZa.Core.Content;
+
+/// <summary>
+/// Unknown is zero, so the default is not a usable target mode.
+/// </summary>
+public enum AbilityTargetMode : byte
+{
+    Unknown = 0,
+    Self = 1,
+    Entity = 2,
+    Point = 3,
+    Direction = 4,
+    Voxel = 5,
+}

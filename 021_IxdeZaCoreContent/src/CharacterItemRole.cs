@@ -1,0 +1,10 @@
+namespace IxdeZa.Core.Content;
+
+/// <summary>
+/// WorkTool is zero, so an unset role reads as WorkTool.
+/// </summary>
+public enum CharacterItemRole : byte
+{
+    WorkTool = 0,
+    Companion = 1,
+}

@@ -1,0 +1,11 @@
+namespace IxdeZa.Core.Content;
+
+/// <summary>
+/// The numbers match CraftingQuality, but this is a separate type.
+/// </summary>
+public enum GatheringQuality : byte
+{
+    Normal = 1,
+    High = 2,
+    Masterwork = 3,
+}
