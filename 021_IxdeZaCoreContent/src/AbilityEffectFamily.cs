@@ -6,6 +6,7 @@ namespace IxdeZa.Core.Content;
 public enum AbilityEffectFamily : byte
 {
     Unknown = 0,
+    None = Unknown,
     Damage = 1,
     Heal = 2,
     ModifyStat = 3,

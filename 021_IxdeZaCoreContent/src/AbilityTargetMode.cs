@@ -6,6 +6,7 @@ namespace IxdeZa.Core.Content;
 public enum AbilityTargetMode : byte
 {
     Unknown = 0,
+    None = Unknown,
     Self = 1,
     Entity = 2,
     Point = 3,

@@ -13,4 +13,12 @@ public enum CharacterActivity : byte
     Sit = 5,
     Leisure = 6,
     Sleep = 7,
+    Sleeping = Sleep,
+    Stand = 8,
+    Lunch = 9,
+    Talk = 10,
+    TalkStand = Talk,
+    Counter = 11,
+    Invite = 12,
+    Gesture = 13,
 }

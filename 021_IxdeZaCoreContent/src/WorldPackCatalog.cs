@@ -266,7 +266,7 @@ public sealed class WorldPackCatalog
                 var definition = descriptors[i];
                 // Seed, output and each care action are required and always resolved. Soil and
                 // tool are optional, and an invalid key maps to ContentHandle.Invalid.
-                var key = content.Resolve(definition.Key), seed = content.Resolve(definition.SeedKey), output = content.Resolve(definition.OutputKey);
+                ContentHandle key = content.Resolve(definition.Key), seed = content.Resolve(definition.SeedKey), output = content.Resolve(definition.OutputKey);
                 var actions = new ContentHandle[definition.AcceptedCareActionKeys.Count];
                 for (var actionIndex = 0; actionIndex < actions.Length; actionIndex++) actions[actionIndex] = content.Resolve(definition.AcceptedCareActionKeys[actionIndex]);
                 var soil = definition.RequiredSoilBlockKey.IsValid ? content.Resolve(definition.RequiredSoilBlockKey) : ContentHandle.Invalid;
@@ -294,7 +294,7 @@ public sealed class WorldPackCatalog
             for (var i = 0; i < descriptors.Count; i++)
             {
                 var definition = descriptors[i];
-                var key = content.Resolve(definition.Key), yield = content.Resolve(definition.YieldItemKey);
+                ContentHandle key = content.Resolve(definition.Key), yield = content.Resolve(definition.YieldItemKey);
                 var tool = definition.RequiredToolKey.IsValid ? content.Resolve(definition.RequiredToolKey) : ContentHandle.Invalid;
                 var mastery = definition.AssociatedMasteryKey.IsValid ? content.Resolve(definition.AssociatedMasteryKey) : ContentHandle.Invalid;
                 var resolved = new ResolvedGatheringNodeDefinition(key, yield, tool, definition.RequiredToolTier, definition.MaxStock, definition.RespawnDurationTicks,
