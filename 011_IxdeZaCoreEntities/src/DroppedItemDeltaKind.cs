@@ -6,6 +6,13 @@ namespace IxdeZa.Core.Entities
     public enum DroppedItemDeltaKind
     {
         Spawned,
-        Removed
+        Removed,
+        Upserted = Spawned,
+        Spawn = Spawned,
+        Added = Spawned,
+        Created = Spawned,
+        Remove = Removed,
+        PickedUp = Removed,
+        Pickup = Removed
     }
 }

@@ -342,11 +342,11 @@ public sealed class EquipmentStore
                 // Arguments are evaluated in the order written, so this order is the read order on
                 // the stream.
                 var budget = new ItemFormulaBudget(
-                    maximumComplexity: reader.ReadUInt16(),
-                    maximumWidth: reader.ReadByte(),
-                    maximumHeight: reader.ReadByte(),
-                    maximumPotency: reader.ReadUInt16(),
-                    maximumReachMillimeters: reader.ReadUInt32());
+                    maxComplexity: reader.ReadUInt16(),
+                    maxWidth: reader.ReadByte(),
+                    maxHeight: reader.ReadByte(),
+                    maxPotency: reader.ReadUInt16(),
+                    maxReachMm: reader.ReadUInt32());
                 if (!seenItemInstances.Add(instanceId))
                 {
                     errorMessage = $"Equipped item instance {instanceId} appears more than once.";
