@@ -1260,5 +1260,7 @@ public sealed partial class ChunkRevisionStore : IDisposable, IVoxelAuthorityPro
         Admitted,
         Unavailable,
         CapacityExceeded,
+        Started = Admitted,
+        Busy = Unavailable,
     }
 }
