@@ -24,7 +24,7 @@ namespace IxdeZa.Core.Generation
             int pathLengthToBoss,
             int pathLengthToExtraction,
             IReadOnlyList<int>? unreachableNodeIndices,
-            string? errorMessage)
+            string? errorMessage = null)
         {
             IsValid = isValid;
             PathLengthToBoss = pathLengthToBoss;
