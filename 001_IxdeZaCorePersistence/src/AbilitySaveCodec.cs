@@ -2560,6 +2560,54 @@ namespace IxdeZa.Core.Persistence
             return checked((int)payloadOffset);
         }
 
+        /// <summary>
+        /// Reads one status entry as the encoders write it: status handle, the source invocation
+        /// (authored flag, authored handle, formula id, formula revision), source actor, stacks,
+        /// remaining ticks and persistence. Schema 1 predates formulas, so its entries carry only
+        /// the authored source handle. Zero handles read as invalid, for the callers to reject.
+        /// </summary>
+        private static void ReadStatusEntry(BinaryReader reader, ushort schemaVersion, out ContentHandle status,
+            out AbilityInvocation invocation, out EntityId sourceActor, out byte stacks, out uint remainingTicks,
+            out AbilityStatePersistence persistence)
+        {
+            status = ReadHandle(reader);
+            if (schemaVersion >= 2)
+                invocation = ReadInvocation(reader);
+            else
+                invocation = AbilityInvocation.Authored(ReadHandle(reader));
+            ulong actor = reader.ReadUInt64();
+            sourceActor = actor == 0UL ? EntityId.Invalid : new EntityId(actor);
+            stacks = reader.ReadByte();
+            remainingTicks = reader.ReadUInt32();
+            persistence = (AbilityStatePersistence)reader.ReadByte();
+        }
+
+        /// <summary>
+        /// Reads one loadout entry: slot, the invocation and the disabled reason.
+        /// </summary>
+        private static void ReadLoadoutEntry(BinaryReader reader, out byte slot, out AbilityInvocation invocation,
+            out LoadoutSlotDisabledReason reason)
+        {
+            slot = reader.ReadByte();
+            invocation = ReadInvocation(reader);
+            reason = (LoadoutSlotDisabledReason)reader.ReadByte();
+        }
+
+        private static AbilityInvocation ReadInvocation(BinaryReader reader)
+        {
+            bool authored = reader.ReadBoolean();
+            ContentHandle ability = ReadHandle(reader);
+            var formula = new AbilityFormulaId(reader.ReadUInt64());
+            uint revision = reader.ReadUInt32();
+            return authored ? AbilityInvocation.Authored(ability) : AbilityInvocation.Formula(formula, revision);
+        }
+
+        private static ContentHandle ReadHandle(BinaryReader reader)
+        {
+            uint value = reader.ReadUInt32();
+            return value == 0U ? ContentHandle.Invalid : new ContentHandle(value);
+        }
+
         private static AbilitySaveException Format(string message)
         {
             return new AbilitySaveException(AbilitySaveError.InvalidFormat, message);

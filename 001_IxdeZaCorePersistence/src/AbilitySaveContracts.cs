@@ -6,7 +6,9 @@ namespace IxdeZa.Core.Persistence
     public enum AbilityPersistenceScope : byte
     {
         Reconnect = 1,
-        Save = 2
+        Save = 2,
+        ActiveWorld = Save,
+        Full = Save
     }
 
     public enum AbilitySaveError

@@ -9,7 +9,9 @@ namespace IxdeZa.Core.Persistence
         SizeLimitExceeded,
         IdentityMismatch,
         GenerationMismatch,
-        InvalidTransition
+        InvalidTransition,
+        MalformedHeader = InvalidData,
+        UnexpectedSize = InvalidData
     }
 
     public enum CreativeOperationRetryDecision

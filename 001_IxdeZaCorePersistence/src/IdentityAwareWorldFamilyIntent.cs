@@ -1,15 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using IxdeZa.Core.Runtime;
 
 namespace IxdeZa.Core.Persistence;
-
-public enum WorldFamilyIntentError
-{
-    DestinationNotUnused, ProbeFailed, WriteFailed, ReadbackFailed, ReadbackMismatch,
-    MissingManifestHint, AmbiguousIdentityHint, ExistingMarkerInvalid,
-}
 
 public sealed class WorldFamilyIntentException : Exception
 {

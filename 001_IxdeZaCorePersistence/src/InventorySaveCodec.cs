@@ -146,7 +146,7 @@ namespace IxdeZa.Core.Persistence
 
                 // On failure the store reports the offending owner through oversized, so the error
                 // message can name it.
-                if (!inventories.TryWriteEncodedEntries(writer, MaximumSlotCount, ref oversized))
+                if (!inventories.TryWriteEncodedEntries(writer, MaximumSlotCount, out oversized))
                     throw new InventorySaveException(
                         InventorySaveError.LimitExceeded,
                         string.Format(

@@ -34,7 +34,7 @@ public sealed partial class LinuxOwnedFileStaging : IDisposable, IVoxelAuthority
     bool _started, _ready, _busy, _disposed, _created;
     LinuxFileResult _lastRetirement;
     const int Prepared = 1, Opened = 2, Verified = 3, Failed = 4, Retired = 5, AtCwd = -100, Flags = 655554;
-    const int ErrorNoEntry = 2, ErrorExists = 17, StatBufferBytes = 256, MinimumStatScratch = 144;
+    const int ErrorNoEntry = 2, ErrorInterrupted = 4, ErrorExists = 17, StatBufferBytes = 256, MinimumStatScratch = 144;
     const int DirectoryFlags = 720896, ReadOnlyFileFlags = 657408;
     const uint ModeTypeMask = 61440, ModeRegularFile = 32768, RenameNoReplace = 1, RenameReplace = 0;
     const string Libc = "libc.so.6";
@@ -1407,6 +1407,54 @@ public sealed partial class LinuxOwnedFileStaging : IDisposable, IVoxelAuthority
         finally { _busy = false; }
     }
     LinuxFileResult Fail(LinuxFileCode code,int error,long bytes) { _phase = Failed; return new(code,error,bytes,0); }
+    /// <summary>
+    /// Writes count bytes, syncs them, then reads the file back from the start through _scratch and
+    /// compares it with the input. Every read and write counts against the call limit. Only a full
+    /// match moves the operation to Verified; any failure ends it as Failed, to be retired.
+    /// </summary>
+    unsafe LinuxFileResult WriteAndVerify(long sequence, byte[] input, int count)
+    {
+        if (!Valid(sequence) || _phase != Opened) return Invalid();
+        if (input == null || count < 0 || count > input.Length) return Invalid();
+        if (count > _maximumBytes) return Fail(LinuxFileCode.Capacity, 0, 0);
+        _busy = true;
+        try {
+            int calls = 0, error;
+            long done = 0;
+            fixed (byte* data = input)
+            fixed (byte* scratch = _scratch) {
+                while (done < count) {
+                    if (++calls > _callLimit) return Fail(LinuxFileCode.CallLimit, 0, done);
+                    long written = _syscalls.Write(_fd, (IntPtr)(data + done), (ulong)(count - done), out error);
+                    if (written < 0 && error == ErrorInterrupted) continue;
+                    if (written <= 0) return Fail(LinuxFileCode.NativeFailure, error, done);
+                    done += written;
+                }
+                if (_syscalls.Fsync(_fd, out error) != 0) return Fail(LinuxFileCode.NativeFailure, error, done);
+                if (_syscalls.LSeek(_fd, 0, 0, out error) != 0) return Fail(LinuxFileCode.NativeFailure, error, done);
+                long verified = 0;
+                // The loop runs once more after the last byte, so a file longer than the input
+                // fails verification instead of passing.
+                while (true) {
+                    if (++calls > _callLimit) return Fail(LinuxFileCode.CallLimit, 0, verified);
+                    long want = Math.Max(1, Math.Min(_scratch.Length, count - verified));
+                    long read = _syscalls.Read(_fd, (IntPtr)scratch, (ulong)want, out error);
+                    if (read < 0 && error == ErrorInterrupted) continue;
+                    if (read < 0) return Fail(LinuxFileCode.NativeFailure, error, verified);
+                    if (read == 0) break;
+                    if (verified + read > count) return Fail(LinuxFileCode.VerificationFailure, 0, verified);
+                    for (long i = 0; i < read; i++)
+                        if (scratch[i] != data[verified + i]) return Fail(LinuxFileCode.VerificationFailure, 0, verified);
+                    verified += read;
+                }
+                if (verified != count) return Fail(LinuxFileCode.VerificationFailure, 0, verified);
+            }
+            _phase = Verified;
+            return new(LinuxFileCode.Success, 0, count, 0);
+        } catch(DllNotFoundException) { return Fail(LinuxFileCode.Unsupported, 0, 0); }
+        catch(EntryPointNotFoundException) { return Fail(LinuxFileCode.Unsupported, 0, 0); }
+        finally { _busy = false; }
+    }
     LinuxFileResult SynchronizeDirectory(long sequence)
     {
         // A directory sync is refused while a publication is pending, so it cannot confirm a

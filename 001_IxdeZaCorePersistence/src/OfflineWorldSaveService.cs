@@ -1806,6 +1806,158 @@ namespace IxdeZa.Core.Persistence
         }
 
         /// <summary>
+        /// Fills the candidate crop and gathering-node banks. Without explicit domains the
+        /// baseline's rows are carried forward unchanged, so a chunk-only capture keeps them.
+        /// Otherwise the crops come from the list or the farming authority and the nodes from the
+        /// gathering authority, each sorted by ID as the legacy capture sorts them.
+        /// </summary>
+        private void PopulateOwnedCandidateDomains(IReadOnlyList<CropState>? crops, FarmingAuthority? farmingAuthority,
+            GatheringAuthority? gatheringAuthority, bool hasExplicitGathering, FrozenContentRegistry content)
+        {
+            if (!hasExplicitGathering)
+            {
+                int baseCrops = _hasBaselineFamily ? _ownedBaseCropCount : 0;
+                int baseNodes = _hasBaselineFamily ? _ownedBaseGatheringCount : 0;
+                if (baseCrops > 0) Array.Copy(_ownedBaseCrops!, _ownedNextCrops!, baseCrops);
+                if (baseNodes > 0)
+                {
+                    Array.Copy(_ownedBaseGatheringNodes!, _ownedNextGatheringNodes!, baseNodes);
+                    Buffer.BlockCopy(_ownedBaseGatheringKeys!, 0, _ownedNextGatheringKeys!, 0, 256 * baseNodes);
+                    for (int i = 0; i < baseNodes; i++) _ownedGatheringKeyBytes += _ownedNextGatheringNodes![i].KeyLength;
+                }
+                _ownedCropCount = baseCrops;
+                _ownedGatheringCount = baseNodes;
+                return;
+            }
+            IReadOnlyCollection<CropState> cropSource = (IReadOnlyCollection<CropState>?)crops ?? farmingAuthority?.ActiveCrops ?? Array.Empty<CropState>();
+            if (cropSource.Count > _ownedMaximumCrops) throw new WorldSaveException(WorldSaveError.LimitExceeded, "Owned crop count exceeds prepaid capacity.");
+            int cropCount = 0;
+            foreach (CropState crop in cropSource)
+            {
+                if (crop == null) throw new ArgumentException("Crop snapshots cannot contain null entries.", nameof(crops));
+                _ownedNextCrops![cropCount++] = new OwnedCropRow(crop.Id, crop.Owner, crop.Address, crop.Crop, crop.Stage,
+                    crop.StageStartedTick, crop.CareAccepted, crop.Quality, crop.CareCount, crop.WorkOrderId);
+            }
+            if (cropCount > 1) Array.Sort(_ownedNextCrops!, 0, cropCount, Comparer<OwnedCropRow>.Create((a, b) => a.Id.CompareTo(b.Id)));
+            _ownedCropCount = cropCount;
+            GatheringNodeSaveState[] nodes = GatheringNodeSavePersistence.Capture(gatheringAuthority, content);
+            if (nodes.Length > _ownedMaximumGatheringNodes) throw new WorldSaveException(WorldSaveError.LimitExceeded, "Owned gathering-node count exceeds prepaid capacity.");
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                string key = nodes[i].DefinitionKey.Value;
+                if (key.Length is < 1 or > 256) throw new WorldSaveException(WorldSaveError.LimitExceeded, "Saved gathering node definition key exceeds limit.");
+                int offset = i * 256;
+                OwnedAscii(key, _ownedNextGatheringKeys!, ref offset);
+                _ownedGatheringKeyBytes += key.Length;
+                _ownedNextGatheringNodes![i] = new OwnedGatheringRow(nodes[i].Id, i, key.Length, nodes[i].Address, nodes[i].CurrentStock,
+                    nodes[i].NextRespawnTick, nodes[i].ClaimedOwner, nodes[i].ReservationExpiryTick);
+            }
+            _ownedGatheringCount = nodes.Length;
+        }
+
+        /// <summary>
+        /// Writes the candidate into the prepaid encode buffer in the layout that
+        /// ParseAndPopulateOwnedCandidate reads (the world save codec's schema 6, or 7 with
+        /// provenance) and appends the SHA-256 of the body. Returns the encoded length.
+        /// </summary>
+        private int EncodeOwnedCaptureToBuffer()
+        {
+            byte[] bytes = _ownedEncoded!;
+            int offset = 0;
+            OwnedWrite32(bytes, ref offset, 1398296151u);
+            OwnedWrite16(bytes, ref offset, _ownedHeader.SchemaVersion);
+            OwnedWrite32(bytes, ref offset, (uint)_ownedHeader.PackLength);
+            OwnedCopy(_ownedNextIdentity!, 0, bytes, ref offset, _ownedHeader.PackLength);
+            OwnedWrite32(bytes, ref offset, (uint)_ownedHeader.VersionLength);
+            OwnedCopy(_ownedNextIdentity!, 256, bytes, ref offset, _ownedHeader.VersionLength);
+            OwnedWriteHash(bytes, ref offset, _ownedHeader.PackHash);
+            OwnedWriteHash(bytes, ref offset, _ownedHeader.MappingHash);
+            OwnedWriteHash(bytes, ref offset, _ownedHeader.ContentHash);
+            if (_ownedHeader.SchemaVersion == 7)
+            {
+                OwnedWrite16(bytes, ref offset, _ownedNextProvenance.SchemaVersion);
+                _ownedNextProvenance.WorldId.Value.TryWriteBytes(new Span<byte>(bytes, offset, 16)); offset += 16;
+                OwnedWrite32(bytes, ref offset, (uint)_ownedNextProvenance.TemplateLength);
+                OwnedCopy(_ownedNextIdentity!, 512, bytes, ref offset, _ownedNextProvenance.TemplateLength);
+                OwnedWriteHash(bytes, ref offset, _ownedNextProvenance.TemplateSourceHash);
+                OwnedWrite64(bytes, ref offset, _ownedNextProvenance.Seed);
+                OwnedWrite32(bytes, ref offset, _ownedNextProvenance.GeneratorVersion);
+                OwnedWriteHash(bytes, ref offset, _ownedNextProvenance.ConfigHash);
+            }
+            OwnedWrite32(bytes, ref offset, (uint)_ownedCount);
+            for (int i = 0; i < _ownedCount; i++)
+            {
+                OwnedRow row = _ownedNext![i];
+                OwnedWrite32(bytes, ref offset, unchecked((uint)row.Chunk.X));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)row.Chunk.Y));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)row.Chunk.Z));
+                OwnedWrite32(bytes, ref offset, row.Revision);
+                OwnedWrite16(bytes, ref offset, unchecked((ushort)row.Flags));
+                OwnedWrite32(bytes, ref offset, (uint)row.Payload.Length);
+                OwnedWriteHash(bytes, ref offset, row.Hash);
+                OwnedCopy(row.Payload, 0, bytes, ref offset, row.Payload.Length);
+            }
+            OwnedWrite32(bytes, ref offset, (uint)_ownedCropCount);
+            for (int i = 0; i < _ownedCropCount; i++)
+            {
+                OwnedCropRow crop = _ownedNextCrops![i];
+                OwnedWrite64(bytes, ref offset, crop.Id.Value);
+                OwnedWrite64(bytes, ref offset, crop.Owner.Value);
+                OwnedWrite32(bytes, ref offset, unchecked((uint)crop.Address.Chunk.X));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)crop.Address.Chunk.Y));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)crop.Address.Chunk.Z));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)crop.Address.LocalIndex));
+                OwnedWrite32(bytes, ref offset, crop.Crop.Value);
+                bytes[offset++] = (byte)crop.Stage;
+                OwnedWrite32(bytes, ref offset, crop.StageStartedTick);
+                bytes[offset++] = crop.CareAccepted ? (byte)1 : (byte)0;
+                bytes[offset++] = (byte)crop.Quality;
+                OwnedWrite32(bytes, ref offset, unchecked((uint)crop.CareCount));
+                OwnedWrite64(bytes, ref offset, crop.WorkOrderId.Value);
+            }
+            OwnedWrite32(bytes, ref offset, (uint)_ownedGatheringCount);
+            for (int i = 0; i < _ownedGatheringCount; i++)
+            {
+                OwnedGatheringRow node = _ownedNextGatheringNodes![i];
+                OwnedWrite64(bytes, ref offset, node.Id.Value);
+                OwnedWrite32(bytes, ref offset, (uint)node.KeyLength);
+                OwnedCopy(_ownedNextGatheringKeys!, node.KeySlot * 256, bytes, ref offset, node.KeyLength);
+                OwnedWrite32(bytes, ref offset, unchecked((uint)node.Address.Chunk.X));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)node.Address.Chunk.Y));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)node.Address.Chunk.Z));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)node.Address.LocalIndex));
+                OwnedWrite32(bytes, ref offset, unchecked((uint)node.CurrentStock));
+                OwnedWrite32(bytes, ref offset, node.NextRespawnTick);
+                OwnedWrite64(bytes, ref offset, node.ClaimedOwner.Value);
+                OwnedWrite32(bytes, ref offset, node.ReservationExpiryTick);
+            }
+            Hash256 body = ComputeOwnedHash(bytes, 0, offset);
+            OwnedWriteHash(bytes, ref offset, body);
+            return offset;
+        }
+
+        /// <summary>
+        /// Copies the chunk section that ValidateAndScanOwnedSchema6Chunks already checked into
+        /// the candidate rows, sorted by coordinate as captures keep them.
+        /// </summary>
+        private void PopulateSortedOwnedRows(byte[] bytes, int cursor, int chunkCount)
+        {
+            for (int i = 0; i < chunkCount; i++)
+            {
+                ChunkCoord chunk = new(OwnedReadI32(bytes, ref cursor), OwnedReadI32(bytes, ref cursor), OwnedReadI32(bytes, ref cursor));
+                uint revision = OwnedReadU32(bytes, ref cursor);
+                var flags = (ChunkPayloadFlags)OwnedReadU16(bytes, ref cursor);
+                int length = OwnedReadI32(bytes, ref cursor);
+                Hash256 hash = Hash256.FromBytes(bytes, cursor); cursor += 32;
+                byte[] payload = new byte[length];
+                Buffer.BlockCopy(bytes, cursor, payload, 0, length);
+                cursor += length;
+                _ownedNext![i] = new OwnedRow(chunk, revision, flags, hash, payload);
+            }
+            if (chunkCount > 1) Array.Sort(_ownedNext!, 0, chunkCount, Comparer<OwnedRow>.Create((a, b) => a.Chunk.CompareTo(b.Chunk)));
+        }
+
+        /// <summary>
         /// Each crop record is 55 bytes: id 8, owner 8, coordinate 12, local index 4, crop handle
         /// 4, stage 1, stage start 4, care flag 1, quality 1, care count 4 and work order 8. A
         /// single bounds check covers all records.

@@ -25,7 +25,8 @@ namespace IxdeZa.Core.Persistence
         /// </summary>
         None = 0, Preflight, ReserveOperation, OpenDirectory, OpenTemp, WriteTemp, FlushTemp,
         OpenVerify, ReadbackTemp, LinkBackup, InstallBackup, SyncBackup, CommitReplace,
-        SyncDirectory, CloseTemp, CloseOriginal, CloseDirectory, UnlinkTemp, Reconcile, Completed
+        SyncDirectory, CloseTemp, CloseOriginal, CloseDirectory, UnlinkTemp, Reconcile, Completed,
+        ProbeCurrentCandidate = Reconcile
     }
 
 }

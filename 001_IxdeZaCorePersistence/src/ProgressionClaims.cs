@@ -9,7 +9,8 @@ namespace IxdeZa.Core.Persistence
         UnsupportedSchema,
         ChecksumMismatch,
         LimitExceeded,
-        IncompatibleContent
+        IncompatibleContent,
+        ContentMismatch = IncompatibleContent
     }
 
     public enum ProgressionSaveCompatibilityError

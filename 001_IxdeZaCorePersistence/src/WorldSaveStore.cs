@@ -3,7 +3,7 @@ namespace IxdeZa.Core.Persistence
     /// <summary>
     /// InvalidFormat is zero, so a default value is an error.
     /// </summary>
-    public enum WorldSaveError { InvalidFormat, UnsupportedSchema, ChecksumMismatch, LimitExceeded, IoFailure, NoRecoverableSave }
+    public enum WorldSaveError { InvalidFormat, UnsupportedSchema, ChecksumMismatch, LimitExceeded, IoFailure, NoRecoverableSave, Io = IoFailure }
     public enum WorldSaveRecoverySource { Current, Backup }
 
     public enum WorldSaveCompatibilityError
