@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine.PrimitiveType (primitive shapes of GameObject.CreatePrimitive).
+using System;
+
+namespace UnityEngine
+{
+    public enum PrimitiveType
+    {
+        Sphere = 0,
+        Capsule = 1,
+        Cylinder = 2,
+        Cube = 3,
+        Plane = 4,
+        Quad = 5,
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for UnityEngine.RuntimePlatform (the platforms a player runs on).
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0,
+        OSXPlayer = 1,
+        WindowsPlayer = 2,
+        WindowsEditor = 7,
+        IPhonePlayer = 8,
+        Android = 11,
+        LinuxPlayer = 13,
+        LinuxEditor = 16,
+        WebGLPlayer = 17,
+        LinuxServer = 41,
+    }
+}
