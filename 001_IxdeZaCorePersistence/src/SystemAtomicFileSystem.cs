@@ -15,7 +15,7 @@ namespace IxdeZa.Core.Persistence
         /// Raised with the three paths and the failure whenever CommitTemp fails, before the
         /// exception is rethrown. The failure carries the step in Data["IxdeZa.AtomicOperation"].
         /// </summary>
-        public static event Action<string, string, string, IOException> CommitFailed;
+        public static event Action<string, string, string, IOException>? CommitFailed;
 
         const int DirectoryFlags = 720896, AtCwd = -100;
 
