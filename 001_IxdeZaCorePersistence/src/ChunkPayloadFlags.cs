@@ -10,6 +10,8 @@ namespace IxdeZa.Core.Persistence
     {
         None = 0,
         VoxelProperties = 1 << 0,
-        MicroVoxels = 1 << 1
+        MicroVoxels = 1 << 1,
+        // Every state bit at once: the capture default of the ready offline session.
+        AllState = VoxelProperties | MicroVoxels
     }
 }
