@@ -15,7 +15,28 @@ public enum VoxelBackendResultCode
     InvalidAddress,
     UnsupportedContent,
     InvalidPayload,
-    Failure
+    Failure,
+    // Other names the backends and their callers use for the same results.
+    BackendUnavailable = NotReady,
+    TransientNotReady = NotReady,
+    Busy = NotReady,
+    ChunkBusy = NotReady,
+    ChunkNotLoaded = ChunkUnavailable,
+    InvalidWrite = InvalidAddress,
+    InvalidContent = UnsupportedContent,
+    InvalidValue = UnsupportedContent,
+    MappingMissing = UnsupportedContent,
+    InvalidState = InvalidPayload,
+    CorruptPayload = InvalidPayload,
+    CorruptData = InvalidPayload,
+    Invalid = Failure,
+    InvalidArgument = Failure,
+    Rejected = Failure,
+    BackendRejected = Failure,
+    AuthorityConflict = Failure,
+    StateConflict = Failure,
+    FaultedEpoch = Failure,
+    UnsupportedBatch = Failure
 }
 
 public interface IVoxelBackend

@@ -82,7 +82,17 @@ public enum VoxelTemplatePlanStatus
     Occupied,
     UnsupportedFoundation,
     StaleRead,
-    LimitExceeded
+    LimitExceeded,
+    // Other names the planners and backends use for the same statuses.
+    Success = Ready,
+    Valid = Ready,
+    Applicable = Ready,
+    Supported = Ready,
+    UnloadedRead = Unavailable,
+    RecoveryIntentRequired = Unavailable,
+    Faulted = Unavailable,
+    StaleContentRevision = StaleRead,
+    ContentMismatch = StaleRead
 }
 
 /// <summary>

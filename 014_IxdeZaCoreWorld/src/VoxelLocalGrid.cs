@@ -259,6 +259,9 @@ public sealed class VoxelShapeVariantFamily
         return _walls[index];
     }
 
+    /// <summary>Fence and wall masks share their bits, so a fence mask names the same wall variant.</summary>
+    public ContentHandle ResolveWall(VoxelFenceMask mask) => ResolveWall((VoxelWallMask)mask);
+
     internal System.Collections.Generic.IEnumerable<ContentHandle> EnumerateHandles()
     {
         yield return DefaultContent; yield return LowerSlab; yield return UpperSlab;

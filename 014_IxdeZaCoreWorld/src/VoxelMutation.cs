@@ -12,7 +12,16 @@ public enum VoxelDurablePublicationOutcome
     NotAttempted,
     Unknown,
     PreviousCommitted,
-    SubmittedCommitted
+    SubmittedCommitted,
+    // Other names the recovery callers use: the previous manifest standing means the submitted
+    // publication was aborted; the submitted one standing means the proposed revision was published.
+    None = NotAttempted,
+    Aborted = PreviousCommitted,
+    ErasedByCoreFallback = PreviousCommitted,
+    Committed = SubmittedCommitted,
+    Published = SubmittedCommitted,
+    PublishedProposedRevision = SubmittedCommitted,
+    Restored = SubmittedCommitted
 }
 
 public interface IVoxelPayloadProposalBackend : IVoxelBackend

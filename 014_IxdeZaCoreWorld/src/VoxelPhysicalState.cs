@@ -10,7 +10,11 @@ public enum VoxelHitFace : byte
     NegativeY,
     PositiveY,
     NegativeZ,
-    PositiveZ
+    PositiveZ,
+    Top = PositiveY,
+    Above = PositiveY,
+    Bottom = NegativeY,
+    Below = NegativeY
 }
 
 /// <summary>
@@ -21,13 +25,15 @@ public enum VoxelShapePlacementKind : byte
     Slab = 1,
     Stair = 2,
     Fence = 3,
-    Wall = 4
+    Wall = 4,
+    Stairs = Stair
 }
 
 public enum VoxelSlabHalf : byte
 {
     Lower,
-    Upper
+    Upper,
+    Top = Upper
 }
 
 public enum VoxelStairShape : byte
@@ -44,8 +50,10 @@ public enum VoxelStairShape : byte
 /// </summary>
 public enum VoxelInteractionAction : byte
 {
+    None = 0,
     Open = 1,
-    Close = 2
+    Close = 2,
+    OpenDoor = Open
 }
 
 public enum VoxelStateInteractionStatus
@@ -55,5 +63,10 @@ public enum VoxelStateInteractionStatus
     Invalid,
     Conflict,
     Unsupported,
-    BackendRejected
+    BackendRejected,
+    // Other names the command handlers use for the same outcomes.
+    Unavailable = NotReady,
+    InvalidTarget = Invalid,
+    RevisionConflict = Conflict,
+    NoChange = Unsupported
 }

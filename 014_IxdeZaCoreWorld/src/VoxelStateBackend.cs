@@ -13,7 +13,12 @@ public enum VoxelFenceMask : byte
     NegativeX = 1 << 0,
     PositiveX = 1 << 1,
     NegativeZ = 1 << 2,
-    PositiveZ = 1 << 3
+    PositiveZ = 1 << 3,
+    // Compass names: x runs west to east, z runs north to south.
+    West = NegativeX,
+    East = PositiveX,
+    North = NegativeZ,
+    South = PositiveZ
 }
 
 [System.Flags]
