@@ -19,7 +19,7 @@ namespace IxdeZa.Core.Simulation
         /// Loan and source generations are fixed at creation. Each call passes them to the pool so
         /// it can reject the view once the slot is reloaned or the source changes.
         /// </summary>
-        internal AbilityActorResourceReadSetView(ProjectileCapturePool pool, int slot, ulong loan, ulong source, in ProjectileCaptureView parent)
+        internal AbilityActorResourceReadSetView(ProjectileCapturePool pool, int slot, ulong loan, ulong source, scoped in ProjectileCaptureView parent)
         {
             _pool = pool;
             _slot = slot;

@@ -24,7 +24,22 @@ public enum AbilityResultStatus : byte
     CooldownActive,
     CastInProgress,
     UnsupportedEffect,
-    Rejected
+    Rejected,
+    TargetMissing,
+    Unspecified = Unknown,
+    OwnerNotFound = UnknownActor,
+    ProviderMissing = UnknownAbility,
+    NotUnlocked = AbilityLocked,
+    StaleAbilityRevision = StaleActorRevision,
+    NotReady = StaleActorRevision,
+    EventMismatch = StaleTargetRevision,
+    InsufficientMana = InsufficientResource,
+    OnCooldown = CooldownActive,
+    ActorBusy = CastInProgress,
+    Blocked = LineOfSightBlocked,
+    TargetOutOfRange = OutOfRange,
+    TargetOutsideScope = InvalidTarget,
+    InvalidImpact = Rejected
 }
 
 /// <summary>
@@ -34,7 +49,10 @@ public enum AbilityDecisionPhase : byte
 {
     Request = 1,
     CastCompletion = 2,
-    ProjectileImpact = 3
+    ProjectileImpact = 3,
+    Prepare = Request,
+    Resolve = CastCompletion,
+    Impact = ProjectileImpact
 }
 
 /// <summary>

@@ -1355,7 +1355,7 @@ public sealed partial class AbilityAuthority
     public bool TryGetResourceDefinition(ContentHandle resource, out WorldStatDefinition definition)
     {
         // The handle's value must not exceed the content count before its declaration is read.
-        if (resource.IsValid && (ulong)resource.Value <= _packSet.Content.Count)
+        if (resource.IsValid && (ulong)resource.Value <= (ulong)_packSet.Content.Count)
         {
             ContentDeclaration reference = _packSet.Content.GetDeclaration(resource);
             if (reference.Kind == ContentKind.Stat && _packSet.TryGetStat(reference.Key, out definition))
@@ -1367,7 +1367,7 @@ public sealed partial class AbilityAuthority
 
     public CoreMemoryStatus TryCaptureActorReadSet(
         TimedProjectileItemAuthority producer,
-        in ProjectileCaptureView parent,
+        scoped in ProjectileCaptureView parent,
         ContentHandle resource,
         out AbilityActorResourceReadSetView view)
         => TryCaptureActorReadSetCore(
@@ -1375,7 +1375,7 @@ public sealed partial class AbilityAuthority
 
     internal CoreMemoryStatus TryCaptureProjectileBlast(
         TimedProjectileItemAuthority producer,
-        in ProjectileCaptureView parent,
+        scoped in ProjectileCaptureView parent,
         ContentHandle resource,
         out AbilityActorResourceReadSetView view)
         => TryCaptureActorReadSetCore(
@@ -1387,7 +1387,7 @@ public sealed partial class AbilityAuthority
     /// </summary>
     private CoreMemoryStatus TryCaptureActorReadSetCore(
         TimedProjectileItemAuthority producer,
-        in ProjectileCaptureView parent,
+        scoped in ProjectileCaptureView parent,
         ContentHandle resource,
         bool includeRequests,
         out AbilityActorResourceReadSetView view)
@@ -1395,7 +1395,7 @@ public sealed partial class AbilityAuthority
         view = default;
         if (producer == null || !producer.IsBoundTo(this, null)
             || !resource.IsValid
-            || (ulong)resource.Value > _packSet.Content.Count
+            || (ulong)resource.Value > (ulong)_packSet.Content.Count
             || _packSet.Content.GetDeclaration(resource).Kind
                 != ContentKind.Stat)
             return CoreMemoryStatus.InvalidArgument;
@@ -1853,7 +1853,7 @@ public sealed partial class AbilityAuthority
                             || formulaRevision
                                 != item.SourceInvocation.FormulaRevision)
                     throw new ArgumentException(
-                        $"Status source {item.SourceInvocation.Source} "
+                        $"Status source {(item.SourceInvocation.IsAuthored ? "ability" : "formula")} "
                         + $"'{(item.SourceInvocation.IsAuthored ? item.SourceAbility.ToString() : item.SourceInvocation.FormulaId.ToString())}'"
                         + " is not active for its owner.",
                         nameof(statuses));

@@ -9,5 +9,8 @@ public enum AfflictionApplyResult : int
     Added,
     Stacked,
     Refreshed,
-    Resisted
+    Resisted,
+    Invalid = Unknown,
+    RuntimeOwnerMismatch = Unknown,
+    Intensified = Stacked
 }

@@ -10,7 +10,10 @@ public enum AgentMoveState
     Idle,
     Moving,
     Arrived,
-    Failed
+    Failed,
+    Completed = Arrived,
+    Stopped = Idle,
+    Unavailable = Failed
 }
 
 public interface IAgentMotor

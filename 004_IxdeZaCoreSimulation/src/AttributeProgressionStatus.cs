@@ -10,5 +10,13 @@ public enum AttributeProgressionStatus
     /// </summary>
     Accepted = 0,
     OwnerNotFound, UnknownAttribute, InvalidAmount, RevisionMismatch,
-    InsufficientPoints, AttributeCapExceeded, PointOverflow, NoAllocations
+    InsufficientPoints, AttributeCapExceeded, PointOverflow, NoAllocations,
+    ActiveRetrainRestriction,
+    Succeeded = Accepted,
+    Committed = Accepted,
+    UnknownActor = OwnerNotFound,
+    InvalidRoute = UnknownAttribute,
+    StaleExpectation = RevisionMismatch,
+    MaximumRankReached = AttributeCapExceeded,
+    RetrainNotAllowed = NoAllocations
 }

@@ -8,5 +8,7 @@ namespace IxdeZa.Core.Simulation;
 /// </summary>
 public enum BehaviorStatus
 {
-    Running, Success, Failure
+    Running, Success, Failure,
+    Succeeded = Success,
+    Failed = Failure
 }

@@ -604,7 +604,7 @@ public sealed class CommissionBoardRuntime
                     // InventoryFull and MutationReserved map to their own statuses, and any other
                     // error maps to InventoryUnavailable.
                     if (!inventories.TryPrepareRewardGrant(player, grants,
-                            ref plan, out InventoryMutationError invError, null))
+                            out plan, out InventoryMutationError invError, null))
                         return RejectReward(
                             invError == InventoryMutationError.MutationReserved
                                 ? CommissionCompleteStatus.MutationReserved

@@ -358,7 +358,7 @@ public sealed class CraftingAuthority
                     itemIndex);
             }
 
-            ulong evidenceId = _evidenceIds.Allocate();
+            MasteryEvidenceId evidenceId = _evidenceIds.Allocate();
             // 500 + 100 × Difficulty, clamped to 500–1000. Difficulty 3 gives 800, 7 gives 1000,
             // and a negative value gives 500. The clamp keeps the checked cast in range.
             ushort impactStrength = checked((ushort)Math.Max(500, Math.Min(1000, 500 + (recipe.Difficulty * 100))));

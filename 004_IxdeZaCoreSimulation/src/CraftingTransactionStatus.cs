@@ -21,5 +21,18 @@ public enum CraftingTransactionStatus : byte
     InsufficientIngredients,
     InventoryFull,
     RevisionMismatch,
-    Duplicate
+    Duplicate,
+    Success = Accepted,
+    Succeeded = Accepted,
+    StationRequired = MissingStation,
+    StationTierInsufficient = InsufficientStationTier,
+    StationOutOfRange = OutOfRange,
+    ToolRequired = MissingTool,
+    ToolTierInsufficient = InsufficientToolTier,
+    KnowledgeRequired = MissingKnowledge,
+    Stale = RevisionMismatch,
+    FrozenAuthorityChanged = RevisionMismatch,
+    InvalidContent = RecipeNotFound,
+    InvalidStation = MissingStation,
+    RecipeRejected = Rejected
 }

@@ -54,7 +54,7 @@ public sealed class CreatureInteractionAuthority
 
         // An actor already known to the ability authority is reused rather than registered again.
         if (!_abilityAuthority.TryGetActor(actorId, out _))
-            _abilityAuthority.RegisterActor(actorId);
+            _abilityAuthority.RegisterActor(actorId, default);
         // In shared mode the stored runtime is null; live stats live in the ability authority.
         // Every path that uses the runtime first checks that _abilityAuthority is null.
         return _actors.TryAdd(actorId, null!);

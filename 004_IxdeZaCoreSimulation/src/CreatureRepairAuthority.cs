@@ -14,7 +14,17 @@ public enum CreatureInteractionResolution : byte
     /// Sealed has the same value 2 as Defeated, so the two names compare equal.
     /// </summary>
     [Obsolete("Use Defeated instead.")]
-    Sealed = 2
+    Sealed = 2,
+    None = Active,
+    Hostile = Active,
+    Weaken = Active,
+    Blessed = Purified,
+    Pacified = Purified,
+    Neutralized = Purified,
+    Bond = Purified,
+    Corrupted = Defeated,
+    Captured = Defeated,
+    Consumed = Defeated
 }
 
 public enum CreatureInteractionExecutionStatus : byte
@@ -32,5 +42,16 @@ public enum CreatureInteractionExecutionStatus : byte
     InsufficientStat,
     SealThresholdNotMet,
     MalformedRequest,
-    Reserved
+    Reserved,
+    Executed = Accepted,
+    Success = Accepted,
+    ActionNotAllowed = UnsupportedAction,
+    InvalidIntent = MalformedRequest,
+    StateChanged = StaleRevision,
+    RevisionConflict = StaleRevision,
+    TargetResolved = AlreadyResolved,
+    TargetDefeated = AlreadyResolved,
+    TargetResistant = SealThresholdNotMet,
+    CannotDefeatCandidate = SealThresholdNotMet,
+    NotEnoughMana = InsufficientStat
 }

@@ -309,7 +309,7 @@ namespace IxdeZa.Core.Simulation
                             snapshot.Revision,
                             masteryHandle,
                             earnedXp,
-                            vigor: 1,
+                            level: 1,
                             out _,
                             out _);
                     }

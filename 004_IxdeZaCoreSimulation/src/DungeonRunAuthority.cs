@@ -16,7 +16,13 @@ public enum DungeonLifecycle : byte
     Collapsing,
     Extracted,
     Failed,
-    Cleanup
+    Cleanup,
+    Available = Forming,
+    Exploration = Exploring,
+    Warning = CollapseWarning,
+    Escaping = Collapsing,
+    Extracting = Collapsing,
+    Escaped = Extracted
 }
 
 public enum DungeonParticipantStatus : byte

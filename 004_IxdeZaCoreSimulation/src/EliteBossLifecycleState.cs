@@ -8,5 +8,7 @@ namespace IxdeZa.Core.Simulation;
 /// </summary>
 public enum EliteBossLifecycleState : byte
 {
-    Dormant = 1, Active, Defeated, Respawning
+    Dormant = 1, Active, Defeated, Respawning,
+    Available = Dormant,
+    Spawned = Active
 }

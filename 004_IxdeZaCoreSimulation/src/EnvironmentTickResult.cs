@@ -5,6 +5,13 @@ namespace IxdeZa.Core.Simulation
 {
     public readonly struct EnvironmentTickResult
     {
+        public EnvironmentTickResult(IReadOnlyList<VoxelWrite> voxelWrites, IReadOnlyList<CropState> advancedCrops, IReadOnlyList<TreeGrowthResult> maturedTrees)
+        {
+            VoxelWrites = voxelWrites;
+            AdvancedCrops = advancedCrops;
+            MaturedTrees = maturedTrees;
+        }
+
         public IReadOnlyList<VoxelWrite> VoxelWrites { get; }
         public IReadOnlyList<CropState> AdvancedCrops { get; }
         public IReadOnlyList<TreeGrowthResult> MaturedTrees { get; }

@@ -7,5 +7,9 @@ namespace IxdeZa.Core.Simulation;
 /// </summary>
 public enum EscortState : byte
 {
-    Waiting = 1, Moving, Threatened, Recovering, Arrived, Failed
+    Waiting = 1, Moving, Threatened, Recovering, Arrived, Failed,
+    Active = Moving,
+    InProgress = Moving,
+    OnRoute = Moving,
+    UnderAttack = Threatened
 }

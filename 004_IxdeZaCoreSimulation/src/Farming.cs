@@ -18,7 +18,7 @@ namespace IxdeZa.Core.Simulation
             ContentHandle crop,
             CropStage stage,
             uint stageStartedTick,
-            bool careAccepted)
+            bool careAccepted = false)
             : this(id, owner, address, crop, stage, stageStartedTick, careAccepted, CropQuality.Normal, careAccepted ? 1 : 0, default)
         {
         }

@@ -10,12 +10,30 @@ namespace IxdeZa.Core.Simulation;
 /// </summary>
 public enum CropStage : byte
 {
-    Prepared = 1, Planted, Sprouting, Growing, Mature, Harvested
+    Prepared = 1, Planted, Sprouting, Growing, Mature, Harvested,
+    Dead,
+    Empty = Prepared,
+    Tilled = Prepared,
+    Seed = Planted,
+    Seedling = Planted,
+    Newborn = Planted,
+    S1 = Planted,
+    S2 = Sprouting,
+    Vegetative = Sprouting,
+    S3 = Growing,
+    Reproductive = Growing,
+    FullyGrown = Mature,
+    Harvestable = Mature,
+    Watered = Mature
 }
 
 public enum CropQuality : byte
 {
-    Normal = 1, High, Masterwork
+    Normal = 1, High, Masterwork,
+    None = 0,
+    Standard = Normal,
+    Improved = High,
+    Excellent = Masterwork
 }
 
 /// <summary>
@@ -23,5 +41,6 @@ public enum CropQuality : byte
 /// </summary>
 public enum FarmingTransactionStatus
 {
-    Accepted = 0, Rejected, NotFound, InvalidStage, Conflict, Duplicate
+    Accepted = 0, Rejected, NotFound, InvalidStage, Conflict, Duplicate,
+    AlreadyCared = Duplicate
 }

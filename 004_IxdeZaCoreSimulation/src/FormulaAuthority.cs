@@ -9,7 +9,11 @@ public enum FormulaPreparationContext : byte
     /// <summary>
     /// None is 0, so a default context means no preparation context.
     /// </summary>
-    None = 0, Campfire = 1, Sanctuary = 2, Workshop = 3, TrainingGrounds = 4
+    None = 0, Campfire = 1, Sanctuary = 2, Workshop = 3, TrainingGrounds = 4,
+    TargetOrGround = Campfire,
+    AwakenedOwner = Sanctuary,
+    IsekaiWorkstation = Workshop,
+    GuildCommissionBoard = Workshop
 }
 
 public enum FormulaAuthorityError : byte
@@ -30,5 +34,17 @@ public enum FormulaAuthorityError : byte
     InvalidSource,
     ProtectedTemplate,
     DungeonStateRestricted,
-    MutationReserved
+    MutationReserved,
+    LibraryFull,
+    RateLimited,
+    Conflict = MutationReserved,
+    Forged = InvalidSource,
+    Missing = FormulaNotFound,
+    UnknownFormula = FormulaNotFound,
+    NotCompiled = CompilationFailed,
+    Stale = RevisionMismatch,
+    RevisionConflict = RevisionMismatch,
+    StaleFormulaRevision = RevisionMismatch,
+    StaleProgression = ProgressionRevisionMismatch,
+    StaleProgressionRevision = ProgressionRevisionMismatch
 }

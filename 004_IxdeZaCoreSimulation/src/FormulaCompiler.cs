@@ -29,6 +29,12 @@ public readonly struct FormulaDiagnostic
 /// </summary>
 public readonly struct FormulaBudget
 {
+    /// <summary>
+    /// The budget of an owner without a formula focus: no pieces at all, so only kernel
+    /// (authored) abilities can be used and no player formula compiles.
+    /// </summary>
+    public static readonly FormulaBudget KernelOnly = default;
+
     public FormulaBudget(
         ushort maxComplexity,
         byte maxWidth,

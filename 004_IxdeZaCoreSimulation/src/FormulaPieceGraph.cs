@@ -21,7 +21,17 @@ public enum FormulaDiagnosticCode : ushort
     FootprintExceeded,
     PotencyExceeded,
     ReachExceeded,
-    UnsafeTarget
+    UnsafeTarget,
+    Cyclic = DataCycle,
+    NoTarget = ActionCycle,
+    UnreachableEffect = UnreachableAction,
+    NestingDepthExceeded = ComplexityExceeded,
+    TooManyPieces = ComplexityExceeded,
+    MissingRequiredInput = MissingInput,
+    FootprintTooLarge = FootprintExceeded,
+    PotencyLimitExceeded = PotencyExceeded,
+    ReachLimitExceeded = ReachExceeded,
+    UnsafeTargetingChain = UnsafeTarget
 }
 
 public interface IFormulaDomainPolicy

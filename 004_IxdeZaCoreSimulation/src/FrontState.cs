@@ -8,5 +8,8 @@ namespace IxdeZa.Core.Simulation;
 /// </summary>
 public enum FrontState : byte
 {
-    Peaceful = 1, Tension, Contested, Fortified
+    Peaceful = 1, Tension, Contested, Fortified,
+    Stable = Peaceful,
+    Active = Contested,
+    EnemyOwned = Fortified
 }

@@ -19,5 +19,8 @@ public enum GatheringTransactionStatus : byte
     Reserved,
     InventoryFull,
     Duplicate,
-    MutationReserved
+    MutationReserved,
+    ResultCommitFailed = Rejected,
+    ItemNotFound = NotFound,
+    NodeNotFound = NotFound
 }

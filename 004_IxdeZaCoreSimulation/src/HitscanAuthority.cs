@@ -9,7 +9,10 @@ public enum HitscanItemStatus
     /// <summary>
     /// Accepted is 0, so a default status reads as Accepted.
     /// </summary>
-    Accepted = 0, Invalid, Conflict, NotReady
+    Accepted = 0, Invalid, Conflict, NotReady,
+    Hit = Accepted,
+    Processed = Accepted,
+    IdentityConflict = Conflict
 }
 
 public enum HitscanHitKind
@@ -17,7 +20,10 @@ public enum HitscanHitKind
     /// <summary>
     /// Unknown is 0, so a default hit kind is never read as a miss.
     /// </summary>
-    Unknown = 0, Miss, World, Entity
+    Unknown = 0, Miss, World, Entity,
+    Range = Miss,
+    Block = World,
+    Creature = Entity
 }
 
 public interface IHitscanWorldQuery

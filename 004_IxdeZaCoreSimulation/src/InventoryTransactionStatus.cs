@@ -17,5 +17,17 @@ public enum InventoryTransactionStatus
     NoChange,
     InventoryFull,
     BackendRejected,
-    MiningProgress
+    MiningProgress,
+    /// <summary>The target lies beyond the actor's reach.</summary>
+    OutOfRange,
+    /// <summary>The held tool cannot work this target yet.</summary>
+    ToolInsufficient,
+    /// <summary>The request went to the server and its answer has not arrived.</summary>
+    NetworkPending,
+    InvalidContent,
+    RevisionConflict,
+    Unavailable = NotReady,
+    InvalidActor = Invalid,
+    InvalidRequest = Invalid,
+    InventoryConflict = Conflict
 }

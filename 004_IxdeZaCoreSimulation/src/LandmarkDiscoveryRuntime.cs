@@ -61,6 +61,16 @@ namespace IxdeZa.Core.Simulation
     /// </summary>
     public readonly struct DiscoveryResult
     {
+        public DiscoveryResult(ContentKey landmarkKey, EntityId discoverer, bool isFirstDiscovery, long masteryXpAwarded, ContentHandle knowledgeUnlocked, IReadOnlyList<EntityId> creditedPartyMembers)
+        {
+            LandmarkKey = landmarkKey;
+            Discoverer = discoverer;
+            IsFirstDiscovery = isFirstDiscovery;
+            MasteryXpAwarded = masteryXpAwarded;
+            KnowledgeUnlocked = knowledgeUnlocked;
+            CreditedPartyMembers = creditedPartyMembers;
+        }
+
         public ContentKey LandmarkKey { get; }
         public EntityId Discoverer { get; }
         public bool IsFirstDiscovery { get; }

@@ -9,5 +9,7 @@ public enum LoadoutSlotDisabledReason : byte
     /// <summary>
     /// None is 0, so a default reason means the slot is not disabled.
     /// </summary>
-    None = 0, EquipmentUnequipped, FormulaInvalid
+    None = 0, EquipmentUnequipped, FormulaInvalid,
+    InvalidFormula = FormulaInvalid,
+    FormulaInvalidForCreature = FormulaInvalid
 }

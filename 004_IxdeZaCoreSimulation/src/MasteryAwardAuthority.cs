@@ -15,7 +15,10 @@ public enum MasteryAwardStatus : byte
     InvalidOwner,
     UnknownMastery,
     RevisionMismatch,
-    ExperienceOverflow
+    ExperienceOverflow,
+    Applied = Accepted,
+    ExpectationFailed = RevisionMismatch,
+    UnknownActor = InvalidOwner
 }
 
 public enum MasteryEvidenceKind : byte
@@ -31,5 +34,12 @@ public enum MasteryEvidenceKind : byte
     CropHarvest,
     CraftCompletion,
     Discovery,
-    CommissionContribution
+    CommissionContribution,
+    Combat = CombatDamage,
+    MonsterDamaged = CombatDamage,
+    QualifyingCast = CombatControl,
+    SupportOrRestoration = CombatDefense,
+    ToolYield = HarvestYield,
+    HarvestPerformed = HarvestYield,
+    MechanicClosed = CropHarvest
 }

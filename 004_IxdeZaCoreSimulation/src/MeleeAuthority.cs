@@ -9,7 +9,8 @@ public enum MeleeItemStatus
     /// <summary>
     /// Accepted is 0, so a default status reads as Accepted.
     /// </summary>
-    Accepted = 0, NotReady, Invalid, Conflict
+    Accepted = 0, NotReady, Invalid, Conflict,
+    CommittedContinue = Accepted, ReplayedSequence = Conflict, IdentityConflict = Conflict
 }
 
 public interface IMeleeWorldQuery

@@ -90,9 +90,9 @@ public sealed class QuestObjectiveRuntime
             definitionHandle,
             definition.Kind,
             owner,
-            currentCount: 0,
-            targetCount: definition.TargetCount,
-            stageIndex: 0,
+            currentProgress: 0,
+            targetProgress: definition.TargetCount,
+            revision: 0,
             status: QuestObjectiveStatus.Active,
             startedTick: startTick,
             expirationTick: expirationTick);

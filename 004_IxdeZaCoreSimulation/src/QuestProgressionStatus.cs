@@ -17,5 +17,8 @@ public enum QuestProgressionStatus
     QuestAlreadyStarted,
     QuestNotActive,
     ReputationOverflow,
-    AttributePointOverflow
+    AttributePointOverflow,
+    Applied = Accepted,
+    Success = Accepted,
+    QuestNotReady = QuestNotActive
 }

@@ -128,7 +128,7 @@ namespace IxdeZa.Core.Simulation
             InventorySnapshot consumed = snapshot;
             // In creative mode nothing is removed, and consumed stays equal to the original
             // snapshot.
-            if (!creative && !inventory.TryRemoveFromSlot(actor, revision, slot, selected.Item, 1, ref consumed, out _))
+            if (!creative && !inventory.TryRemoveFromSlot(actor, revision, slot, selected.Item, 1, out consumed, out _))
                 return Reject(InventoryTransactionStatus.Conflict, "Cannot consume selected item.");
 
             var prepared = default(SurfaceAttachmentPlan);

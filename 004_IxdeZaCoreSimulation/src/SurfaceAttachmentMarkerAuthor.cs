@@ -12,7 +12,8 @@ public enum SurfaceAttachmentSupportState : int
     Unavailable = 0,
     NotFound,
     Supported,
-    Unsupported
+    Unsupported,
+    Still = Supported
 }
 
 internal enum SourceIntentStatus : int
@@ -20,7 +21,8 @@ internal enum SourceIntentStatus : int
     Invalid = 0,
     NotReady,
     Conflict,
-    Described
+    Described,
+    Ready = Described
 }
 
 public enum SurfaceAttachmentDebit : byte
@@ -30,5 +32,9 @@ public enum SurfaceAttachmentDebit : byte
     /// </summary>
     Unknown = 0,
     Consumed,
-    NotConsumed
+    NotConsumed,
+    ConsumeInventoryItem = Consumed,
+    ActorInventoryItem = Consumed,
+    PlayerInventoryQuantity = Consumed,
+    RemovedFromHolder = Consumed
 }

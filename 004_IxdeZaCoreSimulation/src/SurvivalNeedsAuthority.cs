@@ -476,7 +476,7 @@ namespace IxdeZa.Core.Simulation
                     {
                         var compensationError = InventoryMutationError.None;
                         string message = $"Item consumed but return item grant failed: {grantError}";
-                        if (!_inventories.TryAdd(actor, invTx.Revision, expectedItem, 1, rule.MaxStack, out _, out compensationError))
+                        if (!_inventories.TryAdd(actor, invTx.Revision, new ItemStack(expectedItem, 1), rule.MaxStack, out _, out compensationError))
                         {
                             message += $". Item compensation also failed: {compensationError}";
                         }

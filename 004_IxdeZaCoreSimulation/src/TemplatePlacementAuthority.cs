@@ -16,7 +16,11 @@ public enum TemplatePlacementStatus : int
     NotReady,
     Conflict,
     InsufficientMaterials,
-    BackendRejected
+    BackendRejected,
+    InventoryFull,
+    Ready = Prepared,
+    Accepted = Applied,
+    StaleContent = Conflict
 }
 
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Runtime;
 
 namespace IxdeZa.Core.Simulation;
 

@@ -9,7 +9,16 @@ public enum TimedProjectileItemStatus
     /// <summary>
     /// Accepted is 0, so a default status reads as Accepted.
     /// </summary>
-    Accepted = 0, Invalid, Conflict, NotReady
+    Accepted = 0, Invalid, Conflict, NotReady,
+    Ok = Accepted,
+    Spawned = Accepted,
+    InvalidRequest = Invalid,
+    UnknownInstance = Invalid,
+    IdentityConflict = Conflict,
+    PreconditionFailed = Conflict,
+    QueueFull = NotReady,
+    ChunkUnavailable = NotReady,
+    WorldNotReady = NotReady
 }
 
 public interface ITimedProjectileLaunchQuery

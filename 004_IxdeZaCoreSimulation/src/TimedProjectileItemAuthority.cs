@@ -137,7 +137,7 @@ public sealed partial class TimedProjectileItemAuthority
             ContentHandle itemHandle = default;
             foreach (var projectile in checkpoint.Projectiles)
             {
-                if (!_actors.PackSet.Content.TryResolve(projectile.ItemKey, ref itemHandle) || !_items.TryGetValue(itemHandle, out var definition) ||
+                if (!_actors.PackSet.Content.TryResolve(projectile.ItemKey, out itemHandle) || !_items.TryGetValue(itemHandle, out var definition) ||
                     projectile.RemainingFuseTicks > definition.FuseTicks || restoreTick > ulong.MaxValue - projectile.RemainingFuseTicks)
                     throw new ArgumentException("Projectile item, fuse or restore time is invalid.", nameof(checkpoint));
                 // The vertical speed bound is the launch speed plus the speed gravity can add over
@@ -690,7 +690,7 @@ public sealed partial class TimedProjectileItemAuthority
         CoreMemoryAccount.Reservation ticket = default;
         // The reservation is taken before construction. If the constructor throws, the ticket is
         // released and the exception rethrown.
-        var original = originalAccount.TryReserve(quote, ref ticket);
+        var original = originalAccount.TryReserve(quote, out ticket);
         if (original != CoreMemoryStatus.Success) return original;
         return TryConstructAdmittedProducer(
             originalAccount, ticket, pack, inventories, actors, health, items,
@@ -748,7 +748,7 @@ public sealed partial class TimedProjectileItemAuthority
         CoreMemoryAccount.Reservation second = default;
         // Both tickets are reserved as pending. The escrow later claims one by ordinal, and
         // TryClose releases whatever stays unclaimed.
-        var original = originalAccount.TryReservePendingPair(quote, ref first, ref second);
+        var original = originalAccount.TryReservePendingPair(quote, out first, out second);
         if (original != CoreMemoryStatus.Success) return original;
         escrow = new(originalAccount, first, second, maximumItemDefinitions);
         return CoreMemoryStatus.Success;
@@ -793,7 +793,7 @@ public sealed partial class TimedProjectileItemAuthority
         if (!ProducerConstructionLayoutSupported()) return CoreMemoryStatus.UnsupportedLayout;
 
         CoreMemoryAccount.Reservation ticket = default;
-        var original = originalAccount.TryReserve(quote, ref ticket);
+        var original = originalAccount.TryReserve(quote, out ticket);
         if (original != CoreMemoryStatus.Success) return original;
         return TryConstructAdmittedProducerFromOwnedInput(
             originalAccount, ticket, pack, inventories, actors, health, inputBank!,
@@ -911,7 +911,7 @@ public sealed partial class TimedProjectileItemAuthority
         int invSelectedSlot = 0;
         ItemStack selected = default;
         if (_actors!.CurrentTick != tick ||
-            !_inventories!.TryReadSelectedSlotMetadata(actor, ref invRevision, ref invSelectedSlot, ref selected) ||
+            !_inventories!.TryReadSelectedSlotMetadata(actor, out invRevision, out invSelectedSlot, out selected) ||
             !_actors.TryReadActorResourceSnapshot(actor, _health, out var source))
         {
             outcome = TimedProjectileLaunchOutput.Rejected(TimedProjectileItemStatus.NotReady);
@@ -978,7 +978,7 @@ public sealed partial class TimedProjectileItemAuthority
         // The owned path removes from the live store, guarded by the validated revision and slot.
         // On failure only capacity has been grown.
         if (!_inventories.TryRemoveFromSlotMetadata(actor, invRevision, invSelectedSlot,
-                selected.Item, 1, ref inventoryRevision, ref error))
+                selected.Item, 1, out inventoryRevision, out error))
         {
             outcome = TimedProjectileLaunchOutput.Rejected(TimedProjectileItemStatus.Conflict);
             return false;
@@ -1199,7 +1199,7 @@ public sealed partial class TimedProjectileItemAuthority
         catch (ArgumentOutOfRangeException) { return CoreMemoryStatus.InvalidArgument; }
         if (!UseHistoryLayoutSupported) return CoreMemoryStatus.UnsupportedLayout;
         CoreMemoryAccount.Reservation ticket = default;
-        var status = originalAccount.TryReserve(quote, ref ticket);
+        var status = originalAccount.TryReserve(quote, out ticket);
         if (status != CoreMemoryStatus.Success) return status;
         // State 1 is recorded before the bank is allocated. An exception leaves state 5, which
         // CanAdmitUseHistory refuses.
@@ -1433,7 +1433,7 @@ public sealed partial class TimedProjectileItemAuthority
         ItemStack selected = default;
         if (_actors!.CurrentTick != tick ||
             !_inventories!.TryReadSelectedSlotMetadata(
-                actor, ref invRevision, ref invSelectedSlot, ref selected) ||
+                actor, out invRevision, out invSelectedSlot, out selected) ||
             !_actors.TryReadActorResourceSnapshot(actor, _health, out var source))
         {
             return Reject(TimedProjectileItemStatus.NotReady, "Actor, inventory and authority tick must be ready.");
@@ -1473,7 +1473,7 @@ public sealed partial class TimedProjectileItemAuthority
         InventorySnapshot inventory = default;
         InventoryMutationError error = default;
         if (!working.TryRemoveFromSlot(actor, captured.Revision, captured.SelectedHotbarSlot,
-                selected.Item, 1, ref inventory, ref error))
+                selected.Item, 1, out inventory, out error))
         {
             return Reject(TimedProjectileItemStatus.Conflict, "Throw inventory preparation failed.");
         }
@@ -1583,7 +1583,7 @@ public sealed partial class TimedProjectileItemAuthority
         ItemStack current = default;
         return _actors!.CurrentTick == tick &&
             _inventories!.TryReadSelectedSlotMetadata(
-                actor, ref revision, ref slot, ref current) &&
+                actor, out revision, out slot, out current) &&
             revision == invRevision && slot == invSelectedSlot && current == selected &&
             _actors.MatchesActorResourceSnapshot(source);
     }
@@ -1763,7 +1763,7 @@ public sealed partial class TimedProjectileItemAuthority
         if (IntPtr.Size != 8) return CoreMemoryStatus.UnsupportedLayout;
 
         CoreMemoryAccount.Reservation ticket = default;
-        var reserve = originalAccount.TryReserve(QuoteRawRetirementMetadata(), ref ticket);
+        var reserve = originalAccount.TryReserve(QuoteRawRetirementMetadata(), out ticket);
         if (reserve != CoreMemoryStatus.Success) return reserve;
         try
         {
@@ -1791,7 +1791,7 @@ public sealed partial class TimedProjectileItemAuthority
 
         CoreMemoryAccount.Reservation first = default;
         CoreMemoryAccount.Reservation second = default;
-        var original = originalAccount.TryReservePendingPair(QuoteRawRetirementMetadata(), ref first, ref second);
+        var original = originalAccount.TryReservePendingPair(QuoteRawRetirementMetadata(), out first, out second);
         if (original != CoreMemoryStatus.Success) return original;
         escrow = new(originalAccount, first, second);
         return CoreMemoryStatus.Success;

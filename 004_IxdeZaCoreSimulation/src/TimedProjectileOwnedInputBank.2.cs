@@ -178,7 +178,7 @@ public sealed class TimedProjectileOwnedInputBank
         }
 
         CoreMemoryAccount.Reservation ticket = default;
-        CoreMemoryStatus reserveStatus = originalAccount.TryReserve(quote, ref ticket);
+        CoreMemoryStatus reserveStatus = originalAccount.TryReserve(quote, out ticket);
         // A failed reservation returns no ticket, so there is nothing to release here.
         if (reserveStatus != CoreMemoryStatus.Accepted)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Runtime;
 
 namespace IxdeZa.Core.Simulation;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Runtime;
 
 namespace IxdeZa.Core.Simulation;
 

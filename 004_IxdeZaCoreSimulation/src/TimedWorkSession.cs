@@ -1,6 +1,5 @@
 using System;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Runtime;
 
 namespace IxdeZa.Core.Simulation;
 

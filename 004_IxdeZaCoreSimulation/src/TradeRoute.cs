@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Runtime;
 
 namespace IxdeZa.Core.Simulation;
 

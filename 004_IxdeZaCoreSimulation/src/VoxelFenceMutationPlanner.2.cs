@@ -354,7 +354,7 @@ namespace IxdeZa.Core.Simulation
                 // This overwrites any value proposed for the source, so a written fence or wall is
                 // stored as the variant resolved from its neighbours, not as the value supplied.
                 final[source] = new VoxelValue(wall
-                    ? sourceFamily.ResolveWall(connections)
+                    ? sourceFamily.ResolveWall((VoxelWallMask)connections)
                     : sourceFamily.ResolveFence(connections));
             }
 
@@ -583,7 +583,7 @@ namespace IxdeZa.Core.Simulation
                     graph,
                     wallPlacement);
                 VoxelValue value = new VoxelValue(wallPlacement
-                    ? sourceFamily.ResolveWall(mask)
+                    ? sourceFamily.ResolveWall((VoxelWallMask)mask)
                     : sourceFamily.ResolveFence(mask));
                 if (value != targetValue)
                 {
@@ -612,7 +612,7 @@ namespace IxdeZa.Core.Simulation
                         graph,
                         wall);
                     VoxelValue value = new VoxelValue(wall
-                        ? neighborFamily.ResolveWall(mask)
+                        ? neighborFamily.ResolveWall((VoxelWallMask)mask)
                         : neighborFamily.ResolveFence(mask));
                     if (value != current)
                     {

@@ -18,5 +18,8 @@ public enum VoxelPlacementPreviewStatus : byte
     MissingItem,
     PermissionDenied,
     BlockedByPlayer,
-    UnsupportedItem
+    UnsupportedItem,
+    ChunkUnavailable = ChunkUnloaded,
+    BlockedByActor = BlockedByPlayer,
+    InvalidShape = UnsupportedItem
 }

@@ -9,5 +9,9 @@ public enum VoxelReactionTarget : byte
     /// </summary>
     ReplacePrimary = 1,
     ReplaceSecondary = 2,
-    ReplaceBoth = 3
+    ReplaceBoth = 3,
+    Self = ReplacePrimary,
+    Sender = ReplacePrimary,
+    Neighbor = ReplaceSecondary,
+    Displacer = ReplaceSecondary
 }

@@ -10,7 +10,9 @@ public enum WorldActionExecutionStatus : int
     Accepted = 0,
     UnknownAction = 1,
     InsufficientStat = 2,
-    NoChange = 3
+    NoChange = 3,
+    Invalid = UnknownAction,
+    InsufficientResources = InsufficientStat
 }
 
 /// <summary>
