@@ -226,3 +226,45 @@ public class WorldStructureRegistryTests
         Assert.Throws<FormatException>(() => WorldStructureBlueprint.Parse(Hut.Replace("box p 0 0 0 3 0 3", "box p 0 0 0 4 0 3")));
     }
 }
+
+public class SurfaceAttachmentPlacementTests
+{
+    sealed class View : ISurfaceAttachmentReadView
+    {
+        public readonly Dictionary<VoxelAddress, (AttachmentFaces Faces, bool Occupied)> Cells = new();
+        public bool TryRead(VoxelAddress cell, out AttachmentFaces supportingFaces, out bool occupied)
+        {
+            var known = Cells.TryGetValue(cell, out var row);
+            supportingFaces = row.Faces;
+            occupied = !known || row.Occupied;
+            return known;
+        }
+    }
+
+    [Fact]
+    public void PlansTheFreeCellAcrossASupportedFaceAndRefusesTheRest()
+    {
+        var layout = new VoxelGridLayout(16);
+        var chunk = new ChunkCoord(0, 0, 0);
+        // The support sits on the chunk's top layer, so the target above lies in the next chunk.
+        var support = layout.FromCoordinates(chunk, 3, 15, 4);
+        var above = layout.FromCoordinates(new ChunkCoord(0, 1, 0), 3, 0, 4);
+        var view = new View();
+        view.Cells[support] = (AttachmentFaces.PositiveY | AttachmentFaces.NegativeX, true);
+        view.Cells[above] = (AttachmentFaces.None, false);
+
+        var plan = default(SurfaceAttachmentPlan);
+        Assert.Equal(AttachmentPlacementStatus.Ready, SurfaceAttachmentPlacement.TryPlan(view, layout, support, VoxelHitFace.Top, AttachmentFaces.Floor, ref plan));
+        Assert.Equal(above, plan.Target);
+        Assert.Equal(VoxelHitFace.PositiveY, plan.Face);
+
+        Assert.Equal(AttachmentPlacementStatus.FaceNotAllowed, SurfaceAttachmentPlacement.TryPlan(view, layout, support, VoxelHitFace.PositiveY, AttachmentFaces.Walls, ref plan));
+        // The west neighbour was never read, and the support offers no east face.
+        Assert.Equal(AttachmentPlacementStatus.Unavailable, SurfaceAttachmentPlacement.TryPlan(view, layout, support, VoxelHitFace.NegativeX, AttachmentFaces.All, ref plan));
+        view.Cells[layout.FromCoordinates(chunk, 4, 15, 4)] = (AttachmentFaces.None, false);
+        Assert.Equal(AttachmentPlacementStatus.UnsupportedFace, SurfaceAttachmentPlacement.TryPlan(view, layout, support, VoxelHitFace.PositiveX, AttachmentFaces.All, ref plan));
+        view.Cells[above] = (AttachmentFaces.None, true);
+        Assert.Equal(AttachmentPlacementStatus.Occupied, SurfaceAttachmentPlacement.TryPlan(view, layout, support, VoxelHitFace.PositiveY, AttachmentFaces.All, ref plan));
+        Assert.Equal(AttachmentPlacementStatus.InvalidRequest, SurfaceAttachmentPlacement.TryPlan(view, layout, new VoxelAddress(chunk, 4096), VoxelHitFace.PositiveY, AttachmentFaces.All, ref plan));
+    }
+}
