@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine.LightType (kinds of lights).
+namespace UnityEngine
+{
+    public enum LightType
+    {
+        Spot = 0,
+        Directional = 1,
+        Point = 2,
+        Area = 3,
+        Rectangle = 3,
+        Disc = 4,
+    }
+}

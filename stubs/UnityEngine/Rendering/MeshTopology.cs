@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.MeshTopology (primitive kinds of mesh indices).
+namespace UnityEngine
+{
+    public enum MeshTopology
+    {
+        Triangles = 0,
+        Quads = 2,
+        Lines = 3,
+        LineStrip = 4,
+        Points = 5,
+    }
+}
