@@ -6,6 +6,11 @@ namespace IxdeZa.Core.Application
     public enum VoxelEditOperation : byte
     {
         Break = 0,
-        Place = 1
+        Place = 1,
+        // Other names that callers use for the same operations.
+        ClearContent = Break,
+        RemoveVoxel = Break,
+        PlaceContent = Place,
+        CreateVoxel = Place
     }
 }

@@ -17,7 +17,7 @@ namespace IxdeZa.Core.Application
         /// </summary>
         private ulong _nextTicket = 1ul;
 
-        public WorldCommandBus(int capacity)
+        public WorldCommandBus(int capacity = 256)
         {
             if (capacity <= 0)
             {

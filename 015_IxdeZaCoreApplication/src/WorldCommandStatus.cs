@@ -15,6 +15,28 @@ namespace IxdeZa.Core.Application
         NoChange = 7,
         BackendRejected = 8,
         InternalError = 9,
-        MiningProgress = 10
+        MiningProgress = 10,
+        // Other names that callers use for the same statuses.
+        Applied = Accepted,
+        Succeeded = Accepted,
+        RateLimited = QueueFull,
+        AuthenticationRequired = Unauthorized,
+        AuthorizationFailed = Unauthorized,
+        AuthorityRejected = Unauthorized,
+        PlayerNotFound = Unauthorized,
+        Busy = NotReady,
+        AuthorityUnavailable = NotReady,
+        InvalidRequest = Invalid,
+        ValidationFailed = Invalid,
+        ToolRequirementMissing = Invalid,
+        Rejected = Invalid,
+        Stale = Conflict,
+        StaleReplica = Conflict,
+        InventoryChanged = Conflict,
+        TargetNotFound = NoChange,
+        Failed = InternalError,
+        ExecutionFailed = InternalError,
+        Pending = MiningProgress,
+        Coalesced = MiningProgress
     }
 }

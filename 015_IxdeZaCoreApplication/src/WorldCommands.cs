@@ -11,10 +11,10 @@ namespace IxdeZa.Core.Application;
 /// </summary>
 public readonly struct WorldCommandContext
 {
-    public WorldCommandContext(ulong actorId, bool isAuthoritative)
+    public WorldCommandContext(ulong actorId, bool authenticated)
     {
         ActorId = actorId;
-        IsAuthoritative = isAuthoritative;
+        IsAuthoritative = authenticated;
     }
 
     public ulong ActorId { get; }
