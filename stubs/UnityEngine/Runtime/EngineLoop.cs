@@ -185,6 +185,7 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
                 if (!mb.m_Destroyed && mb.m_Awoken) Call(mb, mb.Msg().OnApplicationQuit);
             Application.RaiseQuitting();
+            PlayerPrefs.SaveOnQuit();
             DestroyAll();
             s_HasQuit = true;
         }
