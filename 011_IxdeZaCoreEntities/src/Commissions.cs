@@ -100,6 +100,7 @@ public enum CommissionCategory : byte
     Crafting    = 3,
     Delivery    = 4,
     Civic       = 5,
+    BossSlaying = Combat,
 }
 
 public enum CommissionSlotStatus : byte
@@ -109,6 +110,7 @@ public enum CommissionSlotStatus : byte
     Completed   = 3,
     Expired     = 4,
     Abandoned   = 5,
+    InProgress  = Accepted,
 }
 
 public enum CommissionAcceptStatus : byte
@@ -120,6 +122,10 @@ public enum CommissionAcceptStatus : byte
     CycleExpired                = 5,
     BoardNotFound               = 6,
     InvalidSlot                 = 7,
+    SlotNotAvailable            = SlotUnavailable,
+    SlotEmpty                   = InvalidSlot,
+    TooManyActive               = PlayerQuotaExceeded,
+    QuotaExceeded               = PlayerQuotaExceeded,
 }
 
 public enum CommissionAbandonStatus : byte
@@ -128,6 +134,8 @@ public enum CommissionAbandonStatus : byte
     NotFound                    = 2,
     WrongOwner                  = 3,
     NotActive                   = 4,
+    InstanceNotFound            = NotFound,
+    NotOwner                    = WrongOwner,
 }
 
 public enum CommissionCompleteStatus : byte
@@ -144,4 +152,17 @@ public enum CommissionCompleteStatus : byte
     InventoryCapacityExceeded   = 10,
     InvalidReward               = 11,
     NumericOverflow             = 12,
+    Pending                     = 13,
+    NotReady                    = 14,
+    InstanceNotFound            = NotFound,
+    NotOwner                    = WrongOwner,
+    NotActive                   = NotAccepted,
+    ObjectivesNotComplete       = ObjectivesIncomplete,
+    InvalidCatalogTarget        = InvalidReward,
+    RewardItemInvalid           = InvalidReward,
+    InventoryUnavailable        = RewardUnavailable,
+    InventoryFull               = InventoryCapacityExceeded,
+    RewardOverflow              = NumericOverflow,
+    StaleGeneration             = Pending,
+    ShuttingDown                = NotReady,
 }

@@ -9,6 +9,7 @@ namespace IxdeZa.Core.Entities
         Stale,
         SnapshotRequired,
         Conflict,
-        MutationReserved
+        MutationReserved,
+        NeedsSnapshot = SnapshotRequired,
     }
 }

@@ -8,6 +8,7 @@ namespace IxdeZa.Core.Entities
         None,
         NotFound,
         RevisionMismatch,
-        MutationReserved
+        MutationReserved,
+        Stale = RevisionMismatch,
     }
 }

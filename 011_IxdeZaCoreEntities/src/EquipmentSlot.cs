@@ -15,6 +15,14 @@ namespace IxdeZa.Core.Entities
         Ring2 = 7,
         Charm1 = 8,
         Charm2 = 9,
-        Charm3 = 10
+        Charm3 = 10,
+        Unspecified = None,
+        MainHand = Weapon,
+        OffHand = Focus,
+        Arcana = Focus,
+        Body = Outfit,
+        Chest = Outfit,
+        Garment = Outfit,
+        Accessory = Charm1,
     }
 }

@@ -10,6 +10,8 @@ namespace IxdeZa.Core.Entities
         Neck = 2,
         Belt = 3,
         Ring = 4,
-        Charm = 5
+        Charm = 5,
+        Unspecified = None,
+        Clothing = Outfit,
     }
 }

@@ -16,6 +16,15 @@ namespace IxdeZa.Core.Entities
         InsufficientItems = 7,
         SlotMismatch = 8,
         NoChange = 9,
-        MutationReserved = 10
+        MutationReserved = 10,
+        NotFound = EntityNotFound,
+        OwnerNotFound = EntityNotFound,
+        TemplateNotAvailable = InvalidItem,
+        InventoryFull = CapacityExceeded,
+        NoFreeSlot = CapacityExceeded,
+        MissingItem = InsufficientItems,
+        NotEnoughItems = InsufficientItems,
+        Stale = RevisionMismatch,
+        Exhausted = RevisionMismatch,
     }
 }

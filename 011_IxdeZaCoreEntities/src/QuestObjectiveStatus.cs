@@ -7,6 +7,7 @@ namespace IxdeZa.Core.Entities
     {
         Active = 1,
         Completed = 2,
-        Failed = 3
+        Failed = 3,
+        Expired = 4,
     }
 }

@@ -7,6 +7,10 @@ namespace IxdeZa.Core.Entities
     {
         Active = 1,
         ReadyToTurnIn = 2,
-        Resolved = 3
+        Resolved = 3,
+        ReadyToComplete = ReadyToTurnIn,
+        Complete = ReadyToTurnIn,
+        Completed = Resolved,
+        CompletedResolved = Resolved,
     }
 }

@@ -8,4 +8,7 @@ public enum AbilityStatePersistence : byte
     Transient = 0,
     Reconnect = 1,
     SaveAndReconnect = 2,
+    None = Transient,
+    WorldSave = SaveAndReconnect,
+    Serialized = SaveAndReconnect,
 }

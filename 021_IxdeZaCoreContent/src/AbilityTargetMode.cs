@@ -12,4 +12,13 @@ public enum AbilityTargetMode : byte
     Point = 3,
     Direction = 4,
     Voxel = 5,
+    Unspecified = Unknown,
+    Actor = Entity,
+    Ranged = Entity,
+    Position = Point,
+    Area = Point,
+    Vector = Direction,
+    SelectedVector = Direction,
+    Projectile = Direction,
+    Terrain = Voxel,
 }

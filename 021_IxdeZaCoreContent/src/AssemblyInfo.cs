@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
 
-// Simulation builds the resolved ability costs and effects of compiled formulas with the same
-// internal constructors the pack catalog uses.
+// The resolved ability effect and cost definitions are built by the simulation's formula compiler
+// and authority as well.
 [assembly: InternalsVisibleTo("IxdeZa.Core.Simulation")]

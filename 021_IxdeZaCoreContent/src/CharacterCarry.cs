@@ -9,4 +9,8 @@ public enum CharacterCarry : byte
     InHand = 1,
     Stowed = 2,
     PutDown = 3,
+    Hands = Hidden,
+    SleepingBag = Hidden,
+    Wielded = InHand,
+    Worked = PutDown,
 }

@@ -7,4 +7,7 @@ public enum CharacterItemRole : byte
 {
     WorkTool = 0,
     Companion = 1,
+    Tool = WorkTool,
+    Working = WorkTool,
+    Role = Companion,
 }

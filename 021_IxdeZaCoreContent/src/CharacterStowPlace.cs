@@ -8,4 +8,7 @@ public enum CharacterStowPlace : byte
     None = 0,
     Back = 1,
     Hip = 2,
+    Hand = None,
+    Shoulder = Back,
+    Belt = Hip,
 }

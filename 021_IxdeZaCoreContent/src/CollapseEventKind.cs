@@ -9,4 +9,8 @@ public enum CollapseEventKind : byte
     OpenRoute = 2,
     DebrisWarning = 3,
     DebrisImpact = 4,
+    CutEdge = BlockRoute,
+    OpenEdge = OpenRoute,
+    Bridge = BlockRoute,
+    Corridor = BlockRoute,
 }

@@ -6,4 +6,5 @@ namespace IxdeZa.Core.Content;
 public enum CombatTargetPolicy
 {
     HostileOnly = 1,
+    HostilesOnly = HostileOnly,
 }

@@ -6,9 +6,9 @@ public readonly struct ContentKey : IEquatable<ContentKey>, IComparable<ContentK
     private readonly string? _value;
 
     /// <summary>
-    /// Only TryParse calls this, so every non-null value is a well-formed key.
+    /// Takes the value as given; Parse and TryParse are the ones that check the syntax.
     /// </summary>
-    private ContentKey(string value) => _value = value;
+    public ContentKey(string value) => _value = value;
 
     public string Value => _value ?? string.Empty;
 

@@ -34,10 +34,11 @@ namespace IxdeZa.Core.Content
         public static ContentSchemaCatalog CreateVersionOneDefaults()
         {
             var catalog = new ContentSchemaCatalog();
-            // Every enum member except Unknown starts at version 1.
+            // Every kind except Unknown starts at version 1. GetValues lists an alias as its kind
+            // again, so a kind already registered is skipped.
             foreach (ContentKind kind in Enum.GetValues(typeof(ContentKind)))
             {
-                if (kind != ContentKind.Unknown) catalog.Register(kind, 1);
+                if (kind != ContentKind.Unknown && !catalog._currentVersions.ContainsKey(kind)) catalog.Register(kind, 1);
             }
             return catalog;
         }

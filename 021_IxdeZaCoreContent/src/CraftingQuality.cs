@@ -6,6 +6,7 @@ namespace IxdeZa.Core.Content;
 public enum CraftingQuality : byte
 {
     Normal = 1,
+    Standard = Normal,
     High = 2,
     Masterwork = 3,
 }

@@ -24,7 +24,7 @@ public sealed class WorldDialogueSequence
 {
     private readonly WorldDialogueLine[] _lines;
 
-    public WorldDialogueSequence(ContentKey key, IEnumerable<WorldDialogueLine> lines)
+    public WorldDialogueSequence(ContentKey key, params IEnumerable<WorldDialogueLine> lines)
     {
         if (!key.IsValid) throw new ArgumentException("Dialogue sequence key must be valid.", nameof(key));
         if (lines is null) throw new ArgumentNullException(nameof(lines));

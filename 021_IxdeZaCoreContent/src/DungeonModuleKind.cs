@@ -11,4 +11,7 @@ public enum DungeonModuleKind : byte
     PuzzleGate = 4,
     BossArena = 5,
     ExtractionPoint = 6,
+    Junction = 7,
+    MonsterEncounter = Room,
+    Treasure = Room,
 }

@@ -12,4 +12,12 @@ public enum FormulaPieceCategory : byte
     Connector = 5,
     Action = 6,
     Effect = 7,
+    Source = Selector,
+    Target = Selector,
+    Literal = Constant,
+    Math = Operator,
+    Test = Condition,
+    Conversion = Connector,
+    Origin = Action,
+    Reference = Effect,
 }

@@ -6,6 +6,7 @@ namespace IxdeZa.Core.Content;
 public enum GatheringQuality : byte
 {
     Normal = 1,
+    Common = Normal,
     High = 2,
     Masterwork = 3,
 }

@@ -17,4 +17,11 @@ public enum MarketTradeStatus : byte
     MarketStockCapacityExceeded = 9,
     InventoryCapacityExceeded = 10,
     InvalidQuantity = 11,
+    Accepted = Success,
+    ItemNotTraded = CommodityNotFound,
+    StaleQuote = StaleRevision,
+    InsufficientPlayerStock = InsufficientPlayerItems,
+    MarketCapacityExceeded = MarketStockCapacityExceeded,
+    InventoryCommitFailed = InventoryCapacityExceeded,
+    InventoryOperationFailed = InventoryCommitFailed,
 }

@@ -7,4 +7,5 @@ public enum PermanentUnlockKind : byte
 {
     Knowledge = 1,
     Title = 2,
+    KnowledgeFlag = Knowledge,
 }

@@ -17,4 +17,7 @@ public enum SettlementServiceKind : ushort
     Shrine = 32,
     Watchtower = 64,
     Tavern = 128,
+    SiegeStatus = 256,
+    Trade = Marketplace,
+    Refine = CraftingStation,
 }

@@ -9,4 +9,8 @@ public enum StatusStackingPolicy : byte
     AddStack = 1,
     Replace = 2,
     Reject = 3,
+    Refresh = RefreshDuration,
+    Accumulate = AddStack,
+    ReplacePayload = Replace,
+    Never = Reject,
 }

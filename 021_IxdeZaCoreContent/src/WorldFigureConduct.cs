@@ -7,4 +7,7 @@ public enum WorldFigureConduct
 {
     Stand = 0,
     Walk = 1,
+    Still = Stand,
+    Patrol = Walk,
+    Passing = Walk,
 }

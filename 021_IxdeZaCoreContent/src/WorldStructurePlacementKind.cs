@@ -8,4 +8,6 @@ public enum WorldStructurePlacementKind : byte
     Fixed = 1,
     SeedGrid = 2,
     Hosted = 3,
+    RidgedMountainField = SeedGrid,
+    HostAttached = Hosted,
 }
