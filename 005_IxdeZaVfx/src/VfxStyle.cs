@@ -55,6 +55,13 @@ namespace IxdeZa.Vfx
         Streak = 1,
         Plate = 2,
         Oriented = 3,
+        // Names the presets use for the same modes: the default cube is drawn as a billboard.
+        Billboard = Cube,
+        Alpha = Cube,
+        Glow = Cube,
+        Sprite = Cube,
+        Stretched = Streak,
+        Horizontal = Plate,
     }
 
     public enum VfxSpawnShape : byte
@@ -67,6 +74,12 @@ namespace IxdeZa.Vfx
         Line = 5,
         Tube = 6,
         Star = 7,
+        // Names the presets use for the same shapes (a hemisphere is a cone with a wide angle).
+        PointCenter = Point,
+        Hemisphere = Cone,
+        Circle = Ring,
+        Disk = Disc,
+        XzStar = Star,
     }
 
     /// <summary>
