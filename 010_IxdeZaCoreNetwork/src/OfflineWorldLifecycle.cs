@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using IxdeZa.Core.Combat;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Persistence;
-using IxdeZa.Core.Servers;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using IxdeZa.Core.Kernel;
 
 namespace IxdeZa.Core.Network;
 
@@ -31,7 +32,7 @@ public readonly struct WorldPosition : IEquatable<WorldPosition>
 
 public readonly struct MovementCommand
 {
-    public MovementCommand(ulong actorId, uint sequence, uint clientTick, WorldPosition requestedPosition)
+    public MovementCommand(ulong actorId, uint sequence, uint clientTick, WorldPosition3D requestedPosition)
     {
         ActorId = actorId;
         Sequence = sequence;
@@ -42,7 +43,7 @@ public readonly struct MovementCommand
     public ulong ActorId { get; }
     public uint Sequence { get; }
     public uint ClientTick { get; }
-    public WorldPosition RequestedPosition { get; }
+    public WorldPosition3D RequestedPosition { get; }
 }
 
 public readonly struct MovementDecision
@@ -50,7 +51,7 @@ public readonly struct MovementDecision
     private MovementDecision(
         bool accepted,
         MovementRejectionCode rejection,
-        WorldPosition position,
+        WorldPosition3D position,
         uint sequence,
         uint serverTick)
     {
@@ -63,16 +64,16 @@ public readonly struct MovementDecision
 
     public bool Accepted { get; }
     public MovementRejectionCode Rejection { get; }
-    public WorldPosition Position { get; }
+    public WorldPosition3D Position { get; }
     public uint Sequence { get; }
     public uint ServerTick { get; }
 
-    internal static MovementDecision Accept(WorldPosition position, uint sequence, uint tick) =>
+    internal static MovementDecision Accept(WorldPosition3D position, uint sequence, uint tick) =>
         new(true, MovementRejectionCode.None, position, sequence, tick);
 
     internal static MovementDecision Reject(
         MovementRejectionCode code,
-        WorldPosition position,
+        WorldPosition3D position,
         uint sequence,
         uint tick) =>
         new(false, code, position, sequence, tick);
@@ -103,7 +104,7 @@ public sealed class ServerMovementAuthority
         _positionTolerance = positionTolerance;
     }
 
-    public void RegisterActor(ulong actorId, WorldPosition position, uint serverTick)
+    public void RegisterActor(ulong actorId, WorldPosition3D position, uint serverTick)
     {
         if (actorId == 0 || !position.IsFinite) {
             throw new ArgumentException("Actor and position must be valid.");
@@ -178,7 +179,7 @@ public sealed class ServerMovementAuthority
     /// The actor keeps its last accepted movement sequence; future client
     /// proposals continue from the committed terrain-resolved position.
     /// </summary>
-    public bool TryRelocateActor(ulong actorId, WorldPosition position, uint serverTick)
+    public bool TryRelocateActor(ulong actorId, WorldPosition3D position, uint serverTick)
     {
         // A non-finite position throws even for an unknown actor. An unknown actor is not
         // registered here.
@@ -194,14 +195,14 @@ public sealed class ServerMovementAuthority
 
     private readonly struct MovementState
     {
-        public MovementState(WorldPosition position, uint sequence, uint serverTick)
+        public MovementState(WorldPosition3D position, uint sequence, uint serverTick)
         {
             Position = position;
             Sequence = sequence;
             ServerTick = serverTick;
         }
 
-        public WorldPosition Position { get; }
+        public WorldPosition3D Position { get; }
         public uint Sequence { get; }
         public uint ServerTick { get; }
     }
@@ -231,18 +232,6 @@ public readonly struct NetworkProtocolVersion : IEquatable<NetworkProtocolVersio
     public override string ToString() => $"{Major}.{Minor}";
     public static bool operator ==(NetworkProtocolVersion left, NetworkProtocolVersion right) => left.Equals(right);
     public static bool operator !=(NetworkProtocolVersion left, NetworkProtocolVersion right) => !left.Equals(right);
-}
-
-public enum HandshakeRejectionCode
-{
-    None,
-    Malformed,
-    ProtocolMismatch,
-    GamePackMismatch,
-    GamePackVersionMismatch,
-    PackSetHashMismatch,
-    MappingHashMismatch,
-    ContentHashMismatch
 }
 
 public sealed class SessionCompatibility

@@ -135,7 +135,7 @@ namespace IxdeZa.Core.Network
                     {
                     WorldCommandResult result = default(WorldCommandResult);
                     // An empty queue ends this tick's service early.
-                    if (!bus.TryExecuteNext(ref result)) break;
+                    if (!bus.TryExecuteNext(out result)) break;
                     // Execution-time rejections go into the same counter as submit-time
                     // rejections.
                     if (!result.IsAccepted || result.VoxelDelta == null)
@@ -399,6 +399,27 @@ namespace IxdeZa.Core.Network
                 {
                 value = _value;
                 return address.Equals(_address);
+                }
+            public VoxelBackendResult Commit(ChunkCoord chunk, System.Collections.Generic.IReadOnlyList<VoxelWrite> writes)
+                {
+                // Only the configured voxel exists, so a write anywhere else is refused whole.
+                foreach (VoxelWrite write in writes)
+                    if (!write.Address.Equals(_address)) return VoxelBackendResult.Reject(VoxelBackendResultCode.InvalidAddress, "Scale backend holds one voxel.");
+                foreach (VoxelWrite write in writes) _value = write.Value;
+                return VoxelBackendResult.Success();
+                }
+            public VoxelBackendResult CaptureChunk(ChunkCoord chunk, out byte[] payload)
+                {
+                // The payload is the single voxel's content handle, 0 for an empty voxel.
+                payload = BitConverter.GetBytes(_value.Content.Value);
+                return VoxelBackendResult.Success();
+                }
+            public VoxelBackendResult ApplyVerifiedChunk(ChunkCoord chunk, byte[] payload)
+                {
+                if (payload == null || payload.Length != sizeof(uint)) return VoxelBackendResult.Reject(VoxelBackendResultCode.InvalidPayload, "Scale payload holds one content handle.");
+                uint handle = BitConverter.ToUInt32(payload, 0);
+                _value = handle == 0u ? VoxelValue.Empty : new VoxelValue(new ContentHandle(handle));
+                return VoxelBackendResult.Success();
                 }
             }
 
