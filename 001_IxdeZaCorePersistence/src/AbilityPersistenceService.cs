@@ -11,7 +11,7 @@ public sealed class AbilityPersistenceService
 {
     public AbilitySaveImage Capture(ContentKey gamePackId, SemanticVersion gamePackVersion, Hash256 packSetHash,
         FrozenContentRegistry content, ActiveWorldPackSet definitions, AbilityAuthority authority,
-        ulong captureTick, AbilityPersistenceScope scope, AbilityFormulaAuthority? formulaAuthority = null,
+        ulong captureTick, AbilityPersistenceScope scope = AbilityPersistenceScope.Save, AbilityFormulaAuthority? formulaAuthority = null,
         AbilityLoadoutStore? loadoutStore = null, TimedProjectileItemAuthority? projectiles = null,
         SurfaceAttachmentAuthority? attachments = null, DroppedItemCheckpoint? drops = null,
         VoxelTemplateAuthority? templates = null) =>
@@ -53,7 +53,7 @@ public sealed class AbilityPersistenceService
             actors, creatureMappings, creatureOwner, admitted!);
         var actorStates = new AbilityActorSaveState[actors.Count];
         var drafts = formulaAuthority?.GetAllDrafts();
-        var cooldowns = formulaAuthority?.GetAllCooldowns();
+        IReadOnlyList<(AbilityFormulaId FormulaId, ulong ReadyAtTick)>? cooldowns = formulaAuthority?.GetAllCooldowns();
         var formulaHashBytes = formulaAuthority is not null ? new byte[32] : null;
         for (int i = 0; i < actors.Count; i++)
         {

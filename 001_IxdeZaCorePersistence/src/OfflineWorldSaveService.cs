@@ -245,7 +245,7 @@ namespace IxdeZa.Core.Persistence
             ChunkPayloadFlags flags = ChunkPayloadFlags.None, System.Threading.CancellationToken cancellation = default)
         {
             return PrepareOwnedCaptureCore(
-                gamePackId, gamePackVersion, packSetHash, content, default, generationAware: false,
+                gamePackId, gamePackVersion, packSetHash, content, default, hasGenerationProvenance: false,
                 backend, revisions, null, null, null, hasExplicitGathering: false,
                 flags, cancellation);
         }
@@ -258,7 +258,7 @@ namespace IxdeZa.Core.Persistence
             System.Threading.CancellationToken cancellation = default)
         {
             return PrepareOwnedCaptureCore(
-                gamePackId, gamePackVersion, packSetHash, content, default, generationAware: false,
+                gamePackId, gamePackVersion, packSetHash, content, default, hasGenerationProvenance: false,
                 backend, revisions, crops, null, gatheringAuthority, hasExplicitGathering: true,
                 flags, cancellation);
         }
@@ -270,7 +270,7 @@ namespace IxdeZa.Core.Persistence
             ChunkPayloadFlags flags, System.Threading.CancellationToken cancellation)
         {
             return PrepareOwnedCaptureCore(
-                gamePackId, gamePackVersion, packSetHash, content, default, generationAware: false,
+                gamePackId, gamePackVersion, packSetHash, content, default, hasGenerationProvenance: false,
                 backend, revisions, null, farmingAuthority, gatheringAuthority, hasExplicitGathering: true,
                 flags, cancellation);
         }
@@ -328,7 +328,7 @@ namespace IxdeZa.Core.Persistence
             if (!generationProvenance.IsValid) throw new ArgumentException("Valid generation provenance is required.", nameof(generationProvenance));
             generationProvenance.ResolveTemplate(content);
             return PrepareOwnedCaptureCore(
-                gamePackId, gamePackVersion, packSetHash, content, generationProvenance, generationAware: true,
+                gamePackId, gamePackVersion, packSetHash, content, generationProvenance, hasGenerationProvenance: true,
                 backend, revisions, crops, farmingAuthority, gatheringAuthority, hasExplicitGathering,
                 flags, cancellation);
         }
@@ -502,7 +502,7 @@ namespace IxdeZa.Core.Persistence
                 _ownedLastIoReceipt = new OwnedSaveIoReceipt(
                     checked(_ownedIoOperationId + 1), OwnedSaveOutcomeStatus.Committed,
                     OwnedSaveIoStage.Completed, OwnedSaveIoError.None, 0, 0, _ownedLastCandidateLength, _ownedLastCandidateLength,
-                    durabilityVerified: true, recoveryRequired: false, kernelCommitted: true, OwnedSaveCustodyFlags.None);
+                    true, false, true, OwnedSaveCustodyFlags.None);
                 _ownedIoOperationId = _ownedLastIoReceipt.OperationId;
             }
             catch (Exception ex)
@@ -517,7 +517,7 @@ namespace IxdeZa.Core.Persistence
                         OwnedSaveIoStage.CommitReplace,
                         ex is WorldSaveException wse ? OwnedSaveIoReceipt.FromWorldSaveError(wse.Code) : OwnedSaveIoError.IoFailure,
                         ex.InnerException?.HResult ?? ex.HResult, 0, _ownedLastCandidateLength, _ownedLastCandidateLength,
-                        durabilityVerified: true, recoveryRequired: false, kernelCommitted: false, OwnedSaveCustodyFlags.None);
+                        true, false, false, OwnedSaveCustodyFlags.None);
                     _ownedIoOperationId = _ownedLastIoReceipt.OperationId;
                 }
                 throw;
@@ -874,7 +874,7 @@ namespace IxdeZa.Core.Persistence
             if (_ownedIoHost == null)
             {
                 if (_ownedUncertain) return _ownedLastIoReceipt;
-                return new OwnedSaveIoReceipt(_ownedIoOperationId, OwnedSaveOutcomeStatus.Retired, OwnedSaveIoStage.Completed, OwnedSaveIoError.None, 0, 0, 0, 0, durabilityVerified: false, recoveryRequired: false, kernelCommitted: false, OwnedSaveCustodyFlags.None);
+                return new OwnedSaveIoReceipt(_ownedIoOperationId, OwnedSaveOutcomeStatus.Retired, OwnedSaveIoStage.Completed, OwnedSaveIoError.None, 0, 0, 0, 0, false, false, false, OwnedSaveCustodyFlags.None);
             }
             _ownedBusy = true;
             try
@@ -973,7 +973,7 @@ namespace IxdeZa.Core.Persistence
                 _ownedLastIoReceipt = new OwnedSaveIoReceipt(
                     checked(_ownedIoOperationId + 1), OwnedSaveOutcomeStatus.Committed,
                     OwnedSaveIoStage.Completed, OwnedSaveIoError.None, 0, 0, _ownedBaselineLength, _ownedBaselineLength,
-                    durabilityVerified: true, recoveryRequired: false, kernelCommitted: true, OwnedSaveCustodyFlags.None);
+                    true, false, true, OwnedSaveCustodyFlags.None);
                 _ownedIoOperationId = _ownedLastIoReceipt.OperationId;
             }
             finally { _ownedBusy = false; }
@@ -1491,8 +1491,8 @@ namespace IxdeZa.Core.Persistence
                 PromoteOwnedCandidateBaseline();
                 var committed = new OwnedSaveIoReceipt(operationId, OwnedSaveOutcomeStatus.Committed, OwnedSaveIoStage.Completed, OwnedSaveIoError.None,
                     0, 0, _ownedLastCandidateLength, _ownedLastCandidateLength,
-                    durabilityVerified: true, recoveryRequired: false,
-                    kernelCommitted: true, OwnedSaveCustodyFlags.None);
+                    true, false,
+                    true, OwnedSaveCustodyFlags.None);
                 _ownedLastIoReceipt = committed;
                 OwnedSaveIoCustodyHost.NotifyOutcome(supplementaryReceiver, committed);
                 return committed;
@@ -1513,8 +1513,8 @@ namespace IxdeZa.Core.Persistence
                 {
                     _ownedUncertain = true;
                     var uncertain = new OwnedSaveIoReceipt(operationId, OwnedSaveOutcomeStatus.Uncertain, OwnedSaveIoStage.CommitReplace, error, native,
-                        0, _ownedLastCandidateLength, _ownedLastCandidateLength, durabilityVerified: true, recoveryRequired: false,
-                        kernelCommitted: false, OwnedSaveCustodyFlags.None);
+                        0, _ownedLastCandidateLength, _ownedLastCandidateLength, true, false,
+                        false, OwnedSaveCustodyFlags.None);
                     _ownedLastIoReceipt = uncertain;
                     OwnedSaveIoCustodyHost.NotifyOutcome(supplementaryReceiver, uncertain);
                     return uncertain;

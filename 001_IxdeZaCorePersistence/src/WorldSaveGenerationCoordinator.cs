@@ -633,7 +633,7 @@ namespace IxdeZa.Core.Persistence
                                 equipmentStore,
                                 progressions,
                                 _worldSaves,
-                                validateWorld: true);
+                                useCandidate: true);
                         inventoryBytes = InventorySaveCodec.EncodeFromStores(
                             gamePackId,
                             gamePackVersion,
