@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.Application: the running player (paths, batch mode, quitting, log events).
+#pragma warning disable CS0067, CS0414 // events kept for callers; the stand-in never raises them
 using System;
 using System.IO;
 

@@ -97,7 +97,7 @@ namespace UnityEngine
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
             var a = new float[16];
-            for (int i = 0; i < 16; i++) a[i] = m[i % 4, i / 4];
+            for (int i = 0; i < 16; i++) a[i] = m[i / 4, i % 4];
             // Gauss-Jordan elimination on a row-major copy.
             var inv = new float[16];
             for (int i = 0; i < 4; i++) inv[i * 4 + i] = 1f;
