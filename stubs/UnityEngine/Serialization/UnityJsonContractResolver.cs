@@ -35,7 +35,7 @@ namespace UnityEngine
             if (typeof(Delegate).IsAssignableFrom(t) || typeof(IDictionary).IsAssignableFrom(t)) return false;
             if (Nullable.GetUnderlyingType(t) != null) return false;
             if (t.IsValueType && t.Assembly == typeof(Object).Assembly) return true;
-            return (t.Attributes & System.Reflection.TypeAttributes.Serializable) != 0;
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static bool IsSerializedField(FieldInfo f)
