@@ -19,6 +19,9 @@ namespace IxdeZa.Core.Generation
         /// </summary>
         public const ushort CurrentSchemaVersion = 1;
 
+        /// <summary>The name the world selection uses for the current schema.</summary>
+        public const ushort AoiAuthoredVoxelsSchema = CurrentSchemaVersion;
+
         public WorldGenerationProvenance(
             ushort schemaVersion,
             WorldId worldId,
