@@ -9,7 +9,10 @@ namespace IxdeZa.Core.Persistence
         IdentityMismatch,
         ChecksumMismatch,
         SizeLimitExceeded,
-        InvalidData
+        InvalidData,
+        // Another name that callers use for the same error: the reader reports denied access as
+        // an IO failure.
+        AccessDenied = IoFailure
     }
 
     public enum IdentityAwareGenerationPublishError

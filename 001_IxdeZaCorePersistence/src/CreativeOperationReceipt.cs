@@ -25,7 +25,9 @@ namespace IxdeZa.Core.Persistence
         ReceiptExpired,
         FutureGap,
         SequenceExhausted,
-        IdentityMismatch
+        IdentityMismatch,
+        // Another name that callers use for the same decision.
+        Accept = EligibleNext
     }
 
     /// <summary>
@@ -34,6 +36,8 @@ namespace IxdeZa.Core.Persistence
     public enum CreativeReceiptResultKind : byte
     {
         Inventory = 1,
-        Block = 2
+        Block = 2,
+        // Another name that callers use for the same kind.
+        BlockChange = Block
     }
 }

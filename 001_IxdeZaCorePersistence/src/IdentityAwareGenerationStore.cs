@@ -10,7 +10,11 @@ namespace IxdeZa.Core.Persistence
         Progression = 3,
         Ability = 4,
         Bindings = 5,
-        Receipts = 6
+        Receipts = 6,
+        // Other names that callers use for the same bundles.
+        ActorBindings = Bindings,
+        CreativeOperationReceipts = Receipts,
+        CreativeReceipt = Receipts
     }
 
     public enum IdentityAwareGenerationError
@@ -47,6 +51,9 @@ namespace IxdeZa.Core.Persistence
     public enum IdentityAwareManifestSource
     {
         Current = 1,
-        Backup = 2
+        Backup = 2,
+        // Other names that callers use for the current manifest, which names the slot written last.
+        CurrentPointer = Current,
+        OtherSlot = Current
     }
 }

@@ -9,7 +9,11 @@ namespace IxdeZa.Core.Network
     {
         Pending = 1,
         Active = 2,
-        Tombstoned = 3
+        Tombstoned = 3,
+        // Other names that callers use for the same lifecycle stages.
+        Reserved = Pending,
+        PendingOwnerState = Pending,
+        Retired = Tombstoned
     }
 
     /// <summary>

@@ -143,7 +143,7 @@ public sealed class OfflineWorldReadySession : IDisposable
         }
     }
 
-    public bool TryGetAdmittedGenerationProvenance(out Generation.WorldGenerationProvenance? provenance)
+    public bool TryGetAdmittedGenerationProvenance(out Generation.WorldGenerationProvenance provenance)
     {
         lock (_publicationGate)
         {

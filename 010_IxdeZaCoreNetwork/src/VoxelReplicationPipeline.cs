@@ -472,7 +472,7 @@ namespace IxdeZa.Core.Network
         /// Linear scan; with duplicate coordinates the first match wins.
         /// </summary>
         private int Find(ChunkCoord chunk) { for (var i=0;i<_chunks;i++) if (_coordinates![i]==chunk) return i; return -1; }
-        public bool TryRead(VoxelAddress address, out VoxelValue value) { RequireThread(); value = default; return _ready && !_retired && _store.TryRead(address, ref value); }
+        public bool TryRead(VoxelAddress address, out VoxelValue value) { RequireThread(); value = default; return _ready && !_retired && _store.TryRead(address, out value); }
         /// <summary>
         /// Returns 0 both for an unknown or unready chunk and for a chunk still at its initial
         /// revision.
