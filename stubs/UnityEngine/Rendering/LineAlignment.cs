@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.LineAlignment.
+namespace UnityEngine
+{
+    public enum LineAlignment
+    {
+        View = 0,
+        Local = 1,
+        TransformZ = 1,
+    }
+}
