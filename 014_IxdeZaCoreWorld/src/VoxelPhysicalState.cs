@@ -50,7 +50,6 @@ public enum VoxelStairShape : byte
 /// </summary>
 public enum VoxelInteractionAction : byte
 {
-    None = 0,
     Open = 1,
     Close = 2,
     OpenDoor = Open
