@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
+using IxdeZa.Core.Persistence;
+using IxdeZa.Core.Simulation;
+using Xunit;
+
+namespace IxdeZa.Tests.Persistence;
+
+public class SectionCodecTests
+{
+    [Fact]
+    public void AbilitySavesCarryHouseholdAppearanceAndDropSections()
+    {
+        var content = SmallWorld.Content();
+        var anchor = new RespawnAnchorSaveState(ContentKey.Parse("test:overworld"), new VoxelAddress(new ChunkCoord(0, 1, 0), 5), ContentKey.Parse("test:stone"));
+        var dna = new CharacterDna(42, CharacterSex.Male, CharacterAge.Elder, 1, 1700, 3, 3, 3, 3, 3, 50);
+        var drop = new DroppedItemSaveState(new EntityId(11), 2, ContentKey.Parse("test:apple"), 4, new VoxelAddress(new ChunkCoord(0, 0, 0), 1));
+        AbilitySaveImage image = new AbilityPersistenceService()
+            .CaptureEmpty(SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content)
+            .WithHousehold(new HouseholdCheckpoint(16, null, anchor))
+            .WithAppearance(new CharacterAppearanceCheckpoint(new[] { new CharacterAppearanceSaveState(new EntityId(3), dna) }));
+        image = new AbilitySaveImage(image.Header, image.Actors, drops: new DroppedItemCheckpoint(16, 1, new[] { drop }),
+            household: image.Household, appearance: image.Appearance);
+
+        AbilitySaveImage decoded = AbilitySaveCodec.Decode(AbilitySaveCodec.Encode(image));
+        Assert.Equal(anchor.Anchor, decoded.Household!.Respawn.Anchor);
+        Assert.True(decoded.Appearance!.TryGet(new EntityId(3), out CharacterDna back));
+        Assert.Equal(dna, back);
+        Assert.Equal(new EntityId(11), decoded.Drops!.Items[0].Entity);
+        Assert.Equal((ushort)4, decoded.Drops.Items[0].Quantity);
+    }
+
+    [Fact]
+    public void TimedProjectilesRoundTrip()
+    {
+        var owner = new EntityId(4);
+        var checkpoint = new TimedProjectileCheckpoint(Hash256.Compute(new byte[] { 5 }), 20, 8,
+            new[] { new TimedProjectileCheckpointEntry(3, owner, ContentKey.Parse("test:bomb"), new AbilityVector(1, 2, 3), new AbilityVector(0, -1, 0), 40, false) },
+            new[] { new TimedProjectileUseCheckpoint(owner, 7, 12) });
+        TimedProjectileCheckpoint decoded = TimedProjectileCheckpointCodec.Decode(TimedProjectileCheckpointCodec.Encode(checkpoint));
+        Assert.Equal(8UL, decoded.NextInstanceId);
+        Assert.Equal(40U, decoded.Projectiles[0].RemainingFuseTicks);
+        Assert.Equal(new AbilityVector(1, 2, 3), decoded.Projectiles[0].Position);
+        Assert.Equal(12U, decoded.Uses[0].RemainingCooldownTicks);
+    }
+
+    [Fact]
+    public void SettlementMarketsRoundTripAndRefuseAForeignPayload()
+    {
+        var market = new MarketSaveSnapshot(ContentKey.Parse("test:market"), 3, 250, 99,
+            new[] { new CommodityStockSnapshot(ContentKey.Parse("test:apple"), 12, 90) });
+        var decoded = SettlementMarketSaveCodec.Decode(SettlementMarketSaveCodec.Encode(new[] { market }));
+        Assert.Equal(250, decoded[0].Currency);
+        Assert.Equal(12, decoded[0].Commodities[0].CurrentStock);
+        Assert.Equal(ContentKey.Parse("test:apple"), decoded[0].Commodities[0].ItemKey);
+        Assert.Throws<WorldSaveException>(() => SettlementMarketSaveCodec.Decode(new byte[16]));
+    }
+}
