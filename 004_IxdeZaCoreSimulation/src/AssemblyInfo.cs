@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 
 // The restore coordinators rebuild the ability and timed projectile authorities through their
-// construction and retirement escrows.
+// construction and retirement escrows; the ready session commits a template edit's revision lease.
 [assembly: InternalsVisibleTo("IxdeZa.Core.Persistence")]
+[assembly: InternalsVisibleTo("IxdeZa.Core.Network.Runtime")]
