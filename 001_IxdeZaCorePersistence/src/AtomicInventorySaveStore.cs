@@ -38,7 +38,7 @@ namespace IxdeZa.Core.Persistence
         public InventoryRestorePackage Load(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Save path is required.", nameof(path));
-            Exception failure = null;
+            Exception? failure = null;
             foreach (var (candidate, source) in new[] { (path, WorldSaveRecoverySource.Current), (path + ".bak", WorldSaveRecoverySource.Backup) })
             {
                 if (!_fileSystem.Exists(candidate)) continue;

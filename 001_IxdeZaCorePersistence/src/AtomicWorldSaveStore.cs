@@ -43,7 +43,7 @@ namespace IxdeZa.Core.Persistence
         public WorldRestorePackage Load(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Save path is required.", nameof(path));
-            Exception currentFailure = null;
+            Exception? currentFailure = null;
             if (_fileSystem.Exists(path))
             {
                 try { return new WorldRestorePackage(WorldSaveCodec.Decode(_fileSystem.ReadAllBytes(path)), WorldSaveRecoverySource.Current); }

@@ -9,7 +9,7 @@ namespace IxdeZa.Core.Persistence
     /// </summary>
     public sealed class LocalIdentityPersistenceException : IOException
     {
-        public LocalIdentityPersistenceException(LocalIdentityPersistenceError error, string message, Exception innerException = null)
+        public LocalIdentityPersistenceException(LocalIdentityPersistenceError error, string message, Exception? innerException = null)
             : base(message, innerException)
         {
             Error = error;

@@ -5,7 +5,7 @@ namespace IxdeZa.Core.Persistence
 {
     public sealed class LocalProfileStoreException : IOException
     {
-        public LocalProfileStoreException(LocalProfileStoreError error, string message, Exception innerException = null)
+        public LocalProfileStoreException(LocalProfileStoreError error, string message, Exception? innerException = null)
             : base(message, innerException)
         {
             Error = error;

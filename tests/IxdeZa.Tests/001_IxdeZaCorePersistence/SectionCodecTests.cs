@@ -57,4 +57,28 @@ public class SectionCodecTests
         Assert.Equal(ContentKey.Parse("test:apple"), decoded[0].Commodities[0].ItemKey);
         Assert.Throws<WorldSaveException>(() => SettlementMarketSaveCodec.Decode(new byte[16]));
     }
+
+    [Fact]
+    public void AbilityActorsKeepTheirStatusesAndLoadouts()
+    {
+        var content = SmallWorld.Content();
+        var actor = new EntityId(6);
+        var ability = new ContentHandle(21);
+        var status = new AbilityStatusSaveState(new ContentHandle(30), AbilityInvocation.Authored(ability), actor, 2, 15, AbilityStatePersistence.SaveAndReconnect);
+        var loadout = new AbilityLoadoutSaveState(1, true, ability, default, 0U);
+        AbilitySaveImage empty = new AbilityPersistenceService().CaptureEmpty(SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content);
+        var image = new AbilitySaveImage(empty.Header, new[]
+        {
+            new AbilityActorSaveState(actor, 4, Array.Empty<AbilityResourceRuntimeState>(), new[] { ability },
+                Array.Empty<AbilityCooldownSaveState>(), new[] { status }, loadouts: new[] { loadout }),
+        });
+
+        AbilityActorSaveState decoded = AbilitySaveCodec.Decode(AbilitySaveCodec.Encode(image)).Actors[0];
+        Assert.Equal(actor, decoded.Actor);
+        Assert.Equal(new ContentHandle(30), decoded.Statuses[0].Status);
+        Assert.Equal(ability, decoded.Statuses[0].SourceInvocation.AuthoredAbility);
+        Assert.Equal(15U, decoded.Statuses[0].RemainingTicks);
+        Assert.Equal((byte)1, decoded.Loadouts[0].Slot);
+        Assert.Equal(ability, decoded.Loadouts[0].AuthoredAbility);
+    }
 }
