@@ -81,4 +81,20 @@ public class SectionCodecTests
         Assert.Equal((byte)1, decoded.Loadouts[0].Slot);
         Assert.Equal(ability, decoded.Loadouts[0].AuthoredAbility);
     }
+
+    [Fact]
+    public void SurfaceAttachmentsRoundTripWithTheirDebit()
+    {
+        var layout = new IxdeZa.Core.World.VoxelGridLayout(16);
+        var support = new VoxelAddress(new ChunkCoord(0, 0, 0), 100);
+        Assert.True(IxdeZa.Core.World.SurfaceAttachmentPlacement.TryGetTarget(layout, support, IxdeZa.Core.World.VoxelHitFace.PositiveY, out VoxelAddress target));
+        var owner = new EntityId(2);
+        var checkpoint = new SurfaceAttachmentCheckpoint(Hash256.Compute(new byte[] { 9 }), 16,
+            new[] { new SurfaceAttachmentObject(new EntityId(8), owner, ContentKey.Parse("test:torch"), support, target, IxdeZa.Core.World.VoxelHitFace.PositiveY, SurfaceAttachmentDebit.Consumed) },
+            new[] { new System.Collections.Generic.KeyValuePair<EntityId, ulong>(owner, 3) });
+        SurfaceAttachmentCheckpoint decoded = SurfaceAttachmentCheckpointCodec.Decode(SurfaceAttachmentCheckpointCodec.Encode(checkpoint));
+        Assert.Equal(target, decoded.Objects[0].Target);
+        Assert.Equal(SurfaceAttachmentDebit.Consumed, decoded.Objects[0].Debit);
+        Assert.Equal(3UL, decoded.Sequences[owner]);
+    }
 }

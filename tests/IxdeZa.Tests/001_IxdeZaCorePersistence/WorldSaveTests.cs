@@ -156,7 +156,7 @@ public class SaveGenerationCoordinatorTests
         Assert.True(inventories.TryGetSnapshot(owner, out InventorySnapshot before));
         Assert.True(inventories.TryAdd(owner, before.Revision, new ItemStack(world.Apple, 5), 64, out _, out _));
         var progressions = new ProgressionStore();
-        progressions.Create(owner);
+        progressions.Create(owner, 3);
 
         var coordinator = new WorldSaveGenerationCoordinator(files,
             new OfflineWorldSaveService(new AtomicWorldSaveStore(files)),
@@ -178,7 +178,8 @@ public class SaveGenerationCoordinatorTests
         Assert.True(restoredInventories.TryGetSnapshot(owner, out InventorySnapshot after));
         Assert.Equal(5, after.Slots[0].Quantity);
         Assert.Equal(world.Apple, after.Slots[0].Item);
-        Assert.True(restoredProgressions.TryGetSnapshot(owner, out _));
+        Assert.True(restoredProgressions.TryGetSnapshot(owner, out ProgressionSnapshot? progression));
+        Assert.Equal(3, progression!.UnspentAttributePoints);
     }
 
     [Fact]
