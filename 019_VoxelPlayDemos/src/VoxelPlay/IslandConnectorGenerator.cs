@@ -266,7 +266,7 @@ namespace VoxelPlay
                         thread = new Thread(Run) {
                             IsBackground = true,
                             Name = "VoxelPlayDetailSearch",
-                            Priority = SearchAheadNormalPriority ? ThreadPriority.Normal : ThreadPriority.BelowNormal
+                            Priority = SearchAheadNormalPriority ? System.Threading.ThreadPriority.Normal : System.Threading.ThreadPriority.BelowNormal
                         };
                         thread.Start();
                     }

@@ -1,0 +1,9 @@
+// Stand-in for Voxel Play's FluidTraversal: whether a path agent may enter fluid voxels.
+namespace VoxelPlay {
+
+    public enum FluidTraversal {
+        Allowed = 0,
+        SwimIfBuoyant = 1,
+        Forbidden = 2
+    }
+}

@@ -1,0 +1,78 @@
+// Stand-in for Voxel Play's VoxelPlayEnvironment (voxel definitions): the table of voxel kinds.
+// Index 0 is the empty voxel; every added definition gets the next index.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace VoxelPlay {
+
+    public partial class VoxelPlayEnvironment {
+
+        /// <summary>Definitions by index; entry 0 stays null (empty voxel).</summary>
+        [System.NonSerialized]
+        public VoxelDefinition[] voxelDefinitions = new VoxelDefinition[64];
+        [System.NonSerialized]
+        public int voxelDefinitionsCount = 1;
+
+        readonly Dictionary<string, VoxelDefinition> voxelDefinitionsByName = new Dictionary<string, VoxelDefinition>();
+
+        /// <summary>The definition at an index of the current environment's table.</summary>
+        internal static VoxelDefinition GetVoxelDefinitionAt(int index) {
+            VoxelPlayEnvironment env = _instance;
+            if (env == null || index <= 0 || index >= env.voxelDefinitionsCount) return null;
+            return env.voxelDefinitions[index];
+        }
+
+        void InitVoxelDefinitions() {
+            voxelDefinitions = new VoxelDefinition[64];
+            voxelDefinitionsCount = 1;
+            voxelDefinitionsByName.Clear();
+            AddVoxelDefinition(defaultVoxel);
+            if (world == null) return;
+            if (world.moreVoxels != null) AddVoxelDefinitions(world.moreVoxels);
+            AddBiomeVoxels(world.defaultBiome);
+            if (world.biomes != null) {
+                foreach (BiomeDefinition biome in world.biomes) AddBiomeVoxels(biome);
+            }
+            VoxelPlayTerrainGenerator tg = world.terrainGenerator;
+            if (tg != null) {
+                AddVoxelDefinition(tg.waterVoxel);
+                AddVoxelDefinition(tg.bedrockVoxel);
+                AddVoxelDefinition(tg.shoreVoxel);
+            }
+        }
+
+        void AddBiomeVoxels(BiomeDefinition biome) {
+            if (biome == null) return;
+            AddVoxelDefinition(biome.voxelTop);
+            AddVoxelDefinition(biome.voxelDirt);
+        }
+
+        /// <summary>Registers a definition; a definition already in the table keeps its index.</summary>
+        public void AddVoxelDefinition(VoxelDefinition vd) {
+            if (vd == null) return;
+            if (vd.index > 0 && vd.index < voxelDefinitionsCount && voxelDefinitions[vd.index] == vd) return;
+            if (voxelDefinitionsCount >= voxelDefinitions.Length) {
+                System.Array.Resize(ref voxelDefinitions, voxelDefinitions.Length * 2);
+            }
+            vd.index = (ushort)voxelDefinitionsCount;
+            voxelDefinitions[voxelDefinitionsCount++] = vd;
+            if (!string.IsNullOrEmpty(vd.name)) voxelDefinitionsByName[vd.name] = vd;
+        }
+
+        public void AddVoxelDefinitions(IEnumerable<VoxelDefinition> definitions) {
+            if (definitions == null) return;
+            foreach (VoxelDefinition vd in definitions) AddVoxelDefinition(vd);
+        }
+
+        /// <summary>The registered definition with this name, or null.</summary>
+        public VoxelDefinition GetVoxelDefinition(string name) {
+            if (name == null) return null;
+            voxelDefinitionsByName.TryGetValue(name, out VoxelDefinition vd);
+            return vd;
+        }
+
+        public VoxelDefinition GetVoxelDefinition(int index) {
+            return index > 0 && index < voxelDefinitionsCount ? voxelDefinitions[index] : null;
+        }
+    }
+}

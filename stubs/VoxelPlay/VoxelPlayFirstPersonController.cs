@@ -1,0 +1,202 @@
+// Stand-in for Voxel Play's VoxelPlayFirstPersonController: the first person player. Each frame
+// it reads the environment's input controller, turns with the mouse, walks (or flies) with the
+// movement axes, jumps, falls and stands on solid voxels, keeps the main camera at its eyes and
+// ray casts the crosshair. Nothing is drawn.
+using System.Collections;
+using UnityEngine;
+
+namespace VoxelPlay {
+
+    public partial class VoxelPlayFirstPersonController : VoxelPlayCharacterControllerBase {
+
+        const float GRAVITY = 20f;
+
+        [Header("Look")]
+        public float mouseSensitivity = 2f;
+        public bool mouseLook = true;
+
+        [Tooltip("Player components may add or place voxels")]
+        public bool manageBuild = true;
+        public bool manageAttack = true;
+        public bool manageFly = true;
+
+        float pitch;
+        float verticalSpeed;
+        Vector3 externalForce;
+
+        static VoxelPlayFirstPersonController _instance;
+
+        public static VoxelPlayFirstPersonController instance {
+            get {
+                if (_instance == null) _instance = FindAnyObjectByType<VoxelPlayFirstPersonController>();
+                return _instance;
+            }
+        }
+
+        public virtual void OnEnable() {
+            _instance = this;
+        }
+
+        public virtual void Start() {
+            env = VoxelPlayEnvironment.instance;
+            if (env != null && env.characterController == null) env.characterController = this;
+        }
+
+        public virtual void OnDestroy() {
+            if (_instance == this) _instance = null;
+        }
+
+        public virtual void Update() {
+            if (env == null) env = VoxelPlayEnvironment.instance;
+            if (env == null || !env.initialized || env.input == null) return;
+            VoxelPlayInputController input = env.input;
+            if (mouseLook) UpdateLook();
+            if (manageFly && input.GetButtonDown(InputButtonNames.Jump) && input.GetButton(InputButtonNames.LeftControl)) isFlying = !isFlying;
+            isRunning = input.GetButton(InputButtonNames.LeftShift);
+            Vector3 forward = transform.forward;
+            forward.y = 0;
+            forward.Normalize();
+            Vector3 right = new Vector3(forward.z, 0, -forward.x);
+            float dt = Time.deltaTime;
+            float speed = isFlying ? flySpeed : isRunning ? runSpeed : walkSpeed;
+            Vector3 delta = (forward * input.verticalAxis + right * input.horizontalAxis) * speed * dt;
+            if (isFlying) {
+                float up = (input.GetButton(InputButtonNames.Up) || input.GetButton(InputButtonNames.Jump) ? 1f : 0f) - (input.GetButton(InputButtonNames.Down) ? 1f : 0f);
+                delta.y = up * flySpeed * dt;
+                verticalSpeed = 0;
+            } else {
+                if (isGrounded && input.GetButtonDown(InputButtonNames.Jump)) {
+                    verticalSpeed = jumpSpeed;
+                    PlayJumpSound();
+                }
+                verticalSpeed -= GRAVITY * dt;
+                delta.y = verticalSpeed * dt;
+            }
+            delta += externalForce * dt;
+            externalForce = Vector3.MoveTowards(externalForce, Vector3.zero, GRAVITY * dt);
+            Move(delta);
+            UpdateCrosshair();
+        }
+
+        protected virtual void FixedUpdate() { }
+
+        protected virtual void LateUpdate() {
+            Camera cam = env != null && env.cameraMain != null ? env.cameraMain : Camera.main;
+            if (cam == null || cam.transform == transform || cam.transform.IsChildOf(transform)) return;
+            cam.transform.position = transform.position + new Vector3(0, GetCharacterHeight() * 0.4f, 0);
+            cam.transform.rotation = Quaternion.Euler(pitch, transform.eulerAngles.y, 0);
+        }
+
+        /// <summary>Turns the body with the mouse's x movement and tilts the view with its y movement.</summary>
+        public virtual void UpdateLook() {
+            if (env == null || env.input == null) return;
+            transform.Rotate(0, env.input.mouseX * mouseSensitivity, 0);
+            pitch = Mathf.Clamp(pitch - env.input.mouseY * mouseSensitivity, -89f, 89f);
+        }
+
+        /// <summary>Moves horizontally unless solid voxels block the body, then falls onto or rises from the ground.</summary>
+        public override void Move(Vector3 deltaPosition) {
+            if (env == null) env = VoxelPlayEnvironment.instance;
+            if (env == null || freeCamMode) {
+                base.Move(deltaPosition);
+                return;
+            }
+            float half = GetCharacterHeight() * 0.5f;
+            Vector3 p = transform.position;
+            Vector3 horizontal = new Vector3(p.x + deltaPosition.x, p.y, p.z + deltaPosition.z);
+            if (!BodyBlocked(horizontal, half)) p = horizontal;
+            float feet = p.y - half + deltaPosition.y;
+            isGrounded = false;
+            if (deltaPosition.y <= 0) {
+                float top = Mathf.Floor(p.y - half);
+                if (feet <= top && env.GetVoxel(new Vector3d(p.x, top - 0.5, p.z), true, false).isSolid) {
+                    if (verticalSpeed < -10f) PlayLandingSound();
+                    feet = top;
+                    verticalSpeed = 0;
+                    isGrounded = true;
+                }
+            } else if (env.GetVoxel(new Vector3d(p.x, feet + 2 * half + 0.01, p.z), true, false).isSolid) {
+                feet = p.y - half;
+                verticalSpeed = 0;
+            }
+            p.y = feet + half;
+            Voxel atBody = env.GetVoxel(new Vector3d(p.x, p.y, p.z), true, false);
+            isInWater = atBody.hasWater;
+            isUnderwater = env.GetVoxel(new Vector3d(p.x, p.y + half * 0.8, p.z), true, false).hasWater;
+            transform.position = p;
+        }
+
+        bool BodyBlocked(Vector3 center, float half) {
+            for (float y = center.y - half + 0.5f; y < center.y + half; y += 1f) {
+                if (env.GetVoxel(new Vector3d(center.x, y, center.z), true, false).isSolid) return true;
+            }
+            return false;
+        }
+
+        public override void MoveTo(Vector3 newPosition) {
+            verticalSpeed = 0;
+            base.MoveTo(newPosition);
+        }
+
+        public virtual void AddExternalForce(Vector3 force) {
+            externalForce += force;
+        }
+
+        public virtual void ToggleCharacterController(bool state) {
+            enabled = state;
+        }
+
+        /// <summary>Makes the chunk under the player now (the stand-in makes chunks at once).</summary>
+        public virtual void WaitForCurrentChunk() {
+            if (env != null) env.GetChunk(transform.position, true);
+        }
+
+        protected virtual IEnumerator WaitForCurrentChunkCoroutine() {
+            WaitForCurrentChunk();
+            yield break;
+        }
+
+        /// <summary>Lifts the player out of solid voxels, to the terrain surface when toSurface is set.</summary>
+        public virtual void Unstuck(bool toSurface = true) {
+            if (env == null) return;
+            Vector3 p = transform.position;
+            float half = GetCharacterHeight() * 0.5f;
+            if (toSurface) {
+                p.y = env.GetTerrainHeight(p, true) + half + 0.01f;
+            }
+            while (BodyBlocked(p, half)) p.y += 1f;
+            MoveTo(p);
+        }
+
+        public virtual bool CheckCharacterController() {
+            return enabled;
+        }
+
+        protected virtual bool SetCrouchCapsule(bool crouched) {
+            isCrouched = crouched;
+            return true;
+        }
+
+        protected virtual void RegisterOriginShiftRoots() { }
+
+        protected virtual bool OnOriginPreShift(Vector3 shift) {
+            return true;
+        }
+
+        protected virtual void OnOriginPostShift(Vector3 shift) { }
+
+        /// <summary>Sounds are not played by the stand-in.</summary>
+        public virtual void PlayLandingSound() { }
+
+        public virtual void PlayJumpSound() { }
+
+        protected virtual void PlayFootStepAudio() { }
+
+        /// <summary>Ray casts along the camera's view and keeps what the crosshair points at.</summary>
+        public void UpdateCrosshair() {
+            Camera cam = env.cameraMain != null ? env.cameraMain : Camera.main;
+            Transform view = cam != null ? cam.transform : transform;
+            crosshairOnBlock = env.RayCast(view.position, view.forward, out crosshairHitInfo, crosshairMaxDistance, 0, ColliderTypes.IgnorePlayer, crosshairHitLayerMask);
+        }
+    }
+}
