@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine.UI.CanvasUpdate (stages of a canvas rebuild).
+namespace UnityEngine.UI
+{
+    public enum CanvasUpdate
+    {
+        Prelayout = 0,
+        Layout = 1,
+        PostLayout = 2,
+        PreRender = 3,
+        LatePreRender = 4,
+        MaxUpdateValue = 5,
+    }
+}
