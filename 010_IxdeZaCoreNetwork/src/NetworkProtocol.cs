@@ -16,6 +16,9 @@ namespace IxdeZa.Core.Network
         MappingHashMismatch,
         ContentHashMismatch,
         ResumeRejected,
+        // The names the session authenticator uses for the same codes.
+        MalformedHello = Malformed,
+        ResumeNotFound = ResumeRejected,
         }
 
     /// <summary>Why a client cannot accept a voxel revision.</summary>
@@ -28,6 +31,14 @@ namespace IxdeZa.Core.Network
         SnapshotRequired,
         BackendRejected,
         MutationReserved,
+        /// <summary>A delta that arrived but could not be decoded.</summary>
+        MalformedDelta,
+        /// <summary>A delivery that breaks the receiver's contract (wrong buffer, state or payload).</summary>
+        ContractViolation,
+        /// <summary>A delivery made while the receiver was still applying another one.</summary>
+        Reentrant,
+        // A revision gap is what makes a snapshot required.
+        RevisionGap = SnapshotRequired,
         }
 
     /// <summary>Why a client cannot accept chunk content.</summary>
@@ -39,6 +50,7 @@ namespace IxdeZa.Core.Network
         InvalidPayload,
         BackendRejected,
         MutationReserved,
+        Corrupt = InvalidPayload,
         }
 
     /// <summary>Client cache retention reason.</summary>

@@ -11,6 +11,8 @@ public readonly struct EntityId : IEquatable<EntityId>, IComparable<EntityId>
     /// valid ID.
     /// </summary>
     public static readonly EntityId Invalid = default;
+    /// <summary>The name some callers use for the invalid ID.</summary>
+    public static readonly EntityId None = Invalid;
     public EntityId(ulong value)
     {
         if (value == 0UL) throw new ArgumentOutOfRangeException(nameof(value),

@@ -10,6 +10,9 @@ public readonly struct ContentKey : IEquatable<ContentKey>, IComparable<ContentK
     /// </summary>
     public ContentKey(string value) => _value = value;
 
+    /// <summary>The invalid, empty key (the default value).</summary>
+    public static readonly ContentKey None = default;
+
     public string Value => _value ?? string.Empty;
 
     public bool IsValid => _value is not null;
