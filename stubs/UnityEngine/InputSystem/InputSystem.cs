@@ -72,6 +72,7 @@ namespace UnityEngine.InputSystem
         internal static void BeginFrame()
         {
             EnsureDefaultDevices();
+            ProcessQueued();
             foreach (InputDevice d in s_Devices.ToArray())
             {
                 if (!d.enabled) continue;
