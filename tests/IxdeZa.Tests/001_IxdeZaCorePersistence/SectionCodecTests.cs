@@ -97,4 +97,39 @@ public class SectionCodecTests
         Assert.Equal(SurfaceAttachmentDebit.Consumed, decoded.Objects[0].Debit);
         Assert.Equal(3UL, decoded.Sequences[owner]);
     }
+
+    [Fact]
+    public void TemplateReceiptsRoundTripWithTheirCosts()
+    {
+        var actor = new EntityId(2);
+        var receipt = new TemplatePlacementReceipt(new EntityId(12), actor, 1, ContentKey.Parse("test:hut"), ContentKey.Parse("test:hut_kit"),
+            new VoxelAddress(new ChunkCoord(1, 0, 0), 40), 3, false,
+            new System.Collections.Generic.Dictionary<ContentKey, int> { [ContentKey.Parse("test:plank")] = 6 });
+        var checkpoint = new VoxelTemplateCheckpoint(Hash256.Compute(new byte[] { 4 }), 16, new[] { receipt },
+            new[] { new System.Collections.Generic.KeyValuePair<EntityId, ulong>(actor, 1) });
+        TemplatePlacementReceipt decoded = VoxelTemplateCheckpointCodec.Decode(VoxelTemplateCheckpointCodec.Encode(checkpoint)).Receipts[0];
+        Assert.Equal(receipt.Anchor, decoded.Anchor);
+        Assert.Equal(3, decoded.QuarterTurns);
+        Assert.Equal(6, decoded.Costs[ContentKey.Parse("test:plank")]);
+    }
+
+    [Fact]
+    public void CreativeReceiptsRoundTripAndAreRefusedWhenDamaged()
+    {
+        var world = new IxdeZa.Core.Network.WorldId(Guid.Parse("5e4d3c2b-1a09-4f8e-8d7c-6b5a49382716"));
+        var owner = new IxdeZa.Core.Network.ActorReservationReference(world, new IxdeZa.Core.Network.PlayerId(Guid.Parse("11111111-2222-4333-8444-555555555555")),
+            new EntityId(1), new IxdeZa.Core.Network.ReservationId(Guid.Parse("66666666-7777-4888-9999-aaaaaaaaaaaa")), 1);
+        var stream = new IxdeZa.Core.Network.OperationStreamId(Guid.Parse("bbbbbbbb-cccc-4ddd-8eee-ffffffffffff"));
+        CreativeInventoryMutation grant = CreativeInventoryMutation.GrantItems(owner, 9, stream, 1, ContentKey.Parse("test:apple"), 5, 3);
+        CreativeOperationReceipt receipt = CreativeOperationReceiptCodec.CreateCommittedReceipt(grant, 2, new CreativeInventoryReceiptResult(4, -1, 5));
+        var bundle = new CreativeOperationReceiptBundle(owner, 9, 2, stream, 1, new[] { receipt });
+
+        byte[] bytes = CreativeOperationReceiptCodec.EncodeBundle(bundle);
+        CreativeOperationReceiptBundle decoded = CreativeOperationReceiptCodec.DecodeBundle(bytes);
+        Assert.Equal(1UL, decoded.CommittedHighWater);
+        Assert.Equal(receipt.PayloadHash, decoded.Receipts[0].PayloadHash);
+        Assert.Equal(CreativeOperation.GrantItems, decoded.Receipts[0].Operation);
+        bytes[bytes.Length - 40] ^= 1;
+        Assert.Throws<CreativeOperationReceiptException>(() => CreativeOperationReceiptCodec.DecodeBundle(bytes));
+    }
 }
