@@ -41,7 +41,7 @@ namespace UnityEngine
             RunRuntimeInitializers(RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunRuntimeInitializers(RuntimeInitializeLoadType.BeforeSplashScreen);
             RunRuntimeInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
-            if (firstScene != null) SceneManagement.SceneManager.LoadNow(firstScene, SceneManagement.LoadSceneMode.Single);
+            if (firstScene != null) SceneManagement.SceneManager.LoadNow(firstScene, SceneManagement.LoadSceneMode.Single, true);
             RunRuntimeInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 

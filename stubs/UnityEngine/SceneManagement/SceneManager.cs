@@ -84,13 +84,19 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        internal static void LoadNow(string sceneName, LoadSceneMode mode)
+        // adoptCurrent: the first scene of the player takes the objects made before it loads
+        // (by [RuntimeInitializeOnLoadMethod] code) instead of destroying them.
+        internal static void LoadNow(string sceneName, LoadSceneMode mode, bool adoptCurrent = false)
         {
+            var adopted = new List<GameObject>();
             if (mode == LoadSceneMode.Single)
             {
                 foreach (GameObject go in new List<GameObject>(EngineLoop.AllGameObjects()))
-                    if (!go.m_Destroyed && go.m_Transform.m_Parent is null && go.m_SceneHandle != DontDestroyOnLoadHandle && !go.m_IsAsset)
-                        EngineLoop.DestroyNow(go);
+                {
+                    if (go.m_Destroyed || !(go.m_Transform.m_Parent is null) || go.m_SceneHandle == DontDestroyOnLoadHandle || go.m_IsAsset) continue;
+                    if (adoptCurrent) adopted.Add(go);
+                    else EngineLoop.DestroyNow(go);
+                }
                 foreach (SceneData old in new List<SceneData>(s_Scenes.Values))
                 {
                     if (old.handle == DontDestroyOnLoadHandle) continue;
@@ -103,6 +109,7 @@ namespace UnityEngine.SceneManagement
             Scene previous = new Scene(s_Active);
             SceneData data = NewScene(sceneName, s_BuildOrder.IndexOf(sceneName));
             if (mode == LoadSceneMode.Single) s_Active = data.handle;
+            foreach (GameObject go in adopted) go.m_SceneHandle = data.handle;
             Time.s_LevelLoadTime = Time.s_Time;
             s_Builders.TryGetValue(sceneName, out Action builder);
             s_Building = data.handle;
