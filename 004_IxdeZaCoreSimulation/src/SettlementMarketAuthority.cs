@@ -9,7 +9,7 @@ namespace IxdeZa.Core.Simulation;
 /// <summary>
 /// Authoritative shared market state manager managing dynamic stock and currency levels across all settlement regions.
 /// </summary>
-public sealed class SettlementMarketAuthority
+public sealed partial class SettlementMarketAuthority
 {
     /// <summary>
     /// Caps the elapsed time AdvanceTime applies per market, so a very long gap recovers no more
