@@ -153,8 +153,12 @@ namespace UnityEngine
                 foreach (GameObject go in AllGameObjects())
                 {
                     if (!includeInactive && !go.activeInHierarchy) continue;
-                    foreach (Component c in go.m_Components.ToArray())
+                    List<Component> components = go.m_Components;
+                    for (int i = 0; i < components.Count; i++)
+                    {
+                        Component c = components[i];
                         if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
+                    }
                 }
             }
             if (type.IsInterface || typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(ScriptableObject)))
