@@ -18,6 +18,10 @@ namespace IxdeZa.Core.Network
         Committed = 1,
         RolledBack,
         RequiresReopen,
+        // Other names that callers use for the same outcomes.
+        Applied = Committed,
+        Accepted = Committed,
+        OutcomeUnknown = RequiresReopen,
         }
 
     /// <summary>Lease stages held for an offline world family.</summary>
