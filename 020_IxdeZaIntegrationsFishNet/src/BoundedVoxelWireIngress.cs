@@ -201,7 +201,7 @@ namespace IxdeZa.Integrations.FishNet
             Array.Clear(_requestKeys,0,_requestKeys.Length);Array.Clear(_decoded,0,_decoded.Length);_count=0;_active=false;
         }
         public bool TryRead(VoxelAddress address,out VoxelValue value)
-        {RequireThread();value=default;return _ready&&!_retired&&_session.TryRead(address,ref value);}
+        {RequireThread();value=default;return _ready&&!_retired&&_session.TryRead(address,out value);}
         public uint GetRevision(ChunkCoord chunk){RequireThread();return _ready&&!_retired?_session.GetRevision(chunk):0;}
         public bool IsDirty(ChunkCoord chunk){RequireThread();return _ready&&!_retired&&_session.IsDirty(chunk);}
         public void Dispose()

@@ -773,7 +773,7 @@ namespace IxdeZa.Integrations.FishNet
                 decision = _serverHandler.Execute(
                     wire.RequestId,
                     new IxdeZa.Core.Application.WorldCommandContext(
-                        actorId.Value, trustedActor: true),
+                        actorId.Value, authenticated: true),
                     command,
                     tick);
                 // A decision without a launch is reported as ServerUnavailable. The decision

@@ -456,7 +456,7 @@ namespace IxdeZa.Integrations.FishNet
                     Result = decision != null ? IxdeZaAbilityWireCodec.ToWire(decision.Result) : default,
                     ActorState = IxdeZaAbilityWireCodec.ToWire(responseActorState)
                 },
-                requireAuthenticated: true,
+                requireAuthentication: true,
                 Channel.Reliable);
             // The revision included in the result is recorded, so the following publish does not
             // resend the same snapshot to this client.
@@ -769,7 +769,7 @@ namespace IxdeZa.Integrations.FishNet
                 {
                     ActorState = IxdeZaAbilityWireCodec.ToWire(snapshot)
                 },
-                requireAuthenticated: true,
+                requireAuthentication: true,
                 Channel.Reliable);
         }
 

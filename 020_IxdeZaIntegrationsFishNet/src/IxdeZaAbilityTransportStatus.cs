@@ -11,5 +11,7 @@ public enum IxdeZaAbilityTransportStatus : byte
     Accepted,
     Malformed,
     Unauthenticated,
-    ServerUnavailable
+    ServerUnavailable,
+    // The name the result's acceptance check uses for a transport that got through.
+    Completed = Accepted
 }

@@ -151,7 +151,7 @@ namespace IxdeZa.Integrations.FishNet
                 // that belongs to someone else. A disabled slot is refused like a missing one.
                 if (loadoutStore == null || !loadoutStore.TryGet(authenticatedActor,
                     out AbilityLoadoutSnapshot loadout) || loadout.Owner != authenticatedActor ||
-                    !loadout.TryGetEntry(wire.LoadoutSlot, ref slot) || slot.IsDisabled)
+                    !loadout.TryGetEntry(wire.LoadoutSlot, out slot) || slot.IsDisabled)
                     throw new InvalidOperationException("Authenticated actor has no enabled ability in that loadout slot.");
                 // The invocation comes only from the server-side loadout entry, so a slot cast can
                 // resolve to a formula the client could never name directly.

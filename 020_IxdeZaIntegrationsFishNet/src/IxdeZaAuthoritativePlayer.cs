@@ -3,6 +3,7 @@ using FishNet.Connection;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using UnityEngine;
+using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Network;
 using IxdeZa.Core.Simulation;
 
@@ -117,7 +118,7 @@ namespace IxdeZa.Integrations.FishNet
                 // Ability modifiers scale the movement cap applied by the server authority.
                 movementSpeedPermille = modifiers.MovementSpeedPermille;
             }
-            var requested = new WorldPosition(x, y, z);
+            var requested = new WorldPosition3D(x, y, z);
             var decision = _authority.ValidateAndCommit(
                 new MovementCommand(actorId, sequence, clientTick, requested),
                 NetworkManager.TimeManager.Tick,
@@ -202,13 +203,13 @@ namespace IxdeZa.Integrations.FishNet
                 renderer.enabled = visible;
         }
 
-        private static WorldPosition ToWorldPosition(Vector3 position) =>
-            new WorldPosition(position.x, position.y, position.z);
+        private static WorldPosition3D ToWorldPosition(Vector3 position) =>
+            new WorldPosition3D(position.x, position.y, position.z);
 
         /// <summary>
         /// Each component is narrowed to float for the transform and the RPC arguments.
         /// </summary>
-        private static Vector3 ToVector3(WorldPosition position) =>
+        private static Vector3 ToVector3(WorldPosition3D position) =>
             new Vector3((float)position.X, (float)position.Y, (float)position.Z);
 
         private static bool IsFinite(Vector3 position) =>

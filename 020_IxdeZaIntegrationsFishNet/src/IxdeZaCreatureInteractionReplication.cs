@@ -343,7 +343,7 @@ namespace IxdeZa.Integrations.FishNet
                 if (_serverAuthority != null && wire.TargetId != 0)
                     _serverAuthority.TryGetSnapshot(new EntityId(wire.TargetId), out snapshot);
                 result = new CreatureInteractionExecutionResult(
-                    CreatureInteractionExecutionStatus.InvalidIntent, actor, actionKey, snapshot);
+                    CreatureInteractionExecutionStatus.InvalidIntent, actor, actionKey, snapshot, default);
                 UnityEngine.Debug.LogWarning($"IxdeZa creature interaction request was rejected: {ex.Message}", this);
             }
 

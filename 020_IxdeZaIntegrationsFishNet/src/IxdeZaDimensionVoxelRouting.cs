@@ -166,7 +166,7 @@ namespace IxdeZa.Integrations.FishNet
             // a fresh capture is taken.
             var envelope = context.SnapshotCache.TryGet(chunk, expectedRevision, out ChunkSnapshotEnvelope cached)
                 ? cached
-                : context.Authority.CaptureSnapshot(chunk, _registry.Compatibility);
+                : context.Authority.CaptureSnapshot(chunk, _registry.Compatibility, Core.Persistence.ChunkPayloadFlags.None);
             // Retained on both the cached and the freshly captured path.
             context.SnapshotCache.Retain(envelope);
 

@@ -5,6 +5,7 @@ using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Network;
+using IxdeZa.Core.Persistence;
 using IxdeZa.Core.World;
 
 namespace IxdeZa.Integrations.FishNet

@@ -116,8 +116,8 @@ namespace IxdeZa.Integrations.FishNet
             {
                 // This range check assumes every hit kind from Miss to Entity is numerically
                 // contiguous.
-                if (wire.HitKind < (byte)HitscanItemKind.Miss ||
-                    wire.HitKind > (byte)HitscanItemKind.Entity ||
+                if (wire.HitKind < (byte)HitscanHitKind.Miss ||
+                    wire.HitKind > (byte)HitscanHitKind.Entity ||
                     double.IsNaN(wire.Distance) || double.IsInfinity(wire.Distance) ||
                     wire.Distance < 0.0D || wire.ActualDamage < 0 ||
                     wire.InventoryRevision == 0U)
@@ -127,7 +127,7 @@ namespace IxdeZa.Integrations.FishNet
                         "wire");
                 }
 
-                bool entity = wire.HitKind == (byte)HitscanItemKind.Entity;
+                bool entity = wire.HitKind == (byte)HitscanHitKind.Entity;
                 // Only entity hits may name a target. Misses and other hits must also carry no
                 // target revision and no damage.
                 if (entity != (wire.TargetId != 0UL) || (!entity &&

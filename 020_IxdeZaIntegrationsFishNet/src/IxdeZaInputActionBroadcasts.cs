@@ -21,7 +21,7 @@ namespace IxdeZa.Integrations.FishNet
         public uint FormulaRevision { get => NewRevision; set => NewRevision = value; }
     }
 
-    public static class IxdeZaFormulaWireCodec
+    public static partial class IxdeZaFormulaWireCodec
     {
         /// <summary>
         /// Null or empty input yields the shared empty array. Fields are copied verbatim, with no

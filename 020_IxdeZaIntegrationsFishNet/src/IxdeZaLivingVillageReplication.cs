@@ -172,7 +172,7 @@ namespace IxdeZa.Integrations.FishNet
             _networkManager.ClientManager.Broadcast(new IxdeZaCommissionActionCommandBroadcast
             {
                 RequestId = requestId,
-                Action = (int)CommissionAction.Accept,
+                Action = (int)IxdeZaCommissionActionKind.Accept,
                 BoardKey = boardKey.Value,
                 SlotIndex = slotIndex,
                 ActiveCommissionId = 0UL,
@@ -187,7 +187,7 @@ namespace IxdeZa.Integrations.FishNet
             _networkManager.ClientManager.Broadcast(new IxdeZaCommissionActionCommandBroadcast
             {
                 RequestId = requestId,
-                Action = (int)CommissionAction.Complete,
+                Action = (int)IxdeZaCommissionActionKind.Complete,
                 BoardKey = boardKey.IsValid ? boardKey.Value : string.Empty,
                 SlotIndex = 0,
                 ActiveCommissionId = activeCommissionId,
@@ -202,7 +202,7 @@ namespace IxdeZa.Integrations.FishNet
             _networkManager.ClientManager.Broadcast(new IxdeZaCommissionActionCommandBroadcast
             {
                 RequestId = requestId,
-                Action = (int)CommissionAction.Abandon,
+                Action = (int)IxdeZaCommissionActionKind.Abandon,
                 BoardKey = boardKey.IsValid ? boardKey.Value : string.Empty,
                 SlotIndex = 0,
                 ActiveCommissionId = activeCommissionId,

@@ -139,7 +139,7 @@ namespace IxdeZa.Integrations.FishNet
                     {
                         RequestId = command.RequestId,
                         Action = command.Action,
-                        Status = (byte)CommissionActionStatus.ContextUnavailable,
+                        Status = (byte)CommissionCompleteStatus.NotReady,
                         Message = "The player's authoritative wallet is not ready.",
                         CommissionInstanceId = command.ActiveCommissionId
                     };

@@ -21,7 +21,7 @@ using Debug = UnityEngine.Debug;
 
 namespace IxdeZa.Integrations.FishNet
 {
-    public sealed class IxdeZaMultiplayerSoakProbe : MonoBehaviour
+    public sealed partial class IxdeZaMultiplayerSoakProbe : MonoBehaviour
     {
         private const byte ControlExecute = 1; private const byte ControlDisconnect = 2; private const byte ControlComplete = 3;
         private const byte StatusRegistration = 1; private const byte StatusDeltaApplied = 2; private const byte StatusDeltaGap = 3; private const byte StatusSnapshotApplied = 4; private const byte StatusFinal = 5;
@@ -270,7 +270,7 @@ namespace IxdeZa.Integrations.FishNet
         /// </summary>
         private static SessionCompatibility CreateMismatch(SessionCompatibility compatibility) => new SessionCompatibility(compatibility.Protocol, compatibility.GamePackId, compatibility.GamePackVersion, compatibility.PackSetHash, compatibility.MappingHash, Hash256.Compute(Encoding.UTF8.GetBytes("ixdeza:m2-intentional-mismatch")));
 
-        private sealed class SoakVoxelBackend : IVoxelBackend
+        private sealed partial class SoakVoxelBackend : IVoxelBackend
         {
             private readonly VoxelAddress _address; private VoxelValue _value;
             public SoakVoxelBackend(VoxelAddress address, ContentHandle initialContent) { _address = address; _value = new VoxelValue(initialContent); }

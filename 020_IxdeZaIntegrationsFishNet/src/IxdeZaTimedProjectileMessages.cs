@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using IxdeZa.Core.Application;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Identity;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Network;
 using IxdeZa.Core.Persistence;
