@@ -163,7 +163,7 @@ namespace UnityEngine
                 return list;
             }
             if (engineType) return v;
-            if (!t.IsDefined(typeof(SerializableAttribute), false) || typeof(IDictionary).IsAssignableFrom(t)) return s_Skip;
+            if (!UnityJsonContractResolver.IsSerializableFieldType(t)) return s_Skip;
             object obj;
             try { obj = Activator.CreateInstance(t, true); }
             catch { obj = RuntimeHelpers.GetUninitializedObject(t); }

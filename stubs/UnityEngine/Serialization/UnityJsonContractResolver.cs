@@ -35,6 +35,8 @@ namespace UnityEngine
             if (typeof(Delegate).IsAssignableFrom(t) || typeof(IDictionary).IsAssignableFrom(t)) return false;
             if (Nullable.GetUnderlyingType(t) != null) return false;
             if (t.IsValueType && t.Assembly == typeof(Object).Assembly) return true;
+            // Framework types other than List<T> and arrays (HashSet, Queue, object, ...) are not serialized.
+            if (t.Namespace != null && t.Namespace.StartsWith("System", StringComparison.Ordinal)) return false;
             return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
