@@ -137,6 +137,30 @@ public class OfflineWorldSaveTests
         Assert.Throws<WorldSaveException>(() => Service().PrepareRestore(path, ContentKey.Parse("test:other"), SmallWorld.Version, SmallWorld.PackSet, content));
         Assert.NotNull(Service().PrepareRestore(path, SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content));
     }
+
+    [Fact]
+    public void AnOlderSchemaSaveIsMigratedByTheNextCapture()
+    {
+        using var folder = new PersistenceTestFolder();
+        string path = folder.File("world.wnsave");
+        var content = SmallWorld.Content();
+        var world = new SmallWorld(content);
+        world.Place(5);
+        WorldSaveImage current = Service().PrepareCapture(SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content, world.Backend, world.Revisions).Image;
+        var older = new WorldSaveImage(new WorldSaveHeader(4, SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content.MappingHash, content.ContentHash), current.Chunks);
+        var store = new AtomicWorldSaveStore(new SystemAtomicFileSystem());
+        store.Save(path, older);
+
+        var restored = new SmallWorld(content);
+        var service = Service();
+        service.CommitRestore(service.PrepareRestore(path, SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content), restored.Backend, restored.Revisions);
+        restored.Place(6);
+        service.CaptureDirtyAndSave(path, SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content, restored.Backend, restored.Revisions);
+
+        WorldSaveImage migrated = store.Load(path).Image;
+        Assert.Equal(6, migrated.Header.SchemaVersion);
+        Assert.Equal(WorldSaveCompatibilityError.MappingMismatch, WorldSaveCompatibility.Validate(migrated.Header, SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, SmallWorld.Content("test:marble")));
+    }
 }
 
 public class SaveGenerationCoordinatorTests
