@@ -1,7 +1,7 @@
 namespace IxdeZa.Core.World
 {
     /// <summary>
-    /// Tidy's view of a cell: empty or earth it may dig, ground it may tidy, growth, or a fixed
+    /// Tidy's view of a cell: empty (or already cleared), ground tidy may clear, growth, or a fixed
     /// blocker it never touches.
     /// </summary>
     public enum EarthworksCell : byte { Empty=0, Ground=1, Growth=2, Fixed=3, EarthOrEmpty=Empty, Tidy=Ground, Solid=Growth, HardBlocker=Fixed }
@@ -10,5 +10,7 @@ namespace IxdeZa.Core.World
     /// Follows the Try pattern: groundY is meaningful only when true is returned.
     /// </summary>
     public delegate bool EarthworksGround(int x, int z, out int groundY);
-    public enum EarthworksMaterial : byte { Air=0, Surface=1, Soil=2, Rock=3, Empty=Air, Turf=Surface, MoundTop=Surface, TerracedGround=Soil }
+    public enum EarthworksMaterial : byte { Air=0, Surface=1, Soil=2, Rock=3, Empty=Air, Turf=Surface, MoundTop=Surface, TerracedGround=Soil,
+        // A cut clears to air; the body of a fill is rock.
+        Cut=Air, Fill=Rock }
 }

@@ -10,5 +10,9 @@ public enum TerraceFieldCell : byte
 {
     Bund,
     Crop,
-    Water
+    Water,
+    // Names the field owners use for a basin cell: level, flooded for rice, sown.
+    Planar = Crop,
+    Paddy = Crop,
+    Growing = Crop
 }
