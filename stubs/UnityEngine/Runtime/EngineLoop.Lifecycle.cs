@@ -132,6 +132,22 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The root objects of every loaded scene in hierarchy order, those kept by
+        /// DontDestroyOnLoad last (for the player's view of the screen).</summary>
+        public static GameObject[] RootObjects()
+        {
+            var roots = new List<GameObject>();
+            var kept = new List<GameObject>();
+            foreach (GameObject go in AllGameObjects())
+            {
+                if (!(go.m_Transform.m_Parent is null)) continue;
+                if (go.m_SceneHandle == SceneManagement.SceneManager.DontDestroyOnLoadHandle) kept.Add(go);
+                else roots.Add(go);
+            }
+            roots.AddRange(kept);
+            return roots.ToArray();
+        }
+
         internal static int RootIndex(GameObject go)
         {
             int index = 0;
