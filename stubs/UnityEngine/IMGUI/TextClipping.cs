@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.TextClipping.
+namespace UnityEngine
+{
+    public enum TextClipping
+    {
+        Overflow = 0,
+        Clip = 1,
+        Ellipsis = 2,
+    }
+}
