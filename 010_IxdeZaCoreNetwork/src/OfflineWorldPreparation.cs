@@ -310,6 +310,103 @@ namespace IxdeZa.Core.Network
         public ProgressionSaveImage Progression => DecodeProgression(_candidate);
         public AbilitySaveImage Ability => DecodeAbility(_candidate);
 
+        /// <summary>
+        /// Restores the accepted generation into the backend and fresh runtime stores and hands
+        /// everything to a ready session. A CURRENT found one generation past the fence first
+        /// advances the fence to it; a generation recovered from the backup alone is written back
+        /// as CURRENT. A failure closes the preparation and releases the family.
+        /// </summary>
+        public OfflineWorldReadySession CompleteLoad(
+            IChunkSnapshotRestoreBackend backend,
+            ulong restoreTick,
+            IAbilityWorldQuery? worldQuery = null,
+            Func<EntityId, AbilityVector>? positionResolver = null,
+            Func<InventoryStore, AbilityAuthority, TimedProjectileItemAuthority>? projectileFactory = null,
+            Func<InventoryStore, SurfaceAttachmentAuthority>? attachmentFactory = null,
+            Func<InventoryStore, ChunkRevisionStore, VoxelTemplateAuthority>? templateFactory = null,
+            FrozenItemCatalog? dropItems = null,
+            VoxelGridLayout? dropLayout = null)
+        {
+            if (backend is null) throw new ArgumentNullException(nameof(backend));
+            if (Monitor.IsEntered(_gate))
+            {
+                throw OfflineWorldLifecycle.Failure(OfflineWorldLifecycleError.InvalidState,
+                    "Load completion cannot be reentered on the same preparation.");
+            }
+
+            lock (_gate)
+            {
+                EnsureOpen();
+                try
+                {
+                    if (_repairFence)
+                    {
+                        // The backup is the fenced predecessor, so the fence advances from it to
+                        // CURRENT exactly as a save would have.
+                        var repaired = _family.CommitFenceStore.Publish(_fence, _candidate.CopyManifest());
+                        var loaded = _family.CommitFenceStore.Load();
+                        if (repaired != loaded ||
+                            loaded.CommittedGeneration != _candidate.Manifest.Generation ||
+                            loaded.ManifestHash != _candidate.ManifestHash)
+                            throw OfflineWorldLifecycle.Failure(OfflineWorldLifecycleError.PublicationFailed,
+                                "The repaired commit-fence readback does not match the recovered generation.");
+                        _fence = loaded;
+                        _checkpoint?.Invoke(OfflineWorldLifecycleCheckpoint.AfterLoadFenceRepair);
+                    }
+                    if (_normalizeCurrentManifest)
+                    {
+                        _checkpoint?.Invoke(OfflineWorldLifecycleCheckpoint.BeforeLoadManifestNormalization);
+                        OfflineWorldLifecycle.NormalizeCurrentManifest(_family.BasePath, _candidate);
+                        _checkpoint?.Invoke(OfflineWorldLifecycleCheckpoint.AfterLoadManifestNormalization);
+                    }
+
+                    var world = DecodeWorld(_candidate);
+                    var inventory = DecodeInventory(_candidate);
+                    var progression = DecodeProgression(_candidate);
+                    var ability = DecodeAbility(_candidate);
+                    var restored = new OfflineGameplayRestoreCoordinator().Restore(
+                        world, inventory, progression, ability, Packs, backend, restoreTick,
+                        worldQuery, positionResolver,
+                        CreatePersistedFormulaCompileContextProvider(Packs, progression, inventory),
+                        WorldId, Actor, projectileFactory, attachmentFactory, _allocator.HighWater,
+                        dropItems, dropLayout, OfflineGenerationPreflight.ExtractAdmittedAgents(ability.Actors),
+                        templateFactory, Entities);
+                    // Later saves diff against the generation on disk, as after a new world.
+                    var saveService = new OfflineWorldSaveService(new AtomicWorldSaveStore(
+                        new SystemAtomicFileSystem()));
+                    saveService.SeedRestoredBaseline(world);
+                    // A checkpoint may have closed the preparation; no session is built over a
+                    // released family.
+                    EnsureOpen();
+                    var session = new OfflineWorldReadySession(
+                        _family, _profile, Mode, Packs, _lineage, BootEpoch, Owner,
+                        _entities, _directory, _allocator, _fence, _candidate,
+                        CreativeWorldReceiptCodec.Decode(_candidate.CopyBundle(IdentityAwareBundleKind.Receipts)),
+                        saveService, restored, _checkpoint, _templatePolicy);
+                    _family = null;
+                    _completed = true;
+                    return session;
+                }
+                catch
+                {
+                    // As for a new world: a failed completion cannot be retried on this
+                    // preparation.
+                    _closed = true;
+                    try
+                    {
+                        var family = _family;
+                        _entities.CloseAndDrain();
+                        OfflineWorldLifecycle.ReleaseRetainedFamily(ref _family, family);
+                    }
+                    catch
+                    {
+                    }
+
+                    throw;
+                }
+            }
+        }
+
         public void Dispose()
         {
             // A nested call made after closing has begun is rejected so the family is not released

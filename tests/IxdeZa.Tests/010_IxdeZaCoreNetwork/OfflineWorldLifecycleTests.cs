@@ -104,6 +104,54 @@ public sealed class OfflineWorldLifecycleTests : IDisposable
         Assert.Equal(Chunk, chunk.Chunk);
         Assert.Equal(1U, chunk.Revision);
         Assert.Equal(3, Assert.Single(load.Inventory.Inventories).SelectedHotbarSlot);
+
+        // Completing the load restores the chunk and the stores, and saving goes on from there.
+        var restoredBackend = new RestoreBackend(_packs);
+        using var restored = load.CompleteLoad(restoredBackend, 1);
+        Assert.Equal(2UL, restored.Generation);
+        Assert.True(restoredBackend.Voxels.TryRead(new VoxelAddress(Chunk, 5), out var voxel));
+        Assert.Equal(stone, voxel.Content);
+        var stores = restored.RestoreResult!;
+        Assert.Equal(1U, stores.ChunkRevisionStore.GetRevision(Chunk));
+        Assert.True(stores.InventoryStore.TryGetSnapshot(owner, out var inventory));
+        Assert.Equal(3, inventory.SelectedHotbarSlot);
+        Assert.Equal(3UL, restored.Save(restored.PrepareCapture(restoredBackend, stores.ChunkRevisionStore),
+            Inventory(owner), Progression(owner), Ability(owner), stores.ChunkRevisionStore));
+    }
+
+    /// <summary>Takes restored chunks into an in-memory world, as the engine's backend does.</summary>
+    sealed class RestoreBackend(ActiveWorldPackSet packs) : IChunkSnapshotRestoreBackend
+    {
+        public readonly InMemoryVoxelBackend Voxels = new();
+        public Hash256 ContentMappingHash => packs.Content.MappingHash;
+        public Hash256 ContentHash => packs.Content.ContentHash;
+        public bool IsReady => true;
+        public bool TryRead(VoxelAddress address, out VoxelValue value) => Voxels.TryRead(address, out value);
+        public VoxelBackendResult Commit(ChunkCoord chunk, IReadOnlyList<VoxelWrite> writes) => Voxels.Commit(chunk, writes);
+        public VoxelBackendResult CaptureChunk(ChunkCoord chunk, out byte[] payload) => Voxels.CaptureChunk(chunk, out payload);
+        public VoxelBackendResult ApplyVerifiedChunk(ChunkCoord chunk, byte[] payload) => Voxels.ApplyVerifiedChunk(chunk, payload);
+
+        public VoxelBackendResult TryPrepareSnapshotRestore(IReadOnlyList<ChunkSnapshotRestoreData> snapshots, out IPreparedVoxelMutation mutation)
+        {
+            mutation = new Restore(this, snapshots);
+            return VoxelBackendResult.Success();
+        }
+
+        sealed class Restore(RestoreBackend owner, IReadOnlyList<ChunkSnapshotRestoreData> snapshots) : IPreparedVoxelMutation
+        {
+            public VoxelBackendResult Apply()
+            {
+                foreach (var snapshot in snapshots)
+                {
+                    var result = owner.ApplyVerifiedChunk(snapshot.Chunk, snapshot.CopyPayload());
+                    if (!result.IsSuccess) return result;
+                }
+                return VoxelBackendResult.Success();
+            }
+            public void Complete() { }
+            public void Rollback() { }
+            public void Dispose() { }
+        }
     }
 
     [Fact]
