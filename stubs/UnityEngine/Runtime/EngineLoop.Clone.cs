@@ -162,8 +162,10 @@ namespace UnityEngine
                 }
                 return list;
             }
-            if (engineType) return v;
-            if (!UnityJsonContractResolver.IsSerializableFieldType(t)) return s_Skip;
+            // Listeners added in code stay with the original; the copy starts with none.
+            if (v is Events.UnityEventBase) return Activator.CreateInstance(t, true);
+            if (engineType && !t.IsDefined(typeof(SerializableAttribute), false)) return v;
+            if (!engineType && !UnityJsonContractResolver.IsSerializableFieldType(t)) return s_Skip;
             object obj;
             try { obj = Activator.CreateInstance(t, true); }
             catch { obj = RuntimeHelpers.GetUninitializedObject(t); }
