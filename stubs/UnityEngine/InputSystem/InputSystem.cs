@@ -69,6 +69,17 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
+        // Fresh devices for a reset engine (tests).
+        internal static void ResetDevices()
+        {
+            foreach (InputDevice d in s_Devices) d.added = false;
+            s_Devices.Clear();
+            s_Queued.Clear();
+            s_DefaultsAdded = false;
+            Keyboard.current = null;
+            Mouse.current = null;
+        }
+
         internal static void BeginFrame()
         {
             EnsureDefaultDevices();

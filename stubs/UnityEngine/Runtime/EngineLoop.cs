@@ -219,6 +219,7 @@ namespace UnityEngine
             Time.Reset();
             SceneManagement.SceneManager.ResetState();
             Application.ResetState();
+            InputSystem.InputSystem.ResetDevices();
         }
     }
 }
