@@ -116,9 +116,11 @@ namespace UnityEngine
             float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
             float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
             float m20 = 2f * (q.x * q.z - q.w * q.y);
-            float ex = (float)Math.Asin(Mathf.Clamp(-m12, -1f, 1f));
+            // |cos x| from the other two entries of its row keeps precision near +-90 degrees.
+            float cx = (float)Math.Sqrt(m10 * m10 + m11 * m11);
+            float ex = (float)Math.Atan2(-m12, cx);
             float ey, ez;
-            if (Math.Abs(m12) < 0.99999f)
+            if (cx > 1E-6f)
             {
                 ey = (float)Math.Atan2(m02, m22);
                 ez = (float)Math.Atan2(m10, m11);
