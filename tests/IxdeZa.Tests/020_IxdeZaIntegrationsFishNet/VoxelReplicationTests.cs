@@ -80,4 +80,33 @@ public sealed class VoxelReplicationTests
         Assert.Single(observer.Deltas);
         EngineLoop.Reset();
     }
+
+    [Fact]
+    public void AClientThatMissedAnEditRepairsTheChunkFromTheServersSnapshot()
+    {
+        EngineLoop.Reset();
+        Loopback.RegisterSerializers();
+        var content = Content(out var stone);
+        var compatibility = Loopback.Compatibility();
+        ushort port = Loopback.FreePort();
+        IxdeZaVoxelReplication server = null!;
+        Loopback.Server(port, compatibility, root => server = root.AddComponent<IxdeZaVoxelReplication>());
+        server.InitializeServer(new ServerVoxelAuthority(new OfflineWorldHost(content, new InMemoryVoxelBackend())), compatibility, content);
+        var editor = Client(port, compatibility, content);
+        editor.Replication.Submit(new VoxelEditCommand(VoxelEditOperation.Place, new VoxelAddress(Chunk, 3), stone, 0));
+        Assert.True(Loopback.Pump(() => editor.Deltas.Count == 1));
+
+        // Joining after the first edit, this client takes the second one for a gap and repairs.
+        var late = Client(port, compatibility, content);
+        var repaired = new List<SnapshotApplyStatus>();
+        late.Replication.SnapshotProcessed += (_, status) => repaired.Add(status);
+        editor.Replication.Submit(new VoxelEditCommand(VoxelEditOperation.Place, new VoxelAddress(Chunk, 4), stone, 1));
+        Assert.True(Loopback.Pump(() => repaired.Count == 1));
+
+        Assert.Equal(DeltaApplyStatus.SnapshotRequired, Assert.Single(late.Deltas));
+        Assert.Equal(SnapshotApplyStatus.Applied, repaired[0]);
+        Assert.Equal(stone, Read(late.Backend, 3));
+        Assert.Equal(stone, Read(late.Backend, 4));
+        EngineLoop.Reset();
+    }
 }
