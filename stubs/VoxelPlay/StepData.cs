@@ -1,7 +1,8 @@
 // Stand-in for Voxel Play's StepData: one step of the default terrain generator's height
-// sequence. Each step reads the value of an earlier step (inputIndex) or samples noise, and the
-// last enabled step gives the altitude (0..1).
+// sequence. A step reads earlier steps' values through inputIndex0/inputIndex1 (a negative
+// index reads the previous enabled step), and the last enabled step gives the altitude (0..1).
 using System;
+using UnityEngine;
 
 namespace VoxelPlay {
 
@@ -9,14 +10,19 @@ namespace VoxelPlay {
     public partial struct StepData {
         public bool enabled;
         public TerrainStepType operation;
-        public int inputIndex;
-        /// <summary>Frequency for noise steps, the constant, the exponent or the bound of Min/Max.</summary>
+        public int inputIndex0;
+        public int inputIndex1;
+        /// <summary>Frequency of noise and texture steps, the constant, the exponent.</summary>
         public float param;
+        public float param2;
+        public float param3;
         /// <summary>Range of Clamp and Remap.</summary>
         public float min, max;
-        /// <summary>Optional noise texture values (noiseTextureSize squared), sampled instead of gradient noise.</summary>
+        public Texture2D noiseTexture;
+        /// <summary>Texture values (noiseTextureSize squared, row by row) of texture steps.</summary>
         [NonSerialized]
         public float[] noiseValues;
+        [NonSerialized]
         public int noiseTextureSize;
     }
 }

@@ -1,26 +1,25 @@
 // Stand-in for Voxel Play's TerrainStepType: the operation of one step of the default terrain
-// generator. Upper-case names are the project's other names for the same operations.
+// generator's height sequence (see TerrainGraphStepRuntime for what each does).
 namespace VoxelPlay {
 
     public enum TerrainStepType {
         Noise = 0,
-        Constant = 1,
-        Random = 2,
-        Abs = 3,
-        Floor = 4,
-        Ceil = 5,
-        Round = 6,
-        Exponent = 7,
-        Clamp = 8,
-        Min = 9,
-        Max = 10,
-        Remap = 11,
-        VORONOI = 12,
-        VOXELS_3D = 13,
-
-        NOISE_MAP = Noise,
-        HEIGHT_MAP = Noise,
-        ClampValue = Clamp,
-        REMAP = Remap
+        NOISE_MAP = 1,
+        HEIGHT_MAP = 2,
+        VORONOI = 3,
+        REMAP = 4,
+        Constant = 5,
+        Random = 6,
+        Abs = 7,
+        Round = 8,
+        Exponent = 9,
+        ClampValue = 10,
+        Clamp = 11,
+        Remap = 12,
+        Floor = 13,
+        Ceil = 14,
+        Min = 15,
+        Max = 16,
+        VOXELS_3D = 17
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Voxel Play's Voxel: one cell of a chunk (its definition index, colour, light,
-// water level and texture rotation).
+// Stand-in for Voxel Play's Voxel: one cell of a chunk (its definition index, colour, light and
+// flags: water level in the low four bits, texture rotation in the next two).
 using System;
 using UnityEngine;
 
@@ -8,19 +8,18 @@ namespace VoxelPlay {
     [Serializable]
     public partial struct Voxel {
 
+        const int WATER_MASK = 15;
+        const int ROTATION_SHIFT = 4;
+        const int ROTATION_MASK = 3 << ROTATION_SHIFT;
+
         public ushort typeIndex;
-        public Color32 color;
+        public byte red, green, blue;
         public byte light;
         public byte torchLight;
         public byte opaque;
-        byte waterLevel;
-        byte rotation;
+        byte flags;
 
         public static readonly Voxel Empty = default(Voxel);
-
-        public Voxel(VoxelDefinition type, Color32 color) : this() {
-            Set(type, color);
-        }
 
         /// <summary>The definition of this voxel, or null when the cell is empty.</summary>
         public VoxelDefinition type {
@@ -28,6 +27,11 @@ namespace VoxelPlay {
                 if (typeIndex == 0) return null;
                 return VoxelPlayEnvironment.GetVoxelDefinitionAt(typeIndex);
             }
+        }
+
+        public Color32 color {
+            get { return new Color32(red, green, blue, 255); }
+            set { red = value.r; green = value.g; blue = value.b; }
         }
 
         public bool hasContent => typeIndex != 0;
@@ -59,8 +63,7 @@ namespace VoxelPlay {
             typeIndex = type.index;
             this.color = color;
             opaque = type.opaque;
-            waterLevel = (byte)(type.renderType == RenderType.Water ? 15 : 0);
-            rotation = 0;
+            flags = (byte)(type.renderType == RenderType.Water ? WATER_MASK : 0);
         }
 
         /// <summary>Empties the cell, keeping the given light.</summary>
@@ -69,21 +72,25 @@ namespace VoxelPlay {
             this.light = light;
         }
 
+        public byte GetFlags() {
+            return flags;
+        }
+
         public int GetWaterLevel() {
-            return hasWater ? waterLevel : 0;
+            return hasWater ? flags & WATER_MASK : 0;
         }
 
         public void SetWaterLevel(int level) {
-            waterLevel = (byte)Mathf.Clamp(level, 0, 15);
+            flags = (byte)((flags & ~WATER_MASK) | Mathf.Clamp(level, 0, 15));
         }
 
         /// <summary>Texture rotation in quarter turns (0..3).</summary>
         public int GetTextureRotation() {
-            return rotation & 3;
+            return (flags & ROTATION_MASK) >> ROTATION_SHIFT;
         }
 
         public void SetTextureRotation(int quarterTurns) {
-            rotation = (byte)(quarterTurns & 3);
+            flags = (byte)((flags & ~ROTATION_MASK) | ((quarterTurns & 3) << ROTATION_SHIFT));
         }
 
         public float GetTextureRotationDegrees() {

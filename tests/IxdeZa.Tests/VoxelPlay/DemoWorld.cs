@@ -5,9 +5,9 @@ namespace IxdeZa.Tests.VoxelPlayDemos
 {
     /// <summary>
     /// The demo scenes' world for the tests (made after EngineLoop.Reset, which the test classes
-    /// call first): an environment on a GameObject, a 3D terrain whose
-    /// columns come from a heightmap (one texel per voxel, repeating every Size voxels), a grass
-    /// and stone biome and a water voxel.
+    /// call first): an environment on a GameObject, a 3D terrain whose density graph turns a
+    /// heightmap (one texel per voxel, repeating every Size voxels) into ground, a grass and stone
+    /// biome and a water voxel.
     /// </summary>
     internal sealed class DemoWorld
     {
@@ -35,8 +35,10 @@ namespace IxdeZa.Tests.VoxelPlayDemos
             world.Terrain.waterVoxel = world.Water;
             world.Terrain.Steps = new[]
             {
-                new StepData { enabled = true, operation = TerrainStepType.HEIGHT_MAP, param = 1f / Size, noiseValues = altitudes, noiseTextureSize = Size },
+                new Terrain3DStepData { enabled = true, operation = Terrain3DStepType.Noise, param = 1f / Size, noiseValues = altitudes, noiseTextureSize = Size },
+                new Terrain3DStepData { enabled = true, operation = Terrain3DStepType.HeightFalloff, inputIndex0 = 0 },
             };
+            world.Terrain.densityTerminalStepIndex = 1;
             var biome = ScriptableObject.CreateInstance<BiomeDefinition>();
             biome.voxelTop = world.Grass;
             biome.voxelDirt = world.Stone;
