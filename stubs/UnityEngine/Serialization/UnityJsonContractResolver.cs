@@ -1,5 +1,6 @@
 // Stand-in part of UnityEngine.JsonUtility (not a Unity type): the Newtonsoft.Json contract that applies
-// Unity's serialization rules.
+// Unity's serialization rules. An Object reference is written as {"instanceID":n}; read back, it may also
+// name an asset by its Resources path ("Path/Name" or {"path":"Path/Name"}), as data files do.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -142,6 +143,11 @@ namespace UnityEngine
             {
                 if (reader.TokenType == JsonToken.Null) return null;
                 var token = Newtonsoft.Json.Linq.JToken.Load(reader);
+                // Data files name other assets by their Resources path: "Path/Name" or {"path":"Path/Name"}.
+                string path = token.Type == Newtonsoft.Json.Linq.JTokenType.String ? (string)token
+                    : token.Type == Newtonsoft.Json.Linq.JTokenType.Object ? (string)token["path"] : null;
+                if (!string.IsNullOrEmpty(path)) return Resources.Load(path, objectType);
+                if (token.Type != Newtonsoft.Json.Linq.JTokenType.Object) return null;
                 int id = (int?)token["instanceID"] ?? 0;
                 if (id == 0) return null;
                 lock (s_Known)
