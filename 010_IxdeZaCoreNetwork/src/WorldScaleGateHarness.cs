@@ -382,7 +382,8 @@ namespace IxdeZa.Core.Network
             }
 
         /// <summary>
-        /// Single-voxel backend: TryRead always outputs the value set at construction, but returns
+        /// Single-voxel backend: TryRead outputs the one voxel's value, which starts as the content
+        /// given at construction and changes only through commits and applied chunks, but returns
         /// true only for the configured address.
         /// </summary>
         private sealed class ScaleVoxelBackend : IVoxelBackend
