@@ -20,6 +20,9 @@ public readonly struct ContentKey : IEquatable<ContentKey>, IComparable<ContentK
     public static ContentKey Parse(string value)
         => TryParse(value, out var key) ? key : throw new FormatException("A content key must use lowercase namespace:path syntax.");
 
+    /// <summary>A key of the built-in pack: <c>built_in:</c> followed by the path.</summary>
+    public static ContentKey BuiltIn(string path) => Parse("built_in:" + path);
+
     public static bool TryParse(string? value, out ContentKey key)
     {
         key = default;
