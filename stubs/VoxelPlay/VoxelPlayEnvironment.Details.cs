@@ -1,12 +1,16 @@
-// Stand-in for Voxel Play's VoxelPlayEnvironment (detail generators): Init of the world's detail
-// generators, and each frame ExploreArea around the player when it enters another chunk and
-// DoWork while they have work, within the frame's time budget.
+// Stand-in for Voxel Play's VoxelPlayEnvironment (streaming): each frame, within the frame's time
+// budget, the chunks around the player (visibleChunksDistance across, visibleChunksVerticalDistance
+// up and down) are made nearest first; the world's detail generators get Init at start,
+// ExploreArea around the player when it enters another chunk and DoWork while they have work.
 using System;
 using UnityEngine;
 
 namespace VoxelPlay {
 
     public partial class VoxelPlayEnvironment {
+
+        [Tooltip("Chunks made above and below the player's chunk")]
+        public int visibleChunksVerticalDistance = 2;
 
         /// <summary>Chunk centre around which the detail generators last explored.</summary>
         [NonSerialized]
@@ -27,9 +31,28 @@ namespace VoxelPlay {
             return cameraMain != null ? cameraMain.transform : null;
         }
 
-        void UpdateDetailGenerators() {
+        /// <summary>Makes the missing chunks around the player, nearest rings first, until endTime.</summary>
+        void UpdateChunkStreaming(long endTime) {
+            Transform anchor = GetAnchor();
+            if (anchor == null) return;
+            GetChunkCoordinates(anchor.position, out int cx, out int cy, out int cz);
+            for (int r = 0; r <= visibleChunksDistance; r++) {
+                for (int z = -r; z <= r; z++) {
+                    for (int x = -r; x <= r; x++) {
+                        if (Math.Max(Math.Abs(x), Math.Abs(z)) != r) continue;
+                        for (int y = -visibleChunksVerticalDistance; y <= visibleChunksVerticalDistance; y++) {
+                            VoxelChunk chunk = GetChunk(cx + x, cy + y, cz + z, false);
+                            if (chunk != null && chunk.isPopulated) continue;
+                            if (stopWatch.ElapsedMilliseconds >= endTime) return;
+                            GetChunk(cx + x, cy + y, cz + z, true);
+                        }
+                    }
+                }
+            }
+        }
+
+        void UpdateDetailGenerators(long endTime) {
             if (!enableDetailGenerators || world == null || world.detailGenerators == null) return;
-            long endTime = stopWatch.ElapsedMilliseconds + maxCPUTimePerFrame;
             Transform anchor = GetAnchor();
             if (anchor != null) {
                 Vector3d anchorChunk = GetChunkPosition(anchor.position);

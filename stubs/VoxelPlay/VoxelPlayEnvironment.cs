@@ -1,6 +1,7 @@
 // Stand-in for Voxel Play's VoxelPlayEnvironment: the voxel world. It keeps chunks of 16x16x16
-// voxels in memory, makes them with the world definition's terrain and detail generators, gets,
-// places and destroys voxels, casts rays over them and raises the chunk events. It draws nothing.
+// voxels in memory, makes them around the player (and wherever asked) with the world definition's
+// terrain and detail generators, gets, places and destroys voxels, casts rays over them and raises
+// the chunk events. It draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -32,7 +33,7 @@ namespace VoxelPlay {
         [Tooltip("Visible distance in chunks; detail generators explore this far and beyond")]
         public int visibleChunksDistance = 10;
         public bool enableDetailGenerators = true;
-        [Tooltip("Time given to detail generators each frame, in milliseconds")]
+        [Tooltip("Time given to making chunks and to detail generators each frame, in milliseconds")]
         public int maxCPUTimePerFrame = 10;
         [Tooltip("Init waits for an explicit call when set")]
         public bool delayedInitialization;
@@ -84,7 +85,9 @@ namespace VoxelPlay {
 
         void Update() {
             if (!initialized) return;
-            UpdateDetailGenerators();
+            long endTime = stopWatch.ElapsedMilliseconds + maxCPUTimePerFrame;
+            UpdateChunkStreaming(endTime);
+            UpdateDetailGenerators(endTime);
         }
 
         /// <summary>
