@@ -3,7 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using FishNet.Broadcast;
+using FishNet.Connection;
 using FishNet.Managing;
+using FishNet.Transporting;
 using FishNet.Transporting.Tugboat;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
@@ -89,6 +92,38 @@ internal static class Loopback
         Assert.True(client.ClientManager.StartConnection(Address, port));
         Assert.True(Pump(() => accepted && client.ClientManager.Connection.IsAuthenticated));
         return client;
+    }
+
+    /// <summary>A server and one accepted client on a fresh port.</summary>
+    public static (NetworkManager Server, NetworkManager Client) Pair()
+    {
+        ushort port = FreePort();
+        var server = Server(port, Compatibility());
+        return (server, Client(port, Compatibility()));
+    }
+
+    /// <summary>Sends the message from the client and returns it as the server's handler got it.</summary>
+    public static T ToServer<T>((NetworkManager Server, NetworkManager Client) pair, T message) where T : struct, IBroadcast
+    {
+        T? received = null;
+        Action<NetworkConnection, T, Channel> handler = (_, value, _) => received = value;
+        pair.Server.ServerManager.RegisterBroadcast(handler);
+        pair.Client.ClientManager.Broadcast(message);
+        Assert.True(Pump(() => received.HasValue));
+        pair.Server.ServerManager.UnregisterBroadcast(handler);
+        return received!.Value;
+    }
+
+    /// <summary>Sends the message to the client and returns it as the client's handler got it.</summary>
+    public static T ToClient<T>((NetworkManager Server, NetworkManager Client) pair, T message) where T : struct, IBroadcast
+    {
+        T? received = null;
+        Action<T, Channel> handler = (value, _) => received = value;
+        pair.Client.ClientManager.RegisterBroadcast(handler);
+        pair.Server.ServerManager.Broadcast(Assert.Single(pair.Server.ServerManager.Clients.Values), message);
+        Assert.True(Pump(() => received.HasValue));
+        pair.Client.ClientManager.UnregisterBroadcast(handler);
+        return received!.Value;
     }
 
     /// <summary>Runs frames, a millisecond apart, until the condition holds; false if it never did.</summary>
