@@ -97,6 +97,39 @@ public class InventoryVoxelTransactionTests
     }
 
     [Fact]
+    public void CreativeEditsPlaceAndBreakWithoutSpendingItemsWhileAuthorized()
+    {
+        var world = new World();
+        bool authorized = true;
+        var backend = new TransactionalTestBackend();
+        var service = new InventoryVoxelTransactionService(backend, world.Revisions, world.Inventories, world.Drops, new EntityIdAllocator(100),
+            world.Bindings, FrozenItemCatalog.FromValidatedBindings(world.Bindings), null, creativeAuthorization: (_, _) => authorized);
+        var inventory = world.Inventory();
+        Assert.True(world.Inventories.TryAdd(Actor, inventory.Revision, new ItemStack(world.StoneItem, 1), 64, out inventory, out _));
+
+        var placing = service.PrepareCreativePlacement(Actor, Address, world.Revision, inventory.Revision, VoxelPlacementGesture.Default, out var place);
+        Assert.True(placing.IsAccepted, placing.Message);
+        using (place)
+        {
+            Assert.True(place.Apply().IsAccepted);
+            place.Complete();
+        }
+        backend.TryRead(Address, out var placed);
+        Assert.Equal(world.Stone, placed.Content);
+        Assert.Equal(1, world.Inventory().GetSlot(0).Quantity);
+
+        // An edit disposed before it completes is rolled back.
+        Assert.True(service.PrepareCreativeBreak(Actor, Address, world.Revision, inventory.Revision, out var unfinished).IsAccepted);
+        using (unfinished) Assert.True(unfinished.Apply().IsAccepted);
+        backend.TryRead(Address, out var kept);
+        Assert.Equal(world.Stone, kept.Content);
+        Assert.Equal(1u, world.Revision);
+
+        authorized = false;
+        Assert.Equal(InventoryTransactionStatus.Invalid, service.PrepareCreativeBreak(Actor, Address, world.Revision, inventory.Revision, out _).Status);
+    }
+
+    [Fact]
     public void RefusesAnEmptySelectionAndAnUnbreakableBlock()
     {
         var world = new World();
