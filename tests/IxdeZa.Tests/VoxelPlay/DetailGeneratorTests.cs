@@ -14,10 +14,14 @@ namespace IxdeZa.Tests.VoxelPlayDemos
         static T Private<T>(object owner, string field) =>
             (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
+        /// <summary>The environment explores around a player at the origin and works the generator's queue frame by frame.</summary>
         static void Run(VoxelPlayDetailGenerator generator, VoxelPlayEnvironment env)
         {
-            generator.ExploreArea(env.GetChunkPosition(new Vector3d(0.5, 60, 0.5)), false, long.MaxValue);
-            for (int i = 0; i < 10000 && generator.pendingWorkCount > 0; i++) generator.DoWork(long.MaxValue);
+            var player = new GameObject("Player");
+            player.transform.position = new Vector3(0.5f, 62f, 0.5f);
+            env.distanceAnchor = player.transform;
+            EngineLoop.RunFrame();
+            Assert.True(EngineLoop.RunFramesUntil(() => generator.pendingWorkCount == 0, 5000));
         }
 
         [Fact]
