@@ -9,6 +9,11 @@ using Xunit;
 
 namespace IxdeZa.Tests.Network;
 
+/// <summary>The lifecycle tests point the process's user data folder elsewhere, so nothing runs beside them.</summary>
+[CollectionDefinition("UserDataFolder", DisableParallelization = true)]
+public sealed class UserDataFolderCollection;
+
+[Collection("UserDataFolder")]
 public sealed class OfflineWorldLifecycleTests : IDisposable
 {
     static readonly Hash256 Source = Hash256.Compute(new byte[] { 10 });
