@@ -5,7 +5,7 @@ namespace VoxelPlay {
 
     [Serializable]
     public partial struct BiomeZone {
-        /// <summary>Altitude range, normalized to 0..1 of the terrain generator's maxHeight.</summary>
+        /// <summary>Altitude range in voxels above the terrain generator's ground offset.</summary>
         public float altitudeMin, altitudeMax;
         public float moistureMin, moistureMax;
         [NonSerialized]

@@ -8,7 +8,7 @@
 // input0 reaches thresholdParam, else param2; Fill gives param where input0 is positive, else 0;
 // Sum, Subtract, Multiply, Divide, Average combine input0 and input1, Last gives input1;
 // BiomeBlend gives the index in the world's biomes of the biome whose zones hold altitude input0
-// and moisture input1 (-1 for none).
+// (0..1 of maxHeight) and moisture input1 (-1 for none).
 using System;
 using UnityEngine;
 
@@ -65,7 +65,7 @@ namespace VoxelPlay {
                     case Terrain3DStepType.Divide: v = b != 0f ? a / b : 0f; break;
                     case Terrain3DStepType.Average: v = (a + b) * 0.5f; break;
                     case Terrain3DStepType.Last: v = b; break;
-                    case Terrain3DStepType.BiomeBlend: v = BiomeIndex(env, a, b); break;
+                    case Terrain3DStepType.BiomeBlend: v = BiomeIndex(env, a * maxHeight, b); break;
                     default: v = a; break;
                 }
                 scratch[k] = v;

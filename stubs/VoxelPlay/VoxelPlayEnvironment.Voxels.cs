@@ -174,7 +174,12 @@ namespace VoxelPlay {
             return height;
         }
 
-        /// <summary>The biome whose zones hold an altitude (0..1) and moisture, else the default biome.</summary>
+        /// <summary>The biome of the terrain column at a position.</summary>
+        public BiomeDefinition GetBiome(Vector3d position) {
+            return GetTerrainInfo(position.x, position.z).biome;
+        }
+
+        /// <summary>The biome whose zones hold an altitude (voxels above the ground offset) and moisture, else the default biome.</summary>
         public BiomeDefinition GetBiome(float altitude, float moisture) {
             if (world == null) return null;
             if (world.biomes != null) {

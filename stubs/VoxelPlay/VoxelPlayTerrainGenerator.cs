@@ -61,7 +61,7 @@ namespace VoxelPlay {
             HeightMapInfo info;
             info.groundLevel = Mathf.Max(altitude * maxHeight, minHeight) + groundOffset.y;
             info.moisture = moisture;
-            info.biome = env != null ? env.GetBiome(altitude, moisture) : null;
+            info.biome = env != null ? env.GetBiome(info.groundLevel - groundOffset.y, moisture) : null;
             return info;
         }
 
