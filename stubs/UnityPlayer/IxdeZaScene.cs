@@ -1,0 +1,37 @@
+// Stand-in for the scene file IxdeZa of the Unity player: one GameObject holding the voxel
+// environment, the first-person controller and the offline composition root, whose serialized
+// fields `environment` and `controller` point at the other two, as the scene stores them.
+using System.Reflection;
+using IxdeZa.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using VoxelPlay;
+
+namespace UnityPlayer
+{
+    public static class IxdeZaScene
+    {
+        public const string Name = "IxdeZa";
+
+        /// <summary>Registers the builder for SceneManager.LoadScene("IxdeZa").</summary>
+        public static void Register() => SceneManager.RegisterSceneBuilder(Name, Build);
+
+        public static void Build()
+        {
+            var go = new GameObject("IxdeZa");
+            var environment = go.AddComponent<VoxelPlayEnvironment>();
+            var controller = go.AddComponent<VoxelPlayFirstPersonController>();
+            var root = go.AddComponent<IxdeZaOfflineCompositionRoot>();
+            SetSerializedField(root, "environment", environment);
+            SetSerializedField(root, "controller", controller);
+        }
+
+        // The scene stores the references under the fields' names; loading it sets them as Unity's
+        // serializer would, whether the field is public or [SerializeField].
+        static void SetSerializedField(Object target, string field, Object value)
+        {
+            FieldInfo f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            f.SetValue(target, value);
+        }
+    }
+}

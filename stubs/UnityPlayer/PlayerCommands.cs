@@ -1,0 +1,147 @@
+// Stand-in for the player's keyboard, mouse and screen: one command a line, as the user would act.
+//   key E          tap a key (one frame)          hold W 30     hold a key for 30 frames
+//   mouse left     click a mouse button           click <text>  click the UI element showing <text>
+//   type <text>    type text into the focused field              wait <frames> let frames pass
+//   screen         print the active UI            quit          Application.Quit
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.UI;
+
+namespace UnityPlayer
+{
+    public sealed class PlayerCommands
+    {
+        readonly TextWriter _output;
+
+        public PlayerCommands(TextWriter output)
+        {
+            _output = output;
+        }
+
+        /// <summary>Carries out one command line; frames pass as the command says.</summary>
+        public void Run(string line)
+        {
+            line = (line ?? "").Trim();
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) return;
+            int space = line.IndexOf(' ');
+            string verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "key":
+                    if (TryKey(rest, out KeyControl tapped)) { tapped.Tap(); Frames(1); }
+                    break;
+                case "hold":
+                {
+                    string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    int frames = parts.Length > 1 && int.TryParse(parts[1], out int n) ? n : 1;
+                    if (parts.Length > 0 && TryKey(parts[0], out KeyControl held))
+                    {
+                        held.Press();
+                        Frames(frames);
+                        held.Release();
+                        Frames(1);
+                    }
+                    break;
+                }
+                case "mouse":
+                {
+                    ButtonControl button = MouseButton(rest);
+                    if (button == null) { Say("no mouse button '" + rest + "'"); break; }
+                    button.Tap();
+                    Frames(1);
+                    break;
+                }
+                case "click":
+                    Click(rest);
+                    break;
+                case "type":
+                    Keyboard.current.QueueText(rest);
+                    Frames(1);
+                    break;
+                case "wait":
+                    Frames(int.TryParse(rest, out int wait) ? wait : 1);
+                    break;
+                case "screen":
+                    foreach (string shown in PlayerScreen.Lines()) _output.WriteLine(shown);
+                    _output.WriteLine("--");
+                    break;
+                case "quit":
+                    Application.Quit();
+                    break;
+                default:
+                    Say("unknown command '" + line + "'");
+                    break;
+            }
+            _output.Flush();
+        }
+
+        static void Frames(int count)
+        {
+            for (int i = 0; i < count && !EngineLoop.HasQuit; i++) EngineLoop.RunFrame();
+        }
+
+        bool TryKey(string name, out KeyControl key)
+        {
+            key = null;
+            if (name.Length == 1 && char.IsDigit(name[0])) name = "Digit" + name;
+            if (!Enum.TryParse(name, true, out Key k) || k == Key.None || (int)k > Keyboard.KeyCount)
+            {
+                Say("no key '" + name + "'");
+                return false;
+            }
+            key = Keyboard.current[k];
+            return true;
+        }
+
+        static ButtonControl MouseButton(string name)
+        {
+            Mouse mouse = Mouse.current;
+            switch (name.ToLowerInvariant())
+            {
+                case "left": return mouse.leftButton;
+                case "right": return mouse.rightButton;
+                case "middle": return mouse.middleButton;
+                default: return null;
+            }
+        }
+
+        // Clicks the active element whose shown text is <text>: a button or toggle by its label, a field
+        // by its text or its placeholder; an exact match first, then one that starts with it.
+        void Click(string text)
+        {
+            GameObject target = Find(text, true) ?? Find(text, false);
+            if (target == null) { Say("nothing to click shows '" + text + "'"); return; }
+            EventSystem system = EventSystem.current;
+            var data = new PointerEventData(system) { button = PointerEventData.InputButton.Left };
+            if (system != null && target.GetComponent<Selectable>() != null) system.SetSelectedGameObject(target);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+            Frames(1);
+        }
+
+        static GameObject Find(string text, bool exact)
+        {
+            var found = new List<GameObject>();
+            foreach (GameObject root in EngineLoop.RootObjects())
+                foreach (Selectable s in root.GetComponentsInChildren<Selectable>())
+                {
+                    if (!s.isActiveAndEnabled) continue;
+                    string shown = PlayerScreen.Label(s.transform);
+                    if (s is InputField field && field.placeholder is Text placeholder && field.text.Length == 0)
+                        shown = placeholder.text;
+                    shown = shown.Trim();
+                    if (exact ? string.Equals(shown, text, StringComparison.OrdinalIgnoreCase)
+                              : shown.StartsWith(text, StringComparison.OrdinalIgnoreCase))
+                        return s.gameObject;
+                }
+            return null;
+        }
+
+        void Say(string message) => _output.WriteLine("player: " + message);
+    }
+}
