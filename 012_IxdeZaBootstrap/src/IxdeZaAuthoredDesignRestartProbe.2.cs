@@ -7,13 +7,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using VoxelPlay;
 using IxdeZa.Integrations.VoxelPlay4;
-using IxdeZa.NativeRegions;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.Portability;
-using IxdeZa.Voxels;
-using IxdeZa.Views;
-using IxdeZa.Worlds;
-using IxdeZa.Worlds.Voxel.Loading;
 
 namespace IxdeZa.Bootstrap
 {

@@ -3,13 +3,8 @@ using System.IO.MemoryMappedFiles;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Vector3Int = UnityEngine.Vector3Int;
-using IxdeZa.Core.Common;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Diagnostics;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Math;
-using IxdeZa.Core.Topology;
-using IxdeZa.Generation.Contracts;
 using IxdeZa.Integrations.VoxelPlay4;
 
 namespace IxdeZa.Bootstrap

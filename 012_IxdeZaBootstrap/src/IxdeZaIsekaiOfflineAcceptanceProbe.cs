@@ -12,7 +12,6 @@ using UnityEngine;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.Entities;
-using IxdeZa.Integration.FishNet.Client;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai;
 using IxdeZa.Packs.Isekai.Runtime;

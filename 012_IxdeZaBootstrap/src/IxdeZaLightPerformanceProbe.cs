@@ -7,7 +7,6 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 using VoxelPlay;
-using VoxelPlay.GPULighting;
 using IxdeZa.Vfx;
 
 namespace IxdeZa.Bootstrap

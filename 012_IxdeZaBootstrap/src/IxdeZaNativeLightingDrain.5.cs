@@ -6,14 +6,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using GameKit.Dependencies.Utilities.Binary;
 using VoxelPlay;
-using VoxelPlay.LightMaps;
 using UnityEngine;
-using IxdeZa.Content;
-using IxdeZa.Entities;
-using IxdeZa.Kernel;
-using IxdeZa.Persistence;
-using IxdeZa.Presentation;
-using IxdeZa.Simulation;
 using IxdeZa.Vfx;
 using IxdeZa.Integrations.VoxelPlay4;
 

@@ -12,24 +12,18 @@ using FishNet.Transporting.FishyUnityTransport;
 using Newtonsoft.Json;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Bootstrap.Presentation;
-using IxdeZa.Content.BuiltIn;
-using IxdeZa.Content.Vfx;
 using IxdeZa.Integrations.FishNet;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
-using IxdeZa.Core.Gameplay;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Presentation;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
-using IxdeZa.Integration.VoxelPlay;
 using ContentDirectory = IxdeZa.Content.ContentDirectory;
 using HotbarView = IxdeZa.Core.Presentation.HotbarView;
 using IxdeZa.Packs.Isekai;
 using IxdeZa.UI;
-using IxdeZa.Persistence;
 
 namespace IxdeZa.Bootstrap
 {

@@ -6,7 +6,6 @@ using FishNet.Managing;
 using FishNet.Managing.Debugging;
 using FishNet.Object;
 using UnityEngine;
-using IxdeZa.Core.Abilities;
 using IxdeZa.Core.Application;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;

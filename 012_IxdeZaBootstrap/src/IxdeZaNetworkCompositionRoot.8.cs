@@ -9,10 +9,7 @@ using FishNet.Transporting.Tugboat;
 using Unity.Profiling;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Content.Adapters;
-using IxdeZa.Content.Definitions;
 using IxdeZa.Core.Application;
-using IxdeZa.Core.Context;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
@@ -20,14 +17,9 @@ using IxdeZa.Core.Network;
 using IxdeZa.Core.Presentation;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
-using IxdeZa.Core.Coordinates;
 using IxdeZa.Packs.Isekai;
-using IxdeZa.Packs.Isekai.Content.Dungeons;
-using IxdeZa.Packs.Isekai.Content.Encounters;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Integrations.FishNet;
-using IxdeZa.Integrations.VoxelPlay;
-using IxdeZa.UI.Views;
 using Object = UnityEngine.Object;
 namespace IxdeZa.Bootstrap
 {

@@ -15,7 +15,6 @@ using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Integrations.FishNet;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.Presentation.Gameplay;
 using IxdeZa.UI;
 namespace IxdeZa.Bootstrap
 {

@@ -9,13 +9,10 @@ using FishNet.Managing;
 using FishNet.Transporting;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Content.Runtime;
 using IxdeZa.Core.Application;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.World;
-using IxdeZa.Integration.FishNet;
-using IxdeZa.Network;
 
 namespace IxdeZa.Bootstrap
 {

@@ -5,7 +5,6 @@ using IxdeZa.Core.Application;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Presentation;
 using IxdeZa.Core.World;
-using IxdeZa.Integration.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
 using IxdeZa.UI;

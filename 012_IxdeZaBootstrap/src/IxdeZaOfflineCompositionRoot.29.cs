@@ -8,36 +8,15 @@ using GameKit.Dependencies.Utilities;
 using UnityEngine;
 using UnityEngine.UI;
 using VoxelPlay;
-using IxdeZa.Core.Actions;
-using IxdeZa.Core.Combat;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Interaction;
-using IxdeZa.Core.Items;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.LocalHost;
-using IxdeZa.Core.MMO;
 using IxdeZa.Core.Network;
-using IxdeZa.Core.Observability;
 using IxdeZa.Core.Presentation;
-using IxdeZa.Core.Progression;
 using IxdeZa.Core.Simulation;
-using IxdeZa.Core.Storage;
-using IxdeZa.Core.Travel;
-using IxdeZa.Core.UI;
-using IxdeZa.Core.Vfx;
 using IxdeZa.Core.World;
-using IxdeZa.Entities.World;
-using IxdeZa.Generation.Contracts;
-using IxdeZa.Integrations.VoxelPlay.Authoring;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
-using IxdeZa.Presentation.Audio;
-using IxdeZa.Presentation.Presentation;
-using IxdeZa.Presentation.Presentation.Inventory;
-using IxdeZa.Presentation.Presentation.Outfit;
-using IxdeZa.Presentation.World;
-using IxdeZa.UI.UI;
 
 namespace IxdeZa.Bootstrap {
     public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotbarView {

@@ -15,11 +15,9 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using VoxelPlay;
-using VoxelPlay.Modules.UI;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Menu;
 using IxdeZa.Core.Network;
 using IxdeZa.Core.Persistence;
 using IxdeZa.Core.Presentation;
@@ -29,8 +27,6 @@ using IxdeZa.Integrations.FishNet;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
-using IxdeZa.Presentation.UI;
-using IxdeZa.Runtime.Presentation;
 using IxdeZa.Vfx;
 
 namespace IxdeZa.Bootstrap

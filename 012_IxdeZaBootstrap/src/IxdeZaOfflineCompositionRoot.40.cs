@@ -8,12 +8,10 @@ namespace IxdeZa.Bootstrap
     using IxdeZa.Core.Entities;
     using IxdeZa.Core.Kernel;
     using IxdeZa.Core.Network;
-    using IxdeZa.Core.Packs;
     using IxdeZa.Core.Persistence;
     using IxdeZa.Core.Presentation;
     using IxdeZa.Core.Simulation;
     using IxdeZa.Core.World;
-    using IxdeZa.Integration.VoxelPlay4;
     using IxdeZa.Packs.BuiltIn;
     using IxdeZa.Packs.Isekai.Runtime;
     using IxdeZaUi = IxdeZa.UI.IxdeZaGameplayHud;

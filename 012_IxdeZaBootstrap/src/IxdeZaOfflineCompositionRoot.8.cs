@@ -3,24 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Application;
-using IxdeZa.Content;
-using IxdeZa.Content.Spellbook;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Spellbook;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Generation;
 using IxdeZa.Core.Presentation;
-using IxdeZa.FishNet;
-using IxdeZa.Network;
-using IxdeZa.Presentation;
 using IxdeZa.UI;
 using IxdeZa.Vfx;
-using IxdeZa.VoxelPlay;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
-using IxdeZa.VoxelPlay.Fishnet;
 
 namespace IxdeZa.Bootstrap
 {

@@ -17,7 +17,6 @@ using IxdeZa.Core.World;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai;
-using IxdeZa.Presentation;
 using IxdeZa.Vfx;
 using IxdeZa.UI;
 

@@ -5,21 +5,14 @@ using System.Threading;
 using UnityEngine;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
-using IxdeZa.Core.Identity;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Network;
 using IxdeZa.Core.Presentation;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
-using IxdeZa.Entities;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
-using IxdeZa.Presentation.Snapshots;
-using IxdeZa.Runtime.JobsAndTime;
-using IxdeZa.UI.Runtime;
-using IxdeZa.UI.Runtime.ViewModels;
-using IxdeZa.UI.Runtime.Views;
 using Vector3d = VoxelPlay.Vector3d;
 
 namespace IxdeZa.Bootstrap

@@ -10,18 +10,14 @@ using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using VoxelPlay;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Diagnostics;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Generation;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Network;
 using IxdeZa.Core.Persistence;
 using IxdeZa.Core.Presentation;
-using IxdeZa.Core.Runtime;
-using IxdeZa.Core.Saving;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
-using IxdeZa.Debugging;
 using IxdeZa.Integrations.FishNet;
 using IxdeZa.Integrations.VoxelPlay4;
 

@@ -6,12 +6,9 @@ using Newtonsoft.Json;
 using UnityEngine;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Protocol;
 using IxdeZa.Core.World;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.Presentation.Core;
-using IxdeZa.Runtime;
 namespace IxdeZa.Bootstrap
 {
     /// <summary>

@@ -9,25 +9,15 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using VoxelPlay;
-using IxdeZa.Assets;
-using IxdeZa.Core.Common;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Persistence;
-using IxdeZa.Core.Presentation.Entities;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
-using IxdeZa.Framework;
-using IxdeZa.Framework.Authoring.Abilities;
-using IxdeZa.Framework.Authoring.EntityArchetypes;
-using IxdeZa.Framework.Authoring.EntityPrototypes;
-using IxdeZa.Framework.VoxelShapes;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.Presentation.Health;
 using IxdeZa.UI;
-using IxdeZa.Vfx.WorldEvents;
 
 namespace IxdeZa.Bootstrap
 {

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using VoxelPlay;
 using IxdeZa.Core.Content;
-using IxdeZa.Unity.Presentation;
 
 namespace IxdeZa.Bootstrap
 {

@@ -5,12 +5,10 @@ using UnityEngine.Rendering;
 using IxdeZa.Core;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Runtime;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.UI;
-using IxdeZa.UI.Supplemental;
 
 namespace IxdeZa.Bootstrap
 {

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
-using World.Generation.Contracts;
-using World.Packs.BuiltIn;
 
 namespace IxdeZa.Bootstrap
 {

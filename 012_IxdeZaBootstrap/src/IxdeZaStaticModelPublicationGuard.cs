@@ -13,11 +13,6 @@ using System.Text;
 using GameKit.Dependencies;
 using UnityEngine;
 using VoxelPlay;
-using World.Content;
-using World.Contracts;
-using World.Integration.VoxelPlay4;
-using World.Mod.Sdk;
-using World.Presentation.Actors;
 
 namespace IxdeZa.Bootstrap {
     public static class IxdeZaStaticModelPublicationGuard {

@@ -1,8 +1,6 @@
 using System;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Contracts;
 using IxdeZa.Integrations.VoxelPlay4;
-using IxdeZa.Persistence;
 using UnityEngine;
 using VoxelPlay;
 

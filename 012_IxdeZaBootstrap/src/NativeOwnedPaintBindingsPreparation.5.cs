@@ -6,18 +6,10 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using IxdeZa.Authoring;
-using IxdeZa.Content;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Generation.Contracts;
 using IxdeZa.Integrations.FishNet;
 using IxdeZa.Integrations.VoxelPlay4;
-using IxdeZa.Persistence;
-using IxdeZa.Persistence.VoxelPlay4Binary;
-using IxdeZa.Presentation;
-using IxdeZa.Runtime.Handoff;
-using IxdeZa.Runtime.Nexus;
 using VoxelPlay;
 
 namespace IxdeZa.Bootstrap;

@@ -7,8 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Authoring.Recipes;
-using IxdeZa.Content.Assets;
 using IxdeZa.Core.Content;
 using IxdeZa.Integrations.VoxelPlay4;
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using VoxelPlay;
 using IxdeZa.Core.Content;
 using IxdeZa.Integrations.VoxelPlay4;
-using IxdeZa.Runtime;
 
 namespace IxdeZa.Bootstrap
 {

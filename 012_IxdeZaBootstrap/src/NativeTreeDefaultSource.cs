@@ -2,8 +2,6 @@ using System;
 using System.Reflection;
 using VoxelPlay;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Identity;
-using IxdeZa.Core.Registry;
 using IxdeZa.Integrations.VoxelPlay4;
 
 namespace IxdeZa.Bootstrap

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using VoxelPlay;
-using WorldGeneration.Isekai;
-using IxdeZa.Presentation;
-using IxdeZa.Simulation;
 
 namespace IxdeZa.Bootstrap
 {
