@@ -21,6 +21,9 @@ namespace VoxelPlay {
         int chunksPoolCurrentIndex;
         Transform chunksRoot;
 
+        /// <summary>Generated chunks that deferred writes changed this frame; refreshed once at the end of Update.</summary>
+        readonly HashSet<VoxelChunk> deferredVoxelWriteRefreshChunks = new HashSet<VoxelChunk>();
+
         /// <summary>Voxel writes waiting for their chunk, by chunk hash.</summary>
         Dictionary<long, List<DeferredVoxelWrite>> pendingDeferredVoxelWrites = new Dictionary<long, List<DeferredVoxelWrite>>();
 
@@ -56,6 +59,7 @@ namespace VoxelPlay {
 
         void DisposeChunks() {
             cachedChunks.Clear();
+            deferredVoxelWriteRefreshChunks.Clear();
             pendingDeferredVoxelWrites.Clear();
             chunksPool = new VoxelChunk[Mathf.Max(16, maxChunks)];
             chunksPoolLoadIndex = 0;
@@ -194,9 +198,19 @@ namespace VoxelPlay {
             return true;
         }
 
+        /// <summary>Raises OnChunkChanged once for each generated chunk that deferred writes changed.</summary>
+        void RefreshDeferredWriteChunks() {
+            if (deferredVoxelWriteRefreshChunks.Count == 0) return;
+            VoxelChunk[] chunks = new VoxelChunk[deferredVoxelWriteRefreshChunks.Count];
+            deferredVoxelWriteRefreshChunks.CopyTo(chunks);
+            deferredVoxelWriteRefreshChunks.Clear();
+            foreach (VoxelChunk chunk in chunks) NotifyChunkChanged(chunk);
+        }
+
         /// <summary>
         /// Queues a voxel write for the chunk at chunkPosition: applied now when the chunk is
-        /// generated, else when it is made. A write with no definition (or ForceWater with
+        /// generated (its OnChunkChanged comes at the end of the frame's Update), else when it is
+        /// made. A write with no definition (or ForceWater with
         /// level 0, or Clear) empties the cell. A definition not in the table yet is added.
         /// </summary>
         public void VoxelPlaceDeferred(Vector3d chunkPosition, int voxelIndex, VoxelDefinition type, Color32 color, MicroVoxels microVoxels, DeferredVoxelWriteFlags flags, int waterLevel = 0, int rotation = 0) {
@@ -210,7 +224,7 @@ namespace VoxelPlay {
             VoxelChunk chunk = GetChunk(cx, cy, cz, false);
             if (chunk != null && chunk.isPopulated) {
                 ApplyDeferredWrite(chunk, write);
-                NotifyChunkChanged(chunk);
+                deferredVoxelWriteRefreshChunks.Add(chunk);
                 return;
             }
             if (!pendingDeferredVoxelWrites.TryGetValue(key, out List<DeferredVoxelWrite> writes)) {
