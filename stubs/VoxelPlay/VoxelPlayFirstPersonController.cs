@@ -1,7 +1,8 @@
 // Stand-in for Voxel Play's VoxelPlayFirstPersonController: the first person player. Each frame
 // it reads the environment's input controller, turns with the mouse, walks (or flies) with the
-// movement axes, jumps, falls and stands on solid voxels, keeps the main camera at its eyes and
-// ray casts the crosshair. Nothing is drawn.
+// movement axes, jumps, falls and stands on solid voxels, keeps the main camera at its eyes, ray
+// casts the crosshair and reports mouse clicks on the voxel under it (OnVoxelClick). Nothing is
+// drawn.
 using System.Collections;
 using UnityEngine;
 
@@ -15,9 +16,7 @@ namespace VoxelPlay {
         public float mouseSensitivity = 2f;
         public bool mouseLook = true;
 
-        [Tooltip("Player components may add or place voxels")]
-        public bool manageBuild = true;
-        public bool manageAttack = true;
+        [Tooltip("Ctrl+Space toggles flying")]
         public bool manageFly = true;
 
         float pitch;
@@ -76,6 +75,11 @@ namespace VoxelPlay {
             externalForce = Vector3.MoveTowards(externalForce, Vector3.zero, GRAVITY * dt);
             Move(delta);
             UpdateCrosshair();
+            if (crosshairOnBlock) {
+                if (input.GetButtonDown(InputButtonNames.Button1)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 0);
+                if (input.GetButtonDown(InputButtonNames.Button2)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 1);
+                if (input.GetButtonDown(InputButtonNames.MiddleButton)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 2);
+            }
         }
 
         protected virtual void FixedUpdate() { }
