@@ -1,6 +1,7 @@
 namespace IxdeZa.Packs.BuiltIn
 {
     using System;
+    using System.Collections.Generic;
     using IxdeZa.Core.Content;
 
     internal static partial class BuiltInGameplayDataTables
@@ -111,6 +112,35 @@ namespace IxdeZa.Packs.BuiltIn
                 QualityThresholdHigh = qualityThresholdHigh;
                 QualityThresholdMasterwork = qualityThresholdMasterwork;
                 MaxStationDistance = maxStationDistance;
+            }
+
+            /// <summary>
+            /// The form the data table rows use: ingredients as an item-to-count map (in the
+            /// map's order), then result count, difficulty, station, station tier and the high
+            /// quality threshold.
+            /// </summary>
+            public CraftingRecipeRow(
+                ContentKey key,
+                Dictionary<ContentKey, int> ingredients,
+                ContentKey resultItemKey,
+                ushort resultQuantity,
+                int difficulty,
+                ContentKey requiredStationKey,
+                int requiredStationTier,
+                int qualityThresholdHigh)
+                : this(key, ToRows(ingredients), resultItemKey, resultQuantity,
+                    requiredStationKey: requiredStationKey, requiredStationTier: requiredStationTier,
+                    difficulty: difficulty, qualityThresholdHigh: qualityThresholdHigh)
+            {
+            }
+
+            private static IngredientRow[] ToRows(Dictionary<ContentKey, int> ingredients)
+            {
+                if (ingredients is null) throw new ArgumentNullException(nameof(ingredients));
+                var rows = new IngredientRow[ingredients.Count];
+                var index = 0;
+                foreach (var pair in ingredients) rows[index++] = new IngredientRow(pair.Key, checked((ushort)pair.Value));
+                return rows;
             }
 
             public ContentKey Key { get; }

@@ -66,6 +66,7 @@ public static partial class BuiltInWorldPackFactory
         IReadOnlyList<CraftingRecipeDefinition> recipes = BuiltInGameplayDataTables.CreateSurvivalCraftingRecipes();
         List<ContentDeclaration> declarations = new() { stamina, sprint, combat.CreateDeclaration() };
         for (int index = 0; index < recipes.Count; index++) declarations.Add(BuiltInCraftingContent.CreateDeclaration(recipes[index]));
+        AddTableContent(declarations);
         return new WorldPackDefinition(manifest, declarations,
             new[] { new WorldStatDefinition(BuiltInWorldPackIds.Stamina, 0, 100, 100) },
             new[] { new WorldActionDefinition(BuiltInWorldPackIds.Sprint, BuiltInWorldPackIds.Stamina, -10, 10) },

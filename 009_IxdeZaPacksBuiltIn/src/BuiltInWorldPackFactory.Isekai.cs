@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
+
+namespace IxdeZa.Packs.BuiltIn;
+
+public static partial class BuiltInWorldPackFactory
+{
+    /// <summary>
+    /// The voxels of the Isekai palette that have no baked native voxel asset; each comes with its
+    /// item under one shared source hash.
+    /// </summary>
+    private static readonly string[] IsekaiPaletteVoxels =
+    {
+        "mossy_earth", "bamboo_culm", "bamboo_plank", "bamboo_leaf", "maple_leaf", "shrine_stone", "shrine_timber",
+        "vermilion_lacquer", "roof_tile", "paper_wall", "spirit_stone", "spirit_herb", "spirit_ore", "iron_ore", "sulfur_ore",
+    };
+
+    /// <summary>The creatures of the Isekai world; only the forest sprite can be bonded.</summary>
+    private static readonly ContentKey[] IsekaiCreatures =
+    {
+        BuiltInWorldPackIds.ForestSpriteCreature, BuiltInWorldPackIds.RoadMimicCreature, BuiltInWorldPackIds.MeadowSlimeCreature,
+        BuiltInWorldPackIds.GoblinScoutCreature, BuiltInWorldPackIds.LostCatCreature, BuiltInWorldPackIds.RuinGolemCreature,
+        BuiltInWorldPackIds.ShadowChimeraCreature,
+    };
+
+    /// <summary>
+    /// The Isekai pack: mana and the four mana actions, the creatures and their interactions, the
+    /// native and palette voxels with their items, the Isekai localization, the guild, summoning
+    /// and data-table quests, the data-table recipes, the dungeons, the summoning portals and
+    /// travel rule, and the Isekai combat profile.
+    /// </summary>
+    private static WorldPackDefinition CreateIsekai()
+    {
+        WorldCombatProfile combat = BuiltInGameplayDataTables.GetCombatProfile(ContentKey.Parse("isekai:combat/default"));
+        WorldPackManifest manifest = CreateGameplayManifest(BuiltInWorldPackIds.Isekai, VersionOne);
+        WorldStatDefinition mana = new(BuiltInWorldPackIds.Mana, 0, 100, 100);
+        WorldActionDefinition[] actions =
+        {
+            new(BuiltInWorldPackIds.Meditate, BuiltInWorldPackIds.Mana, 10, 0),
+            new(BuiltInWorldPackIds.WeakenMonster, BuiltInWorldPackIds.Mana, -10, 10),
+            new(BuiltInWorldPackIds.DefeatMonster, BuiltInWorldPackIds.Mana, -20, 20),
+            new(BuiltInWorldPackIds.FormForestSpriteBond, BuiltInWorldPackIds.Mana, -30, 30),
+        };
+        List<ContentDeclaration> declarations = new() { combat.CreateDeclaration(), new ContentDeclaration(mana.Key, ContentKind.Stat, 1, SourceHash("isekai:mana|0|100|100")) };
+        foreach (WorldActionDefinition action in actions)
+            declarations.Add(new ContentDeclaration(action.Key, ContentKind.Action, 1,
+                SourceHash(action.Key.Value + "|" + action.StatKey.Value + "|" + action.StatDelta + "|" + action.RequiredMinimum), action.StatKey));
+        List<WorldCreatureInteractionDefinition> interactions = new();
+        foreach (ContentKey creature in IsekaiCreatures)
+        {
+            bool bond = creature == BuiltInWorldPackIds.ForestSpriteCreature;
+            interactions.Add(new WorldCreatureInteractionDefinition(creature, BuiltInWorldPackIds.WeakenMonster, BuiltInWorldPackIds.DefeatMonster, 10, 4, 3, bond));
+            declarations.Add(new ContentDeclaration(creature, ContentKind.Creature, 1, SourceHash(creature.Value + "|10|4|3|" + bond),
+                BuiltInWorldPackIds.WeakenMonster, BuiltInWorldPackIds.DefeatMonster));
+        }
+
+        foreach (string name in IsekaiPaletteVoxels)
+            AddIsekaiVoxelPair(declarations, ContentKey.Parse("isekai:voxel/" + name), ContentKey.Parse("isekai:item/" + name), name);
+        HashSet<ContentKey> declared = new();
+        foreach (ContentDeclaration declaration in declarations) declared.Add(declaration.Key);
+        foreach (IsekaiNativeVoxelEntry voxel in IsekaiNativeVoxelAssets.Assets)
+            if (declared.Add(voxel.Key)) AddIsekaiNaturalVoxel(declarations, voxel.Key);
+        foreach (BuiltInAssetEntry item in BuiltInNativeItemAssets.Assets)
+        {
+            if (!item.Key.Value.StartsWith("isekai:item/", StringComparison.Ordinal) || !declared.Add(item.Key)) continue;
+            ContentKey twin = ContentKey.Parse(item.Key.Value.Replace(":item/", ":voxel/"));
+            declarations.Add(BuiltInNativeItemDefinitions.Apply(declared.Contains(twin)
+                ? new ContentDeclaration(item.Key, ContentKind.Item, 1, item.SourceHash, twin)
+                : new ContentDeclaration(item.Key, ContentKind.Item, 1, item.SourceHash)));
+        }
+
+        LocalizationTableDefinition[] tables = BuiltInLocalizationCatalog.CreateIsekaiTables();
+        foreach (LocalizationTableDefinition table in tables) declarations.Add(LocalizationDeclaration(table));
+
+        List<WorldQuestDefinition> quests = new(BuiltInGameplayDataTables.CreateIsekaiQuests());
+        quests.Add(new WorldQuestDefinition(BuiltInWorldPackIds.GuildFirstCommissionQuest,
+            new[] { BuiltInWorldPackIds.DefeatMonsterOutcome, BuiltInWorldPackIds.PacifyMonsterOutcome },
+            BuiltInWorldPackIds.ArcaneWardTechnique, BuiltInWorldPackIds.MoonfallAdventurersGuildFaction, 1));
+        foreach (WorldQuestDefinition quest in quests) declarations.Add(BuiltInGameplayDataTables.CreateQuestDeclaration(quest));
+        declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.DefeatMonsterOutcome, ContentKind.QuestOutcome, 1, SourceHash(BuiltInWorldPackIds.DefeatMonsterOutcome.Value)));
+        declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.PacifyMonsterOutcome, ContentKind.QuestOutcome, 1, SourceHash(BuiltInWorldPackIds.PacifyMonsterOutcome.Value)));
+        declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.ArcaneWardTechnique, ContentKind.Technique, 1, SourceHash(BuiltInWorldPackIds.ArcaneWardTechnique.Value)));
+        declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.MoonfallAdventurersGuildFaction, ContentKind.Faction, 1, SourceHash(BuiltInWorldPackIds.MoonfallAdventurersGuildFaction.Value)));
+        WorldQuestDefinition summoning = IsekaiSummoningContent.CreateQuest();
+        IReadOnlyList<WorldPortalDefinition> portals = IsekaiSummoningContent.CreatePortals();
+        quests.Add(summoning);
+        declarations.AddRange(IsekaiSummoningContent.CreateDeclarations(summoning, portals));
+
+        IReadOnlyList<CraftingRecipeDefinition> recipes = BuiltInGameplayDataTables.CreateIsekaiCraftingRecipes();
+        foreach (CraftingRecipeDefinition recipe in recipes) declarations.Add(BuiltInCraftingContent.CreateDeclaration(recipe));
+        foreach (ContentKey dungeon in new[]
+        {
+            BuiltInWorldPackIds.DungeonModuleEntrance, BuiltInWorldPackIds.DungeonModuleCorridor, BuiltInWorldPackIds.DungeonModuleFloodedHall,
+            BuiltInWorldPackIds.DungeonModulePuzzleGate, BuiltInWorldPackIds.DungeonModuleBossArena, BuiltInWorldPackIds.DungeonModuleExtraction,
+            BuiltInWorldPackIds.DungeonWhisperingRuins, BuiltInWorldPackIds.DungeonShadowCrag,
+        })
+            declarations.Add(BuiltInGameplayDataTables.CreateIsekaiDungeonDeclaration(dungeon));
+        AddTableContent(declarations);
+        for (int index = 0; index < declarations.Count; index++) declarations[index] = BuiltInNaturalDrops.Apply(declarations[index]);
+
+        return new WorldPackDefinition(manifest, declarations, new[] { mana }, actions, quests, interactions,
+            localizationTables: tables, craftingRecipes: recipes, combatProfile: combat, portals: portals,
+            travelRules: new[] { IsekaiSummoningContent.CreateTravelRule(portals) });
+    }
+
+    /// <summary>
+    /// The data tables name their items, stations, outcomes, techniques and factions by dotted
+    /// keys with no pack namespace ("item.ingot.iron"). Each such key that a declaration of the
+    /// pack references, and that the pack does not declare itself, is declared here under the
+    /// kind its first segment names.
+    /// </summary>
+    private static void AddTableContent(List<ContentDeclaration> declarations)
+    {
+        HashSet<ContentKey> declared = new();
+        foreach (ContentDeclaration declaration in declarations) declared.Add(declaration.Key);
+        List<ContentKey> missing = new();
+        foreach (ContentDeclaration declaration in declarations)
+            foreach (ContentKey reference in declaration.References)
+                if (reference.Value.IndexOf(':') < 0 && declared.Add(reference)) missing.Add(reference);
+        missing.Sort();
+        foreach (ContentKey key in missing)
+        {
+            string category = key.Value.Substring(0, Math.Max(0, key.Value.IndexOf('.')));
+            ContentKind kind = category switch
+            {
+                "item" => ContentKind.Item,
+                "station" => ContentKind.Voxel,
+                "outcome" => ContentKind.QuestOutcome,
+                "technique" => ContentKind.Technique,
+                "faction" => ContentKind.Faction,
+                _ => throw new InvalidOperationException("Data table key names no known content category: " + key.Value)
+            };
+            declarations.Add(new ContentDeclaration(key, kind, 1, SourceHash("table/" + key.Value)));
+        }
+    }
+}

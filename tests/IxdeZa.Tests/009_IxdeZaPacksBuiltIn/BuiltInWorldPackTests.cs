@@ -1,0 +1,69 @@
+using System;
+using System.Linq;
+using System.Text;
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
+using IxdeZa.Packs.BuiltIn;
+using Xunit;
+
+namespace IxdeZa.Tests.PacksBuiltIn;
+
+public class BuiltInWorldPackTests
+{
+    private static readonly Hash256 SampleHash = Hash256.Compute(Encoding.UTF8.GetBytes("Worlds/DefaultWorld/Voxels/SampleVoxel"));
+
+    [Fact]
+    public void CatalogInstallsFoundationBasicSurvivalAndIsekai()
+    {
+        WorldPackCatalog catalog = BuiltInWorldPackFactory.CreateCatalog(SampleHash);
+        Assert.Equal(new[] { BuiltInWorldPackIds.Foundation, BuiltInWorldPackIds.Basic, BuiltInWorldPackIds.Survival, BuiltInWorldPackIds.Isekai }.Length, catalog.InstalledCount);
+    }
+
+    [Fact]
+    public void BasicPackResolvesItemBlockRecipeAndTemplate()
+    {
+        ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Basic, SampleHash);
+        FrozenContentRegistry content = active.Content;
+        Assert.Equal(BuiltInWorldPackIds.Basic, active.RootManifest.Id);
+        Assert.Equal(ContentKind.Item, content.GetDeclaration(content.Resolve(BuiltInCraftingContent.PickaxeItemKey)).Kind);
+        Assert.Equal(ContentKind.Voxel, content.GetDeclaration(content.Resolve(BuiltInNaturalResourceProfile.SolidRockVoxelKey)).Kind);
+        Assert.Equal(ContentKind.CraftingRecipe, content.GetDeclaration(content.Resolve(BuiltInCraftingContent.HouseBlueprintRecipeKey)).Kind);
+        Assert.True(BuiltInTemplateCatalog.TryResolve(BuiltInTemplateCatalog.HouseItem, content, out var house));
+        Assert.NotNull(house);
+        Assert.Null(active.CombatProfile);
+    }
+
+    [Fact]
+    public void SurvivalPackCarriesStaminaRecipesAndCombat()
+    {
+        ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Survival, SampleHash);
+        Assert.Equal(BuiltInWorldPackIds.Survival, active.RootManifest.Id);
+        Assert.True(active.TryGetStat(BuiltInWorldPackIds.Stamina, out _));
+        var recipes = active.Definitions.Single(definition => definition.Manifest.Id == BuiltInWorldPackIds.Survival).CraftingRecipes;
+        Assert.Equal(3, recipes.Count);
+        foreach (CraftingRecipeDefinition recipe in recipes)
+            Assert.Equal(ContentKind.Item, active.Content.GetDeclaration(active.Content.Resolve(recipe.ResultItemKey)).Kind);
+        Assert.Equal(active.Content.Resolve(BuiltInWorldPackIds.Health), active.CombatProfile.Health);
+    }
+
+    [Fact]
+    public void IsekaiPackResolvesCreatureQuestAndVoxelItemPair()
+    {
+        ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Isekai, SampleHash);
+        FrozenContentRegistry content = active.Content;
+        Assert.Equal(BuiltInWorldPackIds.Isekai, active.RootManifest.Id);
+        Assert.Equal(ContentKind.Creature, content.GetDeclaration(content.Resolve(BuiltInWorldPackIds.ForestSpriteCreature)).Kind);
+        Assert.Equal(ContentKind.Quest, content.GetDeclaration(content.Resolve(IsekaiSummoningContent.SummoningQuest)).Kind);
+        Assert.Equal(ContentKind.Voxel, content.GetDeclaration(content.Resolve(BuiltInWorldPackIds.ForgeVoxel)).Kind);
+        Assert.Equal(ContentKind.Item, content.GetDeclaration(content.Resolve(BuiltInWorldPackIds.ForgeItem)).Kind);
+        Assert.True(active.TryGetStat(BuiltInWorldPackIds.Mana, out _));
+        Assert.Equal(3 + 2, active.QuestCount);
+    }
+
+    [Fact]
+    public void UnknownPackAndZeroHashAreRefused()
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => BuiltInWorldPackFactory.Activate((IxdeZaBuiltInPack)99, SampleHash));
+        Assert.Throws<ArgumentException>(() => BuiltInWorldPackFactory.CreateCatalog(default));
+    }
+}
