@@ -67,6 +67,7 @@ internal static class Loopback
         var tugboat = root.AddComponent<Tugboat>();
         tugboat.SetPort(port);
         tugboat.SetClientAddress(Address);
+        tugboat.SetServerBindAddress(Address, IPAddressType.IPv4);
         root.AddComponent<IxdeZaFishNetAuthenticator>().Configure(compatibility);
         add?.Invoke(root);
         var manager = root.GetComponent<NetworkManager>();

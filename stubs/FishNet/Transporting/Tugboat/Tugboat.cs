@@ -1,6 +1,6 @@
 // Stand-in for FishNet.Transporting.Tugboat.Tugboat: the UDP transport, handing on to LiteNetLib.
 // The server listens on the port set (on every IPv4 address, or on the bind address set); the
-// client connects to the client address and port set. Reliable traffic goes reliable-ordered,
+// client connects to the client address and port set, and to nothing until an address is set. Reliable traffic goes reliable-ordered,
 // unreliable traffic unreliable. LiteNetLib's events are raised while the NetworkManager pumps
 // the transport, on the main thread.
 using System;
@@ -16,7 +16,7 @@ namespace FishNet.Transporting.Tugboat
     public partial class Tugboat : Transport
     {
         [SerializeField] private ushort _port = 7770;
-        [SerializeField] private string _clientAddress = "localhost";
+        [SerializeField] private string _clientAddress = string.Empty;
         [SerializeField] private string _ipv4BindAddress = string.Empty;
         [SerializeField] private string _ipv6BindAddress = string.Empty;
 
@@ -103,6 +103,11 @@ namespace FishNet.Transporting.Tugboat
         internal override bool StartClient()
         {
             if (_client != null) return false;
+            if (string.IsNullOrWhiteSpace(_clientAddress))
+            {
+                Debug.LogWarning("Tugboat has no client address to connect to.");
+                return false;
+            }
             var listener = new EventBasedNetListener();
             listener.PeerConnectedEvent += peer =>
             {
