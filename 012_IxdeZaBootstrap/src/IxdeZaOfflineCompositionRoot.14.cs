@@ -23,7 +23,6 @@ using Debug = UnityEngine.Debug;
 
 namespace IxdeZa.Bootstrap
 {
-    [DefaultExecutionOrder(-2000)]
     public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotbarView
     {
         // Creative design marker: Ctrl+Shift+F8 grants the marker; while it is

@@ -19,8 +19,6 @@ namespace IxdeZa.Bootstrap
 
     public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotbarView
     {
-        private IxdeZaWildlife _wildlife;
-
         /// <summary>Feed the held grain to the animal along the ray; only hen feed is taken.</summary>
         public bool TryFeedWildlife(UnityEngine.Ray ray)
         {

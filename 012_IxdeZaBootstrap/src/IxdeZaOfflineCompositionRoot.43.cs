@@ -357,7 +357,8 @@ namespace IxdeZa.Bootstrap
                 IReadOnlyList<IxdeZaWorldEntry> offlineWorldEntries =
                     _offlineWorldCatalog.ReadEntries();
                 _launchShell = IxdeZaLaunchShell.Create(
-                    shellActivation, settings, settingsRepository);
+                    shellActivation, settings, settingsRepository,
+                    File.Exists(TrustedOfflineProfile.CurrentPath));
                 _launchShell.ConfigureOfflineWorlds(offlineWorldEntries);
                 _launchShell.OfflineWorldRequested += HandleOfflineWorldRequested;
                 _launchShell.WorldDeletionRequested += HandleWorldDeletionRequested;

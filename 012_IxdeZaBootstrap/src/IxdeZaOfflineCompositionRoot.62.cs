@@ -38,7 +38,6 @@ using IxdeZa.Packs.Isekai.Runtime;
 
 namespace IxdeZa.Bootstrap
 {
-    [DefaultExecutionOrder(-2000)]
     public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotbarView
     {
         internal sealed partial class CanonicalPaintWitnessRequest : IDisposable, ICanonicalChunkPaintScope
