@@ -75,6 +75,56 @@ namespace IxdeZa.Core.Simulation
             }
         }
 
+        /// <summary>
+        /// Advances the tree by one tick. The actor's authoritative position first follows the
+        /// motor's feet plus the origin offset. A lost simulation permission, a missing actor or a
+        /// failing tree fails the behavior for good; a throwing tree fails it and rethrows.
+        /// </summary>
+        public BehaviorStatus Tick(double seconds)
+        {
+            RequireOpenOperation();
+            _operationDepth++;
+            bool unwinding = false;
+            try
+            {
+                if (_failed) return BehaviorStatus.Failure;
+                if (!_maySimulate())
+                {
+                    FailureReason = "The agent may no longer simulate.";
+                    return Fail();
+                }
+                var feet = _motor.FootPosition;
+                var position = new AbilityVector(feet.X + _originOffset.X, feet.Y + _originOffset.Y, feet.Z + _originOffset.Z);
+                if (!_authority.TryGetActor(_actor, out _) ||
+                    (position.IsFinite && !_authority.TrySynchronizePosition(_actor, position, out _)))
+                {
+                    FailureReason = "The authoritative actor is unavailable.";
+                    return Fail();
+                }
+                BehaviorStatus status;
+                try { status = _tree.Tick(seconds); }
+                catch (Exception exception)
+                {
+                    FailureReason = exception.Message;
+                    Fail();
+                    throw;
+                }
+                if (status == BehaviorStatus.Failure)
+                {
+                    if (FailureReason == null) FailureReason = "The behavior tree failed.";
+                    return Fail();
+                }
+                return status;
+            }
+            catch { unwinding = true; throw; }
+            finally
+            {
+                _operationDepth--;
+                // A Dispose issued from a callback during the tick is finished here, as in Reset.
+                if (_drainRequested && !unwinding) CompleteRetirement();
+            }
+        }
+
         private void CancelAndStop()
         {
             bool tree = false, motor = false;

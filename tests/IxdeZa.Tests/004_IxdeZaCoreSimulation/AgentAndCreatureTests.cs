@@ -64,6 +64,30 @@ public class AgentAndCreatureTests
         Assert.Equal(new EntityId(8), scheduler.LastFaultActor);
     }
 
+    [Fact]
+    public void AuthoritativeBehaviorMovesTheActorWithItsMotorAndFailsWhenSimulationStops()
+    {
+        var abilities = new AbilityAuthority(TestPack.Enable(TestPack.Declare("item/none", ContentKind.Item)));
+        abilities.RegisterActor(Agent, new AbilityVector(0, 0, 0));
+        var motor = new WalkingMotor();
+        bool maySimulate = true;
+        using var behavior = new AuthoritativeAgentBehavior(abilities, Agent, motor,
+            new MoveToBehavior(motor, new AbilityVector(2, 0, 0), 0.1, 10), () => maySimulate, new AbilityVector(0, 1, 0));
+
+        Assert.Equal(BehaviorStatus.Running, behavior.Tick(1));
+        motor.Step(1);
+        Assert.Equal(BehaviorStatus.Running, behavior.Tick(1));
+        abilities.TryGetActor(Agent, out var moved);
+        Assert.Equal(new AbilityVector(1, 1, 0), moved.Position);
+        motor.Step(1);
+        Assert.Equal(BehaviorStatus.Success, behavior.Tick(1));
+
+        maySimulate = false;
+        Assert.Equal(BehaviorStatus.Failure, behavior.Tick(1));
+        Assert.NotNull(behavior.FailureReason);
+        Assert.Equal(AgentMoveState.Stopped, motor.MoveState);
+    }
+
     static ActiveWorldPackSet CreaturePack() => TestPack.Enable(new WorldPackDefinition(TestPack.Manifest(),
         new[]
         {
