@@ -25,7 +25,8 @@ public sealed class CommissionBoardRuntime
     private ulong _nextInstanceId = 1UL;
     private ulong _nextObjectiveId = 1UL;
 
-    public CommissionBoardRuntime(uint worldSeed, int maxActiveCommissionsPerPlayer = 3)
+    /// <summary>The composition roots seed their boards with 12345, the default here.</summary>
+    public CommissionBoardRuntime(uint worldSeed = 12345u, int maxActiveCommissionsPerPlayer = 3)
     {
         // The quota must allow at least one commission, and it defaults to 3.
         if (maxActiveCommissionsPerPlayer <= 0)

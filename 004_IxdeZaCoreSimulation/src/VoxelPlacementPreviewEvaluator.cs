@@ -21,9 +21,9 @@ namespace IxdeZa.Core.Simulation
             bool hasAdjacentCell,
             VoxelAddress adjacentCell,
             VoxelPlacementGesture gesture,
-            double? distanceSquaredToPlacement,
-            double maxRange,
-            bool blockedByPlayer,
+            double? distanceSquaredToPlacement = null,
+            double maxRange = 0,
+            bool blockedByPlayer = false,
             ushort requiredQuantity = 1)
         {
             Actor = actor;
