@@ -13,10 +13,18 @@ namespace FishNet.Managing
         private readonly List<(Delegate Handler, bool RequireAuthentication, Action<NetworkConnection, object, Channel> Invoke)> _entries =
             new List<(Delegate, bool, Action<NetworkConnection, object, Channel>)>();
 
-        internal BroadcastHandlerList(Func<Reader, object> decode)
+        private BroadcastHandlerList(Func<Reader, object> decode)
         {
             Decode = decode;
         }
+
+        /// <summary>The list for broadcasts of type T, read through GenericReader&lt;T&gt;.</summary>
+        internal static BroadcastHandlerList For<T>() => new BroadcastHandlerList(reader =>
+        {
+            Func<Reader, T> read = GenericReader<T>.Read;
+            if (read == null) throw new InvalidOperationException($"No reader is registered for {typeof(T).FullName}.");
+            return read(reader);
+        });
 
         internal Func<Reader, object> Decode { get; }
 

@@ -60,9 +60,7 @@ namespace FishNet.Managing.Client
             uint key = BroadcastKeys.Of<T>();
             if (!_handlers.TryGetValue(key, out BroadcastHandlerList list))
             {
-                list = new BroadcastHandlerList(reader => GenericReader<T>.Read != null
-                    ? GenericReader<T>.Read(reader)
-                    : throw new InvalidOperationException($"No reader is registered for {typeof(T).FullName}."));
+                list = BroadcastHandlerList.For<T>();
                 _handlers.Add(key, list);
             }
             list.Add(handler, false, (connection, message, channel) => handler((T)message, channel));

@@ -55,9 +55,7 @@ namespace FishNet.Managing.Server
             uint key = BroadcastKeys.Of<T>();
             if (!_handlers.TryGetValue(key, out BroadcastHandlerList list))
             {
-                list = new BroadcastHandlerList(reader => GenericReader<T>.Read != null
-                    ? GenericReader<T>.Read(reader)
-                    : throw new InvalidOperationException($"No reader is registered for {typeof(T).FullName}."));
+                list = BroadcastHandlerList.For<T>();
                 _handlers.Add(key, list);
             }
             list.Add(handler, requireAuthentication, (connection, message, channel) => handler(connection, (T)message, channel));
