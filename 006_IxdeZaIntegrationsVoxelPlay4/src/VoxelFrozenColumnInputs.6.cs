@@ -11,14 +11,8 @@ using System.Threading;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Binding;
-using IxdeZa.Content;
-using IxdeZa.Core.Buffers;
-using IxdeZa.Core.Containment;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Identity;
 using IxdeZa.Core.Kernel;
-using IxdeZa.Core.Terrain;
 using IxdeZa.Integrations.VoxelPlay4.AuthoringNative;
 
 namespace IxdeZa.Integrations.VoxelPlay4 {

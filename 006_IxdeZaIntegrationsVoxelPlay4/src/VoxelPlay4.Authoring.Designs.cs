@@ -1,10 +1,8 @@
 using System.Security.Cryptography;
-using World.Content.Store;
-using World.Generation.Contracts;
-using World.Identity;
-using World.Integration.VoxelPlay4.AuthoringNative;
-using World.Kernel;
-using World.Runtime;
+using IxdeZa.Core.Content;
+using IxdeZa.Core.Generation;
+using IxdeZa.Integrations.VoxelPlay4.AuthoringNative;
+using IxdeZa.Core.Kernel;
 
 namespace IxdeZa.Integrations.VoxelPlay4
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using VoxelPlay;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Identity;
 using IxdeZa.Core.Simulation;
 
 namespace IxdeZa.Integrations.VoxelPlay4

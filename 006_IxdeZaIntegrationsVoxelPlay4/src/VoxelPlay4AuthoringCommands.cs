@@ -1,8 +1,6 @@
 using System;
-using World.Authoring;
-using World.Content.Store;
-using World.Identity;
-using World.Runtime;
+using IxdeZa.Core.Authoring;
+using IxdeZa.Core.Content;
 
 namespace IxdeZa.Integrations.VoxelPlay4
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using VoxelPlay;
-using VoxelPlay.Authoring;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
 

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using UnityEngine;
 using VoxelPlay;
-using IxdeZa.Core.Save;
 using IxdeZa.Core.World;
-using IxdeZa.Generation.Contracts;
 
 namespace IxdeZa.Integrations.VoxelPlay4
 {

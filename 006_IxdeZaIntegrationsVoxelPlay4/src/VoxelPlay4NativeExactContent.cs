@@ -1,4 +1,4 @@
-using World.Kernel;
+using IxdeZa.Core.Kernel;
 
 namespace IxdeZa.Integrations.VoxelPlay4
 {

@@ -1,5 +1,4 @@
 using VoxelPlay;
-using IxdeZa.Core;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Simulation;
 using UnityEngine;

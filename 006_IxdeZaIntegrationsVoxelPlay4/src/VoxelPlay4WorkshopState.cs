@@ -1,4 +1,3 @@
-using World.Runtime;
 
 namespace IxdeZa.Integrations.VoxelPlay4
 {

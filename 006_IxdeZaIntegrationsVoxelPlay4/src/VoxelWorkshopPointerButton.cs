@@ -1,9 +1,7 @@
 using UnityEngine;
 using VoxelPlay;
-using World.Authoring;
-using World.Generation.Contracts;
-using World.Identity;
-using World.Runtime;
+using IxdeZa.Core.Authoring;
+using IxdeZa.Core.Generation;
 
 namespace IxdeZa.Integrations.VoxelPlay4
 {

@@ -7,12 +7,9 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Definition;
-using IxdeZa.Core.Definition.Generation;
 using IxdeZa.Core.Generation;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Persistence;
-using IxdeZa.Core.Runtime;
 using IxdeZa.Core.Simulation;
 
 using UnityEngine;
@@ -21,7 +18,6 @@ using VoxelPlay;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 
-using IxdeZa.Integrations.VoxelPlay;
 namespace IxdeZa.Integrations.VoxelPlay4 {
     /// <summary>Stable designer-facing identities mapped to shipped VoxelPlay 4 runtime slots.</summary>
     public readonly struct VoxelPlay4PropertyBinding {
