@@ -20,8 +20,6 @@ using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Presentation;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
-using ContentDirectory = IxdeZa.Content.ContentDirectory;
-using HotbarView = IxdeZa.Core.Presentation.HotbarView;
 using IxdeZa.Packs.Isekai;
 using IxdeZa.UI;
 

@@ -20,7 +20,6 @@ using IxdeZa.Packs.Isekai.Runtime;
 using IxdeZa.UI;
 using IxdeZa.UI.FormulaEditor;
 using Object = UnityEngine.Object;
-using IxdeZaVoxelChunkKey = IxdeZa.Core.World.VoxelChunkKey;
 
 namespace IxdeZa.Bootstrap
 {

@@ -21,16 +21,12 @@ using IxdeZa.Core.Simulation;
 using Fish = FishNet.Managing;
 using IxdeZa.Core.World;
 using FishNet.Managing;
-using VfxPhysics = IxdeZa.Core.Vfx.IxdeZaVfxPhysics;
 using IxdeZa.UI;
 using IxdeZa.Bootstrap;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai;
 using IxdeZa.Packs.Isekai.Runtime;
-using ItemSlotState = IxdeZa.Core.Entities.ItemSlotState;
 using InventorySnapshot = IxdeZa.Core.Entities.InventorySnapshot;
-using ActorFoundationPatchId = IxdeZa.Core.Progression.ActorFoundationPatchId;
-using ActorFoundationProgressionPatch = IxdeZa.Core.Progression.ActorFoundationProgressionPatch;
 using Debug = UnityEngine.Debug;
 
 namespace IxdeZa.Bootstrap

@@ -15,9 +15,7 @@ using IxdeZa.Core.World;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
 using IxdeZa.UI;
-using CoreActorFacing = IxdeZa.Core.Kernel.ActorFacing;
 using CoreVoxelAddress = IxdeZa.Core.Kernel.VoxelAddress;
-using CoreVoxelChunkAddress = IxdeZa.Core.World.VoxelChunkAddress;
 using StructurePlacementSaveState = IxdeZa.Core.Persistence.StructurePlacementSaveState;
 
 namespace IxdeZa.Bootstrap

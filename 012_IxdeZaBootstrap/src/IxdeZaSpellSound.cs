@@ -19,7 +19,8 @@ namespace IxdeZa.Bootstrap
             Stone = 5,
             Ward = 6,
             Lightning = 7,
-            Physical = 8
+            Physical = 8,
+            Radiant = Light
         }
 
         /// <summary>Which stage of a spell's life is sounding.</summary>
@@ -30,7 +31,10 @@ namespace IxdeZa.Bootstrap
             Impact = 2,
             Pulse = 3,
             Tick = 4,
-            Fizzle = 5
+            Fizzle = 5,
+            Draw = Cast,
+            Release = Launch,
+            Travel = Tick
         }
 
         /// <summary>

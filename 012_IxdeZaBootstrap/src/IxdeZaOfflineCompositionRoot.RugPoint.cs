@@ -1,0 +1,14 @@
+using IxdeZa.Packs.Isekai;
+using IxdeZa.Packs.Isekai.Runtime;
+
+namespace IxdeZa.Bootstrap
+{
+    public sealed partial class IxdeZaOfflineCompositionRoot
+    {
+        /// <summary>The rug piece at the traced cell (RugContinues).</summary>
+        private struct RugPoint
+        {
+            public IsekaiRugContent.Piece piece;
+        }
+    }
+}
