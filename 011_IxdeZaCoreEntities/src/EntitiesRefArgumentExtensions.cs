@@ -18,6 +18,9 @@ public static class EntitiesRefArgumentExtensions
     public static bool TryGetEquipped(this EquipmentSnapshot equipment, EquipmentSlot slot, ref EquippedItem item)
         => equipment.TryGetEquipped(slot, out item);
 
+    public static bool TryAllocateBuffered(this IBufferedEntityIdAllocator allocator, ref EntityId entity)
+        => allocator.TryAllocateBuffered(out entity);
+
     public static bool TryReserveMutations(this DroppedItemStore drops, ref IDisposable? reservation)
         => drops.TryReserveMutations(out reservation);
 
