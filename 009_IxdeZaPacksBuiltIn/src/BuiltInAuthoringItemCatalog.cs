@@ -13,6 +13,9 @@ namespace IxdeZa.Packs.BuiltIn
         public static readonly ContentKey MarkerKey =
             ContentKey.Parse("ixdeza:item/design_marker");
 
+        /// <summary>The marker is a single tool: a stack holds one.</summary>
+        public const int MarkerMaximumStackSize = 1;
+
         /// <summary>
         /// Only the marker item is hidden.
         /// </summary>

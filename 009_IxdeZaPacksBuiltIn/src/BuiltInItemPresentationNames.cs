@@ -389,6 +389,20 @@ public static class BuiltInItemPresentationNames
         };
 
     /// <summary>
+    /// The built-in name of an item: the Vietnamese original when localized (the game's own
+    /// language), otherwise the English one. False when the item has no built-in row.
+    /// </summary>
+    public static bool TryGet(IxdeZa.Core.Content.ContentKey item, bool localized, out string name)
+    {
+        name = item.IsValid && Names.TryGetValue(item.Value, out string[] row) ? row[localized ? 0 : 1] : null;
+        return name != null;
+    }
+
+    /// <summary>The same lookup, asked by the English flag (null or false gives Vietnamese).</summary>
+    public static bool TryGet(IxdeZa.Core.Content.ContentKey item, bool? english, out string name) =>
+        TryGet(item, english != true, out name);
+
+    /// <summary>
     /// Runs once, after the Names initializer above has filled the literal rows and before any
     /// other code can read this class's static state. The runtime makes other threads wait until it
     /// finishes, so every content row below is in the table before anyone can look a name up.

@@ -13,6 +13,17 @@ public enum BuiltInBlockSoundMaterial : int
     Soft = 8,
     Water = 9,
     Silent = 10,
+    // Materials the presentation tells apart that no built-in catalog row assigns yet.
+    Leaves = 11,
+    Clay = 12,
+    MetalMesh = 13,
+    GenericStack = 14,
+    // Other names callers use for the same materials.
+    Dirt = Soil,
+    Plant = Grass,
+    MetalHeavy = Metal,
+    ClothAndHide = Soft,
+    Fluid = Water,
 }
 
 /// <summary>
@@ -24,6 +35,7 @@ public enum BuiltInShapeStateKind : byte
     Stair = 2,
     Fence = 3,
     Wall = 4,
+    Slab = SlabMerged,
 }
 
 /// <summary>

@@ -12,7 +12,12 @@ namespace IxdeZa.Packs.BuiltIn;
 public static class IsekaiAccessoryContent
 {
     /// <summary>What the charm answers to.</summary>
-    public enum Effect : byte { LongBreath = 1, Swiftness, PoisonWard, BleedWard, SoftFall, SteadyMind }
+    public enum Effect : byte
+    {
+        LongBreath = 1, Swiftness, PoisonWard, BleedWard, SoftFall, SteadyMind,
+        // Other names callers use for the same effects.
+        DeepLungs = LongBreath, WalkSpeed = Swiftness, WardPoison = PoisonWard, WardBleed = BleedWard, SoftPaws = SoftFall, WardStun = SteadyMind,
+    }
 
     /// <summary>Wind-step: +8% pace.</summary>
     public const int SwiftnessPermille = 1080;

@@ -37,6 +37,10 @@ public static class IsekaiFurnitureContent
     Barrel,
     Crate,
     FlowerBox,
+    // Other names callers use: the wardrobe is the container clothes are put away in and worn
+    // from.
+    Container = Wardrobe,
+    WearableDisplay = Wardrobe,
   }
 
   /// <summary>

@@ -169,7 +169,10 @@ public static class IsekaiHeroTrialContent
     Info,
     Pass,
     Fail,
-    Glitch
+    Glitch,
+    Win = Pass,
+    Loss = Fail,
+    Mystery = Glitch
   }
 
   public readonly struct AppraisalLine
@@ -300,6 +303,16 @@ public static class IsekaiHeroTrialContent
     /// <summary>
     /// At Done every listed step is done and Guidance returns null.
     /// </summary>
-    Done
+    Done,
+    // Other names callers use for the same steps: the trial is assigned and inactive until the
+    // appraisal, judged while the spell board waits, and a rejection ends it like completion.
+    Inactive = OpenStatus,
+    RequestAssigned = OpenStatus,
+    Judged = OpenSpellBoard,
+    ChooseSpellDomain = OpenSpellBoard,
+    FirstSpellSet = FirstCast,
+    SpellDelivered = Workshop,
+    Rejected = Done,
+    Complete = Done
   }
 }

@@ -362,7 +362,7 @@ namespace IxdeZa.Packs.BuiltIn
         /// Thím Sáu, lấy thang thuốc cuối chỗ Lan hái thuốc, vào chào Cụ Trưởng).
         /// </summary>
         [Flags]
-        public enum Chore { None = 0, Seed = 1 << 0, Medicine = 1 << 1, Elder = 1 << 2, All = Seed | Medicine | Elder }
+        public enum Chore { None = 0, Seed = 1 << 0, Medicine = 1 << 1, Elder = 1 << 2, All = Seed | Medicine | Elder, Errand = Seed, CaringForSick = Medicine }
 
         /// <summary>
         /// Dáng nhân vật khi nói, theo kịch bản. Chỉ là tín hiệu; lớp trình diễn đọc cái này rồi tự
@@ -371,10 +371,18 @@ namespace IxdeZa.Packs.BuiltIn
         public enum Gesture { None, Wave, Bow }
 
         /// <summary>Bước vận động phải thử, theo đúng thứ tự kịch bản. Số của từng giá trị được so với số bước đã làm; đừng đổi thứ tự.</summary>
-        public enum Move { Look, Walk, Jump, Sprint }
+        public enum Move { Look, Walk, Jump, Sprint, Turn = Look, Crouch = Sprint }
 
         /// <summary>Các bước của cảnh mở đầu (theo kịch bản). Giá trị số được lưu lại (xem <see cref="FromSaved"/>) — đừng đổi.</summary>
-        public enum Step { Wake, FindSister, ToField, Harvest, Done, Movement, OpenStatus, Chores }
+        public enum Step
+        {
+            Wake, FindSister, ToField, Harvest, Done, Movement, OpenStatus, Chores,
+            // Other names callers use for the same steps.
+            Waiting = Wake, Beginning = Wake, LookAround = Movement, SensoryTraining = Movement,
+            BedroomCall = FindSister, ChildhoodFriend = FindSister, StatusHint = OpenStatus, StatusSheet = OpenStatus,
+            Household = Chores, OpeningChoresDone = Chores, FriendCall = ToField, FarmAssignment = ToField,
+            FieldWork = Harvest, FarmHarvest = Harvest, VoiceTransmission = Harvest, Aftermath = Done,
+        }
 
         /// <summary>
         /// Thứ tự người chơi đi qua các bước.
