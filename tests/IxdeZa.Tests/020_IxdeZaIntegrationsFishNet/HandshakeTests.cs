@@ -57,4 +57,27 @@ public sealed class HandshakeTests
         Assert.True(Loopback.Pump(() => !client.IsClientStarted && server.ServerManager.Clients.Count == 0));
         EngineLoop.Reset();
     }
+
+    [Fact]
+    public void AClientThatReconnectsWithItsTokenResumesTheSameActor()
+    {
+        EngineLoop.Reset();
+        Loopback.RegisterSerializers();
+        ushort port = Loopback.FreePort();
+        var server = Loopback.Server(port, Loopback.Compatibility());
+        var client = Loopback.Topology("client", port, Loopback.Compatibility());
+        var sessions = new List<(ulong Actor, string Token)>();
+        client.GetComponent<IxdeZaFishNetAuthenticator>().OnClientSessionAccepted += (actor, token) => sessions.Add((actor, token));
+        Assert.True(client.ClientManager.StartConnection(Loopback.Address, port));
+        Assert.True(Loopback.Pump(() => sessions.Count == 1));
+
+        client.ClientManager.StopConnection();
+        Assert.True(Loopback.Pump(() => server.ServerManager.Clients.Count == 0));
+        Assert.True(client.ClientManager.StartConnection(Loopback.Address, port));
+        Assert.True(Loopback.Pump(() => sessions.Count == 2));
+
+        Assert.Equal(sessions[0], sessions[1]);
+        Assert.NotEqual(0UL, sessions[1].Actor);
+        EngineLoop.Reset();
+    }
 }
