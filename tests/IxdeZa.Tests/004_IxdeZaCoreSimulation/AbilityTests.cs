@@ -23,7 +23,7 @@ public class AbilityTests
         abilities: new[]
         {
             new AbilityDefinition(TestPack.Key("ability/bolt"), new[] { new AbilityCostDefinition(TestPack.Key("stat/mana"), 10) },
-                new AbilityTargetingDefinition(AbilityTargetMode.Entity, 20_000, false), new AbilityCastDefinition(0, true),
+                new AbilityTargetingDefinition(AbilityTargetMode.Entity, 20_000, false), new AbilityCastDefinition(2, true),
                 new AbilityCooldownDefinition(10, AbilityStatePersistence.Serialized), new[] { TestPack.Key("effect/bolt") }),
         },
         abilityEffects: new[] { new AbilityEffectDefinition(TestPack.Key("effect/bolt"), AbilityEffectFamily.Damage, 15, TestPack.Key("stat/health")) },
@@ -61,15 +61,19 @@ public class AbilityTests
 
         var cast = abilities.Execute(Command(abilities, AbilityInvocation.Authored(bolt), AbilityTarget.ForEntity(Target), Target), 1);
         Assert.Equal(AbilityResultStatus.Accepted, cast.Request.Result.Status);
+        // The bolt takes two ticks to cast; it lands when the authority advances past them.
+        Assert.Equal(100, Resource(abilities, Target, pack, "stat/health"));
+        var completed = abilities.AdvanceTo(3);
+        Assert.Contains(completed, decision => decision.Result.IsAccepted);
         Assert.Equal(85, Resource(abilities, Target, pack, "stat/health"));
         Assert.Equal(40, Resource(abilities, Caster, pack, "stat/mana"));
 
         var again = abilities.Execute(Command(abilities, AbilityInvocation.Authored(bolt), AbilityTarget.ForEntity(Target), Target), 5);
         Assert.Equal(AbilityResultStatus.CooldownActive, again.Request.Result.Status);
-        Assert.Equal(85, Resource(abilities, Target, pack, "stat/health"));
-        abilities.AdvanceTo(11);
-        var ready = abilities.Execute(Command(abilities, AbilityInvocation.Authored(bolt), AbilityTarget.ForEntity(Target), Target), 11);
+        abilities.AdvanceTo(20);
+        var ready = abilities.Execute(Command(abilities, AbilityInvocation.Authored(bolt), AbilityTarget.ForEntity(Target), Target), 20);
         Assert.Equal(AbilityResultStatus.Accepted, ready.Request.Result.Status);
+        abilities.AdvanceTo(22);
         Assert.Equal(70, Resource(abilities, Target, pack, "stat/health"));
     }
 
