@@ -19,5 +19,10 @@ namespace IxdeZa.Packs.Isekai
         InsufficientMana = 10,
         Rejected = 11,
         ManaAlreadyFull = 12,
+        // Names other callers use for the same outcomes.
+        Success = Accepted,
+        Applied = Accepted,
+        MonsterNotFound = TargetNotFound,
+        InvalidBondTarget = TargetNotBondEligible,
     }
 }

@@ -335,6 +335,18 @@ public static class IsekaiCitadelBlueprints
         return ComposedValues[variant].Value;
     }
 
+    /// <summary>A variant composed under a key of its own (the citadel key with the variant id),
+    /// so each variant can stand in the register beside the citadel.</summary>
+    public static WorldStructureBlueprint ForReview(int variant)
+    {
+        if (variant < 0 || variant >= VariantList.Length)
+        {
+            throw new ArgumentOutOfRangeException(nameof(variant));
+        }
+
+        return Compose(variant, ContentKey.Parse(RoyalCitadelKey.Value + "_" + VariantList[variant].Id));
+    }
+
     public static IReadOnlyList<Part> PartsOf(int variant)
     {
         if (variant < 0 || variant >= PartValues.Length)

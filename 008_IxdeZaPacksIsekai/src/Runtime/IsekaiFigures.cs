@@ -669,7 +669,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 D(17.5f, SquareEast, WorldFigureTask.Idle, 0f, new[] { "Đi đâu đó cháu?" }),
                 D(20f, Door(-24, 6), WorldFigureTask.Home),
             }, "Mẹ", new[] { "Con dậy rồi à? Ra đồng với Mai đi, lúa chín cả rồi.", "Nhớ ăn gì rồi hẵng làm nghe con." },
-                1f, voice: IsekaiOpeningContent.MotherSpeaker),
+                1f, speaker: IsekaiOpeningContent.MotherSpeaker),
             WorldFigurePlacement.WithDay(Elder, new[]
             {
                 D(7f, HallSteps, WorldFigureTask.Rest, 180f, new[] { "Làng mình yên ổn là quý.", "Già ngồi đây trông làng." }),
@@ -678,7 +678,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 D(18f, Well, WorldFigureTask.Serve, 0f, new[] { "Tối nay làng mở hội đấy." }),
                 D(20f, Door(-26, 32), WorldFigureTask.Home),
             }, "Cụ Trưởng làng", new[] { "Cháu khỏi bệnh rồi. Trời thương nhà cháu.", "Làng mình yên ổn là quý." },
-                speed: 0.55f, voice: IsekaiOpeningContent.ElderSpeaker),
+                speed: 0.55f, speaker: IsekaiOpeningContent.ElderSpeaker),
             WorldFigurePlacement.WithDay(Child, new[]
             {
                 D(6.5f, Door(-24, 6), WorldFigureTask.Serve, 0f, new[] { "Anh Hai dậy rồi hả?", "Ra đồng đi anh Hai!" }),
@@ -686,7 +686,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 D(11.5f, Yard, WorldFigureTask.Idle, 0f, new[] { "Con gà mái kia đẻ trứng rồi đó!" }),
                 D(15f, SquareEast, WorldFigureTask.Idle, 0f, new[] { "Hi hi! Bắt được anh rồi!" }),
                 D(19.5f, Door(-24, 6), WorldFigureTask.Home),
-            }, "Bé Na", new[] { "Anh Hai ơi!", "Hi hi!" }, 2.2f, voice: IsekaiOpeningContent.SisterSpeaker),
+            }, "Bé Na", new[] { "Anh Hai ơi!", "Hi hi!" }, 2.2f, speaker: IsekaiOpeningContent.SisterSpeaker),
             WorldFigurePlacement.WithDay(Smith, new[]
             {
                 D(6f, Forge, WorldFigureTask.Field, 0f, new[] { "Cần rèn gì cứ ghé lò.", "Sắt tốt phải đập lâu." }),
@@ -703,7 +703,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 D(17.5f, Square, WorldFigureTask.Idle, 0f, new[] { "Dọn hàng rồi, đi dạo chút." }),
                 D(20f, Door(-46, -22), WorldFigureTask.Home),
             }, "Thím Sáu", new[] { "Ôi, cháu dậy được rồi! Mẹ cháu mừng lắm đấy.", "Hàng hôm nay tươi lắm!" },
-                0.9f, voice: IsekaiOpeningContent.MerchantSpeaker),
+                0.9f, speaker: IsekaiOpeningContent.MerchantSpeaker),
             WorldFigurePlacement.WithDay(Herbalist, new[]
             {
                 D(6f, HerbRow, WorldFigureTask.Tend, 0f, new[] { "Lá này để đắp vết xước.", "Sương sớm hái thuốc là tốt nhất." }),
@@ -712,7 +712,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 D(18f, Well, WorldFigureTask.Idle, 0f, new[] { "Tối rồi, đi lấy nước sắc thuốc." }),
                 D(20f, Door(24, 6), WorldFigureTask.Home),
             }, "Lan hái thuốc", new[] { "Thuốc của chị hiệu nghiệm ghê. Nhớ uống nốt mấy thang nhé.", "Lá này để đắp vết xước." },
-                0.9f, voice: IsekaiOpeningContent.HerbalistSpeaker),
+                0.9f, speaker: IsekaiOpeningContent.HerbalistSpeaker),
             WorldFigurePlacement.WithDay(Watchman, new[]
             {
                 D(5f, Gate, WorldFigureTask.Serve, 180f, new[] { "Ngoài kia đường dài lắm.", "Đi đường cẩn thận nhé." }),
@@ -729,7 +729,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 D(19f, Square, WorldFigureTask.Idle, 0f, new[] { "Hội làng vui lắm, ở lại chơi nhé!" }),
                 D(21f, Door(44, 6), WorldFigureTask.Home),
             }, "Mai", new[] { "Cậu khỏe hẳn chưa đấy?", "Đừng có mà ngất nữa nghe chưa." },
-                1f, voice: IsekaiOpeningContent.FriendSpeaker),
+                1f, speaker: IsekaiOpeningContent.FriendSpeaker),
             // The second farmer works the east rice and carries the harvest to the granary.
             WorldFigurePlacement.WithDay(Farmer, new[]
             {

@@ -6,6 +6,8 @@ namespace IxdeZa.Packs.Isekai.Runtime
     public enum IsekaiMasteryEvidenceCommitStatus : byte
     {
         Committed = 1,
+        Accepted = Committed,
+        Resolved = Committed,
         Miss = 2,
         ButtonPress = 3,
         Rejected = 4,

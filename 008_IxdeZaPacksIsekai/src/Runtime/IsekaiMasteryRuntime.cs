@@ -6,16 +6,6 @@ using IxdeZa.Packs.BuiltIn;
 
 namespace IxdeZa.Packs.Isekai.Runtime;
 
-/// <summary>
-/// Committed is the zero value, so a default commit struct reads as Committed.
-/// </summary>
-public enum IsekaiMasteryEvidenceCommitStatus
-{
-    Committed,
-    DuplicateEvent,
-    OutcomeRejected,
-}
-
 /// <summary>The committed record of combat evidence toward mastery.</summary>
 public readonly struct IsekaiCombatMasteryCommit
 {

@@ -215,7 +215,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                     1000,
                     1000,
                     1000,
-                    1U,
+                    1,
                     tick);
 
                 result = new BowShotResult(true, false, 0U, InventoryMutationError.None, updatedSnapshot, missCommit);
@@ -238,7 +238,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                     1000,
                     1000,
                     1000,
-                    1U,
+                    1,
                     tick);
 
                 result = new BowShotResult(true, true, bowDamage, InventoryMutationError.None, updatedSnapshot, hitCommit);

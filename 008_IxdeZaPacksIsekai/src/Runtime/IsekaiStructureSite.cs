@@ -397,9 +397,9 @@ namespace IxdeZa.Packs.Isekai.Runtime
             // dimension samples that dimension for its fallback.
             var ground = new WorldStructureGroundFit(o.SearchRadius, o.LevelFraction,
                                                      o.LevelAtAnchor, o.GapTolerance, o.CarvesBelowGround,
-                                                     heightOffset: arrival.Y - site.GroundLocalY,
+                                                     groundBelowArrival: arrival.Y - site.GroundLocalY,
                                                      fallbackAltitude: site.ArrivalY,
-                                                     fallbackSamplesDimension:
+                                                     standsInAir:
                                                          !hosted && !o.Dimension.IsValid);
 
             if (hosted)
@@ -424,8 +424,8 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 // The offsets run from this site's origin to the host's. A host origin X of 100
                 // and a site origin X of 120 give -20.
                 return WorldStructurePlacement.Hosted(site.Key, site.Blueprint.Key, o.Host,
-                                                      originOffsetX: host.OriginX - site.OriginX,
-                                                      originOffsetZ: host.OriginZ - site.OriginZ,
+                                                      hostOriginX: host.OriginX - site.OriginX,
+                                                      hostOriginZ: host.OriginZ - site.OriginZ,
                                                       ground, warded: o.Warded, snapsArrival: o.SnapsArrival,
                                                       localTimber: o.LocalTimber,
                                                       arrivalAnchor: o.ArrivalAnchor);
