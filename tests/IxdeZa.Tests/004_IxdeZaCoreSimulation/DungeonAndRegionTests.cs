@@ -80,6 +80,38 @@ public class DungeonAndRegionTests
     }
 
     [Fact]
+    public void RegionalCreatureGoesToItsFirstTaggerAndItsDefeatIsMasteryEvidence()
+    {
+        var pack = TestPack.Enable(new WorldPackDefinition(TestPack.Manifest(),
+            new[] { TestPack.Declare("creature/boar", ContentKind.Entity), TestPack.Declare("mastery/hunt", ContentKind.Mastery) },
+            masteries: new[] { new MasteryDefinition(TestPack.Key("mastery/hunt"), new long[] { 10, 100 }, 20, 40) }));
+        var population = new RegionalPopulationAuthority(pack, new EntityIdAllocator(500), new MasteryEvidenceIdAllocator());
+        var zone = TestPack.Key("zone/woods");
+        population.RegisterZone(new RegionalPopulationZoneDefinition(zone, TestPack.Key("creature/boar"), 2, 3, 100, 50, 9, default,
+            associatedMasteryKey: TestPack.Key("mastery/hunt"), baseHealth: 30));
+        population.InitializeZone(zone, 0);
+        var boar = population.GetActiveCreatures(zone).First().EntityId;
+        Assert.Equal(2, population.GetActiveCreatures(zone).Count);
+
+        Assert.True(population.TryTagCreature(Tank, boar, 1, out _));
+        Assert.False(population.TryDefeatCreature(Rival, boar, 2, out _, out var stolen));
+        Assert.Contains("first engaged", stolen);
+        Assert.True(population.TryDefeatCreature(Tank, boar, 3, out var evidence, out _));
+        Assert.Equal(MasteryEvidenceKind.CombatDamage, evidence.Kind);
+        Assert.Equal(30u, evidence.OutcomeMagnitude);
+        Assert.Single(population.GetActiveCreatures(zone));
+
+        // The kill is practice for the hunter's mastery.
+        var progressions = new ProgressionStore();
+        progressions.Create(Tank, 0);
+        progressions.TryGetSnapshot(Tank, out var before);
+        Assert.Equal(MasteryAwardStatus.Accepted, new MasteryAuthority(pack, progressions).TryCommit(evidence, before!.Revision).Status);
+
+        population.AdvanceTime(200);
+        Assert.Equal(2, population.GetActiveCreatures(zone).Count);
+    }
+
+    [Fact]
     public void FrontPressureMovesItsStateAndUnknownFrontsAreRefused()
     {
         var fronts = new FactionFrontAuthority(new[] { new RegionalFrontDefinition(TestPack.Key("front/ridge"), TestPack.Key("settlement/pine"), TestPack.Key("faction/bandits")) });
