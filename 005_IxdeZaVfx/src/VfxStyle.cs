@@ -63,6 +63,13 @@ namespace IxdeZa.Vfx
         Shield = 2,
         Motion = 3,
         Area = 4,
+        // Names the style panel's preview uses for the same pulses: a burst is the area circle, a
+        // shock the motion gust, a ring the shield; an element with no pulse of its own takes the
+        // status one.
+        Burst = Area,
+        Shock = Motion,
+        Ring = Shield,
+        None = Status,
     }
 
     public enum VfxRenderMode : byte

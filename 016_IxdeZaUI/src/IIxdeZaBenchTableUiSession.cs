@@ -1,6 +1,5 @@
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
-using IxdeZa.Entities;
 using UnityEngine;
 
 namespace IxdeZa.UI

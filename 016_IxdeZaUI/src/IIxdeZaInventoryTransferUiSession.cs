@@ -1,7 +1,6 @@
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Simulation;
-using IxdeZa.Entities;
 using UnityEngine;
 
 namespace IxdeZa.UI

@@ -6,7 +6,6 @@ using Unity.Profiling;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Simulation;
-using IxdeZa.Game.Presentation;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;

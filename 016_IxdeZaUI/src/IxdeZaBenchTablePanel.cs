@@ -10,6 +10,14 @@ namespace IxdeZa.UI
     /// <summary>One item in the bench's own bag, already resolved for the table.</summary>
     public readonly struct IxdeZaBenchBagSlotView
     {
+        public IxdeZaBenchBagSlotView(int slot, ContentKey item, string name, int quantity)
+        {
+            Slot = slot;
+            Item = item;
+            Name = name;
+            Quantity = quantity;
+        }
+
         public int Slot { get; }
         public ContentKey Item { get; }
         public string Name { get; }

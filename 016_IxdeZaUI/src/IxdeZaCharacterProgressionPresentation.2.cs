@@ -376,7 +376,7 @@ namespace IxdeZa.UI
                 ContentHandle handle = default;
                 WorldAttributeDefinition definition = default;
                 if (!activePack.TryResolveAttribute(supplied.AttributeKey, ref handle) ||
-                    !activePack.TryGetAttribute(handle, ref definition))
+                    !activePack.TryGetAttribute(handle, out definition))
                 {
                     throw new ArgumentException("Snapshot contains an inactive attribute.", nameof(snapshot));
                 }

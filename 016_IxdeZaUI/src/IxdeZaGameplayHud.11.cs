@@ -5,16 +5,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using IxdeZa.Application;
-using IxdeZa.Content;
-using IxdeZa.Interaction;
-using IxdeZa.Inventory;
-using IxdeZa.Party;
-using IxdeZa.Player;
-using IxdeZa.Progression;
-using IxdeZa.Quest;
-using IxdeZa.Simulation;
-using IxdeZa.Systems;
 
 namespace IxdeZa.UI
 {

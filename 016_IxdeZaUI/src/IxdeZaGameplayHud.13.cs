@@ -4,7 +4,6 @@ using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Presentation;
-using IxdeZa.Core.Propagation;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
 using IxdeZa.Packs.BuiltIn;

@@ -4,23 +4,10 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using IxdeZa.Content;
-using IxdeZa.Content.Json;
-using IxdeZa.Bridge;
 using IxdeZa.Core.Content;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Core.Presentation;
 using IxdeZa.Core.Simulation;
-using IxdeZa.Core.Simulation.Crafting;
-using IxdeZa.Core.Simulation.Containers;
-using IxdeZa.Core.Simulation.Inventory;
-using IxdeZa.Core.Story;
-using IxdeZa.Core.Voxel;
-using IxdeZa.Core.Voxel.Generation;
-using IxdeZa.Gameplay.Quests;
-using IxdeZa.Gameplay.Presentation;
-using IxdeZa.Gameplay.Spells;
-using IxdeZa.UI.SpellWorkshop;
 using Vector3 = UnityEngine.Vector3;
 
 namespace IxdeZa.UI

@@ -306,7 +306,7 @@ namespace IxdeZa.UI
         private bool HasSimpleRecipeCrafting()
         {
             if (_latestSnapshot == null
-                || _latestSnapshot.Mode != IxdeZaInteractionMode.Simple
+                || _latestSnapshot.Mode != IxdeZaPlayerUiMode.Simple
                 || _playerUiActivePack == null)
             {
                 return false;
@@ -323,7 +323,7 @@ namespace IxdeZa.UI
 
         private IReadOnlyList<ResolvedCraftingRecipeDefinition> SimpleCraftingRecipes()
         {
-            if (_latestSnapshot == null || _latestSnapshot.Mode != IxdeZaInteractionMode.Simple || _playerUiActivePack == null)
+            if (_latestSnapshot == null || _latestSnapshot.Mode != IxdeZaPlayerUiMode.Simple || _playerUiActivePack == null)
                 return Array.Empty<ResolvedCraftingRecipeDefinition>();
             // A blank or whitespace-only search means no filter; otherwise the text is trimmed
             // before matching.

@@ -102,7 +102,7 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
     {
         ContentHandle meditation;
         return _latestSnapshot != null
-               && _latestSnapshot.Mode == IxdeZaSessionMode.Offline
+               && _latestSnapshot.Mode == IxdeZaPlayerUiMode.Offline
                && _playerUiActivePack != null
                && _playerUiActivePack.TryResolveAbility(BuiltInWorldPackIds.MeditationAbility, out meditation);
     }
@@ -255,7 +255,7 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
         // bindings.
         body.AppendLine(IsVietnameseHud ? "Chuột phải: tương tác; Alt: con trỏ." : "RMB: interact; Alt: pointer.");
         body.Append(BindingActionLabel(IxdeZaGameplayInputAction.Inventory)).Append(": ").AppendLine(_inputBindings.GetDisplayLabel(IxdeZaGameplayInputAction.Inventory));
-        if (_latestSnapshot.Mode == IxdeZaSessionMode.Offline)
+        if (_latestSnapshot.Mode == IxdeZaPlayerUiMode.Offline)
         {
             // Quick save is offered only offline.
             body.Append(BindingActionLabel(IxdeZaGameplayInputAction.QuickSave)).Append(": ").AppendLine(_inputBindings.GetDisplayLabel(IxdeZaGameplayInputAction.QuickSave));

@@ -251,8 +251,6 @@ namespace IxdeZa.UI
             return ResolveCharacterContentName(_playerUiActivePack.Content.GetDeclaration(handle).Key);
         }
 
-        private IxdeZaGameplayInputBindingProfile _inputBindings;
-
         private static bool IsModifierKey(Key key)
         {
             return key == Key.LeftShift
@@ -433,6 +431,11 @@ namespace IxdeZa.UI
             EquipMeditationVisibleSlot1 = 25,
             EquipMeditationVisibleSlot2 = 26,
             CycleAbilityPage = 27,
+            Map = 28,
+            Creative = 29,
+            Quests = 30,
+            Bindings = Controls,
+            CloseOrMenu = Close,
         }
     }
 
@@ -482,58 +485,5 @@ namespace IxdeZa.UI
         public float RemainingSeconds { get; }
         public float Fraction { get; }
         public int Stacks { get; }
-    }
-
-    // One bindable action's binding: a primary key plus an optional secondary key that triggers the
-    // same action. Set `secondary` to Key.None to bind only the primary.
-    public readonly struct IxdeZaKeyBinding
-    {
-        public IxdeZaKeyBinding(Key primary, Key secondary = Key.None, IxdeZaInputModifiers requiredModifiers = IxdeZaInputModifiers.None, bool exactModifiers = true)
-        {
-            // A binding must always have a primary key. Key.None is valid only as the secondary,
-            // and the lookups below skip it.
-            if (primary == Key.None) throw new ArgumentException("Primary key is required.", nameof(primary));
-            Primary = primary;
-            Secondary = secondary;
-            RequiredModifiers = requiredModifiers;
-            ExactModifiers = exactModifiers;
-        }
-
-        public Key Primary { get; }
-        public Key Secondary { get; }
-        public IxdeZaInputModifiers RequiredModifiers { get; }
-        public bool ExactModifiers { get; }
-
-        public bool WasPressed(Keyboard keyboard)
-        {
-            // Modifiers must match before either key counts, so the secondary key obeys the same
-            // chord rule as the primary.
-            return keyboard != null && ModifiersMatch(keyboard) && (WasPressed(keyboard, Primary) || WasPressed(keyboard, Secondary));
-        }
-
-        public bool IsHeld(Keyboard keyboard)
-        {
-            return keyboard != null && ModifiersMatch(keyboard) && (IsHeld(keyboard, Primary) || IsHeld(keyboard, Secondary));
-        }
-
-        private bool ModifiersMatch(Keyboard keyboard)
-        {
-            IxdeZaInputModifiers modifiers = IxdeZaGameplayInputBindingProfile.CurrentModifiers(keyboard);
-            // Non-exact matching needs the required modifiers to be a subset of those held.
-            // Required Ctrl with Ctrl+Shift held matches. Exact matching needs them to be equal.
-            if (!ExactModifiers) return (modifiers & RequiredModifiers) == RequiredModifiers;
-            return modifiers == RequiredModifiers;
-        }
-
-        private static bool WasPressed(Keyboard keyboard, Key key)
-        {
-            // The None guard stops an unset secondary key from being looked up on the keyboard.
-            return key != Key.None && keyboard[key].wasPressedThisFrame;
-        }
-
-        private static bool IsHeld(Keyboard keyboard, Key key)
-        {
-            return key != Key.None && keyboard[key].isPressed;
-        }
     }
 }

@@ -4,15 +4,8 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using IxdeZa.Client.Localization;
-using IxdeZa.Client.InstalledContent;
-using IxdeZa.Client.Audio.RuntimeGeneration;
 using IxdeZa.Core.Content;
-using IxdeZa.Kernel;
-using IxdeZa.Packs;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.Presentation;
-using IxdeZa.Simulation.Reactions;
 using IxdeZa.Core.Simulation;
 
 namespace IxdeZa.UI;
@@ -751,7 +744,7 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
     private void BuildCraftingViews(bool vietnamese)
     {
         _craftingViews.Clear();
-        if (_latestSnapshot is null || _latestSnapshot.Mode != IxdeZaSessionMode.Client || _playerUiActivePack is null)
+        if (_latestSnapshot is null || _latestSnapshot.Mode != IxdeZaPlayerUiMode.Client || _playerUiActivePack is null)
         {
             return;
         }

@@ -15,15 +15,16 @@ namespace IxdeZa.UI
         {
             var bars = new List<IxdeZaStatusBarView>(4);
             if (_latestSnapshot == null) return bars;
+            var builder = new StatusBarBuilder { bars = bars };
             // Bars appear only for resources with a positive maximum, so at most four are built.
             if (_latestSnapshot.Health.Maximum > 0)
-                AddStatusWindowBar(bars, vietnamese ? "Máu" : "Health", _latestSnapshot.Health, IxdeZaUiTheme.HudHealth);
+                AddResourceBar(vietnamese ? "Máu" : "Health", _latestSnapshot.Health, IxdeZaUiTheme.HudHealth, ref builder);
             if (_latestSnapshot.Mana.Maximum > 0)
-                AddStatusWindowBar(bars, _localization.Resolve(BuiltInLocalizationKeys.HudMana), _latestSnapshot.Mana, IxdeZaUiTheme.HudMana);
+                AddResourceBar(_localization.Resolve(BuiltInLocalizationKeys.HudMana), _latestSnapshot.Mana, IxdeZaUiTheme.HudMana, ref builder);
             if (_latestSnapshot.HasHunger)
-                AddStatusWindowBar(bars, vietnamese ? "Đói" : "Hunger", _latestSnapshot.Hunger, new Color32(196, 138, 58, 255));
+                AddResourceBar(vietnamese ? "Đói" : "Hunger", _latestSnapshot.Hunger, new Color32(196, 138, 58, 255), ref builder);
             if (_latestSnapshot.HasThirst)
-                AddStatusWindowBar(bars, vietnamese ? "Khát" : "Thirst", _latestSnapshot.Thirst, new Color32(64, 164, 196, 255));
+                AddResourceBar(vietnamese ? "Khát" : "Thirst", _latestSnapshot.Thirst, new Color32(64, 164, 196, 255), ref builder);
             return bars;
         }
 

@@ -3,18 +3,11 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Definitions;
 using IxdeZa.Core.Presentation;
-using IxdeZa.Entities.SelfHosted;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.Simulation.SelfHosted;
-using IxdeZa.UnityClient.HybridCLR.Content;
-using IxdeZa.UnityClient.HybridCLR.Presentation;
 
 namespace IxdeZa.UI
 {
-    [DisallowMultipleComponent]
-    [DefaultExecutionOrder(-3000)]
     public sealed partial class IxdeZaGameplayHud : MonoBehaviour
     {
         /// <summary>

@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using IxdeZa.Core.Content;
 using IxdeZa.Packs.BuiltIn;
-using IxdeZa.UnityClient.HybridCLR.Content;
-using IxdeZa.UnityClient.HybridCLR.Presentation;
 // The quest journal lists the provider's quests and the standing commission, one card each, and
 // lets one quest be tracked on the HUD's quest line.
 

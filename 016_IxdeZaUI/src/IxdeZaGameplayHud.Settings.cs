@@ -2,10 +2,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using IxdeZa.Core.Content;
-using IxdeZa.Core.Definitions;
 using IxdeZa.Core.Presentation;
-using IxdeZa.Entities.SelfHosted;
-using IxdeZa.UnityClient.HybridCLR.Audio;
 
 namespace IxdeZa.UI
 {

@@ -3,16 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using IxdeZa.Presentation;
-using IxdeZa.Core.Audio;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
-using IxdeZa.Kernel;
-using IxdeZa.Presentation.Vfx;
-using IxdeZa.Simulation.Story;
-using IxdeZa.Simulation.Quests;
 using IxdeZa.Core.Presentation;
-using IxdeZa.Presentation.Assets;
 using IxdeZa.UI.FormulaEditor;
 using Input = UnityEngine.Input;
 
@@ -175,7 +168,7 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
 
     const float SkillBookHeadingHeight = 24f, SkillBookRowHeight = 36f;
     readonly List<ContentKey> _skillBookLearned = new();
-    ContentKey _skillBookSelected = ContentKey.Invalid;
+    ContentKey _skillBookSelected;
 
     const int SkillBookEntriesPerRow = 4;
 
@@ -258,7 +251,7 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
     IxdeZaClientSettings? _abilityCaptionSettings;
     int _abilityCaptionPage;
     string _abilityCaption = string.Empty;
-    ContentKey _submissionFeedbackKey = ContentKey.Invalid;
+    ContentKey _submissionFeedbackKey;
     IxdeZaUiMessageSeverity _submissionFeedbackSeverity;
     float _submissionFeedbackExpiresAt;
     float _nextRefreshAt;
@@ -338,12 +331,12 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
     /// </summary>
     readonly Dictionary<string, object> _craftArguments = new(1, StringComparer.Ordinal);
     readonly Dictionary<string, object> _countArguments = new(1, StringComparer.Ordinal);
-    ActiveWorldPackSet _playerUiActivePack = ActiveWorldPackSet.Empty;
+    ActiveWorldPackSet _playerUiActivePack;
     CraftingSubstitutionCatalog _substitutionCatalog;
     IxdeZaClientSettings _playerUiSettings = IxdeZaClientSettings.Default;
     IxdeZaClientSettingsRepository? _playerUiSettingsRepository;
     Func<ContentKey, Texture2D?>? _itemIconResolver;
-    IxdeZaPlayerUiSnapshot _latestSnapshot = IxdeZaPlayerUiSnapshot.Empty;
+    IxdeZaPlayerUiSnapshot _latestSnapshot;
     GameObject? _panelBackdrop;
     RectTransform? _panelSurface;
     VerticalLayoutGroup? _panelSurfaceLayout;

@@ -189,7 +189,33 @@ namespace IxdeZa.UI
         /// <summary>
         /// Toggle the harmless local-only Earthrend instrumentation mode.
         /// </summary>
-        EarthRend = 35
+        EarthRend = 35,
+
+        // Other names callers use for the same actions.
+        None = Escape,
+        Item1 = HotbarSlot1,
+        OpenMap = MapOrMarket,
+        OpenQuests = Quests,
+        OpenCreativeInventory = Inventory,
+        OpenCharacter = Character,
+        CastPrimarySpell = AbilitySlot0,
+        CastSecondarySpell = AbilitySlot1,
+        CastTertiarySpell = AbilitySlot2,
+        GuildWardCraft = GuildCraft,
+        CraftGuildWard = GuildCraft,
+        GuildCommissionTurnIn = GuildTurnIn,
+        TurnInGuildCommission = GuildTurnIn,
+        GuildSpiritBond = GuildBond,
+        MakeForestSpriteFriend = GuildBond,
+        Save = QuickSave,
+        Quit = ExitSession,
+        LeaveSession = ExitSession,
+        MoveBack = MoveBackward,
+        SprintHold = Sprint,
+        VoxelDuckDismount = Crouch,
+        VoxelSequenceStart = Crouch,
+        ToggleFlight = CreativeFlight,
+        SkillSlot3 = EarthRend
     }
 
     /// <summary>
@@ -229,7 +255,7 @@ namespace IxdeZa.UI
         /// </summary>
         public IxdeZaKeyBinding(
             Key primary,
-            Key secondary,
+            Key secondary = Key.None,
             IxdeZaInputModifiers requiredModifiers = IxdeZaInputModifiers.None,
             bool exactModifiers = false)
         {
@@ -362,6 +388,8 @@ namespace IxdeZa.UI
             // outside the enum are ignored. No conflict or reserved-key check happens here.
             foreach (IxdeZaGameplayInputAction action in Enum.GetValues(typeof(IxdeZaGameplayInputAction)))
             {
+                // An alias name repeats its action's value; the action is bound once.
+                if (_bindings.ContainsKey(action)) continue;
                 IxdeZaKeyBinding binding;
                 if (!bindings.TryGetValue(action, out binding))
                 {

@@ -390,8 +390,8 @@ namespace IxdeZa.UI
             // entry, and applying clears it.
             if (_settingsDraft == null) _settingsDraft = new IxdeZaClientSettingsDraft(_settings);
             var page = new IxdeZaSettingsPage(panel, _localization, MenuVietnamese,
-                _settingsDraft, ApplyDraftSettings, CancelSettings, defaultsAction: null,
-                revertPreview: () => IxdeZaAudioChannel.Apply(_settingsDraft.ToSettings()));
+                _settingsDraft, ApplyDraftSettings, CancelSettings, openKeyBindings: null,
+                changed: () => IxdeZaAudioChannel.Apply(_settingsDraft.ToSettings()));
             page.Build();
             PrimarySelectable = page.ApplyButton;
             SelectForNavigation(PrimarySelectable);

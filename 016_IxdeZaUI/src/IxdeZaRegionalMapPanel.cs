@@ -4,7 +4,6 @@ using System.Globalization;
 
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.Content;
-using IxdeZa.Simulation;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using IxdeZa.Content;
 
 namespace IxdeZa.UI
 {

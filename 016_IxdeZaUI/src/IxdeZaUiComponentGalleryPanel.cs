@@ -549,20 +549,20 @@ namespace IxdeZa.UI
             _progress = IxdeZaUiComponents.CreateProgress(content, "GalleryProgress");
             // The percentage in the label is written by hand and must be changed together with the
             // 0.65 value.
-            _progress.SetProgress(0.65f, "Đang đồng bộ dữ liệu thế giới (65%)", indeterminate: false);
+            _progress.SetProgress(0.65f, "Đang đồng bộ dữ liệu thế giới (65%)", pending: false);
             IxdeZaUiProgressHandle pendingProgress =
                 IxdeZaUiComponents.CreateProgress(content, "GalleryProgressPending");
-            pendingProgress.SetProgress(0.3f, "Đang chờ máy chủ xác nhận…", indeterminate: true);
+            pendingProgress.SetProgress(0.3f, "Đang chờ máy chủ xác nhận…", pending: true);
 
             _toast = IxdeZaUiComponents.CreateToast(content, "GalleryToast", "[ Hệ thống ]");
-            // autoHide is off so every toast sample stays on screen.
-            _toast.Show("Đã nhận danh hiệu Người được triệu hồi", IxdeZaUiTone.Success, autoHide: false);
+            // A toast stays until it is hidden, so every toast sample stays on screen.
+            _toast.Show("Đã nhận danh hiệu Người được triệu hồi", IxdeZaUiTone.Success);
             IxdeZaUiToastHandle infoToast = IxdeZaUiComponents.CreateToast(content, "GalleryToastInfo", "[ Hệ thống ]");
-            infoToast.Show("Đã mở khoá kỹ năng mới", IxdeZaUiTone.Info, autoHide: false);
+            infoToast.Show("Đã mở khoá kỹ năng mới", IxdeZaUiTone.Info);
             IxdeZaUiToastHandle warningToast = IxdeZaUiComponents.CreateToast(content, "GalleryToastWarning", "[ Hệ thống ]");
-            warningToast.Show("Cơn đói đang làm giảm thể lực", IxdeZaUiTone.Warning, autoHide: false);
+            warningToast.Show("Cơn đói đang làm giảm thể lực", IxdeZaUiTone.Warning);
             IxdeZaUiToastHandle errorToast = IxdeZaUiComponents.CreateToast(content, "GalleryToastError", "[ Hệ thống ]");
-            errorToast.Show("Không đủ nguyên liệu để chế tạo", IxdeZaUiTone.Error, autoHide: false);
+            errorToast.Show("Không đủ nguyên liệu để chế tạo", IxdeZaUiTone.Error);
 
             // 5. Empty + error banner trạng thái, có một mẫu nút Thử lại cho thanh lỗi.
             CreateSectionLabel(content, "BannersTitle", "6. Biểu ngữ trạng thái rỗng & lỗi");

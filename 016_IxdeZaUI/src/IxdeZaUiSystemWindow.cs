@@ -17,15 +17,20 @@ namespace IxdeZa.UI
         // The title is a left-aligned label, not a centred one.
         private const float TitleInset = 20f;
 
+        /// <summary>Height of a window's title bar.</summary>
+        public const float CaptionHeight = 50f;
+
         /// <summary>
         /// Mounts the full system window treatment on <paramref name="surface"/>:
         /// the plate and hairline, an optional glow, cut brackets, and —
         /// when a title is given — a titled divider.
         ///
         /// The glow draws outside the plate, so a frame that clips its own content
-        /// should pass <paramref name="withGlow"/> as false.
+        /// should pass <paramref name="withGlow"/> as false. A card <paramref name="held"/>
+        /// inside another window draws no glow either; <paramref name="ownsHeight"/> says the
+        /// caller sizes the surface's height, which the frame never changes.
         /// </summary>
-        public static IxdeZaUiWindowFrame Apply(RectTransform surface, string title = null, float titleHeight = 50f, bool withGlow = true)
+        public static IxdeZaUiWindowFrame Apply(RectTransform surface, string title = null, float titleHeight = CaptionHeight, bool withGlow = true, bool held = false, bool ownsHeight = false)
         {
             if (surface == null)
             {
@@ -52,7 +57,7 @@ namespace IxdeZa.UI
             Image glow = null;
             // Siblings draw in creation order, so the glow goes beneath the border, the brackets
             // and the title bar.
-            if (withGlow)
+            if (withGlow && !held)
             {
                 glow = CreateDecoration(surface, "WindowGlow", IxdeZaUiSprites.Glow, IxdeZaUiTheme.SystemGlow);
                 glow.type = Image.Type.Sliced;

@@ -198,7 +198,7 @@ namespace IxdeZa.UI.FormulaEditor
         }
 
         /// <summary>
-        /// Elements not listed here get no impact pulse in the preview.
+        /// Elements not listed here get the plain status pulse in the preview.
         /// </summary>
         private static VfxPulseKind PreviewPulse(VfxElement element)
         {

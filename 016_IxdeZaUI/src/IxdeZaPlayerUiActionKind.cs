@@ -1,0 +1,45 @@
+namespace IxdeZa.UI
+{
+    /// <summary>What one player UI action asks the session to do.</summary>
+    public enum IxdeZaPlayerUiActionKind
+    {
+        SelectHotbar,
+        CastAbility,
+        CraftGuildWard,
+        CraftRecipe,
+        ConsumeItem,
+        TurnInCommission,
+        Meditate,
+        EquipAuthoredAbility,
+        BondTarget,
+        WeakenTarget,
+        DefeatTarget,
+        InteractTarget,
+        OpenFormulaEditor,
+        CloseFormulaEditor,
+        Save,
+        SaveAndQuit,
+        ResetProfile,
+        ClaimCheckIn,
+        PrepareSpawn,
+        OpenCommission,
+        RerollDrop,
+        StartDungeon,
+        AdvanceDungeon,
+        EquipItem = CraftGuildWard,
+        Craft = CraftRecipe,
+        ConsumeInventoryItem = ConsumeItem,
+        TurnIn = TurnInCommission,
+        SubmitCommission = TurnInCommission,
+        AssignAbility = EquipAuthoredAbility,
+        FormBond = BondTarget,
+        WeakenMonster = WeakenTarget,
+        WeakenCreature = WeakenTarget,
+        DefeatMonster = DefeatTarget,
+        DefeatCreature = DefeatTarget,
+        Interact = InteractTarget,
+        ToggleDoor = InteractTarget,
+        SaveNow = Save,
+        ResetPlaytest = ResetProfile
+    }
+}
