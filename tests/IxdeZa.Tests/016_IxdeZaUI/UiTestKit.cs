@@ -1,0 +1,41 @@
+using System.Linq;
+using System.Text;
+using IxdeZa.Core.Kernel;
+using IxdeZa.Packs.BuiltIn;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.UI;
+using Xunit;
+
+namespace IxdeZa.Tests.UI
+{
+    /// <summary>What the UI tests share: the built-in Isekai pack, clicking a shown button by its
+    /// object name and pressing a key for one frame.</summary>
+    static class UiTestKit
+    {
+        static Core.Content.ActiveWorldPackSet s_Isekai;
+
+        public static Core.Content.ActiveWorldPackSet Isekai => s_Isekai ??= BuiltInWorldPackFactory.Activate(
+            IxdeZaBuiltInPack.BuiltInIsekai, Hash256.Compute(Encoding.UTF8.GetBytes("Worlds/DefaultWorld/Voxels/SampleVoxel")));
+
+        public static Button Find(Component root, string objectName) =>
+            root.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.gameObject.name == objectName);
+
+        public static void Click(Component root, string objectName)
+        {
+            Button button = Find(root, objectName);
+            Assert.True(button != null, "No shown button " + objectName);
+            Assert.True(button.interactable, objectName + " is not interactable");
+            button.onClick.Invoke();
+        }
+
+        public static void Press(params Key[] keys)
+        {
+            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(keys));
+            EngineLoop.RunFrame();
+            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
+            EngineLoop.RunFrame();
+        }
+    }
+}
