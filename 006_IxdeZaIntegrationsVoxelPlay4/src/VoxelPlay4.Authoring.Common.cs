@@ -8,13 +8,15 @@ namespace IxdeZa.Integrations.VoxelPlay4
     public enum VoxelAuthoredDesignFit : byte
     {
         None = 0,
-        RequireFlatSurface = 1
+        RequireFlatSurface = 1,
+        Anchored = None
     }
 
     public enum VoxelAuthoredDesignFoundation : byte
     {
         Surface = 0,
-        Absolute = 1
+        Absolute = 1,
+        AnchorGround = Surface
     }
 
     internal enum VoxelPrimitiveWriteRoute

@@ -1,0 +1,9 @@
+// Stand-in for Voxel Play's SmoothGeometryMode: whether a voxel definition takes part in smooth terrain.
+namespace VoxelPlay {
+    public enum SmoothGeometryMode {
+        Disabled = 0,
+        Enabled = 1,
+        Always = 2,
+        SubVoxel = 3
+    }
+}

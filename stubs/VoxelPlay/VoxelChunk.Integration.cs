@@ -1,0 +1,26 @@
+// Stand-in for Voxel Play's VoxelChunk: the per-voxel properties and placeholders a chunk keeps,
+// its render state and its (never built) mesh and collider.
+using UnityEngine;
+
+namespace VoxelPlay {
+
+    public partial class VoxelChunk {
+
+        /// <summary>Named values stored on voxels, by voxel index, then by property id.</summary>
+        public FastHashSet<FastHashSet<VoxelProperty>> voxelsProperties;
+
+        /// <summary>Placeholders standing at voxels of this chunk, by voxel index.</summary>
+        public FastHashSet<VoxelPlaceholder> placeholders;
+
+        /// <summary>The stand-in renders a chunk at once, so a rendered chunk is Ready.</summary>
+        public ChunkRenderState renderState => isRendered ? ChunkRenderState.Ready : (needsMeshRebuild ? ChunkRenderState.RenderingRequested : ChunkRenderState.Pending);
+
+        /// <summary>A user edit not yet sent to the mesh (the stand-in applies edits at once).</summary>
+        public bool userEditAwaitingUpload;
+
+        /// <summary>The stand-in builds no collider meshes.</summary>
+        public bool hasColliderMesh => mc != null && mc.sharedMesh != null;
+        public MeshFilter mf;
+        public MeshCollider mc;
+    }
+}

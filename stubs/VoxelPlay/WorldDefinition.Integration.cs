@@ -1,0 +1,32 @@
+// Stand-in for Voxel Play's WorldDefinition: the world's centre, cloud voxel, damage textures and
+// a walk over the voxel definitions its terrain generator names.
+using System;
+using UnityEngine;
+
+namespace VoxelPlay {
+
+    public partial class WorldDefinition {
+
+        /// <summary>Centre of a finite world (extents are measured from it).</summary>
+        public Vector3 center;
+        public VoxelDefinition cloudVoxel;
+        public Texture2D[] voxelDamageTextures;
+
+        /// <summary>Calls action for each voxel definition the terrain generator and the biomes name.</summary>
+        public void ForEachTerrainVoxelDefinition(Action<VoxelDefinition> action) {
+            if (action == null) return;
+            VoxelPlayTerrainGenerator tg = terrainGenerator;
+            if (tg != null) {
+                action(tg.waterVoxel);
+                action(tg.bedrockVoxel);
+                action(tg.shoreVoxel);
+            }
+            if (biomes == null) return;
+            foreach (BiomeDefinition biome in biomes) {
+                if (biome == null) continue;
+                action(biome.voxelTop);
+                action(biome.voxelDirt);
+            }
+        }
+    }
+}
