@@ -55,11 +55,13 @@ internal static partial class BuiltInGameplayDataTables
     };
 
     /// <summary>
-    /// The shotgun fires hitscan shells; the grenade is thrown and spends itself.
+    /// The shotgun fires hitscan shells; the grenade is thrown and spends itself. The shell key is
+    /// spelled out: BuiltInNativeItemDefinitions reads these rows while it initializes, so reading
+    /// its ShotgunShellKey here would run that initialization before the rows exist.
     /// </summary>
     public static BuiltInNativeItemDefinitions.RangedItemRow[] RangedItemRows { get; } =
     {
-        new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/shotgun"), BuiltInNativeItemDefinitions.ShotgunShellKey,
+        new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/shotgun"), ContentKey.Parse("ixdeza:item/ammunition/shotgun_shell"),
             BuiltInNativeItemDefinitions.RangedKind.Hitscan, 12, 48d, 0.8d, 0d, 0d, 0d, 0d, 0d),
         new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/grenade"), ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/grenade"),
             BuiltInNativeItemDefinitions.RangedKind.TimedProjectile, 40, 0d, 1d, 2.5d, 4d, 12d, 9.81d, 0.2d),

@@ -18,76 +18,76 @@ internal static partial class BuiltInGameplayDataTables
     private static readonly QuestRow[] IsekaiQuestRows =
     [
         new(
-            new("world.isekai.quest.slime_purification"),
-            [new("outcome.isekai.quest.slime_purification")],
-            new("technique.kyouka_suigetsu"),
-            new("faction.walpurgis_guild"),
+            Isekai("world.isekai.quest.slime_purification"),
+            [Isekai("outcome.isekai.quest.slime_purification")],
+            Isekai("technique.kyouka_suigetsu"),
+            Isekai("faction.walpurgis_guild"),
             6, 1),
         new(
-            new("world.isekai.quest.ant_monster_extermination"),
-            [new("outcome.isekai.quest.ant_monster_extermination")],
-            new("technique.benimaru_flame_control"),
-            new("faction.whirlpool_brotherhood"),
+            Isekai("world.isekai.quest.ant_monster_extermination"),
+            [Isekai("outcome.isekai.quest.ant_monster_extermination")],
+            Isekai("technique.benimaru_flame_control"),
+            Isekai("faction.whirlpool_brotherhood"),
             18, 2),
         new(
-            new("world.isekai.quest.orc_village_liberation"),
-            [new("outcome.isekai.quest.orc_village_liberation")],
-            new("technique.ranga_dual_god_weapons"),
-            new("faction.united_orc_tribe"),
+            Isekai("world.isekai.quest.orc_village_liberation"),
+            [Isekai("outcome.isekai.quest.orc_village_liberation")],
+            Isekai("technique.ranga_dual_god_weapons"),
+            Isekai("faction.united_orc_tribe"),
             34, 3),
     ];
     private static readonly CraftingRecipeRow[] IsekaiCraftingRows =
     [
-        new(new("recipe.adamantite_greatsword"), new Dictionary<ContentKey, int>
+        new(Isekai("recipe.adamantite_greatsword"), new Dictionary<ContentKey, int>
             {
-                [new("item.adamantite")] = 3,
-                [new("item.ingot.iron")] = 2
+                [Isekai("item.adamantite")] = 3,
+                [Isekai("item.ingot.iron")] = 2
             },
-            new("item.weapon.greatsword_adamantite"), 1, 30,
-            new("station.workshop.isekai"), 2, 4),
-        new(new("recipe.mitrils_spirit_staff"), new Dictionary<ContentKey, int>
+            Isekai("item.weapon.greatsword_adamantite"), 1, 30,
+            Isekai("station.workshop.isekai"), 2, 4),
+        new(Isekai("recipe.mitrils_spirit_staff"), new Dictionary<ContentKey, int>
             {
-                [new("item.mitorisu_mithril")] = 2,
-                [new("item.diablos_fragment")] = 1,
-                [new("item.adamantite")] = 1
+                [Isekai("item.mitorisu_mithril")] = 2,
+                [Isekai("item.diablos_fragment")] = 1,
+                [Isekai("item.adamantite")] = 1
             },
-            new("item.weapon.staff_mithril"), 1, 42,
-            new("station.workshop.mastercraft"), 3, 6),
-        new(new("recipe.goblin_workshop_kit"), new Dictionary<ContentKey, int>
+            Isekai("item.weapon.staff_mithril"), 1, 42,
+            Isekai("station.workshop.mastercraft"), 3, 6),
+        new(Isekai("recipe.goblin_workshop_kit"), new Dictionary<ContentKey, int>
             {
-                [new("item.ingot.iron")] = 2,
-                [new("item.wood_log")] = 3,
-                [new("item.herb_minor")] = 2
+                [Isekai("item.ingot.iron")] = 2,
+                [Isekai("item.wood_log")] = 3,
+                [Isekai("item.herb_minor")] = 2
             },
-            new("item.kit.building_goblin"), 1, 8,
-            new("station.workshop.isekai"), 1, 30),
+            Isekai("item.kit.building_goblin"), 1, 8,
+            Isekai("station.workshop.isekai"), 1, 30),
     ];
     private static readonly CraftingRecipeRow[] SurvivalCraftingRows =
     [
-        new(new("recipe.survival_hearth_kit"), new Dictionary<ContentKey, int>
+        new(Survival("recipe.survival_hearth_kit"), new Dictionary<ContentKey, int>
             {
-                [new("item.stone")] = 3,
-                [new("item.wood_log")] = 3,
-                [new("item.fiber")] = 2
+                [Survival("item.stone")] = 3,
+                [Survival("item.wood_log")] = 3,
+                [Survival("item.fiber")] = 2
             },
-            new("item.kit.building_hearth"), 1, 5,
-            new("station.workshop.survival"), 1, 25),
-        new(new("recipe.survival_watch_sanctuary_kit"), new Dictionary<ContentKey, int>
+            Survival("item.kit.building_hearth"), 1, 5,
+            Survival("station.workshop.survival"), 1, 25),
+        new(Survival("recipe.survival_watch_sanctuary_kit"), new Dictionary<ContentKey, int>
             {
-                [new("item.stone")] = 4,
-                [new("item.hide")] = 2,
-                [new("item.wood_log")] = 2,
-                [new("item.herb_minor")] = 2
+                [Survival("item.stone")] = 4,
+                [Survival("item.hide")] = 2,
+                [Survival("item.wood_log")] = 2,
+                [Survival("item.herb_minor")] = 2
             },
-            new("item.kit.building_watch_sanctuary"), 1, 25,
-            new("station.workshop.survival"), 2, 20),
-        new(new("recipe.survival_field_smelt"), new Dictionary<ContentKey, int>
+            Survival("item.kit.building_watch_sanctuary"), 1, 25,
+            Survival("station.workshop.survival"), 2, 20),
+        new(Survival("recipe.survival_field_smelt"), new Dictionary<ContentKey, int>
             {
-                [new("item.ore_iron")] = 2,
-                [new("item.stone")] = 1
+                [Survival("item.ore_iron")] = 2,
+                [Survival("item.stone")] = 1
             },
-            new("item.ingot.iron"), 1, 15,
-            new("station.workshop.survival"), 1, 20),
+            Survival("item.ingot.iron"), 1, 15,
+            Survival("station.workshop.survival"), 1, 20),
     ];
     /// <summary>
     /// Must stay below IsekaiCraftingRows and SurvivalCraftingRows. Static fields in one file
@@ -100,6 +100,14 @@ internal static partial class BuiltInGameplayDataTables
         .ToArray();
     private static readonly ContentDeclaration[] IsekaiDungeonDeclarations =
         GeneratedContentGameplayTables.CreateDungeonDeclarations();
+
+    /// <summary>
+    /// The rows name their content by dotted keys ("item.ingot.iron") under the namespace of the
+    /// pack whose table holds them.
+    /// </summary>
+    private static ContentKey Isekai(string dotted) => ContentKey.Parse("isekai:" + dotted);
+
+    private static ContentKey Survival(string dotted) => ContentKey.Parse("survival:" + dotted);
 
     public static WorldCombatProfile GetCombatProfile(ContentKey key)
     {

@@ -107,9 +107,9 @@ public static partial class BuiltInWorldPackFactory
 
     /// <summary>
     /// The data tables name their items, stations, outcomes, techniques and factions by dotted
-    /// keys with no pack namespace ("item.ingot.iron"). Each such key that a declaration of the
-    /// pack references, and that the pack does not declare itself, is declared here under the
-    /// kind its first segment names.
+    /// paths under the pack namespace ("isekai:item.ingot.iron"). Each such key that a
+    /// declaration of the pack references, and that the pack does not declare itself, is declared
+    /// here under the kind its first segment names.
     /// </summary>
     private static void AddTableContent(List<ContentDeclaration> declarations)
     {
@@ -118,11 +118,12 @@ public static partial class BuiltInWorldPackFactory
         List<ContentKey> missing = new();
         foreach (ContentDeclaration declaration in declarations)
             foreach (ContentKey reference in declaration.References)
-                if (reference.Value.IndexOf(':') < 0 && declared.Add(reference)) missing.Add(reference);
+                if (IsTableKey(reference) && declared.Add(reference)) missing.Add(reference);
         missing.Sort();
         foreach (ContentKey key in missing)
         {
-            string category = key.Value.Substring(0, Math.Max(0, key.Value.IndexOf('.')));
+            string path = key.Value.Substring(key.Value.IndexOf(':') + 1);
+            string category = path.Substring(0, path.IndexOf('.'));
             ContentKind kind = category switch
             {
                 "item" => ContentKind.Item,
@@ -134,5 +135,12 @@ public static partial class BuiltInWorldPackFactory
             };
             declarations.Add(new ContentDeclaration(key, kind, 1, SourceHash("table/" + key.Value)));
         }
+    }
+
+    /// <summary>A dotted table path has no slash and at least one dot after the namespace.</summary>
+    private static bool IsTableKey(ContentKey key)
+    {
+        string path = key.Value.Substring(key.Value.IndexOf(':') + 1);
+        return path.IndexOf('/') < 0 && path.IndexOf('.') > 0;
     }
 }

@@ -60,6 +60,17 @@ public class BuiltInWorldPackTests
         Assert.Equal(3 + 2, active.QuestCount);
     }
 
+    [Theory]
+    [InlineData(IxdeZaBuiltInPack.Basic)]
+    [InlineData(IxdeZaBuiltInPack.Survival)]
+    [InlineData(IxdeZaBuiltInPack.Isekai)]
+    public void EveryActiveKeyKeepsTheSavedKeySyntax(IxdeZaBuiltInPack pack)
+    {
+        // A saved content layout reads its keys back through ContentKey.TryParse.
+        foreach (ContentKey key in BuiltInWorldPackFactory.Activate(pack, SampleHash).Content.CopyKeysInHandleOrder())
+            Assert.True(ContentKey.TryParse(key.Value, out _), key.Value);
+    }
+
     [Fact]
     public void UnknownPackAndZeroHashAreRefused()
     {
