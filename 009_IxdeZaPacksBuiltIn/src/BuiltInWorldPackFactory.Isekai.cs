@@ -25,6 +25,13 @@ public static partial class BuiltInWorldPackFactory
         BuiltInWorldPackIds.ShadowChimeraCreature,
     };
 
+    private static readonly ContentKey[] IsekaiBiomes =
+    {
+        BuiltInWorldPackIds.IsekaiBambooGroveBiome, BuiltInWorldPackIds.IsekaiSwampBiome, BuiltInWorldPackIds.IsekaiSpiritOreCavesBiome,
+        BuiltInWorldPackIds.IsekaiOceanBiome, BuiltInWorldPackIds.IsekaiDeepOceanBiome, BuiltInWorldPackIds.IsekaiMossCavesBiome,
+        BuiltInWorldPackIds.IsekaiCrystalCavesBiome,
+    };
+
     /// <summary>
     /// The Isekai pack: mana and the four mana actions, the creatures and their interactions, the
     /// native and palette voxels with their items, the Isekai localization, the guild, summoning
@@ -55,6 +62,37 @@ public static partial class BuiltInWorldPackFactory
             declarations.Add(new ContentDeclaration(creature, ContentKind.Creature, 1, SourceHash(creature.Value + "|10|4|3|" + bond),
                 BuiltInWorldPackIds.WeakenMonster, BuiltInWorldPackIds.DefeatMonster));
         }
+
+        // The attributes, masteries and unlocks a character grows through.
+        WorldAttributeDefinition[] attributes =
+        {
+            new(BuiltInWorldPackIds.VitalityAttribute, 10), new(BuiltInWorldPackIds.TechniqueAttribute, 10), new(BuiltInWorldPackIds.FocusAttribute, 10),
+        };
+        foreach (WorldAttributeDefinition attribute in attributes)
+            declarations.Add(new ContentDeclaration(attribute.Key, ContentKind.Attribute, 1, SourceHash(attribute.Key.Value + "|" + attribute.MaximumRank)));
+        List<MasteryDefinition> masteries = new();
+        foreach (ContentKey mastery in new[]
+        {
+            BuiltInWorldPackIds.MasterySword, BuiltInWorldPackIds.MasteryBow, BuiltInWorldPackIds.MasteryArcaneFormula, BuiltInWorldPackIds.MasteryGathering,
+            BuiltInWorldPackIds.MasteryFarming, BuiltInWorldPackIds.MasteryCrafting, BuiltInWorldPackIds.MasteryExploration,
+        })
+        {
+            masteries.Add(new MasteryDefinition(mastery, new long[] { 0, 100, 300, 600, 1_000 }, 10, 50));
+            declarations.Add(new ContentDeclaration(mastery, ContentKind.Mastery, 1, SourceHash(mastery.Value + "|0,100,300,600,1000|10|50")));
+        }
+        PermanentUnlockDefinition[] unlocks =
+        {
+            new(BuiltInWorldPackIds.KnowledgeGuildLesson, PermanentUnlockKind.Knowledge),
+            new(BuiltInWorldPackIds.KnowledgeGuidedShot, PermanentUnlockKind.Knowledge),
+            new(BuiltInWorldPackIds.TitleMoonfallHelper, PermanentUnlockKind.Title),
+        };
+        foreach (PermanentUnlockDefinition unlock in unlocks)
+            declarations.Add(new ContentDeclaration(unlock.Key, unlock.Kind == PermanentUnlockKind.Title ? ContentKind.Title : ContentKind.Knowledge, 1, SourceHash(unlock.Key.Value)));
+        foreach (ContentKey biome in IsekaiBiomes) declarations.Add(new ContentDeclaration(biome, ContentKind.Biome, 1, SourceHash(biome.Value)));
+        declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.IsekaiWorldGeneration, ContentKind.WorldGeneration, 1,
+            SourceHash(BuiltInWorldPackIds.IsekaiWorldGeneration.Value + "|" + BuiltInCreatureSpawns.SourceHash(BuiltInWorldPackIds.Isekai, BuiltInWorldPackIds.IsekaiWorldGeneration)), IsekaiBiomes));
+
+        AddIsekaiAbilities(declarations, out AbilityDefinition[] abilities, out AbilityEffectDefinition[] effects, out StatusEffectDefinition[] statuses);
 
         foreach (string name in IsekaiPaletteVoxels)
             AddIsekaiVoxelPair(declarations, ContentKey.Parse("isekai:voxel/" + name), ContentKey.Parse("isekai:item/" + name), name);
@@ -88,7 +126,11 @@ public static partial class BuiltInWorldPackFactory
         quests.Add(summoning);
         declarations.AddRange(IsekaiSummoningContent.CreateDeclarations(summoning, portals));
 
-        IReadOnlyList<CraftingRecipeDefinition> recipes = BuiltInGameplayDataTables.CreateIsekaiCraftingRecipes();
+        List<CraftingRecipeDefinition> recipes = new(BuiltInGameplayDataTables.CreateIsekaiCraftingRecipes())
+        {
+            new(BuiltInWorldPackIds.HealingSalveRecipe, new[] { new CraftingIngredient(BuiltInWorldPackIds.SpiritHerbItem, 2) },
+                BuiltInWorldPackIds.HealingSalveItem, requiredStationKey: BuiltInWorldPackIds.ApothecaryTableVoxel, requiredStationTier: 1),
+        };
         foreach (CraftingRecipeDefinition recipe in recipes) declarations.Add(BuiltInCraftingContent.CreateDeclaration(recipe));
         foreach (ContentKey dungeon in new[]
         {
@@ -101,7 +143,8 @@ public static partial class BuiltInWorldPackFactory
         for (int index = 0; index < declarations.Count; index++) declarations[index] = BuiltInNaturalDrops.Apply(declarations[index]);
 
         return new WorldPackDefinition(manifest, declarations, new[] { mana }, actions, quests, interactions,
-            localizationTables: tables, craftingRecipes: recipes, combatProfile: combat, portals: portals,
+            abilities, effects, statuses, localizationTables: tables, attributes: attributes, masteries: masteries, unlocks: unlocks,
+            craftingRecipes: recipes, combatProfile: combat, portals: portals,
             travelRules: new[] { IsekaiSummoningContent.CreateTravelRule(portals) });
     }
 
