@@ -93,6 +93,7 @@ public static partial class BuiltInWorldPackFactory
             SourceHash(BuiltInWorldPackIds.IsekaiWorldGeneration.Value + "|" + BuiltInCreatureSpawns.SourceHash(BuiltInWorldPackIds.Isekai, BuiltInWorldPackIds.IsekaiWorldGeneration)), IsekaiBiomes));
 
         AddIsekaiAbilities(declarations, out AbilityDefinition[] abilities, out AbilityEffectDefinition[] effects, out StatusEffectDefinition[] statuses);
+        AddIsekaiSettlements(declarations, out GatheringNodeDefinition[] nodes, out MarketDefinition[] markets, out SettlementDefinition[] settlements);
 
         foreach (string name in IsekaiPaletteVoxels)
             AddIsekaiVoxelPair(declarations, ContentKey.Parse("isekai:voxel/" + name), ContentKey.Parse("isekai:item/" + name), name);
@@ -144,7 +145,7 @@ public static partial class BuiltInWorldPackFactory
 
         return new WorldPackDefinition(manifest, declarations, new[] { mana }, actions, quests, interactions,
             abilities, effects, statuses, localizationTables: tables, attributes: attributes, masteries: masteries, unlocks: unlocks,
-            craftingRecipes: recipes, combatProfile: combat, portals: portals,
+            gatheringNodes: nodes, craftingRecipes: recipes, markets: markets, settlements: settlements, combatProfile: combat, portals: portals,
             travelRules: new[] { IsekaiSummoningContent.CreateTravelRule(portals) });
     }
 
