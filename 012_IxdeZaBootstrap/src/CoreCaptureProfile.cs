@@ -29,5 +29,5 @@ namespace IxdeZa.Bootstrap
     /// therefore reads as None. Members take implicit values 0, 1 and 2, so reordering them changes
     /// any stored or compared number.
     /// </summary>
-    internal enum CoreCaptureProfile { None, OwnedV1, EngineDomainV2 }
+    internal enum CoreCaptureProfile { None, OwnedV1, EngineDomainV2, Legacy = None, Owned = OwnedV1 }
 }

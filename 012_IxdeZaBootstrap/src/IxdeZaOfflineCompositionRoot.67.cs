@@ -29,6 +29,7 @@ namespace IxdeZa.Bootstrap
             AwaitingGenerationAdmission = 1,
             RebindingExistingSources = 2,
             ResumedExistingSources = 3,
+            NotYetGenerated = None,
         }
 
         private enum StoneColumn

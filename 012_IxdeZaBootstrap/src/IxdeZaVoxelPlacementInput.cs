@@ -13,6 +13,7 @@ namespace IxdeZa.Bootstrap
         {
             Primary,
             Secondary,
+            Inspect = Secondary,
         }
 
         internal enum SelectedAction
@@ -22,6 +23,8 @@ namespace IxdeZa.Bootstrap
             Place,
             Harvest,
             Unsupported,
+            Nothing = None,
+            NoSelection = None,
         }
 
         /// <summary>
