@@ -49,11 +49,27 @@ public static partial class BuiltInWorldPackFactory
             new(BuiltInWorldPackIds.WeakenMonster, BuiltInWorldPackIds.Mana, -10, 10),
             new(BuiltInWorldPackIds.DefeatMonster, BuiltInWorldPackIds.Mana, -20, 20),
             new(BuiltInWorldPackIds.FormForestSpriteBond, BuiltInWorldPackIds.Mana, -30, 30),
+            // The crop care actions: the gentle rain a formula calls down, and tending a berry bush.
+            new(BuiltInWorldPackIds.GentleRainCropCareAction, BuiltInWorldPackIds.Mana, -5, 5),
+            new(BuiltInWorldPackIds.MoonberryCareAction, BuiltInWorldPackIds.Mana, -2, 2),
+        };
+        CropDefinition[] crops =
+        {
+            new(BuiltInWorldPackIds.RiceCrop, BuiltInWorldPackIds.RiceSeedItem, BuiltInWorldPackIds.PolishedRiceItem, 1_200,
+                new[] { BuiltInWorldPackIds.GentleRainCropCareAction }, 1, 3),
+            new(BuiltInWorldPackIds.MoonberryCrop, BuiltInWorldPackIds.MoonberrySeedItem, BuiltInWorldPackIds.MoonberryItem, 1_200,
+                new[] { BuiltInWorldPackIds.MoonberryCareAction }, 1, 2, default, default, regrowsAfterHarvest: true),
         };
         List<ContentDeclaration> declarations = new() { combat.CreateDeclaration(), new ContentDeclaration(mana.Key, ContentKind.Stat, 1, SourceHash("isekai:mana|0|100|100")) };
         foreach (WorldActionDefinition action in actions)
             declarations.Add(new ContentDeclaration(action.Key, ContentKind.Action, 1,
                 SourceHash(action.Key.Value + "|" + action.StatKey.Value + "|" + action.StatDelta + "|" + action.RequiredMinimum), action.StatKey));
+        foreach (CropDefinition crop in crops)
+        {
+            List<ContentKey> references = new(crop.AcceptedCareActionKeys) { crop.SeedKey, crop.OutputKey };
+            declarations.Add(new ContentDeclaration(crop.Key, ContentKind.Crop, 1, SourceHash(crop.Key.Value + "|" + string.Join(",", references) + "|" +
+                crop.StageDurationTicks + "|" + crop.MinimumYield + "|" + crop.MaximumYield + "|" + crop.RegrowsAfterHarvest), references.ToArray()));
+        }
         List<WorldCreatureInteractionDefinition> interactions = new();
         foreach (ContentKey creature in IsekaiCreatures)
         {
@@ -145,7 +161,7 @@ public static partial class BuiltInWorldPackFactory
 
         return new WorldPackDefinition(manifest, declarations, new[] { mana }, actions, quests, interactions,
             abilities, effects, statuses, localizationTables: tables, attributes: attributes, masteries: masteries, unlocks: unlocks,
-            gatheringNodes: nodes, craftingRecipes: recipes, markets: markets, settlements: settlements, combatProfile: combat, portals: portals,
+            crops: crops, gatheringNodes: nodes, craftingRecipes: recipes, markets: markets, settlements: settlements, combatProfile: combat, portals: portals,
             travelRules: new[] { IsekaiSummoningContent.CreateTravelRule(portals) });
     }
 
