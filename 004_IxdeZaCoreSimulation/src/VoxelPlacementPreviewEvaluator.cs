@@ -186,10 +186,10 @@ namespace IxdeZa.Core.Simulation
             {
                 bool topMerge =
                     targetValue.Content == shape.Family.LowerSlab &&
-                    input.Gesture.HitFace == VoxelHitFace.Bottom;
+                    input.Gesture.HitFace == VoxelHitFace.Top;
                 bool bottomMerge =
                     targetValue.Content == shape.Family.UpperSlab &&
-                    input.Gesture.HitFace == VoxelHitFace.Top;
+                    input.Gesture.HitFace == VoxelHitFace.Bottom;
                 if (topMerge || bottomMerge)
                 {
                     isSlabMerge = true;
@@ -660,10 +660,11 @@ namespace IxdeZa.Core.Simulation
             ContentHandle content,
             VoxelHitFace hitFace)
         {
-            // True when the stored half and the hit face together form a merge: a lower slab hit
-            // from below, or an upper slab hit from above.
-            return (content == family.LowerSlab && hitFace == VoxelHitFace.Bottom) ||
-                (content == family.UpperSlab && hitFace == VoxelHitFace.Top);
+            // True when the stored half and the hit face together form a merge, as the placement
+            // transaction merges: a lower slab hit on its top face, or an upper slab hit on its
+            // bottom face.
+            return (content == family.LowerSlab && hitFace == VoxelHitFace.Top) ||
+                (content == family.UpperSlab && hitFace == VoxelHitFace.Bottom);
         }
 
         /// <summary>

@@ -31,6 +31,7 @@ public class VoxelShapeAndEnvironmentTests
                 TestPack.Declare("voxel/oak_upper", ContentKind.Voxel), TestPack.Declare("voxel/stone", ContentKind.Voxel),
                 TestPack.Declare("voxel/lava", ContentKind.Voxel), TestPack.Declare("voxel/water", ContentKind.Voxel),
                 TestPack.Declare("item/torch", ContentKind.Item), TestPack.Declare("item/stone", ContentKind.Item),
+                TestPack.Declare("item/oak_slab", ContentKind.Item), TestPack.Declare("voxel/oak_double", ContentKind.Voxel),
             };
             for (int i = 0; i < 40; i++) declarations.Add(TestPack.Declare($"voxel/oak_stair_{i}", ContentKind.Voxel));
             for (int i = 0; i < 16; i++) declarations.Add(TestPack.Declare($"voxel/oak_fence_{i}", ContentKind.Voxel));
@@ -103,6 +104,44 @@ public class VoxelShapeAndEnvironmentTests
         Assert.True(valid.IsValid);
         Assert.Equal(shapes.Pack.Handle("voxel/stone"), valid.ResolvedVoxel);
         Assert.Equal(VoxelPlacementPreviewStatus.Occupied, VoxelPlacementPreviewEvaluator.Evaluate(shapes.Backend, shapes.Revisions, bindings, null, Aim(At(2, 1, 2))).Status);
+    }
+
+    [Fact]
+    public void SlabPreviewAndPlacementMergeTheSameHalf()
+    {
+        var shapes = new Shapes();
+        var catalog = new FrozenVoxelShapePlacementCatalog(shapes.Pack.Content, shapes.Graph, Layout,
+            new[] { new VoxelShapePlacementDefinition(shapes.Oak.LowerSlab, VoxelShapePlacementKind.Slab, shapes.Oak, shapes.Pack.Handle("voxel/oak_double")) },
+            new[]
+            {
+                new VoxelShapeDropDefinition(shapes.Oak.LowerSlab, shapes.Pack.Handle("item/oak_slab"), 1),
+                new VoxelShapeDropDefinition(shapes.Oak.UpperSlab, shapes.Pack.Handle("item/oak_slab"), 1),
+                new VoxelShapeDropDefinition(shapes.Pack.Handle("voxel/oak_double"), shapes.Pack.Handle("item/oak_slab"), 2),
+            });
+        var builder = new ItemBlockCatalogBuilder();
+        builder.Declare(new ItemBlockBinding(shapes.Pack.Handle("item/oak_slab"), shapes.Oak.LowerSlab, 64));
+        var bindings = builder.BuildAndFreeze(shapes.Pack.Content);
+        var backend = new TransactionalTestBackend();
+        var lower = At(6, 1, 6);
+        backend.Commit(Chunk, new[] { new VoxelWrite(lower, new VoxelValue(shapes.Oak.LowerSlab)) });
+        var inventories = new InventoryStore();
+        inventories.Create(Builder, 9, 9);
+        inventories.TryGetSnapshot(Builder, out var inventory);
+        inventories.TryAdd(Builder, inventory.Revision, new ItemStack(shapes.Pack.Handle("item/oak_slab"), 2), 64, out inventory, out _);
+        var onTop = new VoxelPlacementGesture(VoxelHitFace.Top, 0, 0);
+
+        var preview = VoxelPlacementPreviewEvaluator.Evaluate(backend, shapes.Revisions, bindings, catalog,
+            new VoxelPlacementPreviewInput(Builder, inventory, WorldGameplayMode.Standard, true, true, lower, true, At(6, 2, 6), onTop));
+        Assert.True(preview.IsValid);
+        Assert.True(preview.IsSlabMerge);
+        Assert.Equal(shapes.Pack.Handle("voxel/oak_double"), preview.ResolvedVoxel);
+
+        var service = new InventoryVoxelTransactionService(backend, shapes.Revisions, inventories, new DroppedItemStore(), new EntityIdAllocator(100),
+            bindings, FrozenItemCatalog.FromValidatedBindings(bindings), catalog);
+        var placed = service.PlaceSelectedVoxel(Builder, lower, shapes.Revisions.GetRevision(Chunk), inventory.Revision, onTop);
+        Assert.True(placed.IsAccepted, placed.Message);
+        backend.TryRead(lower, out var merged);
+        Assert.Equal(shapes.Pack.Handle("voxel/oak_double"), merged.Content);
     }
 
     [Fact]
