@@ -85,15 +85,46 @@ public static class BuiltInContentCatalog
                 SourceHash(portal.Key.Value + "|" + portal.SourceDimension.Value + "|" + portal.DestinationDimension.Value), portal.SourceDimension, portal.DestinationDimension));
         declarations.Add(BuiltInToolUseCatalog.CreateDeclaration());
         foreach (BuiltInTemplateRow template in BuiltInTemplateCatalog.Rows) declarations.Add(template.Declaration());
-        CraftingRecipeDefinition[] recipes =
+        List<CraftingRecipeDefinition> recipes = CreateProcessAndHouseRecipes();
+        recipes.AddRange(new CraftingRecipeDefinition[]
         {
             new(BuiltInCraftingContent.GoldBlockRecipeKey, new[] { new CraftingIngredient(BuiltInCraftingContent.GoldOreItemKey, 4), new CraftingIngredient(BuiltInCraftingContent.CoalItemKey, 1) }, BuiltInCraftingContent.GoldBlockItemKey),
             new(BuiltInCraftingContent.PickaxeRecipeKey, new[] { new CraftingIngredient(BuiltInCraftingContent.ForestPlankItemKey, 2), new CraftingIngredient(BuiltInCraftingContent.StoneBlockItemKey, 3) }, BuiltInCraftingContent.PickaxeItemKey),
             new(BuiltInCraftingContent.HouseBlueprintRecipeKey, new[] { new CraftingIngredient(BuiltInCraftingContent.ForestPlankItemKey, 1), new CraftingIngredient(BuiltInCraftingContent.CoalItemKey, 1) }, BuiltInTemplateCatalog.HouseItem),
-        };
+        });
         foreach (CraftingRecipeDefinition recipe in recipes) declarations.Add(BuiltInCraftingContent.CreateDeclaration(recipe));
         return new WorldPackDefinition(manifest, declarations, stats, craftingRecipes: recipes, dimensions: dimensions, portals: portals);
     }
+
+    /// <summary>
+    /// A log of each timber species splits into four of its planks. The house construction
+    /// recipes, in the order of their keys, turn one plank of a species into one floor, wood wall
+    /// or roof block, one soil into one packed soil block and one stone block into one brick wall
+    /// block: the materials the house template spends.
+    /// </summary>
+    private static List<CraftingRecipeDefinition> CreateProcessAndHouseRecipes()
+    {
+        const string buildings = "built_in:item/vp/worlds/earth/voxels/buildings/";
+        List<CraftingRecipeDefinition> recipes = new();
+        IReadOnlyList<string> species = BuiltInTimberCatalog.Species;
+        for (int index = 0; index < species.Count; index++)
+            recipes.Add(new CraftingRecipeDefinition(ContentKey.Parse("built_in:recipe/process/timber/" + species[index] + "/plank"),
+                new[] { new CraftingIngredient(BuiltInCraftingSubstitutions.LogItemKeys[index], 1) }, BuiltInCraftingSubstitutions.PlankItemKeys[index], 4));
+        IReadOnlyList<ContentKey> house = BuiltInCraftingContent.HouseConstructionRecipeKeys;
+        string[] pieces = { "voxelbuildingfloor", "voxelbuildingwoodwall", "voxelbuildingroof" };
+        string[] soils = { "forest/voxelforestdirt", "forest/voxelforesttop", "grassland/voxelgrasslanddirt", "grassland/voxelgrasslandtop" };
+        int next = 0;
+        for (int index = 0; index < species.Count; index++)
+            foreach (string piece in pieces)
+                recipes.Add(Convert(house[next++], BuiltInCraftingSubstitutions.PlankItemKeys[index], ContentKey.Parse(buildings + piece)));
+        foreach (string soil in soils)
+            recipes.Add(Convert(house[next++], ContentKey.Parse("built_in:item/vp/worlds/earth/voxels/" + soil), ContentKey.Parse(buildings + "voxelbuildingsoil")));
+        recipes.Add(Convert(house[next], BuiltInCraftingContent.StoneBlockItemKey, ContentKey.Parse("built_in:item/vp/worlds/earth/voxels/other/brickwall/voxelbrickwall")));
+        return recipes;
+    }
+
+    private static CraftingRecipeDefinition Convert(ContentKey key, ContentKey ingredient, ContentKey result) =>
+        new(key, new[] { new CraftingIngredient(ingredient, 1) }, result);
 
     private static ContentDeclaration WorldGeneration(ContentKey key, IReadOnlyList<BuiltInAssetEntry> biomes, bool naturalResources)
     {

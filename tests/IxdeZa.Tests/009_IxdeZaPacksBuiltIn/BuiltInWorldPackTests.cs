@@ -34,6 +34,17 @@ public class BuiltInWorldPackTests
     }
 
     [Fact]
+    public void EveryHouseMaterialIsMadeByAHouseConstructionRecipe()
+    {
+        ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Basic, SampleHash);
+        var recipes = active.Definitions.Single(definition => definition.Manifest.Id == BuiltInWorldPackIds.Basic).CraftingRecipes;
+        var made = recipes.Where(recipe => BuiltInCraftingContent.HouseConstructionRecipeKeys.Contains(recipe.Key)).Select(recipe => recipe.ResultItemKey).ToHashSet();
+        Assert.Equal(BuiltInCraftingContent.HouseConstructionRecipeKeys.Count, recipes.Count(recipe => BuiltInCraftingContent.HouseConstructionRecipeKeys.Contains(recipe.Key)));
+        foreach (var cell in BuiltInTemplateCatalog.Rows.Single().Cells.Where(cell => cell.Material.IsValid))
+            Assert.Contains(cell.Material, made);
+    }
+
+    [Fact]
     public void SurvivalPackCarriesStaminaRecipesAndCombat()
     {
         ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Survival, SampleHash);
