@@ -128,8 +128,7 @@ public static class BuiltInContentCatalog
 
     private static ContentDeclaration WorldGeneration(ContentKey key, IReadOnlyList<BuiltInAssetEntry> biomes, bool naturalResources)
     {
-        BuiltInAssetEntry world = null;
-        foreach (BuiltInAssetEntry entry in Assets) if (entry.Key == key) world = entry;
+        BuiltInAssetEntry world = Assets.Single(entry => entry.Key == key);
         ContentKey[] references = new ContentKey[biomes.Count];
         for (int i = 0; i < references.Length; i++) references[i] = biomes[i].Key;
         // Only the ground world carries the built-in ore and cave rules.

@@ -392,14 +392,14 @@ public static class BuiltInItemPresentationNames
     /// The built-in name of an item: the Vietnamese original when localized (the game's own
     /// language), otherwise the English one. False when the item has no built-in row.
     /// </summary>
-    public static bool TryGet(IxdeZa.Core.Content.ContentKey item, bool localized, out string name)
+    public static bool TryGet(IxdeZa.Core.Content.ContentKey item, bool localized, out string? name)
     {
-        name = item.IsValid && Names.TryGetValue(item.Value, out string[] row) ? row[localized ? 0 : 1] : null;
+        name = item.IsValid && Names.TryGetValue(item.Value, out string[]? row) ? row[localized ? 0 : 1] : null;
         return name != null;
     }
 
     /// <summary>The same lookup, asked by the English flag (null or false gives Vietnamese).</summary>
-    public static bool TryGet(IxdeZa.Core.Content.ContentKey item, bool? english, out string name) =>
+    public static bool TryGet(IxdeZa.Core.Content.ContentKey item, bool? english, out string? name) =>
         TryGet(item, english != true, out name);
 
     /// <summary>

@@ -30,7 +30,7 @@ namespace IxdeZa.Packs.BuiltIn
 			{
 				bool edge = x == -2 || x == 2 || z == -2 || z == 2;
 				bool doorway = x == 0 && z == -2 && y is 2 or 3;
-				string part = y switch
+				string? part = y switch
 				{
 					0 => "voxelbuildingsoil",
 					1 => "voxelbuildingfloor",
@@ -42,8 +42,7 @@ namespace IxdeZa.Packs.BuiltIn
 					: new BuiltInTemplateCell(x, y, z, ContentKey.Parse("built_in:voxel/" + (part == BrickWall ? part : Buildings + part)),
 						ContentKey.Parse("built_in:item/" + (part == BrickWall ? part : Buildings + part)), 0, uint.MaxValue, y == 0));
 			}
-			BuiltInAssetEntry model = null;
-			foreach (BuiltInAssetEntry entry in BuiltInNativeItemAssets.Assets) if (entry.Key == HouseItem) model = entry;
+			BuiltInAssetEntry model = BuiltInNativeItemAssets.Assets.Single(entry => entry.Key == HouseItem);
 			return new BuiltInTemplateRow(HouseTemplate, HouseItem, model.SourceHash, 5, 5, 5, 0, 0, 0, true, true, 4, 256,
 				HousePlacementRange, 0.0, cells);
 		}
