@@ -3,7 +3,8 @@ namespace IxdeZa.Packs.Isekai.Runtime
     /// <summary>
     /// The royal citadel as blueprint text: the frame of each variant (<see cref="Variant.Cri"/>:
     /// the paving at <see cref="IsekaiCitadelBlueprints.PavingY"/>, the curtain wall with its main
-    /// gate to the south and its side gate, and the anchors its people stand at), the parts each
+    /// gate to the south and its side gate, the ward crystal before the hall, and the anchors its
+    /// people stand at), the parts each
     /// variant places (<see cref="Variant.Pt"/>: "partKey name x y z" lines), its districts
     /// (<see cref="Variant.Dis"/>: "name|keeper|minX|minZ|maxX|maxZ" lines) and where the
     /// summoning hall's box stands inside it. <see cref="Parts"/> holds the part blueprints.
@@ -94,7 +95,9 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 .Box(Stone, 0, wallBottom, Size - 1, Size - 1, wallTop, Size - 1)
                 .Box(Stone, plainX, wallBottom, 1, plainX, wallTop, Size - 2)
                 .Box(Stone, sideX, wallBottom, 1, sideX, wallTop, gateFrom - 1).Box(Stone, sideX, wallBottom, gateTo + 1, sideX, wallTop, Size - 2)
+                .Box(IsekaiStructureBlueprints.WardCrystalVoxel.Value, 47, wallBottom, 34, 47, wallBottom, 34)
                 .Anchor("arrival", 47, wallBottom, 30)
+                .Anchor("ward", 47, wallBottom + 1, 34)
                 .Anchor(IsekaiCitadelBlueprints.GateAnchor, 47, wallBottom, 0, 2)
                 .Anchor(IsekaiKingdomTowns.MainGateRoad, 47, wallBottom, 0, 2)
                 .Anchor(IsekaiKingdomTowns.EastGateRoad, sideX, wallBottom, 47, mirrored ? 3 : 1);
