@@ -495,10 +495,10 @@ namespace IxdeZa.UI
             Transform row = IxdeZaUiSystemWindow.CreateButtonRow(_content, name + "Row");
             Button button = CreateButton(row, name, label);
             // The preferred width is derived from the label text so the button fits it inside its
-            // row.
+            // row. The panel is bound while still hidden, so the search includes inactive objects.
             LayoutElement layout = button.gameObject.AddComponent<LayoutElement>();
             layout.preferredWidth = IxdeZaUiSystemWindow.ButtonWidth(
-                button.GetComponentInChildren<Text>());
+                button.GetComponentInChildren<Text>(true));
             return button;
         }
 

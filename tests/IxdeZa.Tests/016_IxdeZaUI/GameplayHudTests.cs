@@ -15,7 +15,7 @@ namespace IxdeZa.Tests.UI
     public sealed class GameplayHudTests
     {
         /// <summary>A session that hands the HUD a fixed snapshot and records the actions it receives.</summary>
-        sealed class Session : IIxdeZaPlayerUiSession
+        class Session : IIxdeZaPlayerUiSession
         {
             public IxdeZaPlayerUiSnapshot Snapshot = Ready();
             public readonly List<IxdeZaPlayerUiAction> Actions = new List<IxdeZaPlayerUiAction>();
@@ -40,9 +40,6 @@ namespace IxdeZa.Tests.UI
                 Array.Empty<IxdeZaStatusUiSnapshot>(), Array.Empty<IxdeZaAbilityUiSnapshot>(), items, IxdeZaUiMessage.None);
         }
 
-        static string Shown(Component root) =>
-            string.Join("\n", root.GetComponentsInChildren<Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
-
         static IxdeZaGameplayHud Hud(Session session)
         {
             EngineLoop.Reset();
@@ -57,7 +54,7 @@ namespace IxdeZa.Tests.UI
             var session = new Session();
             IxdeZaGameplayHud hud = Hud(session);
 
-            string shown = Shown(hud);
+            string shown = UiTestKit.Shown(hud);
             Assert.Contains("45", shown);
             Assert.Contains("120", shown);
             Assert.Contains("12", shown);
@@ -80,6 +77,95 @@ namespace IxdeZa.Tests.UI
             UiTestKit.Press(key);
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             Assert.False(hud.InputCaptured);
+        }
+
+        sealed class MarketSession : Session, IIxdeZaMarketUiSession
+        {
+            public readonly List<IxdeZaMarketTradeAction> Trades = new List<IxdeZaMarketTradeAction>();
+            public uint Revision = 4;
+
+            public IxdeZaMarketSnapshot CaptureMarketSnapshot(ContentKey marketKey) => new IxdeZaMarketSnapshot(
+                marketKey, default, Revision, 500, 90,
+                new[] { new IxdeZaMarketCommodityUiSnapshot(BuiltInWorldPackIds.BambooPlankItem, default, 7, 15, 6, 2) });
+
+            public IxdeZaUiSubmission<Core.Simulation.MarketTradeResult> ExecuteMarketTrade(IxdeZaMarketTradeAction action)
+            {
+                Trades.Add(action);
+                Revision++;
+                return IxdeZaUiSubmission<Core.Simulation.MarketTradeResult>.Completed(new Core.Simulation.MarketTradeResult(
+                    MarketTradeStatus.Success, action.MarketKey, action.TradeType, action.ItemKey, action.Quantity,
+                    action.ExpectedUnitPrice, action.ExpectedUnitPrice, Revision, 515, 6, 75), true);
+            }
+        }
+
+        [Fact]
+        public void AMarketNodeOpensTheMarketWhereABuyGoesThroughTheSessionAndTheKeyClosesIt()
+        {
+            var session = new MarketSession();
+            IxdeZaGameplayHud hud = Hud(session);
+            ContentKey market = UiTestKit.Isekai.Markets.First().Key;
+
+            hud.OpenMarket(market, "Old Mai");
+            Assert.Equal(IxdeZaGameplayPanel.Market, hud.ActivePanel);
+            Assert.Contains("Old Mai", UiTestKit.Shown(hud));
+            UiTestKit.ClickLabel(hud, "(15)");
+
+            Assert.Contains(IxdeZaMarketLabels.DefaultVietnamese.TradeSuccessMessage, UiTestKit.Shown(hud));
+            IxdeZaMarketTradeAction trade = Assert.Single(session.Trades);
+            Assert.Equal(MarketTradeType.Buy, trade.TradeType);
+            Assert.Equal(4u, trade.ExpectedRevision);
+            Assert.Equal(15, trade.ExpectedUnitPrice);
+            UiTestKit.Press(Key.M);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.Press(Key.M);
+            Assert.Equal(IxdeZaGameplayPanel.Market, hud.ActivePanel);
+        }
+
+        sealed class ProgressionSession : Session, IIxdeZaCharacterProgressionUiSession
+        {
+            // Every authored mastery at no experience, which its first threshold (0) makes level 1.
+            static readonly IxdeZaMasteryUiSnapshot[] Masteries = new[]
+            {
+                BuiltInWorldPackIds.MasterySword, BuiltInWorldPackIds.MasteryBow, BuiltInWorldPackIds.MasteryArcaneFormula,
+                BuiltInWorldPackIds.MasteryGathering, BuiltInWorldPackIds.MasteryFarming, BuiltInWorldPackIds.MasteryCrafting,
+                BuiltInWorldPackIds.MasteryExploration,
+            }.Select(key => new IxdeZaMasteryUiSnapshot(key, 0L, 1)).ToArray();
+
+            public readonly List<IxdeZaCharacterProgressionAction> Requests = new List<IxdeZaCharacterProgressionAction>();
+
+            public IxdeZaCharacterProgressionSnapshot CaptureProgressionSnapshot() => new IxdeZaCharacterProgressionSnapshot(
+                7, 2, false, Masteries, Array.Empty<ContentKey>(), Array.Empty<ContentKey>(),
+                new[]
+                {
+                    new IxdeZaAttributeUiSnapshot(BuiltInWorldPackIds.VitalityAttribute, 3, 10),
+                    new IxdeZaAttributeUiSnapshot(BuiltInWorldPackIds.TechniqueAttribute, 0, 10),
+                    new IxdeZaAttributeUiSnapshot(BuiltInWorldPackIds.FocusAttribute, 10, 10),
+                });
+
+            public IxdeZaPlayerUiSubmissionStatus Execute(IxdeZaCharacterProgressionAction action)
+            {
+                Requests.Add(action);
+                return IxdeZaPlayerUiSubmissionStatus.Accepted;
+            }
+        }
+
+        [Fact]
+        public void TheCharacterKeyOpensProgressionWhereAllocatingAPointIsRequestedAtTheShownRevision()
+        {
+            var session = new ProgressionSession();
+            IxdeZaGameplayHud hud = Hud(session);
+
+            UiTestKit.Press(Key.P);
+            Assert.Equal(IxdeZaGameplayPanel.Character, hud.ActivePanel);
+            Assert.False(UiTestKit.Find(hud, "AttributeAllocate_0").interactable);
+            UiTestKit.Click(hud, "AttributeAllocate_2");
+
+            IxdeZaCharacterProgressionAction request = Assert.Single(session.Requests);
+            Assert.Equal(IxdeZaProgressionActionKind.Allocate, request.Kind);
+            Assert.Equal(7u, request.ExpectedRevision);
+            Assert.Equal(BuiltInWorldPackIds.VitalityAttribute, request.AttributeKey);
+            UiTestKit.Press(Key.P);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
         }
     }
 }

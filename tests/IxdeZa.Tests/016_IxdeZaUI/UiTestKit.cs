@@ -30,6 +30,18 @@ namespace IxdeZa.Tests.UI
             button.onClick.Invoke();
         }
 
+        /// <summary>Clicks the shown button whose label contains the text.</summary>
+        public static void ClickLabel(Component root, string label)
+        {
+            Button button = root.GetComponentsInChildren<Button>(false).FirstOrDefault(b =>
+                b.GetComponentsInChildren<Text>(false).Any(t => t.text != null && t.text.Contains(label)));
+            Assert.True(button != null, "No shown button labelled " + label);
+            button.onClick.Invoke();
+        }
+
+        public static string Shown(Component root) =>
+            string.Join("\n", root.GetComponentsInChildren<Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
+
         public static void Press(params Key[] keys)
         {
             InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(keys));
