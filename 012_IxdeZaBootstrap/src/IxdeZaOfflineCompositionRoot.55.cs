@@ -89,7 +89,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
     private int _captureWeather = -1;
     private float _cineSpeed = 6f;
     private int _cineSlot = 1;
-    private CameraPath _cinePath = new();
+    private IxdeZaCaptureKit.CameraPath _cinePath = new();
     private readonly HashSet<ContentHandle> _treeTrunks = new();
     private readonly HashSet<ContentHandle> _treeLeaves = new();
     private readonly HashSet<ContentHandle> _bambooCanes = new();
