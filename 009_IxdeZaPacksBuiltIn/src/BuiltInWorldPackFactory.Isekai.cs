@@ -110,6 +110,7 @@ public static partial class BuiltInWorldPackFactory
 
         AddIsekaiAbilities(declarations, out AbilityDefinition[] abilities, out AbilityEffectDefinition[] effects, out StatusEffectDefinition[] statuses);
         AddIsekaiSettlements(declarations, out GatheringNodeDefinition[] nodes, out MarketDefinition[] markets, out SettlementDefinition[] settlements);
+        AbilityFormulaPieceDefinition[] pieces = AddIsekaiFormulaPieces(declarations);
 
         foreach (string name in IsekaiPaletteVoxels)
             AddIsekaiVoxelPair(declarations, ContentKey.Parse("isekai:voxel/" + name), ContentKey.Parse("isekai:item/" + name), name);
@@ -161,7 +162,7 @@ public static partial class BuiltInWorldPackFactory
 
         return new WorldPackDefinition(manifest, declarations, new[] { mana }, actions, quests, interactions,
             abilities, effects, statuses, localizationTables: tables, attributes: attributes, masteries: masteries, unlocks: unlocks,
-            crops: crops, gatheringNodes: nodes, craftingRecipes: recipes, markets: markets, settlements: settlements, combatProfile: combat, portals: portals,
+            crops: crops, gatheringNodes: nodes, craftingRecipes: recipes, formulaPieces: pieces, markets: markets, settlements: settlements, combatProfile: combat, portals: portals,
             travelRules: new[] { IsekaiSummoningContent.CreateTravelRule(portals) });
     }
 
