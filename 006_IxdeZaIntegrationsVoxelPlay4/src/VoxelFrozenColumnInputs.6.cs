@@ -394,7 +394,6 @@ public sealed partial class VoxelFrozenColumnInputs {
      "Installed vegetation must remain excluded from native execution in its exact hydrated child.");
    RequireBeforeChunkPaint(_beforeChunk.Chunk);
   }
- }
 static readonly FieldInfo NativeTopRows=Field(typeof(BiomeDefinition),
  "allTopVoxels");
 static readonly FieldInfo NativeDirtRows=Field(typeof(BiomeDefinition),
@@ -541,4 +540,4 @@ static readonly FieldInfo NativeZoneIndex=NativeEntryField("biomeIndex");
   internal readonly bool Tint,Enabled; internal readonly float Width;
   internal readonly int? Cursor; internal Array Cache;
   internal bool MayReference;
- }}}
+ }}}}

@@ -1,10 +1,10 @@
-// Stand-in for Voxel Play's VoxelChunk: the per-voxel properties and placeholders a chunk keeps,
-// its render state and its (never built) mesh and collider.
+// Stand-in for Voxel Play's VoxelChunk: a component (as in Voxel Play), the per-voxel properties
+// and placeholders a chunk keeps, its render state and its (never built) mesh and collider.
 using UnityEngine;
 
 namespace VoxelPlay {
 
-    public partial class VoxelChunk {
+    public partial class VoxelChunk : MonoBehaviour {
 
         /// <summary>Named values stored on voxels, by voxel index, then by property id.</summary>
         public FastHashSet<FastHashSet<VoxelProperty>> voxelsProperties;
@@ -22,5 +22,16 @@ namespace VoxelPlay {
         public bool hasColliderMesh => mc != null && mc.sharedMesh != null;
         public MeshFilter mf;
         public MeshCollider mc;
+
+        /// <summary>Raised by RegisterChunkChanges each time the chunk's voxels change.</summary>
+        public int contentVersion;
+        /// <summary>Cached signatures of the voxel contents; -1 means not computed.</summary>
+        public int voxelSignature = -1;
+        public int smoothVoxelSignature = -1;
+        public bool hasSmoothCandidate;
+        /// <summary>True once the chunk's changes were saved.</summary>
+        public bool persisted;
+        /// <summary>Frame of the last registered change.</summary>
+        public int modifiedTimestamp;
     }
 }

@@ -31,7 +31,13 @@ namespace VoxelPlay {
         /// <summary>Neighbours, linked when they exist.</summary>
         public VoxelChunk top, bottom, left, right, forward, back;
 
-        public bool usesMicroVoxels => microVoxels != null && microVoxels.Count > 0;
+        bool? usesMicroVoxelsSet;
+
+        /// <summary>True when the chunk holds micro voxels; a value set by the caller is kept until set again.</summary>
+        public bool usesMicroVoxels {
+            get => usesMicroVoxelsSet ?? (microVoxels != null && microVoxels.Count > 0);
+            set => usesMicroVoxelsSet = value;
+        }
 
         /// <summary>Sets the voxel at an index and marks the chunk modified.</summary>
         public void SetVoxel(int voxelIndex, VoxelDefinition type, Color32 color) {

@@ -150,6 +150,9 @@ namespace VoxelPlay {
         public void RegisterChunkChanges(VoxelChunk chunk) {
             if (chunk == null) return;
             chunk.modified = true;
+            chunk.persisted = false;
+            chunk.contentVersion++;
+            chunk.modifiedTimestamp = Time.frameCount;
             if (OnChunkChanged != null) OnChunkChanged(chunk);
         }
 

@@ -1,0 +1,47 @@
+// Stand-in for Voxel Play's VoxelPlayEnvironment trees and vegetation: a tree model is written into
+// the world voxel by voxel (after OnTreeBeforeCreate allows it, then OnTreeAfterCreate with the
+// cells written); a plant is one voxel placed on the ground.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace VoxelPlay {
+
+    public partial class VoxelPlayEnvironment {
+
+        /// <summary>Places a tree model with its base at position.</summary>
+        public void RequestTreeCreation(VoxelChunk chunk, Vector3d position, ModelDefinition tree) {
+            if (tree == null || tree.bits == null) return;
+            if (!TriggerTreeBeforeCreate(position, tree)) return;
+            List<VoxelIndex> indices = new List<VoxelIndex>();
+            int sizeXZ = tree.sizeX * tree.sizeZ;
+            foreach (ModelBit bit in tree.bits) {
+                if (bit.isEmpty || bit.voxelDefinition == null) continue;
+                int y = bit.voxelIndex / sizeXZ;
+                int rest = bit.voxelIndex - y * sizeXZ;
+                int z = rest / tree.sizeX;
+                int x = rest - z * tree.sizeX;
+                Vector3d p = new Vector3d(position.x + x + tree.offsetX - tree.sizeX / 2, position.y + y + tree.offsetY, position.z + z + tree.offsetZ - tree.sizeZ / 2);
+                if (!GetVoxelIndex(p, out VoxelChunk c, out int index, true)) continue;
+                if (c.voxels[index].hasContent && c.voxels[index].isSolid) continue;
+                c.voxels[index].Set(bit.voxelDefinition, bit.color.a == 0 ? bit.voxelDefinition.tintColor : bit.color);
+                c.modified = true;
+                indices.Add(new VoxelIndex { chunk = c, voxelIndex = index, position = p, typeIndex = bit.voxelDefinition.index });
+            }
+            TriggerTreeAfterCreate(position, tree, indices);
+        }
+
+        /// <summary>Places a plant at a world position (in the cell there, when it is empty).</summary>
+        public void RequestVegetationCreation(Vector3d position, VoxelDefinition vegetation) {
+            if (vegetation == null || !GetVoxelIndex(position, out VoxelChunk chunk, out int index, true)) return;
+            CreateVegetation(chunk, index, vegetation, false);
+        }
+
+        /// <summary>Places a plant in a chunk cell when the cell is empty.</summary>
+        public void CreateVegetation(VoxelChunk chunk, int voxelIndex, VoxelDefinition vegetation, bool refresh = true) {
+            if (chunk == null || vegetation == null || voxelIndex < 0 || voxelIndex >= chunk.voxels.Length) return;
+            if (chunk.voxels[voxelIndex].hasContent) return;
+            chunk.voxels[voxelIndex].Set(vegetation);
+            if (refresh) ChunkRedraw(chunk);
+        }
+    }
+}
