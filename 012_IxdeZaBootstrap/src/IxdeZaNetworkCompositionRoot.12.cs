@@ -100,6 +100,18 @@ namespace IxdeZa.Bootstrap {
             GetNetworkPlayerCurrencyAccount(actorId).Balance = currency;
         }
 
+        /// <summary>
+        /// Every player starts at 100 with the village, as the offline root does; Moonfall
+        /// reputation earned through quests is added to that.
+        /// </summary>
+        private int GetMoonfallReputation(ProgressionSnapshot progression) {
+            if (_content == null || !_content.TryResolve(IsekaiLivingVillageCatalog.MoonfallFactionKey, out ContentHandle faction))
+                return 100;
+            foreach (ReputationEntry entry in progression.Reputations)
+                if (entry.Faction == faction) return 100 + entry.Value;
+            return 100;
+        }
+
         private int GetNetworkPlayerReputation(EntityId actorId, ContentKey boardKey) {
             // The value falls back to 100 when there is no progression store, no snapshot for the
             // actor, or no active pack.
@@ -329,6 +341,20 @@ namespace IxdeZa.Bootstrap {
             private bool _failed;
 
             public bool IsRetired { get { return _retired; } }
+
+            /// <summary>
+            /// The agent's eyes: the motor's feet raised by the offset the session was bound with.
+            /// A disposed session has no origin.
+            /// </summary>
+            public bool TryGetOrigin(out AbilityVector origin)
+            {
+                RequireAgentOwnerThread();
+                origin = default(AbilityVector);
+                if (_disposed || _motor == null) return false;
+                AbilityVector feet = _motor.FootPosition;
+                origin = new AbilityVector(feet.X + _offset.X, feet.Y + _offset.Y, feet.Z + _offset.Z);
+                return true;
+            }
 
             private void RequireAgentOwnerThread() {
                 if (_ownerThread != Thread.CurrentThread.ManagedThreadId)

@@ -35,7 +35,7 @@ using ContentKey = IxdeZa.Core.Content.ContentKey;
 using FrozenContentRegistry = IxdeZa.Core.Content.FrozenContentRegistry;
 using CreatureInteractionAuthority = IxdeZa.Core.Simulation.CreatureInteractionAuthority;
 using DungeonAuthority = IxdeZa.Core.Simulation.DungeonAuthority;
-using DungeonDefinition = IxdeZa.Core.Simulation.DungeonDefinition;
+using DungeonDefinition = IxdeZa.Core.Content.DungeonDefinition;
 using IxdeZa.Core.World;
 using NetworkClient = FishNet.Managing.Client.ClientManager;
 using SceneLoadData = FishNet.Managing.Scened.SceneLoadData;

@@ -328,13 +328,94 @@ namespace IxdeZa.Bootstrap
                 _inventories,
                 _drops,
                 ids,
-                slotCount: InventorySlotCount,
-                selectedSlot: 9);
+                inventorySlotCount: InventorySlotCount,
+                hotbarSlotCount: 9);
             ComposeNetworkAttachmentAuthority(ids);
             ComposeNetworkHitscanAuthority();
             ComposeNetworkMeleeAuthority();
             ComposeNetworkTimedProjectileAuthority();
             InitializeEnvironmentSimulation();
+        }
+
+        /// <summary>
+        /// Hitscan exists wherever the pack has a combat profile. Rows whose item or ammunition
+        /// key does not resolve are skipped; with none left the handler stays null.
+        /// </summary>
+        private void ComposeNetworkHitscanAuthority()
+        {
+            _hitscanHandler = null;
+            if (_activePack?.CombatProfile == null || _inventories == null || _abilityAuthority == null)
+                return;
+            var hitscan = new List<HitscanItemDefinition>();
+            foreach (var row in BuiltInNativeItemDefinitions.RangedItems)
+            {
+                if (row.Kind != BuiltInNativeItemDefinitions.RangedKind.Hitscan
+                    || !_content.TryResolve(row.ItemKey, out var item)
+                    || !_content.TryResolve(row.AmmunitionKey, out var ammunition)) continue;
+                // Seconds become ticks at AbilityTicksPerSecond, rounded up, never below one.
+                var cooldown = (uint)Math.Max(1d, Math.Ceiling(row.CooldownSeconds * AbilityTicksPerSecond));
+                hitscan.Add(new HitscanItemDefinition(item, ammunition, row.Damage, row.Range, cooldown));
+            }
+            if (hitscan.Count == 0) return;
+            var world = new IxdeZaHitscanWorldQuery(
+                _environment, ResolveNetworkTimedProjectileBody, ResolveNetworkCreatureEntity,
+                IsNetworkRangedLegalTarget);
+            _hitscanHandler = new HitscanItemCommandHandler(new HitscanItemAuthority(
+                _activePack, _inventories, _abilityAuthority,
+                _activePack.CombatProfile.Health, hitscan, world));
+        }
+
+        /// <summary>
+        /// Timed projectiles are built like the offline root builds them: the owned V2 banks under
+        /// the engine-domain capture profile, the plain authority otherwise.
+        /// </summary>
+        private void ComposeNetworkTimedProjectileAuthority()
+        {
+            ClearNetworkTimedProjectileAuthority();
+            if (_activePack?.CombatProfile == null || _inventories == null || _abilityAuthority == null)
+                return;
+            var definitions = new List<TimedProjectileItemDefinition>();
+            foreach (var row in BuiltInNativeItemDefinitions.RangedItems)
+            {
+                if (row.Kind != BuiltInNativeItemDefinitions.RangedKind.TimedProjectile
+                    || !_content.TryResolve(row.ItemKey, out var item)) continue;
+                definitions.Add(new TimedProjectileItemDefinition(
+                    item, row.Damage, row.Radius, row.LaunchSpeed, row.Gravity, row.CollisionRadius,
+                    (uint)Math.Max(1d, Math.Ceiling(row.CooldownSeconds * AbilityTicksPerSecond)),
+                    (uint)Math.Max(1d, Math.Ceiling(row.FuseSeconds * AbilityTicksPerSecond))));
+            }
+            _networkTimedProjectileWorldQuery = new IxdeZaTimedProjectileWorldQuery(
+                _environment, ResolveNetworkTimedProjectileBody, IsNetworkRangedLegalTarget);
+            _networkTimedProjectileReadiness = new IxdeZaProjectileChunkReadiness(
+                _networkTimedProjectileWorldQuery, 2, _chunkRevisions);
+            if (EffectiveCaptureProfile == CoreCaptureProfile.EngineDomainV2)
+                ComposeV2NetworkTimedProjectileAuthority(definitions);
+            else
+                _networkTimedProjectileAuthority = new TimedProjectileItemAuthority(
+                    _activePack, _inventories, _abilityAuthority, _activePack.CombatProfile.Health,
+                    definitions, _networkTimedProjectileWorldQuery,
+                    NetworkTimedProjectileOutputCapacity, AbilityTicksPerSecond, 256);
+            _networkTimedProjectileHandler = new TimedProjectileItemCommandHandler(_networkTimedProjectileAuthority);
+        }
+
+        private EntityId ResolveNetworkCreatureEntity(Collider collider)
+        {
+            if (collider != null)
+                foreach (var pair in _creatureCollisions)
+                    if (pair.Value.Body == collider) return pair.Key;
+            return EntityId.Invalid;
+        }
+
+        /// <summary>
+        /// Outside Isekai, or without creatures, every target is illegal, as for melee.
+        /// </summary>
+        private bool IsNetworkRangedLegalTarget(EntityId actor, EntityId target)
+        {
+            if (_options.Pack != IxdeZaBuiltInPack.Isekai || _creatureAuthority == null) return false;
+            var policy = new IsekaiMeleeWorldQuery(
+                _activePack, _creatureAuthority,
+                new IxdeZaMeleeWorldCollisionQuery(_environment, ResolveNetworkMeleeSourceCollider, ResolveNetworkCreatureCollider));
+            return policy.IsLegalTarget(actor, target);
         }
 
         /// <summary>

@@ -23,7 +23,6 @@ using IxdeZa.Integrations.FishNet;
 using Object = UnityEngine.Object;
 namespace IxdeZa.Bootstrap
 {
-    [DefaultExecutionOrder(-1000)]
     public sealed partial class IxdeZaNetworkCompositionRoot : MonoBehaviour, IDroppedItemView, IHotbarView
     {
 

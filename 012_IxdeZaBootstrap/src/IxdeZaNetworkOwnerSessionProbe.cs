@@ -10,6 +10,7 @@ using FishNet.Managing;
 using FishNet.Transporting;
 using UnityEngine;
 using VoxelPlay;
+using IxdeZa.Core.Application;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
