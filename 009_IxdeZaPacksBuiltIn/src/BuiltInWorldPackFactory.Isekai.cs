@@ -149,6 +149,14 @@ public static partial class BuiltInWorldPackFactory
             new(BuiltInWorldPackIds.HealingSalveRecipe, new[] { new CraftingIngredient(BuiltInWorldPackIds.SpiritHerbItem, 2) },
                 BuiltInWorldPackIds.HealingSalveItem, requiredStationKey: BuiltInWorldPackIds.ApothecaryTableVoxel, requiredStationTier: 1),
         };
+        // Furniture is joined from planks at the carpenter's bench; roof slopes come four to a
+        // craft from their material, at the station the material names.
+        foreach (IsekaiFurnitureContent.Piece piece in IsekaiFurnitureContent.Pieces)
+            recipes.Add(new CraftingRecipeDefinition(piece.Recipe, new[] { new CraftingIngredient(piece.Plank, piece.PlankCost) }, piece.Item,
+                requiredStationKey: IsekaiFurnitureContent.Station));
+        foreach (IsekaiRoofContent.Material material in IsekaiRoofContent.Materials)
+            recipes.Add(new CraftingRecipeDefinition(material.Recipe, new[] { new CraftingIngredient(material.Ingredient, material.IngredientQuantity) }, material.Item,
+                IsekaiRoofContent.SlopesPerCraft, requiredStationKey: material.Station));
         foreach (CraftingRecipeDefinition recipe in recipes) declarations.Add(BuiltInCraftingContent.CreateDeclaration(recipe));
         foreach (ContentKey dungeon in new[]
         {
