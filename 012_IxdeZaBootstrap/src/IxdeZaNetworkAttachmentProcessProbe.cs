@@ -461,7 +461,7 @@ namespace IxdeZa.Bootstrap {
                     support = new VoxelAddress(new ChunkCoord(-10 + 6 * (region % 4), Mathf.FloorToInt(_fixtureY / 16), -10 + 6 * (region / 4)),
                         slot % 16 + 2048 + slot / 16 * 16);
                 }
-                if (!SurfaceAttachmentPlacement.TryGetTarget(layout, support, VoxelHitFace.PositiveY, ref target)) throw new InvalidOperationException("Background attachment target unavailable.");
+                if (!SurfaceAttachmentPlacement.TryGetTarget(layout, support, VoxelHitFace.PositiveY, out target)) throw new InvalidOperationException("Background attachment target unavailable.");
                 // IDs are fixed at 100000 + i, from 100000 to 104094. This lets clients and
                 // ValidateBackground rebuild exactly the same rows.
                 rows[i] = new SurfaceAttachmentObject(new EntityId((ulong)(100000 + i)), owner, BuiltInSurfaceAttachmentCatalog.Items[0], support, target, VoxelHitFace.PositiveY, SurfaceAttachmentDebit.ActorInventoryItem);
@@ -1090,7 +1090,7 @@ namespace IxdeZa.Bootstrap {
                         // must vanish. Without them, the presentation must be empty.
                         _report.observerVisualCulled |= presentation.GetVisual(row.Id) == null
                             && (_capacityMode || presentation.Count == 0);
-                        _report.observerSupportUnavailableAway |= !reader.TryReadSupport(row.Support, ref supportFaces);
+                        _report.observerSupportUnavailableAway |= !reader.TryReadSupport(row.Support, out supportFaces);
                         int usedNow = _root.Environment.chunksUsed;
                         if (usedNow != observedUsed
                             || observedCreations != _report.observerNativeChunksCreatedDuringTravel)
@@ -1183,7 +1183,7 @@ namespace IxdeZa.Bootstrap {
             if (afterTravel == null || !afterTravel.activeInHierarchy) {
                 AttachmentFaces supportFaces = default;
                 bool supportReadable = new VoxelPlay4AttachmentReadView(_root.Environment,
-                    _ => null).TryReadSupport(row.Support, ref supportFaces);
+                    _ => null).TryReadSupport(row.Support, out supportFaces);
                 Finish(false, "Observer did not project the network attachment visual: supportReadable="
                     + supportReadable + ", controller=" + _root.Controller.transform.position
                     + ", anchor=" + anchor + ", views=" + (presentation?.Count ?? -1)

@@ -467,7 +467,7 @@ namespace IxdeZa.Bootstrap
             // The command must carry the target revision the client has seen. Without one the
             // strike waits.
             if (!_abilityReplication.TryGetClientTarget(
-                    target.Value, ref snapshot))
+                    target.Value, out snapshot))
             {
                 _statusMessage =
                     "Đang chờ trạng thái mục tiêu cận chiến từ server.";

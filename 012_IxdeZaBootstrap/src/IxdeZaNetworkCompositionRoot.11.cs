@@ -900,7 +900,8 @@ namespace IxdeZa.Bootstrap
             IxdeZaClientSettings settings =
                 settingsRepository.Load();
             _playerUi = IxdeZaGameplayHud.Create(
-                new IxdeZaNetworkPlayerUiSession(this),
+                new IxdeZaNetworkPlayerUiSession(this,
+                    ProgressionSessionBackend ?? IxdeZaUnavailableNetworkCharacterProgressionSessionBackend.Instance),
                 _activePack,
                 settings,
                 transform,

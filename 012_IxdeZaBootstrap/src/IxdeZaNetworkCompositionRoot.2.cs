@@ -104,8 +104,8 @@ namespace IxdeZa.Bootstrap
         private void HandleClientAttachmentCompleted(
             IxdeZaSurfaceAttachmentResultBroadcast result)
         {
-            var accepted = result.TransportStatus == HitscanTransportStatus.Completed
-                && result.AuthorityStatus == SurfaceAttachmentCommandStatus.Accepted;
+            var accepted = result.TransportStatus == (byte)IxdeZaSurfaceAttachmentTransportStatus.Executed
+                && result.AuthorityStatus == (int)InventoryTransactionStatus.Accepted;
             _statusMessage = accepted
                 ? "Server đã chấp nhận attachment " + result.RequestId + "."
                 : string.IsNullOrEmpty(result.Message)
@@ -480,13 +480,13 @@ namespace IxdeZa.Bootstrap
         private void HandleClientHitscanCompleted(
             ulong request, IxdeZaHitscanResultBroadcast result)
         {
-            var accepted = result.TransportStatus == HitscanTransportStatus.Completed
+            var accepted = result.TransportStatus == (byte)IxdeZaHitscanTransportStatus.Accepted
                 && result.HasAuthorityResult
-                && result.ShotStatus == RangedShotStatus.Accepted;
+                && result.ShotStatus == (byte)HitscanItemStatus.Accepted;
             _statusMessage = accepted
-                ? result.HitKind == RangedHitKind.EntityBody
+                ? result.HitKind == (byte)HitscanHitKind.Entity
                     ? "Bắn trúng, gây " + result.ActualDamage + " sát thương."
-                    : result.HitKind == RangedHitKind.Block
+                    : result.HitKind == (byte)HitscanHitKind.World
                         ? "Đạn trúng vật cản."
                         : "Bắn trượt."
                 : "Phát bắn bị từ chối: " + result.Message;

@@ -637,12 +637,12 @@ namespace IxdeZa.Bootstrap
         internal AbilityFormulaEditorModel CreateNetworkFormulaEditorModel(
             AbilityFormulaBlueprint canonicalDraft = null)
         {
-            return CreateNetworkFormulaEditorModelInternal(canonicalDraft, captureHotbar: true);
+            return CreateNetworkFormulaEditorModelInternal(canonicalDraft, selectExistingWhenNull: true);
         }
 
         internal AbilityFormulaEditorModel CreateNewNetworkFormulaEditorModel()
         {
-            return CreateNetworkFormulaEditorModelInternal(null, captureHotbar: false);
+            return CreateNetworkFormulaEditorModelInternal(null, selectExistingWhenNull: false);
         }
 
         private void HandleClientTimedProjectileCompleted(
@@ -653,9 +653,9 @@ namespace IxdeZa.Bootstrap
             // exists and the launch status is Accepted. Every other combination shows the server
             // message as a rejection.
             bool accepted = result.TransportStatus ==
-                IxdeZaAbilityTransportStatus.Applied &&
+                (byte)IxdeZaTimedProjectileTransportStatus.Accepted &&
                 result.HasAuthorityResult &&
-                result.LaunchStatus == TimedProjectileLaunchCommandStatus.Accepted;
+                result.LaunchStatus == (byte)TimedProjectileItemStatus.Accepted;
             _statusMessage = accepted
                 ? "Server đã chấp nhận projectile " + result.InstanceId + "."
                 : "Projectile bị từ chối: " + result.Message;

@@ -247,10 +247,10 @@ namespace IxdeZa.Bootstrap
                 evidenceIds,
                 _inventories,
                 noveltyLedger: null,
-                craftingSubstitutions: _craftingSubstitutions);
+                substitutions: _craftingSubstitutions);
             _settlementMarketAuthority = new SettlementMarketAuthority(_activePack);
             // The board runtime is always given the same fixed seed.
-            _commissionBoardRuntime = new CommissionBoardRuntime(12345, maximumGlobalExpandedSupervisionDays: 3);
+            _commissionBoardRuntime = new CommissionBoardRuntime(12345, 3);
             // This second Isekai block comes after the inventory store is created, because guild
             // gameplay takes _inventories. Moving it into the first block would hand it a store
             // that has not been built yet.
@@ -266,8 +266,7 @@ namespace IxdeZa.Bootstrap
                 _isekaiAbilities = new IsekaiAbilityRuntime(
                     _activePack,
                     _progressions,
-                    _abilityAuthority,
-                    authoredDamageEnabled: false);
+                    _abilityAuthority);
             }
             // The position resolver checks a connected authoritative player first, then a server
             // agent's origin, narrowing its doubles to float. It returns null when the actor is

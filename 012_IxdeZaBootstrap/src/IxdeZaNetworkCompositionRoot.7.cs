@@ -109,13 +109,13 @@ namespace IxdeZa.Bootstrap
             {
                 // Water loses 1 per step against a maximum of 6, so it takes six steps to run out.
                 // Lava loses 3 against a maximum of 3, so it runs out after one step.
-                fluidRules.Add(new FluidSpreadRule(water, fluidDistanceDecrement: 1, maximumDistance: 6));
+                fluidRules.Add(new FluidSpreadRule(water, 1, 6));
             }
 
             foreach (var lava in lavas)
             {
                 // Lava has a three-voxel horizontal reach.
-                fluidRules.Add(new FluidSpreadRule(lava, fluidDistanceDecrement: 3, maximumDistance: 3));
+                fluidRules.Add(new FluidSpreadRule(lava, 3, 3));
             }
 
             foreach (var path in new[]
@@ -135,8 +135,8 @@ namespace IxdeZa.Bootstrap
                     // resolved fluids count as support. If no fluid resolves, the support list is
                     // empty.
                     falling.Add(new FallingBlockRule(
-                        unsupported, requiresHorizontalSupport: true,
-                        supportBlocks: fluids, includeFaceConnectedSupport: true));
+                        unsupported, true,
+                        fluids, true));
                 }
             }
 
@@ -167,7 +167,7 @@ namespace IxdeZa.Bootstrap
                     if (_activePack.Content.TryResolve(ContentKey.Parse(path), out var burnable) && burnable.IsValid)
                     {
                         combustion.Add(new CombustionRule(
-                            burnable, ContentHandle.Invalid, lavas, fluids, ignitionAttempts: 1));
+                            burnable, ContentHandle.Invalid, lavas, fluids, 1));
                     }
                 }
             }
@@ -212,8 +212,8 @@ namespace IxdeZa.Bootstrap
                     // Bamboo has a shorter generation interval than the hardwood species.
                     saplings.Add(new SaplingSpeciesDefinition(
                         bambooSapling, bambooTrunk, bambooLeaves,
-                        meanGenerationTicks: 100, clearRadius: 5, trunkRadius: 0,
-                        mossySoil.IsValid ? mossySoil : dirt, requiresNaturalLight: true));
+                        100, 5, 0,
+                        mossySoil.IsValid ? mossySoil : dirt, true));
                 }
 
                 if (_activePack.Content.TryResolve(BuiltInWorldPackIds.MapleLogVoxel, out var mapleTrunk)
@@ -221,8 +221,8 @@ namespace IxdeZa.Bootstrap
                 {
                     saplings.Add(new SaplingSpeciesDefinition(
                         bambooSapling, mapleTrunk, mapleLeaves,
-                        meanGenerationTicks: 120, clearRadius: 5, trunkRadius: 2,
-                        mossySoil.IsValid ? mossySoil : dirt, requiresNaturalLight: false));
+                        120, 5, 2,
+                        mossySoil.IsValid ? mossySoil : dirt, false));
                 }
             }
 
@@ -233,9 +233,9 @@ namespace IxdeZa.Bootstrap
                 && bambooSapling.IsValid)
             {
                 saplings.Add(new SaplingSpeciesDefinition(
-                    bambooSapling, earthBark, earthLeaves, meanGenerationTicks: 120,
-                    clearRadius: 4, trunkRadius: 2, dirt.IsValid ? dirt : mossySoil,
-                    requiresNaturalLight: false));
+                    bambooSapling, earthBark, earthLeaves, 120,
+                    4, 2, dirt.IsValid ? dirt : mossySoil,
+                    false));
             }
 
             if (mossySoil.IsValid && dirt.IsValid)
@@ -243,7 +243,7 @@ namespace IxdeZa.Bootstrap
                 // Mossy soil spreads onto dirt even when the dirt is covered.
                 surfaceFlora.Add(new SurfaceSpreadFloraRule(
                     mossySoil, dirt, mossySoil, default(ContentHandle),
-                    requiresExposedTop: false, requiresNaturalLight: false));
+                    false, false));
             }
 
             if (grassSoil.IsValid && dirt.IsValid)
@@ -251,7 +251,7 @@ namespace IxdeZa.Bootstrap
                 // Grass spreads onto dirt only where the dirt's top face is exposed.
                 surfaceFlora.Add(new SurfaceSpreadFloraRule(
                     grassSoil, dirt, grassSoil, default(ContentHandle),
-                    requiresExposedTop: true, requiresNaturalLight: false));
+                    true, false));
             }
 
             if (_activePack.Content.TryResolve(ContentKey.Parse("built_in:voxel/vp/worlds/earth/trees/cactustree/voxelcactusbark"), out var cactus)
@@ -259,9 +259,9 @@ namespace IxdeZa.Bootstrap
             {
                 // Cactus grows only on desert top, up to three blocks tall.
                 columnarFlora.Add(new ColumnarFloraRule(
-                    cactus, new[] { sandTop }, maximumHeight: 3,
-                    meanGenerationTicks: 80, requiresNaturalLight: false,
-                    roundedCap: true));
+                    cactus, new[] { sandTop }, 3,
+                    80, false,
+                    true));
             }
 
             foreach (var path in new[]
@@ -276,8 +276,8 @@ namespace IxdeZa.Bootstrap
                     // Vines hang from stone, up to three blocks long. One rule is added for each
                     // vine variant that resolves.
                     vineFlora.Add(new HangingVineFloraRule(
-                        hangingVine, new[] { stone }, maximumLength: 3,
-                        meanGenerationTicks: 60));
+                        hangingVine, new[] { stone }, 3,
+                        60));
                 }
             }
 
@@ -318,15 +318,15 @@ namespace IxdeZa.Bootstrap
             {
                 _cropGrowthAuthority = new CropEnvironmentalGrowthAuthority(
                     _farmingAuthority, _activePack, _backend, layout,
-                    groundBlocks: fluids, meanGenerationTicks: 4,
-                    maximumActivationsPerSlot: 16);
+                    fluids, 4,
+                    16);
             }
             _saplingGrowthAuthority = new SaplingGrowthAuthority(
                 layout, _backend, saplings);
             _floraEcosystemAuthority = new FloraEcosystemAuthority(
-                layout, _backend, surfaceFlora, sporeFloraRules: sporeFlora,
-                columnarFloraRules: columnarFlora, hangingFloraRules: vineFlora,
-                auxiliaryVegetation: auxiliaryVegetation);
+                layout, _backend, surfaceFlora, sporeFlora,
+                columnarFlora, vineFlora,
+                auxiliaryVegetation);
             _environmentCoordinator = new VoxelEnvironmentCoordinator(
                 _dynamicSimulationAuthority, _cropGrowthAuthority,
                 _saplingGrowthAuthority, _floraEcosystemAuthority);

@@ -461,10 +461,10 @@ namespace IxdeZa.Bootstrap
             if (_creatureScene != null || _creatureSession is null
                 || !_creatureReplication.TryFindClientCreature(
                     BuiltInWorldPackIds.ForestSpriteCreature,
-                    ref sprite)
+                    out sprite)
                 || !_creatureReplication.TryFindClientCreature(
                     BuiltInWorldPackIds.RoadMimicCreature,
-                    ref mimic))
+                    out mimic))
             {
                 return;
             }

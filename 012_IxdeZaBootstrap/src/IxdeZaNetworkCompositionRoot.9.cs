@@ -37,7 +37,7 @@ namespace IxdeZa.Bootstrap
             // When there is no player UI, the default binding profile is used, so the hotbar and
             // leave keys still work.
             var bindings = _playerUi?.InputBindings ?? IxdeZaGameplayInputBindingProfile.Default;
-            if (bindings.TryGetPressedHotbarSlot(keyboard, slotCount: 9, out var pressedSlot))
+            if (bindings.TryGetPressedHotbarSlot(keyboard, availableSlots: 9, out var pressedSlot))
             {
                 TrySelectHotbar(pressedSlot);
                 return;
@@ -170,7 +170,7 @@ namespace IxdeZa.Bootstrap
                 || _abilityReplication == null
                 || _abilityTargetPlayer.ActorId == 0
                 || _abilityTargetPlayer.ActorId == ClientActorId
-                || !_abilityReplication.TryGetClientTarget(_abilityTargetPlayer.ActorId, ref snapshot))
+                || !_abilityReplication.TryGetClientTarget(_abilityTargetPlayer.ActorId, out snapshot))
             {
                 return false;
             }
@@ -240,7 +240,7 @@ namespace IxdeZa.Bootstrap
             }
             IxdeZaAbilityTargetSnapshotWire snapshot = default;
             var known = _abilityReplication != null
-                && _abilityReplication.TryGetClientTarget(_abilityTargetPlayer.ActorId, ref snapshot);
+                && _abilityReplication.TryGetClientTarget(_abilityTargetPlayer.ActorId, out snapshot);
             return "Mục tiêu phép: đồng minh " + (known ? snapshot.ActorId : _abilityTargetPlayer.ActorId) +
                 (known ? " | Rev " + snapshot.Revision : " | đang đồng bộ");
         }
@@ -567,7 +567,7 @@ namespace IxdeZa.Bootstrap
         {
             CreatureInteractionSnapshot creature = default;
             if (_creatureAuthority == null
-                || !_creatureAuthority.TryDefeat(creatureId, ref creature))
+                || !_creatureAuthority.TryDefeat(creatureId, out creature))
             {
                 return false;
             }
@@ -590,7 +590,7 @@ namespace IxdeZa.Bootstrap
                     (Vector3d)sourcePosition,
                     out var sourceChunk,
                     out var sourceVoxelIndex,
-                    createIfAbsent: true)
+                    createChunkIfNotExists: true)
                 && sourceChunk != null)
             {
                 sourceCell = new VoxelAddress(

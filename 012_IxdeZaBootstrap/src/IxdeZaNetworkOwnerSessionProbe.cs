@@ -286,7 +286,7 @@ namespace IxdeZa.Bootstrap
         {
             // Every response is counted, including one that then fails the run.
             _report.shotResponses++; bool empty = _report.shotStatus.Count == 1;
-            if (_role != 1 || _pending.HasValue || result.TransportStatus != IxdeZaHitscanTransportStatus.Accepted || !result.HasAuthorityResult || result.ShotStatus != (empty ? 2 : 0) || (!empty && (result.HitKind != 1 || result.ActualDamage != 0))) { Finish(false, "Unexpected owner shot response: " + JsonUtility.ToJson(result)); return; }
+            if (_role != 1 || _pending.HasValue || result.TransportStatus != (byte)IxdeZaHitscanTransportStatus.Accepted || !result.HasAuthorityResult || result.ShotStatus != (empty ? 2 : 0) || (!empty && (result.HitKind != 1 || result.ActualDamage != 0))) { Finish(false, "Unexpected owner shot response: " + JsonUtility.ToJson(result)); return; }
             _pending = result;
         }
         private void OnServerShot(EntityId actor, HitscanCommandDecision decision)

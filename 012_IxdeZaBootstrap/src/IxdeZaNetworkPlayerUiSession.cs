@@ -118,11 +118,11 @@ namespace IxdeZa.Bootstrap
             }
 
             var drafts = _root.FormulaReplication.OwnerCache.Formulas;
-            if (drafts.Count == 0) { return Array.Empty<IxdeZaFormulaDraftUiSnapshot>(); }
+            if (drafts.Length == 0) { return Array.Empty<IxdeZaFormulaDraftUiSnapshot>(); }
             // Sorting a copy leaves the replicated cache's own order untouched. It also gives a
             // stable list order by numeric id whatever order the cache holds.
-            var ordered = new List<AbilityFormulaBlueprint>(drafts.Count);
-            for (var index = 0; index < drafts.Count; index++) { ordered.Add(drafts[index]); }
+            var ordered = new List<AbilityFormulaBlueprint>(drafts.Length);
+            for (var index = 0; index < drafts.Length; index++) { ordered.Add(drafts[index]); }
             ordered.Sort(static (left, right) => left.Id.Value.CompareTo(right.Id.Value));
             var snapshots = new IxdeZaFormulaDraftUiSnapshot[ordered.Count];
             for (var index = 0; index < ordered.Count; index++)

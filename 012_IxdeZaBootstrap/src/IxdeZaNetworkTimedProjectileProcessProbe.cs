@@ -610,7 +610,7 @@ namespace IxdeZa.Bootstrap
             try {
                 // Both the transport and the authority must have produced a result before the
                 // launch status means anything.
-                if (result.TransportStatus != (byte)NetworkCommandTransportStatus.Accepted ||
+                if (result.TransportStatus != (byte)IxdeZaTimedProjectileTransportStatus.Accepted ||
                     !result.HasAuthorityResult) {
                     throw new InvalidOperationException(
                         "Timed-projectile transport failed: " + result.Message);
