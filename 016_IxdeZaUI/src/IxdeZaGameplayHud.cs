@@ -323,7 +323,7 @@ public sealed partial class IxdeZaGameplayHud : MonoBehaviour
     Text? _recipeSearchHint;
     int _recipePage;
     uint _recipeRevision = uint.MaxValue;
-    readonly ContentKey[] _panelRecipeKeys = new ContentKey[3];
+    readonly ContentKey[] _panelRecipeKeys = new ContentKey[6];
     readonly Button[] _targetActionButtons = new Button[2];
     readonly Text[] _targetActionTexts = new Text[2];
     /// <summary>

@@ -40,10 +40,17 @@ namespace IxdeZa.Tests.UI
                 Array.Empty<IxdeZaStatusUiSnapshot>(), Array.Empty<IxdeZaAbilityUiSnapshot>(), items, IxdeZaUiMessage.None);
         }
 
-        static IxdeZaGameplayHud Hud(Session session)
+        sealed class MemoryStore : IIxdeZaClientSettingsStore
+        {
+            public string Value;
+            public string Load() => Value;
+            public void Save(string value) => Value = value;
+        }
+
+        static IxdeZaGameplayHud Hud(Session session, IxdeZaClientSettingsRepository repository = null)
         {
             EngineLoop.Reset();
-            var hud = IxdeZaGameplayHud.Create(session, UiTestKit.Isekai, IxdeZaClientSettings.Default);
+            var hud = IxdeZaGameplayHud.Create(session, UiTestKit.Isekai, IxdeZaClientSettings.Default, null, repository);
             EngineLoop.RunFrame();
             return hud;
         }
@@ -166,6 +173,57 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(BuiltInWorldPackIds.VitalityAttribute, request.AttributeKey);
             UiTestKit.Press(Key.P);
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+        }
+
+        [Fact]
+        public void ThePauseMenuSavesAndItsSettingsPageAppliesAndStoresAChange()
+        {
+            var session = new Session();
+            var store = new MemoryStore();
+            IxdeZaGameplayHud hud = Hud(session, new IxdeZaClientSettingsRepository(store));
+            var changed = new List<IxdeZaClientSettings>();
+            hud.ClientSettingsChanged += changed.Add;
+
+            UiTestKit.Press(Key.Escape);
+            Assert.Equal(IxdeZaGameplayPanel.Pause, hud.ActivePanel);
+            UiTestKit.Click(hud, "Pause Save");
+            Assert.Equal(IxdeZaPlayerUiActionKind.Save, Assert.Single(session.Actions).Kind);
+
+            UiTestKit.Click(hud, "Pause Settings");
+            Assert.Equal(IxdeZaGameplayPanel.Settings, hud.ActivePanel);
+            UiTestKit.Click(hud, "Button settings.vsync.off");
+            UiTestKit.Click(hud, "Button " + BuiltInLocalizationKeys.SettingsApply.Value);
+
+            Assert.False(Assert.Single(changed).VerticalSync);
+            Assert.False(new IxdeZaClientSettingsRepository(store).Load().VerticalSync);
+        }
+
+        [Fact]
+        public void TheSpellBookListsLearnedSpellsAndEquipsOneIntoTheSelectedSlot()
+        {
+            var session = new Session();
+            session.Snapshot = new IxdeZaPlayerUiSnapshot(IxdeZaPlayerUiMode.Offline, IxdeZaPlayerUiConnectionState.Online,
+                new IxdeZaResourceUiSnapshot(45, 120), new IxdeZaResourceUiSnapshot(30, 50), default, default, 0, 0,
+                IxdeZaTargetUiSnapshot.None, Array.Empty<IxdeZaStatusUiSnapshot>(),
+                new[] { IxdeZaAbilityUiSnapshot.Authored(0, IxdeZaPlayerUiLocalizationMap.AbilityName(BuiltInWorldPackIds.EmberBoltAbility), 8, IxdeZaAbilityAvailability.Ready, 0) },
+                Array.Empty<IxdeZaItemSlotUiSnapshot>(), IxdeZaUiMessage.None, null, false, 3,
+                new[] { BuiltInWorldPackIds.EmberBoltAbility, BuiltInWorldPackIds.FrostBindAbility });
+            IxdeZaGameplayHud hud = Hud(session);
+            hud.UseSpellBookWindow = true;
+
+            UiTestKit.Press(Key.K);
+            Assert.True(hud.IsSpellBookOpen);
+            Assert.Equal(2, hud.SpellBookPanel.Entries.Count);
+            string frost = hud.SpellBookPanel.Entries.Single(e => e.Key == BuiltInWorldPackIds.FrostBindAbility).Name;
+            UiTestKit.ClickLabel(hud, ": " + frost);
+
+            IxdeZaPlayerUiAction equip = Assert.Single(session.Actions);
+            Assert.Equal(IxdeZaPlayerUiActionKind.EquipAuthoredAbility, equip.Kind);
+            Assert.Equal(BuiltInWorldPackIds.FrostBindAbility, equip.AbilityKey);
+            Assert.Equal(0, equip.Slot);
+            Assert.Equal(3u, equip.ExpectedLoadoutRevision);
+            UiTestKit.Press(Key.K);
+            Assert.False(hud.IsSpellBookOpen);
         }
     }
 }
