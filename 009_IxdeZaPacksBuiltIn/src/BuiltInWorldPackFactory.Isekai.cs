@@ -96,12 +96,14 @@ public static partial class BuiltInWorldPackFactory
             masteries.Add(new MasteryDefinition(mastery, new long[] { 0, 100, 300, 600, 1_000 }, 10, 50));
             declarations.Add(new ContentDeclaration(mastery, ContentKind.Mastery, 1, SourceHash(mastery.Value + "|0,100,300,600,1000|10|50")));
         }
-        PermanentUnlockDefinition[] unlocks =
+        List<PermanentUnlockDefinition> unlocks = new()
         {
             new(BuiltInWorldPackIds.KnowledgeGuildLesson, PermanentUnlockKind.Knowledge),
             new(BuiltInWorldPackIds.KnowledgeGuidedShot, PermanentUnlockKind.Knowledge),
             new(BuiltInWorldPackIds.TitleMoonfallHelper, PermanentUnlockKind.Title),
         };
+        // The station research the workshops teach.
+        foreach (ContentKey knowledge in IsekaiResearchContent.Knowledge) unlocks.Add(new PermanentUnlockDefinition(knowledge, PermanentUnlockKind.Knowledge));
         foreach (PermanentUnlockDefinition unlock in unlocks)
             declarations.Add(new ContentDeclaration(unlock.Key, unlock.Kind == PermanentUnlockKind.Title ? ContentKind.Title : ContentKind.Knowledge, 1, SourceHash(unlock.Key.Value)));
         foreach (ContentKey biome in IsekaiBiomes) declarations.Add(new ContentDeclaration(biome, ContentKind.Biome, 1, SourceHash(biome.Value)));
