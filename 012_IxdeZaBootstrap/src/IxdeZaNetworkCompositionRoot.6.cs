@@ -411,11 +411,14 @@ namespace IxdeZa.Bootstrap
         private bool IsNetworkRangedLegalTarget(EntityId actor, EntityId target)
         {
             if (_options.Pack != IxdeZaBuiltInPack.Isekai || _creatureAuthority == null) return false;
-            var policy = new IsekaiMeleeWorldQuery(
-                _activePack, _creatureAuthority,
-                new IxdeZaMeleeWorldCollisionQuery(_environment, ResolveNetworkMeleeSourceCollider, ResolveNetworkCreatureCollider));
-            return policy.IsLegalTarget(actor, target);
+            if (_networkRangedTargetPolicy == null)
+                _networkRangedTargetPolicy = new IsekaiMeleeWorldQuery(
+                    _activePack, _creatureAuthority,
+                    new IxdeZaMeleeWorldCollisionQuery(_environment, ResolveNetworkMeleeSourceCollider, ResolveNetworkCreatureCollider));
+            return _networkRangedTargetPolicy.IsLegalTarget(actor, target);
         }
+
+        private IsekaiMeleeWorldQuery _networkRangedTargetPolicy;
 
         /// <summary>
         /// Rebuilds the provenance from the root world, generation key and seed, and requires it to
