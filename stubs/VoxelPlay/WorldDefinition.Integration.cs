@@ -12,7 +12,7 @@ namespace VoxelPlay {
         public VoxelDefinition cloudVoxel;
         public Texture2D[] voxelDamageTextures;
 
-        /// <summary>Calls action for each voxel definition the terrain generator and the biomes name.</summary>
+        /// <summary>Calls action for each voxel definition the terrain generator and the biomes (the default one too) name.</summary>
         public void ForEachTerrainVoxelDefinition(Action<VoxelDefinition> action) {
             if (action == null) return;
             VoxelPlayTerrainGenerator tg = terrainGenerator;
@@ -21,9 +21,13 @@ namespace VoxelPlay {
                 action(tg.bedrockVoxel);
                 action(tg.shoreVoxel);
             }
+            if (defaultBiome != null) {
+                action(defaultBiome.voxelTop);
+                action(defaultBiome.voxelDirt);
+            }
             if (biomes == null) return;
             foreach (BiomeDefinition biome in biomes) {
-                if (biome == null) continue;
+                if (biome == null || biome == defaultBiome) continue;
                 action(biome.voxelTop);
                 action(biome.voxelDirt);
             }
