@@ -50,6 +50,7 @@ namespace IxdeZa.Tests.UI
         static IxdeZaGameplayHud Hud(Session session, IxdeZaClientSettingsRepository repository = null)
         {
             EngineLoop.Reset();
+            UiTestKit.WatchFaults();
             var hud = IxdeZaGameplayHud.Create(session, UiTestKit.Isekai, IxdeZaClientSettings.Default, null, repository);
             EngineLoop.RunFrame();
             return hud;
@@ -65,6 +66,7 @@ namespace IxdeZa.Tests.UI
             Assert.Contains("45", shown);
             Assert.Contains("120", shown);
             Assert.Contains("12", shown);
+            UiTestKit.AssertNoFaults();
         }
 
         [Theory]
@@ -84,6 +86,7 @@ namespace IxdeZa.Tests.UI
             UiTestKit.Press(key);
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             Assert.False(hud.InputCaptured);
+            UiTestKit.AssertNoFaults();
         }
 
         sealed class MarketSession : Session, IIxdeZaMarketUiSession
@@ -126,6 +129,7 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             UiTestKit.Press(Key.M);
             Assert.Equal(IxdeZaGameplayPanel.Market, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
         }
 
         sealed class ProgressionSession : Session, IIxdeZaCharacterProgressionUiSession
@@ -173,6 +177,7 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(BuiltInWorldPackIds.VitalityAttribute, request.AttributeKey);
             UiTestKit.Press(Key.P);
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
         }
 
         [Fact]
@@ -196,6 +201,7 @@ namespace IxdeZa.Tests.UI
 
             Assert.False(Assert.Single(changed).VerticalSync);
             Assert.False(new IxdeZaClientSettingsRepository(store).Load().VerticalSync);
+            UiTestKit.AssertNoFaults();
         }
 
         [Fact]
@@ -224,6 +230,7 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(3u, equip.ExpectedLoadoutRevision);
             UiTestKit.Press(Key.K);
             Assert.False(hud.IsSpellBookOpen);
+            UiTestKit.AssertNoFaults();
         }
     }
 }

@@ -15,6 +15,26 @@ namespace IxdeZa.Tests.UI
     static class UiTestKit
     {
         static Core.Content.ActiveWorldPackSet s_Isekai;
+        static readonly System.Collections.Generic.List<string> s_Faults = new System.Collections.Generic.List<string>();
+        static bool s_Watching;
+
+        /// <summary>Starts collecting the exceptions the player loop logs (it catches what a
+        /// MonoBehaviour throws, as Unity does).</summary>
+        public static void WatchFaults()
+        {
+            if (!s_Watching)
+            {
+                s_Watching = true;
+                UnityEngine.Application.logMessageReceived += (condition, stack, type) =>
+                {
+                    if (type == LogType.Exception) s_Faults.Add(condition);
+                };
+            }
+
+            s_Faults.Clear();
+        }
+
+        public static void AssertNoFaults() => Assert.Empty(s_Faults);
 
         public static Core.Content.ActiveWorldPackSet Isekai => s_Isekai ??= BuiltInWorldPackFactory.Activate(
             IxdeZaBuiltInPack.BuiltInIsekai, Hash256.Compute(Encoding.UTF8.GetBytes("Worlds/DefaultWorld/Voxels/SampleVoxel")));
