@@ -495,8 +495,8 @@ namespace IxdeZa.Bootstrap
                 // still be in progress. Every later check passes false and requires completion.
                 if (!CheckProtectedNativeOwner(true)) yield break;
                 bool environmentReady = _environment.initialized;
-                float forcedChunkProgress;
-                bool forcedChunkObservationReady = _environment.IsForcedChunksReady(out forcedChunkProgress);
+                float forcedChunkProgress = 0f;
+                bool forcedChunkObservationReady = _environment.IsForcedChunksReady(ref forcedChunkProgress);
                 bool renderedForcedChunksRequired = VoxelPlay4HeadlessBootstrap.RequiresRenderedForcedChunks(_environment.isServerMode);
                 // When the role does not require rendered forced chunks, their observed state is
                 // ignored for readiness but still logged.

@@ -633,7 +633,7 @@ namespace IxdeZa.Bootstrap
                 return true;
             // Placement orientation comes from the main camera when there is one, otherwise from
             // the controller transform.
-            IxdeZaVoxelPlacementInput placement =
+            VoxelPlacementGesture placement =
                 IxdeZaVoxelPlacementInput.FromHit(
                     hit,
                     _environment.cameraMain != null

@@ -1,5 +1,5 @@
-// Stand-in for Voxel Play's VoxelPlayEnvironment: the spawn height and the loading flag that the
-// game's network composition root and its process probes read.
+// Stand-in for Voxel Play's VoxelPlayEnvironment: the spawn height, the loading flag and the
+// neighbour voxel lookup that the game's network composition root and its process probes read.
 using UnityEngine;
 
 namespace VoxelPlay {
@@ -18,6 +18,17 @@ namespace VoxelPlay {
             float terrain = GetTerrainHeight(x, z);
             float probe = Mathf.Max(currentY, terrain + 1f);
             return TryFindWalkSurfaceFeetY(x, z, probe, out float feetY) ? feetY + clearance : terrain + clearance;
+        }
+
+        /// <summary>The chunk and voxel index of the voxel at an offset from another voxel; false when there is no chunk.</summary>
+        public bool GetVoxelIndex(VoxelChunk chunk, int voxelIndex, int offsetX, int offsetY, int offsetZ, out VoxelChunk otherChunk, out int otherVoxelIndex, bool createChunkIfNotExists = false) {
+            if (chunk == null) {
+                otherChunk = null;
+                otherVoxelIndex = 0;
+                return false;
+            }
+            Vector3d position = GetVoxelPosition(chunk, voxelIndex);
+            return GetVoxelIndex(new Vector3d(position.x + offsetX, position.y + offsetY, position.z + offsetZ), out otherChunk, out otherVoxelIndex, createChunkIfNotExists);
         }
     }
 }
