@@ -232,5 +232,47 @@ namespace IxdeZa.Tests.UI
             Assert.False(hud.IsSpellBookOpen);
             UiTestKit.AssertNoFaults();
         }
+
+        [Fact]
+        public void TheQuestNotebookTracksTheOpenStoryQuestUntilAnotherIsChosen()
+        {
+            IxdeZaGameplayHud hud = Hud(new Session());
+            hud.ConfigureQuestJournal(() => new[]
+            {
+                new IxdeZaQuestUiEntry("errand", IxdeZaQuestKind.Task, "Fetch water", steps: new[] { new IxdeZaQuestStepUi("Fill the jar", false) }),
+                new IxdeZaQuestUiEntry("harvest", IxdeZaQuestKind.Story, "The last harvest", steps: new[] { new IxdeZaQuestStepUi("Meet the elder", false) }),
+            });
+
+            UiTestKit.Press(Key.J);
+            Assert.True(hud.IsQuestJournalOpen);
+            Assert.Equal("harvest", hud.TrackedQuestId);
+            Assert.Contains("Fill the jar", UiTestKit.Shown(hud));
+            UiTestKit.ClickLabel(hud, "Fetch water");
+            Assert.Equal("errand", hud.TrackedQuestId);
+            UiTestKit.Press(Key.J);
+            Assert.False(hud.IsQuestJournalOpen);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
+        }
+
+        sealed class MapSession : Session, IIxdeZaRegionalMapUiSession
+        {
+            public IxdeZaRegionalMapSnapshot CaptureRegionalMapSnapshot() => new IxdeZaRegionalMapSnapshot(
+                BuiltInWorldPackIds.Isekai, default,
+                new[] { new IxdeZaSettlementUiSnapshot(BuiltInWorldPackIds.Isekai, default, default, default, 3, 40, 10f, -5f) },
+                Array.Empty<IxdeZaFactionFrontUiSnapshot>(), default, default, 2, 5);
+        }
+
+        [Fact]
+        public void AwayFromAMarketTheMapKeyOpensTheRegionalMap()
+        {
+            IxdeZaGameplayHud hud = Hud(new MapSession());
+
+            UiTestKit.Press(Key.M);
+            Assert.Equal(IxdeZaGameplayPanel.RegionalMap, hud.ActivePanel);
+            UiTestKit.Press(Key.M);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
+        }
     }
 }
