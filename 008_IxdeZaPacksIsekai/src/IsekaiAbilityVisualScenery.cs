@@ -21,6 +21,8 @@ namespace IxdeZa.Packs.Isekai
         CastInProgress = 8,
         InvalidTarget = 9,
         Rejected = 10,
+        // The name the network door probe uses for a cast the authority committed.
+        Committed = Accepted,
     }
 
     /// <summary>

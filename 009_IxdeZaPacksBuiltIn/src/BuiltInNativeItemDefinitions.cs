@@ -13,7 +13,7 @@ namespace IxdeZa.Packs.BuiltIn
     public static class BuiltInNativeItemDefinitions
     {
         public enum PrimaryUse { Unsupported, HarvestVoxel, MeleeEntity }
-        public enum RangedKind { Hitscan, TimedProjectile, Bow, Tube = Hitscan, Grenade = TimedProjectile }
+        public enum RangedKind { Hitscan, TimedProjectile, Bow, Tube = Hitscan, Grenade = TimedProjectile, Timed = TimedProjectile }
         /// <summary>
         /// AppendSourceItems appends this key with its baked hash unchanged and no references. It
         /// never passes through Apply.

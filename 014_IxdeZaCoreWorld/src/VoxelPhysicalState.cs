@@ -50,9 +50,13 @@ public enum VoxelStairShape : byte
 /// </summary>
 public enum VoxelInteractionAction : byte
 {
+    // No action: what a state without a transition reports.
+    None = 0,
     Open = 1,
     Close = 2,
-    OpenDoor = Open
+    OpenDoor = Open,
+    // The network root names the action that leads into a closed door (its primary action is Open) Toggle.
+    Toggle = Open
 }
 
 public enum VoxelStateInteractionStatus
