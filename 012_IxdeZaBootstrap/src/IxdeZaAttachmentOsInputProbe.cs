@@ -345,6 +345,7 @@ namespace IxdeZa.Bootstrap
                         for (var x = px - 4; x <= px + 4 && !found; x++)
                         {
                             var center = new Vector3(x + .5f, y + .5f, z + .5f);
+                            var plan = default(SurfaceAttachmentPlan);
                             if (!_root.Environment.GetVoxelIndex(new VoxelPlay.Vector3d(center.x, center.y, center.z),
                                 out var chunk, out var index, false) || chunk == null || !chunk.isPopulated ||
                                 !_root.TryGetAddress(chunk, index, out var address)) continue;
@@ -354,7 +355,7 @@ namespace IxdeZa.Bootstrap
                             // clear. The ray is 3 long and the top face is 1.7 below.
                             if (SurfaceAttachmentPlacement.TryPlan(view, grids, address,
                                     VoxelHitFace.PositiveY, AttachmentFaces.LowerBeam,
-                                    out var plan) != AttachmentPlacementStatus.Planned ||
+                                    ref plan) != AttachmentPlacementStatus.Planned ||
                                 !_root.Environment.RayCast(center + Vector3.up * 2.2f, Vector3.down,
                                     out var probe, 3f, 0, VoxelPlay.ColliderTypes.IgnorePlayer,
                                     _root.Controller.crosshairHitLayerMask, false, false,

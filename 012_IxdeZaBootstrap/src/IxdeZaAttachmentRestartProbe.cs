@@ -114,7 +114,7 @@ namespace IxdeZa.Bootstrap
 
         private static ulong GetVisualRuntimeId(UnityEngine.Object visual)
         {
-            return UnityEngine.EntityId.ToULong(visual.GetEntityId());
+            return (ulong)visual.GetEntityId();
         }
 
         /// <summary>
@@ -244,9 +244,9 @@ namespace IxdeZa.Bootstrap
                             continue;
                         }
 
-                        SurfaceAttachmentPlan plan;
+                        SurfaceAttachmentPlan plan = default;
                         var complete = SurfaceAttachmentPlacement.TryPlan(
-                            completeReads, layout, support, face, allowedFaces, out plan);
+                            completeReads, layout, support, face, allowedFaces, ref plan);
                         census.completeView[(int)complete]++;
                         // The first ready cell follows the loop order: y outermost, then z, then
                         // x.
@@ -260,7 +260,7 @@ namespace IxdeZa.Bootstrap
                         // This diagnostic removes occupancy without changing
                         // terrain, collision, frontier, or placement facts.
                         census.terrainOnly[(int)SurfaceAttachmentPlacement.TryPlan(
-                            terrainReads, layout, support, face, allowedFaces, out plan)]++;
+                            terrainReads, layout, support, face, allowedFaces, ref plan)]++;
                     }
             return census;
         }
@@ -390,9 +390,9 @@ namespace IxdeZa.Bootstrap
                                     continue;
 
                                 report.sampledSupports++;
-                                SurfaceAttachmentPlan plan;
+                                SurfaceAttachmentPlan plan = default;
                                 var status = SurfaceAttachmentPlacement.TryPlan(
-                                    view, layout, support, face, definition.Faces, out plan);
+                                    view, layout, support, face, definition.Faces, ref plan);
                                 report.lastPlanStatus = status.ToString();
                                 if (status != AttachmentPlacementStatus.Ready) continue;
                                 report.plannedSupports++;
@@ -407,7 +407,7 @@ namespace IxdeZa.Bootstrap
                                 // Planning runs again after the actor is moved. A support that was
                                 // Ready before the move can fail now, and then the scan goes on to
                                 // the next cell.
-                                var approachStatus = SurfaceAttachmentPlacement.TryPlan(view, layout, support, face, definition.Faces, out plan);
+                                var approachStatus = SurfaceAttachmentPlacement.TryPlan(view, layout, support, face, definition.Faces, ref plan);
                                 if (report.plannedSupports == 1)
                                     Debug.Log("ATTACHMENT_APPROACH support=" + support +
                                         " face=" + face + " actor=" + root.Controller.transform.position +

@@ -414,7 +414,7 @@ namespace IxdeZa.Bootstrap
             // expects 2 and stage 4 expects 1. This matches the server's hitKind list apart from
             // the replay entry, which is recorded as 0.
             int status = _stage == 1 ? (_survival ? 1 : 3) : _stage == 3 ? 2 : 1;
-            if (result.TransportStatus != HitscanTransportStatus.Delivered ||
+            if (result.TransportStatus != (byte)IxdeZaHitscanTransportStatus.Accepted ||
                 !result.HasAuthorityResult || (miss ? result.ShotStatus != 2 :
                     result.ShotStatus != 0 || result.HitKind != status) ||
                 result.ActualDamage != (_stage == 1 && !_survival ? 7 : 0))
