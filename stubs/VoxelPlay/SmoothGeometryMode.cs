@@ -4,6 +4,7 @@ namespace VoxelPlay {
         Disabled = 0,
         Enabled = 1,
         Always = 2,
-        SubVoxel = 3
+        SubVoxel = 3,
+        NoSmoothing = Disabled
     }
 }

@@ -33,5 +33,26 @@ namespace VoxelPlay {
         public bool persisted;
         /// <summary>Frame of the last registered change.</summary>
         public int modifiedTimestamp;
+
+        /// <summary>The chunk holds changes not drawn yet.</summary>
+        public bool isDirty;
+        /// <summary>The pool must not hand the chunk out for another position.</summary>
+        public bool cannotBeReused;
+        public ChunkVisibleDistanceStatus visibleDistanceStatus;
+
+        /// <summary>Gives one cell its micro voxels.</summary>
+        public void SetMicroVoxels(int voxelIndex, MicroVoxels micro) {
+            if (micro == null) {
+                ClearMicroVoxels(voxelIndex);
+                return;
+            }
+            if (microVoxels == null) microVoxels = new System.Collections.Generic.Dictionary<int, MicroVoxels>();
+            microVoxels[voxelIndex] = micro;
+        }
+
+        /// <summary>Removes the micro voxels of one cell.</summary>
+        public void ClearMicroVoxels(int voxelIndex) {
+            if (microVoxels != null) microVoxels.Remove(voxelIndex);
+        }
     }
 }

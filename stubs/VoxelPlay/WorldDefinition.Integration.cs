@@ -11,6 +11,10 @@ namespace VoxelPlay {
         public Vector3 center;
         public VoxelDefinition cloudVoxel;
         public Texture2D[] voxelDamageTextures;
+        /// <summary>Hour of the day (0..24) when the world has no sun to take it from.</summary>
+        public float timeOfDay = 10f;
+        /// <summary>Game hours per real second; 0 keeps the time still.</summary>
+        public float dayCycleSpeed;
 
         /// <summary>Calls action for each voxel definition the terrain generator and the biomes (the default one too) name.</summary>
         public void ForEachTerrainVoxelDefinition(Action<VoxelDefinition> action) {

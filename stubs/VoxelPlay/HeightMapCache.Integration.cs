@@ -1,0 +1,8 @@
+// Stand-in for Voxel Play's HeightMapCache: its capacity and how many columns it has dropped.
+namespace VoxelPlay {
+
+    public partial class HeightMapCache {
+        public int MaxColumns => maxColumns;
+        public long Evictions => evictions;
+    }
+}
