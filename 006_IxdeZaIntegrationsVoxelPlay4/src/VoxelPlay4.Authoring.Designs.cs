@@ -9,7 +9,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
     public enum VoxelAuthoredTreeAdmissionMode
     {
         NativeOrder = 0,
-        ExcludeIntersectingTreesV1 = 1
+        ExcludeIntersectingTreesV1 = 1,
+        // The network root's name for the mode that keeps Voxel Play's native tree order.
+        NativeCompatible = NativeOrder
     }
 
     /// <summary>

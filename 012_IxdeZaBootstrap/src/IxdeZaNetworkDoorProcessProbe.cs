@@ -51,7 +51,7 @@ namespace IxdeZa.Bootstrap
         private VoxelAddress _address;
         private ContentHandle _closed, _open;
         private uint _expectedRevision;
-        private VoxelInteractionAction _pendingAction = VoxelInteractionAction.None;
+        private VoxelInteractionAction _pendingAction = default(VoxelInteractionAction);
         private ulong _originalActor;
         /// <summary>
         /// The probe installs itself only when the report argument is present. The object stays
@@ -275,21 +275,21 @@ namespace IxdeZa.Bootstrap
                 if(_pendingAction==VoxelInteractionAction.Open&&_expectedRevision==1)
                 {
                     if(status!=WorldCommandStatus.Succeeded)throw new InvalidOperationException("Initial open was rejected: "+message);
-                    _pendingAction=VoxelInteractionAction.None;
+                    _pendingAction=default(VoxelInteractionAction);
                     if(_osInputMode)StartCoroutine(ReportOsInputAfterReplication());
                     else StartCoroutine(ReportStateAfterReplication(_open,2,InitialOpenDone,"Initial open was accepted but replicated state revision 2 did not arrive."));
                 }
                 else if(_pendingAction==VoxelInteractionAction.Close)
                 {
                     if(status!=WorldCommandStatus.Succeeded)throw new InvalidOperationException("Close was rejected: "+message);
-                    _pendingAction=VoxelInteractionAction.None;
+                    _pendingAction=default(VoxelInteractionAction);
                     StartCoroutine(ReportStateAfterReplication(_closed,3,CloseDone,"Close was accepted but replicated state revision 3 did not arrive."));
                 }
                 else if(_pendingAction==VoxelInteractionAction.Open&&_expectedRevision==3)
                 {
                     if(status!=WorldCommandStatus.Succeeded&&status!=WorldCommandStatus.Conflict)
                         throw new InvalidOperationException("Race returned unexpected status "+status+": "+message);
-                    int raceStatus=(int)status; _pendingAction=VoxelInteractionAction.None;
+                    int raceStatus=(int)status; _pendingAction=default(VoxelInteractionAction);
                     StartCoroutine(ReportRaceAfterReplication(raceStatus));
                 }
             }

@@ -50,12 +50,10 @@ public enum VoxelStairShape : byte
 /// </summary>
 public enum VoxelInteractionAction : byte
 {
-    // No action: what a state without a transition reports.
-    None = 0,
     Open = 1,
     Close = 2,
     OpenDoor = Open,
-    // The network root names the action that leads into a closed door (its primary action is Open) Toggle.
+    // The network root's name for toggling a door shut: the closed state's primary action is Open.
     Toggle = Open
 }
 

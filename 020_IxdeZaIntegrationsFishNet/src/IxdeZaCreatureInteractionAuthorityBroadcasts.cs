@@ -90,5 +90,7 @@ public enum IxdeZaMeleeTransportStatus : byte
     Accepted,
     Unauthenticated,
     Malformed,
-    ServerUnavailable
+    ServerUnavailable,
+    // The name the network melee probe uses for a command that reached the server.
+    Delivered = Accepted
 }

@@ -10,7 +10,16 @@ public enum IxdeZaOwnerActionKind : byte
     Craft = 1,
     TurnIn = 2,
     FormBond = 4,
-    Meditate = 5
+    Meditate = 5,
+    // The names the network composition root uses for the guild ward craft, the commission
+    // turn-in and the forest sprite bond.
+    CraftGuildWard = Craft,
+    TurnInGuildCommission = TurnIn,
+    FormForestSpriteBond = FormBond,
+    // Kinds the root's player UI submits; the server accepts only the four above and refuses these.
+    ClaimDailyCheckIn = 6,
+    PrepareSpawn = 7,
+    OpenGuildCommissionPreview = 8
 }
 
 public struct IxdeZaOwnerActionCommandBroadcast : IBroadcast
