@@ -11,7 +11,7 @@ public enum WorldActionExecutionStatus : int
     UnknownAction = 1,
     InsufficientStat = 2,
     NoChange = 3,
-    Invalid = UnknownAction,
+    Invalid = NoChange,
     InsufficientResources = InsufficientStat
 }
 

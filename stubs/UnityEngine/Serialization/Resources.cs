@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Resources: assets under the Resources/ folders. Data (ScriptableObject
 // types) is read from a plain JSON file "<path>.json"; TextAsset from a file "<path>.<ext>"; art
-// (textures, materials, shaders, meshes, prefabs, fonts, sounds) is a blank placeholder. Folders searched:
+// (textures, materials, shaders, meshes, prefabs, fonts, sounds) is a blank placeholder, except a prefab
+// described by "<path>.json" (Resources.Prefabs.cs). Folders searched:
 // "Resources" beside the program, then every "<part>/Resources" of the source tree, then those added
 // with AddSearchRoot (not a Unity member). A path loads to the same object each time.
 using System;
@@ -113,6 +114,7 @@ namespace UnityEngine
                 JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
                 return so;
             }
+            if (type == typeof(GameObject) && LoadPrefab(path, name) is Object prefab) return prefab;
             return Placeholder(type, name);
         }
 

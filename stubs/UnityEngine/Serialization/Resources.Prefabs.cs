@@ -1,0 +1,33 @@
+// Stand-in for UnityEngine.Resources: a prefab whose scripts a job needs. Where a plain JSON file
+// "<path>.json" stands beside the art, it lists the prefab's components in order, each by its
+// assembly-qualified type name with the values of its serialized fields:
+// {"components":[{"type":"Namespace.Type, Assembly","fields":{"field":value}}]}. The prefab is an
+// asset object: it belongs to no scene and runs no scripts until it is instantiated.
+using System;
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace UnityEngine
+{
+    public static partial class Resources
+    {
+        static Object LoadPrefab(string path, string name)
+        {
+            string file = FindFile(path, IsJson);
+            if (file == null) return null;
+            JObject description = JObject.Parse(File.ReadAllText(file));
+            return EngineLoop.CreateAsset(() =>
+            {
+                var prefab = new GameObject(name);
+                foreach (JToken entry in (JArray)description["components"] ?? new JArray())
+                {
+                    Type type = Type.GetType((string)entry["type"], true);
+                    Component component = type == typeof(Transform) ? prefab.transform : prefab.AddComponent(type);
+                    JToken fields = entry["fields"];
+                    if (fields != null) JsonUtility.FromJsonOverwrite(fields.ToString(), component);
+                }
+                return prefab;
+            });
+        }
+    }
+}
