@@ -107,8 +107,8 @@ namespace IxdeZa.Bootstrap
 
             foreach (var water in fluids)
             {
-                // Water loses 1 per step against a maximum of 6, so it takes six steps to run out.
-                // Lava loses 3 against a maximum of 3, so it runs out after one step.
+                // Water spreads every tick up to six voxels; lava (below) every third tick up to
+                // three.
                 fluidRules.Add(new FluidSpreadRule(water, 1, 6));
             }
 
@@ -131,9 +131,8 @@ namespace IxdeZa.Bootstrap
             {
                 if (_activePack.Content.TryResolve(ContentKey.Parse(path), out var unsupported) && unsupported.IsValid)
                 {
-                    // Sand and desert blocks keep their place only with horizontal support, and
-                    // resolved fluids count as support. If no fluid resolves, the support list is
-                    // empty.
+                    // Sand and desert blocks fall, displacing the resolved fluids and sliding
+                    // diagonally. If no fluid resolves, the fluid list is empty.
                     falling.Add(new FallingBlockRule(
                         unsupported, true,
                         fluids, true));
