@@ -274,5 +274,45 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             UiTestKit.AssertNoFaults();
         }
+
+        sealed class ChestSession : Session, IIxdeZaContainerUiSession
+        {
+            public readonly List<string> Calls = new List<string>();
+
+            public bool TryDescribeContainer(out IxdeZaContainerUiSnapshot snapshot)
+            {
+                snapshot = new IxdeZaContainerUiSnapshot("Chest", false,
+                    new[] { new IxdeZaBenchBagSlotView(0, BuiltInWorldPackIds.BambooPlankItem, "Bamboo plank", 4) },
+                    new[] { false }, default, null);
+                return true;
+            }
+
+            public void ContainerTransfer(bool fromContainer, int slot, bool toContainer, int targetSlot, bool wholeStack) =>
+                Calls.Add("transfer " + slot + ">" + targetSlot);
+            public void ContainerStoreAll() => Calls.Add("store");
+            public void ContainerTakeAll() => Calls.Add("take");
+            public void ContainerSort() => Calls.Add("sort");
+            public void ContainerWear(int slot) => Calls.Add("wear " + slot);
+            public void ContainerUndress() => Calls.Add("undress");
+        }
+
+        [Fact]
+        public void AnOpenedContainerHandsItsButtonsToTheSessionAndTheInventoryKeyClosesIt()
+        {
+            var session = new ChestSession();
+            IxdeZaGameplayHud hud = Hud(session);
+
+            hud.OpenContainer();
+            Assert.True(hud.IsContainerShown);
+            Assert.Contains("Bamboo plank", UiTestKit.Shown(hud));
+            UiTestKit.Click(hud, "StoreAll");
+            UiTestKit.Click(hud, "TakeAll");
+            UiTestKit.Click(hud, "Sort");
+            Assert.Equal(new[] { "store", "take", "sort" }, session.Calls);
+            UiTestKit.Press(Key.E);
+            Assert.False(hud.IsContainerShown);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
+        }
     }
 }
