@@ -5,7 +5,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
         AcceptedPublished = 1,
         AcceptedPublicationFault = 2,
         RolledBack = 3,
-        Quarantined = 4
+        Quarantined = 4,
+        Accepted = AcceptedPublished,
+        Rolledback = RolledBack
     }
 
     /// <summary>

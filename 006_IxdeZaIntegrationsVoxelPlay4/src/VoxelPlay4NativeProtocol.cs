@@ -45,7 +45,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
         Shutdown = 10,
         Rejected = 11,
         Unavailable = 12,
-        PreflightReady = 13
+        PreflightReady = 13,
+        // The reply that finalizes a Rollback request.
+        Finalized = RolledBack
     }
 
     public enum NativeRejectionCode : byte
