@@ -16,7 +16,7 @@ public enum IxdeZaOwnerActionKind : byte
     CraftGuildWard = Craft,
     TurnInGuildCommission = TurnIn,
     FormForestSpriteBond = FormBond,
-    // Kinds the root's player UI submits; the server accepts only the four above and refuses these.
+    // Kinds the root's player UI submits; the replication carries only the four above and refuses these.
     ClaimDailyCheckIn = 6,
     PrepareSpawn = 7,
     OpenGuildCommissionPreview = 8
