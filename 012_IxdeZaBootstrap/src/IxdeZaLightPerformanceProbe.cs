@@ -338,7 +338,7 @@ namespace IxdeZa.Bootstrap
         private void SetPointLights(bool on)
         {
             Camera camera = _root.Environment.cameraMain != null ? _root.Environment.cameraMain : Camera.main;
-            VoxelPlayLightManager manager;
+            VoxelPlay.GPULighting.VoxelPlayLightManager manager;
             if (camera == null || !camera.TryGetComponent(out manager))
             {
                 return;
