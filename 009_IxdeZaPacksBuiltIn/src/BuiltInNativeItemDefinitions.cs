@@ -12,7 +12,7 @@ namespace IxdeZa.Packs.BuiltIn
     /// </summary>
     public static class BuiltInNativeItemDefinitions
     {
-        public enum PrimaryUse { Unsupported, HarvestVoxel, MeleeEntity }
+        public enum PrimaryUse { Unsupported, HarvestVoxel, MeleeEntity, Melee = MeleeEntity }
         public enum RangedKind { Hitscan, TimedProjectile, Bow, Tube = Hitscan, Grenade = TimedProjectile, Timed = TimedProjectile }
         /// <summary>
         /// AppendSourceItems appends this key with its baked hash unchanged and no references. It
