@@ -11,7 +11,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
         NativeOrder = 0,
         ExcludeIntersectingTreesV1 = 1,
         // The network root's name for the mode that keeps Voxel Play's native tree order.
-        NativeCompatible = NativeOrder
+        NativeCompatible = NativeOrder,
+        // No authored admission: trees keep the native order.
+        None = NativeOrder
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using VoxelPlay;
+using AuthoredTreeAdmission = IxdeZa.Integrations.VoxelPlay4.VoxelAuthoredTreeAdmissionMode;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
 

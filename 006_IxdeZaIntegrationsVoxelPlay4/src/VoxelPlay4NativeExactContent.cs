@@ -27,6 +27,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
         Unsupported,
         AlreadyHead,
         Promoted,
-        ColdPrepared
+        ColdPrepared,
+        // The material cache's names: a hit on the head needs no move, an LRU touch promotes.
+        MaterialCacheHeadHit = AlreadyHead,
+        MaterialCacheLruTouch = Promoted
     }
 }
