@@ -4,6 +4,8 @@ using System.Linq;
 using IxdeZa.Core.Content;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.UI;
+using IxdeZa.UI.FormulaEditor;
+using IxdeZa.Vfx;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -312,6 +314,62 @@ namespace IxdeZa.Tests.UI
             UiTestKit.Press(Key.E);
             Assert.False(hud.IsContainerShown);
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
+        }
+
+        sealed class WorkshopSession : Session, IIxdeZaFormulaEditorUiSession, IIxdeZaSkillVfxUiSession
+        {
+            public int StyleCaptures;
+
+            public IReadOnlyList<IxdeZaFormulaDraftUiSnapshot> CaptureFormulaDraftLibrary() => Array.Empty<IxdeZaFormulaDraftUiSnapshot>();
+
+            public AbilityFormulaEditorModel CaptureFormulaEditor()
+            {
+                ActiveWorldPackSet pack = UiTestKit.Isekai;
+                return AbilityFormulaEditorModel.Create(new Core.Kernel.EntityId(1),
+                    pack.FormulaPieces.Select(piece => new AbilityFormulaPieceCatalogEntry(
+                        pack.Content.Resolve(piece.Key), piece.Key, piece.Category, true)),
+                    new Core.Simulation.FormulaBudget(24, 9, 9, 1000, 100_000));
+            }
+
+            public Core.Simulation.FormulaPreparationContext CaptureFormulaPreparationContext() => Core.Simulation.FormulaPreparationContext.Campfire;
+            public AbilityFormulaEditorModel SelectFormulaDraft(Core.Simulation.AbilityFormulaId formulaId) => CaptureFormulaEditor();
+            public AbilityFormulaEditorModel CreateFormulaDraft() => CaptureFormulaEditor();
+            public IxdeZaPlayerUiSubmissionStatus Execute(AbilityFormulaEditorCommand command) => IxdeZaPlayerUiSubmissionStatus.Accepted;
+
+            public VfxSkillStyle CaptureSkillVfxStyle(Core.Simulation.AbilityFormulaBlueprint draft, out bool custom)
+            {
+                StyleCaptures++;
+                custom = false;
+                return new VfxSkillStyle { element = VfxElement.Fire };
+            }
+
+            public void SaveSkillVfxStyle(Core.Simulation.AbilityFormulaBlueprint draft, VfxSkillStyle style) { }
+        }
+
+        [Fact]
+        public void TheSpellPanelOpensTheFormulaWorkshopWithItsStylePreviewAndClosingTellsTheSession()
+        {
+            var session = new WorkshopSession();
+            IxdeZaGameplayHud hud = Hud(session);
+
+            UiTestKit.Press(Key.K);
+            UiTestKit.ClickLabel(hud, "Xưởng phép");
+            Assert.Equal(IxdeZaPlayerUiActionKind.OpenFormulaEditor, Assert.Single(session.Actions).Kind);
+            Assert.True(hud.InputCaptured);
+            UiTestKit.Click(hud, "Formula Editor Skill Look");
+            Assert.Equal(1, session.StyleCaptures);
+            Assert.Contains("Lửa", UiTestKit.Shown(hud));
+            UiTestKit.ClickLabel(hud, "Tự động");
+            Assert.Equal(2, session.StyleCaptures);
+
+            // A draft never saved counts as unsaved work: the first close only asks again.
+            UiTestKit.Click(hud, "Formula Editor Close");
+            Assert.True(hud.InputCaptured);
+            Assert.Single(session.Actions);
+            UiTestKit.Click(hud, "Formula Editor Close");
+            Assert.Equal(IxdeZaPlayerUiActionKind.CloseFormulaEditor, session.Actions.Last().Kind);
+            Assert.False(hud.InputCaptured);
             UiTestKit.AssertNoFaults();
         }
     }
