@@ -9,7 +9,7 @@ namespace IxdeZa.Bootstrap
         internal int Index;
         internal int Render;
         internal byte Opaque;
-        internal float Height;
+        internal int Height;
         internal byte Light;
         internal bool AllowsRotation;
         internal bool UsesMicro;
