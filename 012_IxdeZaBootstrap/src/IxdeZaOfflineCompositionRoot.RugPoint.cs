@@ -1,5 +1,4 @@
-using IxdeZa.Packs.Isekai;
-using IxdeZa.Packs.Isekai.Runtime;
+using IxdeZa.Packs.BuiltIn;
 
 namespace IxdeZa.Bootstrap
 {
