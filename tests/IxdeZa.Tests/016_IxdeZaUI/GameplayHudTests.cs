@@ -49,11 +49,11 @@ namespace IxdeZa.Tests.UI
             public void Save(string value) => Value = value;
         }
 
-        static IxdeZaGameplayHud Hud(Session session, IxdeZaClientSettingsRepository repository = null)
+        static IxdeZaGameplayHud Hud(Session session, IxdeZaClientSettingsRepository repository = null, IxdeZaItemCatalogProjection catalog = null)
         {
             EngineLoop.Reset();
             UiTestKit.WatchFaults();
-            var hud = IxdeZaGameplayHud.Create(session, UiTestKit.Isekai, IxdeZaClientSettings.Default, null, repository);
+            var hud = IxdeZaGameplayHud.Create(session, UiTestKit.Isekai, IxdeZaClientSettings.Default, null, repository, null, catalog);
             EngineLoop.RunFrame();
             return hud;
         }
@@ -370,6 +370,21 @@ namespace IxdeZa.Tests.UI
             UiTestKit.Click(hud, "Formula Editor Close");
             Assert.Equal(IxdeZaPlayerUiActionKind.CloseFormulaEditor, session.Actions.Last().Kind);
             Assert.False(hud.InputCaptured);
+            UiTestKit.AssertNoFaults();
+        }
+
+        [Fact]
+        public void TheItemCatalogOpensAsThePickerAndListsTheItems()
+        {
+            IxdeZaGameplayHud hud = Hud(new Session(), catalog: ItemCatalogTests.Catalog());
+
+            hud.TogglePanel(IxdeZaGameplayPanel.ItemPicker);
+            EngineLoop.RunFrame();
+
+            Assert.Equal(IxdeZaGameplayPanel.ItemCatalog, hud.ActivePanel);
+            Assert.Contains("Short bow", UiTestKit.Shown(hud));
+            hud.ClosePanel();
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             UiTestKit.AssertNoFaults();
         }
     }
