@@ -24,7 +24,6 @@ using IxdeZa.Packs.Isekai.Runtime;
 using IxdeZa.UI;
 using IxdeZa.Vfx;
 using Debug = UnityEngine.Debug;
-using MovementType = IxdeZa.Core.World.MovementType;
 
 namespace IxdeZa.Bootstrap
 {
