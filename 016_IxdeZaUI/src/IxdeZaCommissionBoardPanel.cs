@@ -250,7 +250,7 @@ namespace IxdeZa.UI
             var closeButton = CreateButton(closeRow, "CloseButton", _labels.CloseButton, true);
             var closeLayout = closeButton.gameObject.AddComponent<LayoutElement>();
             // The close button is sized to its label text rather than to a fixed width.
-            closeLayout.preferredWidth = IxdeZaUiSystemWindow.ButtonWidth(closeButton.GetComponentInChildren<Text>());
+            closeLayout.preferredWidth = IxdeZaUiSystemWindow.ButtonWidth(closeButton.GetComponentInChildren<Text>(true));
             closeLayout.minHeight = HeadingHeight;
             closeButton.onClick.AddListener(() => CloseRequested?.Invoke());
         }

@@ -387,5 +387,50 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             UiTestKit.AssertNoFaults();
         }
+
+        sealed class BoardSession : Session, IIxdeZaCommissionBoardUiSession
+        {
+            public readonly List<IxdeZaCommissionAcceptAction> Accepted = new List<IxdeZaCommissionAcceptAction>();
+
+            public IxdeZaCommissionBoardSnapshot CaptureCommissionBoardSnapshot(ContentKey boardKey) => new IxdeZaCommissionBoardSnapshot(
+                boardKey, default, 1, 600, 0, 2, new[]
+                {
+                    new IxdeZaCommissionSlotUiSnapshot(0, BuiltInWorldPackIds.GuildFirstCommissionQuest, default, default,
+                        Core.Entities.CommissionCategory.Combat, Core.Entities.CommissionSlotStatus.Available, 50, 5, default,
+                        Array.Empty<Core.Entities.CommissionItemReward>(), Array.Empty<IxdeZaCommissionObjectiveUiSnapshot>(),
+                        0, 0, 0, true, false, false),
+                });
+
+            public IxdeZaUiSubmission<Core.Entities.CommissionAcceptResult> AcceptCommission(IxdeZaCommissionAcceptAction action)
+            {
+                Accepted.Add(action);
+                return IxdeZaUiSubmission<Core.Entities.CommissionAcceptResult>.Pending;
+            }
+
+            public IxdeZaUiSubmission<Core.Entities.CommissionCompleteResult> CompleteCommission(IxdeZaCommissionCompleteAction action) =>
+                IxdeZaUiSubmission<Core.Entities.CommissionCompleteResult>.NotReady;
+
+            public IxdeZaUiSubmission<Core.Entities.CommissionAbandonResult> AbandonCommission(IxdeZaCommissionAbandonAction action) =>
+                IxdeZaUiSubmission<Core.Entities.CommissionAbandonResult>.NotReady;
+        }
+
+        [Fact]
+        public void TheCommissionBoardAcceptsASlotThroughItsSessionAndClosesFromItsButton()
+        {
+            var session = new BoardSession();
+            IxdeZaGameplayHud hud = Hud(session);
+            ContentKey board = BuiltInWorldPackIds.Isekai;
+
+            hud.OpenCommissionBoard(board);
+            Assert.Equal(IxdeZaGameplayPanel.CommissionBoard, hud.ActivePanel);
+            UiTestKit.Click(hud, "AcceptButton");
+            IxdeZaCommissionAcceptAction accept = Assert.Single(session.Accepted);
+            Assert.Equal(board, accept.BoardKey);
+            Assert.Equal(0, accept.SlotIndex);
+
+            UiTestKit.Click(hud, "CloseButton");
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
+        }
     }
 }
