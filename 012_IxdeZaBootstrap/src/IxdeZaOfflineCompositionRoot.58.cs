@@ -223,7 +223,6 @@ namespace IxdeZa.Bootstrap
                 { _harvest?.Reset(); _harvest = null; _search = null; _candidates = null; _candidate = 0; _elapsed = 0; base.Reset(); }
             }
 
-#if IXDEZA_SECOND_COPY // A second copy of ComposeHarvest; the one built stands in IxdeZaOfflineCompositionRoot.56.cs.
             internal BehaviorNode ComposeHarvest(VoxelPlay4AgentMotor motor, VoxelAddress address, ContentHandle expectedVoxel, ContentHandle expectedItem)
             {
                 AbilityVector targetCenter = default;
@@ -334,7 +333,6 @@ namespace IxdeZa.Bootstrap
                     return BehaviorStatus.Running;
                 }, () => pickupApproach?.Reset()));
             }
-#endif
         }
         public sealed partial class IsekaiAgentActions
         {
