@@ -61,6 +61,9 @@ public class IsekaiContentTableTests
         Assert.Same(IsekaiKingdomTowns.Towns[0], IsekaiKingdomTowns.ForSite(IsekaiKingdomTowns.Towns[0].Site));
         Assert.True(IsekaiKingdomTowns.Towns.Single(t => t.CarvesBelowGround).Parts.Count == 0);
         Assert.NotNull(IsekaiStructurePlacements.Registry);
+        var variants = IsekaiStructureRegister.All.Where(e => e.Kind == IsekaiStructureRegister.KindCitadelVariant).Select(e => e.Key).Distinct();
+        Assert.Equal(IsekaiCitadelBlueprints.Variants.Count, variants.Count());
+        Assert.Equal(IsekaiStructureBlueprints.SummoningHall.Key, IsekaiStructureRegister.ForSite(IsekaiStructureBlueprints.SummoningHallSite)!.Key);
 
         // People: every kind rolls a person whose look and body resolve; a name finds the same person.
         foreach (var kind in IsekaiGenePools.Kinds)
