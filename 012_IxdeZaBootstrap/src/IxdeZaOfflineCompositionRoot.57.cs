@@ -225,7 +225,7 @@ namespace IxdeZa.Bootstrap
             {
                 RetireAgentBorrower();
             }
-            private sealed class MeleeGoal : BehaviorNode
+            private sealed partial class MeleeGoal : BehaviorNode
             {
                 private readonly OfflineAgentSession _session; private readonly VoxelPlay4AgentMotor _motor;
                 private readonly ContentKey _creatureKey; private readonly ContentHandle _weaponHandle; private readonly ContentKey _requiredWeaponKey; private readonly int _requiredStrikes; private readonly bool _once;
@@ -244,7 +244,7 @@ namespace IxdeZa.Bootstrap
                 /// </summary>
                 public override void Reset() { Cancel(); _elapsed = 0; _nextHit = 0; _strikesAtStart = _session.MeleeStrikesAccepted; base.Reset(); }
             }
-            private sealed class ExcavationGoal : BehaviorNode
+            private sealed partial class ExcavationGoal : BehaviorNode
             {
                 private readonly OfflineAgentSession _session;
                 private readonly VoxelPlay4AgentMotor _motor;
