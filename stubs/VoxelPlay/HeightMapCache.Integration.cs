@@ -4,5 +4,7 @@ namespace VoxelPlay {
     public partial class HeightMapCache {
         public int MaxColumns => maxColumns;
         public long Evictions => evictions;
+        /// <summary>Columns held now.</summary>
+        public int Count => columns.Count;
     }
 }

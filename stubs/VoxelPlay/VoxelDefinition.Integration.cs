@@ -25,6 +25,10 @@ namespace VoxelPlay {
         [Range(0, 15)]
         public byte lightIntensity;
         public SmoothGeometryMode smoothGeometry = SmoothGeometryMode.Disabled;
+        /// <summary>Height of the voxel in sixteenths (16 is a full voxel).</summary>
+        public byte height = 16;
+        /// <summary>The voxel may be attached to a wall.</summary>
+        public bool placeOnWall;
         public CustomVoxelDefinitionForRendering customVoxelDefinitionForRendering;
 
         public bool isLiquid => renderType == RenderType.Water || renderType == RenderType.Lava;

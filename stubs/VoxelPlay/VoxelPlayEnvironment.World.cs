@@ -27,7 +27,31 @@ namespace VoxelPlay {
         public int vegetationInCreationQueueCount => 0;
         public int treesInCreationQueueCount => 0;
 
+        public int heightMapCacheCount => heightMapCache.Count;
+
         public event VoxelChunkEvent OnChunkExitVisibleDistance;
+
+        /// <summary>Starts the world; the stand-in keeps no save games, so there is nothing to load.</summary>
+        public void InitAndLoadSaveGame() {
+            Init();
+        }
+
+        /// <summary>Chunks queued for creation, nearest first; the stand-in makes chunks at once, so none is queued.</summary>
+        public int PeekUpcomingChunkCreations(Vector3Int[] positions, int maxCount) {
+            return 0;
+        }
+
+        /// <summary>Index in a chunk of the voxel at local coordinates (0..15 each).</summary>
+        public int GetVoxelIndex(int localX, int localY, int localZ) {
+            return localY * CHUNK_SIZE * CHUNK_SIZE + localZ * CHUNK_SIZE + localX;
+        }
+
+        /// <summary>Adds the generated chunks that touch a box to chunks.</summary>
+        public void GetChunks(Boundsd bounds, System.Collections.Generic.List<VoxelChunk> chunks, ChunkModifiedFilter filter = ChunkModifiedFilter.Anyone) {
+            foreach (VoxelChunk chunk in GetChunks(filter)) {
+                if (bounds.Intersects(new Boundsd(chunk.position, new Vector3d(CHUNK_SIZE, CHUNK_SIZE, CHUNK_SIZE)))) chunks.Add(chunk);
+            }
+        }
 
         /// <summary>Raises OnChunkExitVisibleDistance for a chunk that left the visible distance.</summary>
         public void TriggerChunkExitVisibleDistance(VoxelChunk chunk) {
