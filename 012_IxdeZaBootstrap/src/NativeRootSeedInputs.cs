@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using IxdeZa.Integrations.VoxelPlay4;
-using IxdeZaOfflineCompositionRoot = global::IxdeZaOfflineCompositionRoot;
+using IxdeZaOfflineCompositionRoot = IxdeZa.Bootstrap.IxdeZaOfflineCompositionRoot;
 
 namespace IxdeZa.Bootstrap
 {

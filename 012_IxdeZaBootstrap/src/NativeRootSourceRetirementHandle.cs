@@ -4,7 +4,7 @@ using UnityEngine;
 using VoxelPlay;
 using IxdeZa.Core.Kernel;using IxdeZa.Core.World;
 using IxdeZa.Integrations.VoxelPlay4;
-using IxdeZaOfflineCompositionRoot=global::IxdeZaOfflineCompositionRoot;
+using IxdeZaOfflineCompositionRoot=IxdeZa.Bootstrap.IxdeZaOfflineCompositionRoot;
 
 namespace IxdeZa.Bootstrap
 {
