@@ -692,7 +692,7 @@ namespace IxdeZa.UI
             _featuredNoteText.color = IxdeZaUiTheme.HudGoldMuted;
             _featured = ButtonAt(_detail, "CraftingFeatured", string.Empty, small, 12f * _scale, 0f, sectionWidth * _scale, 36f * _scale,
                 () => _featuredAction?.Invoke());
-            _featuredLabel = _featured.GetComponentInChildren<Text>();
+            _featuredLabel = _featured.GetComponentInChildren<Text>(true);
 
             // HOW MANY — a stepper and a direct entry.
             _quantityRow = Object("QuantityRow", _detail).GetComponent<RectTransform>();
@@ -720,7 +720,7 @@ namespace IxdeZa.UI
 
             var continuousButton = ButtonAt(_detail, "CraftingContinuous", string.Empty, small, 12f * _scale, 0f, 160f * _scale, 36f * _scale, () => SetContinuous(!_continuous));
             _continuousRect = (RectTransform)continuousButton.transform;
-            _continuousLabel = continuousButton.GetComponentInChildren<Text>();
+            _continuousLabel = continuousButton.GetComponentInChildren<Text>(true);
             // Writes the checkbox label in the language just built.
             SetContinuous(_continuous);
 
@@ -743,7 +743,7 @@ namespace IxdeZa.UI
             RefreshWork();
 
             _craft = ButtonAt(_detail, "CraftingMake", string.Empty, small, 12f * _scale, 0f, sectionWidth * _scale, 36f * _scale, CraftSelected);
-            _craftLabel = _craft.GetComponentInChildren<Text>();
+            _craftLabel = _craft.GetComponentInChildren<Text>(true);
             // The featured action and its note are likewise restored from the stored fields.
             RefreshFeatured();
         }

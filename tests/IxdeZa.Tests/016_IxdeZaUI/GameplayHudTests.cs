@@ -432,5 +432,26 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             UiTestKit.AssertNoFaults();
         }
+
+        [Fact]
+        public void AtTheCraftStepTheCraftingPanelCraftsTheGuildWardAndEscapeClosesIt()
+        {
+            var session = new Session();
+            session.Snapshot = new IxdeZaPlayerUiSnapshot(IxdeZaPlayerUiMode.Offline, IxdeZaPlayerUiConnectionState.Online,
+                new IxdeZaResourceUiSnapshot(45, 120), new IxdeZaResourceUiSnapshot(30, 50),
+                BuiltInLocalizationKeys.GuildFirstCommissionTitle, BuiltInLocalizationKeys.GuildFirstCommissionCraft, 0, 0,
+                IxdeZaTargetUiSnapshot.None, Array.Empty<IxdeZaStatusUiSnapshot>(), Array.Empty<IxdeZaAbilityUiSnapshot>(),
+                Array.Empty<IxdeZaItemSlotUiSnapshot>(), IxdeZaUiMessage.None);
+            IxdeZaGameplayHud hud = Hud(session);
+
+            hud.TogglePanel(IxdeZaGameplayPanel.Crafting);
+            Assert.Equal(IxdeZaGameplayPanel.Crafting, hud.ActivePanel);
+            hud.InvokePanelButton(0);
+            Assert.Equal(IxdeZaPlayerUiActionKind.CraftGuildWard, Assert.Single(session.Actions).Kind);
+
+            UiTestKit.Press(Key.Escape);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            UiTestKit.AssertNoFaults();
+        }
     }
 }
