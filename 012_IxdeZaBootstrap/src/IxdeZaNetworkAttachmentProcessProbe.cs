@@ -971,7 +971,7 @@ namespace IxdeZa.Bootstrap {
                 {
                     GameObject visual = presentation.GetVisual(row.Id);
                     Vector3 anchor = default;
-                    VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, ref anchor);
+                    VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, out anchor);
                     Vector3 viewport = camera.WorldToViewportPoint(anchor);
                     visibleRows &= visual != null && visual.activeInHierarchy
                         && (visual.transform.position - anchor).sqrMagnitude < 0.0001f
@@ -1146,7 +1146,7 @@ namespace IxdeZa.Bootstrap {
         }
         private IEnumerator VerifyObserverVisualTravel(SurfaceAttachmentObject row) {
             Vector3 anchor = default;
-            if (!VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, ref anchor)) {
+            if (!VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, out anchor)) {
                 Finish(false, "Observer attachment anchor is invalid.");
                 yield break;
             }
@@ -1278,14 +1278,14 @@ namespace IxdeZa.Bootstrap {
                 _report.regionIndex = region;
                 SurfaceAttachmentObject[] rows = background.Skip(region * 256).Take(256).ToArray();
                 Vector3 first = default;
-                VoxelPlay4SurfaceAttachmentView.TryGetAnchor(rows[0], ref first);
+                VoxelPlay4SurfaceAttachmentView.TryGetAnchor(rows[0], out first);
                 for (int station = 0; station < 16; station++)
                 {
                     Vector3 observer = first + new Vector3(1.5f + (station % 4) * 4, 2, 1.5f + (station / 4) * 4);
                     _root.Controller.MoveTo(observer);
                     SurfaceAttachmentObject[] nearest = rows.OrderBy(candidate => {
                         Vector3 anchor = default;
-                        VoxelPlay4SurfaceAttachmentView.TryGetAnchor(candidate, ref anchor);
+                        VoxelPlay4SurfaceAttachmentView.TryGetAnchor(candidate, out anchor);
                         return (anchor - observer).sqrMagnitude;
                     }).ThenBy(candidate => candidate.Id.Value).Take(32).ToArray();
                     bool matched = false;
@@ -1300,7 +1300,7 @@ namespace IxdeZa.Bootstrap {
                         matched = presentation.Count == 32 && nearest.All(row => {
                             GameObject visual = presentation.GetVisual(row.Id);
                             Vector3 anchor = default;
-                            VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, ref anchor);
+                            VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, out anchor);
                             return visual != null && visual.activeInHierarchy
                                 && (visual.transform.position - anchor).sqrMagnitude < 0.0001f
                                 && (!restored || !ReferenceEquals(visual, _regionFirstVisuals[row.Id.Value]));
@@ -1345,7 +1345,7 @@ namespace IxdeZa.Bootstrap {
         }
         private IEnumerator VerifyRepeatedVisual(SurfaceAttachmentObject row) {
             Vector3 anchor = default;
-            if (!VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, ref anchor)) {
+            if (!VoxelPlay4SurfaceAttachmentView.TryGetAnchor(row, out anchor)) {
                 Finish(false, "Repeated-cycle attachment anchor is invalid.");
                 yield break;
             }
