@@ -453,5 +453,44 @@ namespace IxdeZa.Tests.UI
             Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
             UiTestKit.AssertNoFaults();
         }
+
+        sealed class WardrobeSession : Session, IIxdeZaEquipmentUiSession
+        {
+            public readonly List<(int Bag, Core.Entities.EquipmentSlot Slot)> Equipped = new List<(int, Core.Entities.EquipmentSlot)>();
+            public bool SupportsWornEquipment => true;
+            public void DescribeWorn(ContentKey[] into) { }
+            public Core.Entities.EquipmentWearKind WearKindOf(ContentKey item) =>
+                item == BuiltInWorldPackIds.PaperWallItem ? Core.Entities.EquipmentWearKind.Outfit : Core.Entities.EquipmentWearKind.None;
+
+            public bool EquipFromBag(int bagSlot, Core.Entities.EquipmentSlot target)
+            {
+                Equipped.Add((bagSlot, target));
+                return true;
+            }
+
+            public bool UnequipToBag(Core.Entities.EquipmentSlot slot, int bagSlot) => false;
+        }
+
+        [Fact]
+        public void TheInventoryShowsWornSlotsAndEquipsAnOutfitFromTheBagThroughTheSession()
+        {
+            var session = new WardrobeSession();
+            var slots = Enumerable.Range(0, 36).Select(slot => slot == 10
+                ? new IxdeZaInventorySlotUiSnapshot(slot, BuiltInWorldPackIds.PaperWallItem, default, 1, false, "Paper robe")
+                : new IxdeZaInventorySlotUiSnapshot(slot, default, default, 0, false)).ToArray();
+            session.Snapshot = new IxdeZaPlayerUiSnapshot(IxdeZaPlayerUiMode.Offline, IxdeZaPlayerUiConnectionState.Online,
+                new IxdeZaResourceUiSnapshot(45, 120), new IxdeZaResourceUiSnapshot(30, 50), default, default, 0, 0,
+                IxdeZaTargetUiSnapshot.None, Array.Empty<IxdeZaStatusUiSnapshot>(), Array.Empty<IxdeZaAbilityUiSnapshot>(),
+                Array.Empty<IxdeZaItemSlotUiSnapshot>(), IxdeZaUiMessage.None, null, false, 0, null, slots, 5);
+            IxdeZaGameplayHud hud = Hud(session);
+
+            UiTestKit.Press(Key.E);
+            IxdeZaInventoryPanel inventory = hud.GetComponentInChildren<IxdeZaInventoryPanel>();
+            Assert.True(inventory.WornSlotsShown);
+            inventory.EquipFromBag(10, Core.Entities.EquipmentSlot.Outfit);
+
+            Assert.Equal((10, Core.Entities.EquipmentSlot.Outfit), Assert.Single(session.Equipped));
+            UiTestKit.AssertNoFaults();
+        }
     }
 }
