@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IxdeZa.Core.Content;
+using IxdeZa.Core.Kernel;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.UI;
 using IxdeZa.UI.FormulaEditor;
@@ -490,6 +491,50 @@ namespace IxdeZa.Tests.UI
             inventory.EquipFromBag(10, Core.Entities.EquipmentSlot.Outfit);
 
             Assert.Equal((10, Core.Entities.EquipmentSlot.Outfit), Assert.Single(session.Equipped));
+            UiTestKit.AssertNoFaults();
+        }
+
+        sealed class BenchSession : Session, IIxdeZaBenchTableUiSession
+        {
+            public readonly List<ContentKey> Described = new List<ContentKey>();
+            public ContentKey Station;
+            public bool IsBenchTableStation(ContentKey station) => station == Station;
+
+            public bool TryDescribeBenchTable(ContentKey station, out IxdeZaBenchTableUiSnapshot snapshot)
+            {
+                Described.Add(station);
+                snapshot = new IxdeZaBenchTableUiSnapshot(new ContentKey[10], new int[10], default, false, 0f, false);
+                return true;
+            }
+
+            public void BenchPutAt(int bagSlot, Vector2 screen, int quantity) { }
+            public void BenchTakeAt(Vector2 screen) { }
+            public void BenchArrange(ContentKey recipe) { }
+            public void BenchPull(ContentKey item, int quantity) { }
+            public void BenchCraft(ContentKey recipe, int quantity, bool continuous) { }
+            public bool BenchAccepts(Vector2 screen) => false;
+        }
+
+        [Fact]
+        public void CraftingAtABenchStationShowsTheBenchTableBesideTheStationPanel()
+        {
+            var session = new BenchSession();
+            // The network session builds the station recipe views the bench filter needs.
+            session.Snapshot = new IxdeZaPlayerUiSnapshot(IxdeZaPlayerUiMode.NetworkServerAuthoritative, IxdeZaPlayerUiConnectionState.Online,
+                new IxdeZaResourceUiSnapshot(45, 120), new IxdeZaResourceUiSnapshot(30, 50), default, default, 0, 0,
+                IxdeZaTargetUiSnapshot.None, Array.Empty<IxdeZaStatusUiSnapshot>(), Array.Empty<IxdeZaAbilityUiSnapshot>(),
+                Array.Empty<IxdeZaItemSlotUiSnapshot>(), IxdeZaUiMessage.None);
+            ContentHandle stationHandle = UiTestKit.Isekai.CraftingRecipes.First(r => r.RequiredStation.IsValid).RequiredStation;
+            session.Station = UiTestKit.Isekai.Content.GetDeclaration(stationHandle).Key;
+            IxdeZaGameplayHud hud = Hud(session);
+
+            hud.OpenCraftingAt(session.Station);
+            Assert.Equal(IxdeZaGameplayPanel.Crafting, hud.ActivePanel);
+            Assert.True(hud.IsBenchTableShown);
+            Assert.Contains(session.Station, session.Described);
+            UiTestKit.Press(Key.Escape);
+            Assert.Equal(IxdeZaGameplayPanel.None, hud.ActivePanel);
+            Assert.False(hud.IsBenchTableShown);
             UiTestKit.AssertNoFaults();
         }
     }
