@@ -38,7 +38,8 @@ namespace UnityPlayer
             var field = go.GetComponent<InputField>();
             if (field != null && field.isActiveAndEnabled)
             {
-                lines.Add("field: " + field.text + (field.isFocused ? "_" : ""));
+                string shown = field.text.Length == 0 && field.placeholder is Text placeholder ? "(" + placeholder.text + ")" : field.text;
+                lines.Add("field: " + shown + (field.isFocused ? "_" : ""));
                 return;
             }
             var dropdown = go.GetComponent<Dropdown>();
