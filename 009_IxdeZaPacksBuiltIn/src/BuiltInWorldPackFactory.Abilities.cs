@@ -34,14 +34,15 @@ public static partial class BuiltInWorldPackFactory
         };
         AbilityTargetingDefinition self = new(AbilityTargetMode.Self, 0, false);
         AbilityTargetingDefinition aimed = new(AbilityTargetMode.Entity, 24_000, true);
+        AbilityTargetingDefinition directed = new(AbilityTargetMode.Direction, 24_000, false);
         abilities = new AbilityDefinition[]
         {
             Spell(BuiltInWorldPackIds.ArcaneWardAbility, 15, self, 0, 600, BuiltInWorldPackIds.ApplyArcaneWardEffect),
-            Spell(BuiltInWorldPackIds.EmberBoltAbility, 10, aimed, 10, 40, BuiltInWorldPackIds.EmberProjectileEffect),
+            Spell(BuiltInWorldPackIds.EmberBoltAbility, 10, directed, 10, 40, BuiltInWorldPackIds.EmberProjectileEffect),
             Spell(BuiltInWorldPackIds.FrostBindAbility, 12, aimed, 10, 200, BuiltInWorldPackIds.ApplyFrostBindEffect),
             Spell(BuiltInWorldPackIds.StoneSkinAbility, 15, self, 0, 600, BuiltInWorldPackIds.ApplyStoneSkinEffect),
-            Spell(BuiltInWorldPackIds.HealingLightAbility, 12, self, 10, 200, BuiltInWorldPackIds.HealingLightEffect),
-            Spell(BuiltInWorldPackIds.WindStepAbility, 8, self, 0, 100, BuiltInWorldPackIds.WindStepEffect),
+            Spell(BuiltInWorldPackIds.HealingLightAbility, 12, aimed, 10, 200, BuiltInWorldPackIds.HealingLightEffect),
+            Spell(BuiltInWorldPackIds.WindStepAbility, 8, directed, 0, 100, BuiltInWorldPackIds.WindStepEffect),
             new(BuiltInWorldPackIds.MeditationAbility, new AbilityCostDefinition[0], self, new AbilityCastDefinition(60, false),
                 new AbilityCooldownDefinition(600, AbilityStatePersistence.Transient), new[] { BuiltInWorldPackIds.MeditationRestoreManaEffect }),
         };

@@ -47,6 +47,17 @@ public class IsekaiAbilityTests
     }
 
     [Fact]
+    public void EmberBoltAndWindStepAreCastAlongADirection()
+    {
+        var world = Trained();
+        Assert.Equal(IsekaiAbilityCastStatus.Accepted, world.Spells.CastEmberBolt(world.Actor, new AbilityVector(0, 0, 1),
+            world.Progression.Revision, Revision(world, world.Actor), 1).Status);
+        world.Spells.AdvanceTo(20);
+        Assert.Equal(IsekaiAbilityCastStatus.Accepted, world.Spells.CastWindStep(world.Actor, new AbilityVector(1, 0, 0),
+            world.Progression.Revision, Revision(world, world.Actor), 21).Status);
+    }
+
+    [Fact]
     public void SelfSpellsWardTheCasterAndAreRefusedWithoutManaOrTechnique()
     {
         var world = Trained();
