@@ -6,9 +6,9 @@ public readonly struct ContentKey : IEquatable<ContentKey>, IComparable<ContentK
     private readonly string? _value;
 
     /// <summary>
-    /// Takes the value as given; Parse and TryParse are the ones that check the syntax.
+    /// Only TryParse calls this, so every non-null value is a well-formed key.
     /// </summary>
-    public ContentKey(string value) => _value = value;
+    private ContentKey(string value) => _value = value;
 
     /// <summary>The invalid, empty key (the default value).</summary>
     public static readonly ContentKey None = default;
