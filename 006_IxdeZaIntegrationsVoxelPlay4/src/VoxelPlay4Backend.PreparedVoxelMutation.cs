@@ -1,6 +1,7 @@
 namespace IxdeZa.Integrations.VoxelPlay4
 {
     using System;
+    using System.Threading;
     using VoxelPlay;
 
     public sealed partial class VoxelPlay4Backend
@@ -89,6 +90,40 @@ namespace IxdeZa.Integrations.VoxelPlay4
                     _state = RolledBackState;
                     Close();
                 }
+            }
+
+            /// <summary>
+            /// Releases a closed source import once the native owner that fed it is gone. Nothing
+            /// is published or restored then: an applied, unaccepted import can no longer be
+            /// verified, so it is quarantined and the backend asks for reconciliation; one never
+            /// applied just closes; a finished one only records the retirement.
+            /// </summary>
+            internal void RetireAfterNativeOwnerDestroyed()
+            {
+                if (Thread.CurrentThread.ManagedThreadId != _ownerThreadId)
+                {
+                    throw new InvalidOperationException(
+                        "A prepared voxel mutation must remain on its owning managed thread.");
+                }
+                if (_sourceImportRetired)
+                {
+                    return;
+                }
+                _sourceImportRetired = true;
+                if (_state == CompletedState || _state == RolledBackState || _state == QuarantinedState)
+                {
+                    return;
+                }
+                if (_state == AppliedState || _applyStarted)
+                {
+                    _owner._requiresReconciliation = true;
+                    _state = QuarantinedState;
+                }
+                else
+                {
+                    _state = RolledBackState;
+                }
+                Close();
             }
 
             private void Close()

@@ -8,5 +8,14 @@ namespace VoxelPlay {
 
         protected readonly List<VoxelChunk> pendingDetailChunks = new List<VoxelChunk>();
         protected bool busy;
+
+        /// <summary>Position of this generator in the current world's detail generators, or -1.</summary>
+        public int detailGeneratorIndex {
+            get {
+                VoxelPlayEnvironment env = VoxelPlayEnvironment.instance;
+                VoxelPlayDetailGenerator[] generators = env != null && env.world != null ? env.world.detailGenerators : null;
+                return generators != null ? System.Array.IndexOf(generators, this) : -1;
+            }
+        }
     }
 }
