@@ -30,6 +30,7 @@ namespace VoxelPlay {
         Foliage = CutoutCross,
         Transp = Transp6tex,
         Transparent = Transp6tex,
+        Transparent6tex = Transp6tex,
         CubeTranslucent = Transp6tex,
         CubeCutoutTranslucent = Transp6tex,
         Model = Custom,

@@ -8,7 +8,7 @@ namespace VoxelPlay {
         public bool managePlaceVoxels = true;
         public bool manageSelectVoxel = true;
         public bool manageVoxelRotation = true;
-        /// <summary>Build actions work on micro voxels instead of whole voxels.</summary>
-        public bool microVoxels;
+        /// <summary>Micro voxel brush size for build actions; 0 builds whole voxels.</summary>
+        public int microVoxels;
     }
 }
