@@ -10,6 +10,12 @@ namespace IxdeZa.Integrations.VoxelPlay4
     /// </summary>
     public readonly struct VoxelPlay4Binding
     {
+        public VoxelPlay4Binding(ContentHandle content, VoxelDefinition definition)
+        {
+            Content = content;
+            Definition = definition;
+        }
+
         public ContentHandle Content { get; }
         public VoxelDefinition Definition { get; }
     }
