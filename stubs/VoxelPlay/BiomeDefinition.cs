@@ -22,5 +22,18 @@ namespace VoxelPlay {
             }
             return false;
         }
+
+        /// <summary>True when the altitude, moisture and temperature fall into one of the zones; a zone without a temperature range takes any temperature.</summary>
+        public bool Contains(float altitude, float moisture, float temperature) {
+            if (zones == null) return false;
+            for (int k = 0; k < zones.Length; k++) {
+                BiomeZone zone = zones[k];
+                if (altitude >= zone.altitudeMin && altitude <= zone.altitudeMax && moisture >= zone.moistureMin && moisture <= zone.moistureMax
+                    && (!zone.HasTemperatureRange || (temperature >= zone.temperatureMin && temperature <= zone.temperatureMax))) {
+                    return true;
+                }
+            }
+            return false;
+        }
     }
 }

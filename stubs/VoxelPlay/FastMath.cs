@@ -19,6 +19,11 @@ namespace VoxelPlay {
             fz = (int)Math.Floor(z);
         }
 
+        public static void FloorToInt(double x, double z, out int fx, out int fz) {
+            fx = (int)Math.Floor(x);
+            fz = (int)Math.Floor(z);
+        }
+
         public static int RoundToInt(double v) {
             return (int)Math.Round(v, MidpointRounding.ToEven);
         }

@@ -3,9 +3,14 @@ namespace VoxelPlay {
 
     public partial struct HeightMapInfo {
         /// <summary>World height of the terrain surface.</summary>
-        public float groundLevel;
+        public float height;
         /// <summary>Moisture in 0..1.</summary>
         public float moisture;
         public BiomeDefinition biome;
+        /// <summary>The biome blended in beside <see cref="biome"/>, weighted by <see cref="biomeMixingWeight"/>.</summary>
+        public BiomeDefinition biomeSecondary;
+        public float biomeMixingWeight;
+        /// <summary>The surface height as a whole voxel row.</summary>
+        public int groundLevel => (int)System.Math.Floor(height);
     }
 }

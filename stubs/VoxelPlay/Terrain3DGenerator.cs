@@ -113,7 +113,7 @@ namespace VoxelPlay {
                 for (int x = 0; x < VoxelChunk.SIZE; x++) {
                     double wx = minX + x + 0.5, wz = minZ + z + 0.5;
                     HeightMapInfo column = GetColumn(wx, wz);
-                    if (column.groundLevel > minY) aboveSurface = false;
+                    if (column.height > minY) aboveSurface = false;
                     bool solidAbove = EvaluateDensity(wx, minY + VoxelChunk.SIZE, wz, scratch) > 0f;
                     for (int y = VoxelChunk.SIZE - 1; y >= 0; y--) {
                         bool solid = EvaluateDensity(wx, minY + y, wz, scratch) > 0f;

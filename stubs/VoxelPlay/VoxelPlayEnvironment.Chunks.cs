@@ -102,6 +102,7 @@ namespace VoxelPlay {
             VoxelChunk chunk = new VoxelChunk();
             chunk.position = new Vector3d(chunkX * CHUNK_SIZE + CHUNK_HALF_SIZE, chunkY * CHUNK_SIZE + CHUNK_HALF_SIZE, chunkZ * CHUNK_SIZE + CHUNK_HALF_SIZE);
             chunk.poolIndex = chunksPoolLoadIndex;
+            chunk.manager = chunkManager;
             chunksPool[chunksPoolLoadIndex++] = chunk;
             chunksPoolCurrentIndex = chunksPoolLoadIndex;
             cachedChunks[key] = new CachedChunk { chunk = chunk };
@@ -125,6 +126,17 @@ namespace VoxelPlay {
         /// OnChunkAfterCreate is raised.
         /// </summary>
         void GenerateChunk(VoxelChunk chunk, long key) {
+            chunkManager.creationQueue.Add(chunk.position);
+            try {
+                GenerateChunkContents(chunk, key);
+            } finally {
+                chunkManager.creationQueue.Remove(chunk.position);
+            }
+        }
+
+        readonly VoxelChunkManager chunkManager = new VoxelChunkManager();
+
+        void GenerateChunkContents(VoxelChunk chunk, long key) {
             bool overrideContents = false;
             bool aboveSurface = false;
             if (OnChunkBeforeCreate != null) {

@@ -32,13 +32,9 @@ namespace VoxelPlay {
 
         public bool isServerMode => serverMode;
 
-        /// <summary>True when the world's terrain generator adds water.</summary>
-        public bool hasWater {
-            get {
-                VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
-                return tg != null && tg.addWater && tg.waterVoxel != null;
-            }
-        }
+        /// <summary>True when the world's terrain generator adds water; set at Init from the generator
+        /// and settable by a host that wires an environment by hand.</summary>
+        public bool hasWater;
 
         /// <summary>The stand-in makes chunks at once, so nothing waits in a discovery queue.</summary>
         public int chunksInNearDiscoveryQueueCount => 0;

@@ -162,13 +162,37 @@ namespace VoxelPlay {
             return column[index];
         }
 
+        /// <summary>
+        /// The 16x16 terrain columns (index z * 16 + x) of the chunk column whose minimum corner
+        /// holds x/z, as the world's terrain generator makes them; null without a generator.
+        /// </summary>
+        public void GetHeightMapInfoFast(double x, double z, out HeightMapInfo[] heights) {
+            VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
+            if (tg == null) { heights = null; return; }
+            if (!tg.isInitialized) tg.Initialize();
+            heights = heightMapCache.GetOrFill(x, z, (originX, originZ, column) => {
+                for (int k = 0; k < 256; k++) column[k] = tg.GetHeightMapInfo(originX + (k & 15) + 0.5, originZ + (k >> 4) + 0.5);
+            }, out int index);
+        }
+
+        /// <summary>The biome whose zones hold an altitude, moisture and temperature, else the default biome.</summary>
+        public BiomeDefinition GetBiome(float altitude, float moisture, float temperature) {
+            if (world == null) return null;
+            if (world.biomes != null) {
+                foreach (BiomeDefinition biome in world.biomes) {
+                    if (biome != null && biome.Contains(altitude, moisture, temperature)) return biome;
+                }
+            }
+            return world.defaultBiome;
+        }
+
         /// <summary>Height of the terrain surface at a position (or of the water above it).</summary>
         public float GetTerrainHeight(Vector3d position, bool includeWater = false) {
             return GetTerrainHeight(position.x, position.z, includeWater);
         }
 
         public float GetTerrainHeight(double x, double z, bool includeWater = false) {
-            float height = GetTerrainInfo(x, z).groundLevel;
+            float height = GetTerrainInfo(x, z).height;
             VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
             if (includeWater && tg != null && tg.addWater && height < waterLevel) return waterLevel;
             return height;

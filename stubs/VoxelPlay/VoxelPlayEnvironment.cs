@@ -53,7 +53,7 @@ namespace VoxelPlay {
 
         /// <summary>Height of the water surface of the world.</summary>
         [NonSerialized]
-        public float waterLevel;
+        public int waterLevel;
 
         /// <summary>Clock for frame time budgets (detail generators' endTime).</summary>
         public readonly Stopwatch stopWatch = new Stopwatch();
@@ -112,6 +112,7 @@ namespace VoxelPlay {
             if (tg != null) {
                 tg.Initialize();
                 waterLevel = tg.waterLevel + tg.groundOffset.y;
+                hasWater = tg.addWater && tg.waterVoxel != null;
             }
             InitDetailGenerators();
             initialized = true;

@@ -58,10 +58,10 @@ namespace VoxelPlay {
         /// <summary>The column at x/z: its surface height, moisture and biome.</summary>
         public HeightMapInfo GetHeightMapInfo(double x, double z) {
             GetHeightAndMoisture(x, z, out float altitude, out float moisture);
-            HeightMapInfo info;
-            info.groundLevel = Mathf.Max(altitude * maxHeight, minHeight) + groundOffset.y;
+            HeightMapInfo info = default;
+            info.height = Mathf.Max(altitude * maxHeight, minHeight) + groundOffset.y;
             info.moisture = moisture;
-            info.biome = env != null ? env.GetBiome(info.groundLevel - groundOffset.y, moisture) : null;
+            info.biome = env != null ? env.GetBiome(info.height - groundOffset.y, moisture) : null;
             return info;
         }
 
@@ -87,9 +87,9 @@ namespace VoxelPlay {
                 for (int x = 0; x < VoxelChunk.SIZE; x++) {
                     double wx = minX + x + 0.5, wz = minZ + z + 0.5;
                     HeightMapInfo column = GetColumn(wx, wz);
-                    if (column.groundLevel > minY) aboveSurface = false;
-                    for (int y = 0; y < VoxelChunk.SIZE && minY + y < column.groundLevel; y++) {
-                        bool top = minY + y + 1 >= column.groundLevel;
+                    if (column.height > minY) aboveSurface = false;
+                    for (int y = 0; y < VoxelChunk.SIZE && minY + y < column.height; y++) {
+                        bool top = minY + y + 1 >= column.height;
                         VoxelDefinition voxel = minY + y < minHeight + groundOffset.y && bedrockVoxel != null ? bedrockVoxel : GetColumnVoxel(column.biome, top);
                         if (voxel == null) continue;
                         chunk.voxels[y * 256 + z * 16 + x].Set(voxel);
