@@ -379,6 +379,30 @@ namespace IxdeZa.Integrations.VoxelPlay4
             return true;
         }
 
+        /// <summary>
+        /// Compares a whole captured recipe: the geometry, the submesh layout, the source bounds
+        /// and every pose from owner to root.
+        /// </summary>
+        internal bool SameCapturedRecipe(VoxelPlay4MeshGeometry other)
+        {
+            if (other == null || !SameMesh(other) || !SourceBounds.Equals(other.SourceBounds) ||
+                (_strictSubmeshes == null) != (other._strictSubmeshes == null) ||
+                Poses.Length != other.Poses.Length) return false;
+            if (_strictSubmeshes != null)
+            {
+                if (_strictSubmeshes.Length != other._strictSubmeshes.Length) return false;
+                for (int i = 0; i < _strictSubmeshes.Length; i++)
+                    if (_strictSubmeshes[i].Count != other._strictSubmeshes[i].Count ||
+                        _strictSubmeshes[i].BaseVertex != other._strictSubmeshes[i].BaseVertex ||
+                        _strictSubmeshes[i].Topology != other._strictSubmeshes[i].Topology) return false;
+            }
+            for (int i = 0; i < Poses.Length; i++)
+                if (!Poses[i].Position.Equals(other.Poses[i].Position) ||
+                    !Poses[i].Rotation.Equals(other.Poses[i].Rotation) ||
+                    !Poses[i].Scale.Equals(other.Poses[i].Scale)) return false;
+            return true;
+        }
+
         private static bool Finite(Vector3 value)
         {
             return !float.IsNaN(value.x) && !float.IsInfinity(value.x) &&

@@ -3871,6 +3871,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
             public readonly List<BatchedVegetationRequest> ProjectVegetation = new List<BatchedVegetationRequest>(64);
             public readonly List<BiomeDefinition> Stamped = new List<BiomeDefinition>(8);
             public int NativeVegetationCreated;
+            /// <summary>Non-zero once the shadow's inputs were found changed while the worker painted;
+            /// the job is then painted again on the main thread instead of committed.</summary>
+            public int PollutedSnapshot;
 
             /// <summary>Snapshot of the shadow's voxels and micro voxels taken when chunk-bound
             /// vegetation requests are flushed; commit restores it before replaying them.</summary>

@@ -102,6 +102,7 @@ namespace VoxelPlay {
         /// water level.
         /// </summary>
         public override bool PaintChunk(VoxelChunk chunk) {
+            paintGeneration++;
             int minX = (int)Math.Floor(chunk.position.x) - VoxelChunk.SIZE / 2;
             int minY = (int)Math.Floor(chunk.position.y) - VoxelChunk.SIZE / 2;
             int minZ = (int)Math.Floor(chunk.position.z) - VoxelChunk.SIZE / 2;
