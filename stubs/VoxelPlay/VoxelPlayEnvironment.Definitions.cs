@@ -1,5 +1,6 @@
 // Stand-in for Voxel Play's VoxelPlayEnvironment (voxel definitions): the table of voxel kinds.
-// Index 0 is the empty voxel; every added definition gets the next index.
+// Index 0 is the empty voxel, 1 and 2 are the engine's own (the hole and a reserved empty kind);
+// every added definition gets the next index.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -26,6 +27,8 @@ namespace VoxelPlay {
             voxelDefinitions = new VoxelDefinition[64];
             voxelDefinitionsCount = 1;
             voxelDefinitionsByName.Clear();
+            AddVoxelDefinition(BuiltInDefinition(ref holeDefinition, "VoxelHole"));
+            AddVoxelDefinition(BuiltInDefinition(ref reservedDefinition, "VoxelReserved"));
             AddVoxelDefinition(defaultVoxel);
             if (world == null) return;
             if (world.moreVoxels != null) AddVoxelDefinitions(world.moreVoxels);
@@ -39,6 +42,18 @@ namespace VoxelPlay {
                 AddVoxelDefinition(tg.bedrockVoxel);
                 AddVoxelDefinition(tg.shoreVoxel);
             }
+        }
+
+        static VoxelDefinition holeDefinition, reservedDefinition;
+
+        /// <summary>One of the engine's own definitions, made once and shared by every environment.</summary>
+        static VoxelDefinition BuiltInDefinition(ref VoxelDefinition definition, string name) {
+            if (definition == null) {
+                definition = ScriptableObject.CreateInstance<VoxelDefinition>();
+                definition.name = name;
+                definition.renderType = RenderType.Empty;
+            }
+            return definition;
         }
 
         void AddBiomeVoxels(BiomeDefinition biome) {
