@@ -22,13 +22,20 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
         static readonly ChunkCoord Chunk = new(0, 3, 0);
         static readonly VoxelGridLayout Layout = new(16);
 
+        static ContentHandle Item;
+
         static (DemoWorld demo, VoxelPlay4Backend backend, ContentHandle stone) Create()
         {
             DemoWorld demo = DemoWorld.Create(DemoWorld.Flat(60.5f));
             demo.Env.ChunkCheckArea(new Vector3d(0, 60, 0), new Vector3(8, 8, 8));
-            var pack = TestPack.Enable(TestPack.Declare("voxel/stone", ContentKind.Voxel));
+            var pack = TestPack.Enable(TestPack.Declare("voxel/stone", ContentKind.Voxel), TestPack.Declare("voxel/grass", ContentKind.Voxel),
+                TestPack.Declare("item/stone", ContentKind.Item));
             ContentHandle stone = pack.Handle("voxel/stone");
-            var backend = new VoxelPlay4Backend(demo.Env, pack.Content, new[] { new VoxelPlay4Binding(stone, demo.Stone) });
+            Item = pack.Handle("item/stone");
+            var backend = new VoxelPlay4Backend(demo.Env, pack.Content, new[]
+            {
+                new VoxelPlay4Binding(stone, demo.Stone), new VoxelPlay4Binding(pack.Handle("voxel/grass"), demo.Grass),
+            });
             Assert.True(backend.IsReady, backend.ReadinessMessage);
             return (demo, backend, stone);
         }
@@ -69,6 +76,34 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             }
             Assert.True(backend.TryRead(address, out VoxelValue value));
             Assert.True(value.IsEmpty);
+        }
+    
+        [Fact]
+        public void A_planned_template_is_prepared_and_applied_into_the_world()
+        {
+            var (demo, backend, stone) = Create();
+            IVoxelTemplateReadView reads = backend.BindTemplateOccupancy(_ => false);
+            var state = new VoxelTemplateState(new VoxelValue(stone));
+            var pillar = new FrozenVoxelTemplateDefinition(backend.Content, new[]
+            {
+                new VoxelTemplateCell(0, 0, 0, state, Item), new VoxelTemplateCell(0, 1, 0, state, Item),
+            }, 0, false);
+            VoxelAddress anchor = Layout.FromCoordinates(Chunk, 3, 13, 3);
+            Assert.Equal(VoxelTemplatePlanStatus.Ready, VoxelTemplatePlacement.TryPlan(reads, Layout, pillar, anchor, 0, out VoxelTemplatePlan plan));
+
+            VoxelBackendResult prepared = backend.TryPrepareTemplate(plan, out var mutation);
+
+            Assert.True(prepared.IsSuccess, prepared.Message);
+            using (mutation)
+            {
+                VoxelBackendResult applied = mutation.Apply();
+                Assert.True(applied.IsSuccess, applied.Message);
+                mutation.Complete();
+            }
+            Assert.Same(demo.Stone, demo.Env.GetVoxel(new Vector3d(3.5, 61.5, 3.5)).type);
+            Assert.Same(demo.Stone, demo.Env.GetVoxel(new Vector3d(3.5, 62.5, 3.5)).type);
+            // The same plan cannot be replayed: its cells are no longer empty.
+            Assert.False(backend.TryPrepareTemplate(plan, out _).IsSuccess);
         }
     }
 }
