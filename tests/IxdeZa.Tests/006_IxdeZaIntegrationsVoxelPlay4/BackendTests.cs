@@ -105,5 +105,25 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             // The same plan cannot be replayed: its cells are no longer empty.
             Assert.False(backend.TryPrepareTemplate(plan, out _).IsSuccess);
         }
+    
+        [Fact]
+        public void A_captured_chunk_payload_restores_the_chunk_and_a_truncated_one_is_refused()
+        {
+            var (demo, backend, stone) = Create();
+            Assert.True(backend.Commit(Chunk, new[] { new VoxelWrite(Layout.FromCoordinates(Chunk, 4, 13, 4), new VoxelValue(stone)) }).IsSuccess);
+            Assert.True(backend.CaptureChunk(Chunk, out byte[] payload).IsSuccess);
+
+            // The chunk is changed after capture: a cell dug out of the ground and the placed one removed.
+            demo.Env.VoxelDestroy(new Vector3d(7.5, 60.5, 7.5));
+            demo.Env.VoxelDestroy(new Vector3d(4.5, 61.5, 4.5));
+            Assert.False(backend.ApplyVerifiedChunk(Chunk, payload[..^1]).IsSuccess);
+
+            Assert.True(backend.ApplyVerifiedChunk(Chunk, payload).IsSuccess);
+
+            Assert.Same(demo.Grass, demo.Env.GetVoxel(new Vector3d(7.5, 60.5, 7.5)).type);
+            Assert.Same(demo.Stone, demo.Env.GetVoxel(new Vector3d(4.5, 61.5, 4.5)).type);
+            Assert.True(backend.CaptureChunk(Chunk, out byte[] again).IsSuccess);
+            Assert.Equal(payload, again);
+        }
     }
 }
