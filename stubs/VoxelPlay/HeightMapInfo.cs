@@ -10,7 +10,7 @@ namespace VoxelPlay {
         /// <summary>The biome blended in beside <see cref="biome"/>, weighted by <see cref="biomeMixingWeight"/>.</summary>
         public BiomeDefinition biomeSecondary;
         public float biomeMixingWeight;
-        /// <summary>The surface height as a whole voxel row.</summary>
-        public int groundLevel => (int)System.Math.Floor(height);
+        /// <summary>Row of the top solid voxel: cells whose bottom lies below height are solid.</summary>
+        public int groundLevel => (int)System.Math.Ceiling(height) - 1;
     }
 }

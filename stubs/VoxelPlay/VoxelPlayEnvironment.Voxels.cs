@@ -178,12 +178,8 @@ namespace VoxelPlay {
         /// <summary>The biome whose zones hold an altitude, moisture and temperature, else the default biome.</summary>
         public BiomeDefinition GetBiome(float altitude, float moisture, float temperature) {
             if (world == null) return null;
-            if (world.biomes != null) {
-                foreach (BiomeDefinition biome in world.biomes) {
-                    if (biome != null && biome.Contains(altitude, moisture, temperature)) return biome;
-                }
-            }
-            return world.defaultBiome;
+            BiomeDefinition found = world.biomes != null ? FindBiome(biome => biome.Contains(altitude, moisture, temperature)) : null;
+            return found != null ? found : world.defaultBiome;
         }
 
         /// <summary>Height of the terrain surface at a position (or of the water above it).</summary>
@@ -206,12 +202,8 @@ namespace VoxelPlay {
         /// <summary>The biome whose zones hold an altitude (voxels above the ground offset) and moisture, else the default biome.</summary>
         public BiomeDefinition GetBiome(float altitude, float moisture) {
             if (world == null) return null;
-            if (world.biomes != null) {
-                foreach (BiomeDefinition biome in world.biomes) {
-                    if (biome != null && biome.Contains(altitude, moisture)) return biome;
-                }
-            }
-            return world.defaultBiome;
+            BiomeDefinition found = world.biomes != null ? FindBiome(biome => biome.Contains(altitude, moisture)) : null;
+            return found != null ? found : world.defaultBiome;
         }
 
         /// <summary>

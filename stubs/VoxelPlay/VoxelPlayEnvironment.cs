@@ -115,6 +115,7 @@ namespace VoxelPlay {
                 hasWater = tg.addWater && tg.waterVoxel != null;
             }
             InitDetailGenerators();
+            mainThread = System.Threading.Thread.CurrentThread;
             initialized = true;
             if (callback != null) callback();
             if (OnInitialized != null) OnInitialized();

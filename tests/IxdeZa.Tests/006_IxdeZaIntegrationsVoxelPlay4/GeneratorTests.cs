@@ -47,5 +47,26 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             Voxel[] second = ChunkAt(WaterWorld(), 8, 24, 8);
             Assert.Equal(first.Select(v => v.typeIndex), second.Select(v => v.typeIndex));
         }
+    
+        [Fact]
+        public void Layered_terrain_lays_soil_over_strata_stone_below_the_soil_depth()
+        {
+            DemoWorld demo = DemoWorld.Create(DemoWorld.Flat(20.5f));
+            VoxelDefinition dirt = DemoWorld.Voxel("Dirt", RenderType.Opaque), deep = DemoWorld.Voxel("Deepstone", RenderType.Opaque);
+            demo.World.defaultBiome.voxelDirt = dirt;
+            demo.World.moreVoxels = new[] { deep };
+            var source = ScriptableObject.CreateInstance<TerrainDefaultGenerator>();
+            source.maxHeight = 40f;
+            source.minHeight = 0f;
+            source.addWater = false;
+            demo.World.terrainGenerator = VoxelPlay4LayeredTerrainGenerator.Create(source, new VoxelPlay4StrataPolicy(deep, 3, null));
+            demo.Env.Init();
+
+            int top = demo.Env.GetTerrainInfo(5.5, 5.5).groundLevel;
+            Assert.Same(demo.Grass, demo.Env.GetVoxel(new Vector3d(5.5, top + 0.5, 5.5)).type);
+            for (int depth = 1; depth <= 3; depth++) Assert.Same(dirt, demo.Env.GetVoxel(new Vector3d(5.5, top - depth + 0.5, 5.5)).type);
+            Assert.Same(deep, demo.Env.GetVoxel(new Vector3d(5.5, top - 4 + 0.5, 5.5)).type);
+            Assert.False(demo.Env.GetVoxel(new Vector3d(5.5, top + 1.5, 5.5)).hasContent);
+        }
     }
 }
