@@ -158,5 +158,24 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             Assert.Equal(towardBox, hit);
             Assert.Equal(expected, fraction, 6);
         }
+    
+        [Fact]
+        public void Projectile_query_stops_a_shot_at_a_wall_and_lets_it_pass_over_open_ground()
+        {
+            DemoWorld demo = FlatWorld();
+            for (int y = 61; y < 64; y++) demo.Env.VoxelPlace(new Vector3d(5.5, y + 0.5, 2.5), demo.Stone);
+            using var query = new VoxelPlay4ProjectileVoxelQuery(demo.Env);
+
+            // A shot along x at height 62 meets the wall's face at x = 5 (a quarter of the way from 1 to 17).
+            Assert.True(query.TrySweep(new AbilityVector(1, 62, 2.5), new AbilityVector(17, 62, 2.5), 0, out TimedProjectileSweep hit));
+            Assert.True(hit.Collided);
+            Assert.Equal(0.25, hit.Fraction, 6);
+            // A ball of radius 0.5 touches it half a voxel earlier.
+            Assert.True(query.TrySweep(new AbilityVector(1, 62, 2.5), new AbilityVector(17, 62, 2.5), 0.5, out TimedProjectileSweep ball));
+            Assert.Equal(3.5 / 16, ball.Fraction, 6);
+
+            Assert.True(query.TrySweep(new AbilityVector(1, 62, 8.5), new AbilityVector(17, 62, 8.5), 0.25, out TimedProjectileSweep clear));
+            Assert.False(clear.Collided);
+        }
     }
 }
