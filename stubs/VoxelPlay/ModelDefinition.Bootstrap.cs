@@ -17,12 +17,23 @@ namespace VoxelPlay {
         Bounds _bounds;
         bool _boundsComputed;
 
+        /// <summary>Lowest and highest occupied cell on each axis (0 for an empty model), computed once.</summary>
+        public int xMin { get { EnsureBounds(); return _xMin; } }
+        public int xMax { get { EnsureBounds(); return _xMax; } }
+        public int yMax { get { EnsureBounds(); return _yMax; } }
+        public int zMin { get { EnsureBounds(); return _zMin; } }
+        public int zMax { get { EnsureBounds(); return _zMax; } }
+
         /// <summary>Bounds of the occupied bits in model space (offsets applied), computed once.</summary>
         public Bounds bounds {
             get {
-                if (!_boundsComputed) ComputeBounds();
+                EnsureBounds();
                 return _bounds;
             }
+        }
+
+        void EnsureBounds() {
+            if (!_boundsComputed) ComputeBounds();
         }
 
         void ComputeBounds() {
@@ -44,6 +55,7 @@ namespace VoxelPlay {
                 Vector3 max = new Vector3(_xMax + 1 + offsetX, _yMax + 1 + offsetY, _zMax + 1 + offsetZ);
                 _bounds = new Bounds((min + max) * 0.5f, max - min);
             }
+            yMin = _yMin;
             _boundsComputed = true;
         }
     }
