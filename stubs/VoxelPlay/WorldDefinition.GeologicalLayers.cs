@@ -1,0 +1,7 @@
+// Stand-in for Voxel Play's WorldDefinition: the world's underground layers.
+namespace VoxelPlay {
+
+    public partial class WorldDefinition {
+        public GeologicalLayer[] geologicalLayers;
+    }
+}
