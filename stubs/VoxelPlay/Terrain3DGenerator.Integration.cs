@@ -1,6 +1,6 @@
 // Stand-in for Voxel Play's Terrain3DGenerator paint hooks: what a chunk paint may add (ores,
 // vegetation, trees), the column heights it paints over, and the flush of the trees and plants it
-// asked for. The stand-in paints on one thread and keeps no density halo of its own.
+// asked for. The stand-in paints on one thread; its paint fills the density halo as it goes.
 namespace VoxelPlay {
 
     public partial class Terrain3DGenerator {
@@ -34,7 +34,7 @@ namespace VoxelPlay {
         /// <summary>Marks a biome as painted somewhere (the stand-in keeps no biome records).</summary>
         protected virtual void StampPaintBiome(BiomeDefinition biome) { }
 
-        /// <summary>Fills the density halo around the chunk (the stand-in computes none).</summary>
+        /// <summary>Fills the density halo around the chunk (the stand-in's paint has filled it already).</summary>
         protected virtual void DispatchPaintHalo() { }
     }
 }

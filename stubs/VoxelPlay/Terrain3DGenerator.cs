@@ -134,9 +134,32 @@ namespace VoxelPlay {
                     }
                 }
             }
+            FillPaintHalo(minX, minY, minZ, scratch, useVoxelTerminal);
             painted |= PaintWater(chunk);
             chunk.isAboveSurface = aboveSurface;
             return painted;
+        }
+
+        /// <summary>
+        /// Fills the paint context's halo, the chunk and one cell around it (18 cells a side,
+        /// index z * 324 + y * 18 + x): the density and the voxel and water terminal values of each
+        /// cell, sampled as the chunk's own cells are.
+        /// </summary>
+        void FillPaintHalo(int minX, int minY, int minZ, float[] scratch, bool useVoxelTerminal) {
+            PaintChunkContext ctx = defaultContext;
+            const int edge = VoxelChunk.SIZE + 2;
+            if (ctx.densityHalo == null || ctx.densityHalo.Length < edge * edge * edge) return;
+            bool useWaterTerminal = Steps != null && waterTerminalStepIndex >= 0 && waterTerminalStepIndex < Steps.Length;
+            for (int z = 0; z < edge; z++) {
+                for (int y = 0; y < edge; y++) {
+                    for (int x = 0; x < edge; x++) {
+                        int i = z * edge * edge + y * edge + x;
+                        ctx.densityHalo[i] = EvaluateDensity(minX - 1 + x + 0.5, minY - 1 + y, minZ - 1 + z + 0.5, scratch);
+                        ctx.voxelIDHalo[i] = useVoxelTerminal ? scratch[voxelTerminalStepIndex] : -1f;
+                        ctx.waterIDHalo[i] = useWaterTerminal ? scratch[waterTerminalStepIndex] : -1f;
+                    }
+                }
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using IxdeZa.Core.Content;
 using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Tests.VoxelPlayDemos;
 using UnityEngine;
@@ -13,7 +14,7 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
         public GeneratorTests() => EngineLoop.Reset();
 
         /// <summary>A world on the water-aware generator: ground at 20.5 with its top below the water level 24.</summary>
-        static DemoWorld WaterWorld()
+        static DemoWorld WaterWorld(System.Action<DemoWorld, VoxelPlay4WaterAwareTerrain3DGenerator> configure = null)
         {
             DemoWorld demo = DemoWorld.Create(DemoWorld.Flat(20.5f));
             var terrain = ScriptableObject.CreateInstance<VoxelPlay4WaterAwareTerrain3DGenerator>();
@@ -24,6 +25,7 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             terrain.Steps = demo.Terrain.Steps;
             terrain.densityTerminalStepIndex = demo.Terrain.densityTerminalStepIndex;
             demo.World.terrainGenerator = terrain;
+            configure?.Invoke(demo, terrain);
             demo.Env.Init();
             return demo;
         }
@@ -67,6 +69,37 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             for (int depth = 1; depth <= 3; depth++) Assert.Same(dirt, demo.Env.GetVoxel(new Vector3d(5.5, top - depth + 0.5, 5.5)).type);
             Assert.Same(deep, demo.Env.GetVoxel(new Vector3d(5.5, top - 4 + 0.5, 5.5)).type);
             Assert.False(demo.Env.GetVoxel(new Vector3d(5.5, top + 1.5, 5.5)).hasContent);
+        }
+    
+        [Fact]
+        public void Ore_population_places_veins_only_inside_their_depth_band_and_the_same_seed_repeats_them()
+        {
+            (int, int, int)[] Veins()
+            {
+                EngineLoop.Reset();
+                VoxelDefinition iron = DemoWorld.Voxel("Iron", RenderType.Opaque);
+                var facts = new VoxelPlay4BiomeOreOverride(ContentKey.BuiltIn("biome/plains"), ContentKey.BuiltIn("voxel/iron"), 0f, 1f, 3, 8, 4, 8, 4, 6);
+                DemoWorld demo = WaterWorld((world, terrain) =>
+                {
+                    terrain.OrePopulation = new VoxelPlay4OrePopulation(new[] { new VoxelPlay4OrePopulation.Rule(facts, world.World.defaultBiome, iron) });
+                    world.World.moreVoxels = new[] { iron };
+                });
+                var chunks = Enumerable.Range(0, 9).Select(k =>
+                {
+                    demo.Env.GetChunk(new Vector3d(k % 3 * 16 + 8, 12, k / 3 * 16 + 8), out VoxelChunk chunk, true);
+                    return chunk;
+                }).ToArray();
+                return chunks.SelectMany(chunk => Enumerable.Range(0, 4096)
+                        .Where(i => chunk.voxels[i].hasContent && chunk.voxels[i].type == iron)
+                        .Select(i => ((int)chunk.position.x - 8 + i % 16, (int)chunk.position.y - 8 + i / 256, (int)chunk.position.z - 8 + i / 16 % 16)))
+                    .OrderBy(cell => cell).ToArray();
+            }
+
+            var first = Veins();
+            Assert.NotEmpty(first);
+            // The top voxel is at y = 20, so depths 3 to 8 are rows 12 to 17.
+            Assert.All(first, cell => Assert.InRange(cell.Item2, 12, 17));
+            Assert.Equal(first, Veins());
         }
     }
 }
