@@ -59,6 +59,8 @@ namespace IxdeZa.Bootstrap
             // Chunk payloads.
             public bool fullChunkPayloadRequested;
             public string fullChunkPayloadPath;
+            public long fullChunkPayloadBytes;
+            public string fullChunkPayloadSha256;
             public bool fullChunkPayloadMatched;
             public int payloadChunkX, payloadChunkY, payloadChunkZ;
             public bool allChunkPayloadsRequested;
