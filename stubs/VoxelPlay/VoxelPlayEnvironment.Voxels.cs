@@ -155,10 +155,7 @@ namespace VoxelPlay {
         public HeightMapInfo GetTerrainInfo(double x, double z) {
             VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
             if (tg == null) return new HeightMapInfo { biome = world != null ? world.defaultBiome : null };
-            if (!tg.isInitialized) tg.Initialize();
-            HeightMapInfo[] column = heightMapCache.GetOrFill(x, z, (originX, originZ, heights) => {
-                for (int k = 0; k < 256; k++) heights[k] = tg.GetHeightMapInfo(originX + (k & 15) + 0.5, originZ + (k >> 4) + 0.5);
-            }, out int index);
+            HeightMapInfo[] column = CachedColumns(tg, x, z, out int index);
             return column[index];
         }
 
@@ -168,11 +165,15 @@ namespace VoxelPlay {
         /// </summary>
         public void GetHeightMapInfoFast(double x, double z, out HeightMapInfo[] heights) {
             VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
-            if (tg == null) { heights = null; return; }
+            heights = tg != null ? CachedColumns(tg, x, z, out _) : null;
+        }
+
+        /// <summary>The cached 16x16 columns holding x/z, filled by the generator on a miss.</summary>
+        HeightMapInfo[] CachedColumns(VoxelPlayTerrainGenerator tg, double x, double z, out int index) {
             if (!tg.isInitialized) tg.Initialize();
-            heights = heightMapCache.GetOrFill(x, z, (originX, originZ, column) => {
-                for (int k = 0; k < 256; k++) column[k] = tg.GetHeightMapInfo(originX + (k & 15) + 0.5, originZ + (k >> 4) + 0.5);
-            }, out int index);
+            return heightMapCache.GetOrFill(x, z, (originX, originZ, heights) => {
+                for (int k = 0; k < 256; k++) heights[k] = tg.GetHeightMapInfo(originX + (k & 15) + 0.5, originZ + (k >> 4) + 0.5);
+            }, out index);
         }
 
         /// <summary>The biome whose zones hold an altitude, moisture and temperature, else the default biome.</summary>
