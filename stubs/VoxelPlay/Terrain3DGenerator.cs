@@ -126,6 +126,8 @@ namespace VoxelPlay {
                             }
                             VoxelDefinition voxel = minY + y < MinWorldY && bedrockVoxel != null ? bedrockVoxel : GetColumnVoxel(biome, !solidAbove);
                             if (voxel != null) {
+                                // A cell filled before painting (a hole or reserved mark, or content) is left as it is.
+                                if (chunk.voxels[y * 256 + z * 16 + x].typeIndex != 0) continue;
                                 chunk.voxels[y * 256 + z * 16 + x].Set(voxel);
                                 painted = true;
                             }

@@ -34,7 +34,9 @@ namespace VoxelPlay {
             set { red = value.r; green = value.g; blue = value.b; }
         }
 
-        public bool hasContent => typeIndex != 0;
+        /// <summary>True for a game voxel; the empty voxel (0) and the engine's own hole and reserved
+        /// kinds (1, 2), which mark cells that generation must leave open, hold no content.</summary>
+        public bool hasContent => typeIndex > 2;
         public bool isEmpty => typeIndex == 0;
 
         public bool isSolid {

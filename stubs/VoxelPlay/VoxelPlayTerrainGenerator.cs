@@ -92,6 +92,8 @@ namespace VoxelPlay {
                         bool top = minY + y + 1 >= column.height;
                         VoxelDefinition voxel = minY + y < minHeight + groundOffset.y && bedrockVoxel != null ? bedrockVoxel : GetColumnVoxel(column.biome, top);
                         if (voxel == null) continue;
+                        // A cell filled before painting (a hole or reserved mark, or content) is left as it is.
+                        if (chunk.voxels[y * 256 + z * 16 + x].typeIndex != 0) continue;
                         chunk.voxels[y * 256 + z * 16 + x].Set(voxel);
                         painted = true;
                     }

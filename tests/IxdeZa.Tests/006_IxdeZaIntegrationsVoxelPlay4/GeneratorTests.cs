@@ -101,5 +101,45 @@ namespace IxdeZa.Tests.IntegrationsVoxelPlay4
             Assert.All(first, cell => Assert.InRange(cell.Item2, 12, 17));
             Assert.Equal(first, Veins());
         }
+    
+        [Fact]
+        public void Layered_terrain_carves_caves_under_cover_and_the_same_seed_carves_the_same_cells()
+        {
+            (int, int, int)[] Hollows()
+            {
+                EngineLoop.Reset();
+                DemoWorld demo = DemoWorld.Create(DemoWorld.Flat(20.5f));
+                var source = ScriptableObject.CreateInstance<TerrainDefaultGenerator>();
+                source.maxHeight = 60f;
+                source.minHeight = 0f;
+                source.addWater = false;
+                // Caves start only under ground above the water level.
+                source.waterLevel = 0;
+                var caves = new VoxelPlay4CaveProfile(ContentKey.BuiltIn("cave/tunnel"), 1.0, 24, 48, 1.0, 0.3, 0, 4, 32, 16, 2);
+                demo.World.terrainGenerator = VoxelPlay4LayeredTerrainGenerator.Create(source, null, caves);
+                demo.Env.Init();
+                var hollows = new System.Collections.Generic.List<(int, int, int)>();
+                for (int cx = 0; cx < 3; cx++)
+                    for (int cz = 0; cz < 3; cz++)
+                        for (int cy = 0; cy < 3; cy++)
+                        {
+                            demo.Env.GetChunk(new Vector3d(cx * 16 + 8, cy * 16 + 8, cz * 16 + 8), out VoxelChunk chunk, true);
+                            for (int i = 0; i < 4096; i++)
+                            {
+                                int x = cx * 16 + i % 16, y = cy * 16 + i / 256, z = cz * 16 + i / 16 % 16;
+                                int ground = demo.Env.GetTerrainInfo(x + 0.5, z + 0.5).groundLevel;
+                                if (y > 0 && y <= ground && !chunk.voxels[i].hasContent) hollows.Add((x, y, z));
+                            }
+                        }
+                // No cave opens within its cover of 4 under the surface (the caves sample the ground at
+                // the cell corner, which may sit a row off the centre sample read here).
+                Assert.All(hollows, cell => Assert.True(cell.Item2 <= demo.Env.GetTerrainInfo(cell.Item1 + 0.5, cell.Item3 + 0.5).groundLevel - 3, cell.ToString()));
+                return hollows.OrderBy(cell => cell).ToArray();
+            }
+
+            var first = Hollows();
+            Assert.NotEmpty(first);
+            Assert.Equal(first, Hollows());
+        }
     }
 }
