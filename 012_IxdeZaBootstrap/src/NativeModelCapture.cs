@@ -1,7 +1,7 @@
 using System;using System.Collections.Generic;using System.IO;using System.Reflection;using System.Runtime.InteropServices;
 using System.Security.Cryptography;using System.Text;using System.Threading;using Unity.Collections.LowLevel.Unsafe;
-using UnityEngine;using VoxelPlay;using E=VoxelPlay.VoxelPlayEnvironment;using D=IxdeZa.Definitions;
-using K=IxdeZa.Core.Kernel;using P=IxdeZa.Persistence;
+using UnityEngine;using VoxelPlay;using E=VoxelPlay.VoxelPlayEnvironment;
+using K=IxdeZa.Core.Kernel;
 namespace IxdeZa.Bootstrap{
  /// <summary>
  /// Captures every reference of the input source and registers itself as both its current and

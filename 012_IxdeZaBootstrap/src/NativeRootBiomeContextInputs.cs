@@ -4,6 +4,7 @@ using System.Reflection;
 using VoxelPlay;
 using IxdeZa.Core.Content;
 using IxdeZa.Integrations.VoxelPlay4;
+using VoxelPlay4 = IxdeZa.Integrations.VoxelPlay4;
 
 namespace IxdeZa.Bootstrap
 {
