@@ -11,6 +11,21 @@ namespace IxdeZa.Core.Persistence
         MappingChanged,
         PackChanged,
         KeysAdded,
-        KeysRemoved
+        KeysRemoved,
+
+        // Names the Bootstrap's save checks use for the members above.
+        None = Unknown,
+        Compatible = Match,
+        BreakingSchema = MappingChanged,
+        DifferentCatalog = PackChanged,
+        MissingContent = KeysRemoved,
+        RemovedRequiredContent = KeysRemoved,
+
+        // Names the world catalog uses: newer or changed content only warns; a changed mapping
+        // or removed content blocks loading.
+        NewerAddressable = KeysAdded,
+        SameVersionStructural = ContentChanged,
+        SameVersionChangedAddresses = MappingChanged,
+        CurrentMissingOrUnsupported = KeysRemoved
     }
 }

@@ -312,7 +312,7 @@ namespace IxdeZa.Bootstrap
                 request.ReadOnlyReservationBinding?.Invalidate();
                 TemplatePlacementStatus capture = request.Authority.TryPrepareCapture(
                     request.Actor, request.Sequence, request.InventoryRevision, request.SelectedSlot,
-                    request.Anchor, request.Turns, request.Budget, ref request.Core, out request.CaptureDiagnostic);
+                    request.Anchor, request.Turns, request.Budget, out request.Core, out request.CaptureDiagnostic);
                 if (capture != TemplatePlacementStatus.Ready)
                 {
                     throw new InvalidOperationException("Root source intent preparation rejected: " + capture);

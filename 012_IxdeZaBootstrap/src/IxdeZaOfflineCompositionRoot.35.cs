@@ -119,7 +119,7 @@ namespace IxdeZa.Bootstrap
                         inventory.SelectedHotbarSlot,
                         anchor,
                         turns,
-                        ref prepared);
+                        out prepared);
                     // TryPrepare reports success as Applied, while Apply reports it as Accepted.
                     // Any other status is returned to the caller as the reason.
                     if (preparation != TemplatePlacementStatus.Applied) return false;

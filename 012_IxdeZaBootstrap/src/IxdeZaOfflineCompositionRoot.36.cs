@@ -84,7 +84,7 @@ namespace IxdeZa.Bootstrap
             ContentHandle mange = default;
             // Any content that fails to resolve skips the cell rather than failing it.
             if (!_content.TryResolve(seedKey, ref seed)
-                || !IsekaiFarmContent.TryGetStageLook(cropContent, 2, ref mangeKey)
+                || !IsekaiFarmContent.TryGetStageLook(cropContent, 2, out mangeKey)
                 || !_content.TryResolve(mangeKey, ref mange))
             {
                 return true;

@@ -853,7 +853,7 @@ namespace IxdeZa.Bootstrap
                 return false;
             }
 
-            if (!_activePack.Content.TryResolve(KingdomRoadDeckKey, ref deck) || !deck.IsValid)
+            if (!_activePack.Content.TryResolve(KingdomRoadDeckKey, out deck) || !deck.IsValid)
             {
                 return false;
             }
@@ -888,7 +888,7 @@ namespace IxdeZa.Bootstrap
             // stops and leaves a partial post that is not counted in _villageLamps.
             for (var i = 0; i < blueprint.Count; i++)
             {
-                if (!_activePack.Content.TryResolve(blueprint[i], ref voxel) || !voxel.IsValid)
+                if (!_activePack.Content.TryResolve(blueprint[i], out voxel) || !voxel.IsValid)
                 {
                     return spawned;
                 }

@@ -286,7 +286,7 @@ namespace IxdeZa.Bootstrap
                 return 0;
             if (!_content.TryResolve(BuiltInWorldPackIds.RiceSeedItem, ref seed))
                 return 0;
-            if (!IsekaiFarmContent.TryGetStageLook(BuiltInWorldPackIds.RiceCrop, (byte)CropStage.Seedling, ref ripeVoxel))
+            if (!IsekaiFarmContent.TryGetStageLook(BuiltInWorldPackIds.RiceCrop, (byte)CropStage.Seedling, out ripeVoxel))
                 return 0;
             if (!_content.TryResolve(ripeVoxel, ref ripe))
                 return 0;

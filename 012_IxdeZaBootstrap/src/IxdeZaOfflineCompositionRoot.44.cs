@@ -164,9 +164,10 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
             }
 
             var now = Time.realtimeSinceStartup;
+            float forcedProgress = 0f;
             if (environment.initialized &&
                 now >= nextForcedDiscoveryRepairAt &&
-                !environment.IsForcedChunksReady(out var forcedProgress) &&
+                !environment.IsForcedChunksReady(ref forcedProgress) &&
                 IsForcedChunkDiscoveryStalled())
             {
                 // Repairs are throttled to at most one pass per second while discovery looks
@@ -197,7 +198,8 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
             if (Time.realtimeSinceStartup >= readinessDeadline)
             {
                 // Progress is read again only to include it in the timeout message.
-                environment.IsForcedChunksReady(out var timedOutProgress);
+                float timedOutProgress = 0f;
+                environment.IsForcedChunksReady(ref timedOutProgress);
                 FailRuntimeStartup(
                     "VP4 startup readiness timed out: initialized=" +
                     environment.initialized +
@@ -212,7 +214,8 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
 
             if (environment.initialized)
             {
-                environment.IsForcedChunksReady(out var progress);
+                float progress = 0f;
+                environment.IsForcedChunksReady(ref progress);
                 ReportLoading(
                     IxdeZaLoadingStage.Environment,
                     progress);

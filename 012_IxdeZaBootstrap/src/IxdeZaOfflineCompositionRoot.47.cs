@@ -103,8 +103,8 @@ namespace IxdeZa.Bootstrap
                     _activePack = SavedContentIdentity.PrepareLoadActivation(
                         _saveBasePath,
                         _activePack,
-                        ref _savedContentCompatibility,
-                        ref _savedContentMissingKeys);
+                        out _savedContentCompatibility,
+                        out _savedContentMissingKeys);
                     if (_savedContentCompatibility ==
                         SavedContentCompatibility.RemovedRequiredContent)
                     {
@@ -710,7 +710,7 @@ namespace IxdeZa.Bootstrap
             SurvivalNeedsSnapshot needs = default(SurvivalNeedsSnapshot);
             if (!_survivalNeedsAuthority.TryGetNeedsSnapshot(
                     _actor,
-                    ref needs))
+                    out needs))
             {
                 return false;
             }
@@ -785,7 +785,7 @@ namespace IxdeZa.Bootstrap
         {
             IsekaiProvisionContent.Nourishment profile =
                 default(IsekaiProvisionContent.Nourishment);
-            if (!IsekaiProvisionContent.TryGetNourishment(food, ref profile))
+            if (!IsekaiProvisionContent.TryGetNourishment(food, out profile))
             {
                 return string.Empty;
             }
@@ -874,7 +874,7 @@ namespace IxdeZa.Bootstrap
                 default(SurvivalNeedsSnapshot);
             if (!_survivalNeedsAuthority.TryGetNeedsSnapshot(
                     _actor,
-                    ref survivalNeedsBeforeDrink))
+                    out survivalNeedsBeforeDrink))
             {
                 return false;
             }

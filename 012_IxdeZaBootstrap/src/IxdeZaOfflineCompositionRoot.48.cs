@@ -676,7 +676,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         {
             return PersistenceBasePathOverride;
         }
-        foreach (string argument in Environment.GetCommandLineArgs())
+        foreach (string argument in System.Environment.GetCommandLineArgs())
         {
             // The first argument with the prefix and a non-blank value wins. Blank values are
             // skipped.

@@ -254,10 +254,10 @@ namespace IxdeZa.Bootstrap
                 _equipmentStore.Create(_actor);
             else if (snapshot.TryGetEquipped(
                          IxdeZa.Core.Entities.EquipmentSlot.OffHand,
-                         ref existing) ||
+                         out existing) ||
                      snapshot.TryGetEquipped(
                          IxdeZa.Core.Entities.EquipmentSlot.Accessory,
-                         ref existing))
+                         out existing))
             {
                 return;
             }
@@ -315,7 +315,7 @@ namespace IxdeZa.Bootstrap
         private static void ApplyDetailSearchAheadMode()
         {
             string modeText =
-                Environment.GetEnvironmentVariable(
+                System.Environment.GetEnvironmentVariable(
                     "IXDEZA_VP_DETAIL_SEARCH_ON_WORKER");
             // "0" turns the feature off and touches nothing. "check" maps to 2, and any other
             // value, including unset, maps to 1.
@@ -333,7 +333,7 @@ namespace IxdeZa.Bootstrap
                 if (field == null) continue;
                 field.SetValue(null, mode);
                 bool normalPriority =
-                    Environment.GetEnvironmentVariable(
+                    System.Environment.GetEnvironmentVariable(
                         "IXDEZA_VP_DETAIL_SEARCH_PRIORITY") == "normal";
                 gateType.GetField("SearchAheadNormalPriority")
                     ?.SetValue(null, normalPriority);
@@ -342,7 +342,7 @@ namespace IxdeZa.Bootstrap
                     BindingFlags.Static | BindingFlags.Public);
                 // The gate defaults to on and is off only for the exact value "0".
                 _detailSearchAheadGate =
-                    Environment.GetEnvironmentVariable(
+                    System.Environment.GetEnvironmentVariable(
                         "IXDEZA_VP_DETAIL_SEARCH_GATE") != "0";
                 UnityEngine.Debug.Log(
                     "IXDEZA_DETAIL_SEARCH_AHEAD mode=" + mode +
@@ -777,7 +777,7 @@ namespace IxdeZa.Bootstrap
             return slot >= 0 && slot < 6 &&
                    _formulaLoadoutStore != null &&
                    _formulaLoadoutStore.TryGet(_actor, out loadout) &&
-                   loadout.TryGetEntry((byte)slot, ref entry);
+                   loadout.TryGetEntry((byte)slot, out entry);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace IxdeZa.Bootstrap
             // Passing current.Revision as the expected revision ties the staged result to the
             // snapshot validated above.
             if (!staging.TryRemoveFromSlot(_actor, current.Revision, slot, stack.Item, quantity,
-                ref staged, ref error))
+                out staged, out error))
             {
                 SetRejectedStatus("Không thể xóa vật phẩm sáng tạo: " + error + ".");
                 return IxdeZaPlayerUiSubmissionStatus.Rejected;

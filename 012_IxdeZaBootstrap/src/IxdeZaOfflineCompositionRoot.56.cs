@@ -54,7 +54,7 @@ namespace IxdeZa.Bootstrap
             PartCache = new Dictionary<string, (GameObject, TextAsset)>(StringComparer.Ordinal);
             // Flags compared with != "0" are on unless the variable is exactly "0". Flags compared
             // with == "1" are off unless it is exactly "1".
-            FigureAppearGateEnabled = Environment.GetEnvironmentVariable("IXDEZA_FIGURE_APPEAR_GATE") != "0";
+            FigureAppearGateEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_FIGURE_APPEAR_GATE") != "0";
             HeroTrialRecordKey = ContentKey.Parse("isekai:village_ground/story/hero_trial");
             KingdomRoadDirtKey = ContentKey.Parse(PlainEarthVoxel);
             KingdomRoadDeckKey = ContentKey.Parse("built_in:voxel/timber/ancient/plank");
@@ -66,15 +66,15 @@ namespace IxdeZa.Bootstrap
             // GetField returns null when no such non-public instance field exists, so code using
             // these FieldInfo values must handle null.
             SuperChunkManagerField = typeof(VoxelPlayEnvironment).GetField("superChunkManager", BindingFlags.Instance | BindingFlags.NonPublic);
-            DistantTerrainHoldEnabled = Environment.GetEnvironmentVariable("IXDEZA_FAR_LAND_HOLD") != "0";
-            DistantTerrainPastEdge = Environment.GetEnvironmentVariable("IXDEZA_FAR_LAND_EDGE") == "1";
+            DistantTerrainHoldEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_FAR_LAND_HOLD") != "0";
+            DistantTerrainPastEdge = System.Environment.GetEnvironmentVariable("IXDEZA_FAR_LAND_EDGE") == "1";
             SuperChunkWorkerStopField = typeof(SuperChunkManager).GetField("workerStop", BindingFlags.Instance | BindingFlags.NonPublic);
             SuperChunkWorkerCancelField = typeof(SuperChunkManager).GetField("workerCts", BindingFlags.Instance | BindingFlags.NonPublic);
-            FarLandOpeningEnabled = Environment.GetEnvironmentVariable("IXDEZA_FAR_LAND_OPENING") != "0";
+            FarLandOpeningEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_FAR_LAND_OPENING") != "0";
             VoxelPlayFogDataId = Shader.PropertyToID("_VPFogData");
             SuperChunkInFlightField = typeof(SuperChunkManager).GetField("inFlight", BindingFlags.Instance | BindingFlags.NonPublic);
-            StructureGenerationTrace = Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_GENERATION_TRACE") == "1";
-            StructureFollowLandEnabled = Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_FOLLOW_LAND") != "0";
+            StructureGenerationTrace = System.Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_GENERATION_TRACE") == "1";
+            StructureFollowLandEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_FOLLOW_LAND") != "0";
             StructureLandFollowSettings = new TerrainFollowSettings
             {
                 BuildingHeight = 2,
@@ -86,9 +86,9 @@ namespace IxdeZa.Bootstrap
                 MaxRise = 8,
                 MaxDrop = 8
             };
-            StructurePartLiftEnabled = Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_PART_LIFT") != "0";
-            ArrivalHoldByCondition = Environment.GetEnvironmentVariable("IXDEZA_ARRIVAL_HOLD_CONDITION") != "0";
-            EntrySightWaitEnabled = Environment.GetEnvironmentVariable("IXDEZA_ENTRY_SIGHT_WAIT") != "0";
+            StructurePartLiftEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_PART_LIFT") != "0";
+            ArrivalHoldByCondition = System.Environment.GetEnvironmentVariable("IXDEZA_ARRIVAL_HOLD_CONDITION") != "0";
+            EntrySightWaitEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_ENTRY_SIGHT_WAIT") != "0";
             StructureEarthworksSettings = new EarthworksSettings
             {
                 Margin = 16,
@@ -105,10 +105,10 @@ namespace IxdeZa.Bootstrap
             StructureFoundationVoxel = ContentKey.Parse("built_in:voxel/vp/worlds/earth/voxels/other/solidrock/voxelsolidrock");
             VillageGroundTrackedKey = ContentKey.Parse("isekai:village_ground/tracked");
             StructureReviewOutline = new Color(1f, 0.78f, 0.2f, 1f);
-            StructureSightEnabled = Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_SIGHT") != "0";
-            StructureRegistryEnabled = Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_REGISTRY") != "0";
+            StructureSightEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_SIGHT") != "0";
+            StructureRegistryEnabled = System.Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_REGISTRY") != "0";
             // Spread depends on the registry, so turning the registry off also turns spread off.
-            StructureSpreadEnabled = StructureRegistryEnabled && Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_SPREAD") != "0";
+            StructureSpreadEnabled = StructureRegistryEnabled && System.Environment.GetEnvironmentVariable("IXDEZA_STRUCTURE_SPREAD") != "0";
             SystemVoiceNotice = new Color32(132, 214, 255, byte.MaxValue);
             SystemVoiceWarning = new Color32(255, 150, 120, byte.MaxValue);
             VillageFieldRowShifts = new[] { 0, -3, 3, -6, 6 };
@@ -156,32 +156,32 @@ namespace IxdeZa.Bootstrap
                 BuiltInWorldPackIds.RiceSeedItem, BuiltInWorldPackIds.PolishedRiceItem,
                 BuiltInWorldPackIds.MoonberrySeedItem, IsekaiProvisionContent.PineNuts
             };
-            WorldSettleCriterionOverride = Environment.GetEnvironmentVariable("IXDEZA_WORLD_SETTLE_CRITERION");
+            WorldSettleCriterionOverride = System.Environment.GetEnvironmentVariable("IXDEZA_WORLD_SETTLE_CRITERION");
             // Any value other than "full", including an unset variable, selects the near ring.
-            WorldSettleNearRing = Environment.GetEnvironmentVariable("IXDEZA_WORLD_SETTLE_RING") != "full";
+            WorldSettleNearRing = System.Environment.GetEnvironmentVariable("IXDEZA_WORLD_SETTLE_RING") != "full";
             // A missing, unparsable, zero or negative value falls back to 4. For example, "0"
             // gives 4 and "6" gives 6.
             WorldSettleNearChunks = int.TryParse(
-                Environment.GetEnvironmentVariable("IXDEZA_WORLD_SETTLE_NEAR_CHUNKS"),
+                System.Environment.GetEnvironmentVariable("IXDEZA_WORLD_SETTLE_NEAR_CHUNKS"),
                 out var worldSettleNear) && worldSettleNear > 0 ? worldSettleNear : 4;
             // Zero is accepted here, while a negative or unparsable value gives 50 ms.
             WorldSettleBudgetMs = long.TryParse(
-                Environment.GetEnvironmentVariable("IXDEZA_SETTLE_BUDGET_MS"),
+                System.Environment.GetEnvironmentVariable("IXDEZA_SETTLE_BUDGET_MS"),
                 out var settlePause) && settlePause >= 0 ? settlePause : 50L;
-            VeilGenerateEveryFrame = Environment.GetEnvironmentVariable("IXDEZA_VEIL_GENERATE_EVERY_FRAME") != "0";
+            VeilGenerateEveryFrame = System.Environment.GetEnvironmentVariable("IXDEZA_VEIL_GENERATE_EVERY_FRAME") != "0";
             // Zero is accepted, while a negative or unparsable value falls back to
             // StructureFarOverlayCheckFrames.
             VeilUploadExtraMs = int.TryParse(
-                Environment.GetEnvironmentVariable("IXDEZA_VEIL_UPLOAD_EXTRA_MS"),
+                System.Environment.GetEnvironmentVariable("IXDEZA_VEIL_UPLOAD_EXTRA_MS"),
                 out var uploadExtraMs) && uploadExtraMs >= 0 ? uploadExtraMs : StructureFarOverlayCheckFrames;
-            VeilDeferredNearFirst = Environment.GetEnvironmentVariable("IXDEZA_VEIL_DEFERRED_NEAR_FIRST") != "0";
+            VeilDeferredNearFirst = System.Environment.GetEnvironmentVariable("IXDEZA_VEIL_DEFERRED_NEAR_FIRST") != "0";
             // This flag is on only when the variable is exactly "near".
-            ColliderBakeWaitAll = Environment.GetEnvironmentVariable("IXDEZA_VP_COLLIDER_BAKE_ON_WORKER") == "near";
-            KingdomRoadsAfterVeil = Environment.GetEnvironmentVariable("IXDEZA_KINGDOM_ROADS_AFTER_VEIL") != "0";
+            ColliderBakeWaitAll = System.Environment.GetEnvironmentVariable("IXDEZA_VP_COLLIDER_BAKE_ON_WORKER") == "near";
+            KingdomRoadsAfterVeil = System.Environment.GetEnvironmentVariable("IXDEZA_KINGDOM_ROADS_AFTER_VEIL") != "0";
             // Negative values are clamped to 0 rather than defaulted. For example, "-2" gives 0,
             // and an unparsable value gives 3.
             GroundThreads = int.TryParse(
-                Environment.GetEnvironmentVariable("IXDEZA_GROUND_THREADS"),
+                System.Environment.GetEnvironmentVariable("IXDEZA_GROUND_THREADS"),
                 out var groundThreads) ? Math.Max(0, groundThreads) : 3;
             // The centre cell is probed first, then its six axis neighbours.
             WaterProbeSteps = new[]

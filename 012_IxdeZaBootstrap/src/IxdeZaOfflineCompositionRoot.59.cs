@@ -54,7 +54,7 @@ namespace IxdeZa.Bootstrap
                 AbilityActorRuntimeSnapshot targetActor;
                 CreatureInteractionSnapshot creature = default(CreatureInteractionSnapshot);
                 if (!TryOrigin(out origin) || !_root._abilityAuthority.TryGetActor(target, out targetActor) ||
-                    !_creatures.TryGetSnapshot(target, ref creature))
+                    !_creatures.TryGetSnapshot(target, out creature))
                 {
                     return false;
                 }

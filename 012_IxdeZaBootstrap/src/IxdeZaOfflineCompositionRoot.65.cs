@@ -520,11 +520,11 @@ namespace IxdeZa.Bootstrap
                     // The reservations are taken in this order: pose, creatures (only when a
                     // creature authority exists), drops, then attachments. Each taken reservation
                     // stays in its local, so the finally block releases it if a later one fails.
-                    if (!root._abilityAuthority.TryReserveTemplatePoseSync(ref pose)
+                    if (!root._abilityAuthority.TryReserveTemplatePoseSync(out pose)
                         || root._creatureAuthority != null
-                            && !root._creatureAuthority.TryReserveMutations(ref creatures)
+                            && !root._creatureAuthority.TryReserveMutations(out creatures)
                         || !root._drops.TryReserveMutations(ref drops)
-                        || !root._surfaceAttachmentAuthority.TryReserveMutations(ref attachments))
+                        || !root._surfaceAttachmentAuthority.TryReserveMutations(out attachments))
                         return false;
                     lease = new TemplateManagedOccupancyLease(root, pose, creatures, drops, attachments);
                     // These locals are cleared once the lease owns the reservations, so the

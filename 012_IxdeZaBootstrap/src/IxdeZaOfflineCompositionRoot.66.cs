@@ -95,12 +95,12 @@ namespace IxdeZa.Bootstrap
             // Order is above, below, +x, -x, +z, -z. Steps the layout rejects are skipped, so
             // between zero and six addresses are returned.
             VoxelAddress above = default, below = default, east = default, west = default, north = default, south = default;
-            if (layout.TryStepAbove(at, ref above)) { yield return above; }
-            if (layout.TryStepBelow(at, ref below)) { yield return below; }
-            if (layout.TryStep(at, 1, 0, 0, ref east)) { yield return east; }
-            if (layout.TryStep(at, -1, 0, 0, ref west)) { yield return west; }
-            if (layout.TryStep(at, 0, 0, 1, ref north)) { yield return north; }
-            if (layout.TryStep(at, 0, 0, -1, ref south)) { yield return south; }
+            if (layout.TryStepAbove(at, out above)) { yield return above; }
+            if (layout.TryStepBelow(at, out below)) { yield return below; }
+            if (layout.TryStep(at, 1, 0, 0, out east)) { yield return east; }
+            if (layout.TryStep(at, -1, 0, 0, out west)) { yield return west; }
+            if (layout.TryStep(at, 0, 0, 1, out north)) { yield return north; }
+            if (layout.TryStep(at, 0, 0, -1, out south)) { yield return south; }
         }
         #endregion
 
@@ -141,13 +141,13 @@ namespace IxdeZa.Bootstrap
             {
                 // Every species in the spawn rows must exist in the active pack. A missing one
                 // aborts start-up.
-                if (!_activePack.TryGetCreatureInteraction(row.Creature, ref interaction))
+                if (!_activePack.TryGetCreatureInteraction(row.Creature, out interaction))
                 { throw new InvalidOperationException("Spawn species is not registered in the active frozen pack."); }
                 for (int attempt = 0; attempt < row.Attempts; attempt++)
                 {
                     // Offsets depend only on the world seed and the attempt index, so the same
                     // world gives the same candidate spots.
-                    row.Candidate(seed, attempt, ref offsetX, ref offsetZ);
+                    row.Candidate(seed, attempt, out offsetX, out offsetZ);
                     int x = Mathf.RoundToInt(landmark.MoonfallCenterPosition.x) + offsetX;
                     int z = Mathf.RoundToInt(landmark.MoonfallCenterPosition.z) + offsetZ;
                     int floorY;
@@ -175,7 +175,7 @@ namespace IxdeZa.Bootstrap
                     // Candidates are matched to their row by reference. Each spawn must pass the
                     // spacing check against every spawn already prepared, including spawns from
                     // earlier rows. A row stops once it reaches its Count.
-                    if (ReferenceEquals(candidate.row, row) && surface.TryPlace(candidate.x, candidate.z, candidate.floorY, ref position) && !HasNearbyPreparedSpawn(position))
+                    if (ReferenceEquals(candidate.row, row) && surface.TryPlace(candidate.x, candidate.z, candidate.floorY, out position) && !HasNearbyPreparedSpawn(position))
                     {
                         _preparedCreatureSpawns.Add((row.Creature, position));
                         if (++placed == row.Count) { break; }
@@ -192,7 +192,7 @@ namespace IxdeZa.Bootstrap
                         int z = Mathf.RoundToInt(pos.z);
                         int floorY;
                         AbilityVector grounded = default;
-                        if (surface.Prepare(x, z, out floorY) && surface.TryPlace(x, z, floorY, ref grounded)) { return (float)grounded.Y; }
+                        if (surface.Prepare(x, z, out floorY) && surface.TryPlace(x, z, floorY, out grounded)) { return (float)grounded.Y; }
                         return pos.y;
                     });
                     _preparedCreatureSpawns.Add((row.Creature, new AbilityVector(resolved.x, resolved.y, resolved.z)));
@@ -267,7 +267,7 @@ namespace IxdeZa.Bootstrap
             AbilityVector[] positions = new AbilityVector[creatures.Length];
             for (int index = 0; index < creatures.Length; index++)
             {
-                if (!surface.TryPlace(columnsX[index], columnZ, floorY, ref positions[index]))
+                if (!surface.TryPlace(columnsX[index], columnZ, floorY, out positions[index]))
                 { throw new InvalidOperationException("Published legacy creature floor is obstructed."); }
             }
             for (int index = 0; index < creatures.Length; index++)

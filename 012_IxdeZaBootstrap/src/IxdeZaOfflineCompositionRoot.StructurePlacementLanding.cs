@@ -358,7 +358,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot {
     /// </summary>
     private static bool StructureReviewAllowed =>
         IxdeZaDeveloperDiagnostics.Enabled
-        || Array.Exists(Environment.GetCommandLineArgs(),
+        || Array.Exists(System.Environment.GetCommandLineArgs(),
             argument => string.Equals(argument, ContentReviewCommandLineArgument, StringComparison.OrdinalIgnoreCase));
 
     private void ServiceStructureReview() {
@@ -502,7 +502,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot {
     private static string StructureReviewFile() {
         // A path set in the environment variable takes precedence. Path.GetFullPath resolves a
         // relative one against the current directory.
-        string configured = Environment.GetEnvironmentVariable("IXDEZA_CONTENT_REVIEW_FILE");
+        string configured = System.Environment.GetEnvironmentVariable("IXDEZA_CONTENT_REVIEW_FILE");
         if (!string.IsNullOrWhiteSpace(configured)) return Path.GetFullPath(configured);
         // The default sits in a folder one level above Application.dataPath.
         return Path.GetFullPath(Path.Combine(Application.dataPath, "..", "ContentReview", "ContentReviews.md"));

@@ -36,7 +36,7 @@ namespace IxdeZa.Bootstrap
             foreach (var row in BuiltInNativeItemDefinitions.RangedItems)
             {
                 if (row.Kind != BuiltInNativeItemDefinitions.RangedKind.TimedProjectile
-                    || !_content.TryResolve(row.ItemKey, ref item))
+                    || !_content.TryResolve(row.ItemKey, out item))
                     continue;
 
                 // Seconds become ticks, rounded up and never below 1. At 20 ticks per second, a
@@ -788,7 +788,7 @@ namespace IxdeZa.Bootstrap
                 return;
 
             var reader = default(ProjectileDetonationReader);
-            if (_ownedDetonationOutput.TryBeginRead(_content, ref reader) != CoreMemoryStatus.Success)
+            if (_ownedDetonationOutput.TryBeginRead(_content, out reader) != CoreMemoryStatus.Success)
                 return;
 
             var faulted = false;
@@ -796,7 +796,7 @@ namespace IxdeZa.Bootstrap
             var detonation = default(TimedProjectileDetonationProjection);
             try
             {
-                while (reader.TryTake(ref taken, ref detonation) == CoreMemoryStatus.Success && taken)
+                while (reader.TryTake(out taken, out detonation) == CoreMemoryStatus.Success && taken)
                     PresentTimedProjectileDetonation(detonation);
             }
             catch
