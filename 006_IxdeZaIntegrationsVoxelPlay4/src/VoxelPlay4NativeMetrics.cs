@@ -7,7 +7,10 @@ namespace IxdeZa.Integrations.VoxelPlay4
         RolledBack = 3,
         Quarantined = 4,
         Accepted = AcceptedPublished,
-        Rolledback = RolledBack
+        Rolledback = RolledBack,
+        // The names the worker entry uses for a fenced or failed finalization.
+        DurablyFenced = Quarantined,
+        Failed = AcceptedPublicationFault
     }
 
     /// <summary>

@@ -13,7 +13,13 @@ namespace IxdeZa.Integrations.VoxelPlay4
         Quarantine = 9,
         Shutdown = 10,
         ApplyWrites = 11,
-        BeginPreparedMutation = 12
+        BeginPreparedMutation = 12,
+        // The names the worker entry and its preparation dispatch use.
+        PreparePlayPass = Prepare,
+        BeginTransaction = BeginMutation,
+        Transaction = BeginMutation,
+        BeginSecondaryTransaction = BeginPreparedMutation,
+        RecoveryProbe = BeginPreparedMutation
     }
 
     /// <summary>
@@ -47,7 +53,12 @@ namespace IxdeZa.Integrations.VoxelPlay4
         Unavailable = 12,
         PreflightReady = 13,
         // The reply that finalizes a Rollback request.
-        Finalized = RolledBack
+        Finalized = RolledBack,
+        // The names the worker entry and its preparation dispatch use.
+        HelloReply = Hello,
+        PreparedReceipt = Prepared,
+        Ack = Shutdown,
+        Error = Unavailable
     }
 
     public enum NativeRejectionCode : byte

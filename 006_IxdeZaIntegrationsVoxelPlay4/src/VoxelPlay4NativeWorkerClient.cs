@@ -25,6 +25,10 @@ namespace IxdeZa.Integrations.VoxelPlay4
         Pending,
         Published,
         Fault,
-        Quarantined
+        Quarantined,
+        // The names the worker's acceptance journal uses.
+        Staged = Pending,
+        Visible = Published,
+        Uncertain = Fault
     }
 }

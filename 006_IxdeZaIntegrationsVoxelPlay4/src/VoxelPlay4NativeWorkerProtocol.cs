@@ -16,7 +16,11 @@ namespace IxdeZa.Integrations.VoxelPlay4
         Deadline = 2,
         UnsupportedProfile = 3,
         WorkerFault = 4,
-        ResourceLimit = 5
+        ResourceLimit = 5,
+        // The names the worker's preparation dispatch uses.
+        DeadlineExceeded = Deadline,
+        Unsupported = UnsupportedProfile,
+        Internal = WorkerFault
     }
 
     internal enum NativeWorkerFrameDialect
