@@ -10,10 +10,14 @@ namespace IxdeZa.Integrations.VoxelPlay4
     {
         NativeOrder = 0,
         ExcludeIntersectingTreesV1 = 1,
+        // The native worker's name for the mode whose design cells keep native tree trunks out.
+        ProtectedTrunkColumn = ExcludeIntersectingTreesV1,
         // The network root's name for the mode that keeps Voxel Play's native tree order.
         NativeCompatible = NativeOrder,
         // No authored admission: trees keep the native order.
-        None = NativeOrder
+        None = NativeOrder,
+        // The performance probe's name for the order the pack's own trees stand in: native order.
+        RootedInPackStandard = NativeOrder
     }
 
     /// <summary>
@@ -23,6 +27,9 @@ namespace IxdeZa.Integrations.VoxelPlay4
     {
         Running = 0,
         Ready = 1,
+        // The extraction controller's names: still scanning, and ready to complete.
+        Scanning = Running,
+        ReadyToComplete = Ready,
         Rejected = 2,
         Cancelled = 3
     }

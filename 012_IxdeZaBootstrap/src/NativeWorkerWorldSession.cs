@@ -748,7 +748,7 @@ namespace IxdeZa.Bootstrap
             /// </summary>
             internal void EndAttempt(PublicationAdmissionWork work, Exception primaryFailure = null)
             {
-                NativePublicationCost.Timer cost = MeshLifecycle == null ? default(NativePublicationCost.Timer) : MeshLifecycle.MeasureCost(NativePublicationCost.Step.DrainCleanup);
+                NativePublicationCost.Timer cost = MeshLifecycle == null ? default(NativePublicationCost.Timer) : MeshLifecycle.MeasureCost(NativePublicationCost.Cleanup);
                 try
                 {
                     // An ownership mismatch is reported together with the primary failure, not
@@ -835,7 +835,7 @@ namespace IxdeZa.Bootstrap
                 {
                     // The constructor has already set owner.Attempt. Whichever object exists is
                     // disposed, and the owner's slot is cleared.
-                    IDisposable retained = (IDisposable)work ?? owner.Attempt ?? payment;
+                    IDisposable retained = (IDisposable)work ?? (IDisposable)owner.Attempt ?? payment;
                     try { if (retained != null) retained.Dispose(); if (owner.Attempt == work) owner.Attempt = null; }
                     catch { throw new NativeModelCaptureCleanupFailure(retained); }
                     throw;
@@ -1432,7 +1432,7 @@ namespace IxdeZa.Bootstrap
             var acceptanceStarted = false;
             try
             {
-                var result = Backend.TryPrepareSnapshotRestore(restores, ref prepared);
+                var result = Backend.TryPrepareSnapshotRestore(restores, out prepared);
                 if (!result.IsSuccess || !(prepared is ISealableVoxelMutation sealable))
                     throw new InvalidDataException("Native overlay preparation rejected: " + result.Message);
                 var applied = prepared.Apply();
