@@ -16,7 +16,10 @@ namespace IxdeZa.Integrations.VoxelPlay4
         {
             Swing,
             Recoil,
-            Throw
+            Throw,
+            // The held-item presenter's names: mining swings, a drawn bow recoils.
+            Mine = Swing,
+            Aim = Recoil
         }
 
         private readonly Transform _anchor;

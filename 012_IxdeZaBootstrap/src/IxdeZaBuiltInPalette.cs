@@ -609,7 +609,7 @@ public static class IxdeZaBuiltInPalette
                 ApplyRuntimeMicroGeometry(voxel, VoxelPlay4MicroVoxelPrototypeFactory.CreateStairs(
                     state.Inverted,
                     (int)state.YawQuarterTurns,
-                    state.StairShape));
+                    (VoxelPlay4StairShape)state.StairShape));
                 break;
             case BuiltInShapeStateKind.Fence:
                 ApplyRuntimeMicroGeometry(voxel, VoxelPlay4MicroVoxelPrototypeFactory.CreateFence(

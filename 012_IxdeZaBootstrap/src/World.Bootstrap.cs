@@ -80,7 +80,7 @@ namespace IxdeZa.Bootstrap
                 return false;
             }
             var step = _abilityAuthority.Execute(new AbilityCommand(
-                AbilityOperation.Occurrence,
+                AbilityCommand.CurrentSchemaVersion,
                 _actor,
                 entry.Invocation,
                 target,
@@ -238,7 +238,7 @@ namespace IxdeZa.Bootstrap
             AbilityLoadoutEntry previousBinding = default(AbilityLoadoutEntry);
             // The binding that is about to be overwritten is captured before TrySetEntry replaces
             // it, because the swap below needs it.
-            var previousTarget = loadout.TryGetEntry((byte)slot, ref previousBinding);
+            var previousTarget = loadout.TryGetEntry((byte)slot, out previousBinding);
             if (!_formulaLoadoutStore.TrySetEntry(_actor, expectedLoadoutRevision, (byte)slot, desired, out var assigned))
             {
                 SetRejectedStatus("Bộ kỹ năng đã thay đổi; hãy thử lại.");
@@ -667,8 +667,8 @@ namespace IxdeZa.Bootstrap
                 IsekaiAbilityPresentationRecipe.LoadAll(),
                 AbilityTicksPerSecond,
                 ResolveAbilityPresentationOrigin,
-                fullSnapshotCapacity: 4,
-                activeRingCapacity: 32);
+                initialPoolSize: 4,
+                maximumPoolSize: 32);
         }
 
         private void InitializeAbilityLocomotion()
@@ -690,7 +690,7 @@ namespace IxdeZa.Bootstrap
         private void RefreshAbilityLocomotion()
         {
             AbilityActorModifiers modifiers = default(AbilityActorModifiers);
-            if (_abilityLocomotion == null || _abilityAuthority == null || !_abilityAuthority.TryGetActorModifiers(_actor, ref modifiers))
+            if (_abilityLocomotion == null || _abilityAuthority == null || !_abilityAuthority.TryGetActorModifiers(_actor, out modifiers))
             {
                 return;
             }

@@ -13,13 +13,23 @@ namespace IxdeZa.Packs.Isekai.Runtime
     {
         // ---------------- Data ----------------
 
-        public enum MoveKind { Sweep, Slam, Charge, Fissure, Leap }
+        public enum MoveKind
+        {
+            Sweep, Slam, Charge, Fissure, Leap,
+            // The names the boss fight uses for the same moves.
+            Swipe = Sweep, Impact = Slam, Fissures = Fissure
+        }
 
         /// <summary>
         /// The quest step lists compare steps with &gt;=, so these must stay declared in the order
         /// Unasked, Hunt, Slain, Done.
         /// </summary>
-        public enum HuntStep { Unasked, Hunt, Slain, Done }
+        public enum HuntStep
+        {
+            Unasked, Hunt, Slain, Done,
+            // The names the offline root's boss records use for the same steps.
+            None = Unasked, Free = Unasked, Begun = Hunt, Accepted = Hunt, Dead = Slain, Completed = Done, Retained = Done
+        }
 
         /// <summary>Một đòn. Sát thương và tình trạng mang ở đây.</summary>
         public sealed class Move

@@ -33,7 +33,11 @@ public static class IsekaiHomeAmbience
     {
         Rice,
         Greens,
-        Maize
+        Maize,
+
+        // The field presenter's names: maize stands as corn stalks, greens as low carrot crowns.
+        Corn = Maize,
+        Carrot = Greens
     }
 
     public const int FieldBasinWidth = 5;

@@ -97,6 +97,13 @@ namespace IxdeZa.Packs.Isekai.Runtime
 
             /// <summary>Heavy and tall — a brute.</summary>
             Brute,
+
+            // Bodies the wildlife presenter gives its own gait and herd size; no kind in this
+            // roster has them yet.
+            Bovine, Ram, StagDeer, SeaPredator, CloudHorse, Goat, Bomb, Chimera,
+
+            // The presenter's names for bodies above.
+            Canine = Wolf, Biped = Goblin, Titan = Brute, FatFish = Fish,
         }
 
         /// <summary>What decides whether a creature comes toward its maker.</summary>
@@ -110,6 +117,9 @@ namespace IxdeZa.Packs.Isekai.Runtime
 
             /// <summary>Hunts on sight. The only kind that bites first.</summary>
             Aggressive,
+
+            /// <summary>The presenter's name for the aggressive kind: it never calms down.</summary>
+            Monster = Aggressive,
         }
 
         /// <summary>
