@@ -294,8 +294,7 @@ namespace IxdeZa.Bootstrap
                         FindFirstActorOrDefault(abilities.Actors, _actor)
                             ?.OwnerPosition
                         ?? groundDefinition.DefaultSpawnPosition,
-                        dataRevision: null,
-                        generationProvenance: generationProvenance))
+                        groundProvenanceOverride: generationProvenance))
             {
                 multiDimensionArchive = readyArchive;
             }
@@ -322,7 +321,7 @@ namespace IxdeZa.Bootstrap
             // repeated CompleteIdentityRuntime no longer takes the new-world branch.
             _identitySession = ready;
             _identityNewPreparation = null;
-            AdoptReadyIdentity(ready);
+            AdoptReadyIdentity(ready, restored: false);
             LogStartupPhase("new.adopt", clock);
             InitializeSurvivalNeeds();
         }
@@ -335,7 +334,7 @@ namespace IxdeZa.Bootstrap
             PrepareOwnedProjectileCaptureProfile();
             LogStartupPhase("managed.capture-profile", clock);
             _inventories = CreateInventoryStore();
-            _inventories.Create(_actor, InventorySlotCount);
+            _inventories.Create(_actor, InventorySlotCount, HotbarSlotCount);
             _progressions = new ProgressionStore();
             _progressions.Create(_actor);
             _equipmentStore = new EquipmentStore();
@@ -384,15 +383,14 @@ namespace IxdeZa.Bootstrap
             // authority when the actor appears.
             _abilityAuthority.RegisterActor(
                 _actor,
-                ResolveIdentityAbilityPosition(_actor),
-                startupStatusIds: null);
+                ResolveIdentityAbilityPosition(_actor));
             LogStartupPhase("managed.ability-authority", clock);
             ComposeIdentityDependentState();
             LogStartupPhase("managed.dependent-state", clock);
             ConfigureIdentityTransactions();
             LogStartupPhase("managed.transactions", clock);
-            AdoptWorkstations();
-            AdoptHousehold(null);
+            AdoptWorkstations(null, 0L);
+            AdoptHousehold(null, default(RespawnAnchorSaveState));
             AdoptAppearance(null);
             LogStartupPhase("managed.adopt", clock);
             BeginStructurePlacements();
@@ -481,12 +479,12 @@ namespace IxdeZa.Bootstrap
                     _activePack,
                     _progressions,
                     _abilityAuthority,
-                    ownsAuthority: true);
+                    true);
                 // The actor is synchronized with a default owner position. Failure is fatal
                 // because the Isekai runtime owns the authority.
                 if (!_isekaiAbilities.SynchronizeActor(
                         _actor,
-                        ownerPosition: default,
+                        position: default,
                         out _))
                 {
                     throw new InvalidOperationException(
@@ -662,8 +660,7 @@ namespace IxdeZa.Bootstrap
                     _actor,
                     expectedRevision,
                     slot,
-                    handle,
-                    restoreInventoryOnOwnerRejection: true).IsAccepted)
+                    handle).IsAccepted)
             {
                 // The view is refreshed only on acceptance. A rejected consume leaves the
                 // inventory as it was.
@@ -742,7 +739,7 @@ namespace IxdeZa.Bootstrap
             {
                 // Fall back to the raw key value when no localized name exists.
                 string foodName = BuiltInItemPresentationNames
-                    .TryGet(foodKey, presentationLocale: true, out string translated)
+                    .TryGet(foodKey, localized: true, out string translated)
                     ? translated
                     : foodKey.Value;
                 CompleteAcceptedAction(

@@ -103,7 +103,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
     /// 300 seconds means five minutes of idle time.
     /// </summary>
     internal float TilledSoilIdleSeconds { get; set; } = 300f;
-    private readonly List<(ContentKey Id, AbilityVector Origin)> _preparedCreatureSpawns = new();
+    private readonly List<(ContentKey Creature, AbilityVector Position)> _preparedCreatureSpawns = new();
     private ulong _nextMeleeSequence = 1;
     private readonly Dictionary<IxdeZaFigure, IsekaiFigureCombat.Vitality> _figureVitals = new();
     private readonly Dictionary<IxdeZaFigure, float> _figureBlowReadyAt = new();

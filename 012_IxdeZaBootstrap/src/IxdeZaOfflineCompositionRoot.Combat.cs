@@ -102,7 +102,7 @@ namespace IxdeZa.Bootstrap
                 {
                     // The cooldown is turned into whole gameplay ticks, rounded up and never below
                     // 1. At 20 Hz, 0.5 s gives 10 ticks and 0.01 s gives ceil(0.2) = 1 tick.
-                    var cooldown = (uint)Math.Max(1, Math.Ceiling(item.CooldownSeconds * GameplayHz));
+                    var cooldown = (uint)Math.Max(1, Math.Ceiling(item.CooldownSeconds * AbilityTicksPerSecond));
                     definitions.Add(new MeleeItemDefinition(itemHandle, item.Damage, item.Range, cooldown));
                 }
             }
@@ -591,8 +591,8 @@ namespace IxdeZa.Bootstrap
         private void RefreshDesignMaskPresentation()
         {
             // The previews are refreshed every time; the panel is only updated while it is open.
-            _designExtraction.CopyExcludedCells(_designExcludedPreview);
-            _designExtraction.CopyIncludedCells(_designIncludedPreview);
+            _designExtraction.CopyExcludedCells(_designExcludedPreview, IxdeZaDesignSelectionView.MaximumExcludedHighlights);
+            _designExtraction.CopyIncludedCells(_designIncludedPreview, IxdeZaDesignSelectionView.MaximumIncludedHighlights);
             if (_designPanel != null && _designPanel.IsOpen)
             {
                 _designPanel.Present(

@@ -421,7 +421,7 @@ namespace IxdeZa.Bootstrap
                     new VoxelPlay.Vector3d(x + 0.5, y + 0.5, z + 0.5),
                     false, false);
                 string headType = head.type != null ? head.type.name : "?";
-                CommandResult cut = VoxelCallers.CommitWardExempt(address.Chunk,
+                VoxelBackendResult cut = VoxelCallers.CommitWardExempt(address.Chunk,
                     new[] { new VoxelWrite(address, VoxelValue.Empty) });
                 if (!cut.IsSuccess) continue;
                 // A chunk revision is recorded only for writes that succeeded.

@@ -21,7 +21,7 @@ namespace IxdeZa.Bootstrap
             // Only one circle is kept at a time. Batch runs and disabled VFX never open one.
             if (UnityEngine.Application.isBatchMode || !VfxSystem.Enabled || _summoningCircle.IsValid) return;
             if (!TryGetAbilityVfxFeet(_actor, out Vector3 spot, out _)) return;
-            _summoningCircle = VfxSystem.Shared.Play("summon_circle", spot);
+            _summoningCircle = VfxSystem.Shared.Play("summon_circle", spot, Quaternion.identity);
             Debug.Log("IXDEZA_SUMMONING circle opened valid=" + _summoningCircle.IsValid);
         }
 
@@ -47,7 +47,7 @@ namespace IxdeZa.Bootstrap
         private void PlayTeleportBurst()
         {
             if (UnityEngine.Application.isBatchMode || !VfxSystem.Enabled) return;
-            if (TryGetAbilityVfxFeet(_actor, out Vector3 spot, out _)) VfxSystem.Shared.Play("teleport_burst", spot);
+            if (TryGetAbilityVfxFeet(_actor, out Vector3 spot, out _)) VfxSystem.Shared.Play("teleport_burst", spot, Quaternion.identity);
         }
 
         public bool CanUndress => IsReady && _equipmentStore != null && _inventory != null && WornOutfit.IsValid;
@@ -85,10 +85,10 @@ namespace IxdeZa.Bootstrap
 
             var folded = new[] { new ItemStack(worn.ItemType, 1) };
             // A full tủ is refused here, before the outfit comes off.
-            if (!containers.TryDeposit(container.Origin, container.Revision, folded, MostOf, atomic: true, out WorkstationSnapshot _, out _))
+            if (!containers.TryDeposit(container.Origin, container.Revision, folded, MostOf, onlyCheck: true, out WorkstationSnapshot _, out _))
                 return Refuse("Tủ đã đầy, không còn chỗ cho bộ đang mặc.");
             if (!_equipmentStore.TryUnequip(_actor, equipment.Revision, EquipmentSlot.Body, out EquipmentSnapshot after)) return false;
-            if (!containers.TryDeposit(container.Origin, container.Revision, folded, MostOf, atomic: false, out WorkstationSnapshot _, out _))
+            if (!containers.TryDeposit(container.Origin, container.Revision, folded, MostOf, onlyCheck: false, out WorkstationSnapshot _, out _))
             {
                 PutOutfitBack(worn, after);
                 return Refuse("Tủ đã đầy, không còn chỗ cho bộ đang mặc.");
