@@ -9,6 +9,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
     {
         None = 0,
         RequireFlatSurface = 1,
+        Flatten = RequireFlatSurface,
         Anchored = None
     }
 

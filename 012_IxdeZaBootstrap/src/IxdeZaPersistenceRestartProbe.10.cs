@@ -30,23 +30,23 @@ namespace IxdeZa.Bootstrap
             {
                 // The search radius is the recipe catalog's largest required range, but never
                 // below 64 cells. A range of 20 gives 64, and a range of 100 gives 100.
-                VoxelAddress naturalNodeAnchor = IxdeZaProbeNaturalResourceSearch.FindNaturalNodeAnchor(root, root.Terrain, root.SavedFeet, Math.Max(Math.Max(root.Catalogs.RecipeCatalog.MaximumRequiredRangeCells, 1), 64));
+                bool anchorFound = IxdeZaProbeNaturalResourceSearch.TryFindNaturalNodeAnchor(root, root.Controller.transform.position, Math.Max(Math.Max(MaximumRecipeRangeCells(root), 1), 64), out VoxelAddress naturalNodeAnchor);
                 // An anchor-only hit carries no ore state, so OreState stays null.
                 naturalOreTarget = new NaturalOreTarget
                 {
-                    Found = naturalNodeAnchor.IsValid,
+                    Found = anchorFound,
                     Anchor = naturalNodeAnchor,
                     OreState = null
                 };
             }
             if (!naturalOreTarget.Found)
             {
-                // The center is the root's position plus the saved feet. When the transform is
-                // null, only the saved feet are used.
+                // The center is the root's position plus the player's feet. When the transform is
+                // null, only the player's feet are used.
                 Vector3 center = Vector3.zero;
                 Transform rootTransform = root.transform;
                 if (rootTransform != null) center += rootTransform.position;
-                center += root.SavedFeet;
+                center += root.Controller.transform.position;
                 naturalOreTarget = FirstExposedOreFromCenter(root, 36, 68, 512, center);
             }
             if (!naturalOreTarget.Found)
@@ -100,9 +100,9 @@ namespace IxdeZa.Bootstrap
             else
             {
                 report.Status = "natural-minable-node-pending";
-                report.Route = deterministicOreFallback ? ("deterministic-server-planet-minable-ore-node-pending=" + naturalOreTarget.Anchor.DetailToText()) : naturalOreTarget.Found ? ("direct-server-planet-minable-ore-node-pending=" + naturalOreTarget.Anchor.DetailToText()) : root.NetworkLaunch.SceneStartupMode == "server" ? "honest-clean-server-route-no-resource" : root.NetworkLaunch.SceneStartupMode == "client" ? "authoritative-server-progress-association-required-no-resource" : "discovery-no-resource-projection";
+                report.Route = deterministicOreFallback ? ("deterministic-server-planet-minable-ore-node-pending=" + naturalOreTarget.Anchor.ToString()) : naturalOreTarget.Found ? ("direct-server-planet-minable-ore-node-pending=" + naturalOreTarget.Anchor.ToString()) : root.NetworkLaunch.SceneStartupMode == "server" ? "honest-clean-server-route-no-resource" : root.NetworkLaunch.SceneStartupMode == "client" ? "authoritative-server-progress-association-required-no-resource" : "discovery-no-resource-projection";
             }
-            if ((directResourceFound || resourceFound) && root.AuthorityBridge.AuthoringState != null)
+            if ((directResourceFound || resourceFound) && GetPrivateField<IxdeZa.Core.Content.ActiveWorldPackSet>(root, "_activePack") != null)
             {
                 // The ?? applies only to the natural key. A null crafting or basic key prints as
                 // empty in the concatenations below.
@@ -120,7 +120,7 @@ namespace IxdeZa.Bootstrap
                             ? "real-crafting-recipe-requirement; recipe=" + craftingResources.RecipeId
                             : "real-base-item-quest-delivery; item=" + basicResources.BasicItemId)
                         : deterministicOreFallback
-                            ? ("deterministic-server-planet-ore; respawn=" + naturalOreTarget.Anchor.DetailToText())
+                            ? ("deterministic-server-planet-ore; respawn=" + naturalOreTarget.Anchor.ToString())
                             : "direct-server-planet-ore") +
                     ";materialOperations;direct-mine=" + direct + ";" + Environment.NewLine +
                     "Item=" + (resourceFound ? (craftingResourceFound ? craftingResources.MaterialId : basicResources.BasicItemId) : naturalOreTarget.Id) + ";" + Environment.NewLine +

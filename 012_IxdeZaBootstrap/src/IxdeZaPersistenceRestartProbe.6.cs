@@ -333,7 +333,7 @@ namespace IxdeZa.Bootstrap
                 address,
                 revisions.GetRevision(address.Chunk),
                 closed,
-                VoxelInteractionAction.PrimarySecondary);
+                VoxelInteractionAction.Open);
             if (!opened.IsAccepted)
                 throw new InvalidOperationException(opened.Message);
 
@@ -371,7 +371,7 @@ namespace IxdeZa.Bootstrap
                 address,
                 report.doorRevision,
                 open,
-                VoxelInteractionAction.PrimarySecondary);
+                VoxelInteractionAction.Close);
             if (!closed.IsAccepted)
                 throw new InvalidOperationException(closed.Message);
             report.doorRevision = revisions.GetRevision(address.Chunk);

@@ -21,7 +21,7 @@ namespace IxdeZa.Bootstrap
         /// serialize as empty arrays rather than null.
         /// </summary>
         [Serializable]
-        private sealed class ProbeReport
+        private sealed partial class ProbeReport
         {
             public bool success;
             public bool complete;

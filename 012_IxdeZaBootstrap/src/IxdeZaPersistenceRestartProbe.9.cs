@@ -1,4 +1,3 @@
-#if UNITY_INCLUDE_TESTS
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -209,4 +208,3 @@ namespace IxdeZa.Bootstrap
         }
     }
 }
-#endif

@@ -580,11 +580,11 @@ namespace IxdeZa.Bootstrap
                     ++report.pickVariantChecks;
                 }
                 ContentHandle doorItem;
-                // A door state and the state it turns into by PrimaryAlternate must both pick to
+                // A door state and the state it turns into by Open must both pick to
                 // the same item.
                 if (doorTransitions.TryResolve(
                     representative,
-                    VoxelInteractionAction.PrimaryAlternate,
+                    VoxelInteractionAction.Open,
                     out doorItem))
                 {
                     ContentKey fromDoor;
@@ -625,8 +625,9 @@ namespace IxdeZa.Bootstrap
                 Mathf.Floor(terrainHeight / 16f) * 16f + 8f,
                 columnZ * 16 + 8);
             environment.GetVoxelIndex(actor, out VoxelChunk bodyChunk, out _, false);
+            float forcedProgress = 0f;
             bool forcedReady = environment.IsForcedChunksReady(
-                out float forcedProgress);
+                ref forcedProgress);
             return new NaturalStreamingCheckpoint
             {
                 position = actor,

@@ -90,7 +90,7 @@ namespace IxdeZa.Bootstrap
                     int id = reverse ? 80 - cell : cell;
                     double x = (id % 9 - 4) * 64d + 0.25d;
                     double z = (id / 9 - 4) * 64d - 0.25d;
-                    owned.GetNativeFarSampleForDiagnostics(x, z, ref rawNative, ref nativeShadow);
+                    owned.GetNativeFarSampleForDiagnostics(x, z, out rawNative, out nativeShadow);
                     owned.GetFarChunkSample(x, z, out float rawOwned,
                         out float shadow);
                     // The native sample is a fraction of maxHeight, so it is scaled here to world
