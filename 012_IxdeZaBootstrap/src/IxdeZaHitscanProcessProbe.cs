@@ -175,7 +175,7 @@ namespace IxdeZa.Bootstrap
                         var wireTarget = default(IxdeZaAbilityTargetSnapshotWire);
                         // Wait until the target snapshot has replicated at the revision the server
                         // reported for the hit.
-                        if (!_root.AbilityReplication.TryGetClientTarget(result.TargetId, ref wireTarget) ||
+                        if (!_root.AbilityReplication.TryGetClientTarget(result.TargetId, out wireTarget) ||
                             wireTarget.Revision != result.TargetRevision) return;
                         _report.targetStateReplicated = true;
                         _report.target = result.TargetId;

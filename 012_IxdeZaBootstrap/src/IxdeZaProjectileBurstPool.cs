@@ -171,7 +171,7 @@ namespace IxdeZa.Bootstrap
     /// Either a legacy snapshot list or an owned capture view. Only the owned form supports
     /// detonation writes.
     /// </summary>
-    internal readonly ref struct IxdeZaProjectileCaptureSession
+    internal readonly ref partial struct IxdeZaProjectileCaptureSession
     {
         private readonly IReadOnlyList<TimedProjectileSnapshot> _legacy;
         private readonly ProjectileCaptureView _capture;
@@ -196,9 +196,7 @@ namespace IxdeZa.Bootstrap
         /// </summary>
         internal static CoreMemoryStatus TryBegin(bool owned, TimedProjectileItemAuthority source, out IxdeZaProjectileCaptureSession session, bool allowMissingLegacy = false)
         {
-            var context = default(CoreCaptureRuntimeContext);
-            var ownedIO = default(TimedProjectileOwnedIO);
-            return TryBegin(owned ? CoreCaptureProfile.Owned : CoreCaptureProfile.Legacy, in context, in ownedIO, source, out session, allowMissingLegacy);
+            return TryBegin(owned ? CoreCaptureProfile.Owned : CoreCaptureProfile.Legacy, in DefaultEngineContext, in NoOwnedIO, source, out session, allowMissingLegacy);
         }
         internal static CoreMemoryStatus TryBegin(
             CoreCaptureProfile profile,
