@@ -2390,7 +2390,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
         }
 
         public const string GroundPointBiomeVariable = "IXDEZA_GROUND_POINT_BIOME";
-        public enum GroundPointBiomeMode { Off, On, Check }
+        public enum GroundPointBiomeMode { Off, On, Check, Checked = Check }
         /// <summary>
         /// Global switch; false sends every column through the serial scan and keeps prefetch from
         /// starting.

@@ -194,6 +194,14 @@ public static class IsekaiHeroTrialContent
   /// row agrees on the instant.</summary>
   public readonly struct AppraisalFacts
   {
+    public AppraisalFacts(ContentKey outcome, string seal, int manaMaximum, IReadOnlyList<ContentKey> spells)
+    {
+      Outcome = outcome;
+      Seal = seal;
+      ManaMaximum = manaMaximum;
+      Spells = spells;
+    }
+
     public ContentKey Outcome { get; }
     public string Seal { get; }
     public int ManaMaximum { get; }

@@ -185,9 +185,9 @@ namespace IxdeZa.Bootstrap
                     float sin = Mathf.Sin(spin);
                     int x = Mathf.FloorToInt(lair.x + across * cos - outward * sin);
                     int z = Mathf.FloorToInt(lair.z + across * sin + outward * cos);
-                    // A spot is used only when the search returns Retry and the ground lies within
+                    // A spot is used only when the search returns Ready and the ground lies within
                     // StructureClearanceMaxRise of the lair's floor.
-                    if (TryFindStoneGround(x, baseY + 2, z, out int groundY) != StructureSite.Retry || Mathf.Abs(groundY - baseY) > StructureClearanceMaxRise)
+                    if (TryFindStoneGround(x, baseY + 2, z, out int groundY) != StoneColumn.Ready || Mathf.Abs(groundY - baseY) > StructureClearanceMaxRise)
                     {
                         continue;
                     }

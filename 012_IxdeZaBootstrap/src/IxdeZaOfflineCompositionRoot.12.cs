@@ -410,7 +410,7 @@ namespace IxdeZa.Bootstrap {
             if (_treeTrunks.Count == 0 || _environmentCoordinator == null) return true;
             var layout = _environmentCoordinator.DynamicSimulation.Layout;
             VoxelAddress above = default;
-            if (!layout.TryStepAbove(broken, ref above)) return true;
+            if (!layout.TryStepAbove(broken, out above)) return true;
             VoxelValue value;
             if (!VoxelCallers.TryRead(above, out value) || value.IsEmpty || !_treeTrunks.Contains(value.Content)) return true;
             var log = new List<VoxelAddress>();

@@ -331,7 +331,7 @@ namespace IxdeZa.Bootstrap
                     if ((p - q).sqrMagnitude > 1.6f * 1.6f)
                         continue;
                     DroppedItemSnapshot destination = default, remainder = default;
-                    if (!_drops.TryMerge(first, second, capacity, ref destination, ref remainder))
+                    if (!_drops.TryMerge(first, second, capacity, out destination, out remainder))
                         continue;
                     IxdeZaDropVisual.UpdateQuantity(state.View, destination.Stack.Quantity);
                     // The merged result replaces drop, so later partners are compared against the

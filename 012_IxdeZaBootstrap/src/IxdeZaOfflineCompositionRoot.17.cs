@@ -112,7 +112,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
         var p = _talkFigure.Placement;
         // The key is service, character, name (null counts as empty) and the first route point.
         // Two figures of the same character at different spots keep separate cooldowns.
-        return service + "/" + p.Character + "/" + (p.Name ?? string.Empty) + "/" + p.Route[0].X + "," + p.Route[0].Z;
+        return service + "/" + p.Character + "/" + (p.Name ?? string.Empty) + "/" + p.Route[0].x + "," + p.Route[0].z;
     }
     private bool TalkCoolingDown(string service, float seconds, string busyLine)
     {
@@ -134,7 +134,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
         if (_survivalNeedsAuthority == null || !_actor.IsValid) return false;
         if (!_survivalNeedsAuthority.TryGetActorState(_actor, out var state)) return false;
         profile = state.Profile;
-        return _survivalNeedsAuthority.TryGetNeedsSnapshot(_actor, ref needs);
+        return _survivalNeedsAuthority.TryGetNeedsSnapshot(_actor, out needs);
     }
     private int RestoreTalkResource(ContentHandle resource, int amount)
     {
@@ -195,13 +195,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
             // there is no player UI.
             CloseTalk();
             _statusMessage = "Bạn thuê một phòng và đi ngủ…";
-            Action wake = () =>
-            {
-                ClearCampfireWarmth();
-                ApplyWaking(ActiveDimension, ActiveDimension, 99f);
-                _statusMessage = "Tỉnh dậy nơi phòng trọ, trời đã sáng. Sức lực và sinh lực hồi phục.";
-                Debug.Log("IXDEZA_TOWN lodging rested=yes day=" + Day.ToString());
-            };
+            Action wake = () => FinishInnRest(health, needs);
             if (_playerUi != null)
                 _playerUi.PlaySleepFade("Một đêm yên giấc ở quán trọ…", wake);
             else wake();
@@ -429,7 +423,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
                         // up. With hall (100,40,50), arrival (2,0,0) and slot (5,0,3), the result
                         // is (103,41,53).
                         var world = hall + new Vector3(slot.X - origin.X, slot.Y - origin.Y + 1, slot.Z - origin.Z);
-                        var turned = placement.WithFacing(slot.YawDegrees);
+                        var turned = placement.WithFacing((float)slot.YawDegrees);
                         AddFigure(turned, new[] { world });
                     }
                 }
@@ -448,10 +442,10 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
                 // The steward and the abyss folk stand at their route starts, relative to the throne.
                 var stand = IsekaiFigures.ThroneSteward();
                 var route = stand.Route[0];
-                AddFigure(stand, new[] { NearestStandingSpot(site + new Vector3(seat.X - o.X + route.X, seat.Y - o.Y + 1, seat.Z - o.Z + route.Z)) });
+                AddFigure(stand, new[] { NearestStandingSpot(site + new Vector3(seat.X - o.X + route.x, seat.Y - o.Y + 1, seat.Z - o.Z + route.z)) });
                 var figure = AbyssFolkPlacement();
                 var at = figure.Route[0];
-                AddFigure(figure, new[] { NearestStandingSpot(site + new Vector3(seat.X - o.X + at.X, seat.Y - o.Y + 1, seat.Z - o.Z + at.Z)) });
+                AddFigure(figure, new[] { NearestStandingSpot(site + new Vector3(seat.X - o.X + at.x, seat.Y - o.Y + 1, seat.Z - o.Z + at.z)) });
                 _figuresCenter = site;
             }
             // Otherwise the people of the nearest kingdom town.
@@ -470,8 +464,8 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
                 {
                     // Route points are offsets from the village center less half a block. For
                     // example, center x 64.5 with route X 3 gives 67.
-                    var x = sanDinh.x - 0.5f + placement.Route[i].X;
-                    var z = sanDinh.z - 0.5f + placement.Route[i].Z;
+                    var x = sanDinh.x - 0.5f + placement.Route[i].x;
+                    var z = sanDinh.z - 0.5f + placement.Route[i].z;
                     var gh = GeneratorGroundHeight(x, z);
                     // If the generator height is NaN, the player's height is used. Otherwise the
                     // point is 10 above the generator height.

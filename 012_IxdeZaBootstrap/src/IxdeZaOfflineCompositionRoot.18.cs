@@ -53,13 +53,13 @@ namespace IxdeZa.Bootstrap
                 {
                     // Every route step is snapped to standable ground near its offset from the
                     // figure's position.
-                    route[step] = NearestStandingSpot(position + new Vector3(placement.Route[step].X, 0f,
-                        placement.Route[step].Z));
+                    route[step] = NearestStandingSpot(position + new Vector3(placement.Route[step].x, 0f,
+                        placement.Route[step].z));
                 }
 
                 // Blueprint yaw where set; stances hold their own heading.
                 var seated = placement.Conduct == WorldFigureConduct.Still && placement.FacingDegrees == 0f;
-                var figure = seated ? placement.WithFacing(figureAnchor.YawDegrees) : placement;
+                var figure = seated ? placement.WithFacing((float)figureAnchor.YawDegrees) : placement;
                 AddFigure(figure, route);
                 added++;
             }
@@ -202,18 +202,18 @@ namespace IxdeZa.Bootstrap
                 {
                     // Unlike town routes, citadel routes are not snapped here. Only the first step
                     // of a Still figure is moved, on the next lines.
-                    route[step] = position + new Vector3(placement.Route[step].X, 0f, placement.Route[step].Z);
+                    route[step] = position + new Vector3(placement.Route[step].x, 0f, placement.Route[step].z);
                 }
 
                 var fromOwnStand = anchorName.StartsWith("stall_", StringComparison.Ordinal)
-                                   && placement.Route[0].X == 0f && placement.Route[0].Z == 0f;
+                                   && placement.Route[0].x == 0f && placement.Route[0].z == 0f;
                 if (placement.Conduct == WorldFigureConduct.Still)
                 {
                     route[0] = NearestStandingSpot(route[0]);
                 }
 
                 var figure = placement.Conduct == WorldFigureConduct.Still
-                    ? placement.WithFacing(anchor.YawDegrees + (fromOwnStand ? MealCooldownSeconds : 0f))
+                    ? placement.WithFacing((float)anchor.YawDegrees + (fromOwnStand ? MealCooldownSeconds : 0f))
                     : placement;
                 AddFigure(figure, route);
                 added++;

@@ -558,7 +558,7 @@ namespace IxdeZa.Bootstrap
                     centre.z + outward.z * extent);
                 if (TryFindStoneGround(
                         px, gy, pz, out int ground)
-                    != StoneGroundQuery.Found)
+                    != StoneColumn.Ready)
                 {
                     continue;
                 }
@@ -710,7 +710,7 @@ namespace IxdeZa.Bootstrap
                     && (shown.Now != IxdeZaBossFight.State.Dead
                         || shown.Animal.Root == null))
             {
-                _playerUi.ShowBossBar(null, null, -1f, null, -1f);
+                _playerUi.ShowBossBar(null, null, -1f, null, -1f, false, false);
                 return;
             }
             IsekaiBosses.Boss boss = shown.Boss;

@@ -95,12 +95,12 @@ namespace IxdeZa.Bootstrap {
                 transform, environment, () => controller != null
                     ? controller.transform.position : Vector3.zero,
                 styles,
-                maxLights: 44, maxSources: 24,
-                fires: new IxdeZaFireDressing.Limits {
+                radius: 24f, maxLights: 44,
+                fireLimits: new IxdeZaFireDressing.Limits {
                     MaxFires = 12, FireRadius = 40f, MaxCrackles = 3, CrackleRadius = 14f
                 },
-                streetLanterns: streetSources,
-                streetPosts: streetPosts);
+                onPostGlows: streetSources,
+                posts: streetPosts);
         }
 
         public IxdeZaGlowLights GlowLights {
@@ -149,7 +149,7 @@ namespace IxdeZa.Bootstrap {
             WorkstationSnapshot rearranged = default;
             WorkstationError error = default;
             // The new layout is tied to the origin and revision of the snapshot read above.
-            if (!workstations.TryRearrange(snapshot.Origin, snapshot.Revision, arranged, MostOf, ref rearranged, ref error)) {
+            if (!workstations.TryRearrange(snapshot.Origin, snapshot.Revision, arranged, MostOf, out rearranged, out error)) {
                 return Refuse("Không sắp xếp được: " + error + ".");
             }
             return CompleteAcceptedAction("Đã sắp xếp.");
@@ -184,7 +184,7 @@ namespace IxdeZa.Bootstrap {
             WorkstationError error = default;
             // One piece is taken before anything is worn, so a failed take leaves the player and
             // the box untouched.
-            if (!workstations.TryTake(snapshot.Origin, snapshot.Revision, slot, 1, ref chosen, ref workstation, ref error)) {
+            if (!workstations.TryTake(snapshot.Origin, snapshot.Revision, slot, 1, out chosen, out workstation, out error)) {
                 return false;
             }
 
@@ -193,10 +193,10 @@ namespace IxdeZa.Bootstrap {
             // refused.
             if (wearing
                 && !workstations.TryPut(workstation.Origin, workstation.Revision, slot,
-                    new ItemStack(current.ItemType, 1), 1, ref workstation, ref error)
+                    new ItemStack(current.ItemType, 1), 1, out workstation, out error)
                 && !workstations.TryDeposit(workstation.Origin, workstation.Revision, new[] { new ItemStack(current.ItemType, 1) },
-                    MostOf, false, ref workstation, ref error)) {
-                workstations.TryPut(workstation.Origin, workstation.Revision, slot, chosen, MostOf(chosen.Item), ref restored, ref error);
+                    MostOf, false, out workstation, out error)) {
+                workstations.TryPut(workstation.Origin, workstation.Revision, slot, chosen, MostOf(chosen.Item), out restored, out error);
                 return Refuse("Tủ không còn chỗ cho bộ đang mặc.");
             }
 
@@ -208,7 +208,7 @@ namespace IxdeZa.Bootstrap {
                     for (int i = 0; i < restoration.Slots.Count; i++) {
                         ItemStack stack = restoration.Slots[i];
                         if (!stack.IsEmpty && stack.Item == current.ItemType
-                            && workstations.TryTake(restoration.Origin, restoration.Revision, i, 1, ref stack, ref restoration, ref error)) {
+                            && workstations.TryTake(restoration.Origin, restoration.Revision, i, 1, out stack, out restoration, out error)) {
                             break;
                         }
                     }
@@ -216,7 +216,7 @@ namespace IxdeZa.Bootstrap {
                 // The container is read again here because every successful take or put above
                 // moved it to a new revision.
                 if (workstations.TryGet(snapshot.Origin, out WorkstationSnapshot mutable)) {
-                    workstations.TryPut(mutable.Origin, mutable.Revision, slot, chosen, MostOf(chosen.Item), ref restored, ref error);
+                    workstations.TryPut(mutable.Origin, mutable.Revision, slot, chosen, MostOf(chosen.Item), out restored, out error);
                 }
                 return Refuse("Không mặc được bộ này.");
             }
@@ -258,7 +258,7 @@ namespace IxdeZa.Bootstrap {
             // The step is written into the voxel address at chunk 0,0,0, which is the only field
             // HeroTrialStep reads back.
             _villageGroundRecords[HeroTrialRecordKey] = new StructurePlacementSaveState(HeroTrialRecordKey,
-                new VoxelAddress(new ChunkCoord(0, 0, 0), (int)step));
+                new VoxelAddress(new ChunkCoord(0, 0, 0), (int)step), false);
             Debug.Log("IXDEZA_HERO_TRIAL step=" + step);
             RefreshStatusTitle();
         }
@@ -268,10 +268,10 @@ namespace IxdeZa.Bootstrap {
             // The default profile is used when there is no player UI.
             IxdeZaGameplayInputBindingProfile b = _playerUi?.InputBindings ?? IxdeZaGameplayInputBindingProfile.Default;
             return new IsekaiHeroTrialContent.Keys(
-                b.GetDisplayLabel(IxdeZaGameplayInputAction.Interact),
                 b.GetDisplayLabel(IxdeZaGameplayInputAction.OpenCharacter),
+                b.GetDisplayLabel(IxdeZaGameplayInputAction.Spells),
                 b.GetDisplayLabel(IxdeZaGameplayInputAction.CastPrimarySpell) + " / " + b.GetDisplayLabel(IxdeZaGameplayInputAction.CastSecondarySpell) + " / " + b.GetDisplayLabel(IxdeZaGameplayInputAction.CastTertiarySpell),
-                b.GetDisplayLabel(IxdeZaGameplayInputAction.AttackOrInteract));
+                b.GetDisplayLabel(IxdeZaGameplayInputAction.CycleAbilityPage));
         }
 
         private void BeginHeroTrial(ContentKey outcome) {
@@ -289,7 +289,7 @@ namespace IxdeZa.Bootstrap {
 
         // BeginHeroTrial marks the step and stores the beat; ServiceHeroTrial opens it
         // once the journey has landed and no other scene or panel holds the cursor.
-        private void QueueHeroTrialDialogue(WorldDialogueSequence sequence, System.Action read) {
+        private void QueueHeroTrialDialogue(WorldDialogueSequence sequence, System.Action read = null) {
             // A beat queued before the previous one has opened replaces it.
             _heroTrialPendingDialogue = sequence;
             _heroTrialPendingRead = read;

@@ -96,7 +96,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IxdeZa
                 : _coreCaptureProfile;
         private void PrepareOwnedProjectileCaptureProfile()
         {
-            var args=Environment.GetCommandLineArgs();
+            var args=System.Environment.GetCommandLineArgs();
             // An invalid selector stops startup instead of running without capture.
             if(IxdeZaCoreCaptureHost.TrySelectProfile(args,out _coreCaptureProfile)!=CoreMemoryStatus.Ok)
                 throw new InvalidOperationException("Invalid owned projectile capture selector.");

@@ -298,7 +298,7 @@ namespace IxdeZa.Bootstrap
             var localX = Mathf.FloorToInt(here.x - (siteBlock.x - 0.5f)) + arrival.X;
             var localZ = Mathf.FloorToInt(here.z - (siteBlock.z - 0.5f)) + arrival.Z;
             IsekaiCitadelBlueprints.District district = default;
-            var name = IsekaiCitadelBlueprints.TryGetDistrict(localX, localZ, ref district) ? district.Name : null;
+            var name = IsekaiCitadelBlueprints.TryGetDistrict(localX, localZ, out district) ? district.Name : null;
             // The status line is only written when the district changes. Leaving all districts
             // clears the name but leaves the last message standing.
             if (name == _citadelDistrict) { return; }

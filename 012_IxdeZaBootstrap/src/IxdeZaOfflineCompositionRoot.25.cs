@@ -81,14 +81,20 @@ namespace IxdeZa.Bootstrap
             planning.Sample(needsX.ToArray(), needsZ.ToArray(), new float[needsX.Count]);
             planning.PrefetchMs += sampling.Elapsed.TotalMilliseconds;
             var sites = planning.Sites;
-            var plan = IxdeZa.Core.World.EarthworksPlanner.PlanRoad(cells, new IxdeZa.Core.World.EarthworksGround(h => planning.HeightOf(h.x, h.z)), KingdomRoadEarthworksSettings, (x, z) =>
+            var plan = IxdeZa.Core.World.EarthworksPlanner.PlanRoad(cells, new IxdeZa.Core.World.EarthworksGround((int gx, int gz, out int groundY) =>
+            {
+                // The top solid block sits one below the surface rounded up, as the road levels do.
+                float surface = planning.GroundAt(gx, gz);
+                groundY = float.IsNaN(surface) ? 0 : Mathf.CeilToInt(surface) - 1;
+                return !float.IsNaN(surface);
+            }), KingdomRoadEarthworksSettings, (x, z) =>
             {
                 for (var s = 0; s < sites.Count; s++)
                 {
                     var site = sites[s];
                     // Footprints are half-open. A site at OriginX 10 with SizeX 4 covers x 10 to
                     // 13.
-                    if (x >= site.OriginX && x < site.OriginX + site.SizeX && z >= site.OriginZ && z < site.OriginZ + site.SizeZ)
+                    if (x >= site.OriginX && x < site.OriginX + site.Blueprint.SizeX && z >= site.OriginZ && z < site.OriginZ + site.Blueprint.SizeZ)
                     {
                         return true;
                     }

@@ -284,7 +284,7 @@ namespace IxdeZa.Bootstrap
         private void PlaySpellAudio(
             IxdeZaSpellSound.Element element,
             IxdeZaSpellSound.Phase phase,
-            Vector3? at)
+            Vector3? at = null)
         {
             // Headless batch runs play no sound and add no audio component.
             if (Application.isBatchMode)

@@ -297,8 +297,8 @@ namespace IxdeZa.Bootstrap
                     new[] { new ItemStack(handle, (ushort)count) },
                     ItemStack.Empty,
                     0,
-                    ref snapshot,
-                    ref failure))
+                    out snapshot,
+                    out failure))
             {
                 return false;
             }
@@ -324,7 +324,7 @@ namespace IxdeZa.Bootstrap
             InventorySnapshot updated = default;
             InventoryMutationError reason = default;
             if (_inventory != null && _inventories.TryAdd(
-                _actor, _inventory.Revision, stack, maxStack, ref updated, ref reason))
+                _actor, _inventory.Revision, stack, maxStack, out updated, out reason))
             {
                 ApplyInventory(updated);
                 return;
@@ -682,7 +682,7 @@ namespace IxdeZa.Bootstrap
 
                 RefreshAbilityLocomotion();
                 // -1 hides target poise, as it hides breath elsewhere.
-                _playerUi?.ShowAfflictions(null);
+                _playerUi?.ShowAfflictions(null, -1f);
                 if (!IsDrawingBow)
                 {
                     _playerUi?.ShowSwingCharge(1f);

@@ -181,16 +181,16 @@ namespace IxdeZa.Bootstrap
         {
             switch (look)
             {
-                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Growth:
-                    return IxdeZa.UI.IxdeZaAfflictionLook.Growth;
-                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Body:
-                    return IxdeZa.UI.IxdeZaAfflictionLook.Body;
-                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Tangle:
-                    return IxdeZa.UI.IxdeZaAfflictionLook.Tangle;
-                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Mind:
-                    return IxdeZa.UI.IxdeZaAfflictionLook.Mind;
-                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Blood:
-                    return IxdeZa.UI.IxdeZaAfflictionLook.Blood;
+                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Poison:
+                    return IxdeZa.UI.IxdeZaAfflictionLook.Poison;
+                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Nausea:
+                    return IxdeZa.UI.IxdeZaAfflictionLook.Nausea;
+                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Stun:
+                    return IxdeZa.UI.IxdeZaAfflictionLook.Stun;
+                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Drowning:
+                    return IxdeZa.UI.IxdeZaAfflictionLook.Drowning;
+                case IxdeZa.Packs.Isekai.Runtime.IsekaiAfflictions.Look.Bleeding:
+                    return IxdeZa.UI.IxdeZaAfflictionLook.Bleeding;
                 default:
                     return IxdeZa.UI.IxdeZaAfflictionLook.Plain;
             }

@@ -253,7 +253,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
                 return;
             }
             var shape = IsekaiPlayerLooks.Resolve(_playerDna, IsekaiPlayerLooks.OutfitOf(worn));
-            var body = LoadPart(shape.Body).Part;
+            var body = LoadPart(shape.Body).prefab;
             if (body == null)
             {
                 _avatarRetryAt = UnityEngine.Time.realtimeSinceStartup + 10f;
@@ -472,7 +472,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
     /// Holding stations have no product slot, so -1 is returned for them.
     /// </summary>
     private int RewardSlotOf(ContentHandle station)
-        => HoldingStations.Contains(station) ? -1 : WorkstationProductSlot;
+        => HoldingStations.Contains(station) ? -1 : BenchOutputSlot;
 
     private bool TryGetBenchInUse(bool create, out WorkstationStore? store,
         out WorkstationSnapshot? bench)
@@ -607,7 +607,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         }
         // The finished piece is taken before any ingredients go in. If the bag cannot hold it, the
         // method stops here, so the piece is never written over.
-        var product = bench!.Slots[WorkstationProductSlot];
+        var product = bench!.Slots[BenchOutputSlot];
         if (!product.IsEmpty && !TryTakeBenchProduct(store!, ref bench, out product))
         {
             SetRejectedStatus("Túi đã đầy: hãy dọn túi để lấy món vừa làm rồi làm tiếp.");
@@ -685,7 +685,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         var total = 0;
         // The product slot and everything above it are left out, so a finished piece waiting on
         // top is never counted as an ingredient.
-        for (var slot = 0; slot < WorkstationProductSlot && slot < bench.Slots.Count; slot++)
+        for (var slot = 0; slot < BenchOutputSlot && slot < bench.Slots.Count; slot++)
         {
             if (!bench.Slots[slot].IsEmpty && bench.Slots[slot].Item == item)
             {
@@ -730,7 +730,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         // that, so the item is not spread across fresh slots while a partial stack still has room.
         for (var pass = 0; pass < 2; pass++)
         {
-            for (var slot = 0; slot < WorkstationProductSlot && moved < quantity; slot++)
+            for (var slot = 0; slot < BenchOutputSlot && moved < quantity; slot++)
             {
                 var occupant = bench.Slots[slot];
                 if (pass == 0

@@ -21,12 +21,12 @@ namespace IxdeZa.Bootstrap
         {
             // A bench with no product place, or an empty one, counts as a success: there was
             // nothing to bring home.
-            product = bench.Slots.Count > BenchProductSlot ? bench.Slots[BenchProductSlot] : ItemStack.Empty;
+            product = bench.Slots.Count > BenchOutputSlot ? bench.Slots[BenchOutputSlot] : ItemStack.Empty;
             if (product.IsEmpty)
             {
                 return true;
             }
-            if (!store.TryTake(bench.Origin, bench.Revision, BenchProductSlot, product.Quantity,
+            if (!store.TryTake(bench.Origin, bench.Revision, BenchOutputSlot, product.Quantity,
                 out ItemStack moved, out WorkstationSnapshot updated, out _))
             {
                 return false;
@@ -44,7 +44,7 @@ namespace IxdeZa.Bootstrap
             }
             // Put the item back rather than lose it; the player can free the bags
             // and come back.
-            if (store.TryPut(bench.Origin, bench.Revision, BenchProductSlot, moved, maximumStack,
+            if (store.TryPut(bench.Origin, bench.Revision, BenchOutputSlot, moved, maximumStack,
                 out WorkstationSnapshot refreshed, out _))
             {
                 bench = refreshed;
@@ -77,7 +77,7 @@ namespace IxdeZa.Bootstrap
         public bool BenchPut(int bagSlot, int benchSlot, int quantity)
         {
             if (_inventory is null || bagSlot < 0 || bagSlot >= _inventory.SlotCount
-                || benchSlot < 0 || benchSlot >= CraftingGridSlots
+                || benchSlot < 0 || benchSlot >= BenchGridSlots
                 || !TryGetBenchInUse(true, out WorkstationStore store, out WorkstationSnapshot bench))
             {
                 SetRejectedStatus("Không đặt được lên bàn. Hãy mở bàn (chuột phải) rồi thử lại.");
@@ -152,7 +152,7 @@ namespace IxdeZa.Bootstrap
             }
             // While the bench works, the grid ingredients are locked and only the finished product
             // may be taken.
-            if (bench.IsWorking && benchSlot != BenchProductSlot)
+            if (bench.IsWorking && benchSlot != BenchOutputSlot)
             {
                 SetRejectedStatus("Bàn đang làm dở, chờ xong hoặc dừng rồi hãy lấy lại.");
                 return false;
@@ -189,7 +189,7 @@ namespace IxdeZa.Bootstrap
         /// </summary>
         private void ClearBenchGrid(WorkstationStore store, ref WorkstationSnapshot bench)
         {
-            for (int slot = 0; slot < CraftingGridSlots; slot++)
+            for (int slot = 0; slot < BenchGridSlots; slot++)
             {
                 ItemStack leftover = bench.Slots[slot];
                 if (leftover.IsEmpty)
@@ -312,7 +312,7 @@ namespace IxdeZa.Bootstrap
             matched = null;
             Dictionary<ContentHandle, int> held = new();
             // Only grid places count. The product place never takes part in a match.
-            for (int slot = 0; slot < CraftingGridSlots && slot < bench.Slots.Count; slot++)
+            for (int slot = 0; slot < BenchGridSlots && slot < bench.Slots.Count; slot++)
             {
                 ItemStack ingredient = bench.Slots[slot];
                 if (!ingredient.IsEmpty)
@@ -509,7 +509,7 @@ namespace IxdeZa.Bootstrap
                 return;
             }
             _benchHomeBlocked = false;
-            if (!bench.Slots[BenchProductSlot].IsEmpty)
+            if (!bench.Slots[BenchOutputSlot].IsEmpty)
             {
                 // Whether the series goes on is read before the product is taken, because a failed
                 // take ends the series.
@@ -877,7 +877,7 @@ namespace IxdeZa.Bootstrap
             Vector3 wanted = Vector3.zero;
             // Grid places start out toward the player at BenchDefaultSpotDistance. The product
             // place, or any place when there is no controller, starts at the centre.
-            if (slot < CraftingGridSlots && controller != null)
+            if (slot < BenchGridSlots && controller != null)
             {
                 Vector3 toward = controller.transform.position - WorkstationWorldCentre(bench.Origin);
                 toward.y = 0f;

@@ -33,12 +33,11 @@ namespace IxdeZa.Bootstrap
         #region Demon Route record
 
         /// <summary>
-        /// Parsed once when the type initialises, from the same text constant the structure record
-        /// uses, so the key and the record always share one spelling. An exception thrown here
-        /// appears as a TypeInitializationException on first use of the class, not at this line.
+        /// Parsed once when the type initialises (the static constructor), so the key and the
+        /// record always share one spelling. An exception thrown there appears as a
+        /// TypeInitializationException on first use of the class.
         /// </summary>
-        static readonly ContentKey DemonRouteRecordKey =
-            ContentKey.Parse(IxdeZa.Generation.Records.StructureRecords.DemonRouteKeyText);
+        static readonly ContentKey DemonRouteRecordKey;
 
         #endregion
 
@@ -74,11 +73,9 @@ namespace IxdeZa.Bootstrap
         #region Guild hall board
 
         /// <summary>
-        /// Built the same way as the Demon Route key: parsed once at type initialisation from the
-        /// shared record text.
+        /// Built the same way as the Demon Route key: parsed once at type initialisation.
         /// </summary>
-        static readonly ContentKey AdventurerGuildRecordKey =
-            ContentKey.Parse(IxdeZa.Generation.Records.StructureRecords.AdventurerGuildKeyText);
+        static readonly ContentKey AdventurerGuildRecordKey;
 
         bool _guildUiHooked;
         bool _guildBoardOpen;
@@ -470,7 +467,7 @@ namespace IxdeZa.Bootstrap
         /// Static, so one cache serves every instance and keeps its entries as long as the type
         /// does. Readonly fixes only the dictionary reference, not its contents.
         /// </summary>
-        static readonly Dictionary<string, (GameObject, TextAsset)> PartCache;
+        static readonly Dictionary<string, (GameObject prefab, TextAsset paletteText)> PartCache;
         static readonly bool FigureAppearGateEnabled;
         const float FigureSiteMargin = 3f;
         #endregion

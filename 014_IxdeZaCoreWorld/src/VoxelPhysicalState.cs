@@ -54,7 +54,9 @@ public enum VoxelInteractionAction : byte
     Close = 2,
     OpenDoor = Open,
     // The network root's name for toggling a door shut: the closed state's primary action is Open.
-    Toggle = Open
+    Toggle = Open,
+    // The creative pick's name: an open door picks as the closed door it closes to.
+    Pick = Close
 }
 
 public enum VoxelStateInteractionStatus

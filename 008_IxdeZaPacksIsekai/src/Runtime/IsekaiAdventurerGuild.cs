@@ -39,6 +39,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
         public enum Rank
         {
             F, E, D, C, B,
+            NgoNgap = F,
         }
 
         public enum QuestKind

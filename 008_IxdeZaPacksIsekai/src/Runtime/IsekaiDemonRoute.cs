@@ -40,7 +40,16 @@ namespace IxdeZa.Packs.Isekai.Runtime
             MeetFolk = 2,
             Crystals = 3,
             ReturnToThrone = 4,
-            Done = 5
+            Done = 5,
+            // The names the offline root's route record uses for the same steps.
+            None = Vision,
+            FindGate = Vision,
+            MetSteward = Steward,
+            SeeFolk = MeetFolk,
+            NeedsCrystals = Crystals,
+            Enthroned = ReturnToThrone,
+            ThroneResolved = ReturnToThrone,
+            PrototypeEnd = Done
         }
 
         /// <summary>

@@ -13,14 +13,16 @@ namespace IxdeZa.Packs.Isekai.Runtime
         {
             Townsfolk = 0,
             Guard = 1,
-            Untouchable = 2
+            Untouchable = 2,
+            Guest = Untouchable
         }
 
         public enum Outcome
         {
             Ignored = 0,
             Hurt = 1,
-            Fainted = 2
+            Fainted = 2,
+            Unhurt = Ignored
         }
 
         public const float FaintSeconds = 40f;

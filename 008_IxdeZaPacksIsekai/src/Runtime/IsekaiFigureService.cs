@@ -26,5 +26,8 @@ namespace IxdeZa.Packs.Isekai.Runtime
 
         /// <summary>An elder with lore to share.</summary>
         Lore,
+
+        Heal = Healing,
+        Sell = Trade,
     }
 }
