@@ -371,7 +371,7 @@ namespace IxdeZa.Bootstrap
                     "Requested native lighting observer could not initialize before runtime readiness.");
                 CaptureVegetationTrace(report, "runtime-ready", false);
             }
-            CaptureResidentRelocation(root, report, "runtime-ready");
+            CaptureResidentRelocation(root, report, "runtime-ready", null);
             // The world ID is read from a private field of the root.
             report.worldId = Field<WorldId>(root, "_identityWorldId").ToString();
             report.generationSeed = (uint)root.Environment.world.seed;
@@ -388,7 +388,9 @@ namespace IxdeZa.Bootstrap
             // The identity is rebuilt from the active rules, so prepare and restore can compare
             // profiles without sharing objects.
             var profileIdentity = new VoxelAuthoredDesignProfile(planner.Rules.Select(
-                rule => new VoxelAuthoredDesignRegistration(rule.Document, rule.ExpectedDigest)));
+                rule => new VoxelAuthoredDesignRegistration(rule.DesignKey, rule.ExpectedDigest, rule.Document,
+                    rule.BiomeKeys, rule.Density, rule.QuarterTurns, rule.Foundation, rule.Fit,
+                    rule.CarveIncludedAir, rule.TreeAdmission)));
             report.profileIdentity = profileIdentity.ConfigIdentity;
             var requestedDesignArgument = Arg("design");
             string requestedDesign = null;
@@ -451,13 +453,13 @@ namespace IxdeZa.Bootstrap
                                     var cells = planner.ExpandCells(placement);
                                     if (report.allChunkPayloadsRequested &&
                                         GetPlacementChunks(cells).Count < 2) continue;
-                                    var occupiedCells = cells.Where(item => item.Occupied).ToArray();
+                                    var occupiedCells = cells.Where(item => !item.IsEmpty).ToArray();
                                     foreach (var cell in occupiedCells)
                                     {
                                         var candidate = MakeTarget(cell);
                                         var rightCell = occupiedCells.FirstOrDefault(
-                                            other => other.LocalX == cell.LocalX + 1 && other.LocalY == cell.LocalY &&
-                                            other.LocalZ == cell.LocalZ);
+                                            other => other.Position.X == cell.Position.X + 1 && other.Position.Y == cell.Position.Y &&
+                                            other.Position.Z == cell.Position.Z);
                                         var right = rightCell.VoxelKey.IsValid ? MakeTarget(rightCell) : null;
                                         // The first occupied cell is kept as a fallback target. A
                                         // later cell with an occupied right neighbour replaces it
@@ -492,8 +494,8 @@ namespace IxdeZa.Bootstrap
                     report.neighborYaw = neighborTarget.yaw;
                 }
                 var expandedCells = planner.ExpandCells(chosen);
-                report.expectedOccupiedCellCount = expandedCells.Count(cell => cell.Occupied);
-                report.expectedAirCellCount = expandedCells.Count(cell => !cell.Occupied);
+                report.expectedOccupiedCellCount = expandedCells.Count(cell => !cell.IsEmpty);
+                report.expectedAirCellCount = expandedCells.Count(cell => cell.IsEmpty);
                 CaptureVegetationTrace(report, "prepare-target-selected", false);
                 // The callbacks store the observed counts in instance fields.
                 yield return ObserveVegetationWait(VerifyPlacement(
@@ -667,8 +669,8 @@ namespace IxdeZa.Bootstrap
                 var restoreCells = planner.ExpandCells(restorePlacement);
                 // Both occupied and air counts must match, so a changed source is caught even when
                 // the placement anchor is the same.
-                Require(restoreCells.Count(cell => cell.Occupied) == prior.expectedOccupiedCellCount &&
-                    restoreCells.Count(cell => !cell.Occupied) == prior.expectedAirCellCount,
+                Require(restoreCells.Count(cell => !cell.IsEmpty) == prior.expectedOccupiedCellCount &&
+                    restoreCells.Count(cell => cell.IsEmpty) == prior.expectedAirCellCount,
                     "Re-expanded active source cell counts differ from the prepare report.");
                 var priorEditedCell = new Target
                 {
@@ -679,7 +681,7 @@ namespace IxdeZa.Bootstrap
                 };
                 // The broken cell must still be an occupied cell in the re-expanded design,
                 // otherwise checking the break result would not mean anything.
-                Require(restoreCells.Any(cell => cell.Occupied && SameCell(priorEditedCell, cell)),
+                Require(restoreCells.Any(cell => !cell.IsEmpty && SameCell(priorEditedCell, cell)),
                     "Prior break target is not an occupied cell in the re-expanded active source.");
                 yield return ObserveVegetationWait(VerifyPlacement(
                     root, restoreCells, priorEditedCell.position, true, deadline,

@@ -351,24 +351,24 @@ namespace IxdeZa.Bootstrap
 
             // Invariant formatting keeps the numbers the same whatever the current culture.
             lines.Add(Invariant(
-                $"Nơi đặt: {Or(structure.Site)} · góc bản vẽ ({structure.OriginX}, " +
-                $"{structure.OriginY}, {structure.OriginZ}) · cỡ {structure.SizeX}×" +
-                $"{structure.SizeY}×{structure.SizeZ} · lối vào ({structure.ArrivalX}, " +
-                $"{structure.ArrivalY}, {structure.ArrivalZ})"));
+                $"Nơi đặt: {Or(structure.Site)} · góc bản vẽ ({structure.OriginX}, ") +
+                Invariant($"{structure.OriginY}, {structure.OriginZ}) · cỡ {structure.SizeX}×") +
+                Invariant($"{structure.SizeY}×{structure.SizeZ} · lối vào ({structure.ArrivalX}, ") +
+                Invariant($"{structure.ArrivalY}, {structure.ArrivalZ})"));
             if (view != null)
             {
                 if (view.HasCell)
                 {
-                    string blueprint = Invariant($"Ô đang nhìn: ({view.CellX}, " +
-                        $"{view.CellY}, {view.CellZ})");
+                    string blueprint = Invariant($"Ô đang nhìn: ({view.CellX}, ") +
+                        Invariant($"{view.CellY}, {view.CellZ})");
                     // These are coordinates relative to the blueprint corner. Cell (105, 20, 43)
                     // with origin (100, 18, 40) gives (5, 2, 3).
                     if (structure.Contains(view.CellX, view.CellY, view.CellZ))
                     {
                         blueprint += Invariant(
-                            $" · trong bản vẽ ({view.CellX - structure.OriginX}, " +
-                            $"{view.CellY - structure.OriginY}, " +
-                            $"{view.CellZ - structure.OriginZ})");
+                            $" · trong bản vẽ ({view.CellX - structure.OriginX}, ") +
+                            Invariant($"{view.CellY - structure.OriginY}, ") +
+                            Invariant($"{view.CellZ - structure.OriginZ})");
                     }
                     else
                     {
@@ -386,9 +386,9 @@ namespace IxdeZa.Bootstrap
                 // "0.#" keeps at most one decimal, so 12.34 prints as 12.3 and 12.0 as 12. Yaw is
                 // rounded to whole degrees.
                 lines.Add(Invariant(
-                    $"Người chơi đứng: ({view.PlayerX:0.#}, " +
-                    $"{view.PlayerY:0.#}, {view.PlayerZ:0.#}) · " +
-                    $"nhìn hướng {view.Yaw:0}°"));
+                    $"Người chơi đứng: ({view.PlayerX:0.#}, ") +
+                    Invariant($"{view.PlayerY:0.#}, {view.PlayerZ:0.#}) · ") +
+                    Invariant($"nhìn hướng {view.Yaw:0}°"));
                 if (!string.IsNullOrEmpty(view.Screenshot))
                 {
                     lines.Add("Ảnh: " + view.Screenshot);
