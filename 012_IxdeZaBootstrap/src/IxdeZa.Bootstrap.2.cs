@@ -62,7 +62,7 @@ namespace IxdeZa.Bootstrap
                         // A reused roof must still hold the same kind of block: a name containing
                         // "leaves" for a canopy, a solid block for a cave. Otherwise the list
                         // stays empty and the loop keeps retrying.
-                        if (root.Environment.GetVoxelIndex(center, out var chunk, out var index, makeChunkIfNeeded: false)
+                        if (root.Environment.GetVoxelIndex(center, out var chunk, out var index, createChunkIfNotExists: false)
                             && chunk != null
                             && chunk.isPopulated && chunk.voxels[index].hasContent && chunk.voxels[index].type != null
                             && (chunk.voxels[index].type.name.IndexOf("leaves", StringComparison.OrdinalIgnoreCase) >= 0) == canopy
@@ -126,7 +126,7 @@ namespace IxdeZa.Bootstrap
                                     && upwardHit.collider.GetComponent<VoxelChunk>() == roof.Chunk
                                     && root.Environment.GetVoxelIndex(
                                         upwardHit.point - upwardHit.normal * 0.05f,
-                                        out var roofChunk, out var roofCell, makeChunkIfNeeded: false)
+                                        out var roofChunk, out var roofCell, createChunkIfNotExists: false)
                                     && roofChunk == roof.Chunk && roofCell == roof.Cell)
                                 {
                                     // The downward ray must find an upward-facing chunk surface at
@@ -155,9 +155,9 @@ namespace IxdeZa.Bootstrap
                 VoxelValue retainedValue = default;
                 // The roof needs a canonical address. Its value and chunk revision are snapshot
                 // here and compared after flight.
-                RequireCatalog(root.TryGetAddress(accepted.Chunk, accepted.Cell, out address) && backend.TryRead(address, ref retainedValue), "Natural roof missing canonical mapping.");
+                RequireCatalog(root.TryGetAddress(accepted.Chunk, accepted.Cell, out address) && backend.TryRead(address, out retainedValue), "Natural roof missing canonical mapping.");
                 VoxelValue roofValue = default;
-                backend.TryRead(address, ref roofValue);
+                backend.TryRead(address, out roofValue);
                 if (retained != null)
                 {
                     var key = root.Content.GetDeclaration(roofValue.Content).Key;
@@ -273,7 +273,7 @@ namespace IxdeZa.Bootstrap
                     RequireCatalog(
                         Physics.Raycast(character.bounds.center, Vector3.up, out upwardHit, 3f, ~0, QueryTriggerInteraction.Ignore)
                         && upwardHit.collider.GetComponent<VoxelChunk>() == accepted.Chunk
-                        && root.Environment.GetVoxelIndex(upwardHit.point - upwardHit.normal * 0.05f, out var returnedChunk, out var returnedCell, makeChunkIfNeeded: false)
+                        && root.Environment.GetVoxelIndex(upwardHit.point - upwardHit.normal * 0.05f, out var returnedChunk, out var returnedCell, createChunkIfNotExists: false)
                         && returnedChunk == accepted.Chunk && returnedCell == accepted.Cell,
                         "Returned cave pose lost exact natural roof.");
                 }
@@ -314,7 +314,7 @@ namespace IxdeZa.Bootstrap
                 yield return null;
                 VoxelValue afterValue = default;
                 // Flight must not change the roof value or bump its chunk revision.
-                RequireCatalog(backend.TryRead(address, ref afterValue) && afterValue == roofValue &&
+                RequireCatalog(backend.TryRead(address, out afterValue) && afterValue == roofValue &&
                     root.GetChunkRevision(address) == revision, "Natural flight mutated roof/revision.");
                 var row = new NaturalFlightProbeRow
                 {

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using IxdeZa.Core.Persistence;
 
 namespace IxdeZa.Bootstrap

@@ -127,7 +127,7 @@ namespace IxdeZa.Bootstrap
                 {
                     var h = _vfx.Play(
                         "hearth_fire",
-                        fires[i].pos + FlameOffset);
+                        fires[i].pos + FlameOffset, Quaternion.identity);
                     if (h.IsValid)
                     {
                         _flames[key] = h;

@@ -586,7 +586,7 @@ namespace IxdeZa.Bootstrap
                 && _itemBlockCatalog.TryGetByItem(selected.Item, ref binding)
                 && _shapePlacementCatalog.TryGetPlacement(binding.Voxel, out placement)
                 && placement.Kind == VoxelShapePlacementKind.Slab
-                && _backend.TryRead(hitAddress, ref hitValue)
+                && _backend.TryRead(hitAddress, out hitValue)
                 && (hitValue.Content == placement.Family.LowerSlab
                         && gesture.HitFace == VoxelHitFace.Above
                     || hitValue.Content == placement.Family.UpperSlab
@@ -667,7 +667,7 @@ namespace IxdeZa.Bootstrap
         public bool TryReadVoxel(VoxelAddress address, out VoxelValue value)
         {
             value = VoxelValue.Empty;
-            return _backend != null && _backend.TryRead(address, ref value);
+            return _backend != null && _backend.TryRead(address, out value);
         }
 
         public uint GetChunkRevision(VoxelAddress address)

@@ -450,7 +450,7 @@ namespace IxdeZa.Bootstrap
             var value = default(VoxelValue);
             // The read must succeed and the voxel must be non-empty before its content is
             // compared.
-            return _backend.TryRead(address, ref value) && !value.IsEmpty && value.Content == expected;
+            return _backend.TryRead(address, out value) && !value.IsEmpty && value.Content == expected;
         }
 
         private void TryInitializeCreatureScene()

@@ -298,11 +298,11 @@ namespace IxdeZa.Bootstrap
         public bool IsHoldingStation(ContentKey station) { return _root.IsHoldingStation(station); }
         public bool TryDescribeHoldingStation(ContentKey station, out IxdeZaHoldingStationUiSnapshot snapshot)
         {
-            ContentKey key; bool running; float progress; int uncollected; int remaining; string notice; int powder;
-            bool present = _root.TryDescribeStationInUse(station, out key, out running, out progress, out uncollected,
-                out remaining, out notice, out powder);
+            bool working; float progress; int batchesLeft; int secondsLeft; string held; int collectable;
+            bool present = _root.TryDescribeStationInUse(station, out working, out progress, out batchesLeft,
+                out secondsLeft, out held, out collectable);
             // An absent station yields a default snapshot alongside false.
-            snapshot = present ? new IxdeZaHoldingStationUiSnapshot(key, running, progress, uncollected, remaining, notice, powder) : default(IxdeZaHoldingStationUiSnapshot);
+            snapshot = present ? new IxdeZaHoldingStationUiSnapshot(working, progress, batchesLeft, secondsLeft, held, collectable) : default(IxdeZaHoldingStationUiSnapshot);
             return present;
         }
         public void CollectFromHoldingStation() { _root.CollectFromStationInUse(); }

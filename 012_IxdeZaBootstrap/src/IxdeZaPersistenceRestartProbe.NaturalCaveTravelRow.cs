@@ -17,6 +17,7 @@ namespace IxdeZa.Bootstrap
             public Vector3 outbound;
             public float outboundDistance;
             public Vector3 returned;
+            public Vector3 keyboardReturn;
             public float returnError;
             public Vector3 velocity;
             public bool complete;

@@ -1189,6 +1189,56 @@ namespace IxdeZa.Bootstrap
             }
         }
 
+        /// <summary>
+        /// The first-person right arm: a copy of the body's arm bone with every part hanging from
+        /// it, hung from the camera when the hand is empty (the hand at ViewArmHand, the arm
+        /// reaching along ViewArmAlong, rolled by ViewArmRoll) or from the held item's anchor,
+        /// whose grip the hand then holds (ViewHoldGrip). The body's own arm stays as it is; its
+        /// copy casts no shadow and is tinted with the body.
+        /// </summary>
+        private void BuildViewArm()
+        {
+            if (_viewArm != null)
+            {
+                Kill(_viewArm.gameObject);
+            }
+
+            _viewArm = null;
+            _viewArmRenderers = Array.Empty<Renderer>();
+            _viewArmDirty = false;
+            _viewArmHolds = ViewArmParent;
+            if (_armBone == null || _viewArmHolds == null)
+            {
+                return;
+            }
+
+            Transform grip = _rig != null ? (_rig.Bone("rightgrip") ?? _rig.Bone("righthand")) : null;
+            // The hand in the arm's own space; with no hand bone the arm is taken as one unit long.
+            Vector3 hand = grip != null ? _armBone.InverseTransformPoint(grip.position) : Vector3.down;
+            GameObject copy = Instantiate(_armBone.gameObject, _viewArmHolds, false);
+            copy.name = "View arm";
+            Transform arm = copy.transform;
+            arm.localScale = _armBone.lossyScale;
+            bool empty = _viewArmHolds == (_camera == null ? null : _camera.transform);
+            Vector3 target = empty ? ViewArmHand : ViewHoldGrip;
+            Vector3 along = empty ? ViewArmAlong.normalized : Vector3.forward;
+            Vector3 reach = Vector3.Scale(hand, arm.localScale);
+            Quaternion rotation = Quaternion.AngleAxis(ViewArmRoll, along)
+                * Quaternion.FromToRotation(reach.sqrMagnitude > 0f ? reach.normalized : Vector3.down, along);
+            arm.localRotation = rotation;
+            arm.localPosition = target - rotation * reach;
+            _viewArm = arm;
+            _viewArmRestPosition = arm.localPosition;
+            _viewArmRestRotation = arm.localRotation;
+            _viewArmRenderers = copy.GetComponentsInChildren<Renderer>(true);
+            foreach (Renderer renderer in _viewArmRenderers)
+            {
+                renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            }
+
+            _renderersDirty = true;
+        }
+
         private void ServiceViewArm(float dt)
         {
             bool shown = ViewArmShown;

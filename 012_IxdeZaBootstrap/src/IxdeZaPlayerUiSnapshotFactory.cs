@@ -507,7 +507,7 @@ namespace IxdeZa.Bootstrap
 
         private static string PlayerFacingItemName(ActiveWorldPackSet pack, ContentKey itemKey)
         {
-            string metadataName = IxdeZaItemPalette.LoadDisplayName(pack.Content, itemKey, allowAuthoredMetadata: true);
+            string metadataName = IxdeZaItemPalette.LoadDisplayName(pack.Content, itemKey, true);
             // Metadata is used only when it is not blank and differs from the raw key. Otherwise a
             // name is derived from the key.
             if (!string.IsNullOrWhiteSpace(metadataName) &&

@@ -56,7 +56,7 @@ namespace IxdeZa.Bootstrap
             // Terrain is swept only up to the nearest body hit, so the voxel fraction is scaled: a
             // body hit at 0.5 and a voxel hit at 0.4 of that gives 0.2. If an undecidable body
             // lies at or before the result, the trace fails rather than guessing.
-            AbilityVector exactEnd=new(start.X+dx*exactFraction,start.Y+dy*exactFraction,start.Z+dz*exactFraction);TimedProjectileSweep voxel=default;if(!_voxels.TrySweep(start,exactEnd,radius,ref voxel)){_missingChunk=_voxels.MissingChunkOrigin;return false;}if(voxel.Collided){collided=true;exactFraction*=voxel.Fraction;}if(exactBody<=exactFraction&&(!collided||exactBody<exactFraction))return false;hit=new(collided,exactFraction);return true;
+            AbilityVector exactEnd=new(start.X+dx*exactFraction,start.Y+dy*exactFraction,start.Z+dz*exactFraction);TimedProjectileSweep voxel=default;if(!_voxels.TrySweep(start,exactEnd,radius,out voxel)){_missingChunk=_voxels.MissingChunkOrigin;return false;}if(voxel.Collided){collided=true;exactFraction*=voxel.Fraction;}if(exactBody<=exactFraction&&(!collided||exactBody<exactFraction))return false;hit=new(collided,exactFraction);return true;
         }
         internal void ClearMissingChunk(){_missingChunk=null;_missingFrame=Time.frameCount;}
         /// <summary>

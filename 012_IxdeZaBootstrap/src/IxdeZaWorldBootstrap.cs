@@ -143,6 +143,15 @@ namespace IxdeZa.Bootstrap
         private readonly IxdeZaPackBindingProvider _inner;
         private readonly NativeExecutionContractV1 _contract;
 
+        /// <summary>Stands for the wrapped pack's provider under the same pack ID.</summary>
+        internal IxdeZaNativeExecutionBindingProvider(IxdeZaPackBindingProvider inner,
+            NativeExecutionContractV1 contract)
+            : base((inner ?? throw new ArgumentNullException(nameof(inner))).PackId)
+        {
+            _inner = inner;
+            _contract = contract;
+        }
+
         /// <summary>
         /// Returns the V1 contract only for an explicit "=NativeExecutionContractV1". It returns
         /// null when the option is absent or a template selector was chosen.

@@ -260,13 +260,13 @@ namespace IxdeZa.Bootstrap
             var groundSave = new WorldSaveImage(
                 header, groundProvenance,
                 Array.Empty<WorldChunkSnapshot>(),
-                cropStates: null,
-                gatheringNodeStates: null);
+                crops: null,
+                gatheringNodes: null);
             var floatingSave = new WorldSaveImage(
                 header, floatingProvenance,
                 Array.Empty<WorldChunkSnapshot>(),
-                cropStates: null,
-                gatheringNodeStates: null);
+                crops: null,
+                gatheringNodes: null);
             var groundSnapshot = new WorldDimensionSnapshot(ground.Key, groundSave);
             var floatingSnapshot = new WorldDimensionSnapshot(floating.Key, floatingSave);
             // The active spawn is always in the ground dimension. The given position overrides
@@ -1101,7 +1101,7 @@ namespace IxdeZa.Bootstrap
             generator.AttachTreeAdmission(
                 environment,
                 before,
-                appearanceFailureAction: _ => environment.enabled = false,
+                onFault: _ => environment.enabled = false,
                 after);
         }
 

@@ -21,7 +21,11 @@ public enum VoxelDurablePublicationOutcome
     Committed = SubmittedCommitted,
     Published = SubmittedCommitted,
     PublishedProposedRevision = SubmittedCommitted,
-    Restored = SubmittedCommitted
+    Restored = SubmittedCommitted,
+    // The resolution history's names for a resolved outcome: the submission faulted and the
+    // previous manifest stands, or the submitted content replaced the retained image.
+    Faulted = PreviousCommitted,
+    ContentMismatch = SubmittedCommitted
 }
 
 public interface IVoxelPayloadProposalBackend : IVoxelBackend
