@@ -418,7 +418,13 @@ namespace IxdeZa.Integrations.VoxelPlay4
             AwaitingNativePublication,
             Completed,
             Cancelled,
-            Faulted
+            Faulted,
+            // The names the Bootstrap's lighting drains and generation probe use.
+            Idle = NotStarted,
+            Replayable = NotStarted,
+            GeneratingStructure = Producing,
+            MergingWithTerrain = AwaitingNativePublication,
+            Published = Completed
         }
 
         private enum GenerationWorkStage

@@ -383,7 +383,7 @@ namespace IxdeZa.Bootstrap
                         // unsupported-input, whatever outcome ReobserveAndValidateStep returns.
                         modelGuard?.Invoke();
                         string postYieldConfiguration = ValidateInputs(env, maxIterations, timeoutMilliseconds, allowNonServerMode);
-                        string postYieldStateFailure;
+                        string postYieldStateFailure = null;
                         string postYieldOutcome;
                         if (postYieldConfiguration != null || !ReobserveAndValidateStep(env, scope, meshBoundaryScope, report, out postYieldStateFailure, out postYieldOutcome))
                         {
