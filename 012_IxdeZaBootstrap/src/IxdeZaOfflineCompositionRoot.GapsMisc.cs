@@ -5,6 +5,8 @@ using VoxelPlay;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
 using IxdeZa.Core.Kernel;
+using IxdeZa.Core.Network;
+using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
@@ -100,6 +102,32 @@ namespace IxdeZa.Bootstrap
             double? distance = IxdeZaVoxelToolUse.DistanceSquared(environment, ResolveVoxelActorPosition(_actor), anchor);
             return distance is double value && !double.IsNaN(value) && value >= 0.0
                 && value <= definition.Range * definition.Range;
+        }
+
+        /// <summary>
+        /// The right-click of a held template item: places the template at the aimed anchor with
+        /// the current turns. The item-use input and the voxel click may both offer one click, so
+        /// it is handled at most once a frame. Other clicks pass on to the other uses.
+        /// </summary>
+        private bool TryUseSelectedTemplatePointerAction(IxdeZaVoxelPlacementInput.PointerAction action)
+        {
+            if (action != IxdeZaVoxelPlacementInput.PointerAction.Secondary || !TemplateInputAvailable
+                || !TryReadSelectedTemplate(out VoxelTemplateUseDefinition definition)) return false;
+            if (_templateInputFrame == Time.frameCount) return true;
+            _templateInputFrame = Time.frameCount;
+            if (!TryReadTemplateAnchor(definition, out VoxelAddress anchor))
+            {
+                SetRejectedStatus("Nhắm vào mặt trên của nền trong tầm đặt.");
+                return true;
+            }
+            // A refusal after the commit has reported itself; an earlier one is reported here.
+            if (!TryCommitSelectedTemplate(anchor, _templateTurns, out TemplatePlacementStatus preparation,
+                    out OfflineTemplateCommitResult committed))
+            {
+                if (committed == null) SetRejectedStatus("Chưa đặt được công trình: " + preparation + ".");
+                return true;
+            }
+            return CompleteAcceptedAction(_statusMessage);
         }
 
         /// <summary>Plans the template at the anchor with the current turns; nothing is written.</summary>
