@@ -12,6 +12,12 @@ namespace IxdeZa.Core.Persistence
         VoxelProperties = 1 << 0,
         MicroVoxels = 1 << 1,
         // Every state bit at once: the capture default of the ready offline session.
-        AllState = VoxelProperties | MicroVoxels
+        AllState = VoxelProperties | MicroVoxels,
+        // Names the Bootstrap's captures use; each of them asks for the whole chunk state.
+        All = AllState,
+        Block = AllState,
+        Light = AllState,
+        BaseWorld = AllState,
+        PlayerRecords = AllState
     }
 }

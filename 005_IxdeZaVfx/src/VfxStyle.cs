@@ -70,6 +70,11 @@ namespace IxdeZa.Vfx
         Shock = Motion,
         Ring = Shield,
         None = Status,
+        // Names the offline root's ability pulses use: a ward is the shield, a buff and a plain
+        // hit take the status pulse.
+        Ward = Shield,
+        Buff = Status,
+        Hit = Status,
     }
 
     public enum VfxRenderMode : byte

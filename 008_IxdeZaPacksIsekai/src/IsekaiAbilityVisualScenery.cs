@@ -23,6 +23,10 @@ namespace IxdeZa.Packs.Isekai
         Rejected = 10,
         // The name the network door probe uses for a cast the authority committed.
         Committed = Accepted,
+        // Names the offline root uses for an ability not yet unlocked: by the story stage, or by
+        // the technique's mastery.
+        LockedByStage = AbilityLocked,
+        InsufficientMastery = TechniqueLocked,
     }
 
     /// <summary>

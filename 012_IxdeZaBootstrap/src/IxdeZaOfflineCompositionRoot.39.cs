@@ -83,8 +83,8 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         var crown = StructureWorldAddress(worldX, level + 1, worldZ);
         // Every piece of content must resolve before anything is written.
         if (!_content.TryResolve(IsekaiFarmContent.TilledSoilVoxel, out var tilled)
-            || !_content.TryResolve(IsekaiFarmContent.RiceSeedItem, out var seedItem)
-            || !IsekaiFarmContent.TryGetStageLook(IsekaiFarmContent.RiceCrop, (byte)CropStage.Newborn, out var seedlingLook)
+            || !_content.TryResolve(BuiltInWorldPackIds.RiceSeedItem, out var seedItem)
+            || !IsekaiFarmContent.TryGetStageLook(BuiltInWorldPackIds.RiceCrop, (byte)CropStage.Newborn, out var seedlingLook)
             || !_content.TryResolve(seedlingLook, out var seedling))
             return false;
 
@@ -115,14 +115,14 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         if (!CommitVillageFieldWrites()) return false;
 
         var tick = (uint)CurrentAbilityTick;
-        if (_farmingAuthority.TryPrepareSoil(_actor, standing, tick, ContentHandle.Empty, tilled).IsAccepted
+        if (_farmingAuthority.TryPrepareSoil(_actor, standing, tick, ContentHandle.Invalid, tilled).IsAccepted
             && _farmingAuthority.TryPlant(
                 _actor,
                 crown,
                 seedItem,
                 tick,
                 default,
-                ContentHandle.Empty).IsAccepted)
+                ContentHandle.Invalid).IsAccepted)
             return true;
         // If prepare or plant is refused, the crop record is dropped so no half-sown crop is left
         // registered.

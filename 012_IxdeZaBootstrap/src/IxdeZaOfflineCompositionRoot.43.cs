@@ -435,7 +435,7 @@ namespace IxdeZa.Bootstrap
                 RequireSourceRetirementClear();
                 // The environment is initialized but left inactive for the network root.
                 VoxelAuthoredTreeRuntime.InitializeNativeEnvironment(
-                    environment, keepInitialEnvironmentInactive: true);
+                    environment);
                 enabled = false;
             }
             catch (Exception exception)
@@ -447,7 +447,7 @@ namespace IxdeZa.Bootstrap
 
         void HandleInteractiveQuitRequested()
         {
-            IxdeZaApplicationExit.Request();
+            IxdeZaApplicationExit.Request(0);
         }
 
         void BeginOfflineRuntime(

@@ -307,7 +307,7 @@ namespace IxdeZa.Bootstrap
             // Waiting one frame lets the pending-quit notice render before shutdown is requested.
             yield return null;
             Debug.Log("[IxdeZa Exit] Requesting application shutdown.");
-            IxdeZaApplicationExit.Request();
+            IxdeZaApplicationExit.Request(0);
         }
         public bool RequestNewPlaytestReset()
         {

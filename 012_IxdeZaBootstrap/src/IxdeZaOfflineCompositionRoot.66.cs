@@ -68,7 +68,7 @@ namespace IxdeZa.Bootstrap
                 for (int i = 0; i < steps.Length; i++) { uiSteps[i] = new IxdeZaQuestStepUi(steps[i].Item1, steps[i].Item2); }
                 // Once the first step is done, a delivery's waypoint switches from the
                 // receptionist to the recipient.
-                bool delivering = quest.Kind == IsekaiAdventurerGuild.QuestKind.Delivery && !state.HandedOver
+                bool delivering = quest.Kind == IsekaiAdventurerGuild.QuestKind.Deliver && !state.HandedOver
                     && steps.Length > 0 && steps[0].Item2;
                 yield return new IxdeZaQuestUiEntry("isekai_adventurer_guild",
                     IxdeZa.UI.IxdeZaQuestKind.MainStory, quest.Title, quest.Brief,

@@ -539,7 +539,7 @@ namespace IxdeZa.Bootstrap
         public float AbyssWeight => _abyssWeight;
 
         /// <summary>True while an abyss vision kind is active.</summary>
-        public bool IsAbyssVisionActive => _visionKind != AbyssVisionKind.None;
+        public bool IsAbyssVisionActive => _visionKind != 0;
 
         /// <summary>The abyss ground painter, or null when none is bound.</summary>
         public IxdeZaAbyssGround AbyssGround => _abyssGround;

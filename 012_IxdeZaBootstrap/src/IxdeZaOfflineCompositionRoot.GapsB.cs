@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
@@ -270,6 +271,321 @@ namespace IxdeZa.Bootstrap
                 RecoverFailedIdentityLoadAdoption(ready);
                 throw;
             }
+        }
+        #endregion
+
+        #region Mastery
+        /// <summary>Raised for every mastery commit the authority applied.</summary>
+        public event Action<MasteryAwardResult> MasteryCommitted;
+
+        /// <summary>Announces each mastery whose level rose with the commit.</summary>
+        private void AnnounceMasteryLevels(ProgressionSnapshot before, ProgressionSnapshot after)
+        {
+            if (before == null || after == null || _content == null) return;
+            for (int i = 0; i < after.Masteries.Count; i++)
+            {
+                MasteryEntry entry = after.Masteries[i];
+                int was = 0;
+                for (int j = 0; j < before.Masteries.Count; j++)
+                {
+                    if (before.Masteries[j].Mastery == entry.Mastery) { was = before.Masteries[j].Level; break; }
+                }
+                if (entry.Level <= was) continue;
+                string key = _content.GetDeclaration(entry.Mastery).Key.Value;
+                string name = key.Substring(key.LastIndexOf('/') + 1).Replace('_', ' ');
+                AnnounceSystem("Thông thạo " + name + " đạt cấp " + entry.Level + ".", false);
+            }
+        }
+        #endregion
+
+        #region Save folder
+        /// <summary>An explicit save folder that wins over the command line and the editor
+        /// launch options (ResolvePersistenceBasePath); set before the scene starts.</summary>
+        public static string PersistenceBasePathOverride { get; set; }
+        #endregion
+
+        #region Teardown checks
+        private void RequireProjectileBorrowerDrainedBeforeNativeShutdown()
+        {
+            TimedProjectileItemAuthority custody = RetainedTimedProjectileCustody();
+            if (custody != null && !custody.IsRetired)
+                throw new InvalidOperationException("Projectile borrower must drain before native shutdown and world release.");
+        }
+
+        /// <summary>Cancels the template source request in flight and finishes it, so no capture
+        /// outlives the root.</summary>
+        private void CloseTemplateSourceRequests()
+        {
+            TemplateSourceCaptureRequest request = _templateSourceRequest;
+            if (request == null) return;
+            request.Cancel();
+            FinishTemplateSourceRequest(request);
+        }
+
+        private void OnDestroyStructureProfiling()
+        {
+            if (_structurePaintRecorder.Valid) _structurePaintRecorder.Dispose();
+            if (_structureDetailRecorder.Valid) _structureDetailRecorder.Dispose();
+        }
+        #endregion
+
+        #region System voice
+        /// <summary>Shows the queued system lines, one each frame.</summary>
+        private void ServiceSystemVoice()
+        {
+            if (_systemVoiceQueue.Count == 0) return;
+            (string line, bool urgent) = _systemVoiceQueue.Dequeue();
+            _systemVoiceShownAt = Time.realtimeSinceStartup;
+            AnnounceSystemNow(line, urgent);
+        }
+        #endregion
+
+        #region Travel veil
+        /// <summary>Covers the screen after a portal trip until the arrival is released, the
+        /// structures and roads near it are built and the first view has settled.</summary>
+        private void BeginTravelVeil(ContentKey destination)
+        {
+            if (_travelVeilActive) EndTravelVeil("restart");
+            _travelVeil ??= IxdeZaTravelVeil.For(gameObject);
+            _travelVeil.Show(destination == BuiltInWorldPackIds.FloatingIslandsDimension
+                ? "Vương quốc Thượng Khung" : "Thung lũng Bến Giới", true);
+            _travelVeilActive = true;
+            _travelVeilPhase = TravelVeilPhase.Arrival;
+            _travelVeilStarted = Time.realtimeSinceStartup;
+            _travelVeilDeadline = _travelVeilStarted + TravelVeilTimeoutSeconds;
+            _travelVeilMostSites = 0;
+            _travelVeilChunksAtStart = _structureSightBacklog;
+            _travelVeilSettle = null;
+            _travelVeilFroze = false;
+            Debug.Log("IXDEZA_TRAVEL_VEIL begin dimension=" + destination);
+        }
+
+        /// <summary>Holds the controller still under the veil; EndTravelVeil gives it back.</summary>
+        private void FreezeControllerForTravelVeil()
+        {
+            if (_travelVeilFroze || controller == null) return;
+            _travelVeilControllerWas = controller.enabled;
+            controller.enabled = false;
+            _travelVeilFroze = true;
+        }
+
+        private void ServiceTravelVeil()
+        {
+            if (!_travelVeilActive) return;
+            float now = Time.realtimeSinceStartup;
+            if (now >= _travelVeilDeadline || controller == null)
+            {
+                EndTravelVeil(controller == null ? "no-controller" : "timeout");
+                return;
+            }
+            Vector3 position = controller.transform.position;
+            switch (_travelVeilPhase)
+            {
+                case TravelVeilPhase.Arrival:
+                    _travelVeil.Report(0.1f, _travelVeil.Say("Đặt chân tới nơi", "Arriving"), null);
+                    if (!IsTravelArrivalHeld) _travelVeilPhase = TravelVeilPhase.Structures;
+                    break;
+                case TravelVeilPhase.Structures:
+                {
+                    int remaining = CountNearbyStructureWork();
+                    _travelVeilMostSites = Mathf.Max(_travelVeilMostSites, remaining);
+                    float built = _travelVeilMostSites > 0 ? 1f - remaining / (float)_travelVeilMostSites : 1f;
+                    _travelVeil.Report(0.1f + 0.5f * built, _travelVeil.Say("Dựng công trình", "Raising the buildings"),
+                        remaining > 0 ? _travelVeil.Say("Còn " + remaining + " công trình", remaining + " left") : string.Empty);
+                    if (remaining == 0) _travelVeilPhase = TravelVeilPhase.Roads;
+                    break;
+                }
+                case TravelVeilPhase.Roads:
+                    _travelVeil.Report(0.65f, _travelVeil.Say("Trải đường", "Laying the roads"), string.Empty);
+                    if (!KingdomRoadStretchesPendingNear(position))
+                    {
+                        _travelVeilPhase = TravelVeilPhase.View;
+                        _travelVeilSettle = WorldSettleEnabled ? BeginWorldViewSettle(position) : null;
+                    }
+                    break;
+                case TravelVeilPhase.View:
+                {
+                    float fraction = 1f;
+                    if (_travelVeilSettle != null && !StepWorldViewSettle(_travelVeilSettle, out fraction))
+                    {
+                        _travelVeil.Report(0.7f + 0.3f * fraction, _travelVeil.Say("Mở tầm nhìn", "Opening the view"), string.Empty);
+                        break;
+                    }
+                    EndTravelVeil("arrived");
+                    break;
+                }
+            }
+        }
+
+        private void EndTravelVeil(string reason)
+        {
+            if (!_travelVeilActive) return;
+            _travelVeilActive = false;
+            if (_travelVeilSettle != null)
+            {
+                EndWorldViewSettle(_travelVeilSettle, "travel");
+                _travelVeilSettle = null;
+            }
+            if (_travelVeilFroze && controller != null) controller.enabled = _travelVeilControllerWas;
+            _travelVeilFroze = false;
+            if (_travelVeil != null) _travelVeil.Hide();
+            Debug.Log("IXDEZA_TRAVEL_VEIL end reason=" + reason + " seconds="
+                + (Time.realtimeSinceStartup - _travelVeilStarted).ToString("F1"));
+        }
+        #endregion
+
+        #region Structure entry
+        /// <summary>Unfinished structure work in the active dimension near the player, which holds
+        /// the controller back at entry.</summary>
+        private bool HasNearbyStructureWorkBeforeLift() => HasNearbyStructureWork();
+
+        /// <summary>Unfinished structure placements of the world.</summary>
+        private int PendingStructurePlacementCount
+        {
+            get
+            {
+                if (_structurePlacementJobs == null) return 0;
+                int pending = 0;
+                for (int i = 0; i < _structurePlacementJobs.Count; i++)
+                    if (!_structurePlacementJobs[i].Finished) pending++;
+                return pending;
+            }
+        }
+
+        /// <summary>Lifts the voxel engine's frame budget to the settle budget for the entry; the
+        /// budget it had comes back with ReleaseGeneratedChunkCreation.</summary>
+        private void RaiseSettleBudget()
+        {
+            if (environment == null) return;
+            if (_settleBudgetWas < 0L) _settleBudgetWas = environment.maxCPUTimePerFrame;
+            environment.maxCPUTimePerFrame = (int)Math.Max(environment.maxCPUTimePerFrame, WorldSettleBudgetMs);
+        }
+
+        /// <summary>Notes, once each, the seconds since the entry began at which the nearby sites
+        /// finished.</summary>
+        private void NoteEntrySitesDone(float startedAt)
+        {
+            if (_structurePlacementJobs == null) return;
+            Vector3 anchor = controller != null ? controller.transform.position : transform.position;
+            foreach (StructurePlacementJob job in _structurePlacementJobs)
+            {
+                string key = job.Nominal.Key.Value;
+                if (!job.Finished || _entrySitesDone.ContainsKey(key) || !IsEntryOrNearStructure(job, anchor)) continue;
+                _entrySitesDone[key] = Time.realtimeSinceStartup - startedAt;
+            }
+        }
+
+        private string EntrySitesSummary()
+        {
+            if (_entrySitesDone.Count == 0) return string.Empty;
+            var parts = new List<string>(_entrySitesDone.Count);
+            foreach (KeyValuePair<string, float> site in _entrySitesDone)
+                parts.Add(site.Key + "@" + site.Value.ToString("F1"));
+            return " sites=" + string.Join(",", parts);
+        }
+
+        /// <summary>Lets the generated chunks held back for the entry be created, and gives the
+        /// voxel engine its own frame budget back.</summary>
+        private void ReleaseGeneratedChunkCreation(string reason)
+        {
+            int released = _backend != null ? _backend.ReleaseDeferredGeneratedChunkCreation() : 0;
+            if (_settleBudgetWas >= 0L && environment != null)
+            {
+                environment.maxCPUTimePerFrame = (int)_settleBudgetWas;
+                _settleBudgetWas = -1L;
+            }
+            Debug.Log("IXDEZA_GENERATED_CHUNKS_RELEASED reason=" + reason + " chunks=" + released);
+        }
+
+        /// <summary>Frame rate over the first PostEntryFpsWindowSeconds after the entry.</summary>
+        private IEnumerator MeasurePostEntryFrames(string reason)
+        {
+            float started = Time.realtimeSinceStartup;
+            float last = started;
+            float worst = 0f;
+            int frames = 0;
+            while (Time.realtimeSinceStartup - started < PostEntryFpsWindowSeconds)
+            {
+                yield return null;
+                float now = Time.realtimeSinceStartup;
+                worst = Mathf.Max(worst, now - last);
+                last = now;
+                frames++;
+            }
+            float seconds = Time.realtimeSinceStartup - started;
+            Debug.Log("IXDEZA_POST_ENTRY_FPS reason=" + reason + " fps=" + (frames / Mathf.Max(seconds, 0.001f)).ToString("F1")
+                + " worstMs=" + (worst * 1000f).ToString("F0"));
+        }
+
+        /// <summary>Logs the structure service when it took a long part of the frame.</summary>
+        private void NoteLongFrameParts(long startedTimestamp)
+        {
+            double ms = (Stopwatch.GetTimestamp() - startedTimestamp) * 1000.0 / Stopwatch.Frequency;
+            if (ms < 50.0) return;
+            Debug.Log("IXDEZA_LONG_FRAME part=structures ms=" + ms.ToString("F0")
+                + " pending=" + PendingStructurePlacementCount);
+        }
+        #endregion
+
+        #region Structure service
+        /// <summary>
+        /// Drives the structure placements of an Isekai world once a frame: the job list is built
+        /// on first use and takes the recorded placements, the home village is sited, the arrival
+        /// hold, spread, village grounds, kingdom roads and far silhouettes are serviced, and the
+        /// jobs near the player, then those in sight, advance within the frame budget.
+        /// </summary>
+        private void ServiceStructurePlacements()
+        {
+            if (_selectedPack != IxdeZaBuiltInPack.Isekai || _activePack == null || controller == null
+                || environment == null || !environment.initialized) return;
+            if (_structurePlacementJobs == null)
+            {
+                _structurePlacementJobs = BuildStructurePlacementJobs();
+                foreach (StructurePlacementJob job in _structurePlacementJobs) ApplyStructureRecord(job);
+                _structurePlacementOwner = _structurePlacementJobs;
+            }
+            ContentKey dimension = ActiveDimension;
+            if (_structurePlacementDimension != dimension)
+            {
+                // A new dimension is entered from the sky, and its visit settles anew.
+                _structurePlacementDimension = dimension;
+                _structurePlacementSkyArrival = true;
+                _structureVisitSettled = false;
+            }
+            if (!_homeVillagePlaced && dimension == BuiltInWorldPackIds.GroundDimension) PlaceHomeVillage();
+            Vector3 actor = controller.transform.position;
+            HoldActorOnStructureArrival(actor);
+            ServiceStructureSpread(actor, dimension);
+            ServiceVillageGrounds(actor);
+            ServiceKingdomRoads(actor);
+            ServiceStructureFarLand();
+            Stopwatch budget = Stopwatch.StartNew();
+            do
+            {
+                int before = _structureProgress;
+                StepStructureJobsIn(_structurePlacementJobs, actor, dimension, false);
+                if (_structureProgress == before) break;
+            } while (budget.ElapsedMilliseconds < StructureSiteFrameBudgetMs);
+            if (OrderStructureJobsInSight(actor, dimension))
+            {
+                _structureSightPass = true;
+                try { StepStructureJobsIn(_structureSightOrder, actor, dimension, true); }
+                finally { _structureSightPass = false; }
+            }
+        }
+
+        /// <summary>A structure recorded by an earlier launch stands in the saved world: it is
+        /// registered once with the generated structures and needs no build.</summary>
+        private bool RegisterRecordedStructure(StructurePlacementJob job)
+        {
+            if (!job.Recorded) return false;
+            _structureGenerationJobs ??= new List<StructurePlacementJob>();
+            if (!_structureGenerationJobs.Contains(job))
+            {
+                _structureGenerationJobs.Add(job);
+                _structureGenerationRegistered++;
+            }
+            return true;
         }
         #endregion
     }
