@@ -11,7 +11,7 @@ namespace IxdeZa.Bootstrap
 {
     /// <summary>
     /// Sky-island transition corpus for the publication and rendered seam probes. From the
-    /// verified payload's selected island it paints the surface chunk at the island's centre and,
+    /// verified payload's selected island it paints the surface chunks at the island's centre and,
     /// in each of the four axis directions, the chunk holding the island's last owned (rim)
     /// column, checking every cell against the policy's column contract. Each direction also
     /// records the rim-to-open-air transition the seam probe later inspects.
@@ -85,7 +85,15 @@ namespace IxdeZa.Bootstrap
             if (owner == null) throw new InvalidOperationException("Selected positive source row has no matching owner decision.");
 
             int seed = env.world.seed;
-            var targets = new List<Row> { new Row { kind = "surface", x = FloorAligned(owner.sampleX), y = FloorAligned(owner.top), z = FloorAligned(owner.sampleZ) } };
+            // The surface chunk at the island's centre comes with its neighbours at +16 in X and
+            // in Z, as the edge probe lays out its seam sample, so adjacent targets share faces.
+            int surfaceX = FloorAligned(owner.sampleX), surfaceY = FloorAligned(owner.top), surfaceZ = FloorAligned(owner.sampleZ);
+            var targets = new List<Row>
+            {
+                new Row { kind = "surface", x = surfaceX, y = surfaceY, z = surfaceZ },
+                new Row { kind = "surface", x = surfaceX + 16, y = surfaceY, z = surfaceZ },
+                new Row { kind = "surface", x = surfaceX, y = surfaceY, z = surfaceZ + 16 },
+            };
             var transitions = new List<Row>();
             var directions = new List<(string name, int dx, int dz)> { ("+X", 1, 0), ("-X", -1, 0), ("+Z", 0, 1), ("-Z", 0, -1) };
             if (reverse) directions.Reverse();
