@@ -24,7 +24,7 @@ namespace IxdeZa.Bootstrap
             var rows=new System.Collections.Generic.List<ExpectedRow>();
             for(int pass=0;pass<2;pass++)
             {
-                var sequence=pass==0?cells:cells.Reverse().ToArray();
+                var sequence=pass==0?cells:cells.AsEnumerable().Reverse().ToArray();
                 for(int step=0;step<sequence.Length;step++)
                 {
                     var row=new ExpectedRow{leg=pass,step=step,target=sequence[step],rising=step>0&&sequence[step].y>sequence[step-1].y};
