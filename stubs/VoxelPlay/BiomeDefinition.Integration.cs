@@ -10,8 +10,8 @@ namespace VoxelPlay {
         public VoxelDefinition voxelWater;
         public VoxelDefinition voxelShore;
         public VoxelDefinition voxelLakeBed;
-        public BiomeAdditionalVoxel[] voxelTopAdditional;
-        public BiomeAdditionalVoxel[] voxelDirtAdditional;
+        public BiomeSurfaceVoxel[] voxelTopAdditional;
+        public BiomeUndergroundVoxel[] voxelDirtAdditional;
         public BiomeOre[] ores;
         [Range(0, 1)]
         public float treeDensity;
@@ -33,23 +33,25 @@ namespace VoxelPlay {
         VoxelDefinition[][] allDirtVoxels;
 
         public VoxelDefinition GetVoxelTop(Vector3 position) {
-            return Pick(voxelTop, voxelTopAdditional, position);
-        }
-
-        public VoxelDefinition GetVoxelDirt(Vector3 position) {
-            return Pick(voxelDirt, voxelDirtAdditional, position);
-        }
-
-        static VoxelDefinition Pick(VoxelDefinition main, BiomeAdditionalVoxel[] additional, Vector3 position) {
-            if (additional == null || additional.Length == 0) return main;
-            float r = WorldRand.GetValueNoState(position);
-            float acc = 0;
-            foreach (BiomeAdditionalVoxel extra in additional) {
+            if (voxelTopAdditional == null || voxelTopAdditional.Length == 0) return voxelTop;
+            float r = WorldRand.GetValueNoState(position), acc = 0;
+            foreach (BiomeSurfaceVoxel extra in voxelTopAdditional) {
                 if (extra == null || extra.voxelDefinition == null) continue;
                 acc += extra.probability;
                 if (r < acc) return extra.voxelDefinition;
             }
-            return main;
+            return voxelTop;
+        }
+
+        public VoxelDefinition GetVoxelDirt(Vector3 position) {
+            if (voxelDirtAdditional == null || voxelDirtAdditional.Length == 0) return voxelDirt;
+            float r = WorldRand.GetValueNoState(position), acc = 0;
+            foreach (BiomeUndergroundVoxel extra in voxelDirtAdditional) {
+                if (extra == null || extra.voxelDefinition == null) continue;
+                acc += extra.probability;
+                if (r < acc) return extra.voxelDefinition;
+            }
+            return voxelDirt;
         }
     }
 }

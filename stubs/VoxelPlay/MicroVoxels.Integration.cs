@@ -18,8 +18,8 @@ namespace VoxelPlay {
         public bool placedInCell;
         /// <summary>True while the grid is shared by several cells (copy before editing).</summary>
         public bool isShared;
-        /// <summary>The template this grid was copied from.</summary>
-        public MicroVoxels prototype;
+        /// <summary>The shared mesh data of this grid's shape.</summary>
+        public MicroVoxelsPrototype prototype;
         public bool needsMeshDataUpdate;
 
         /// <summary>Occupied micro voxels, always counted from the grid (a set value is not kept).</summary>

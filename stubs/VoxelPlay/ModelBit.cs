@@ -11,7 +11,8 @@ namespace VoxelPlay {
         public VoxelDefinition voxelDefinition;
         public bool isEmpty;
         public Color32 color;
-        public int rotation;
+        /// <summary>Texture rotation of the voxel in degrees (0, 90, 180 or 270).</summary>
+        public float rotation;
         /// <summary>Colour the model shows, set by ModelDefinition.ComputeFinalColors.</summary>
         [NonSerialized]
         public Color32 finalColor;

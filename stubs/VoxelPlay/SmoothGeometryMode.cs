@@ -5,6 +5,9 @@ namespace VoxelPlay {
         Enabled = 1,
         Always = 2,
         SubVoxel = 3,
-        NoSmoothing = Disabled
+        NoSmoothing = Disabled,
+        Off = Disabled,
+        /// <summary>Blocky geometry with smooth lighting (no smooth geometry).</summary>
+        SmoothLighting = Disabled
     }
 }

@@ -5,7 +5,7 @@ namespace VoxelPlay {
     public partial struct Voxel {
 
         public void SetFlags(byte value) {
-            flags = value;
+            _flags = value;
         }
 
         /// <summary>Makes the cell a full opaque voxel of the definition, keeping its light.</summary>
@@ -15,7 +15,7 @@ namespace VoxelPlay {
             green = type.tintColor.g;
             blue = type.tintColor.b;
             opaque = 15;
-            flags = 0;
+            _flags = 0;
         }
 
         /// <summary>Makes the cell full water of the definition, keeping its light.</summary>
@@ -25,7 +25,7 @@ namespace VoxelPlay {
             green = water.tintColor.g;
             blue = water.tintColor.b;
             opaque = water.opaque;
-            flags = WATER_MASK;
+            _flags = WATER_MASK;
         }
     }
 }

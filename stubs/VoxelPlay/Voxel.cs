@@ -17,7 +17,7 @@ namespace VoxelPlay {
         public byte light;
         public byte torchLight;
         public byte opaque;
-        byte flags;
+        byte _flags;
 
         public static readonly Voxel Empty = default(Voxel);
 
@@ -65,7 +65,7 @@ namespace VoxelPlay {
             typeIndex = type.index;
             this.color = color;
             opaque = type.opaque;
-            flags = (byte)(type.renderType == RenderType.Water ? WATER_MASK : 0);
+            _flags = (byte)(type.renderType == RenderType.Water ? WATER_MASK : 0);
         }
 
         /// <summary>Empties the cell, keeping the given light.</summary>
@@ -75,24 +75,24 @@ namespace VoxelPlay {
         }
 
         public byte GetFlags() {
-            return flags;
+            return _flags;
         }
 
         public int GetWaterLevel() {
-            return hasWater ? flags & WATER_MASK : 0;
+            return hasWater ? _flags & WATER_MASK : 0;
         }
 
         public void SetWaterLevel(int level) {
-            flags = (byte)((flags & ~WATER_MASK) | Mathf.Clamp(level, 0, 15));
+            _flags = (byte)((_flags & ~WATER_MASK) | Mathf.Clamp(level, 0, 15));
         }
 
         /// <summary>Texture rotation in quarter turns (0..3).</summary>
         public int GetTextureRotation() {
-            return (flags & ROTATION_MASK) >> ROTATION_SHIFT;
+            return (_flags & ROTATION_MASK) >> ROTATION_SHIFT;
         }
 
         public void SetTextureRotation(int quarterTurns) {
-            flags = (byte)((flags & ~ROTATION_MASK) | ((quarterTurns & 3) << ROTATION_SHIFT));
+            _flags = (byte)((_flags & ~ROTATION_MASK) | ((quarterTurns & 3) << ROTATION_SHIFT));
         }
 
         public float GetTextureRotationDegrees() {

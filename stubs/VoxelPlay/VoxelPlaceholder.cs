@@ -6,7 +6,7 @@ namespace VoxelPlay {
 
     public partial class VoxelPlaceholder : MonoBehaviour {
 
-        public struct ModelParts {
+        public partial struct ModelParts {
             public MeshFilter meshFilter;
             public MeshRenderer meshRenderer;
         }

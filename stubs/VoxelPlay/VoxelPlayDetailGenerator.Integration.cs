@@ -6,8 +6,8 @@ namespace VoxelPlay {
 
     public abstract partial class VoxelPlayDetailGenerator {
 
-        protected readonly List<VoxelChunk> pendingDetailChunks = new List<VoxelChunk>();
-        protected bool busy;
+        public readonly Queue<VoxelChunk> pendingDetailChunks = new Queue<VoxelChunk>();
+        public bool busy;
 
         /// <summary>Position of this generator in the current world's detail generators, or -1.</summary>
         public int detailGeneratorIndex {

@@ -146,7 +146,7 @@ namespace VoxelPlay {
                 chunk.isAboveSurface = aboveSurface;
             } else {
                 VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
-                if (tg != null) {
+                if (tg != null && tg.enabled) {
                     if (!tg.isInitialized) tg.Initialize();
                     tg.PaintChunk(chunk);
                 }

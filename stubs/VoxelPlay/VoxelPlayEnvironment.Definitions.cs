@@ -30,6 +30,11 @@ namespace VoxelPlay {
             AddVoxelDefinition(BuiltInDefinition(ref holeDefinition, "VoxelHole"));
             AddVoxelDefinition(BuiltInDefinition(ref reservedDefinition, "VoxelReserved"));
             AddVoxelDefinition(defaultVoxel);
+            AddWorldVoxelDefinitions();
+        }
+
+        /// <summary>Adds the voxels the world definition names: its extra voxels, biome voxels and the terrain generator's.</summary>
+        void AddWorldVoxelDefinitions() {
             if (world == null) return;
             if (world.moreVoxels != null) AddVoxelDefinitions(world.moreVoxels);
             AddBiomeVoxels(world.defaultBiome);

@@ -34,7 +34,7 @@ namespace VoxelPlay {
         /// <summary>Makes the missing chunks around the player, nearest rings first, until endTime.</summary>
         void UpdateChunkStreaming(long endTime) {
             Transform anchor = GetAnchor();
-            if (anchor == null) return;
+            if (anchor == null || !generateAroundCamera) return;
             GetChunkCoordinates(anchor.position, out int cx, out int cy, out int cz);
             for (int r = 0; r <= visibleChunksDistance; r++) {
                 for (int z = -r; z <= r; z++) {

@@ -161,7 +161,7 @@ namespace VoxelPlay {
                             voxelIndex = y * sz * sx + z * sx + x,
                             voxelDefinition = voxel.type,
                             color = captureColors ? voxel.color : new Color32(255, 255, 255, 255),
-                            rotation = voxel.GetTextureRotation()
+                            rotation = voxel.GetTextureRotationDegrees()
                         });
                     }
             model.bits = bits.ToArray();

@@ -130,8 +130,9 @@ namespace VoxelPlay {
             return voxel.light | (voxel.torchLight << 12);
         }
 
-        /// <summary>Marks a chunk (and its neighbours if asked) to be drawn again; the stand-in renders it at once.</summary>
-        public void ChunkRedraw(VoxelChunk chunk, bool includeNeighbours = false, bool refreshLightmap = true, bool refreshMesh = true, bool ignoreFrustum = false) {
+        /// <summary>Marks a chunk (and its neighbours if asked) to be drawn again; the stand-in renders it at once
+        /// (which meshes to update makes no difference when nothing is drawn).</summary>
+        public void ChunkRedraw(VoxelChunk chunk, bool includeNeighbours = false, bool refreshLightmap = true, bool refreshMesh = true, bool ignoreFrustum = false, bool updateSolidMesh = true, bool updateTransparentMesh = true, bool updateGrass = true) {
             if (chunk == null) return;
             if (refreshLightmap) chunk.needsLightmapRebuild = false;
             RenderChunk(chunk);

@@ -61,6 +61,22 @@ namespace VoxelPlay {
             return RayCast(origin, direction, out hitInfo, maxDistance, traceDistance, blockMask, layerMask, ignoreInvisibleVoxels, ignoreTransparentVoxels, ignoreWater);
         }
 
+        /// <summary>The same ray cast with only a distance and the layers to hit (the stand-in's world has no layers).</summary>
+        public bool RayCast(Vector3d origin, Vector3 direction, out VoxelHitInfo hitInfo, float maxDistance, LayerMask layers) {
+            return RayCast(origin, direction, out hitInfo, maxDistance, 0, ColliderTypes.AnyCollider, layers);
+        }
+
+        /// <summary>The same ray cast; trigger colliders, which the stand-in does not have, are hit or not as asked.</summary>
+        public bool RayCast(Vector3d origin, Vector3 direction, out VoxelHitInfo hitInfo, float maxDistance, int traceDistance, ColliderTypes blockMask, int layerMask, bool queryTriggerInteraction, IgnoreWaterOption ignoreWater) {
+            return RayCast(origin, direction, out hitInfo, maxDistance, traceDistance, blockMask, layerMask, false, false, ignoreWater);
+        }
+
+        /// <summary>The same ray cast by distance, with a material filter and a colliders-only switch the
+        /// stand-in has nothing to apply to (every voxel is its own collider).</summary>
+        public bool RayCast(Vector3d origin, Vector3 direction, out VoxelHitInfo hitInfo, ColliderTypes colliderTypes, float distance, int layerMask, int materialFilter, bool onlyColliders, IgnoreWaterOption ignoreWater) {
+            return RayCast(origin, direction, out hitInfo, distance, 0, colliderTypes, layerMask, false, false, ignoreWater);
+        }
+
         static bool StopsRay(Voxel voxel, int minOpaque, bool ignoreTransparentVoxels, IgnoreWaterOption ignoreWater) {
             VoxelDefinition type = voxel.type;
             if (type == null) return false;

@@ -24,8 +24,6 @@ namespace VoxelPlay {
 
         public bool applicationIsPlaying => Application.isPlaying;
         public Camera currentCamera => cameraMain;
-        public int vegetationInCreationQueueCount => 0;
-        public int treesInCreationQueueCount => 0;
 
         public int heightMapCacheCount => heightMapCache.Count;
 

@@ -10,8 +10,8 @@ namespace VoxelPlay {
         public float footstepPitchVariation;
         /// <summary>Scale applied to gravity while falling.</summary>
         public float gravityMultiplier = 1f;
-        /// <summary>The crosshair passes through water voxels.</summary>
-        public bool ignoreWater = true;
+        /// <summary>Whether the crosshair passes through water voxels.</summary>
+        public IgnoreWaterOption ignoreWater = IgnoreWaterOption.Ignore;
         /// <summary>At start the player is moved to flat ground, trying up to startOnFlatIterations places.</summary>
         public bool startOnFlat = true;
         public int startOnFlatIterations = 50;

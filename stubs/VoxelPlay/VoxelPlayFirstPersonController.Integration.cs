@@ -39,7 +39,7 @@ namespace VoxelPlay {
         }
 
         /// <summary>Records a position the player was put at as free of solid voxels.</summary>
-        protected void AnnotateNonCollidingPosition(Vector3 position) {
+        public void AnnotateNonCollidingPosition(Vector3 position) {
             lastNonCollidingPosition = position;
         }
     }

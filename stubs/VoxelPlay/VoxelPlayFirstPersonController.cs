@@ -13,13 +13,11 @@ namespace VoxelPlay {
         const float GRAVITY = 20f;
 
         [Header("Look")]
-        public float mouseSensitivity = 2f;
-        public bool mouseLook = true;
+        public MouseLook mouseLook = new MouseLook();
 
         [Tooltip("Ctrl+Space toggles flying")]
         public bool manageFly = true;
 
-        float pitch;
         float verticalSpeed;
         Vector3 externalForce;
 
@@ -49,7 +47,7 @@ namespace VoxelPlay {
             if (env == null) env = VoxelPlayEnvironment.instance;
             if (env == null || !env.initialized || env.input == null) return;
             VoxelPlayInputController input = env.input;
-            if (mouseLook) UpdateLook();
+            if (mouseLook != null) UpdateLook();
             if (manageFly && input.GetButtonDown(InputButtonNames.Jump) && input.GetButton(InputButtonNames.LeftControl)) isFlying = !isFlying;
             isRunning = input.GetButton(InputButtonNames.LeftShift);
             Vector3 forward = transform.forward;
@@ -88,14 +86,13 @@ namespace VoxelPlay {
             Camera cam = env != null && env.cameraMain != null ? env.cameraMain : Camera.main;
             if (cam == null || cam.transform == transform || cam.transform.IsChildOf(transform)) return;
             cam.transform.position = transform.position + new Vector3(0, GetCharacterHeight() * 0.4f, 0);
-            cam.transform.rotation = Quaternion.Euler(pitch, transform.eulerAngles.y, 0);
+            cam.transform.rotation = Quaternion.Euler(mouseLook != null ? mouseLook.pitch : 0f, transform.eulerAngles.y, 0);
         }
 
         /// <summary>Turns the body with the mouse's x movement and tilts the view with its y movement.</summary>
         public virtual void UpdateLook() {
             if (env == null || env.input == null) return;
-            transform.Rotate(0, env.input.mouseX * mouseSensitivity, 0);
-            pitch = Mathf.Clamp(pitch - env.input.mouseY * mouseSensitivity, -89f, 89f);
+            mouseLook.LookRotation(transform, env.input);
         }
 
         /// <summary>Moves horizontally unless solid voxels block the body, then falls onto or rises from the ground.</summary>
@@ -200,7 +197,7 @@ namespace VoxelPlay {
         public void UpdateCrosshair() {
             Camera cam = env.cameraMain != null ? env.cameraMain : Camera.main;
             Transform view = cam != null ? cam.transform : transform;
-            crosshairOnBlock = env.RayCast(view.position, view.forward, out crosshairHitInfo, crosshairMaxDistance, 0, ColliderTypes.IgnorePlayer, crosshairHitLayerMask);
+            crosshairOnBlock = env.RayCast(view.position, view.forward, out crosshairHitInfo, crosshairMaxDistance, 0, ColliderTypes.IgnorePlayer, crosshairHitLayerMask, false, false, ignoreWater);
         }
     }
 }

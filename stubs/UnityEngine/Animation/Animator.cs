@@ -22,6 +22,22 @@ namespace UnityEngine
         /// <summary>The state last asked for by Play or CrossFade (stand-in diagnostics).</summary>
         public int currentStateHash { get; private set; }
 
+        int m_FullPathHash, m_ShortNameHash;
+
+        void SetState(string stateName)
+        {
+            stateName = stateName ?? "";
+            int dot = stateName.LastIndexOf('.');
+            currentStateHash = StringToHash(stateName);
+            m_FullPathHash = dot >= 0 ? currentStateHash : StringToHash(GetLayerName(0) + "." + stateName);
+            m_ShortNameHash = dot >= 0 ? StringToHash(stateName.Substring(dot + 1)) : currentStateHash;
+        }
+
+        void SetState(int stateNameHash)
+        {
+            currentStateHash = m_FullPathHash = m_ShortNameHash = stateNameHash;
+        }
+
         public static int StringToHash(string name)
         {
             // FNV-1a: stable across runs.
@@ -52,10 +68,10 @@ namespace UnityEngine
         public void ResetTrigger(string name) => m_Bools[StringToHash(name)] = false;
         public void ResetTrigger(int id) => m_Bools[id] = false;
 
-        public void Play(string stateName) => currentStateHash = StringToHash(stateName);
+        public void Play(string stateName) => SetState(stateName);
         public void Play(string stateName, int layer) => Play(stateName);
         public void Play(string stateName, int layer, float normalizedTime) => Play(stateName);
-        public void Play(int stateNameHash) => currentStateHash = stateNameHash;
+        public void Play(int stateNameHash) => SetState(stateNameHash);
         public void Play(int stateNameHash, int layer) => Play(stateNameHash);
         public void Play(int stateNameHash, int layer, float normalizedTime) => Play(stateNameHash);
         public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName);

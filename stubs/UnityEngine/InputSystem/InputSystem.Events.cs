@@ -32,7 +32,11 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>Applies queued events now (Unity's manual update).</summary>
-        public static void Update() => ProcessQueued();
+        public static void Update()
+        {
+            ProcessQueued();
+            RaiseAfterUpdate();
+        }
 
         static void ProcessQueued()
         {

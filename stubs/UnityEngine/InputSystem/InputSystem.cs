@@ -90,6 +90,7 @@ namespace UnityEngine.InputSystem
                 d.BeginFrame();
                 d.lastUpdateTime = Time.realtimeSinceStartupAsDouble;
             }
+            RaiseAfterUpdate();
         }
     }
 }

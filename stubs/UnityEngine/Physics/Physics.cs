@@ -42,7 +42,7 @@ namespace UnityEngine
             }
         }
 
-        static Vector3 FaceNormal(Bounds b, Vector3 p)
+        internal static Vector3 FaceNormal(Bounds b, Vector3 p)
         {
             Vector3 d = p - b.center, e = b.extents;
             float bx = e.x > 0f ? Mathf.Abs(d.x) / e.x : 0f;

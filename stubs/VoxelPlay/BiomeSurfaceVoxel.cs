@@ -1,10 +1,10 @@
-// Stand-in for Voxel Play's additional biome voxel: another top or dirt voxel a biome mixes in.
+// Stand-in for Voxel Play's BiomeSurfaceVoxel: another top voxel a biome mixes in, with its share.
 using System;
 
 namespace VoxelPlay {
 
     [Serializable]
-    public partial class BiomeAdditionalVoxel {
+    public partial class BiomeSurfaceVoxel {
         public VoxelDefinition voxelDefinition;
         public float probability;
     }
