@@ -396,7 +396,7 @@ namespace IxdeZa.Bootstrap
                                 && keptCrop.Stage == CropStage.Prepared
                                 && (FarmLayout == null
                                     || !FarmLayout.TryStepBelow(address, out var tendedBelow)
-                                    || !tendedBelow.TryRead(out var tendedSurface)
+                                    || !VoxelCallers.TryRead(tendedBelow, out var tendedSurface)
                                     || !_content.TryResolve(IsekaiFarmContent.TilledSoilVoxel, out var tendedTilled)
                                     || tendedSurface.Content != tendedTilled))
                             {
@@ -520,13 +520,13 @@ namespace IxdeZa.Bootstrap
             }
             // An occupied space above rejects with a message and returns true. Clicks that are not
             // a sowing at all return false silently.
-            if (above.TryRead(out var occupied) && !occupied.IsEmpty)
+            if (VoxelCallers.TryRead(above, out var occupied) && !occupied.IsEmpty)
             {
                 SetRejectedStatus("Không gian bên trên đã có khối cản trở.");
                 _playerUi?.ShowInteractionFeedback(BuiltInLocalizationKeys.SubmissionRejected, IxdeZaUiMessageSeverity.Notice);
                 return true;
             }
-            if (!address.TryRead(out var below) || below.IsEmpty)
+            if (!VoxelCallers.TryRead(address, out var below) || below.IsEmpty)
             {
                 return false;
             }

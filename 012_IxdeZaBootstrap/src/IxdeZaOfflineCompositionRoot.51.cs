@@ -387,13 +387,13 @@ namespace IxdeZa.Bootstrap
                             CaptureIdentityInventory(null),
                             CaptureIdentityProgression(null),
                             abilityImage, _chunkRevisions, out saving,
-                            gathering: _gatheringAuthority)) return false;
+                            gatheringAuthority: _gatheringAuthority)) return false;
                         _backgroundSave = saving;
                         return true;
                     }
                     SaveGeneration = _identitySession.Save(capture,
                         CaptureIdentityInventory(null), CaptureIdentityProgression(null),
-                        abilityImage, _chunkRevisions, gathering: _gatheringAuthority);
+                        abilityImage, _chunkRevisions, gatheringAuthority: _gatheringAuthority);
                     // Cleared only after a synchronous save returns without throwing.
                     _creativeEditsUnsaved = false;
                     NoteGenerationSaved();
@@ -409,7 +409,7 @@ namespace IxdeZa.Bootstrap
                     _saveCoordinator.Save(_saveBasePath,
                     _activePack.RootManifest.Id, _activePack.RootManifest.Version, _packSetHash,
                     _content, VoxelCallers, _chunkRevisions, _inventories, _progressions,
-                    ChunkPayloadFlags.Block | ChunkPayloadFlags.Light, gathering: _gatheringAuthority) :
+                    ChunkPayloadFlags.Block | ChunkPayloadFlags.Light, gatheringAuthority: _gatheringAuthority) :
                     _saveCoordinator.Save(_saveBasePath,
                         _activePack.RootManifest.Id, _activePack.RootManifest.Version,
                         _packSetHash, _content, VoxelCallers, _chunkRevisions,

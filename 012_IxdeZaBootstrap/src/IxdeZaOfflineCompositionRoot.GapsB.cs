@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
+using UnityEngine.UI;
 using VoxelPlay;
 using IxdeZa.Core.Application;
 using IxdeZa.Core.Content;
@@ -586,6 +587,203 @@ namespace IxdeZa.Bootstrap
                 _structureGenerationRegistered++;
             }
             return true;
+        }
+        #endregion
+
+        #region Voxel effects viewer
+        /// <summary>The point voxel effects face and cull from: the camera, else the player.</summary>
+        private Vector3 VoxelVfxViewer()
+        {
+            if (environment != null && environment.cameraMain != null) return environment.cameraMain.transform.position;
+            return controller != null ? controller.transform.position : transform.position;
+        }
+        #endregion
+
+        #region Summoning
+        /// <summary>The story flags a travel rule reads, the kept summoning outcome among them (a
+        /// replayed outcome counts as a recorded one).</summary>
+        private WorldStoryFlagSet SummoningTravelFlags(WorldStoryFlagSet flags)
+        {
+            ContentKey outcome = SavedSummoningOutcome();
+            return outcome.IsValid && !flags.Contains(outcome) ? flags.With(outcome) : flags;
+        }
+
+        /// <summary>Adds a laid-out button of the summoning and review cards.</summary>
+        private static IxdeZaUiButtonHandle AddSummoningButton(Transform parent, string name, string label, Action onClick)
+        {
+            IxdeZaUiButtonHandle button = IxdeZaUiComponents.CreateButton(parent, name, label, onClick);
+            SizeButton(button);
+            return button;
+        }
+
+        /// <summary>
+        /// The summoning choice card. From the guide stone it offers the arrival with the kept
+        /// outcome; otherwise it lists the summoning event's answers. A closable card also closes
+        /// with Escape or its own button.
+        /// </summary>
+        private void OpenSummoningDialog(bool closable, bool fromGuideStone)
+        {
+            if (_summoningDialog != null) return;
+            _summoningDialogClosable = closable;
+            var root = new GameObject("IxdeZa Summoning", typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+            root.transform.SetParent(transform, false);
+            Canvas canvas = root.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = StoryCanvasOrder;
+            CanvasScaler scaler = root.GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1280f, 720f);
+            scaler.matchWidthOrHeight = 0.5f;
+            var card = new GameObject("Card", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
+            card.transform.SetParent(root.transform, false);
+            var cardRect = (RectTransform)card.transform;
+            cardRect.anchorMin = cardRect.anchorMax = cardRect.pivot = new Vector2(0.5f, 0.5f);
+            cardRect.sizeDelta = new Vector2(520f, 300f);
+            IxdeZaUiSystemWindow.Apply(cardRect, null, 50f, true);
+            VerticalLayoutGroup layout = card.GetComponent<VerticalLayoutGroup>();
+            layout.padding = new RectOffset(20, 20, 18, 18);
+            layout.spacing = 8f;
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            layout.childForceExpandWidth = true;
+            layout.childForceExpandHeight = false;
+            AddSummoningLabel(card.transform, "Title", "Lời triệu hồi", 22, IxdeZaUiTheme.TextBright, 30f);
+            if (fromGuideStone)
+            {
+                AddSummoningLabel(card.transform, "Text", "Khối pha lê kết giới rung lên. Con đường sang Vương quốc Thượng Khung đang mở.", 15, IxdeZaUiTheme.TextPrimary, 60f);
+                AddSummoningButton(card.transform, "Go", "Bước qua kết giới", () => AcceptGuideStone());
+                AddSummoningButton(card.transform, "Stay", "Ở lại", CloseSummoningDialog);
+            }
+            else
+            {
+                AddSummoningLabel(card.transform, "Text", "Một giọng nói vang lên trong đầu bạn: \"Hỡi người được chọn, hãy đáp lời triệu hồi.\"", 15, IxdeZaUiTheme.TextPrimary, 60f);
+                foreach (WorldChoiceOption option in SummoningEvent.Options)
+                {
+                    ContentKey answer = option.Key;
+                    string label = answer == IsekaiSummoningContent.AcceptChoice ? "Đáp lời triệu hồi"
+                        : answer == IsekaiSummoningContent.RefuseChoice ? "Từ chối" : answer.Value;
+                    AddSummoningButton(card.transform, "Answer", label, () =>
+                    {
+                        if (!AnswerSummoning(answer, out _, out string failure)) SetRejectedStatus(failure);
+                    });
+                }
+                if (closable) AddSummoningButton(card.transform, "Close", "Đóng  (Esc)", CloseSummoningDialog);
+            }
+            _summoningDialog = root;
+            _playerUi?.SetStoryInputCaptured(true);
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+            Debug.Log("IXDEZA_SUMMONING dialog opened guideStone=" + fromGuideStone);
+        }
+
+        private void CloseSummoningDialog()
+        {
+            if (_summoningDialog == null) return;
+            Destroy(_summoningDialog);
+            _summoningDialog = null;
+            _summoningDialogClosable = false;
+            if (!IsDialogueOpen && _openingEyes == null) _playerUi?.SetStoryInputCaptured(false);
+        }
+
+        private bool Summon(ContentKey outcome)
+        {
+            if (TrySummon(outcome, out string failureReason)) return true;
+            SetRejectedStatus(failureReason);
+            return false;
+        }
+
+        /// <summary>
+        /// The arrival for a summoning outcome: the outcome is recorded on the summoning quest
+        /// (once), the card closes, the player travels through the outcome's portal, wears its
+        /// arrival outfit, and its card and (unless skipped) its arrival dialogue follow.
+        /// </summary>
+        private bool TrySummon(ContentKey outcome, out string failureReason)
+        {
+            failureReason = null;
+            if (!outcome.IsValid || _questProgression == null || Progression == null)
+            {
+                failureReason = "The summoning is unavailable.";
+                return false;
+            }
+            if (!HasSummoningOutcome())
+            {
+                QuestProgressionResult begun = _questProgression.Begin(_actor, Progression.Revision, IsekaiSummoningContent.SummoningQuest);
+                uint revision = begun.Snapshot?.Revision ?? Progression.Revision;
+                QuestProgressionResult resolved = _questProgression.Resolve(_actor, revision, IsekaiSummoningContent.SummoningQuest, outcome);
+                if (resolved.Status != QuestProgressionStatus.Accepted)
+                {
+                    failureReason = "The summoning outcome was refused: " + resolved.Status + ".";
+                    return false;
+                }
+            }
+            ContentKey portal = outcome == IsekaiSummoningContent.AcceptedOutcome ? IsekaiSummoningContent.HeroPortal
+                : outcome == IsekaiSummoningContent.DemonLordOutcome ? IsekaiSummoningContent.DemonLordPortal
+                : (SummoningRollSeed % 3UL) switch
+                {
+                    0UL => IsekaiSummoningContent.LostWestPortal,
+                    1UL => IsekaiSummoningContent.LostEastPortal,
+                    _ => IsekaiSummoningContent.LostSouthPortal,
+                };
+            CloseSummoningDialog();
+            if (!TryTriggerPortalTravel(portal, out failureReason)) return false;
+            WearOutfit(IsekaiSummoningContent.ArrivalOutfit(outcome));
+            _summoningCardOutcome = outcome;
+            _arrivalDialogue = _arrivalDialogueSkipped ? null : IsekaiSummoningContent.CreateArrivalDialogue(outcome);
+            _arrivalDialogueSkipped = false;
+            Debug.Log("IXDEZA_SUMMONING summoned outcome=" + outcome + " portal=" + portal);
+            return true;
+        }
+
+        /// <summary>Once the arrival is released, shows the outcome card for SummoningCardSeconds
+        /// and opens the arrival dialogue, facing its caller.</summary>
+        private void ServiceSummoningOutcomeCard()
+        {
+            if (_travelVeilActive || IsTravelArrivalHeld) return;
+            float now = Time.realtimeSinceStartup;
+            if (_summoningCard != null)
+            {
+                if (now - _summoningCardShownAt < SummoningCardSeconds) return;
+                Destroy(_summoningCard);
+                _summoningCard = null;
+                _summoningCardOutcome = default;
+            }
+            else if (_summoningCardOutcome.IsValid)
+            {
+                if (UnityEngine.Application.isBatchMode) _summoningCardOutcome = default;
+                else ShowSummoningOutcomeCard(_summoningCardOutcome);
+                _summoningCardShownAt = now;
+            }
+            if (_arrivalDialogue != null && !IsDialogueOpen)
+            {
+                FaceSummoningCaller();
+                WorldDialogueSequence arrival = _arrivalDialogue;
+                _arrivalDialogue = null;
+                OpenStoryScene(arrival, IsekaiSummoningContent.SpeakerName);
+            }
+        }
+
+        private void ShowSummoningOutcomeCard(ContentKey outcome)
+        {
+            var root = new GameObject("IxdeZa Summoning Outcome", typeof(Canvas), typeof(CanvasScaler));
+            root.transform.SetParent(transform, false);
+            Canvas canvas = root.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = StoryCanvasOrder;
+            var card = new GameObject("Card", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
+            card.transform.SetParent(root.transform, false);
+            var cardRect = (RectTransform)card.transform;
+            cardRect.anchorMin = cardRect.anchorMax = cardRect.pivot = new Vector2(0.5f, 0.8f);
+            cardRect.sizeDelta = new Vector2(520f, 120f);
+            IxdeZaUiSystemWindow.Apply(cardRect, null, 50f, true);
+            VerticalLayoutGroup layout = card.GetComponent<VerticalLayoutGroup>();
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            string title = outcome == IsekaiSummoningContent.AcceptedOutcome ? "Anh hùng được triệu hồi"
+                : outcome == IsekaiSummoningContent.DemonLordOutcome ? "Ma vương giáng thế" : "Kẻ lạc giữa trời";
+            AddSummoningLabel(card.transform, "Title", title, 22, IxdeZaUiTheme.TextBright, 34f);
+            string seal = ReceivedSeal;
+            if (seal != null) AddSummoningLabel(card.transform, "Seal", seal, 15, IxdeZaUiTheme.TextPrimary, 40f);
+            _summoningCard = root;
         }
         #endregion
     }

@@ -103,7 +103,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
             Bovine, Ram, StagDeer, SeaPredator, CloudHorse, Goat, Bomb, Chimera,
 
             // The presenter's names for bodies above.
-            Canine = Wolf, Biped = Goblin, Titan = Brute, FatFish = Fish,
+            Canine = Wolf, Biped = Goblin, Titan = Brute, FatFish = Fish, WildBoar = Boar,
         }
 
         /// <summary>What decides whether a creature comes toward its maker.</summary>
