@@ -203,12 +203,12 @@ namespace VoxelPlay {
             return true;
         }
 
-        /// <summary>Position of a voxel inside its chunk, from the chunk's minimum corner to the voxel's centre.</summary>
+        /// <summary>Centre of a voxel relative to its chunk's centre (the chunk's position).</summary>
         public Vector3 GetVoxelChunkPosition(int voxelIndex) {
             int ly = voxelIndex / (CHUNK_SIZE * CHUNK_SIZE);
             int lz = voxelIndex / CHUNK_SIZE % CHUNK_SIZE;
             int lx = voxelIndex % CHUNK_SIZE;
-            return new Vector3(lx + 0.5f, ly + 0.5f, lz + 0.5f);
+            return new Vector3(lx - CHUNK_HALF_SIZE + 0.5f, ly - CHUNK_HALF_SIZE + 0.5f, lz - CHUNK_HALF_SIZE + 0.5f);
         }
 
         /// <summary>

@@ -169,13 +169,18 @@ namespace VoxelPlay {
             RenderChunk(chunk);
         }
 
-        /// <summary>The stand-in draws nothing; it marks the chunk rendered and raises OnChunkRender.</summary>
+        /// <summary>The stand-in draws nothing; it marks the chunk rendered and raises OnChunkRender (and
+        /// OnChunkAfterFirstRender the first time).</summary>
         void RenderChunk(VoxelChunk chunk) {
+            bool first = !chunk.isRendered;
             chunk.needsMeshRebuild = false;
             chunk.isRendered = true;
             chunk.renderingFrame = Time.frameCount;
             if (OnChunkRender != null) OnChunkRender(chunk);
+            if (first && OnChunkAfterFirstRender != null) OnChunkAfterFirstRender(chunk);
         }
+
+        public event VoxelChunkEvent OnChunkAfterFirstRender;
 
         /// <summary>Marks a chunk changed and raises OnChunkChanged and OnChunkRender.</summary>
         void NotifyChunkChanged(VoxelChunk chunk) {
