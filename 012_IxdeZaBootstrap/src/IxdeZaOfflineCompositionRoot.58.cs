@@ -239,7 +239,7 @@ namespace IxdeZa.Bootstrap
                     _root.VoxelCallers.TryRead(address, out VoxelValue current) && !current.IsEmpty && current.Content == expectedVoxel;
 
                 VoxelPlay4ApproachBehavior CreateApproach(bool nearDrop) =>
-                    new VoxelPlay4ApproachBehavior(_root.environment, motor, targetCenter, 3, allowSwim: true,
+                    new VoxelPlay4ApproachBehavior(_root.environment, motor, targetCenter, 3, avoidTargetColumn: true,
                         candidate => { if (!nearDrop) return true; if (!TryGetOrigin(out AbilityVector origin)) return false; double dX = origin.X - candidate.X, dY = origin.Y - candidate.Y, dZ = origin.Z - candidate.Z;
                             return (dX * dX + dY * dY + dZ * dZ) <= 25d; }, 120);
 
@@ -324,7 +324,7 @@ namespace IxdeZa.Bootstrap
                         // is whatever remains of the 120 seconds, floored at 0.01.
                         double range = 1.15;
                         pickupApproach = new VoxelPlay4ApproachBehavior(_root.environment, motor,
-                            new AbilityVector(position.x, position.y, position.z), pickupRange, allowSwim: false,
+                            new AbilityVector(position.x, position.y, position.z), pickupRange, avoidTargetColumn: false,
                             candidate => { double cX = candidate.X - position.x, cY = candidate.Y - position.y, cZ = candidate.Z - position.z;
                                 return cX * cX + cY * cY + cZ * cZ <= range * range; }, Math.Max(0.01, 120 - pickupElapsed));
                         Debug.Log("NATIVE_AGENT_HARVEST_PICKUP_PATH actor=" + Actor + " drop=" + drop);

@@ -35,7 +35,7 @@ namespace IxdeZa.Bootstrap
                     Vector3 at = target.transform.position;
                     if (_approach == null)
                         _approach = new VoxelPlay4ApproachBehavior(_session._root.environment, _motor,
-                            new AbilityVector(at.x, at.y, at.z), 2, allowSwim: true, null, 120);
+                            new AbilityVector(at.x, at.y, at.z), 2, avoidTargetColumn: true, null, 120);
                     BehaviorStatus approach = _approach.Tick(seconds);
                     if (approach == BehaviorStatus.Failure) return _session.FailAction("No stand within reach of " + _creatureKey + ".");
                     if (approach == BehaviorStatus.Running || _elapsed < _nextHit) return BehaviorStatus.Running;
