@@ -46,12 +46,12 @@ namespace IxdeZa.Integrations.VoxelPlay4
             return Overlays.TryGetValue(world, out VoxelGeneratedWriteOverlay overlay) ? overlay : null;
         }
 
-        /// <summary>True when a freshly generated chunk still has registered writes to take.</summary>
+        /// <summary>True when a freshly generated chunk still has registered writes (or the ground painter) to take.</summary>
         public static bool RequiresChunkCompletion(VoxelPlayEnvironment environment, VoxelChunk chunk)
         {
             if (environment == null || chunk == null || chunk.modified || chunk.isCloud) return false;
             VoxelGeneratedWriteOverlay overlay = Find(environment.world);
-            return overlay != null && overlay._entries.ContainsKey(Coord(chunk));
+            return overlay != null && (overlay.GroundPainter != null || overlay._entries.ContainsKey(Coord(chunk)));
         }
 
         /// <summary>
@@ -72,12 +72,12 @@ namespace IxdeZa.Integrations.VoxelPlay4
             entry.SuppressTrees |= suppressTrees;
         }
 
-        /// <summary>Writes the registered cells into a created chunk; false when it has none or nothing changed.</summary>
+        /// <summary>Runs the ground painter and writes the registered cells into a created chunk; false when nothing changed.</summary>
         public bool ApplyToCreatedChunk(VoxelChunk chunk)
         {
             if (chunk == null || chunk.voxels == null || !chunk.isPopulated) return false;
-            if (!_entries.TryGetValue(Coord(chunk), out Entry entry)) return false;
-            bool changed = false;
+            bool changed = GroundPainter != null && GroundPainter(chunk);
+            if (!_entries.TryGetValue(Coord(chunk), out Entry entry)) return changed;
             foreach (KeyValuePair<int, VoxelDefinition> cell in entry.Cells)
             {
                 ref Voxel voxel = ref chunk.voxels[cell.Key];

@@ -41,7 +41,7 @@ namespace IxdeZa.Bootstrap
                 if (d < nearest) { nearest = d; next = job; }
             }
             if (next == null) return;
-            if (SettleStructureSite(next, out bool skipped, allowWait: false, forceMounds: true, allowSkip: false) && skipped)
+            if (SettleStructureSite(next, out bool skipped, immediate: true) && skipped)
             {
                 // A skipped site is marked finished so the loop never picks it again.
                 next.Finished = true;
@@ -54,7 +54,7 @@ namespace IxdeZa.Bootstrap
         /// </summary>
         private void SettleKingdomTown(StructurePlacementJob townJob)
         {
-            if (SettleStructureSite(townJob, out bool skipped, allowWait: false, forceMounds: true, allowSkip: true) && skipped)
+            if (SettleStructureSite(townJob, out bool skipped, immediate: true) && skipped)
             {
                 townJob.Finished = true;
                 Debug.LogWarning("IXDEZA_STRUCTURE_PLACEMENT_SKIPPED site=" + townJob.Nominal.Key + " reason=no-ground");

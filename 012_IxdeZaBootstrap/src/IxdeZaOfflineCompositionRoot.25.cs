@@ -554,7 +554,7 @@ namespace IxdeZa.Bootstrap
             PlaySpellAudio(IxdeZaSpellSound.Element.Stone, IxdeZaSpellSound.Phase.Impact, feet);
             if (VfxSystem.Enabled && VfxPresets.TryGet(VfxPresets.SigilFor("Stone"), out var stoneVfx))
             {
-                VfxSystem.Shared.Play(stoneVfx, feet);
+                VfxSystem.Shared.Play(stoneVfx, feet, Quaternion.identity);
             }
             EnsureStoneRingGlow(feet);
         }

@@ -468,12 +468,8 @@ namespace IxdeZa.Bootstrap
 
 			bool TryAddCell(int wx, int wy, int wz, VoxelValue value, bool verifyEmpty = false)
 			{
-				// A cell outside the grid is skipped, not treated as a failure, so a tree at the
-				// world edge grows clipped.
-				if (!VoxelGridSpec.TryCreateAddress(wx, wy, wz, out VoxelAddress address))
-				{
-					return true;
-				}
+				// World cells map to their chunk and local index as structure cells do.
+				VoxelAddress address = StructureWorldAddress(wx, wy, wz);
 				if (verifyEmpty &&
 					(!VoxelCallers.TryRead(address, out VoxelValue current) || !current.IsEmpty))
 				{

@@ -237,7 +237,7 @@ namespace IxdeZa.Bootstrap
                         figure,
                         damage,
                         hit.Position,
-                        aggro: true);
+                        byPlayer: true);
                     Debug.Log(
                         "IXDEZA_SPELL_BYSTANDER person="
                         + figure.Placement?.Name
@@ -974,7 +974,7 @@ namespace IxdeZa.Bootstrap
             }
             CraftingTransactionResult requirements = _craftingAuthority.CheckRequirements(
                 recipeHandle,
-                station: recipe.RequiredStation,
+                activeStation: recipe.RequiredStation,
                 stationDistance: distance);
             if (!requirements.IsAccepted)
             {

@@ -139,7 +139,7 @@ namespace IxdeZa.Bootstrap {
                     int asked = 0;
                     // Asks for up to 8 chunks ahead during warmup and 2 otherwise. Open-sky and
                     // already readable chunks do not count toward the limit.
-                    for (int watch = job.Cursor; watch < job.Chunks.Count && asked < (_structureWarmup ? 8 : 2); watch++) {
+                    for (int watch = job.Cursor; watch < job.Chunks.Count && asked < (_structureEntryWarmup ? 8 : 2); watch++) {
                         if (job.OpenSky != null && job.OpenSky.Contains(job.Chunks[watch])) {
                             continue;
                         }

@@ -495,7 +495,7 @@ namespace IxdeZa.Bootstrap
             if (lastSequence == ulong.MaxValue)
                 return true;
             InventoryTransactionResult result = _surfaceAttachmentAuthority.Recover(_actor, lastSequence + 1,
-                _inventory.Revision, bestAttachment, expectedAuthenticatedOwner: false);
+                _inventory.Revision, bestAttachment);
             if (result.IsAccepted)
             {
                 _inventories.TryGetSnapshot(_actor, out _inventory);

@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
+using VoxelPlay;
 using IxdeZa.Core.Kernel;
+using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
+using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai.Runtime;
 using IxdeZa.UI;
@@ -79,11 +82,93 @@ namespace IxdeZa.Bootstrap
         }
         #endregion
 
-        #region Structure profiling
+        #region Structure placement
         /// <summary>The job's build profile, made on first use.</summary>
         private static StructureBuildProfile StructureProfile(StructurePlacementJob job)
         {
             return job.Profile ??= new StructureBuildProfile();
+        }
+
+        /// <summary>
+        /// A structure chunk the terrain has not made yet goes to the world's generated-write
+        /// overlay instead of waiting for it: the chunk takes the writes (and sheds the trees the
+        /// generator grows into it) as it is created. False when there is no overlay, the chunk
+        /// already exists or the backend refuses the writes; the chunk then takes the ordinary
+        /// commit.
+        /// </summary>
+        private bool TryRegisterStructureChunk(StructurePlacementJob job, ChunkCoord coord, List<VoxelWrite> writes)
+        {
+            if (_backend == null || !VoxelGeneratedWriteOverlay.Enabled || _backend.GeneratedWrites == null
+                || writes == null || writes.Count == 0 || _backend.IsChunkPopulated(coord))
+                return false;
+            if (!_backend.TryRegisterGeneratedWrites(coord, writes, true).IsSuccess) return false;
+            _structureGenerationChunks.Add(coord);
+            _structureGenerationRegistered++;
+            if (StructureGenerationTrace)
+                Debug.Log("IXDEZA_STRUCTURE_GENERATION registered site=" + job.Site.Key + " chunk=" + coord);
+            return true;
+        }
+
+        /// <summary>
+        /// Full redraws a structure commit asks for: chunks within StructureRedrawNearActorChunks
+        /// of the player are redrawn at once, farther ones wait in the dirty set until a later
+        /// commit finds the player near them.
+        /// </summary>
+        private void NoteStructureRedraw(VoxelChunk chunk)
+        {
+            if (chunk == null || environment == null) return;
+            var coord = new ChunkCoord((int)Math.Floor(chunk.position.x / 16d), (int)Math.Floor(chunk.position.y / 16d), (int)Math.Floor(chunk.position.z / 16d));
+            _structureRedrawDirty.Add(coord);
+            Vector3 actor = controller != null ? controller.transform.position
+                : new Vector3((float)chunk.position.x, (float)chunk.position.y, (float)chunk.position.z);
+            int ax = Mathf.FloorToInt(actor.x / 16f), ay = Mathf.FloorToInt(actor.y / 16f), az = Mathf.FloorToInt(actor.z / 16f);
+            _structureRedrawReady.Clear();
+            foreach (ChunkCoord dirty in _structureRedrawDirty)
+            {
+                if (Mathf.Abs(dirty.X - ax) <= StructureRedrawNearActorChunks && Mathf.Abs(dirty.Y - ay) <= StructureRedrawNearActorChunks
+                    && Mathf.Abs(dirty.Z - az) <= StructureRedrawNearActorChunks)
+                    _structureRedrawReady.Add(dirty);
+            }
+            foreach (ChunkCoord ready in _structureRedrawReady)
+            {
+                _structureRedrawDirty.Remove(ready);
+                VoxelChunk target = chunk;
+                if (ready != coord && (!environment.GetChunk(new Vector3d((ready.X + 0.5) * 16d, (ready.Y + 0.5) * 16d, (ready.Z + 0.5) * 16d), out target, false) || target == null))
+                    continue;
+                environment.ChunkRedraw(target, true, true, true, false);
+            }
+            _structureRedrawReady.Clear();
+        }
+
+        /// <summary>
+        /// A finished site sweeps the trees the generator grew round it into its generated chunks
+        /// (a round of StructureStrayTreeChunksPerFrame recorded trees); the cells cleared count
+        /// toward the generation summary.
+        /// </summary>
+        private void ClearGrowthRoundSite(StructurePlacementJob job)
+        {
+            if (_backend == null || _structureGenerationChunks.Count == 0) return;
+            int cleared = _backend.SweepStrayTreesInGeneratedChunks(StructureStrayTreeChunksPerFrame);
+            _structureGenerationRingCleared += cleared;
+            if (cleared > 0 && StructureGenerationTrace)
+                Debug.Log("IXDEZA_STRUCTURE_GENERATION swept site=" + job.Site.Key + " cleared=" + cleared);
+        }
+
+        /// <summary>The generated-structure counters, for the placement profile line.</summary>
+        private string StructureGenerationSummary()
+        {
+            return " generationRegistered=" + _structureGenerationRegistered
+                + " generationRepaired=" + _structureGenerationRepaired
+                + " generationLateApplied=" + _structureGenerationLateApplied
+                + " generationSweepRedraws=" + _structureGenerationSweepRedraws
+                + " generationRingCleared=" + _structureGenerationRingCleared;
+        }
+
+        /// <summary>The job's earthworks and generated cut, for the placement profile line.</summary>
+        private static string StructureGenerationCutSummary(StructurePlacementJob job)
+        {
+            return " cut=" + job.CutVolume + " fill=" + job.FillVolume + " earthworks=" + job.EarthworksVolume
+                + " generatedCutCleared=" + job.GeneratedCutCleared + " generatedCutColumns=" + job.GeneratedCutColumns;
         }
         #endregion
         #region Stone ring
@@ -143,6 +228,28 @@ namespace IxdeZa.Bootstrap
             if (_stoneRingGlow != null) _stoneRingGlow.enabled = false;
             for (int i = 0; i < _stoneRuneLights.Length; i++)
                 if (_stoneRuneLights[i] != null) _stoneRuneLights[i].enabled = false;
+        }
+        #endregion
+        #region Agent save pose
+        public sealed partial class OfflineAgentSession
+        {
+            /// <summary>
+            /// Puts the agent's current pose (the motor's feet raised by the session offset, as a
+            /// tick does) into the ability authority before a save captures it, under the root's
+            /// pose lease when one is held. False for a disposed or retired session, a pose that is
+            /// not finite, or an authority that no longer knows the actor.
+            /// </summary>
+            internal bool TrySynchronizeSavePose(AbilityAuthority.TemplatePoseLease poseLease)
+            {
+                RequireAgentOwnerThread();
+                if (_disposed || _retired || _motor == null || _authority == null) return false;
+                AbilityVector feet = _motor.FootPosition;
+                var position = new AbilityVector(feet.X + _offset.X, feet.Y + _offset.Y, feet.Z + _offset.Z);
+                if (!position.IsFinite || !_authority.TryGetActor(Actor, out _)) return false;
+                return poseLease == null
+                    ? _authority.TrySynchronizePosition(Actor, position, out _)
+                    : _authority.TrySynchronizePosition(Actor, position, poseLease, out _);
+            }
         }
         #endregion
     }

@@ -12,7 +12,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
     /// Translates committed local authoritative combat and harvest outcomes into generic
     /// mastery evidence. It never observes presentation, input, projectiles or effects.
     /// </summary>
-    public sealed class IsekaiMasteryEvidenceAdapter
+    public sealed partial class IsekaiMasteryEvidenceAdapter
     {
         /// <summary>
         /// The sword only yields evidence against the road mimic creature. The bow yields it on any
