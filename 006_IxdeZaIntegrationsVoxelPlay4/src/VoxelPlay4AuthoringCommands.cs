@@ -13,7 +13,10 @@ namespace IxdeZa.Integrations.VoxelPlay4
         None = 0,
         Control = 1 << 0,
         Alt = 1 << 1,
-        Shift = 1 << 2
+        Shift = 1 << 2,
+        // The names the Bootstrap's native input bindings use for either Shift key.
+        LeftShift = Shift,
+        RightShift = Shift
     }
 
     /// <summary>

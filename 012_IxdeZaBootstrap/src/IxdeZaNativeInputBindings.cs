@@ -24,7 +24,7 @@ internal static class IxdeZaNativeInputBindings
              sequenceBinding.Secondary == Key.LeftCtrl ||
              sequenceBinding.Secondary == Key.RightCtrl) &&
             forwardBinding.RequiredModifiers.HasFlag(
-                IxdeZaKeyModifiers.LeftShift);
+                IxdeZaInputModifiers.LeftShift);
         VoxelPlay4KeyPair sequenceSecondBinding =
             useShiftSequence
                 ? Convert(forwardBinding)
@@ -38,15 +38,6 @@ internal static class IxdeZaNativeInputBindings
         VoxelPlay4KeyPair duckPair = Pair(
             profile,
             IxdeZaGameplayInputAction.VoxelDuckDismount);
-        VoxelPlay4KeyPair rightHandPair = Pair(
-            profile,
-            IxdeZaGameplayInputAction.VoxelRightHandUseSpell);
-        VoxelPlay4KeyPair leftHandPair = Pair(
-            profile,
-            IxdeZaGameplayInputAction.VoxelLeftHandStance);
-        VoxelPlay4KeyPair usePair = Pair(
-            profile,
-            IxdeZaGameplayInputAction.RightHandMouseUse);
         // The first step is always converted, even when both second steps are empty.
         VoxelPlay4KeyPair shiftSequenceFirst = Convert(
             sequenceBinding);
@@ -56,19 +47,29 @@ internal static class IxdeZaNativeInputBindings
         // the forward binding becomes the second step.
         VoxelPlay4KeyPair controlSequenceSecond =
             forwardBinding.RequiredModifiers.HasFlag(
-                IxdeZaKeyModifiers.Control)
+                IxdeZaInputModifiers.Control)
                 ? Convert(forwardBinding)
                 : default;
+        // Ctrl held for a chord must not crouch: Ctrl with the forward keys when MoveForward
+        // requires Control, else the Ctrl chord that cycles the ability page (Ctrl+Tab by default).
+        IxdeZaKeyBinding cycleBinding = profile.GetBinding(
+            IxdeZaGameplayInputAction.CycleAbilityPage);
+        VoxelPlay4KeyPair crouchChordBlocker =
+            forwardBinding.RequiredModifiers.HasFlag(IxdeZaInputModifiers.Control)
+                ? controlSequenceSecond
+                : cycleBinding.RequiredModifiers.HasFlag(IxdeZaInputModifiers.Control)
+                    ? new VoxelPlay4KeyPair(cycleBinding.Primary, cycleBinding.Secondary)
+                    : default;
         return new VoxelPlay4LocomotionBindings(
-            sprintPair,
+            Pair(profile, IxdeZaGameplayInputAction.MoveForward),
+            Pair(profile, IxdeZaGameplayInputAction.MoveBackward),
+            Pair(profile, IxdeZaGameplayInputAction.MoveLeft),
+            Pair(profile, IxdeZaGameplayInputAction.MoveRight),
             jumpPair,
+            sprintPair,
             duckPair,
-            rightHandPair,
-            leftHandPair,
-            usePair,
-            shiftSequenceFirst,
-            shiftSequenceSecond,
-            controlSequenceSecond);
+            crouchChordBlocker,
+            shiftSequenceSecond);
     }
 
     private static VoxelPlay4KeyPair Pair(
@@ -88,19 +89,19 @@ internal static class IxdeZaNativeInputBindings
         VoxelPlay4KeyModifiers modifiers =
             VoxelPlay4KeyModifiers.None;
         if (binding.RequiredModifiers.HasFlag(
-                IxdeZaKeyModifiers.LeftShift))
+                IxdeZaInputModifiers.LeftShift))
         {
             modifiers |= VoxelPlay4KeyModifiers.LeftShift;
         }
 
         if (binding.RequiredModifiers.HasFlag(
-                IxdeZaKeyModifiers.RightShift))
+                IxdeZaInputModifiers.RightShift))
         {
             modifiers |= VoxelPlay4KeyModifiers.RightShift;
         }
 
         if (binding.RequiredModifiers.HasFlag(
-                IxdeZaKeyModifiers.Control))
+                IxdeZaInputModifiers.Control))
         {
             modifiers |= VoxelPlay4KeyModifiers.Control;
         }

@@ -96,7 +96,7 @@ namespace IxdeZa.Bootstrap
                 // This path accepts only payloads with no properties, micro voxels or property
                 // keys. The materialized graph is checked for the same profile below.
                 NativeCurrentChunkLayout.Need(_decoded.Properties.Count == 0 && _decoded.Micro.Count == 0 && _decoded.PropertyKeys.Count == 0, "decoded property/micro profile is not absent");
-                _prepared = _owner._codec.MaterializePaid(_decoded, _owner._budget, ref _resident);
+                _prepared = _owner._codec.MaterializePaid(_decoded, _owner._budget, out _resident);
                 NativeCurrentChunkLayout.Need(_prepared.Properties == null && _prepared.MicroVoxels == null, "materialized graph violates physical-null profile");
                 // Decoded scratch and its scope are released before the cell checks. From here on,
                 // only _prepared holds the decoded data.

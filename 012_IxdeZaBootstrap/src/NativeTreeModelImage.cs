@@ -46,7 +46,7 @@ namespace IxdeZa.Bootstrap
             _clock = null;
         }
         internal void Clamp(long end) { RequireActive(); End = Math.Min(End, end); }
-        internal void Check(bool callback)
+        internal void Check(bool callback = false)
         {
             RequireActive();
             // With callback set, End is first tightened to the clock's shared expiry; End is a
@@ -99,7 +99,7 @@ namespace IxdeZa.Bootstrap
         internal NativeTreeModelImage(NativeStorageBudget budget, FrozenContentRegistry content,
             NativeTreeModelAllowance allowance, int properties, int bits, IDisposable ticket)
         { Budget = budget; Content = content; _allowance = allowance; PropertyCount = properties; BitCount = bits; _ticket = ticket; }
-        internal void Check(bool callback)
+        internal void Check(bool callback = false)
         {
             // Order matters: a foreign thread, transferred or closed image fails before the
             // receiver and time allowance are consulted.

@@ -242,7 +242,11 @@ namespace IxdeZa.UI
         /// <summary>
         /// Shift must be held.
         /// </summary>
-        Shift = 1 << 2
+        Shift = 1 << 2,
+
+        // The names the Bootstrap's native input bindings use for either Shift key.
+        LeftShift = Shift,
+        RightShift = Shift
     }
 
     /// <summary>
