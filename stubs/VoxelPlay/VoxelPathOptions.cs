@@ -11,6 +11,8 @@ namespace VoxelPlay {
         public FluidTraversal fluidTraversal;
         /// <summary>Highest step the agent climbs, in voxels (0 means 1).</summary>
         public int maxStepHeight;
+        /// <summary>Deepest step down the agent takes, in voxels (0 means maxStepHeight).</summary>
+        public int maxDropHeight;
         /// <summary>Most cells the search looks at (0 means 20000).</summary>
         public int maxSearchNodes;
     }

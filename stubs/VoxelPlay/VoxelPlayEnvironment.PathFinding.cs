@@ -1,6 +1,6 @@
 // Stand-in for Voxel Play's VoxelPlayEnvironment (path finding): A* over the voxel grid. A cell
 // is walkable when the agent's footprint stands on solid voxels and its body fits in non-solid
-// cells above; steps go to the eight neighbours, up or down up to maxStepHeight. Each step costs
+// cells above; steps go to the eight neighbours, up to maxStepHeight and down to maxDropHeight. Each step costs
 // its length times the pathfindCost of the voxel stepped on. Lava is never entered; water only
 // when the agent's fluid traversal allows it.
 using System;
@@ -40,6 +40,7 @@ namespace VoxelPlay {
             int height = o.agentHeight > 0 ? o.agentHeight : 2;
             int width = o.agentWidth > 0 ? o.agentWidth : 1;
             int step = o.maxStepHeight > 0 ? o.maxStepHeight : 1;
+            int drop = o.maxDropHeight > 0 ? o.maxDropHeight : step;
             int maxNodes = o.maxSearchNodes > 0 ? o.maxSearchNodes : 20000;
             Vector3Int from = FeetCell(request.start);
             Vector3Int to = FeetCell(request.end);
@@ -72,7 +73,7 @@ namespace VoxelPlay {
                 }
                 float currentCost = nodes[current].cost;
                 for (int d = 0; d < 8; d++) {
-                    for (int dy = step; dy >= -step; dy--) {
+                    for (int dy = step; dy >= -drop; dy--) {
                         Vector3Int next = new Vector3Int(current.x + PATH_DX[d], current.y + dy, current.z + PATH_DZ[d]);
                         if (closed.Contains(next)) continue;
                         if (!IsWalkable(next, width, height, o.fluidTraversal, out float walkCost)) continue;

@@ -28,11 +28,15 @@ namespace VoxelPlay {
             if (destinationMarker == null) destinationMarker = new GameObject(name + " destination").transform;
             destinationMarker.position = feetDestination;
             target = destinationMarker;
+            hasFixedDestination = true;
+            arrivalNotified = false;
+            forceRepath = true;
         }
 
         /// <summary>Forgets the destination and the path to it.</summary>
         public void ClearDestination() {
             if (target == destinationMarker) target = null;
+            hasFixedDestination = false;
             path.Clear();
             activeRequest = null;
         }

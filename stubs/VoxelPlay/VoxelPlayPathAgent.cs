@@ -69,17 +69,23 @@ namespace VoxelPlay {
             if (env == null) env = VoxelPlayEnvironment.instance;
             if (env == null || !env.initialized) return;
             float dt = Time.deltaTime;
+            GroundFeet();
             if (knockback.sqrMagnitude > 0.0001f) {
                 MoveBy(knockback * dt);
                 float slowed = Mathf.Max(0f, knockback.magnitude - knockbackDeceleration * dt);
                 knockback = knockback.normalized * slowed;
                 return;
             }
+            if (!hasFixedDestination) UpdateTargetGates();
             if (target == null) return;
+            if (forceRepath) {
+                forceRepath = false;
+                repathTime = 0f;
+            }
             repathTime -= dt;
             if (repathTime <= 0f) {
                 repathTime = repathInterval;
-                VoxelPathOptions options = new VoxelPathOptions { agentHeight = agentHeight, agentWidth = agentWidth, fluidTraversal = fluidTraversal };
+                VoxelPathOptions options = new VoxelPathOptions { agentHeight = agentHeight, agentWidth = agentWidth, fluidTraversal = fluidTraversal, maxDropHeight = maxDrop };
                 Vector3 targetFeet = target.position;
                 VoxelPlayPathAgent targetAgent = target.GetComponent<VoxelPlayPathAgent>();
                 if (targetAgent != null) targetFeet = targetAgent.feetPosition;
@@ -100,21 +106,35 @@ namespace VoxelPlay {
         }
 
         void FollowPath(float dt) {
-            Vector3 toTarget = target.position - transform.position;
+            Vector3 toTarget = target.position - (hasFixedDestination ? feetPosition : transform.position);
             toTarget.y = 0;
-            if (toTarget.magnitude <= stoppingDistance || pathIndex >= path.Count) return;
+            if (toTarget.magnitude <= stoppingDistance) {
+                if (hasFixedDestination) arrivalNotified = true;
+                stuckTime = 0f;
+                return;
+            }
+            if (pathIndex >= path.Count) return;
             Vector3 feet = feetPosition;
             Vector3 waypoint = path[pathIndex];
             Vector3 flat = new Vector3(waypoint.x - feet.x, 0, waypoint.z - feet.z);
             float step = GetMoveSpeed() * dt;
+            TurnTowards(flat, dt);
             if (flat.magnitude <= step) {
-                transform.position = waypoint + new Vector3(0, heightOffset, 0);
+                WritePosition(waypoint + new Vector3(0, heightOffset, 0));
                 pathIndex++;
+                stuckTime = 0f;
                 return;
             }
             Vector3 move = flat.normalized * step;
             move.y = (waypoint.y - feet.y) * Mathf.Clamp01(step / flat.magnitude);
-            transform.position += move;
+            Vector3 before = transform.position;
+            WritePosition(before + move);
+            // No progress for stuckRepathTime seconds makes the agent search its path again.
+            stuckTime = (transform.position - before).sqrMagnitude < 1e-8f ? stuckTime + dt : 0f;
+            if (stuckRepathTime > 0f && stuckTime >= stuckRepathTime) {
+                stuckTime = 0f;
+                forceRepath = true;
+            }
         }
 
         /// <summary>Moves horizontally and stands on the ground under the new position.</summary>
@@ -123,7 +143,7 @@ namespace VoxelPlay {
             Vector3 feet = p - new Vector3(0, heightOffset, 0);
             if (env.GetVoxel(new Vector3d(feet.x, feet.y + 0.5f, feet.z), false, false).isSolid) return;
             if (env.TryFindWalkSurfaceFeetY(feet.x, feet.z, feet.y + 0.5f, out float feetY)) p.y = feetY + heightOffset;
-            transform.position = p;
+            WritePosition(p);
         }
     }
 }
