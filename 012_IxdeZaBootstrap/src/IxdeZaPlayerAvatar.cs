@@ -1218,6 +1218,23 @@ namespace IxdeZa.Bootstrap
             GameObject copy = Instantiate(_armBone.gameObject, _viewArmHolds, false);
             copy.name = "View arm";
             Transform arm = copy.transform;
+            // The item in the body's hand is not copied: the held view draws it.
+            if (_rig != null && _rig.HandItem != null && _rig.HandItem.transform.IsChildOf(_armBone))
+            {
+                string path = _rig.HandItem.name;
+                for (Transform step = _rig.HandItem.transform.parent; step != _armBone; step = step.parent)
+                {
+                    path = step.name + "/" + path;
+                }
+
+                Transform twin = arm.Find(path);
+                if (twin != null)
+                {
+                    twin.SetParent(null, false);
+                    Kill(twin.gameObject);
+                }
+            }
+
             arm.localScale = _armBone.lossyScale;
             bool empty = _viewArmHolds == (_camera == null ? null : _camera.transform);
             Vector3 target = empty ? ViewArmHand : ViewHoldGrip;

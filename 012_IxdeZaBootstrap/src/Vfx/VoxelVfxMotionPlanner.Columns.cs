@@ -69,6 +69,12 @@ namespace IxdeZa.Bootstrap.Vfx
 
                 var top = targets[land[land.Count - 1]].Cell;
                 var bottom = sources[i].Cell;
+                // A stack farther above its landing than any fall is not one move.
+                if (bottom.y - top.y - 1 > MaxFallCells)
+                {
+                    continue;
+                }
+
                 var solid = 0;
                 var empty = 0;
                 for (var y = top.y + 1; y < bottom.y; y++)
