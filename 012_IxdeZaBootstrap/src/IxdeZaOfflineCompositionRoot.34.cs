@@ -139,11 +139,11 @@ namespace IxdeZa.Bootstrap
                         {
                             try
                             {
-                                request.ReadinessOwner = request.ReadDirectory.CaptureReadiness(environment, request.Budget);
+                                request.ReadinessOwner = ((NativeTemplatePotentialReadDirectory)request.ReadDirectory).CaptureReadiness(environment, request.Budget);
                             }
                             catch (NativeTemplatePotentialReadDirectory.CaptureCleanupFailure failure)
                             {
-                                request.ReadinessOwner = failure.CleanupOwner;
+                                request.ReadinessOwner = (NativeTemplateSourceReadinessInventory)failure.CleanupOwner;
                                 throw;
                             }
                             // The directory and the scope were both built over the catalogue, so
@@ -166,7 +166,7 @@ namespace IxdeZa.Bootstrap
                         }
                         if (request.ReadinessStage == SourceReadinessStage.RebindingExistingSources)
                         {
-                            NativeTemplatePotentialReadDirectory directory = request.ReadDirectory;
+                            NativeTemplatePotentialReadDirectory directory = (NativeTemplatePotentialReadDirectory)request.ReadDirectory;
                             // The new directory must read the same inventory that the readiness
                             // owner recorded on the earlier pass; otherwise the request fails.
                             directory.RequireSameReadInventory(request.ReadinessOwner, request.Budget);
@@ -268,7 +268,7 @@ namespace IxdeZa.Bootstrap
                         }
                         else
                         {
-                            request.ReadDirectory.BindPresentSources(environment);
+                            ((NativeTemplatePotentialReadDirectory)request.ReadDirectory).BindPresentSources(environment);
                         }
                         // A root source read permit is only created for transfers that declare the
                         // dependency.
@@ -281,7 +281,7 @@ namespace IxdeZa.Bootstrap
                     request.RequireGeometryCatalogueCurrent();
                     if (request.ReadinessStage == SourceReadinessStage.RebindingExistingSources)
                     {
-                        request.ReadDirectory.RequirePresentSourcesBoundTo(environment, request.Budget);
+                        ((NativeTemplatePotentialReadDirectory)request.ReadDirectory).RequirePresentSourcesBoundTo(environment, request.Budget);
                     }
                     // The same binding is registered with both occupancy and callers;
                     // ValidateReadOnlyReservationBatch rejects any batch whose binding is no

@@ -411,7 +411,7 @@ namespace IxdeZa.Bootstrap
                 private NativeRootSourceRetirementHandle.CombinedFacts _compositionFacts;
                 private NativeRootSourceRetirementHandle.CombinedFacts _qualifiedCompositionFacts;
                 private NativeRootCurrentChunkDataGroupInputFence.GraphFamilyFacts _graphFacts;
-                private object _graphSourceCleanup;
+                private NativeRootCurrentChunkDataGroupInputFence _graphSourceCleanup;
                 private SHA256Managed _payloadHash; private byte[] _payload, _payloadDigest;
                 private NativeStorageBudget.PayloadAllocation _payloadOwner;
                 private NativeTreeModelImage _imageModels; private NativeTreeRingImage _imageRing;

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using VoxelPlay;
@@ -13,6 +15,7 @@ using IxdeZa.Core.Network;
 using IxdeZa.Core.Persistence;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
+using IxdeZa.Integrations.VoxelPlay4;
 using IxdeZa.Packs.BuiltIn;
 using IxdeZa.Packs.Isekai;
 using IxdeZa.Packs.Isekai.Runtime;
@@ -784,6 +787,239 @@ namespace IxdeZa.Bootstrap
             string seal = ReceivedSeal;
             if (seal != null) AddSummoningLabel(card.transform, "Seal", seal, 15, IxdeZaUiTheme.TextPrimary, 40f);
             _summoningCard = root;
+        }
+        #endregion
+
+        #region Structure arrival
+        /// <summary>The arrival cell of a site, at its floor.</summary>
+        private static Vector3 StructureArrivalPosition(IsekaiStructureSite site)
+            => new Vector3(site.ArrivalX + 0.5f, site.ArrivalY, site.ArrivalZ + 0.5f);
+
+        /// <summary>The actor stays pinned on its arrival cell while the travel veil stands (with
+        /// the condition hold) or, otherwise, for the first StructureArrivalPinFrames frames.</summary>
+        private bool StructureArrivalPinDone()
+            => ArrivalHoldByCondition
+                ? !_travelVeilActive
+                : StructureArrivalHoldFrames - _structureArrivalHoldFrames >= StructureArrivalPinFrames;
+        #endregion
+
+        #region Template source currency
+        internal sealed partial class CanonicalPaintWitnessRequest
+        {
+            /// <summary>The centre of the request's chunk, where Voxel Play places that chunk.</summary>
+            private Vector3d Center => new Vector3d(_coordinate.X * 16d + 8d, _coordinate.Y * 16d + 8d, _coordinate.Z * 16d + 8d);
+
+            /// <summary>Throws unless the request still matches the live root: owner thread, not
+            /// canceled, within its deadline, and the same attempt, template lifetime, environment,
+            /// world, generator parts, backend, content, session, bindings, world and seed.</summary>
+            internal void RequireCurrent()
+            {
+                if (_root == null) throw new ObjectDisposedException(nameof(CanonicalPaintWitnessRequest));
+                if (_thread != Thread.CurrentThread.ManagedThreadId)
+                    throw new InvalidOperationException("Canonical paint changed thread.");
+                _cancellation.ThrowIfCancellationRequested();
+                if (Canceled) throw new OperationCanceledException("Canonical paint was canceled.");
+                CheckOriginalDeadline();
+                VoxelPlayEnvironment environment = _root.environment;
+                if (_root._runtimeAttemptEpoch != _epoch || _root._templateSourceLifetime != _lifetime
+                    || environment == null || !ReferenceEquals(environment, _environment)
+                    || _world == null || !ReferenceEquals(environment.world, _world)
+                    || !ReferenceEquals(_world.terrainGenerator, _terrain)
+                    || !ReferenceEquals(_root._backend, _backend) || !ReferenceEquals(_root._content, _content)
+                    || !ReferenceEquals(_root._identitySession, _session) || !ReferenceEquals(_root._packBindings, _bindings)
+                    || _root._identityWorldId != _worldId || _root._packSetHash != _packHash
+                    || _world.seed != _seed || Switches(environment) != _switches
+                    || _terrain != null && (!ReferenceEquals(_terrain.Caves, _caves)
+                        || !ReferenceEquals(_terrain.SkyIslands, _sky) || !ReferenceEquals(_terrain.Strata, _strata)))
+                    throw new InvalidOperationException("Canonical paint inputs changed.");
+            }
+
+            /// <summary>Claims the result once; a canceled request cannot be claimed, and a claimed
+            /// one can no longer be canceled.</summary>
+            private bool TryClaim()
+            {
+                lock (_cancelGate)
+                {
+                    if (_canceled || _claimed) return false;
+                    _claimed = true;
+                    return true;
+                }
+            }
+        }
+
+        private sealed partial class TemplateSourceCaptureRequest
+        {
+            /// <summary>Throws unless the capture still matches the live root: its thread, not
+            /// canceled, (before clock admission) within its deadline, and the same attempt,
+            /// template lifetime, session and generation, stores, authority, backend and last
+            /// accepted placement.</summary>
+            private void RequireCurrentCore(bool checkDeadline)
+            {
+                _root.RequireTemplateSourceThread();
+                if (_cancellation.IsCancellationRequested || Volatile.Read(ref _outcome) == 1)
+                    throw new OperationCanceledException("Template source capture was canceled.");
+                if (checkDeadline && Deadline.Remaining <= TimeSpan.Zero)
+                    throw new TimeoutException("Template source capture exceeded its deadline.");
+                if (_root._runtimeAttemptEpoch != _epoch || _root._templateSourceLifetime != _lifetime
+                    || !ReferenceEquals(_root._identitySession, _session) || _session.Generation != _sessionGeneration
+                    || _root.SaveGeneration != _generation
+                    || !ReferenceEquals(_root._inventories, _inventories) || !ReferenceEquals(_root._chunkRevisions, _revisions)
+                    || !ReferenceEquals(_root._templateAuthority, Authority) || !ReferenceEquals(_root._backend, Backend)
+                    || Authority.LastAcceptedSequence(Actor) != _acceptedSequence)
+                    throw new InvalidOperationException("Template source capture is no longer current.");
+            }
+
+            internal sealed partial class PreparedPassiveValidation
+            {
+                private void RequireThread()
+                {
+                    if (_thread != Thread.CurrentThread.ManagedThreadId)
+                        throw new InvalidOperationException("Prepared ROOT validation belongs to its owner thread.");
+                }
+
+                /// <summary>Throws unless this is still the request's open, idle validation over the
+                /// request's current inputs, bindings and content.</summary>
+                internal void RequireCurrent()
+                {
+                    RequireThread();
+                    TemplateSourceCaptureRequest request = _request;
+                    if (_closed || _busy || request == null || !ReferenceEquals(request._preparedValidation, this))
+                        throw new InvalidOperationException("Prepared ROOT validation is not the open owner.");
+                    request.RequireCurrentAfterClockAdmission();
+                    IxdeZaOfflineCompositionRoot root = request._root;
+                    if (!ReferenceEquals(IxdeZaWorldSelection.LoadedPackBindingRegistry, _bindingRegistry)
+                        || !ReferenceEquals(root._packBindings, _bindings) || !ReferenceEquals(root._content, _content)
+                        || !ReferenceEquals(request.ModelFence, _model) || !ReferenceEquals(request.SeedInputs, _seed)
+                        || !ReferenceEquals(request.ColumnInputs, _columnSource)
+                        || !ReferenceEquals(request.MaterialInputs, _materialSource)
+                        || !ReferenceEquals(request.ProducerInputs, _producerSource))
+                        throw new InvalidOperationException("Prepared ROOT validation inputs changed.");
+                }
+
+                /// <summary>Takes the transfer images the staged transfer will retire, once.</summary>
+                internal void PrepareTransferCleanup(NativeTreeModelImage models, NativeTreeRingImage ring,
+                    NativeCurrentChunkDataImage current, NativeRequiredCurrentChunkDataGroupImage group)
+                {
+                    RequireThread();
+                    if (_closed || _busy || _imageModels != null || _imageRing != null
+                        || _imageCurrent != null || _imageGroup != null)
+                        throw new InvalidOperationException("Prepared ROOT transfer cleanup is already owned.");
+                    _imageModels = models;
+                    _imageRing = ring;
+                    _imageCurrent = current;
+                    _imageGroup = group;
+                }
+
+                /// <summary>Throws unless the retirement still transfers the images taken by
+                /// PrepareTransferCleanup.</summary>
+                internal void ValidateTransferCleanup()
+                {
+                    RequireThread();
+                    NativeRootSourceRetirementHandle retirement = _request?.Retirement;
+                    if (_closed || retirement == null
+                        || !ReferenceEquals(retirement.TransferModels, _imageModels)
+                        || !ReferenceEquals(retirement.TransferRing, _imageRing)
+                        || !ReferenceEquals(retirement.TransferCurrent, _imageCurrent)
+                        || !ReferenceEquals(retirement.TransferGroup, _imageGroup))
+                        throw new InvalidOperationException("Prepared ROOT transfer images changed.");
+                }
+            }
+        }
+        #endregion
+
+        #region Empty chunk admission
+        private sealed partial class BoundedEmptyAttempt
+        {
+            /// <summary>Before entry nothing the attempt observed may have moved: its thread and
+            /// identities, not yet entered, the chunk dictionary at the same version, entries and
+            /// counts, and the row still absent or the same CLR-null row.</summary>
+            private void RequirePreentry()
+            {
+                Need(!_entered && !_joined && _thread == Thread.CurrentThread.ManagedThreadId, "pre-entry owner");
+                Need(ReferenceEquals(_identityEnvironment.Target, _environment)
+                    && ReferenceEquals(_environment.world, _world), "pre-entry identity");
+                Need(ReferenceEquals(Read(_environment, "cachedChunks"), _cache), "pre-entry chunk dictionary");
+                Need((int)_versionField.GetValue(_cache) == _version
+                    && ReferenceEquals(_entriesField.GetValue(_cache), _entries)
+                    && (int)_countField.GetValue(_cache) == _used && _cache.Count == _count, "pre-entry dictionary layout");
+                bool present = _cache.TryGetValue(_hash, out CachedChunk row);
+                Need(present ? ReferenceEquals(row, _prior) && ReferenceEquals(row.chunk, null) : _prior == null,
+                    "pre-entry row");
+            }
+        }
+
+        private sealed partial class KnownEmptyCompletion
+        {
+            private static readonly ChunkCoord[] FaceSteps =
+            {
+                new ChunkCoord(0, 1, 0), new ChunkCoord(0, -1, 0), new ChunkCoord(-1, 0, 0),
+                new ChunkCoord(1, 0, 0), new ChunkCoord(0, 0, 1), new ChunkCoord(0, 0, -1),
+            };
+
+            private static object ReadIfPresent(object target, string name)
+                => target.GetType().GetField(name, Fields)?.GetValue(target);
+
+            /// <summary>
+            /// Observes what the completion rests on: the environment's chunk dictionary and the
+            /// coordinate's row, the chunk pool, its loaded count and current slot, the candidate in
+            /// that slot (its graph checked), and the six neighbours' rows and chunks. An engine
+            /// without these is an unsupported setup.
+            /// </summary>
+            private void Capture()
+            {
+                Need(_thread == Thread.CurrentThread.ManagedThreadId && _environment != null
+                    && _environment.initialized && ReferenceEquals(_environment.world, _world), "capture owner");
+                _cache = ReadIfPresent(_environment, "cachedChunks") as Dictionary<long, CachedChunk>;
+                Profile(_cache != null && _cache.GetType() == typeof(Dictionary<long, CachedChunk>), "chunk dictionary");
+                _cacheCount = _cache.Count;
+                _cache.TryGetValue(_hash, out _row);
+                _pool = ReadIfPresent(_environment, "chunksPool") as VoxelChunk[];
+                _root = ReadIfPresent(_environment, "chunksRoot") as Transform;
+                object loaded = ReadIfPresent(_environment, "chunksPoolLoadIndex");
+                object current = ReadIfPresent(_environment, "chunksPoolCurrentIndex");
+                Profile(_pool != null && _root != null && loaded is int && current is int, "chunk pool");
+                _loaded = (int)loaded;
+                _current = (int)current;
+                Profile(_current >= 0 && _current < _loaded && _loaded <= _pool.Length, "pool cursor");
+                _candidate = _pool[_current];
+                RequireCandidateGraph();
+                _voxels = _candidate.voxels;
+                _visual = _candidate.mf.sharedMesh;
+                _collider = Read(_candidate, "preparedColliderMesh") as Mesh;
+                for (int face = 0; face < FaceSteps.Length; face++)
+                {
+                    var coordinate = new ChunkCoord(_coordinate.X + FaceSteps[face].X,
+                        _coordinate.Y + FaceSteps[face].Y, _coordinate.Z + FaceSteps[face].Z);
+                    _cache.TryGetValue(CanonicalPaintWitnessRequest.NativeHash(coordinate), out CachedChunk row);
+                    VoxelChunk chunk = row != null ? row.chunk : null;
+                    _neighbors[face] = new Neighbor
+                    {
+                        Coordinate = coordinate,
+                        Row = row,
+                        Chunk = chunk,
+                        Voxels = chunk != null ? chunk.voxels : null,
+                        Mesh = chunk != null && chunk.isRendered,
+                        Populated = chunk != null && chunk.isPopulated,
+                    };
+                }
+            }
+
+            /// <summary>Before the candidate is installed, everything Capture observed must still
+            /// hold: owner thread, the same world and dictionary size, the candidate's graph and
+            /// voxels, and each neighbour's row.</summary>
+            internal void RequirePreentry()
+            {
+                Need(_thread == Thread.CurrentThread.ManagedThreadId && !_joined && _storage != null
+                    && _candidate != null && _neighbors != null, "pre-entry owner");
+                Need(ReferenceEquals(_environment.world, _world) && _cache.Count == _cacheCount, "pre-entry chunk dictionary");
+                RequireCandidateGraph();
+                Need(ReferenceEquals(_candidate.voxels, _voxels), "pre-entry candidate voxels");
+                for (int face = 0; face < _neighbors.Length; face++)
+                {
+                    _cache.TryGetValue(CanonicalPaintWitnessRequest.NativeHash(_neighbors[face].Coordinate), out CachedChunk row);
+                    Need(ReferenceEquals(row, _neighbors[face].Row), "pre-entry " + Face(face) + " neighbour row");
+                }
+            }
         }
         #endregion
     }
