@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using VoxelPlay;
@@ -56,6 +59,56 @@ namespace IxdeZa.Bootstrap
         {
             /// <summary>True once the caller's cancellation token is cancelled.</summary>
             internal bool IsCancellationRequested => _cancellation.IsCancellationRequested;
+        }
+
+        /// <summary>
+        /// Posts one template source capture: under the same exclusive admission as canonical
+        /// paint (no pool preload, paint or source posting or request, agent enrollment or open
+        /// Root scene mutation), it builds the request over the root's current world, session and
+        /// authority, pays its 4096-byte request proof from the budget, binds the retirement
+        /// handle, value transfer and tracking lease the caller owns, and installs it for
+        /// ServiceTemplateSourceRequest to step. The task ends with the outbound bundle, or
+        /// cancelled or faulted as FinishTemplateSourceRequest decides.
+        /// </summary>
+        private Task<NativeTemplateOutboundSourceBundleV2> PostTemplateSourceCaptureCore(
+            VoxelAddress anchor, int turns, ulong sequence, uint inventoryRevision, int selectedSlot,
+            NativeStorageBudget budget, NativeDeadline deadline, CancellationToken cancellation,
+            bool captureHeightCache, NativeRootSourceRetirementHandle retirement,
+            NativeStorageBudget.PayloadTrackingMetadataLease tracking, NativeCurrentValueTransfer transfer,
+            bool readInputIntent, bool readDirectory)
+        {
+            RequireTemplateSourceThread();
+            if (budget == null || deadline == null) throw new ArgumentNullException();
+            if (!IsReady || environment == null || !environment.initialized || _identitySession == null || _templateAuthority == null
+                || VoxelPlay4RuntimeWorldOwnership.HasPoolPreload(environment.world)
+                || _canonicalPaintPosting || _canonicalPaintRequest != null
+                || _templateSourcePosting || _templateSourceRequest != null
+                || _templateAgentEnrollmentOwner != null || _templateRootSceneMutationDepth != 0)
+                throw new InvalidOperationException("Template source admission is unavailable.");
+            cancellation.ThrowIfCancellationRequested();
+            // The posting flag is raised before anything can throw; the finally lowers it.
+            _templateSourcePosting = true;
+            IDisposable proof = null;
+            try
+            {
+                proof = budget.ReserveAuthorityProof(4096);
+                var request = new TemplateSourceCaptureRequest(this, anchor, turns, sequence, inventoryRevision,
+                    selectedSlot, budget, deadline, cancellation, proof, captureHeightCache, readInputIntent,
+                    readDirectory, false);
+                // The request owns the proof from here; FinishTemplateSourceRequest disposes it.
+                proof = null;
+                request.Retirement = retirement;
+                request.Transfer = transfer;
+                request.TrackingMetadata = tracking;
+                _templateSourceRequest = request;
+                request.Registration = cancellation.Register(request.Cancel);
+                return request.Completion.Task;
+            }
+            finally
+            {
+                proof?.Dispose();
+                _templateSourcePosting = false;
+            }
         }
         #endregion
 
@@ -249,6 +302,155 @@ namespace IxdeZa.Bootstrap
                 return poseLease == null
                     ? _authority.TrySynchronizePosition(Actor, position, out _)
                     : _authority.TrySynchronizePosition(Actor, position, poseLease, out _);
+            }
+        }
+        #endregion
+        #region Canonical paint witness
+        internal sealed partial class CanonicalPaintWitnessRequest
+        {
+            /// <summary>
+            /// Admits the installed request: the context is current and inside its deadline, the
+            /// engine's chunk cache and its row's chunk field are the pinned ones (and, when the
+            /// request waits for vegetation, the pending vegetation ring cursors), the coordinate
+            /// has no resident chunk, cached row, recorded history or saved baseline, and the
+            /// caller's token cancels the request from here on.
+            /// </summary>
+            internal void Admit()
+            {
+                RequireCurrent();
+                CheckOriginalDeadline();
+                if (_backend == null || _content == null || _session == null)
+                    throw new NotSupportedException("UnsupportedGenerationAdmission: canonical paint needs the backend, content and session.");
+                _cacheField = typeof(VoxelPlayEnvironment).GetField("cachedChunks", BindingFlags.Instance | BindingFlags.NonPublic);
+                _chunkField = typeof(CachedChunk).GetField("chunk", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                _cache = _cacheField == null || _cacheField.IsStatic ? null : _cacheField.GetValue(_environment) as IDictionary;
+                if (_cache == null || _chunkField == null || _chunkField.IsStatic || _chunkField.FieldType != typeof(VoxelChunk))
+                    throw new NotSupportedException("UnsupportedGenerationAdmission: pinned native chunk cache changed.");
+                if (_waitForVegetation)
+                {
+                    _vegetationFirst = PendingCursor("vegetationRequestFirst");
+                    _vegetationLast = PendingCursor("vegetationRequestLast");
+                }
+                RequireAbsent();
+                if (_root._chunkRevisions.HasRecordedHistory(_coordinate) || _root._identitySession.HasSavedChunkBaseline(_coordinate))
+                    throw new InvalidOperationException("SourceHistoryRequiresHydration: canonical paint.");
+                Registration = _cancellation.Register(Cancel);
+            }
+
+            /// <summary>
+            /// Asks the engine to create the requested chunk while the paint scope is installed:
+            /// through the pinned single-create entry when one was qualified, otherwise by a forced
+            /// chunk fetch at the centre. The scope records whether the paint entry ran.
+            /// </summary>
+            internal void InvokeNativeCreate()
+            {
+                RequireCurrent();
+                CheckSharedExpiry();
+                if (_phase != 0 || !Generating)
+                    throw new InvalidOperationException("Canonical native creation is duplicated or outside its generation window.");
+                if (_singleCreateMethod != null)
+                {
+                    try
+                    {
+                        _singleCreateMethod.Invoke(_environment, new object[]
+                            { Hash, _coordinate.X, _coordinate.Y, _coordinate.Z, false, false, false });
+                    }
+                    catch (TargetInvocationException invocation) when (invocation.InnerException != null)
+                    {
+                        throw invocation.InnerException;
+                    }
+                }
+                else
+                {
+                    _environment.GetChunk(Center, true);
+                }
+            }
+
+        }
+        #endregion
+
+        #region Bounded empty creation
+        private sealed partial class BoundedEmptyAttempt
+        {
+            /// <summary>
+            /// Creates the prepared candidate through the pinned seven-argument entry while the
+            /// generator's all-air paint scope is borrowed, then verifies the outcome: the very
+            /// candidate came back, it sits in the coordinate's row, every cell is empty and the
+            /// ore, vegetation and tree toggles did not move.
+            /// </summary>
+            internal void Execute()
+            {
+                RequirePreentry();
+                Need(_scope != null && _create != null && _candidate != null && _receipt != null, "execution borrow");
+                _entered = true;
+                _createdBefore = _environment.chunksCreated;
+                _flagsBefore = MutableFlags();
+                object created;
+                try
+                {
+                    created = _create.Invoke(_environment, new object[]
+                        { _hash, _coordinate.X, _coordinate.Y, _coordinate.Z, false, false, false });
+                }
+                catch (TargetInvocationException invocation) when (invocation.InnerException != null)
+                {
+                    throw invocation.InnerException;
+                }
+                VoxelChunk chunk = created as VoxelChunk;
+                Need(ReferenceEquals(chunk, _candidate) && _environment.chunksCreated >= _createdBefore, "created candidate");
+                Need(MutableFlags() == _flagsBefore, "environment toggles");
+                Need(_cache.TryGetValue(_hash, out CachedChunk row) && ReferenceEquals(row.chunk, chunk), "created coordinate row");
+                Voxel[] voxels = chunk.voxels;
+                Need(voxels != null, "created voxels");
+                for (int i = 0; i < voxels.Length; i++)
+                    Need(!voxels[i].hasContent, "all-air paint");
+                _verified = true;
+            }
+        }
+        #endregion
+        #region Known-empty completion
+        private sealed partial class KnownEmptyCompletion
+        {
+            /// <summary>
+            /// Completes the installed candidate as its coordinate's known-empty chunk, once: every
+            /// cell cleared to air (keeping its light), the chunk populated and held by the
+            /// coordinate's cache row, linked both ways to the resident neighbours Capture saw, and
+            /// handed to the engine to redraw (an empty mesh).
+            /// </summary>
+            internal void Execute()
+            {
+                Need(_thread == Thread.CurrentThread.ManagedThreadId && !_joined && _storage != null
+                    && _candidate != null && _neighbors != null && _cache != null, "execution owner");
+                Need(ReferenceEquals(_environment.world, _world) && ReferenceEquals(_candidate.voxels, _voxels)
+                    && !_candidate.isPopulated && !_candidate.modified && !_candidate.isCloud, "execution candidate");
+                _cache.TryGetValue(_hash, out CachedChunk row);
+                Need(row == null ? _row == null : ReferenceEquals(row, _row) && (row.chunk == null || ReferenceEquals(row.chunk, _candidate)),
+                    "execution coordinate row");
+                for (int i = 0; i < _voxels.Length; i++)
+                    if (_voxels[i].hasContent) _voxels[i].Clear(_voxels[i].light);
+                if (row == null)
+                {
+                    row = new CachedChunk();
+                    _cache[_hash] = row;
+                    _row = row;
+                }
+                row.chunk = _candidate;
+                _candidate.isPopulated = true;
+                for (int face = 0; face < _neighbors.Length; face++)
+                {
+                    VoxelChunk neighbour = _neighbors[face].Chunk;
+                    if (neighbour == null) continue;
+                    switch (face)
+                    {
+                        case 0: _candidate.top = neighbour; neighbour.bottom = _candidate; break;
+                        case 1: _candidate.bottom = neighbour; neighbour.top = _candidate; break;
+                        case 2: _candidate.left = neighbour; neighbour.right = _candidate; break;
+                        case 3: _candidate.right = neighbour; neighbour.left = _candidate; break;
+                        case 4: _candidate.forward = neighbour; neighbour.back = _candidate; break;
+                        default: _candidate.back = neighbour; neighbour.forward = _candidate; break;
+                    }
+                    _neighbors[face].Reciprocal = _candidate;
+                }
+                _environment.ChunkRedraw(_candidate, true, true, true, false);
             }
         }
         #endregion
