@@ -11,7 +11,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
     /// thread that created it, and only once; after that, later Release calls return without doing
     /// anything.
     /// </summary>
-    internal sealed class NativeVegetationRingInstallation
+    internal sealed partial class NativeVegetationRingInstallation
     {
         readonly VoxelPlayEnvironment _environment;
         readonly WorldDefinition _world;

@@ -14,6 +14,8 @@ namespace IxdeZa.Integrations.VoxelPlay4
         UnchangedAir = 1,
         Water = 2,
         DirtSeal = 3,
+        // The Bootstrap's name for a column whose layout disables hole evaluation.
+        DisabledByLayout = NotEvaluated,
     }
 
     internal enum HoleReason
@@ -28,6 +30,8 @@ namespace IxdeZa.Integrations.VoxelPlay4
         AboveWet = 4,
         SideWet = 5,
         Enclosed = 6,
+        // The Bootstrap's name for a column that was not evaluated.
+        NotEvaluated = ColumnUnavailable,
     }
 
     internal interface ICanonicalChunkPaintScope

@@ -724,7 +724,7 @@ namespace IxdeZa.Bootstrap
             _environment.distanceAnchor = environmentObject.transform;
             environmentObject.SetActive(true);
             VoxelAuthoredTreeRuntime.InitializeNativeEnvironment(
-                _environment, enableAuthoredTrees: false);
+                _environment, false);
             // Initialization is polled against a 120-second real-time deadline, so a stalled
             // environment fails the run instead of hanging it.
             float initDeadline = Time.realtimeSinceStartup + 120f;
@@ -826,9 +826,7 @@ namespace IxdeZa.Bootstrap
             else
                 drainJson = IxdeZaNativeLightingDrain.RunWithExpectedWaterSeamPolicy(
                     _environment, 4096, 30000, AdmissionProfile,
-                    allowSunRemovalWithoutPropagation: false,
-                    allowTorchRemovalWithoutPropagation: false,
-                    onStableCaptured: null);
+                    false, true);
             // The raw drain report is written and hashed before it is parsed, so a malformed or
             // failed drain still leaves its evidence in the output directory.
             File.WriteAllText(Path.Combine(_request.outputDirectory, _report.drainFile), drainJson);

@@ -311,7 +311,7 @@ namespace IxdeZa.Bootstrap
                 {
                     continue;
                 }
-                _flames.Add(system.Play(torch ? "torch_flame" : "hearth_fire", marker.transform.position));
+                _flames.Add(system.Play(torch ? "torch_flame" : "hearth_fire", marker.transform.position, Quaternion.identity));
             }
         }
 

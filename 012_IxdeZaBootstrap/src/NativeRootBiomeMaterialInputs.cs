@@ -606,7 +606,10 @@ namespace IxdeZa.Bootstrap
                     Dictionary<VoxelDefinition, (int, int)> ores) ||
                 ores.GetType() !=
                     typeof(Dictionary<VoxelDefinition, (int, int)>))
+            {
                 Reject();
+                return null;
+            }
             return ores;
         }
 

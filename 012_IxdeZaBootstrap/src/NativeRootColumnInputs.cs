@@ -794,7 +794,7 @@ internal sealed class NativeRootColumnInputs : IDisposable {
             int moistureSize;WriteSamples(hash,SamplesAt(_terrain,_terrain.Steps.Length,out moistureSize),moistureSize,capture,validate,ref pin);
             // The selected keys must appear in captured order. Each must resolve to an active
             // Biome declaration and an already-loaded biome.
-            int seen=0;for(int i=0;i<=_preset.BiomeKeys.Count;i+= 1){ContentKey key=KeyAt(_preset,i);if(!key.IsValid)continue;bool duplicate=false;for(int j=0;j<i;j+= 1)if(key==KeyAt(_preset,j)){duplicate=true;break;}if(duplicate)continue;if(seen>=_keys.Length||key!=_keys[seen++])throw new InvalidOperationException("Selected biome key order changed.");IxdeZa.Core.Kernel.ContentHandle handle=default(IxdeZa.Core.Kernel.ContentHandle);BiomeDefinition biome=null;if(!_content.TryResolve(key,ref handle)||_content.GetDeclaration(handle).Kind!=ContentKind.Biome||!_registry.TryGetLoadedBiome(key,ref biome))throw new InvalidOperationException("Selected biome must be active and already loaded.");Pin(biome,capture,validate,ref pin);hash.Text(key.ToString());}
+            int seen=0;for(int i=0;i<=_preset.BiomeKeys.Count;i+= 1){ContentKey key=KeyAt(_preset,i);if(!key.IsValid)continue;bool duplicate=false;for(int j=0;j<i;j+= 1)if(key==KeyAt(_preset,j)){duplicate=true;break;}if(duplicate)continue;if(seen>=_keys.Length||key!=_keys[seen++])throw new InvalidOperationException("Selected biome key order changed.");IxdeZa.Core.Kernel.ContentHandle handle=default(IxdeZa.Core.Kernel.ContentHandle);BiomeDefinition biome=null;if(!_content.TryResolve(key,ref handle)||_content.GetDeclaration(handle).Kind!=ContentKind.Biome||!_registry.TryGetLoadedBiome(key,out biome))throw new InvalidOperationException("Selected biome must be active and already loaded.");Pin(biome,capture,validate,ref pin);hash.Text(key.ToString());}
             hash.Int(_world.biomes.Length);hash.Int(_environment.enableBiomeTinting?1:0);
             // Index Length stands for the default biome. A missing default is hashed as flag 0.
             for(int i=0;i<=_world.biomes.Length;i+= 1){
@@ -804,7 +804,7 @@ internal sealed class NativeRootColumnInputs : IDisposable {
                     var runtimeSource=VoxelPlay4RuntimeWorldOwnership.GetSourceOrSelf(biome);
                     if(runtimeSource==null)throw new InvalidOperationException("Native biome source is no longer live.");
                     Pin(runtimeSource,capture,validate,ref pin);Pin(biome.zones,capture,validate,ref pin);
-                    int owned=0;ContentKey key=default(ContentKey);BiomeDefinition loaded=null;foreach(ContentKey candidate in _keys){if(_registry.TryGetLoadedBiome(candidate,ref loaded)&&ReferenceEquals(loaded,runtimeSource)){owned+=1;key=candidate;}}
+                    int owned=0;ContentKey key=default(ContentKey);BiomeDefinition loaded=null;foreach(ContentKey candidate in _keys){if(_registry.TryGetLoadedBiome(candidate,out loaded)&&ReferenceEquals(loaded,runtimeSource)){owned+=1;key=candidate;}}
                     // Each biome's source must be claimed by exactly one selected key. Zero or
                     // several owners reject.
                     if(owned!=1)throw new InvalidOperationException("Native biome source requires one genuine selected key.");hash.Text(key.ToString());hash.Int(biome.zones.Length);Color32 tint=biome.terrainTintColor;hash.Int(tint.r);hash.Int(tint.g);hash.Int(tint.b);hash.Int(tint.a);

@@ -103,11 +103,13 @@ namespace IxdeZa.Bootstrap
                 EffectiveWaterKey = effective;
                 ShoreKey = operands.Shore;
                 BedrockKey = operands.Bedrock;
+                // The water decision's hole values carry the same names as the row's, which adds
+                // the not-evaluated members, so they convert by name.
                 HoleOutcome = hole.HasValue
-                    ? hole.Value.Outcome
+                    ? (HoleOutcome)Enum.Parse(typeof(HoleOutcome), hole.Value.Outcome.ToString())
                     : HoleOutcome.DisabledByLayout;
                 HoleReason = hole.HasValue
-                    ? hole.Value.Reason
+                    ? (HoleReason)Enum.Parse(typeof(HoleReason), hole.Value.Reason.ToString())
                     : HoleReason.NotEvaluated;
                 AquiferLevel = hole.HasValue ? hole.Value.AquiferLevel : null;
             }
@@ -362,7 +364,7 @@ namespace IxdeZa.Bootstrap
                 result.RequireBiomeContextCurrent();
                 // The native context is borrowed from the biome inputs, so Dispose closes it
                 // before disposing them.
-                NativeRootBiomeContextInputs.NativeContext nativeBiomeContext =
+                VoxelFrozenNativeBiomeContext nativeBiomeContext =
                     result._biomeContextInputs.CreateBorrowedNativeContext(
                         result._seed.ContextHash);
                 if (captureCaves)

@@ -92,7 +92,7 @@ namespace IxdeZa.Bootstrap
                 root.GetFullColumnContext(out query._context, out query._preset,
                     out FrozenContentRegistry registry);
                 if (!registry.TryResolve(query._key, out ContentHandle handle) ||
-                    registry.GetDeclaration(handle).Kind != IxdeZaContentKinds.Biome)
+                    registry.GetDeclaration(handle).Kind != ContentKind.Biome)
                 {
                     throw new InvalidOperationException(
                         "Selected material query key must be a frozen Biome declaration.");
