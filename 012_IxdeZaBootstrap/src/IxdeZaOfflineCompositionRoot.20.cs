@@ -95,7 +95,7 @@ namespace IxdeZa.Bootstrap {
                 transform, environment, () => controller != null
                     ? controller.transform.position : Vector3.zero,
                 styles,
-                radius: 24f, maxLights: 44,
+                radius: 44f, maxLights: 24,
                 fireLimits: new IxdeZaFireDressing.Limits {
                     MaxFires = 12, FireRadius = 40f, MaxCrackles = 3, CrackleRadius = 14f
                 },
