@@ -721,7 +721,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         var plan = EarthworksPlanner.Plan(
             site.OriginX, site.OriginZ, sizeX, sizeZ,
             (lx, lz) => StructurePlacementPlans.HollowInfluenced(site, host, lx, lz),
-            floor, new EarthworksGround(StructureSampledGround), StructureEarthworksSettings,
+            floor, new EarthworksGround((int x, int z, out int groundY) => StructureSampledGround(job, x, z, out groundY)), StructureEarthworksSettings,
             (lx, lz) => GapFillsSealed(site, lx, lz, 4),
             (lx, lz) => site.OriginY + sizeY,
             followDepress

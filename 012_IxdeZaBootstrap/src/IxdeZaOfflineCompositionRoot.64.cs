@@ -685,7 +685,7 @@ namespace IxdeZa.Bootstrap
             public int GroundCursor;
         }
 
-        private sealed class StructureLandFollow
+        private sealed partial class StructureLandFollow
         {
             public int[] Lift;
             public bool[] Bare;

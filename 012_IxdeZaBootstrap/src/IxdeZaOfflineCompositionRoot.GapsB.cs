@@ -1022,5 +1022,167 @@ namespace IxdeZa.Bootstrap
             }
         }
         #endregion
+
+        #region Structure earthworks
+        /// <summary>The ground a structure's earthworks see: the job's sampled height lattice at the
+        /// column; unknown without a lattice or where it holds no finite height.</summary>
+        private static bool StructureSampledGround(StructurePlacementJob job, int worldX, int worldZ, out int groundY)
+        {
+            groundY = 0;
+            if (job.Heights == null || job.LatticeCountX < 2 || job.LatticeCountZ < 2) return false;
+            float height = StructureLatticeHeight(job, worldX, worldZ);
+            if (float.IsNaN(height) || float.IsInfinity(height)) return false;
+            groundY = Mathf.FloorToInt(height);
+            return true;
+        }
+
+        /// <summary>A gap under the floor is filled where the floor above it is sealed: the
+        /// blueprint is solid in the column within <paramref name="depth"/> layers from its ground
+        /// level.</summary>
+        private static bool GapFillsSealed(IsekaiStructureSite site, int localX, int localZ, int depth)
+        {
+            var blueprint = site.Blueprint;
+            for (int y = Mathf.Max(0, site.GroundLocalY); y < Mathf.Min(blueprint.SizeY, site.GroundLocalY + depth); y++)
+            {
+                if (blueprint.TryGetVoxel(localX, y, localZ, out ContentKey _)) return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// How a grounded site follows the land instead of sitting on one flat floor: the columns
+        /// its buildings (and the arrival) need flat stay level, the others lift or sink with the
+        /// sampled land (TerrainFollowPlanner); columns holding nothing but the blueprint's ground
+        /// sheet are left to the land itself, and the sheet elsewhere takes the local turf and soil.
+        /// </summary>
+        private static StructureLandFollow PlanStructureLandFollow(StructurePlacementJob job, StructurePrepareContext context)
+        {
+            IsekaiStructureSite site = job.Site;
+            var blueprint = site.Blueprint;
+            int sizeX = blueprint.SizeX, sizeY = blueprint.SizeY, sizeZ = blueprint.SizeZ;
+            ContentHandle[] cells = job.Cells;
+            int sheetY = site.GroundLocalY;
+            var follow = new StructureLandFollow
+            {
+                SheetY = sheetY,
+                Ground = context.Ground,
+                Turf = context.Turf,
+                Soil = context.Soil,
+                Sheet = MostCommonLayer(cells, sizeX, sizeZ, sheetY),
+                Under = MostCommonLayer(cells, sizeX, sizeZ, sheetY - 1),
+                Highest = int.MinValue,
+                Lowest = int.MaxValue,
+            };
+            int count = sizeX * sizeZ;
+            var tops = new int[count];
+            var land = new int?[count];
+            follow.Bare = new bool[count];
+            int floor = site.OriginY + sheetY - 1;
+            for (int z = 0; z < sizeZ; z++)
+            {
+                for (int x = 0; x < sizeX; x++)
+                {
+                    int column = z * sizeX + x;
+                    int top = -1;
+                    bool onlyGround = true;
+                    for (int y = 0; y < sizeY; y++)
+                    {
+                        if (!cells[(y * sizeZ + z) * sizeX + x].IsValid) continue;
+                        top = y;
+                        if (y < 0 || y > sheetY || !follow.IsGround(cells, sizeX, sizeZ, x, y, z)) onlyGround = false;
+                    }
+                    tops[column] = top;
+                    follow.Bare[column] = top >= 0 && onlyGround;
+                    if (StructureSampledGround(job, site.OriginX + x, site.OriginZ + z, out int groundY))
+                        land[column] = groundY - floor;
+                }
+            }
+            var anchors = new List<(int X, int Z)> { (site.ArrivalX - site.OriginX, site.ArrivalZ - site.OriginZ) };
+            bool[] level = TerrainFollowPlanner.FindLevelColumns(sizeX, sizeZ, tops, sheetY, anchors, StructureLandFollowSettings);
+            follow.Lift = TerrainFollowPlanner.PlanOffsets(sizeX, sizeZ, level, land, StructureLandFollowSettings);
+            for (int column = 0; column < count; column++)
+            {
+                // A column kept level never goes bare.
+                if (level[column]) { follow.Bare[column] = false; follow.LevelColumns++; }
+                if (follow.Bare[column]) follow.BareColumns++;
+                int lift = follow.Lift[column];
+                if (lift > 0) follow.Lifted++;
+                else if (lift < 0) follow.Sunk++;
+                follow.Highest = Mathf.Max(follow.Highest, lift);
+                follow.Lowest = Mathf.Min(follow.Lowest, lift);
+            }
+            return follow;
+        }
+
+        /// <summary>The valid cell found most often in one layer of the blueprint; invalid for a
+        /// layer outside it or holding none.</summary>
+        private static ContentHandle MostCommonLayer(ContentHandle[] cells, int sizeX, int sizeZ, int y)
+        {
+            if (y < 0 || (y + 1) * sizeX * sizeZ > cells.Length) return default;
+            var counts = new Dictionary<ContentHandle, int>();
+            ContentHandle best = default;
+            int bestCount = 0;
+            for (int i = y * sizeX * sizeZ; i < (y + 1) * sizeX * sizeZ; i++)
+            {
+                if (!cells[i].IsValid) continue;
+                counts.TryGetValue(cells[i], out int seen);
+                counts[cells[i]] = ++seen;
+                if (seen > bestCount) { bestCount = seen; best = cells[i]; }
+            }
+            return best;
+        }
+
+        private sealed partial class StructureLandFollow
+        {
+            /// <summary>How far the earthworks floor sinks under a column (the negative of its
+            /// lift); 0 outside the site.</summary>
+            public int DepressAt(int sizeX, int sizeZ, int localX, int localZ)
+            {
+                if (localX < 0 || localZ < 0 || localX >= sizeX || localZ >= sizeZ) return 0;
+                return -Lift[localZ * sizeX + localX];
+            }
+        }
+
+        /// <summary>
+        /// Where the generated land rises inside the footprint above the structure's ground level
+        /// (overhangs the sampled lattice misses), it is cut away up to the structure's top; cells
+        /// the structure or its earthworks already write are left to them.
+        /// </summary>
+        private static void AddGeneratedCutClearance(StructurePlacementJob job, StructurePrepareContext context,
+            Dictionary<ChunkCoord, List<VoxelWrite>> writes, List<ChunkCoord> chunks)
+        {
+            Terrain3DGenerator terrain = context.SurfaceTerrain;
+            IsekaiStructureSite site = job.Site;
+            var blueprint = site.Blueprint;
+            int baseY = site.OriginY + site.GroundLocalY;
+            int topY = site.OriginY + blueprint.SizeY;
+            var written = new Dictionary<ChunkCoord, ulong[]>(writes.Count);
+            foreach (List<VoxelWrite> list in writes.Values)
+                for (int i = 0; i < list.Count; i++) MarkStructureCellWritten(written, list[i].Address);
+            var scratch = new float[Mathf.Max(1, context.SurfaceScratchLength)];
+            double scan = terrain.maxHeight - terrain.minHeight + 8;
+            for (int z = 0; z < blueprint.SizeZ; z++)
+            {
+                for (int x = 0; x < blueprint.SizeX; x++)
+                {
+                    if (!StructurePlacementPlans.HollowInfluenced(site, context.Host, x, z)) continue;
+                    int worldX = site.OriginX + x, worldZ = site.OriginZ + z;
+                    if (!terrain.TryGetSurfaceYNear(worldX + 0.5, terrain.maxHeight, worldZ + 0.5, scratch, scan, out double surface)
+                        || double.IsNaN(surface) || surface < baseY) continue;
+                    int cleared = 0;
+                    for (int y = baseY; y <= Mathf.Min((int)Math.Floor(surface), topY); y++)
+                    {
+                        VoxelAddress address = StructureWorldAddress(worldX, y, worldZ);
+                        if (!MarkStructureCellWritten(written, address)) continue;
+                        AddStructureWrite(writes, chunks, new VoxelWrite(address, VoxelValue.Empty));
+                        cleared++;
+                    }
+                    if (cleared == 0) continue;
+                    job.GeneratedCutCleared += cleared;
+                    job.GeneratedCutColumns++;
+                }
+            }
+        }
+        #endregion
     }
 }
