@@ -1184,5 +1184,119 @@ namespace IxdeZa.Bootstrap
             }
         }
         #endregion
+
+        #region Village grounds
+        /// <summary>Plans the banks beside village road cells against the generated ground (the
+        /// top solid block one below the surface rounded up), keeping off the footprints, field
+        /// and bank keep-outs, and hands each run to the ground group of its column.</summary>
+        private EarthworksPlan PlanVillageRoadEarthworks(List<EarthworksRoadCell> cells, EarthworksSettings settings)
+        {
+            EarthworksPlan plan = EarthworksPlanner.PlanRoad(cells,
+                new EarthworksGround((int x, int z, out int groundY) =>
+                {
+                    float surface = GeneratorGroundHeight(x + 0.5d, z + 0.5d);
+                    bool known = !float.IsNaN(surface) && !float.IsInfinity(surface);
+                    groundY = known ? Mathf.CeilToInt(surface) - 1 : 0;
+                    return known;
+                }),
+                settings,
+                (x, z) =>
+                {
+                    var column = new Vector2Int(x, z);
+                    return _villageFootprint != null && _villageFootprint.Contains(column)
+                        || _villageFieldKeepOut.Contains(column)
+                        || _villageBankKeepOut != null && _villageBankKeepOut.Contains(column);
+                });
+            foreach (EarthworksRun run in plan.Runs)
+                VillageGroundGroupFor(new Vector2Int(run.X, run.Z)).Earthworks.Add(run);
+            return plan;
+        }
+
+        /// <summary>
+        /// Lays one rice field. Every column's surface must be readable (otherwise false, to try
+        /// again later); an outer field that does not fit is skipped. Each basin takes the lower
+        /// median of its surfaces, held within MaxStep of the basin before it; the ground is cut
+        /// or filled with plain earth to the basin's level and each bund stands BundRise above its
+        /// basin. The basins are recorded, so a load finds the field laid, and a rice field is sown.
+        /// </summary>
+        private bool TryLayVillagePaddy(VillagePaddy paddy)
+        {
+            var surfaces = new Dictionary<Vector2Int, int>();
+            for (int z = 0; z < paddy.Depth; z++)
+            {
+                for (int x = 0; x < paddy.Width; x++)
+                {
+                    var column = new Vector2Int(paddy.X0 + x, paddy.Z0 + z);
+                    if (TryFindVillageSurface(column, out int surface, out bool loaded)) surfaces[column] = surface;
+                    else if (!loaded) return false;
+                }
+            }
+            if (paddy.Outer && !IsOuterPaddyFit(paddy, surfaces, out string reason))
+            {
+                paddy.Skipped = true;
+                Debug.Log("IXDEZA_PADDY_SKIPPED field=" + paddy.Index + " reason=" + reason);
+                return false;
+            }
+            ContentHandle earthHandle = default;
+            if (!_content.TryResolve(ContentKey.Parse(PlainEarthVoxel), out earthHandle) || !earthHandle.IsValid)
+            {
+                paddy.Skipped = true;
+                return false;
+            }
+            var earth = new VoxelValue(earthHandle);
+            int previous = int.MinValue;
+            var levels = new List<int>();
+            for (int basin = 0; basin < paddy.Basins.Length; basin++)
+            {
+                levels.Clear();
+                for (int z = 0; z < paddy.Depth; z++)
+                    for (int x = 0; x < paddy.Width; x++)
+                        if (paddy.BasinOf[z * paddy.Width + x] == basin
+                            && surfaces.TryGetValue(new Vector2Int(paddy.X0 + x, paddy.Z0 + z), out int surface))
+                            levels.Add(surface);
+                int level;
+                if (levels.Count > 0)
+                {
+                    levels.Sort();
+                    level = levels[(levels.Count - 1) / 2];
+                    if (previous != int.MinValue)
+                        level = Mathf.Clamp(level, previous - paddy.Settings.MaxStep, previous + paddy.Settings.MaxStep);
+                }
+                else if (previous != int.MinValue) level = previous;
+                else return false;
+                paddy.BasinLevels[basin] = level;
+                previous = level;
+            }
+            BeginVillageGroundWrites();
+            for (int z = 0; z < paddy.Depth; z++)
+            {
+                for (int x = 0; x < paddy.Width; x++)
+                {
+                    int worldX = paddy.X0 + x, worldZ = paddy.Z0 + z;
+                    int level = paddy.LevelOf(x, z);
+                    int top = paddy.Cells[z * paddy.Width + x] == TerraceFieldCell.Bund
+                        ? level + paddy.Settings.BundRise : level;
+                    int surface = surfaces.TryGetValue(new Vector2Int(worldX, worldZ), out int known) ? known : top;
+                    for (int y = surface + 1; y <= top; y++)
+                        AddVillageGroundWrite(new VoxelWrite(StructureWorldAddress(worldX, y, worldZ), earth));
+                    for (int y = top + 1; y <= surface; y++)
+                        AddVillageGroundWrite(new VoxelWrite(StructureWorldAddress(worldX, y, worldZ), VoxelValue.Empty));
+                }
+            }
+            if (!CommitVillageFieldWrites()) return false;
+            for (int basin = 0; basin < paddy.Basins.Length; basin++)
+            {
+                ContentKey key = PaddyKey(paddy.Index, basin);
+                _villageGroundRecords[key] = new StructurePlacementSaveState(key,
+                    StructureWorldAddress(paddy.X0 + paddy.Basins[basin].X0, paddy.BasinLevels[basin], paddy.Z0 + paddy.Basins[basin].Z0),
+                    true);
+            }
+            paddy.Laid = true;
+            VillagePaddiesLaid++;
+            Debug.Log("IXDEZA_PADDY laid field=" + paddy.Index + " basins=" + paddy.Basins.Length + " outer=" + paddy.Outer);
+            if (paddy.Rice) SowPaddyCells(paddy, "laid");
+            return true;
+        }
+        #endregion
     }
 }
