@@ -212,16 +212,28 @@ namespace IxdeZa.Bootstrap
             if (_selectedPack == IxdeZaBuiltInPack.IsekaiAdventureV1) PrepareIdentityAbilityWorldQuery();
             LogStartupPhase("load.capture-profile", clock);
             var grid = new VoxelGridLayout(16);
-            OfflineWorldReadySession ready = preparation.CompleteLoad(
-                _backend,
-                CurrentAbilityTick,
-                _abilityWorldQuery,
-                ResolveIdentityAbilityPosition,
-                CreateTimedProjectileAuthority,
-                inventories => CreateSurfaceAttachmentAuthority(inventories, _entityIds),
-                (inventories, revisions) => CreateIdentityTemplateAuthority(inventories, revisions, _entityIds),
-                _itemCatalog,
-                grid);
+            // The staged projectile custody is taken up front for the load and given back once
+            // the restored authority is adopted (or the load fails).
+            BeginStagedProjectileCustodyLoad(_ownedStagedCustodyAccount);
+            OfflineWorldReadySession ready;
+            try
+            {
+                ready = preparation.CompleteLoad(
+                    _backend,
+                    CurrentAbilityTick,
+                    _abilityWorldQuery,
+                    ResolveIdentityAbilityPosition,
+                    CreateTimedProjectileAuthority,
+                    inventories => CreateSurfaceAttachmentAuthority(inventories, _entityIds),
+                    (inventories, revisions) => CreateIdentityTemplateAuthority(inventories, revisions, _entityIds),
+                    _itemCatalog,
+                    grid);
+            }
+            catch
+            {
+                EndStagedProjectileCustodyLoad();
+                throw;
+            }
             _identitySession = ready;
             LogStartupPhase("load.complete-restore", clock);
             try
@@ -234,6 +246,10 @@ namespace IxdeZa.Bootstrap
                 _chunkRevisions = restored.ChunkRevisionStore;
                 _backend.BindMutationAdmission(_chunkRevisions);
                 BindInitialVoxelCallers();
+                // A projectile query staged during the restore admits its chunk requests against
+                // the restored revisions.
+                if (_timedProjectileWorldQuery != null)
+                    _timedProjectileReadiness = new IxdeZaProjectileChunkReadiness(_timedProjectileWorldQuery, 2, _chunkRevisions);
                 _formulaAuthority = restored.FormulaAuthority;
                 _formulaLoadoutStore = restored.AbilityLoadoutStore;
                 _abilityAuthority = restored.AbilityAuthority;
@@ -258,6 +274,7 @@ namespace IxdeZa.Bootstrap
                     AdoptStagedTimedProjectileAuthority(restored.ProjectileAuthority, _abilityAuthority, _inventories);
                 else
                     ComposeTimedProjectilePersistenceRuntime();
+                EndStagedProjectileCustodyLoad();
                 ComposeMeleeRuntime();
                 _surfaceAttachmentAuthority = restored.AttachmentAuthority
                     ?? CreateSurfaceAttachmentAuthority(_inventories, _entityIds);
