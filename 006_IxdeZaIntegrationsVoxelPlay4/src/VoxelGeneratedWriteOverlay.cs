@@ -70,6 +70,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
                 entry.Cells[localIndices[i]] = definitions[i];
             }
             entry.SuppressTrees |= suppressTrees;
+            NoteFarSilhouettes(chunkX, chunkY, chunkZ, localIndices, definitions);
         }
 
         /// <summary>Runs the ground painter and writes the registered cells into a created chunk; false when nothing changed.</summary>
