@@ -73,7 +73,7 @@ namespace IxdeZa.Bootstrap
 		}
 	}
 
-	internal static class NativeWholeTreeWork
+	internal static partial class NativeWholeTreeWork
 	{
 		static int Alias(VoxelChunk[] aliases,VoxelChunk chunk,NativeTreeModelImage clock)
 		{
