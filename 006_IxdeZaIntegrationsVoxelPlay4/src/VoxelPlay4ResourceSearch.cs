@@ -61,6 +61,45 @@ namespace IxdeZa.Integrations.VoxelPlay4
         }
 
         /// <summary>
+        /// Examines up to <paramref name="budget"/> cells, nearest chunks first. A cell becomes a
+        /// candidate when it holds one of the searched voxels within the radius, has an open face
+        /// (Exposed) and ground to stand on nearby (HasNearbySupport). The search is complete once
+        /// every chunk is scanned.
+        /// </summary>
+        public void Step(int budget)
+        {
+            if(IsComplete)return;
+            if(budget<1)throw new ArgumentOutOfRangeException(nameof(budget));
+            int examined=0;
+            while(_chunk<_chunks.Length&&examined<budget)
+            {
+                VoxelChunk chunk=_chunks[_chunk];
+                if(!Loaded(chunk)){_chunk++;_index=0;continue;}
+                // The chunk's position is its centre; its cells start 8 below it on each axis.
+                int chunkX=(int)Math.Floor((chunk.position.x-8.0)/16.0),chunkY=(int)Math.Floor((chunk.position.y-8.0)/16.0),chunkZ=(int)Math.Floor((chunk.position.z-8.0)/16.0);
+                for(;_index<chunk.voxels.Length&&examined<budget;_index++)
+                {
+                    examined++;CellsExamined++;
+                    if(!chunk.voxels[_index].hasContent)continue;
+                    // Local index x + 16·z + 256·y.
+                    var p=new Vector3d(chunkX*16+_index%16+0.5,chunkY*16+_index/256+0.5,chunkZ*16+_index/16%16+0.5);
+                    var center=new V(p.x,p.y,p.z);
+                    if(Distance(center,_origin)>_radius*_radius)continue;
+                    var address=new IxdeZa.Core.Kernel.VoxelAddress(new IxdeZa.Core.Kernel.ChunkCoord(chunkX,chunkY,chunkZ),_index);
+                    if(!_backend.TryRead(address,out IxdeZa.Core.World.VoxelValue value)||value.IsEmpty||!_voxels.Contains(value.Content))continue;
+                    _matchCount++;
+                    if(!Exposed(p)){_exposedFails++;continue;}
+                    if(!HasNearbySupport(p)){_supportFails++;continue;}
+                    _candidates.Add(new VoxelPlay4ResourceCandidate(address,value.Content,center));
+                }
+                if(_index>=chunk.voxels.Length){_chunk++;_index=0;}
+            }
+            if(_chunk<_chunks.Length)return;
+            IsComplete=true;
+            U.Debug.Log("RESOURCE_SEARCH complete examined="+CellsExamined+" matches="+_matchCount+" exposedFails="+_exposedFails+" supportFails="+_supportFails+" candidates="+_candidates.Count);
+        }
+
+        /// <summary>
         /// Looks for a solid voxel near p with two passable cells above it, so something can stand
         /// there.
         /// </summary>
