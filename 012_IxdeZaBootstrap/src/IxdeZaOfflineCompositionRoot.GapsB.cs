@@ -568,9 +568,9 @@ namespace IxdeZa.Bootstrap
             ContentKey dimension = ActiveDimension;
             if (_structurePlacementDimension != dimension)
             {
-                // A new dimension is entered from the sky, and its visit settles anew.
+                // A new dimension's visit settles anew; the floating islands are entered from the sky.
                 _structurePlacementDimension = dimension;
-                _structurePlacementSkyArrival = true;
+                _structurePlacementSkyArrival = dimension == BuiltInWorldPackIds.FloatingIslandsDimension;
                 _structureVisitSettled = false;
             }
             if (!_homeVillagePlaced && dimension == BuiltInWorldPackIds.GroundDimension) PlaceHomeVillage();
@@ -1298,6 +1298,7 @@ namespace IxdeZa.Bootstrap
                         AddVillageGroundWrite(new VoxelWrite(StructureWorldAddress(worldX, y, worldZ), earth));
                     for (int y = top + 1; y <= surface; y++)
                         AddVillageGroundWrite(new VoxelWrite(StructureWorldAddress(worldX, y, worldZ), VoxelValue.Empty));
+                    ClearVillageGrowth(new Vector2Int(worldX, worldZ), top + 1, top + VillageClearHeight);
                 }
             }
             if (!CommitVillageFieldWrites()) return false;
