@@ -82,7 +82,7 @@ namespace IxdeZa.Bootstrap
                         }
                         for (int tree = 0; tree < biome.trees.Length; tree++)
                         {
-                            TreeDefinition definition = biome.trees[tree].tree;
+                            ModelDefinition definition = biome.trees[tree].tree;
                             if (definition == null || definition.bits == null)
                             {
                                 continue;
