@@ -79,13 +79,43 @@ namespace IxdeZa.Bootstrap
                     hello.Identity.RuntimeProfile));
         }
 
+        /// <summary>
+        /// Only a worker invocation gets the entry, on a host that survives scene loads.
+        /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Install()
         {
+            if (!NativeWorkerLaunchOptions.IsWorkerInvocation(System.Environment.GetCommandLineArgs())) return;
+            GameObject host = new GameObject("IxdeZa native worker");
+            DontDestroyOnLoad(host);
+            host.AddComponent<IxdeZaNativeWorkerEntry>();
         }
 
+        /// <summary>
+        /// Parses the strict launch, records the footprint before any peer is trusted, creates the
+        /// owner-thread dispatch and starts the byte service off the Unity thread. A malformed
+        /// launch ends the worker as failed.
+        /// </summary>
         private void Start()
         {
+            try
+            {
+                string[] args = System.Environment.GetCommandLineArgs();
+                if (!NativeWorkerLaunchOptions.TryParse(args, out options))
+                    throw new InvalidOperationException("The native worker entry requires a worker launch.");
+                executablePath = Path.GetFullPath(args[0]);
+                unityVersion = Application.unityVersion;
+                beforeAuthentication = CaptureFootprint();
+                preparation = new NativeWorkerPreparationDispatch(lifetime.Token);
+                WriteReceipt("Started");
+                service = Task.Run(ServiceBytesAsync);
+            }
+            catch (Exception exception)
+            {
+                Volatile.Write(ref failed, 1);
+                events.Enqueue("Fault:" + exception.GetType().Name);
+                Volatile.Write(ref done, 1);
+            }
         }
 
         private async Task ServiceBytesAsync()
@@ -286,8 +316,35 @@ namespace IxdeZa.Bootstrap
             if (deadline.IsExpired) throw new TimeoutException("Worker startup expired.");
         }
 
+        /// <summary>
+        /// Pumps the dispatch one step a frame, records each service event, and once the service
+        /// ended and the dispatch retired, writes the final state and quits with the worker's
+        /// outcome.
+        /// </summary>
         private void Update()
         {
+            if (preparation != null)
+            {
+                preparation.Pump();
+                Exception failure = preparation.LastFailure ?? preparation.RetirementFailure;
+                if (failure != null && !ReferenceEquals(failure, reportedPreparationFailure))
+                {
+                    reportedPreparationFailure = failure;
+                    UnityEngine.Debug.LogError("IxdeZa native worker preparation failed: " + failure.Message);
+                }
+            }
+            string state;
+            while (events.TryDequeue(out state))
+            {
+                if (state == "Authenticated" || state == "AuthenticatedV2Closed") authenticated = true;
+                WriteReceipt(state);
+            }
+            if (Volatile.Read(ref done) == 0) return;
+            if (preparation != null && !preparation.Retired) { preparation.Stop(); return; }
+            bool workerFailed = Volatile.Read(ref failed) != 0 || reportedPreparationFailure != null;
+            WriteReceipt(workerFailed ? "Failed" : "Completed");
+            enabled = false;
+            Application.Quit(workerFailed ? 1 : 0);
         }
 
         private Footprint CaptureFootprint()

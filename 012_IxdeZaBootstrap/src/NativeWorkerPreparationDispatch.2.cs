@@ -59,6 +59,40 @@ namespace IxdeZa.Bootstrap
         }
 
         /// <summary>
+        /// Advances the native work by one frame step on the Unity owner thread: a posted local
+        /// stage or template decode first, then retirement once it began, else the current request
+        /// (taking the pending one when idle). A finished request completes its task with its reply;
+        /// a failure retires the dispatch through FailCurrent.
+        /// </summary>
+        internal void Pump()
+        {
+            RequireThread();
+            if (PumpLocalTemplateStage() || PumpTemplateDecode()) { PumpRetirement(); return; }
+            if (_retiring) { PumpRetirement(); return; }
+            Work work;
+            lock (_gate)
+            {
+                if (_stopped) return;
+                if (_current == null && _pending != null) { _current = _pending; _pending = null; }
+                work = _current;
+            }
+            if (work == null) return;
+            try
+            {
+                if (_operation == null) _operation = Execute(work);
+                if (_operation.MoveNext()) return;
+                _operation.Dispose(); _operation = null;
+                lock (_gate) { _current = null; _busy = false; }
+                work.Completion.TrySetResult(work.Reply);
+            }
+            catch (Exception error)
+            {
+                try { _operation?.Dispose(); }
+                finally { _operation = null; FailCurrent(error); }
+            }
+        }
+
+        /// <summary>
         /// Throws once the dispatch stopped, the caller cancelled or the request deadline ran out.
         /// </summary>
         private void RequireActive(Work work)
