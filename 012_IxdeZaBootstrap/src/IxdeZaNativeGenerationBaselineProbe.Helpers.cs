@@ -8,12 +8,12 @@ namespace IxdeZa.Bootstrap
     {
         /// <summary>
         /// Validates a request before any run: well-formed JSON with one top-level model stop
-        /// flag, schema 1, a pack, preset, known mode and order, an absolute output directory
-        /// (fresh when starting a run, already written when checking a report), unique in-range
-        /// chunks for chunk mode, samples for graph-sample mode and bounded drains. Returns the
-        /// first failure, or null.
+        /// flag (the pre-Init model-reference stop only where allowed), schema 1, a pack, preset,
+        /// known mode (and order for chunk mode), an absolute output directory, unique in-range chunks for chunk
+        /// mode, samples for graph-sample mode and bounded drains. Returns the first failure, or
+        /// null.
         /// </summary>
-        static string ValidateRequestJson(string json, bool requireFreshOutput)
+        static string ValidateRequestJson(string json, bool allowModelReferenceStop)
         {
             if (string.IsNullOrWhiteSpace(json)) return "Request JSON is empty.";
             Request request;
@@ -33,12 +33,11 @@ namespace IxdeZa.Bootstrap
             if (string.IsNullOrEmpty(request.pack) || string.IsNullOrEmpty(request.presetKey))
                 return "Request pack and preset are required.";
             if (request.mode != "chunks" && request.mode != "graph-samples") return "Unknown request mode.";
-            if (request.order != "forward" && request.order != "reverse") return "Unknown request order.";
+            if (request.mode == "chunks" && request.order != "forward" && request.order != "reverse") return "Unknown request order.";
             if (string.IsNullOrEmpty(request.outputDirectory) || !Path.IsPathRooted(request.outputDirectory))
                 return "Request output directory must be an absolute path.";
-            bool exists = Directory.Exists(request.outputDirectory) || File.Exists(request.outputDirectory);
-            if (requireFreshOutput && exists) return "Request output directory must be fresh.";
-            if (!requireFreshOutput && !Directory.Exists(request.outputDirectory)) return "Request output directory is missing.";
+            if (request.stopAfterModelReferences && !allowModelReferenceStop)
+                return "Pre-Init model-reference diagnostics cannot qualify a full baseline.";
             if (request.mode == "chunks")
             {
                 if (request.chunks == null || request.chunks.Length == 0 || request.chunks.Length > 3000)
