@@ -350,6 +350,9 @@ namespace IxdeZa.Bootstrap
                 // The motor must belong to this session and the mining tool must be declared.
                 // Otherwise the call throws instead of building a behavior.
                 if (motor == null || !_session.OwnsMotor(motor) || !miningTool.IsValid) throw new ArgumentException("Own native motor and declared mining tool are required.");
+#if IXDEZA_LANDMARK_PUBLICATION
+                // The landmark publication (beacon, visible core, publication source, ward capture
+                // files, eastern-ruin stage) is declared by no part of this build; see README.
                 // SingleOrDefault throws if more than one landmark generator is registered.
                 var landmark = _root.environment.world.detailGenerators.OfType<IsekaiLandmarkGenerator>().SingleOrDefault();
                 if (landmark == null) throw new InvalidOperationException("No Isekai landmark publication source.");
@@ -368,6 +371,9 @@ namespace IxdeZa.Bootstrap
                                 new ResourceOperation(QuestOperationKinds.PublishLandmark, landmark.PublicationSource, requirement.File)), observeStage))
                         : harvest;
                 });
+#else
+                throw new InvalidOperationException("No Isekai landmark publication source.");
+#endif
             }
 
             private static long Quantity(InventorySnapshot inventory, ContentHandle item)
