@@ -20,6 +20,8 @@ namespace UnityPlayer
         {
             var go = new GameObject("IxdeZa");
             var environment = go.AddComponent<VoxelPlayEnvironment>();
+            // The scene's environment waits for the root to apply the selected world before it starts.
+            environment.delayedInitialization = true;
             var controller = go.AddComponent<VoxelPlayFirstPersonController>();
             var root = go.AddComponent<IxdeZaOfflineCompositionRoot>();
             SetSerializedField(root, "environment", environment);
