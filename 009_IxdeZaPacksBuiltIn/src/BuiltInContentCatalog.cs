@@ -129,11 +129,13 @@ public static class BuiltInContentCatalog
     private static ContentDeclaration WorldGeneration(ContentKey key, IReadOnlyList<BuiltInAssetEntry> biomes, bool naturalResources)
     {
         BuiltInAssetEntry world = Assets.Single(entry => entry.Key == key);
-        ContentKey[] references = new ContentKey[biomes.Count];
-        for (int i = 0; i < references.Length; i++) references[i] = biomes[i].Key;
+        // A generation references the biomes it selects and the world voxels its contribution lists.
+        List<ContentKey> references = new();
+        foreach (BuiltInAssetEntry biome in biomes) references.Add(biome.Key);
+        foreach (BuiltInAssetEntry voxel in BasicEnvironmentVoxels()) references.Add(voxel.Key);
         // Only the ground world carries the built-in ore and cave rules.
         Hash256 hash = naturalResources ? BuiltInNaturalResourceProfile.ComputeWorldGenerationSourceHash(world.SourceHash) : world.SourceHash;
-        return new ContentDeclaration(key, ContentKind.WorldGeneration, 1, hash, references);
+        return new ContentDeclaration(key, ContentKind.WorldGeneration, 1, hash, references.ToArray());
     }
 
     private static BuiltInAssetEntry[] CreateAssets()

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Resources: assets under the Resources/ folders. Data (ScriptableObject
-// types) is read from a plain JSON file "<path>.json"; TextAsset from a file "<path>.<ext>"; art
+// types) is read from a plain JSON file "<path>.json" (of the class its "m_Script" names, if any); TextAsset from a file "<path>.<ext>"; art
 // (textures, materials, shaders, meshes, prefabs, fonts, sounds) is a blank placeholder, except a prefab
 // described by "<path>.json" (Resources.Prefabs.cs). Folders searched:
 // "Resources" beside the program, then every "<part>/Resources" of the source tree, then those added
@@ -76,6 +76,15 @@ namespace UnityEngine
             return null;
         }
 
+        // A data file names its own class in "m_Script" ("Namespace.Type, Assembly") as a Unity asset
+        // names its script, so a field of a base type (a terrain generator) loads the class it holds.
+        static Type ScriptType(string json, Type requested)
+        {
+            string script = json.Contains("\"m_Script\"") ? (string)Newtonsoft.Json.Linq.JObject.Parse(json)["m_Script"] : null;
+            Type named = string.IsNullOrEmpty(script) ? null : Type.GetType(script, false);
+            return named != null && requested.IsAssignableFrom(named) ? named : requested;
+        }
+
         static bool IsJson(string ext) => string.Equals(ext, ".json", StringComparison.OrdinalIgnoreCase);
 
         public static Object Load(string path) => Load(path, typeof(Object));
@@ -108,10 +117,13 @@ namespace UnityEngine
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
                 string file = FindFile(path, IsJson);
-                if (file == null || type.IsAbstract) return null;
+                if (file == null) return null;
+                string json = File.ReadAllText(file);
+                type = ScriptType(json, type);
+                if (type.IsAbstract) return null;
                 ScriptableObject so = ScriptableObject.CreateInstance(type);
                 so.name = name;
-                JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
+                JsonUtility.FromJsonOverwrite(json, so);
                 return so;
             }
             if (type == typeof(GameObject) && LoadPrefab(path, name) is Object prefab) return prefab;
