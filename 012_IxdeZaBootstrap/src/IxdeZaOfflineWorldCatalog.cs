@@ -518,9 +518,9 @@ namespace IxdeZa.Bootstrap
 
         /// <summary>
         /// These failures become disabled entries or a wrapped load error; other exception types
-        /// propagate.
+        /// propagate. A bounded read of a file shorter than its exact length is InvalidDataException.
         /// </summary>
         static bool IsCatalogFailure(Exception exception) =>
-            exception is WorldFamilyIntentException or IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException;
+            exception is WorldFamilyIntentException or IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or InvalidOperationException;
     }
 }
