@@ -107,8 +107,16 @@ public static partial class BuiltInWorldPackFactory
         foreach (PermanentUnlockDefinition unlock in unlocks)
             declarations.Add(new ContentDeclaration(unlock.Key, unlock.Kind == PermanentUnlockKind.Title ? ContentKind.Title : ContentKind.Knowledge, 1, SourceHash(unlock.Key.Value)));
         foreach (ContentKey biome in IsekaiBiomes) declarations.Add(new ContentDeclaration(biome, ContentKind.Biome, 1, SourceHash(biome.Value)));
+        // The generation references the biomes it selects, those its flora grows in, and the palette and native voxels
+        // the Isekai world contributes.
+        List<ContentKey> worldReferences = new(IsekaiBiomes);
+        foreach (ContentKey biome in IsekaiFloraContent.BiomeKeys())
+            if (!worldReferences.Contains(biome)) worldReferences.Add(biome);
+        foreach (string name in IsekaiPaletteVoxels) worldReferences.Add(ContentKey.Parse("isekai:voxel/" + name));
+        foreach (IsekaiNativeVoxelEntry voxel in IsekaiNativeVoxelAssets.Assets)
+            if (!worldReferences.Contains(voxel.Key)) worldReferences.Add(voxel.Key);
         declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.IsekaiWorldGeneration, ContentKind.WorldGeneration, 1,
-            SourceHash(BuiltInWorldPackIds.IsekaiWorldGeneration.Value + "|" + BuiltInCreatureSpawns.SourceHash(BuiltInWorldPackIds.Isekai, BuiltInWorldPackIds.IsekaiWorldGeneration)), IsekaiBiomes));
+            SourceHash(BuiltInWorldPackIds.IsekaiWorldGeneration.Value + "|" + BuiltInCreatureSpawns.SourceHash(BuiltInWorldPackIds.Isekai, BuiltInWorldPackIds.IsekaiWorldGeneration)), worldReferences.ToArray()));
 
         AddIsekaiAbilities(declarations, out AbilityDefinition[] abilities, out AbilityEffectDefinition[] effects, out StatusEffectDefinition[] statuses);
         AddIsekaiSettlements(declarations, out GatheringNodeDefinition[] nodes, out MarketDefinition[] markets, out SettlementDefinition[] settlements);
@@ -146,7 +154,9 @@ public static partial class BuiltInWorldPackFactory
         quests.Add(summoning);
         declarations.AddRange(IsekaiSummoningContent.CreateDeclarations(summoning, portals));
 
-        List<CraftingRecipeDefinition> recipes = new(BuiltInGameplayDataTables.CreateIsekaiCraftingRecipes())
+        // The data-table recipes stay out: their items have no baked native ItemDefinition, and a world binds every item
+        // the pack declares to one.
+        List<CraftingRecipeDefinition> recipes = new()
         {
             new(BuiltInWorldPackIds.HealingSalveRecipe, new[] { new CraftingIngredient(BuiltInWorldPackIds.SpiritHerbItem, 2) },
                 BuiltInWorldPackIds.HealingSalveItem, requiredStationKey: BuiltInWorldPackIds.ApothecaryTableVoxel, requiredStationTier: 1),
