@@ -3,6 +3,7 @@
 // fields `environment` and `controller` point at the other two, as the scene stores them.
 using System.Reflection;
 using IxdeZa.Bootstrap;
+using IxdeZa.Integrations.VoxelPlay4;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VoxelPlay;
@@ -22,7 +23,9 @@ namespace UnityPlayer
             var environment = go.AddComponent<VoxelPlayEnvironment>();
             // The scene's environment waits for the root to apply the selected world before it starts.
             environment.delayedInitialization = true;
-            var controller = go.AddComponent<VoxelPlayFirstPersonController>();
+            // The scene's first-person controller is the integration's spawn-aware one, which the root
+            // asks to confirm the initial spawn.
+            var controller = go.AddComponent<VoxelPlay4SpawnAwareFirstPersonController>();
             var root = go.AddComponent<IxdeZaOfflineCompositionRoot>();
             SetSerializedField(root, "environment", environment);
             SetSerializedField(root, "controller", controller);

@@ -33,7 +33,7 @@ namespace VoxelPlay {
             AddWorldVoxelDefinitions();
         }
 
-        /// <summary>Adds the voxels the world definition names: its extra voxels, biome voxels and the terrain generator's.</summary>
+        /// <summary>Adds the voxels the world definition names: its extra voxels, biome voxels, the terrain generator's and its block items'.</summary>
         void AddWorldVoxelDefinitions() {
             if (world == null) return;
             if (world.moreVoxels != null) AddVoxelDefinitions(world.moreVoxels);
@@ -46,6 +46,11 @@ namespace VoxelPlay {
                 AddVoxelDefinition(tg.waterVoxel);
                 AddVoxelDefinition(tg.bedrockVoxel);
                 AddVoxelDefinition(tg.shoreVoxel);
+            }
+            if (world.items != null) {
+                foreach (ItemDefinition item in world.items) {
+                    if (item != null && item.category == ItemCategory.Voxel) AddVoxelDefinition(item.voxelType);
+                }
             }
         }
 

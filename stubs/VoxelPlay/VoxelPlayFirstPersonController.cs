@@ -36,10 +36,15 @@ namespace VoxelPlay {
 
         public virtual void Start() {
             env = VoxelPlayEnvironment.instance;
-            if (env != null && env.characterController == null) env.characterController = this;
+            if (env == null) return;
+            if (env.characterController == null) env.characterController = this;
+            // The player spawns once the world is up, and again each time the environment starts a world.
+            env.OnInitialized += WaitForCurrentChunk;
+            if (env.initialized) WaitForCurrentChunk();
         }
 
         public virtual void OnDestroy() {
+            if (env != null) env.OnInitialized -= WaitForCurrentChunk;
             if (_instance == this) _instance = null;
         }
 
@@ -147,14 +152,27 @@ namespace VoxelPlay {
             enabled = state;
         }
 
-        /// <summary>Makes the chunk under the player now (the stand-in makes chunks at once).</summary>
+        /// <summary>Starts the spawn: the player waits for the chunks around it, then stands on the ground.</summary>
         public virtual void WaitForCurrentChunk() {
-            if (env != null) env.GetChunk(transform.position, true);
+            StartCoroutine(WaitForCurrentChunkCoroutine());
         }
 
+        /// <summary>Holds the spawn until the chunk under the player and the forced chunks around it are
+        /// made (initialWorldLoaded), then lifts the player onto the terrain surface.</summary>
         protected virtual IEnumerator WaitForCurrentChunkCoroutine() {
-            WaitForCurrentChunk();
-            yield break;
+            spawnWaitInProgress = true;
+            try {
+                while (!initialWorldLoaded) {
+                    if (env != null && env.initialized) {
+                        env.GetChunk(transform.position, true);
+                        if (env.IsForcedChunksReady()) initialWorldLoaded = true;
+                    }
+                    if (!initialWorldLoaded) yield return null;
+                }
+                Unstuck(true);
+            } finally {
+                spawnWaitInProgress = false;
+            }
         }
 
         /// <summary>Lifts the player out of solid voxels, to the terrain surface when toSurface is set.</summary>
