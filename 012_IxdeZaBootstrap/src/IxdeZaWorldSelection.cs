@@ -250,7 +250,7 @@ namespace IxdeZa.Bootstrap
                     activePackSet.Content, worldSeed, out var floatingProvenance))
             { return false; }
             var header = new WorldSaveHeader(
-                WorldSaveHeader.CurrentSchemaVersion,
+                WorldSaveHeader.GenerationAwareSchemaVersion,
                 activePackSet.RootManifest.Id,
                 activePackSet.RootManifest.Version,
                 activePackSet.PackSetHash,
