@@ -127,6 +127,9 @@ namespace UnityEngine
                 return so;
             }
             if (type == typeof(GameObject) && LoadPrefab(path, name) is Object prefab) return prefab;
+            // A script asked of a described prefab is that prefab's own component.
+            if (typeof(Component).IsAssignableFrom(type) && FindFile(path, IsJson) != null &&
+                Load(path, typeof(GameObject)) is GameObject described && described.GetComponent(type) is Component script) return script;
             return Placeholder(type, name);
         }
 
