@@ -174,6 +174,7 @@ namespace VoxelPlay {
         void RenderChunk(VoxelChunk chunk) {
             bool first = !chunk.isRendered;
             chunk.needsMeshRebuild = false;
+            chunk.ApplyNextGeometryRevision();
             chunk.isRendered = true;
             chunk.renderingFrame = Time.frameCount;
             if (OnChunkRender != null) OnChunkRender(chunk);

@@ -1,10 +1,11 @@
 // Stand-in for Voxel Play's VoxelPlayFirstPersonController: the capsule, camera and crouch
-// references and the spawn and crosshair state the game's controller reads. The stand-in moves
-// the player's transform itself, so it has no CharacterController unless one is given.
+// references and the spawn and crosshair state the game's controller reads. The player carries a
+// CharacterController (its capsule), which the stand-in reads for its size; it moves the transform itself.
 using UnityEngine;
 
 namespace VoxelPlay {
 
+    [RequireComponent(typeof(CharacterController))]
     public partial class VoxelPlayFirstPersonController {
 
         [Tooltip("Another controller moves the player; this one only manages the world around it")]

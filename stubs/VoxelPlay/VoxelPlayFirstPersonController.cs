@@ -35,6 +35,7 @@ namespace VoxelPlay {
         }
 
         public virtual void Start() {
+            if (_characterController == null) _characterController = GetComponent<CharacterController>();
             env = VoxelPlayEnvironment.instance;
             if (env == null) return;
             if (env.characterController == null) env.characterController = this;
