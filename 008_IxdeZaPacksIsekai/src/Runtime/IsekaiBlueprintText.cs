@@ -56,7 +56,8 @@ namespace IxdeZa.Packs.Isekai.Runtime
         /// <summary>
         /// A one-room building: a floor at y 0 behind an open front row (z 0), four walls up to
         /// one below the roof, a flat roof, and a door leaf two high in the middle of the front
-        /// wall. The "door" anchor stands in the open row before the leaf; the room inside runs
+        /// wall. The "door" anchor stands in the open row before the leaf, on a doorstep (a site
+        /// arrives on a built cell); the room inside runs
         /// from x 1 to sizeX - 2, y 1 and z 2 to sizeZ - 2.
         /// </summary>
         public static IsekaiBlueprintText Hut(string key, int sizeX, int sizeY, int sizeZ, string floor, string wall, string roof)
@@ -65,6 +66,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
             int middle = sizeX / 2;
             int top = sizeY - 2;
             text.Box(floor, 0, 0, 1, sizeX - 1, 0, sizeZ - 1)
+                .Box(floor, middle, 0, 0, middle, 0, 0)
                 .Box(wall, 0, 1, 1, middle - 1, top, 1)
                 .Box(wall, middle + 1, 1, 1, sizeX - 1, top, 1)
                 .Box(DoorLeaf, middle, 1, 1, middle, 2, 1)

@@ -39,11 +39,12 @@ namespace IxdeZa.Packs.Isekai.Runtime
         public static readonly WorldStructureBlueprint DemonThrone = WorldStructureBlueprint.Parse(
             Hall("isekai:structure/demon_throne", 11, 7, 13, Bedrock).Anchor("throne", 5, 2, 10, 2).ToString());
 
-        /// <summary>A lone stone pillar with the ward crystal on its top.</summary>
+        /// <summary>A lone stone pillar with the ward crystal on its top, and a step where one arrives.</summary>
         public static readonly WorldStructureBlueprint LostWaystone = WorldStructureBlueprint.Parse(
             new IsekaiBlueprintText(LostWaystoneKey.Value, 3, 6, 3)
                 .Box(IsekaiBlueprintText.Stone, 1, 0, 1, 1, 3, 1).Box(WardCrystalVoxel.Value, 1, 4, 1, 1, 4, 1)
-                .Anchor("arrival", 1, 0, 0).Anchor("ward", 1, 5, 1).ToString());
+                .Box(IsekaiBlueprintText.Stone, 1, 0, 0, 1, 0, 0)
+                .Anchor("arrival", 1, 1, 0).Anchor("ward", 1, 5, 1).ToString());
 
         private static readonly IsekaiStructureSite[] Demo =
         {

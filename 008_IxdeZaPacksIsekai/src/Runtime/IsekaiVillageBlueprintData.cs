@@ -47,19 +47,21 @@ namespace IxdeZa.Packs.Isekai.Runtime
             switch (building)
             {
                 case "gate":
-                    // Two posts and a lintel; the gate anchor stands under the lintel.
+                    // Two posts and a lintel; the gate anchor stands under the lintel, on a sill.
                     return new IsekaiBlueprintText(key, 7, 6, 1)
                         .Box(plank, 0, 0, 0, 0, 4, 0).Box(plank, 6, 0, 0, 6, 4, 0).Box(plank, 0, 5, 0, 6, 5, 0)
+                        .Box(plank, 3, 0, 0, 3, 0, 0)
                         .Anchor("gate", 3, 1, 0).ToString();
                 case "well":
-                    // A stone ring about an open shaft; water is drawn from its south side.
+                    // A stone ring about an open shaft; water is drawn from its south side, standing on a step.
                     return new IsekaiBlueprintText(key, 5, 3, 5)
                         .Box(IsekaiBlueprintText.Stone, 1, 0, 1, 3, 1, 1).Box(IsekaiBlueprintText.Stone, 1, 0, 3, 3, 1, 3)
                         .Box(IsekaiBlueprintText.Stone, 1, 0, 2, 1, 1, 2).Box(IsekaiBlueprintText.Stone, 3, 0, 2, 3, 1, 2)
+                        .Box(IsekaiBlueprintText.Stone, 2, 0, 0, 2, 0, 0)
                         .Anchor(IsekaiVillageBlueprints.DrawAnchor, 2, 1, 0).ToString();
                 case "player_plot":
-                    // Bare ground laid with planks for the player's own house.
-                    return new IsekaiBlueprintText(key, 9, 2, 10).Box(plank, 0, 0, 1, 8, 0, 9)
+                    // Bare ground laid with planks for the player's own house, and a step where one arrives.
+                    return new IsekaiBlueprintText(key, 9, 2, 10).Box(plank, 0, 0, 1, 8, 0, 9).Box(plank, 4, 0, 0, 4, 0, 0)
                         .Anchor(IsekaiVillageBlueprints.DoorAnchor, 4, 1, 0, 2).ToString();
                 case "market_stall":
                     return IsekaiBlueprintText.Hut(key, 5, 5, 4, plank, plank, plank)
