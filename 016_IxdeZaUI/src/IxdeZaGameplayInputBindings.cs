@@ -191,8 +191,9 @@ namespace IxdeZa.UI
         /// </summary>
         EarthRend = 35,
 
-        // Other names callers use for the same actions.
-        None = Escape,
+        // Other names callers use for the same actions. None names no rebindable action: the settings
+        // reader skips it together with PointerMode, so it shares PointerMode's value.
+        None = PointerMode,
         Item1 = HotbarSlot1,
         OpenMap = MapOrMarket,
         OpenQuests = Quests,

@@ -20,7 +20,8 @@ namespace IxdeZa.Tests.UI
             var store = new MemoryStore();
             var repository = new IxdeZaClientSettingsRepository(store);
             var bindings = IxdeZaGameplayInputBindingProfile.CreateDefault()
-                .WithBinding(IxdeZaGameplayInputAction.Inventory, new IxdeZaKeyBinding(Key.I, Key.None, IxdeZaInputModifiers.None, true));
+                .WithBinding(IxdeZaGameplayInputAction.Inventory, new IxdeZaKeyBinding(Key.I, Key.None, IxdeZaInputModifiers.None, true))
+                .WithBinding(IxdeZaGameplayInputAction.Escape, new IxdeZaKeyBinding(Key.Backquote));
             repository.Save(new IxdeZaClientSettings(LocaleId.Parse("en-US"), 1.25f, 0.5f, 2f, false,
                 musicVolume: 0.1f, inputBindings: bindings));
 
@@ -34,6 +35,7 @@ namespace IxdeZa.Tests.UI
             Assert.False(read.OnboardingEnabled);
             Assert.Equal(Key.I, read.InputBindings.GetBinding(IxdeZaGameplayInputAction.Inventory).Primary);
             Assert.Equal("I", read.InputBindings.GetDisplayLabel(IxdeZaGameplayInputAction.Inventory));
+            Assert.Equal(Key.Backquote, read.InputBindings.GetBinding(IxdeZaGameplayInputAction.Escape).Primary);
         }
 
         [Theory]
