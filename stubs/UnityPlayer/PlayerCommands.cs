@@ -1,10 +1,12 @@
 // Stand-in for the player's keyboard, mouse and screen: one command a line, as the user would act.
 //   key E          tap a key (one frame)          hold W 30     hold a key for 30 frames
+//   look 0 -400    move the mouse by dx dy pixels (one frame)
 //   mouse left     click a mouse button           click <text>  click the UI element showing <text>
 //   type <text>    type text into the focused field              wait <frames> let frames pass
 //   screen         print the active UI            quit          Application.Quit
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -60,6 +62,16 @@ namespace UnityPlayer
                 case "click":
                     Click(rest);
                     break;
+                case "look":
+                {
+                    // Moves the mouse by <dx> <dy> pixels for one frame (turns and tilts the view).
+                    string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    float dx = parts.Length > 0 && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) ? x : 0f;
+                    float dy = parts.Length > 1 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) ? y : 0f;
+                    Mouse.current.delta.Add(new Vector2(dx, dy));
+                    Frames(1);
+                    break;
+                }
                 case "type":
                     Keyboard.current.QueueText(rest);
                     Frames(1);

@@ -9,6 +9,7 @@ using FishNet.Managing.Object;
 using FishNet.Managing.Server;
 using FishNet.Managing.Timing;
 using FishNet.Managing.Transporting;
+using FishNet.Object;
 using UnityEngine;
 
 namespace FishNet.Managing
@@ -48,6 +49,7 @@ namespace FishNet.Managing
 
         private void Awake()
         {
+            RpcRouter.Install();
             InitializeAuthenticator();
         }
 

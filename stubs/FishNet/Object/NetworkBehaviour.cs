@@ -1,6 +1,6 @@
 // Stand-in for FishNet.Object.NetworkBehaviour: a script on a network object, started as server
-// and as client when the object is spawned. RPC methods are not rewritten as FishNet's code
-// generator does: a call runs the method on the object it is made on, as on a host.
+// and as client when the object is spawned. Its RPC methods are routed as FishNet's code generator
+// would have them (Object/RpcRouter.cs).
 using FishNet.Connection;
 using FishNet.Managing;
 using UnityEngine;

@@ -1,7 +1,7 @@
 // Stand-in for FishNet.Object.NetworkObject: marks a GameObject as a network object. The server
-// spawns it (ServerManager.Spawn), giving it an object id and an owner; objects are not sent to
-// remote clients in this stand-in, so a spawned object lives where the server runs (and is the
-// host client's object too).
+// spawns it (ServerManager.Spawn), giving it an object id and an owner, and sends it to its clients,
+// which make their own copy from the same spawnable prefab (ClientManager.Objects.cs); on a host the
+// server's object is the host client's object too.
 using FishNet.Connection;
 using FishNet.Managing;
 using UnityEngine;

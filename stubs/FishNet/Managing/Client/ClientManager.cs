@@ -146,6 +146,7 @@ namespace FishNet.Managing.Client
                 Started = false;
                 if (Connection != null && state == LocalConnectionState.Stopped)
                 {
+                    DespawnAll();
                     Connection.IsActive = false;
                     Connection.IsAuthenticated = false;
                 }
@@ -164,6 +165,7 @@ namespace FishNet.Managing.Client
                     Connection.IsAuthenticated = true;
                     return;
                 }
+                if (TryHandleObjectPacket(packet)) return;
                 if (packet[0] != (byte)PacketId.Broadcast || packet.Count < 5) return;
                 uint key = BinaryPrimitives.ReadUInt32LittleEndian(packet.AsSpan(1, 4));
                 ArraySegment<byte> body = packet.Slice(5);

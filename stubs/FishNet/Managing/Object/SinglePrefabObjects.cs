@@ -8,6 +8,7 @@ namespace FishNet.Managing.Object
         public void AddObject(NetworkObject networkObject, bool checkForDuplicates = false, bool initializeAdded = true)
         {
             if (networkObject == null || (checkForDuplicates && Prefabs.Contains(networkObject))) return;
+            networkObject.PrefabId = Prefabs.Count;
             Prefabs.Add(networkObject);
         }
     }

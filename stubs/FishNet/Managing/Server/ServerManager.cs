@@ -111,6 +111,8 @@ namespace FishNet.Managing.Server
             networkObject.SetSpawned(NetworkManager, _nextObjectId++, ownerConnection ?? NetworkConnection.Empty);
             NetworkBehaviour[] behaviours = networkObject.GetComponentsInChildren<NetworkBehaviour>(true);
             foreach (NetworkBehaviour behaviour in behaviours) behaviour.OnStartServer();
+            Spawned[networkObject.ObjectId] = networkObject;
+            SendSpawn(networkObject, null);
             if (NetworkManager.IsClientStarted)
             {
                 foreach (NetworkBehaviour behaviour in behaviours) behaviour.OnStartClient();
@@ -121,6 +123,7 @@ namespace FishNet.Managing.Server
         public void Despawn(NetworkObject networkObject)
         {
             if (networkObject == null || !networkObject.IsSpawned) return;
+            if (Spawned.Remove(networkObject.ObjectId) && Started) SendDespawn(networkObject);
             networkObject.SetDespawned();
             UnityEngine.Object.Destroy(networkObject.gameObject);
         }
@@ -177,6 +180,11 @@ namespace FishNet.Managing.Server
         internal void OnTransportData(int clientId, ArraySegment<byte> packet, Channel channel)
         {
             if (!Clients.TryGetValue(clientId, out NetworkConnection connection) || !connection.IsActive) return;
+            if (packet.Count >= 5 && packet[0] == (byte)PacketId.Rpc)
+            {
+                OnRpc(connection, packet);
+                return;
+            }
             if (packet.Count < 5 || packet[0] != (byte)PacketId.Broadcast)
             {
                 Kick(connection);
@@ -223,6 +231,7 @@ namespace FishNet.Managing.Server
             _writer.WriteUInt8Unpacked((byte)PacketId.Authenticated);
             _writer.WriteInt32(connection.ClientId);
             NetworkManager.TransportManager.Transport.SendToClient(connection.ClientId, Channel.Reliable, _writer.GetArraySegment());
+            SendSpawnedObjects(connection);
         }
 
         private bool CanSend()

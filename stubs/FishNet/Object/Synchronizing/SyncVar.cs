@@ -1,5 +1,5 @@
 // Stand-in for FishNet.Object.Synchronizing.SyncVar<T>: a value the server sets on a network
-// object. Objects stay where the server runs in this stand-in, so the value is held in place.
+// object; clients get the value it has when the object is spawned (SyncVarValues.cs).
 namespace FishNet.Object.Synchronizing
 {
     public partial class SyncVar<T>
