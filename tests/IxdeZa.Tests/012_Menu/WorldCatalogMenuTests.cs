@@ -15,7 +15,7 @@ public sealed class WorldCatalogMenuTests
     /// Writes a world slot as the catalog reads it (family marker, manifest, active world image) under
     /// the menu's catalog root in the player's HOME, and returns the slot folder.
     /// </summary>
-    static string WriteWorld(PlayerProcess player, string name)
+    internal static string WriteWorld(PlayerProcess player, string name)
     {
         Guid id = Guid.NewGuid();
         string folder = Path.Combine(player.Home, ".config", "unity3d", "IxdeZa", "IxdeZa", "Worlds", name + "--" + id.ToString("N"));

@@ -16,6 +16,28 @@ public sealed class PlayerProcess : IDisposable
 
     public (int ExitCode, string Output) Run(string input, params string[] args)
     {
+        using var process = Start(args);
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEndAsync();
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(5))) { process.Kill(true); throw new TimeoutException(output.Result); }
+        return (process.ExitCode, output.Result + error.Result);
+    }
+
+    /// <summary>Sends <paramref name="input"/> and reads the output up to the end of the next `screen`.</summary>
+    public static string Screen(Process process, string input)
+    {
+        process.StandardInput.Write(input + "screen\n");
+        process.StandardInput.Flush();
+        var text = new System.Text.StringBuilder();
+        string line;
+        while ((line = process.StandardOutput.ReadLine()) != null && line != "--") text.AppendLine(line);
+        return text.ToString();
+    }
+
+    public Process Start(params string[] args)
+    {
         var start = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
@@ -26,13 +48,7 @@ public sealed class PlayerProcess : IDisposable
         start.Environment["HOME"] = Home;
         start.Environment.Remove("XDG_DATA_HOME");
         start.Environment.Remove("XDG_CONFIG_HOME");
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEndAsync();
-        process.StandardInput.Write(input);
-        process.StandardInput.Close();
-        if (!process.WaitForExit(TimeSpan.FromMinutes(5))) { process.Kill(true); throw new TimeoutException(output.Result); }
-        return (process.ExitCode, output.Result + error.Result);
+        return Process.Start(start)!;
     }
 
     static string PlayerDll()
