@@ -154,9 +154,7 @@ public static partial class BuiltInWorldPackFactory
         quests.Add(summoning);
         declarations.AddRange(IsekaiSummoningContent.CreateDeclarations(summoning, portals));
 
-        // The data-table recipes stay out: their items have no baked native ItemDefinition, and a world binds every item
-        // the pack declares to one.
-        List<CraftingRecipeDefinition> recipes = new()
+        List<CraftingRecipeDefinition> recipes = new(BuiltInGameplayDataTables.CreateIsekaiCraftingRecipes())
         {
             new(BuiltInWorldPackIds.HealingSalveRecipe, new[] { new CraftingIngredient(BuiltInWorldPackIds.SpiritHerbItem, 2) },
                 BuiltInWorldPackIds.HealingSalveItem, requiredStationKey: BuiltInWorldPackIds.ApothecaryTableVoxel, requiredStationTier: 1),

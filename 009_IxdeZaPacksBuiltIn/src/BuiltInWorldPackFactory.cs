@@ -63,10 +63,10 @@ public static partial class BuiltInWorldPackFactory
         ContentDeclaration stamina = new(BuiltInWorldPackIds.Stamina, ContentKind.Stat, 1, staminaDescriptor);
         // Sprint declares a dependency on stamina, the stat its action definition names.
         ContentDeclaration sprint = new(BuiltInWorldPackIds.Sprint, ContentKind.Action, 1, sprintDescriptor, new[] { BuiltInWorldPackIds.Stamina });
-        // The data-table recipes stay out, as in the Isekai pack: their items and station have no baked native
-        // definition, and a world binds every item and voxel the pack declares to one.
-        IReadOnlyList<CraftingRecipeDefinition> recipes = Array.Empty<CraftingRecipeDefinition>();
+        IReadOnlyList<CraftingRecipeDefinition> recipes = BuiltInGameplayDataTables.CreateSurvivalCraftingRecipes();
         List<ContentDeclaration> declarations = new() { stamina, sprint, combat.CreateDeclaration() };
+        for (int index = 0; index < recipes.Count; index++) declarations.Add(BuiltInCraftingContent.CreateDeclaration(recipes[index]));
+        AddTableContent(declarations);
         return new WorldPackDefinition(manifest, declarations,
             new[] { new WorldStatDefinition(BuiltInWorldPackIds.Stamina, 0, 100, 100) },
             new[] { new WorldActionDefinition(BuiltInWorldPackIds.Sprint, BuiltInWorldPackIds.Stamina, -10, 10) },

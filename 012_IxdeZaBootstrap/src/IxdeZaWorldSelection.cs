@@ -924,6 +924,7 @@ namespace IxdeZa.Bootstrap
                     isekai, nativeExecution);
             }
             registry.Register(isekai);
+            registry.Register(new IxdeZaSurvivalPackBindingProvider());
             return registry;
         }
 

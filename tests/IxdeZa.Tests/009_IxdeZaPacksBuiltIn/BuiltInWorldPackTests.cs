@@ -45,14 +45,15 @@ public class BuiltInWorldPackTests
     }
 
     [Fact]
-    public void SurvivalPackCarriesStaminaAndCombatAndNoUnboundBlocks()
+    public void SurvivalPackCarriesStaminaRecipesAndCombat()
     {
         ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Survival, SampleHash);
         Assert.Equal(BuiltInWorldPackIds.Survival, active.RootManifest.Id);
         Assert.True(active.TryGetStat(BuiltInWorldPackIds.Stamina, out _));
-        // No pack binding provider serves Survival, so it declares no item or voxel of its own.
-        var survival = active.Definitions.Single(definition => definition.Manifest.Id == BuiltInWorldPackIds.Survival);
-        Assert.DoesNotContain(survival.Content, declaration => declaration.Kind is ContentKind.Item or ContentKind.Voxel);
+        var recipes = active.Definitions.Single(definition => definition.Manifest.Id == BuiltInWorldPackIds.Survival).CraftingRecipes;
+        Assert.Equal(3, recipes.Count);
+        foreach (CraftingRecipeDefinition recipe in recipes)
+            Assert.Equal(ContentKind.Item, active.Content.GetDeclaration(active.Content.Resolve(recipe.ResultItemKey)).Kind);
         Assert.Equal(active.Content.Resolve(BuiltInWorldPackIds.Health), active.CombatProfile.Health);
     }
 
