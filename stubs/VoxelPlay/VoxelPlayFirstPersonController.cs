@@ -215,10 +215,10 @@ namespace VoxelPlay {
         /// <summary>Ray casts along the camera's view and keeps what the crosshair points at.</summary>
         public void UpdateCrosshair() {
             Camera cam = env.cameraMain != null ? env.cameraMain : Camera.main;
-            // Without a camera the view is the player's eyes, tilted by the mouse look.
-            Vector3 eyes = cam != null ? cam.transform.position : transform.position + new Vector3(0, GetCharacterHeight() * 0.4f, 0);
+            // Without a camera the view is the player's own, tilted by the mouse look.
+            Vector3 origin = cam != null ? cam.transform.position : transform.position;
             Vector3 forward = cam != null ? cam.transform.forward : Quaternion.Euler(mouseLook != null ? mouseLook.pitch : 0f, transform.eulerAngles.y, 0) * Vector3.forward;
-            crosshairOnBlock = env.RayCast(eyes, forward, out crosshairHitInfo, crosshairMaxDistance, 0, ColliderTypes.IgnorePlayer, crosshairHitLayerMask, false, false, ignoreWater);
+            crosshairOnBlock = env.RayCast(origin, forward, out crosshairHitInfo, crosshairMaxDistance, 0, ColliderTypes.IgnorePlayer, crosshairHitLayerMask, false, false, ignoreWater);
         }
     }
 }
