@@ -7,6 +7,7 @@ namespace IxdeZa.UI
         NetworkServerAuthoritative,
         OfflineTrial = Offline,
         Simple = Offline,
-        Client = NetworkServerAuthoritative
+        // The player's own session, whose root carries out crafting recipes (the crafting screen).
+        Client = Offline
     }
 }

@@ -58,6 +58,7 @@ namespace VoxelPlay {
         }
 
         void DisposeChunks() {
+            if (chunksPool != null) foreach (VoxelChunk old in chunksPool) if (old != null) Destroy(old.gameObject);
             cachedChunks.Clear();
             deferredVoxelWriteRefreshChunks.Clear();
             pendingDeferredVoxelWrites.Clear();
@@ -99,8 +100,12 @@ namespace VoxelPlay {
             if (chunksPoolLoadIndex >= chunksPool.Length) {
                 Array.Resize(ref chunksPool, chunksPool.Length * 2);
             }
-            VoxelChunk chunk = new VoxelChunk();
+            // A chunk is a component on its own game object under the chunks root, placed at its centre.
+            GameObject chunkObject = new GameObject("Chunk");
+            chunkObject.transform.SetParent(chunksRoot != null ? chunksRoot : transform, false);
+            VoxelChunk chunk = chunkObject.AddComponent<VoxelChunk>();
             chunk.position = new Vector3d(chunkX * CHUNK_SIZE + CHUNK_HALF_SIZE, chunkY * CHUNK_SIZE + CHUNK_HALF_SIZE, chunkZ * CHUNK_SIZE + CHUNK_HALF_SIZE);
+            chunkObject.transform.position = chunk.position;
             chunk.poolIndex = chunksPoolLoadIndex;
             chunk.manager = chunkManager;
             chunksPool[chunksPoolLoadIndex++] = chunk;

@@ -133,9 +133,11 @@ namespace VoxelPlay {
             transform.position = p;
         }
 
+        /// <summary>True when a solid voxel holds any part of the body, from the cell of the feet to the cell of the head.</summary>
         bool BodyBlocked(Vector3 center, float half) {
-            for (float y = center.y - half + 0.5f; y < center.y + half; y += 1f) {
-                if (env.GetVoxel(new Vector3d(center.x, y, center.z), true, false).isSolid) return true;
+            int feet = Mathf.FloorToInt(center.y - half + 0.01f), head = Mathf.FloorToInt(center.y + half - 0.01f);
+            for (int y = feet; y <= head; y++) {
+                if (env.GetVoxel(new Vector3d(center.x, y + 0.5, center.z), true, false).isSolid) return true;
             }
             return false;
         }

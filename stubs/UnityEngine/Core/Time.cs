@@ -44,9 +44,24 @@ namespace UnityEngine
             set => s_TimeScale = value < 0f ? 0f : value;
         }
 
-        // Real time since the process started (not the frame clock).
-        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
+        // Real time since the process started (not the frame clock). The player runs its frames without
+        // waiting for the display, so real time skips ahead where a frame took less than its 1/60 s: as in
+        // Unity, real time passes at least as fast as the frames.
+        static double s_RealSkipped;
+        static double s_LastFrameReal = -1d;
+        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
+        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds + s_RealSkipped;
+
+        internal static void KeepRealTimeWithFrames()
+        {
+            double now = realtimeSinceStartupAsDouble;
+            if (s_LastFrameReal >= 0d && now < s_LastFrameReal + FrameDuration)
+            {
+                s_RealSkipped += s_LastFrameReal + FrameDuration - now;
+                now = s_LastFrameReal + FrameDuration;
+            }
+            s_LastFrameReal = now;
+        }
 
         internal static void Reset()
         {

@@ -114,6 +114,7 @@ namespace UnityEngine
                 Time.s_FrameCount++;
                 Time.s_Time += Time.FrameDuration * Time.timeScale;
                 Time.s_UnscaledTime += Time.FrameDuration;
+                Time.KeepRealTimeWithFrames();
                 InputSystem.InputSystem.BeginFrame();
                 Raise(FrameStarting);
                 SceneManagement.SceneManager.ProcessPendingLoads();
