@@ -4,6 +4,7 @@
 //   mouse left     click a mouse button           click <text>  click the UI element showing <text>
 //   type <text>    type text into the focused field              wait <frames> let frames pass
 //   screen         print the active UI            quit          Application.Quit
+//   run <seconds>  let frames pass in real time (a waiting server, or a player waiting on another process)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -79,6 +80,9 @@ namespace UnityPlayer
                 case "wait":
                     Frames(int.TryParse(rest, out int wait) ? wait : 1);
                     break;
+                case "run":
+                    RealTime(double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) ? seconds : 1);
+                    break;
                 case "screen":
                     foreach (string shown in PlayerScreen.Lines()) _output.WriteLine(shown);
                     _output.WriteLine("--");
@@ -91,6 +95,18 @@ namespace UnityPlayer
                     break;
             }
             _output.Flush();
+        }
+
+        // Frames at 60 a second of real time, as a waiting server, or a player waiting on another process, runs.
+        static void RealTime(double seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (long frame = 1; clock.Elapsed.TotalSeconds < seconds && !EngineLoop.HasQuit; frame++)
+            {
+                EngineLoop.RunFrame();
+                int ahead = (int)(frame * 1000 / 60 - clock.ElapsedMilliseconds);
+                if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+            }
         }
 
         static void Frames(int count)
