@@ -519,8 +519,8 @@ namespace IxdeZa.Tests.UI
         public void CraftingAtABenchStationShowsTheBenchTableBesideTheStationPanel()
         {
             var session = new BenchSession();
-            // The network session builds the station recipe views the bench filter needs.
-            session.Snapshot = new IxdeZaPlayerUiSnapshot(IxdeZaPlayerUiMode.NetworkServerAuthoritative, IxdeZaPlayerUiConnectionState.Online,
+            // The player's own (offline) session builds the station recipe views the bench filter needs.
+            session.Snapshot = new IxdeZaPlayerUiSnapshot(IxdeZaPlayerUiMode.Offline, IxdeZaPlayerUiConnectionState.Online,
                 new IxdeZaResourceUiSnapshot(45, 120), new IxdeZaResourceUiSnapshot(30, 50), default, default, 0, 0,
                 IxdeZaTargetUiSnapshot.None, Array.Empty<IxdeZaStatusUiSnapshot>(), Array.Empty<IxdeZaAbilityUiSnapshot>(),
                 Array.Empty<IxdeZaItemSlotUiSnapshot>(), IxdeZaUiMessage.None);
