@@ -130,6 +130,15 @@ namespace IxdeZa.Bootstrap
                 knownRevision);
         }
 
+        private void HandleClientHandshakeCompleted(HandshakeDecision decision)
+        {
+            // A refused hello is reported with the server's reason; the server then ends the connection.
+            if (decision.Accepted) return;
+            Debug.LogWarning("IxdeZa network session refused by " + Address + ":" + Port + ": " +
+                decision.Rejection + ": " + decision.Message);
+            _launchShell?.ShowConnectionFailure(decision.Message);
+        }
+
         private void HandleClientSessionAccepted(
             ulong actorId,
             string resumeToken)

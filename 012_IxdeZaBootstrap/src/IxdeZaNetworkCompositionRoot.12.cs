@@ -169,6 +169,7 @@ namespace IxdeZa.Bootstrap {
                 _networkMovement.MovementRejected -= HandleClientMovementRejected;
             if (_authenticator != null) {
                 _authenticator.OnClientSessionAccepted -= HandleClientSessionAccepted;
+                _authenticator.OnClientHandshakeCompleted -= HandleClientHandshakeCompleted;
                 _authenticator.OnServerSessionAccepted -= HandleServerSessionAccepted;
                 _authenticator.OnServerSessionEnded -= HandleServerSessionEnded;
             }

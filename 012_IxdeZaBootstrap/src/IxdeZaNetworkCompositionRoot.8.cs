@@ -267,6 +267,7 @@ namespace IxdeZa.Bootstrap
                 _inventoryReplication.DropsReplaced += HandleDropsReplaced;
                 _inventoryReplication.InventoryChanged += HandleInventoryChanged;
                 _authenticator.OnClientSessionAccepted += HandleClientSessionAccepted;
+                _authenticator.OnClientHandshakeCompleted += HandleClientHandshakeCompleted;
                 if (_abilityReplication != null)
                 {
                     _abilityReplication.InitializeClient(_authenticator);
