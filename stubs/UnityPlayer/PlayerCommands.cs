@@ -5,6 +5,7 @@
 //   type <text>    type text into the focused field              wait <frames> let frames pass
 //   screen         print the active UI            quit          Application.Quit
 //   run <seconds>  let frames pass in real time (a waiting server, or a player waiting on another process)
+//   aim            print the voxel the crosshair points at: `aim <x> <y> <z> <voxel>` or `aim none`
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -87,6 +88,14 @@ namespace UnityPlayer
                     foreach (string shown in PlayerScreen.Lines()) _output.WriteLine(shown);
                     _output.WriteLine("--");
                     break;
+                case "aim":
+                {
+                    VoxelPlay.VoxelPlayFirstPersonController player = VoxelPlay.VoxelPlayFirstPersonController.instance;
+                    VoxelPlay.VoxelHitInfo aim = player != null ? player.crosshairHitInfo : default;
+                    _output.WriteLine(!aim.hit ? "aim none" : string.Format(CultureInfo.InvariantCulture, "aim {0} {1} {2} {3}",
+                        Math.Floor(aim.voxelCenter.x), Math.Floor(aim.voxelCenter.y), Math.Floor(aim.voxelCenter.z), aim.voxel.type != null ? aim.voxel.type.name : "?"));
+                    break;
+                }
                 case "quit":
                     Application.Quit();
                     break;
