@@ -67,13 +67,12 @@ internal static partial class BuiltInGameplayDataTables
             BuiltInNativeItemDefinitions.RangedKind.TimedProjectile, 40, 0d, 1d, 2.5d, 4d, 12d, 9.81d, 0.2d),
     };
 
-    /// <summary>The startup population of the Isekai world around its spawn.</summary>
+    /// <summary>The startup population of the Isekai world around its spawn: the species that have a
+    /// persisted scene view (IsekaiCreatureSceneController), as the network world spawns them.</summary>
     public static IReadOnlyList<BuiltInCreatureSpawnRow> CreatureSpawnRows { get; } = new[]
     {
-        Spawn("meadow_slime", BuiltInWorldPackIds.MeadowSlimeCreature, 4, 16, 24, 64),
-        Spawn("goblin_scout", BuiltInWorldPackIds.GoblinScoutCreature, 2, 12, 32, 96),
         Spawn("forest_sprite", BuiltInWorldPackIds.ForestSpriteCreature, 2, 12, 24, 72),
-        Spawn("lost_cat", BuiltInWorldPackIds.LostCatCreature, 1, 8, 24, 48),
+        Spawn("road_mimic", BuiltInWorldPackIds.RoadMimicCreature, 1, 12, 24, 72),
     };
 
     /// <summary>Loot of the Isekai creatures and of the wildlife species that have a table.</summary>
