@@ -1,6 +1,8 @@
 // Stand-in for the scene file IxdeZa of the Unity player: one GameObject holding the voxel
-// environment, the first-person controller and the offline composition root, whose serialized
-// fields `environment` and `controller` point at the other two, as the scene stores them.
+// environment and the offline composition root, with the first-person controller on a child object
+// of its own (a dedicated server deactivates the controller's object and keeps the environment
+// running); the root's serialized fields `environment` and `controller` point at the other two, as
+// the scene stores them.
 using System.Reflection;
 using IxdeZa.Bootstrap;
 using IxdeZa.Integrations.VoxelPlay4;
@@ -24,8 +26,10 @@ namespace UnityPlayer
             // The scene's environment waits for the root to apply the selected world before it starts.
             environment.delayedInitialization = true;
             // The scene's first-person controller is the integration's spawn-aware one, which the root
-            // asks to confirm the initial spawn.
-            var controller = go.AddComponent<VoxelPlay4SpawnAwareFirstPersonController>();
+            // asks to confirm the initial spawn; it stands on its own object, as a player does.
+            var player = new GameObject("Player");
+            player.transform.SetParent(go.transform, false);
+            var controller = player.AddComponent<VoxelPlay4SpawnAwareFirstPersonController>();
             var root = go.AddComponent<IxdeZaOfflineCompositionRoot>();
             SetSerializedField(root, "environment", environment);
             SetSerializedField(root, "controller", controller);

@@ -9,8 +9,10 @@ namespace VoxelPlay {
 
     public partial class VoxelPlayEnvironment {
 
+        // Three: a dedicated server anchored at the origin holds the ground of the built-in world
+        // (chunk 3), as the network root's sample scan of 7 chunks up and down its anchor expects.
         [Tooltip("Chunks made above and below the player's chunk")]
-        public int visibleChunksVerticalDistance = 2;
+        public int visibleChunksVerticalDistance = 3;
 
         /// <summary>Chunk centre around which the detail generators last explored.</summary>
         [NonSerialized]
