@@ -10,7 +10,7 @@ namespace VoxelPlay {
     public partial class VoxelPlayEnvironment {
 
         // Three: a dedicated server anchored at the origin holds the ground of the built-in world
-        // (chunk 3), as the network root's sample scan of 7 chunks up and down its anchor expects.
+        // (chunk 3), as the network root's sample scan of 7 chunks (3 up, 3 down) around its anchor expects.
         [Tooltip("Chunks made above and below the player's chunk")]
         public int visibleChunksVerticalDistance = 3;
 
