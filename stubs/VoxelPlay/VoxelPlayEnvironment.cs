@@ -88,6 +88,7 @@ namespace VoxelPlay {
             long endTime = stopWatch.ElapsedMilliseconds + maxCPUTimePerFrame;
             UpdateChunkStreaming(endTime);
             UpdateDetailGenerators(endTime);
+            CreateDeferredWriteChunks(endTime);
             RefreshDeferredWriteChunks();
         }
 
