@@ -19,15 +19,15 @@ public sealed class StartTests
     }
 
     [Theory]
-    [InlineData("built_in", "built_in:base")]
-    [InlineData("survival", "ixdeza:survival")]
-    [InlineData("isekai", "isekai:main")]
-    public void TheDirectStartMakesANewWorldAndLoadsItAgain(string pack, string root)
+    [InlineData("built_in", "built_in:base", 300)]
+    [InlineData("survival", "ixdeza:survival", 300)]
+    [InlineData("isekai", "isekai:main", 6000)] // the Isekai start waits for its landmark (village, routes) to be built
+    public void TheDirectStartMakesANewWorldAndLoadsItAgain(string pack, string root, int frames)
     {
         using var player = new PlayerProcess();
 
-        var (made, first) = player.Run("wait 300\n", "-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=new");
-        var (loaded, second) = player.Run("wait 300\n", "-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=load");
+        var (made, first) = player.Run("wait " + frames + "\n", "-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=new");
+        var (loaded, second) = player.Run("wait " + frames + "\n", "-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=load");
 
         Assert.Equal(0, made);
         Assert.Contains("IxdeZa offline runtime ready with pack " + root + ".", first);
