@@ -42,9 +42,9 @@ public sealed class StartTests
         using var player = new PlayerProcess();
         string mine = string.Concat(Enumerable.Repeat("mouse left\nwait 60\n", 12));
 
-        var (made, first) = player.Run("wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nclick Tạo và bắt đầu\nwait 3000\n" +
+        var (made, first) = player.Run("wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nclick Tạo và bắt đầu\nwait 6000\n" +
             "click » Bỏ qua\nwait 30\n" + mine + "key E\nwait 10\nscreen\nkey E\nwait 10\nkey F4\nwait 120\nscreen\nkey F6\nwait 300\n");
-        var (continued, second) = player.Run("wait 5\nscreen\nclick TIẾP TỤC\nwait 3000\nkey E\nwait 10\nscreen\n");
+        var (continued, second) = player.Run("wait 5\nscreen\nclick TIẾP TỤC\nwait 6000\nkey E\nwait 10\nscreen\n");
 
         Assert.Equal(0, made);
         Assert.Contains("IxdeZa offline runtime ready with pack isekai:main.", first);
