@@ -36,6 +36,27 @@ public sealed class PlayerProcess : IDisposable
         return text.ToString();
     }
 
+    /// <summary>
+    /// Lets frames pass, 300 at a time, until the output shows <paramref name="text"/> (the world's
+    /// generation takes frames as the machine allows); returns the output read.
+    /// </summary>
+    public static string WaitFor(Process process, string text, int maxFrames = 60_000)
+    {
+        var read = new System.Text.StringBuilder();
+        for (int frames = 0; frames < maxFrames && !read.ToString().Contains(text); frames += 300) read.Append(Screen(process, "wait 300\n"));
+        return read.ToString();
+    }
+
+    /// <summary>Sends the last input, lets the program end and returns its exit code and the rest of its output.</summary>
+    public static (int ExitCode, string Output) Finish(Process process, string input)
+    {
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
     public Process Start(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet")

@@ -19,35 +19,47 @@ public sealed class StartTests
     }
 
     [Theory]
-    [InlineData("built_in", "built_in:base", 300)]
-    [InlineData("survival", "ixdeza:survival", 300)]
-    [InlineData("isekai", "isekai:main", 6000)] // the Isekai start waits for its landmark (village, routes) to be built
-    public void TheDirectStartMakesANewWorldAndLoadsItAgain(string pack, string root, int frames)
+    [InlineData("built_in", "built_in:base")]
+    [InlineData("survival", "ixdeza:survival")]
+    [InlineData("isekai", "isekai:main")]
+    public void TheDirectStartMakesANewWorldAndLoadsItAgain(string pack, string root)
     {
         using var player = new PlayerProcess();
+        string ready = "IxdeZa offline runtime ready with pack " + root + ".";
 
-        var (made, first) = player.Run("wait " + frames + "\n", "-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=new");
-        var (loaded, second) = player.Run("wait " + frames + "\n", "-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=load");
+        using var make = player.Start("-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=new");
+        string first = PlayerProcess.WaitFor(make, ready);
+        var (made, _) = PlayerProcess.Finish(make, "");
+        using var load = player.Start("-batchmode", "--ixdeza-pack=" + pack, "--ixdeza-identity-offline=load");
+        string second = PlayerProcess.WaitFor(load, ready);
+        var (loaded, _) = PlayerProcess.Finish(load, "");
 
         Assert.Equal(0, made);
-        Assert.Contains("IxdeZa offline runtime ready with pack " + root + ".", first);
+        Assert.Contains(ready, first);
         Assert.Equal(0, loaded);
         Assert.Contains("name=load.adopt", second);
-        Assert.Contains("IxdeZa offline runtime ready with pack " + root + ".", second);
+        Assert.Contains(ready, second);
     }
 
     [Fact]
     public void ANewWorldFromTheMenuIsSavedAndContinuedWithItsInventory()
     {
         using var player = new PlayerProcess();
+        const string ready = "IxdeZa offline runtime ready with pack isekai:main.";
         string mine = string.Concat(Enumerable.Repeat("mouse left\nwait 60\n", 12));
 
-        var (made, first) = player.Run("wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nclick Tạo và bắt đầu\nwait 6000\n" +
-            "click » Bỏ qua\nwait 30\n" + mine + "key E\nwait 10\nscreen\nkey E\nwait 10\nkey F4\nwait 120\nscreen\nkey F6\nwait 300\n");
-        var (continued, second) = player.Run("wait 5\nscreen\nclick TIẾP TỤC\nwait 6000\nkey E\nwait 10\nscreen\n");
+        using var make = player.Start();
+        string first = PlayerProcess.Screen(make, "wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nclick Tạo và bắt đầu\n") + PlayerProcess.WaitFor(make, ready);
+        var (made, rest) = PlayerProcess.Finish(make, "wait 300\nclick » Bỏ qua\nwait 30\n" + mine +
+            "key E\nwait 10\nscreen\nkey E\nwait 10\nkey F4\nwait 120\nscreen\nkey F6\nwait 300\n");
+        first += rest;
+        using var resume = player.Start();
+        string second = PlayerProcess.Screen(resume, "wait 5\n") + PlayerProcess.Screen(resume, "click TIẾP TỤC\n") + PlayerProcess.WaitFor(resume, ready);
+        var (continued, end) = PlayerProcess.Finish(resume, "wait 300\nkey E\nwait 10\nscreen\n");
+        second += end;
 
         Assert.Equal(0, made);
-        Assert.Contains("IxdeZa offline runtime ready with pack isekai:main.", first);
+        Assert.Contains(ready, first);
         Assert.Contains("Máu  100 / 100", first);
         Assert.Contains("Đã lưu trò chơi.", first);
         Assert.Contains("[IxdeZa Exit] Save committed", first);
