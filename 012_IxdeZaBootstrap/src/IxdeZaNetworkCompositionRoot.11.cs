@@ -89,6 +89,12 @@ namespace IxdeZa.Bootstrap
             }
 
             _portalPresentation?.SynchronizePortals(scope.Dimension);
+            // A client that joins late pulls the authoritative chunks around it, so edits made
+            // before it joined are shown and its own edits carry the current revision.
+            Vector3 at = _controller != null ? _controller.transform.position : transform.position;
+            for (int x = -1; x <= 1; x++) for (int y = -2; y <= 1; y++) for (int z = -1; z <= 1; z++)
+                _voxelReplication?.RequestSnapshot(new ChunkCoord(Mathf.FloorToInt(at.x / 16f) + x,
+                    Mathf.FloorToInt(at.y / 16f) + y, Mathf.FloorToInt(at.z / 16f) + z), 0);
         }
 
         /// <summary>

@@ -573,7 +573,7 @@ namespace IxdeZa.Integrations.FishNet
             }
         }
 
-        private void RequestSnapshot(ChunkCoord chunk, uint knownRevision) {
+        public void RequestSnapshot(ChunkCoord chunk, uint knownRevision) {
             IxdeZaChunkSnapshotRequestBroadcast wire = new IxdeZaChunkSnapshotRequestBroadcast {
                 ChunkX = chunk.X, ChunkY = chunk.Y, ChunkZ = chunk.Z, KnownRevision = knownRevision
             };
