@@ -49,7 +49,7 @@ public sealed class StartTests
         string mine = string.Concat(Enumerable.Repeat("mouse left\nwait 60\n", 12));
 
         using var make = player.Start();
-        string first = PlayerProcess.Screen(make, "wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nclick Tạo và bắt đầu\n") + PlayerProcess.WaitFor(make, ready);
+        string first = PlayerProcess.Screen(make, "wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nwait 5\nclick Tạo và bắt đầu\n") + PlayerProcess.WaitFor(make, ready);
         var (made, rest) = PlayerProcess.Finish(make, "wait 300\nclick » Bỏ qua\nwait 30\n" + mine +
             "key E\nwait 10\nscreen\nkey E\nwait 10\nkey F4\nwait 120\nscreen\nkey F6\nwait 300\n");
         first += rest;
