@@ -12,7 +12,7 @@ public enum TimedProjectileItemStatus
     Accepted = 0, Invalid, Conflict, NotReady,
     Ok = Accepted,
     Spawned = Accepted,
-    InvalidRequest = Invalid,
+    InvalidRequest = Conflict,
     UnknownInstance = Invalid,
     IdentityConflict = Conflict,
     PreconditionFailed = Conflict,

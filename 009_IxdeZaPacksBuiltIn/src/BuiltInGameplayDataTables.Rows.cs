@@ -50,8 +50,8 @@ internal static partial class BuiltInGameplayDataTables
 
     public static BuiltInNativeItemDefinitions.MeleeItemRow[] MeleeItemRows { get; } =
     {
-        new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/tools/mace"), 6, 5d, 0.4d),
-        new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/sword"), 8, 5d, 0.4d),
+        new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/tools/mace"), 5, 5d, 0.25d),
+        new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/sword"), 8, 5d, 0.25d),
     };
 
     /// <summary>
@@ -62,7 +62,7 @@ internal static partial class BuiltInGameplayDataTables
     public static BuiltInNativeItemDefinitions.RangedItemRow[] RangedItemRows { get; } =
     {
         new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/shotgun"), ContentKey.Parse("ixdeza:item/ammunition/shotgun_shell"),
-            BuiltInNativeItemDefinitions.RangedKind.Hitscan, 12, 48d, 0.8d, 0d, 0d, 0d, 0d, 0d),
+            BuiltInNativeItemDefinitions.RangedKind.Hitscan, 7, 16d, 0.35d, 0d, 0d, 0d, 0d, 0d),
         new(ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/grenade"), ContentKey.Parse("ixdeza:item/vp/worlds/earth/items/weapons/grenade"),
             BuiltInNativeItemDefinitions.RangedKind.TimedProjectile, 40, 0d, 1d, 2.5d, 4d, 12d, 9.81d, 0.2d),
     };

@@ -80,6 +80,8 @@ namespace VoxelPlay {
                 System.Array.Resize(ref voxelDefinitions, voxelDefinitions.Length * 2);
             }
             vd.index = (ushort)voxelDefinitionsCount;
+            // A custom voxel is drawn with its model object itself once registered.
+            if (vd.renderType == RenderType.Custom && vd.model != null) vd.prefab = vd.model;
             voxelDefinitions[voxelDefinitionsCount++] = vd;
             if (!string.IsNullOrEmpty(vd.name)) voxelDefinitionsByName[vd.name] = vd;
         }

@@ -14,6 +14,9 @@ namespace UnityEngine
     {
         static readonly ObjectReferenceConverter s_ObjectRef = new ObjectReferenceConverter();
 
+        /// <summary>Reads an Object reference (an instance id, or an asset's Resources path).</summary>
+        internal static JsonConverter ObjectReferences => s_ObjectRef;
+
         internal static bool IsList(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>);
 
         internal static Type ElementType(Type t) => t.IsArray ? t.GetElementType() : IsList(t) ? t.GetGenericArguments()[0] : null;

@@ -1,0 +1,116 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace IxdeZa.Tests.Start;
+
+/// <summary>
+/// Combat across processes on an Isekai server: a spell cast from one client's HUD, and the
+/// melee, hitscan and timed-projectile process probes the program starts from its own flags.
+/// </summary>
+public sealed class NetworkCombatTests
+{
+    static readonly Regex Health = new(@"^Máu\s+(\d+) / (\d+)$", RegexOptions.Multiline);
+
+    [Fact]
+    public void AnEmberBoltCastByOneClientIsPaidByItsCasterAndHurtsTheOther()
+    {
+        int port = FreePort();
+        using var host = new PlayerProcess();
+        using var first = new PlayerProcess();
+        using var second = new PlayerProcess();
+        using var server = StartServer(host, port);
+        string[] client = Client(port);
+        using var one = first.Start(client);
+        using var two = second.Start(client);
+        try
+        {
+            // Both players spawn at the same place; the second is unhurt before the cast.
+            Assert.Equal("100", Health.Match(PlayerProcess.Screen(two, "run 8\n")).Groups[1].Value);
+            string caster = PlayerProcess.Screen(one, "run 8\nkey X\nrun 2\n");
+            Assert.Contains("Pháp lực  90 / 100", caster);
+
+            string seen = "100";
+            for (int i = 0; i < 20 && seen == "100"; i++) seen = Health.Match(PlayerProcess.Screen(two, "run 0.5\n")).Groups[1].Value;
+            Assert.True(int.Parse(seen) < 100, "the other player's health stayed " + seen);
+        }
+        finally
+        {
+            foreach (var process in new[] { one, two, server }) if (!process.HasExited) process.Kill(true);
+        }
+    }
+
+    [Theory]
+    [InlineData("--ixdeza-network-melee-probe-role=server --ixdeza-network-melee-probe-report={0}/server.json",
+        "--ixdeza-network-melee-probe-role=client --ixdeza-network-melee-probe-report={0}/client.json", null)]
+    [InlineData("--ixdeza-hitscan-probe-report={0}/server.json", "--ixdeza-hitscan-probe-report={0}/client.json", null)]
+    [InlineData("--ixdeza-timed-projectile-probe-report={0}/server.json",
+        "--ixdeza-timed-projectile-probe-report={0}/client.json --ixdeza-timed-projectile-probe-role=owner",
+        "--ixdeza-timed-projectile-probe-report={0}/observer.json --ixdeza-timed-projectile-probe-role=observer")]
+    public void AStrikeAShotAndAThrowAreDecidedByTheServerAndSeenByTheirClients(string serverProbe, string ownerProbe, string? observerProbe)
+    {
+        int port = FreePort();
+        using var host = new PlayerProcess();
+        using var owner = new PlayerProcess();
+        using var observer = new PlayerProcess();
+        string reports = Path.Combine(host.Home, "reports");
+        Directory.CreateDirectory(reports);
+        string[] Args(string probe) => string.Format(probe, reports).Split(' ');
+
+        using var server = StartServer(host, port, Args(serverProbe));
+        var clients = new List<Process> { owner.Start(Client(port).Concat(Args(ownerProbe)).ToArray()) };
+        if (observerProbe != null) clients.Add(observer.Start(Client(port).Concat(Args(observerProbe)).ToArray()));
+        try
+        {
+            // Each probe client quits once the server has given its verdict.
+            foreach (var process in clients)
+            {
+                process.StandardInput.Write("run 150\nquit\n");
+                process.StandardInput.Flush();
+                _ = process.StandardOutput.ReadToEndAsync();
+                _ = process.StandardError.ReadToEndAsync();
+            }
+            foreach (var process in clients) Assert.True(process.WaitForExit(TimeSpan.FromMinutes(3)));
+            foreach (string report in Directory.GetFiles(reports, "*.json"))
+            {
+                using var verdict = JsonDocument.Parse(File.ReadAllText(report));
+                Assert.True(verdict.RootElement.GetProperty("success").GetBoolean(),
+                    Path.GetFileName(report) + ": " + verdict.RootElement.GetProperty("failure").GetString());
+            }
+            Assert.Equal(clients.Count + 1, Directory.GetFiles(reports, "*.json").Length);
+        }
+        finally
+        {
+            foreach (var process in clients.Append(server)) if (!process.HasExited) process.Kill(true);
+            foreach (var process in clients) process.Dispose();
+        }
+    }
+
+    static int FreePort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    static string[] Client(int port) => new[] { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost",
+        "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" };
+
+    static Process StartServer(PlayerProcess host, int port, params string[] probe)
+    {
+        var server = host.Start(new[] { "-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
+            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" }.Concat(probe).ToArray());
+        server.StandardInput.WriteLine("run 240");
+        server.StandardInput.Flush();
+        string? line;
+        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
+        Assert.NotNull(line);
+        // The rest of the server's log is read away so that it never waits on a full pipe.
+        _ = server.StandardOutput.ReadToEndAsync();
+        _ = server.StandardError.ReadToEndAsync();
+        return server;
+    }
+}
