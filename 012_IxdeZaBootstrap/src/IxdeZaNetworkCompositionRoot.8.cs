@@ -127,7 +127,13 @@ namespace IxdeZa.Bootstrap
                 _networkAttachmentRoute = new IxdeZaSurfaceAttachmentServerRoute(
                     _networkAttachmentAuthority,
                     connection => _authenticator.TryGetActor(connection, out var actor) ? actor : (ulong?)null,
-                    actor => _serverInventoryAuthority.EnsureActorInventory(actor.Value));
+                    actor =>
+                    {
+                        // The reservation read behind placement needs every creature's collision
+                        // proxy in step with its runtime actor, as melee and projectiles prepare it.
+                        SynchronizeNetworkCreatureCollisions();
+                        _serverInventoryAuthority.EnsureActorInventory(actor.Value);
+                    });
                 _networkAttachmentReplication.InitializeServer(
                     _networkAttachmentAuthority,
                     _networkAttachmentRoute,
