@@ -14,6 +14,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UI;
 
 namespace UnityPlayer
@@ -57,7 +58,13 @@ namespace UnityPlayer
                 {
                     ButtonControl button = MouseButton(rest);
                     if (button == null) { Say("no mouse button '" + rest + "'"); break; }
-                    button.Tap();
+                    // A click reaches the game as the device's state events do: the button down for
+                    // one frame, then up.
+                    Mouse mouse = Mouse.current;
+                    var which = button == mouse.leftButton ? UnityEngine.InputSystem.LowLevel.MouseButton.Left : button == mouse.rightButton ? UnityEngine.InputSystem.LowLevel.MouseButton.Right : UnityEngine.InputSystem.LowLevel.MouseButton.Middle;
+                    InputSystem.QueueStateEvent(mouse, new MouseState { position = mouse.position.ReadValue() }.WithButton(which));
+                    Frames(1);
+                    InputSystem.QueueStateEvent(mouse, new MouseState { position = mouse.position.ReadValue() });
                     Frames(1);
                     break;
                 }

@@ -44,14 +44,20 @@ public sealed class NetworkCombatTests
         }
     }
 
+    /// <summary>
+    /// The program's own process probes: the server seeds a sword and mace, a shotgun with shells,
+    /// or grenades, and checks each outcome; the strike is sent by the probe, while the shot and
+    /// the throw come from a right click on the client once it marks itself ready.
+    /// </summary>
     [Theory]
     [InlineData("--ixdeza-network-melee-probe-role=server --ixdeza-network-melee-probe-report={0}/server.json",
-        "--ixdeza-network-melee-probe-role=client --ixdeza-network-melee-probe-report={0}/client.json", null)]
-    [InlineData("--ixdeza-hitscan-probe-report={0}/server.json", "--ixdeza-hitscan-probe-report={0}/client.json", null)]
+        "--ixdeza-network-melee-probe-role=client --ixdeza-network-melee-probe-report={0}/client.json", null, null)]
+    [InlineData("--ixdeza-hitscan-probe-report={0}/server.json",
+        "--ixdeza-hitscan-probe-report={0}/client.json --ixdeza-hitscan-probe-input=os --ixdeza-hitscan-probe-ready={0}/ready", null, "ready")]
     [InlineData("--ixdeza-timed-projectile-probe-report={0}/server.json",
-        "--ixdeza-timed-projectile-probe-report={0}/client.json --ixdeza-timed-projectile-probe-role=owner",
-        "--ixdeza-timed-projectile-probe-report={0}/observer.json --ixdeza-timed-projectile-probe-role=observer")]
-    public void AStrikeAShotAndAThrowAreDecidedByTheServerAndSeenByTheirClients(string serverProbe, string ownerProbe, string? observerProbe)
+        "--ixdeza-timed-projectile-probe-report={0}/client.json --ixdeza-timed-projectile-probe-role=owner --ixdeza-timed-projectile-interactive",
+        "--ixdeza-timed-projectile-probe-report={0}/observer.json --ixdeza-timed-projectile-probe-role=observer", "client.json.ready")]
+    public void AStrikeAShotAndAThrowAreDecidedByTheServerAndSeenByTheirClients(string serverProbe, string ownerProbe, string? observerProbe, string? readyMarker)
     {
         int port = FreePort();
         using var host = new PlayerProcess();
@@ -66,14 +72,20 @@ public sealed class NetworkCombatTests
         if (observerProbe != null) clients.Add(observer.Start(Client(port).Concat(Args(observerProbe)).ToArray()));
         try
         {
-            // Each probe client quits once the server has given its verdict.
             foreach (var process in clients)
             {
-                process.StandardInput.Write("run 150\nquit\n");
-                process.StandardInput.Flush();
                 _ = process.StandardOutput.ReadToEndAsync();
                 _ = process.StandardError.ReadToEndAsync();
             }
+            if (readyMarker != null)
+            {
+                // Time passes until the owner marks itself ready, then the player right-clicks once.
+                string ready = Path.Combine(reports, readyMarker);
+                for (int i = 0; i < 240 && !File.Exists(ready); i++) { foreach (var process in clients) Send(process, "run 0.5\n"); Thread.Sleep(500); }
+                Send(clients[0], "mouse right\n");
+            }
+            // Each probe client quits once the server has given its verdict.
+            foreach (var process in clients) Send(process, "run 150\nquit\n");
             foreach (var process in clients) Assert.True(process.WaitForExit(TimeSpan.FromMinutes(3)));
             foreach (string report in Directory.GetFiles(reports, "*.json"))
             {
@@ -88,6 +100,12 @@ public sealed class NetworkCombatTests
             foreach (var process in clients.Append(server)) if (!process.HasExited) process.Kill(true);
             foreach (var process in clients) process.Dispose();
         }
+    }
+
+    static void Send(Process process, string input)
+    {
+        process.StandardInput.Write(input);
+        process.StandardInput.Flush();
     }
 
     static int FreePort()
