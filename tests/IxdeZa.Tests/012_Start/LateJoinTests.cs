@@ -28,13 +28,13 @@ public sealed class LateJoinTests
         try
         {
             // The first player breaks the block under its feet before the second connects.
-            string before = Aim(one, "run 8\nlook 0 -400\nrun 1\naim\n");
+            string before = Aim(one, "run 8\nlook 0 -900\nrun 1\naim\n");
             string broken = HitUntilChanged(one, before);
             Assert.NotEqual(before, broken);
 
             // The late player sees the hole at once, and its own hit there is accepted.
             two = second.Start(client);
-            string seen = Aim(two, "run 8\nlook 0 -400\nrun 1\naim\n");
+            string seen = Aim(two, "run 8\nlook 0 -900\nrun 1\naim\n");
             Assert.Equal(broken, seen);
             Assert.NotEqual(seen, HitUntilChanged(two, seen));
         }
