@@ -212,8 +212,8 @@ public readonly struct VoxelPlacementGesture : IEquatable<VoxelPlacementGesture>
 {
     public VoxelPlacementGesture(VoxelHitFace hitFace, int quantizedLocalHeight, int yawQuarterTurns)
     {
-        // Any face whose value is above NegativeZ is rejected.
-        if ((byte)hitFace > (byte)VoxelHitFace.NegativeZ) throw new ArgumentOutOfRangeException(nameof(hitFace));
+        // Any face whose value is above PositiveZ, the last face, is rejected.
+        if ((byte)hitFace > (byte)VoxelHitFace.PositiveZ) throw new ArgumentOutOfRangeException(nameof(hitFace));
         if (quantizedLocalHeight is < 0 or > 15) throw new ArgumentOutOfRangeException(nameof(quantizedLocalHeight));
         if (yawQuarterTurns is < 0 or > 3) throw new ArgumentOutOfRangeException(nameof(yawQuarterTurns));
         HitFace = hitFace;

@@ -57,6 +57,7 @@ public sealed class NetworkCreatureTests
     {
         string shown = PlayerProcess.Screen(process, "run 10\nlook 1574 -150\nrun 0.5\n");
         for (int i = 0; i < 12 && !shown.Contains(Weaken); i++) shown = PlayerProcess.Screen(process, "look 0 -25\nrun 0.3\n");
-        return shown;
+        // A little further down the crosshair rests on the creature's body, not on its edge.
+        return shown.Contains(Weaken) ? PlayerProcess.Screen(process, "look 0 -100\nrun 0.3\n") : shown;
     }
 }
