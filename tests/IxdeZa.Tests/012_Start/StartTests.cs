@@ -50,12 +50,16 @@ public sealed class StartTests
 
         using var make = player.Start();
         string first = PlayerProcess.Screen(make, "wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nwait 5\nclick Tạo và bắt đầu\n") + PlayerProcess.WaitFor(make, ready);
-        var (made, rest) = PlayerProcess.Finish(make, "wait 300\nclick » Bỏ qua\nwait 30\n" + mine +
+        // The world's buildings rise behind the loading screen as the machine allows; the opening's
+        // dialogue comes with the HUD.
+        first += PlayerProcess.WaitFor(make, "» Bỏ qua");
+        var (made, rest) = PlayerProcess.Finish(make, "click » Bỏ qua\nwait 30\n" + mine +
             "key E\nwait 10\nscreen\nkey E\nwait 10\nkey F4\nwait 120\nscreen\nkey F6\nwait 300\n");
         first += rest;
         using var resume = player.Start();
         string second = PlayerProcess.Screen(resume, "wait 5\n") + PlayerProcess.Screen(resume, "click TIẾP TỤC\n") + PlayerProcess.WaitFor(resume, ready);
-        var (continued, end) = PlayerProcess.Finish(resume, "wait 300\nkey E\nwait 10\nscreen\n");
+        second += PlayerProcess.WaitFor(resume, "Máu  ");
+        var (continued, end) = PlayerProcess.Finish(resume, "wait 10\nkey E\nwait 10\nscreen\n");
         second += end;
 
         Assert.Equal(0, made);
