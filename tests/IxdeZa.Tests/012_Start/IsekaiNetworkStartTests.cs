@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace IxdeZa.Tests.Start;
@@ -9,22 +7,13 @@ public sealed class IsekaiNetworkStartTests
     [Fact]
     public void AnIsekaiServerPlacesItsCreaturesAtTheVillageAndAClientEntersItsWorld()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = PlayerProcess.FreePort();
         using var host = new PlayerProcess();
         using var guest = new PlayerProcess();
         // The server's creatures stand at the village approach of the world's landmark generator.
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai");
-        server.StandardInput.WriteLine("run 120");
-        server.StandardInput.Flush();
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
-        Assert.StartsWith("IxdeZa production network server ready with pack isekai:main", line);
+        using var server = host.StartServer(port, "isekai", 120);
 
-        var (exit, output) = guest.Run("run 30\nscreen\n", "--ixdeza-network-role=client", "--ixdeza-network-address=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai");
+        var (exit, output) = guest.Run("run 30\nscreen\n", PlayerProcess.Client(port, "isekai"));
         server.Kill(true);
 
         Assert.Equal(0, exit);

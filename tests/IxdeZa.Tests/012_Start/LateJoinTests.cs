@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using static IxdeZa.Tests.Start.PlayerProcess;
 using Xunit;
 
 namespace IxdeZa.Tests.Start;
@@ -10,19 +9,13 @@ public sealed class LateJoinTests
     [Fact]
     public void AClientJoiningAfterABlockBrokeSeesTheHoleAndCanEditThere()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = FreePort();
         using var host = new PlayerProcess();
         using var first = new PlayerProcess();
         using var second = new PlayerProcess();
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=built_in");
-        Send(server, "run 180\n");
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
+        using var server = host.StartServer(port, "built_in", 180);
 
-        string[] client = { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=built_in" };
+        string[] client = Client(port, "built_in");
         using var one = first.Start(client);
         Process? two = null;
         try
@@ -43,27 +36,5 @@ public sealed class LateJoinTests
             foreach (var process in new[] { one, two, server }) if (process != null && !process.HasExited) process.Kill(true);
             two?.Dispose();
         }
-    }
-
-    static void Send(Process process, string input)
-    {
-        process.StandardInput.Write(input);
-        process.StandardInput.Flush();
-    }
-
-    static string Aim(Process process, string input)
-    {
-        Send(process, input);
-        string line;
-        while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("aim ")) { }
-        return line ?? "";
-    }
-
-    /// <summary>Hits until the aimed cell changes from <paramref name="aimed"/> (at most 20 times).</summary>
-    static string HitUntilChanged(Process process, string aimed)
-    {
-        string now = aimed;
-        for (int i = 0; i < 20 && now == aimed; i++) now = Aim(process, "mouse left\nrun 0.5\naim\n");
-        return now;
     }
 }

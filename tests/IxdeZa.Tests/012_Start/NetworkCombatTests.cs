@@ -1,10 +1,9 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
+using static IxdeZa.Tests.Start.PlayerProcess;
 
 namespace IxdeZa.Tests.Start;
 
@@ -23,8 +22,8 @@ public sealed class NetworkCombatTests
         using var host = new PlayerProcess();
         using var first = new PlayerProcess();
         using var second = new PlayerProcess();
-        using var server = StartServer(host, port);
-        string[] client = Client(port);
+        using var server = host.StartServer(port, "isekai", 240);
+        string[] client = Client(port, "isekai");
         using var one = first.Start(client);
         using var two = second.Start(client);
         try
@@ -67,9 +66,9 @@ public sealed class NetworkCombatTests
         Directory.CreateDirectory(reports);
         string[] Args(string probe) => string.Format(probe, reports).Split(' ');
 
-        using var server = StartServer(host, port, Args(serverProbe));
-        var clients = new List<Process> { owner.Start(Client(port).Concat(Args(ownerProbe)).ToArray()) };
-        if (observerProbe != null) clients.Add(observer.Start(Client(port).Concat(Args(observerProbe)).ToArray()));
+        using var server = host.StartServer(port, "isekai", 240, Args(serverProbe));
+        var clients = new List<Process> { owner.Start(Client(port, "isekai").Concat(Args(ownerProbe)).ToArray()) };
+        if (observerProbe != null) clients.Add(observer.Start(Client(port, "isekai").Concat(Args(observerProbe)).ToArray()));
         try
         {
             foreach (var process in clients)
@@ -100,35 +99,5 @@ public sealed class NetworkCombatTests
             foreach (var process in clients.Append(server)) if (!process.HasExited) process.Kill(true);
             foreach (var process in clients) process.Dispose();
         }
-    }
-
-    static void Send(Process process, string input)
-    {
-        process.StandardInput.Write(input);
-        process.StandardInput.Flush();
-    }
-
-    static int FreePort()
-    {
-        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-    }
-
-    static string[] Client(int port) => new[] { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost",
-        "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" };
-
-    static Process StartServer(PlayerProcess host, int port, params string[] probe)
-    {
-        var server = host.Start(new[] { "-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" }.Concat(probe).ToArray());
-        server.StandardInput.WriteLine("run 240");
-        server.StandardInput.Flush();
-        string? line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
-        // The rest of the server's log is read away so that it never waits on a full pipe.
-        _ = server.StandardOutput.ReadToEndAsync();
-        _ = server.StandardError.ReadToEndAsync();
-        return server;
     }
 }

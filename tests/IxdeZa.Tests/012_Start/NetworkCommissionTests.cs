@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
+using static IxdeZa.Tests.Start.PlayerProcess;
 
 namespace IxdeZa.Tests.Start;
 
@@ -12,20 +11,12 @@ public sealed class NetworkCommissionTests
     [Fact]
     public void AClientGathersCraftsResolvesAndTurnsInTheGuildCommissionThroughTheServer()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = FreePort();
         using var host = new PlayerProcess();
         using var guest = new PlayerProcess();
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai");
-        server.StandardInput.WriteLine("run 400");
-        server.StandardInput.Flush();
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
+        using var server = host.StartServer(port, "isekai", 400);
 
-        using var client = guest.Start("--ixdeza-network-role=client", "--ixdeza-network-address=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai");
+        using var client = guest.Start(Client(port, "isekai"));
         try
         {
             // From the village approach the player walks to the supply rack before the guild gate and
@@ -34,11 +25,11 @@ public sealed class NetworkCommissionTests
             string aimed = Aim(client, "aim\n");
             for (int i = 0; i < 60 && !aimed.EndsWith("PaperWall"); i++) aimed = Aim(client, "run 2\naim\n");
             Assert.EndsWith("PaperWall", aimed);
-            HitUntilChanged(client, aimed);
+            Hit(client, aimed);
             // It climbs onto the rack, where the drop lies, and gathers the other two supplies there.
             Assert.Contains("1/3", PlayerProcess.Screen(client, "key Space\nhold W 15\nrun 1\nkey Space\nhold W 15\nrun 2\n"));
-            HitUntilChanged(client, Aim(client, "look -900 -720\nrun 0.3\naim\n"));
-            HitUntilChanged(client, Aim(client, "look 1800 0\nrun 0.3\naim\n"));
+            Hit(client, Aim(client, "look -900 -720\nrun 0.3\naim\n"));
+            Hit(client, Aim(client, "look 1800 0\nrun 0.3\naim\n"));
             Assert.Contains("Chế tạo một Kết giới Hội.", WaitFor(client, "Chế tạo một Kết giới Hội."));
 
             // The server crafts the guild ward (R) from the three supplies.
@@ -64,21 +55,10 @@ public sealed class NetworkCommissionTests
         }
     }
 
-    static string Aim(Process process, string input)
-    {
-        process.StandardInput.Write(input);
-        process.StandardInput.Flush();
-        string line;
-        while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("aim ")) { }
-        return line ?? "";
-    }
-
-    static void HitUntilChanged(Process process, string aimed)
+    static void Hit(Process process, string aimed)
     {
         Assert.StartsWith("aim ", aimed);
-        string now = aimed;
-        for (int i = 0; i < 20 && now == aimed; i++) now = Aim(process, "mouse left\nrun 0.5\naim\n");
-        Assert.NotEqual(aimed, now);
+        Assert.NotEqual(aimed, HitUntilChanged(process, aimed));
     }
 
     /// <summary>Sends <paramref name="input"/> and lets a second pass, again and again, until the screen shows <paramref name="text"/>.</summary>

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace IxdeZa.Tests.Start;
@@ -12,20 +10,13 @@ public sealed class NetworkCreatureTests
     [Fact]
     public void ACreatureWeakenedByOneClientChangesForTheOtherAndOnlyItsOwnerPaysTheMana()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = PlayerProcess.FreePort();
         using var host = new PlayerProcess();
         using var first = new PlayerProcess();
         using var second = new PlayerProcess();
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai");
-        server.StandardInput.WriteLine("run 240");
-        server.StandardInput.Flush();
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
+        using var server = host.StartServer(port, "isekai", 240);
 
-        string[] client = { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" };
+        string[] client = PlayerProcess.Client(port, "isekai");
         using var one = first.Start(client);
         using var two = second.Start(client);
         try

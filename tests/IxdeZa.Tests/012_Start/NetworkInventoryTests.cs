@@ -1,8 +1,7 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
+using static IxdeZa.Tests.Start.PlayerProcess;
 
 namespace IxdeZa.Tests.Start;
 
@@ -13,20 +12,13 @@ public sealed class NetworkInventoryTests
     [Fact]
     public void AClientPicksUpTheBlockItBrokeAndPlacesItBackForTheOther()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = FreePort();
         using var host = new PlayerProcess();
         using var first = new PlayerProcess();
         using var second = new PlayerProcess();
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=built_in");
-        server.StandardInput.WriteLine("run 180");
-        server.StandardInput.Flush();
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
+        using var server = host.StartServer(port, "built_in", 180);
 
-        string[] client = { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=built_in" };
+        string[] client = Client(port, "built_in");
         using var one = first.Start(client);
         // The second player watches only: it leaves the drop to the first one.
         using var two = second.Start([.. client, "--ixdeza-network-auto-pickup=false"]);
@@ -62,18 +54,4 @@ public sealed class NetworkInventoryTests
     }
 
     static string Position(string aim) => string.Join(' ', aim.Split(' ').Take(4));
-
-    static Process Send(Process process, string input)
-    {
-        process.StandardInput.Write(input);
-        process.StandardInput.Flush();
-        return process;
-    }
-
-    static string Aim(Process process)
-    {
-        string line;
-        while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("aim ")) { }
-        return line ?? "";
-    }
 }

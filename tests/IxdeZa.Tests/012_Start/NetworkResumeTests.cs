@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 
@@ -17,24 +15,15 @@ public sealed class NetworkResumeTests
     [Fact]
     public void AClientThatLeavesAndComesBackResumesItsActorWithItsInventory()
     {
-        int port;
-        using (var free = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)free.Client.LocalEndPoint!).Port;
+        int port = PlayerProcess.FreePort();
         using var host = new PlayerProcess();
         using var shooter = new PlayerProcess();
         using var observer = new PlayerProcess();
         string reports = Path.Combine(host.Home, "reports");
         string Report(string name) => "--ixdeza-owner-session-report=" + Path.Combine(reports, name + ".json");
-        string[] client = { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" };
+        string[] client = PlayerProcess.Client(port, "isekai");
 
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai", Report("server"));
-        server.StandardInput.WriteLine("run 240");
-        server.StandardInput.Flush();
-        string? line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
-        _ = server.StandardOutput.ReadToEndAsync();
-        _ = server.StandardError.ReadToEndAsync();
+        using var server = host.StartServer(port, "isekai", 240, Report("server"));
 
         var clients = new[] { shooter.Start([.. client, Report("shooter")]), observer.Start([.. client, Report("observer"), "--ixdeza-owner-session-role=observer"]) };
         try

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 
@@ -17,8 +15,7 @@ public sealed class NetworkSettlementTests
     [Fact]
     public void ATorchPlacedAndRecoveredByOneClientIsDecidedByTheServerAndSeenByTheOther()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = PlayerProcess.FreePort();
         using var host = new PlayerProcess();
         using var actor = new PlayerProcess();
         using var observer = new PlayerProcess();
@@ -26,17 +23,9 @@ public sealed class NetworkSettlementTests
         Directory.CreateDirectory(reports);
         string Report(string name) => "--ixdeza-attachment-network-report=" + Path.Combine(reports, name + ".json");
 
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai", Report("server"));
-        server.StandardInput.WriteLine("run 240");
-        server.StandardInput.Flush();
-        string? line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
-        _ = server.StandardOutput.ReadToEndAsync();
-        _ = server.StandardError.ReadToEndAsync();
+        using var server = host.StartServer(port, "isekai", 240, Report("server"));
 
-        string[] client = { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=isekai" };
+        string[] client = PlayerProcess.Client(port, "isekai");
         var clients = new[]
         {
             actor.Start(client.Append(Report("actor")).ToArray()),

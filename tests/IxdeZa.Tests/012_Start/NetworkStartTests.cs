@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace IxdeZa.Tests.Start;
@@ -13,21 +11,13 @@ public sealed class NetworkStartTests
     [InlineData("survival", "ixdeza:survival", "Máu  100 / 100")]
     public void ADedicatedServerWaitsAndAClientPassesTheHandshakeIntoTheWorld(string pack, string packId, string hud)
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = PlayerProcess.FreePort();
         using var host = new PlayerProcess();
         using var guest = new PlayerProcess();
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=" + pack);
-        server.StandardInput.WriteLine("run 120");
-        server.StandardInput.Flush();
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
+        using var server = host.StartServer(port, pack, 120);
 
         // The client's HUD is built when the server accepts its session.
-        var (exit, output) = guest.Run("run 30\nscreen\n", "--ixdeza-network-role=client", "--ixdeza-network-address=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=" + pack);
+        var (exit, output) = guest.Run("run 30\nscreen\n", PlayerProcess.Client(port, pack));
         server.Kill(true);
 
         Assert.Equal(0, exit);

@@ -1,6 +1,5 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
+using static IxdeZa.Tests.Start.PlayerProcess;
 using Xunit;
 
 namespace IxdeZa.Tests.Start;
@@ -10,20 +9,13 @@ public sealed class NetworkVoxelTests
     [Fact]
     public void ABlockBrokenByOneClientIsGoneForTheOther()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        int port = FreePort();
         using var host = new PlayerProcess();
         using var first = new PlayerProcess();
         using var second = new PlayerProcess();
-        using var server = host.Start("-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
-            "--ixdeza-network-port=" + port, "--ixdeza-pack=built_in");
-        server.StandardInput.WriteLine("run 180");
-        server.StandardInput.Flush();
-        string line;
-        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
-        Assert.NotNull(line);
+        using var server = host.StartServer(port, "built_in", 180);
 
-        string[] client = { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=built_in" };
+        string[] client = Client(port, "built_in");
         using var one = first.Start(client);
         using var two = second.Start(client);
         try
@@ -57,18 +49,5 @@ public sealed class NetworkVoxelTests
         {
             foreach (var process in new[] { one, two, server }) if (!process.HasExited) process.Kill(true);
         }
-    }
-
-    static void Send(Process process, string input)
-    {
-        process.StandardInput.Write(input);
-        process.StandardInput.Flush();
-    }
-
-    static string Aim(Process process)
-    {
-        string line;
-        while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("aim ")) { }
-        return line ?? "";
     }
 }

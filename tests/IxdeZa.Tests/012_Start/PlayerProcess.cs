@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
 
 namespace IxdeZa.Tests.Start;
 
@@ -55,6 +58,59 @@ public sealed class PlayerProcess : IDisposable
         string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);
+    }
+
+    /// <summary>Sends <paramref name="input"/> and leaves the input open.</summary>
+    public static Process Send(Process process, string input)
+    {
+        process.StandardInput.Write(input);
+        process.StandardInput.Flush();
+        return process;
+    }
+
+    /// <summary>Sends <paramref name="input"/> and reads the output up to the next `aim` line, which it returns.</summary>
+    public static string Aim(Process process, string input = "")
+    {
+        Send(process, input);
+        string? line;
+        while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("aim ")) { }
+        return line ?? "";
+    }
+
+    /// <summary>Hits until the aimed cell changes from <paramref name="aimed"/> (at most 20 times); returns the cell aimed at last.</summary>
+    public static string HitUntilChanged(Process process, string aimed)
+    {
+        string now = aimed;
+        for (int i = 0; i < 20 && now == aimed; i++) now = Aim(process, "mouse left\nrun 0.5\naim\n");
+        return now;
+    }
+
+    /// <summary>A loopback UDP port that nothing holds.</summary>
+    public static int FreePort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>The command line of a client of <paramref name="pack"/> that joins the server on this machine.</summary>
+    public static string[] Client(int port, string pack) =>
+        new[] { "--ixdeza-network-role=client", "--ixdeza-network-address=localhost", "--ixdeza-network-port=" + port, "--ixdeza-pack=" + pack };
+
+    /// <summary>
+    /// Starts a dedicated server of <paramref name="pack"/> on loopback that runs <paramref name="seconds"/>
+    /// and returns once it is ready; the rest of its log is read away so that it never waits on a full pipe.
+    /// </summary>
+    public Process StartServer(int port, string pack, int seconds, params string[] more)
+    {
+        var server = Start(new[] { "-batchmode", "--ixdeza-network-role=server", "--ixdeza-network-bind=localhost",
+            "--ixdeza-network-port=" + port, "--ixdeza-pack=" + pack }.Concat(more).ToArray());
+        Send(server, "run " + seconds + "\n");
+        string? line;
+        while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("IxdeZa production network server ready")) { }
+        Assert.NotNull(line);
+        _ = server.StandardOutput.ReadToEndAsync();
+        _ = server.StandardError.ReadToEndAsync();
+        return server;
     }
 
     public Process Start(params string[] args)
