@@ -57,6 +57,7 @@ namespace VoxelPlay {
             Set(type, type != null ? type.tintColor : new Color32(255, 255, 255, 255));
         }
 
+        /// <summary>Sets the definition and colour; the cell keeps its texture rotation.</summary>
         public void Set(VoxelDefinition type, Color32 color) {
             if (type == null) {
                 Clear(light);
@@ -65,7 +66,7 @@ namespace VoxelPlay {
             typeIndex = type.index;
             this.color = color;
             opaque = type.opaque;
-            _flags = (byte)(type.renderType == RenderType.Water ? WATER_MASK : 0);
+            _flags = (byte)((_flags & ROTATION_MASK) | (type.renderType == RenderType.Water ? WATER_MASK : 0));
         }
 
         /// <summary>Empties the cell, keeping the given light.</summary>
