@@ -106,6 +106,12 @@ namespace IxdeZa.Bootstrap {
                         continue;
                     }
                 }
+                // A last chunk passed over (open sky, registered, already clear) leaves the
+                // cursor past the end: the job is placed.
+                if (job.Cursor >= job.Chunks.Count) {
+                    FinishPlacedStructure(job, profile);
+                    return;
+                }
                 ChunkCoord coord = job.Chunks[job.Cursor];
                 List<VoxelWrite> writes = job.Writes[coord];
                 bool chunkComplete = IsStructureChunkReadable(writes);
@@ -215,23 +221,27 @@ namespace IxdeZa.Bootstrap {
                 job.WaitFrames = 0;
                 job.Cursor++;
                 if (job.Cursor >= job.Chunks.Count) {
-                    job.Finished = true;
-                    job.Built = true;
-                    RecordStructurePlacement(job);
-                    ClearGrowthRoundSite(job);
-                    Debug.Log("IXDEZA_STRUCTURE_PLACED site=" + job.Site.Key +
-                              " chunks=" + job.Chunks.Count + " openSky=" + (job.OpenSky != null ? job.OpenSky.Count : 0) +
-                              " arrival=(" + job.Site.ArrivalX + "," + job.Site.ArrivalY + "," + job.Site.ArrivalZ + ")");
-                    Debug.Log("IXDEZA_STRUCTURE_PROFILE site=" + job.Site.Key + " " + profile.Describe()
-                              + " visitPaintMs=" + _structureVisitPaintMs.ToString("F0")
-                              + " visitDetailMs=" + _structureVisitDetailMs.ToString("F0")
-                              + StructureGenerationSummary() + StructureGenerationCutSummary(job));
-                    SnapActorOntoStructureArrival(job);
+                    FinishPlacedStructure(job, profile);
                 }
                 return;
                 }
                 }
             }
+        }
+
+        private void FinishPlacedStructure(StructurePlacementJob job, StructureBuildProfile profile) {
+            job.Finished = true;
+            job.Built = true;
+            RecordStructurePlacement(job);
+            ClearGrowthRoundSite(job);
+            Debug.Log("IXDEZA_STRUCTURE_PLACED site=" + job.Site.Key +
+                      " chunks=" + job.Chunks.Count + " openSky=" + (job.OpenSky != null ? job.OpenSky.Count : 0) +
+                      " arrival=(" + job.Site.ArrivalX + "," + job.Site.ArrivalY + "," + job.Site.ArrivalZ + ")");
+            Debug.Log("IXDEZA_STRUCTURE_PROFILE site=" + job.Site.Key + " " + profile.Describe()
+                      + " visitPaintMs=" + _structureVisitPaintMs.ToString("F0")
+                      + " visitDetailMs=" + _structureVisitDetailMs.ToString("F0")
+                      + StructureGenerationSummary() + StructureGenerationCutSummary(job));
+            SnapActorOntoStructureArrival(job);
         }
 
         /// <summary>

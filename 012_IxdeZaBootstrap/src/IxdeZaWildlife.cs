@@ -559,6 +559,7 @@ namespace IxdeZa.Bootstrap
             root.rotation = Quaternion.Euler(0f, (float)_random.NextDouble() * 360f, 0f);
             GameObject rig = Instantiate(prefab, root, false);
             rig.name = "Model";
+            Debug.Log("IXDEZA_WILDLIFE spawned " + species.Key + " at=" + at);
             rig.transform.localScale = Vector3.one * scale;
 
             Animal animal = new Animal

@@ -3,7 +3,8 @@
 // assembly-qualified type name with the values of its serialized fields:
 // {"components":[{"type":"Namespace.Type, Assembly","fields":{"field":value}}]}; an engine component
 // (a collider, a mesh filter) takes the values of its properties as the Inspector shows them
-// ("center"; an asset by its Resources path, "sharedMesh":"Path/Name"). The
+// ("center"; an asset by its Resources path, "sharedMesh":"Path/Name"); "children":["Name"] adds
+// empty child objects by name (a model's "Visual" node). The
 // prefab is an asset object: it belongs to no scene and runs no scripts until it is instantiated.
 using System;
 using System.IO;
@@ -31,6 +32,8 @@ namespace UnityEngine
                     if (fields != null && type.Assembly == typeof(Object).Assembly) { using (var reader = fields.CreateReader()) EngineValues.Populate(reader, component); }
                     else if (fields != null) JsonUtility.FromJsonOverwrite(fields.ToString(), component);
                 }
+                foreach (JToken child in (JArray)description["children"] ?? new JArray())
+                    new GameObject((string)child).transform.SetParent(prefab.transform, false);
                 return prefab;
             });
         }
