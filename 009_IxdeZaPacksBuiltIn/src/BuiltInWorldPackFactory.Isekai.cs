@@ -93,8 +93,8 @@ public static partial class BuiltInWorldPackFactory
             BuiltInWorldPackIds.MasteryFarming, BuiltInWorldPackIds.MasteryCrafting, BuiltInWorldPackIds.MasteryExploration,
         })
         {
-            masteries.Add(new MasteryDefinition(mastery, new long[] { 0, 100, 300, 600, 1_000 }, 10, 50));
-            declarations.Add(new ContentDeclaration(mastery, ContentKind.Mastery, 1, SourceHash(mastery.Value + "|0,100,300,600,1000|10|50")));
+            masteries.Add(new MasteryDefinition(mastery, new long[] { 100, 300, 600, 1_000 }, 10, 50));
+            declarations.Add(new ContentDeclaration(mastery, ContentKind.Mastery, 1, SourceHash(mastery.Value + "|100,300,600,1000|10|50")));
         }
         List<PermanentUnlockDefinition> unlocks = new()
         {
@@ -132,6 +132,9 @@ public static partial class BuiltInWorldPackFactory
         {
             if (!item.Key.Value.StartsWith("isekai:item/", StringComparison.Ordinal) || !declared.Add(item.Key)) continue;
             ContentKey twin = ContentKey.Parse(item.Key.Value.Replace(":item/", ":voxel/"));
+            // A furniture item places its piece's north voxel, which the placement turns to the player's facing.
+            foreach (IsekaiFurnitureContent.Piece piece in IsekaiFurnitureContent.Pieces)
+                if (piece.Item == item.Key) twin = piece.Voxel(0);
             declarations.Add(BuiltInNativeItemDefinitions.Apply(declared.Contains(twin)
                 ? new ContentDeclaration(item.Key, ContentKind.Item, 1, item.SourceHash, twin)
                 : new ContentDeclaration(item.Key, ContentKind.Item, 1, item.SourceHash)));

@@ -69,6 +69,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 case "workshop":
                     return IsekaiBlueprintText.Hut(key, 9, 6, 8, plank, wall, plank)
                         .Box(BuiltInWorldPackIds.CarpenterBenchVoxel.Value, 6, 1, 5, 6, 1, 5)
+                        .Box(BuiltInWorldPackIds.ForgeVoxel.Value, 2, 1, 5, 2, 1, 5)
                         .Anchor(IsekaiVillageBlueprints.WorkAnchor, 6, 1, 4).ToString();
                 case "herbalist":
                     return IsekaiBlueprintText.Hut(key, 7, 6, 7, plank, wall, plank)
