@@ -388,7 +388,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
                 || cells.DeclaringType != typeof(VoxelPlayFirstPersonController)
                 || cells.IsStatic || !cells.IsPrivate
                 || cells.FieldType != typeof(VoxelIndex[])
-                || cells.GetType().FullName != "System.Reflection.RuntimeFieldInfo")
+                || cells.GetType().Assembly != typeof(object).Assembly)
                 throw new NotSupportedException(
                     "Controller native air-placement field layout changed.");
             object owned = cells.GetValue(this);

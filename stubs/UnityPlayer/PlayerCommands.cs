@@ -6,6 +6,11 @@
 //   screen         print the active UI            quit          Application.Quit
 //   run <seconds>  let frames pass in real time (a waiting server, or a player waiting on another process)
 //   aim            print the voxel the crosshair points at: `aim <x> <y> <z> <voxel>` or `aim none`
+//   key Ctrl+Shift+F8  a chord: the modifiers go down, the key is tapped, the modifiers go up (one frame each)
+//   press K / release K    hold a key across other commands, let it go
+//   mousedown left / mouseup left  hold a mouse button across other commands, let it go
+//   point <text or name>   move the pointer onto a UI element (enter/exit; begin drag and drag while a button is held)
+//   click <text> right     right click a UI element      slider <text or name> <value>  drag a slider to a value
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +27,9 @@ namespace UnityPlayer
     public sealed class PlayerCommands
     {
         readonly TextWriter _output;
+        MouseState _held;                // the mouse buttons held across commands
+        GameObject _pointed;             // the UI element under the pointer
+        PointerEventData _pointer;       // the pointer's UI event data, as the input module keeps it
 
         public PlayerCommands(TextWriter output)
         {
@@ -39,38 +47,82 @@ namespace UnityPlayer
             switch (verb)
             {
                 case "key":
-                    if (TryKey(rest, out KeyControl tapped)) { tapped.Tap(); Frames(1); }
+                    if (TryChord(rest, out KeyControl[] chord))
+                    {
+                        // The modifiers go down a frame before the key and come up a frame after it.
+                        for (int i = 0; i < chord.Length - 1; i++) chord[i].Press();
+                        if (chord.Length > 1) Frames(1);
+                        chord[chord.Length - 1].Tap();
+                        Frames(1);
+                        for (int i = 0; i < chord.Length - 1; i++) chord[i].Release();
+                        if (chord.Length > 1) Frames(1);
+                    }
                     break;
                 case "hold":
                 {
                     string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     int frames = parts.Length > 1 && int.TryParse(parts[1], out int n) ? n : 1;
-                    if (parts.Length > 0 && TryKey(parts[0], out KeyControl held))
+                    if (parts.Length > 0 && TryChord(parts[0], out KeyControl[] held))
                     {
-                        held.Press();
+                        foreach (KeyControl k in held) k.Press();
                         Frames(frames);
-                        held.Release();
+                        foreach (KeyControl k in held) k.Release();
                         Frames(1);
                     }
                     break;
                 }
+                case "press":
+                case "release":
+                    if (TryChord(rest, out KeyControl[] keys))
+                    {
+                        foreach (KeyControl k in keys) { if (verb == "press") k.Press(); else k.Release(); }
+                        Frames(1);
+                    }
+                    break;
                 case "mouse":
+                case "mousedown":
+                case "mouseup":
                 {
-                    ButtonControl button = MouseButton(rest);
-                    if (button == null) { Say("no mouse button '" + rest + "'"); break; }
                     // A click reaches the game as the device's state events do: the button down for
-                    // one frame, then up.
-                    Mouse mouse = Mouse.current;
-                    var which = button == mouse.leftButton ? UnityEngine.InputSystem.LowLevel.MouseButton.Left : button == mouse.rightButton ? UnityEngine.InputSystem.LowLevel.MouseButton.Right : UnityEngine.InputSystem.LowLevel.MouseButton.Middle;
-                    InputSystem.QueueStateEvent(mouse, new MouseState { position = mouse.position.ReadValue() }.WithButton(which));
-                    Frames(1);
-                    InputSystem.QueueStateEvent(mouse, new MouseState { position = mouse.position.ReadValue() });
-                    Frames(1);
+                    // one frame, then up; the UI element under the pointer gets its pointer events.
+                    if (!TryMouseButton(rest, out var which)) { Say("no mouse button '" + rest + "'"); break; }
+                    if (verb != "mouseup") MouseButtonDown(which);
+                    if (verb != "mousedown") MouseButtonUp(which);
                     break;
                 }
                 case "click":
-                    Click(rest);
+                {
+                    GameObject target = FindShown(rest);
+                    if (target == null && rest.EndsWith(" right", StringComparison.OrdinalIgnoreCase)
+                        && (target = FindShown(rest.Substring(0, rest.Length - 6).Trim())) != null)
+                        Click(target, PointerEventData.InputButton.Right);
+                    else if (target == null) Say("nothing to click shows '" + rest + "'");
+                    else Click(target, PointerEventData.InputButton.Left);
                     break;
+                }
+                case "point":
+                {
+                    GameObject target = FindShown(rest);
+                    if (target == null) Say("nothing to point at shows '" + rest + "'");
+                    else PointAt(target);
+                    break;
+                }
+                case "slider":
+                {
+                    int space2 = rest.LastIndexOf(' ');
+                    Slider slider = space2 < 0 ? null : FindSlider(rest.Substring(0, space2).Trim());
+                    if (slider == null || !float.TryParse(rest.Substring(space2 + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float level))
+                    {
+                        Say("no slider '" + rest + "'");
+                        break;
+                    }
+                    // A drag of the handle: pressed on the slider, moved to the value, let go.
+                    PointAt(slider.gameObject);
+                    MouseButtonDown(UnityEngine.InputSystem.LowLevel.MouseButton.Left);
+                    slider.value = level;
+                    MouseButtonUp(UnityEngine.InputSystem.LowLevel.MouseButton.Left);
+                    break;
+                }
                 case "look":
                 {
                     // Moves the mouse by <dx> <dy> pixels for one frame (turns and tilts the view).
@@ -130,44 +182,151 @@ namespace UnityPlayer
             for (int i = 0; i < count && !EngineLoop.HasQuit; i++) EngineLoop.RunFrame();
         }
 
-        bool TryKey(string name, out KeyControl key)
+        // The keys of `K` or a chord `Ctrl+Shift+K` (Ctrl, Shift and Alt name the left ones), the key last.
+        bool TryChord(string chord, out KeyControl[] keys)
         {
-            key = null;
-            if (name.Length == 1 && char.IsDigit(name[0])) name = "Digit" + name;
-            if (!Enum.TryParse(name, true, out Key k) || k == Key.None || (int)k > Keyboard.KeyCount)
+            string[] names = chord.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            keys = new KeyControl[names.Length];
+            for (int i = 0; i < names.Length; i++)
             {
-                Say("no key '" + name + "'");
-                return false;
+                string name = names[i];
+                if (name.Length == 1 && char.IsDigit(name[0])) name = "Digit" + name;
+                if (i < names.Length - 1 && (name.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) || name.Equals("Shift", StringComparison.OrdinalIgnoreCase) || name.Equals("Alt", StringComparison.OrdinalIgnoreCase)))
+                    name = "Left" + name;
+                if (!Enum.TryParse(name, true, out Key k) || k == Key.None || (int)k > Keyboard.KeyCount)
+                {
+                    Say("no key '" + name + "'");
+                    return false;
+                }
+                keys[i] = Keyboard.current[k];
             }
-            key = Keyboard.current[k];
-            return true;
+            return keys.Length > 0;
         }
 
-        static ButtonControl MouseButton(string name)
+        static bool TryMouseButton(string name, out UnityEngine.InputSystem.LowLevel.MouseButton button)
         {
-            Mouse mouse = Mouse.current;
-            switch (name.ToLowerInvariant())
-            {
-                case "left": return mouse.leftButton;
-                case "right": return mouse.rightButton;
-                case "middle": return mouse.middleButton;
-                default: return null;
-            }
+            return Enum.TryParse(name, true, out button) && button <= UnityEngine.InputSystem.LowLevel.MouseButton.Middle;
         }
 
-        // Clicks the active element whose shown text is <text>: a button or toggle by its label, a field
-        // by its text or its placeholder; an exact match first, then one that starts with it.
-        void Click(string text)
+        // The pointer as the UI input module sees it: the device's state event for the button, then
+        // the pointer events of the element under the pointer (down; up, click, drop and end of drag).
+        void MouseButtonDown(UnityEngine.InputSystem.LowLevel.MouseButton which)
         {
-            GameObject target = Find(text, true) ?? Find(text, false);
-            if (target == null) { Say("nothing to click shows '" + text + "'"); return; }
+            _held = _held.WithButton(which);
+            InputSystem.QueueStateEvent(Mouse.current, new MouseState { position = Mouse.current.position.ReadValue(), buttons = _held.buttons });
+            PointerEventData data = Pointer();
+            if (data != null && _pointed != null && _pointed.activeInHierarchy && data.pointerPress == null)
+            {
+                data.button = (PointerEventData.InputButton)(int)which;
+                data.eligibleForClick = true;
+                data.dragging = false;
+                data.pressPosition = data.position;
+                data.rawPointerPress = _pointed;
+                data.pointerPress = ExecuteEvents.ExecuteHierarchy(_pointed, data, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(_pointed);
+                data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(_pointed);
+                if (data.pointerDrag != null) ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.initializePotentialDrag);
+            }
+            Frames(1);
+        }
+
+        void MouseButtonUp(UnityEngine.InputSystem.LowLevel.MouseButton which)
+        {
+            _held = _held.WithButton(which, false);
+            InputSystem.QueueStateEvent(Mouse.current, new MouseState { position = Mouse.current.position.ReadValue(), buttons = _held.buttons });
+            PointerEventData data = Pointer();
+            if (data != null && (int)which == (int)data.button && (data.pointerPress != null || data.pointerDrag != null)) MouseButtonUpOnUi(data);
+            Frames(1);
+        }
+
+        void MouseButtonUpOnUi(PointerEventData data)
+        {
+            GameObject over = _pointed != null && _pointed.activeInHierarchy ? _pointed : null;
+            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+            if (data.eligibleForClick && data.pointerPress != null && data.pointerPress == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
+            if (data.dragging && data.pointerDrag != null && over != null) ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.dropHandler);
+            if (data.dragging && data.pointerDrag != null) ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
+            data.eligibleForClick = data.dragging = false;
+            data.pointerPress = data.rawPointerPress = data.pointerDrag = null;
+        }
+
+        // Moves the pointer onto the element: exit and enter, and while a button is held over a
+        // draggable element, the beginning of the drag and the drag itself.
+        void PointAt(GameObject target)
+        {
+            PointerEventData data = Pointer();
+            var corners = new Vector3[4];
+            (target.transform as RectTransform)?.GetWorldCorners(corners);
+            Vector2 at = (corners[0] + corners[2]) / 2f;
+            InputSystem.QueueStateEvent(Mouse.current, new MouseState { position = at, buttons = _held.buttons });
+            if (data != null)
+            {
+                data.delta = at - data.position;
+                data.position = at;
+                if (_pointed != target)
+                {
+                    if (_pointed != null) ExecuteEvents.Execute(_pointed, data, ExecuteEvents.pointerExitHandler);
+                    ExecuteEvents.Execute(target, data, ExecuteEvents.pointerEnterHandler);
+                    data.pointerEnter = target;
+                }
+                if (data.pointerDrag != null && !data.dragging)
+                {
+                    ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+                    data.dragging = true;
+                }
+                if (data.dragging)
+                {
+                    if (data.pointerPress != data.pointerDrag)
+                    {
+                        ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                        data.eligibleForClick = false;
+                        data.pointerPress = data.rawPointerPress = null;
+                    }
+                    ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+                }
+            }
+            _pointed = target;
+            Frames(1);
+        }
+
+        // The pointer's event data of the current event system (a new one after a scene load).
+        PointerEventData Pointer()
+        {
             EventSystem system = EventSystem.current;
-            var data = new PointerEventData(system) { button = PointerEventData.InputButton.Left };
-            if (system != null && target.GetComponent<Selectable>() != null) system.SetSelectedGameObject(target);
+            if (system == null) return null;
+            if (_pointer == null || _pointer.currentEventSystem != system) _pointer = new PointerEventData(system) { position = Mouse.current.position.ReadValue() };
+            return _pointer;
+        }
+
+        GameObject FindShown(string text) => Find(text, true) ?? Find(text, false);
+
+        // Clicks the element at once, as the existing `click` does: a button or toggle by its label, a
+        // field by its text or its placeholder.
+        void Click(GameObject target, PointerEventData.InputButton button)
+        {
+            EventSystem system = EventSystem.current;
+            var data = new PointerEventData(system) { button = button };
+            if (system != null && button == PointerEventData.InputButton.Left && target.GetComponent<Selectable>() != null) system.SetSelectedGameObject(target);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
             Frames(1);
         }
 
+        // The active slider named <text>, in a row named <text>, or in a row whose texts start with <text>.
+        static Slider FindSlider(string text)
+        {
+            foreach (GameObject root in EngineLoop.RootObjects())
+                foreach (Slider s in root.GetComponentsInChildren<Slider>())
+                {
+                    Transform row = s.transform.parent;
+                    if (s.isActiveAndEnabled && (s.name.Equals(text, StringComparison.OrdinalIgnoreCase) || row != null
+                        && (row.name.Equals(text, StringComparison.OrdinalIgnoreCase) || PlayerScreen.Label(row).StartsWith(text, StringComparison.OrdinalIgnoreCase))))
+                        return s;
+                }
+            return null;
+        }
+
+        // The active element whose shown text is <text> (or, exactly, whose name is <text>); an exact
+        // match first, then one that starts with it.
         static GameObject Find(string text, bool exact)
         {
             var found = new List<GameObject>();
@@ -179,7 +338,7 @@ namespace UnityPlayer
                     if (s is InputField field && field.placeholder is Text placeholder && field.text.Length == 0)
                         shown = placeholder.text;
                     shown = shown.Trim();
-                    if (exact ? string.Equals(shown, text, StringComparison.OrdinalIgnoreCase)
+                    if (exact ? string.Equals(shown, text, StringComparison.OrdinalIgnoreCase) || string.Equals(s.name, text, StringComparison.OrdinalIgnoreCase)
                               : shown.StartsWith(text, StringComparison.OrdinalIgnoreCase))
                         return s.gameObject;
                 }

@@ -1,8 +1,8 @@
 // Stand-in for Voxel Play's VoxelPlayFirstPersonController: the first person player. Each frame
 // it reads the environment's input controller, turns with the mouse, walks (or flies) with the
 // movement axes, jumps, falls and stands on solid voxels, keeps the main camera at its eyes, ray
-// casts the crosshair and reports mouse clicks on the voxel under it (OnVoxelClick). Nothing is
-// drawn.
+// casts the crosshair and reports mouse clicks on the voxel under it (OnVoxelClick) as the click
+// completes: on the frame the button is released after a short press. Nothing is drawn.
 using System.Collections;
 using UnityEngine;
 
@@ -80,9 +80,9 @@ namespace VoxelPlay {
             Move(delta);
             UpdateCrosshair();
             if (crosshairOnBlock) {
-                if (input.GetButtonDown(InputButtonNames.Button1)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 0);
-                if (input.GetButtonDown(InputButtonNames.Button2)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 1);
-                if (input.GetButtonDown(InputButtonNames.MiddleButton)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 2);
+                if (input.GetButtonClick(InputButtonNames.Button1)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 0);
+                if (input.GetButtonClick(InputButtonNames.Button2)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 1);
+                if (input.GetButtonClick(InputButtonNames.MiddleButton)) env.TriggerVoxelClickEvent(crosshairHitInfo.chunk, crosshairHitInfo.voxelIndex, 2);
             }
         }
 
