@@ -36,6 +36,11 @@ namespace UnityPlayer
             view.transform.SetParent(go.transform, false);
             view.tag = "MainCamera";
             view.AddComponent<Camera>();
+            // The scene's directional light, set as the environment's sun (the day clock turns it).
+            var sun = new GameObject("Directional Light").AddComponent<Light>();
+            sun.type = LightType.Directional;
+            sun.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
+            environment.sun = sun;
             var root = go.AddComponent<IxdeZaOfflineCompositionRoot>();
             SetSerializedField(root, "environment", environment);
             SetSerializedField(root, "controller", controller);

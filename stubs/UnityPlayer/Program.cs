@@ -17,6 +17,9 @@ namespace UnityPlayer
 
         public static int Main(string[] args)
         {
+            // The player loads the build's assemblies at start; the demo generators' one is named by
+            // no type the start uses.
+            System.Reflection.Assembly.Load("VoxelPlay.Demos");
             IxdeZaScene.Register();
             EngineLoop.Boot(IxdeZaScene.Name);
             EngineLoop.RunFrame();

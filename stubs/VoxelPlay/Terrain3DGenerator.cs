@@ -99,7 +99,7 @@ namespace VoxelPlay {
         /// A cell is solid when the density at its bottom is positive. The top solid cell of a run
         /// gets the biome's top voxel, those below its dirt voxel; the biome is the voxel terminal
         /// step's (a BiomeBlend index) or the column's. Then water fills the open cells below the
-        /// water level.
+        /// water level, and the biomes' ores, trees and plants come.
         /// </summary>
         public override bool PaintChunk(VoxelChunk chunk) {
             paintGeneration++;
@@ -138,6 +138,7 @@ namespace VoxelPlay {
             }
             FillPaintHalo(minX, minY, minZ, scratch, useVoxelTerminal);
             painted |= PaintWater(chunk);
+            painted |= PaintBiomeDetails(chunk);
             chunk.isAboveSurface = aboveSurface;
             return painted;
         }

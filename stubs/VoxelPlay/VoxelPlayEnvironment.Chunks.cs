@@ -127,7 +127,7 @@ namespace VoxelPlay {
 
         /// <summary>
         /// Fills a chunk: OnChunkBeforeCreate may fill it itself, else the terrain generator paints
-        /// it; then the detail generators add detail, queued writes are applied and
+        /// it (inside a finite world's extents); then the detail generators add detail, queued writes are applied and
         /// OnChunkAfterCreate is raised.
         /// </summary>
         void GenerateChunk(VoxelChunk chunk, long key) {
@@ -149,6 +149,9 @@ namespace VoxelPlay {
             }
             if (overrideContents) {
                 chunk.isAboveSurface = aboveSurface;
+            } else if (world != null && !world.infinite && !IsInsideWorld(chunk.position)) {
+                // A finite world has no terrain beyond its extents.
+                chunk.isAboveSurface = true;
             } else {
                 VoxelPlayTerrainGenerator tg = world != null ? world.terrainGenerator : null;
                 if (tg != null && tg.enabled) {
@@ -172,6 +175,12 @@ namespace VoxelPlay {
             }
             if (OnChunkAfterCreate != null) OnChunkAfterCreate(chunk);
             RenderChunk(chunk);
+        }
+
+        /// <summary>True when a chunk centred at position lies within the world's extents around its centre.</summary>
+        bool IsInsideWorld(Vector3d position) {
+            Vector3 c = world.center, e = world.extents;
+            return Math.Abs(position.x - c.x) < e.x && Math.Abs(position.y - c.y) < e.y && Math.Abs(position.z - c.z) < e.z;
         }
 
         /// <summary>The stand-in draws nothing; it marks the chunk rendered and raises OnChunkRender (and

@@ -61,7 +61,9 @@ namespace VoxelPlay {
         /// <summary>Hour of the day (0..24), from the sun's angle when there is a sun.</summary>
         public float GetTimeOfDay() {
             if (sun == null) return world != null ? world.timeOfDay : 0f;
-            float angle = sun.transform.eulerAngles.x;
+            // The sun's pitch, read from where it points (an Euler angle past 90 degrees comes back folded).
+            Vector3 forward = sun.transform.forward;
+            float angle = Mathf.Atan2(-forward.y, forward.z) * Mathf.Rad2Deg;
             return Mathf.Repeat(angle / 15f + 6f, 24f);
         }
 

@@ -74,8 +74,8 @@ namespace VoxelPlay {
         /// <summary>
         /// Fills a chunk: a cell is solid when its bottom lies below the column's surface; the
         /// top solid cell gets the biome's top voxel, those below its dirt voxel (bedrock under
-        /// minHeight), then water fills the open cells below the water level. True when it wrote
-        /// any voxel.
+        /// minHeight), then water fills the open cells below the water level, then the biomes'
+        /// ores, trees and plants come. True when it wrote any voxel.
         /// </summary>
         public virtual bool PaintChunk(VoxelChunk chunk) {
             int minX = (int)Math.Floor(chunk.position.x) - VoxelChunk.SIZE / 2;
@@ -100,6 +100,7 @@ namespace VoxelPlay {
                 }
             }
             painted |= PaintWater(chunk);
+            painted |= PaintBiomeDetails(chunk);
             chunk.isAboveSurface = aboveSurface;
             return painted;
         }
