@@ -66,6 +66,7 @@ namespace VoxelPlay {
             chunksPoolLoadIndex = 0;
             chunksPoolCurrentIndex = 0;
             chunksCreated = 0;
+            worldGeneration++;
         }
 
         /// <summary>

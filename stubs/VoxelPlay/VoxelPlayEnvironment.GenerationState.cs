@@ -13,6 +13,9 @@ namespace VoxelPlay {
         int treeRequestFirst, treeRequestLast;
         int vegetationRequestFirst, vegetationRequestLast;
         int pendingDeferredVegetationCount;
+
+        /// <summary>Counts the chunk resets (a world started or disposed); work begun under an earlier count is stale.</summary>
+        int worldGeneration;
         readonly HashSet<VoxelChunk> treeChunkRefreshRequests = new HashSet<VoxelChunk>();
         readonly HashSet<VoxelChunk> vegetationChunkRefreshRequests = new HashSet<VoxelChunk>();
 
