@@ -1,6 +1,6 @@
 // Stand-in for the scene file IxdeZa of the Unity player: one GameObject holding the voxel
-// environment and the offline composition root, with the first-person controller and the main camera
-// on child objects of their own (a dedicated server deactivates the controller's object and keeps the environment
+// environment and the offline composition root, with the first-person controller on a child object
+// holding the main camera at its eyes (a dedicated server deactivates the controller's object and keeps the environment
 // running); the root's serialized fields `environment` and `controller` point at the other two, as
 // the scene stores them.
 using System.Reflection;
@@ -30,10 +30,14 @@ namespace UnityPlayer
             var player = new GameObject("Player");
             player.transform.SetParent(go.transform, false);
             var controller = player.AddComponent<VoxelPlay4SpawnAwareFirstPersonController>();
-            // The scene's main camera; the controller keeps it at the player's eyes, and the
-            // environment takes it as its cameraMain.
+            // The environment measures its distances (chunks made and kept in view) from the player.
+            environment.distanceAnchor = player.transform;
+            // The scene's main camera, held under the player at its eyes as a first-person scene
+            // holds it (it turns with the player and tilts with the mouse); the environment takes
+            // it as its cameraMain.
             var view = new GameObject("Main Camera");
-            view.transform.SetParent(go.transform, false);
+            view.transform.SetParent(player.transform, false);
+            view.transform.localPosition = new Vector3(0, controller.GetCharacterHeight() * 0.4f, 0);
             view.tag = "MainCamera";
             view.AddComponent<Camera>();
             var root = go.AddComponent<IxdeZaOfflineCompositionRoot>();

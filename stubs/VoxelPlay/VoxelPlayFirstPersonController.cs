@@ -98,7 +98,11 @@ namespace VoxelPlay {
         /// <summary>Turns the body with the mouse's x movement and tilts the view with its y movement.</summary>
         public virtual void UpdateLook() {
             if (env == null || env.input == null) return;
+            float pitch = mouseLook.pitch;
             mouseLook.LookRotation(transform, env.input);
+            // A camera held under the player tilts by this frame's change of the view's tilt.
+            Camera cam = env.cameraMain != null ? env.cameraMain : Camera.main;
+            if (cam != null && cam.transform != transform && cam.transform.IsChildOf(transform)) cam.transform.Rotate(mouseLook.pitch - pitch, 0, 0);
         }
 
         /// <summary>Moves horizontally unless solid voxels block the body, then falls onto or rises from the ground.</summary>
