@@ -342,13 +342,8 @@ namespace IxdeZa.Bootstrap
                         {
                             throw new InvalidOperationException("Basic must not be a new-world menu choice.");
                         }
-                        // Survival is the menu's starting choice here, so no pack button is
-                        // pressed for it.
-                        if (pack != "Survival")
-                        {
-                            var selectPack = FindRequiredButton(shell.transform, "Pack " + pack);
-                            selectPack.onClick.Invoke();
-                        }
+                        // The shell's new-world content choice takes the requested pack.
+                        shell.SelectNewWorldContent((IxdeZaBuiltInPack)Enum.Parse(typeof(IxdeZaBuiltInPack), pack));
                         if (creativePersistence)
                         {
                             var selectCreative = FindRequiredButton(shell.transform, "Mode Creative");
