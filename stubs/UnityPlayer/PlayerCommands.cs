@@ -6,6 +6,7 @@
 //   screen         print the active UI            quit          Application.Quit
 //   run <seconds>  let frames pass in real time (a waiting server, or a player waiting on another process)
 //   aim            print the voxel the crosshair points at: `aim <x> <y> <z> <voxel>` or `aim none`
+//   view           print the drawn objects before the camera: `view <name> <metres> m ["<3D text>"]` (PlayerView)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -94,6 +95,9 @@ namespace UnityPlayer
                 case "screen":
                     foreach (string shown in PlayerScreen.Lines()) _output.WriteLine(shown);
                     _output.WriteLine("--");
+                    break;
+                case "view":
+                    foreach (string shown in PlayerView.Lines()) _output.WriteLine(shown);
                     break;
                 case "aim":
                 {

@@ -1,7 +1,9 @@
 // Stand-in for the player's display: what a user would read on screen, as lines of text. The active
-// UI elements (texts, buttons, toggles, fields, sliders, drop-downs) in hierarchy order.
+// UI elements (texts, buttons, toggles, fields, sliders, drop-downs) in hierarchy order, then the texts
+// that the scripts' OnGUI passes label.
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
@@ -16,6 +18,14 @@ namespace UnityPlayer
             var lines = new List<string>();
             foreach (GameObject root in EngineLoop.RootObjects())
                 Visit(root.transform, lines);
+            // Then what the enabled scripts' OnGUI passes label, as the immediate-mode GUI draws it over the rest.
+            foreach (MonoBehaviour script in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+            {
+                MethodInfo onGui = script.isActiveAndEnabled ? script.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) : null;
+                if (onGui == null) continue;
+                try { lines.AddRange(GUI.Read(() => onGui.Invoke(script, null))); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
             return lines;
         }
 

@@ -18,7 +18,9 @@ namespace UnityPlayer
         public static int Main(string[] args)
         {
             IxdeZaScene.Register();
-            EngineLoop.Boot(IxdeZaScene.Name);
+            // `--scene=<name>` starts one of the other scenes instead (DemoScenes).
+            DemoScenes.Register();
+            EngineLoop.Boot(DemoScenes.Chosen(args) ?? IxdeZaScene.Name);
             EngineLoop.RunFrame();
             var commands = new PlayerCommands(Console.Out);
             if (Console.IsInputRedirected)

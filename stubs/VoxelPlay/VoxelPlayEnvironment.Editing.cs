@@ -59,11 +59,18 @@ namespace VoxelPlay {
 
         static int MicroIndex(int x, int y, int z) => y * MicroVoxels.SIZE * MicroVoxels.SIZE + z * MicroVoxels.SIZE + x;
 
-        /// <summary>Colours the micro voxel at a position; false when there is none or it already has the colour.</summary>
+        /// <summary>Colours the micro voxel at a position (a whole voxel is split into micro voxels first); false when
+        /// there is none or it already has the colour.</summary>
         public bool MicroVoxelSetColor(Vector3d position, Color32 color) {
             if (!TryGetFilledVoxel(position, out VoxelChunk chunk, out int index)) return false;
             MicroVoxels micro = GetMicroVoxels(chunk, index);
-            if (micro == null) return false;
+            if (micro == null) {
+                // A whole voxel of a definition that supports them becomes a full set of micro voxels.
+                if (chunk.voxels[index].type == null || !chunk.voxels[index].type.supportsMicroVoxels) return false;
+                micro = new MicroVoxels { placedInCell = true };
+                micro.Fill();
+                chunk.SetMicroVoxels(index, micro);
+            }
             Vector3d cell = GetVoxelPosition(position) - new Vector3d(0.5, 0.5, 0.5);
             int mx = Mathf.Clamp((int)((position.x - cell.x) * MicroVoxels.SIZE), 0, MicroVoxels.SIZE - 1);
             int my = Mathf.Clamp((int)((position.y - cell.y) * MicroVoxels.SIZE), 0, MicroVoxels.SIZE - 1);

@@ -1,9 +1,27 @@
-// Stand-in for UnityEngine.GUI (the immediate-mode GUI; OnGUI is not called and nothing is drawn).
+// Stand-in for UnityEngine.GUI (the immediate-mode GUI; nothing is drawn). The engine loop does not call
+// OnGUI; the player's screen runs a pass of it through Read (not a Unity member) to read the texts that
+// labels and boxes show.
 namespace UnityEngine
 {
     public partial class GUI
     {
         static GUISkin s_Skin;
+        static System.Collections.Generic.List<string> s_Read;
+
+        /// <summary>Runs an OnGUI pass and returns the texts its labels and boxes show, in order (not a Unity member).</summary>
+        public static System.Collections.Generic.List<string> Read(System.Action pass)
+        {
+            var read = new System.Collections.Generic.List<string>();
+            s_Read = read;
+            try { pass(); }
+            finally { s_Read = null; }
+            return read;
+        }
+
+        static void Shown(string text)
+        {
+            if (s_Read != null && !string.IsNullOrWhiteSpace(text)) s_Read.Add(text);
+        }
 
         public static GUISkin skin
         {
@@ -20,14 +38,14 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static string tooltip { get; set; } = "";
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, string text) => Shown(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Shown(text);
+        public static void Label(Rect position, GUIContent content) => Shown(content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Shown(content?.text);
+        public static void Box(Rect position, string text) => Shown(text);
+        public static void Box(Rect position, string text, GUIStyle style) => Shown(text);
+        public static void Box(Rect position, GUIContent content) => Shown(content?.text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Shown(content?.text);
         public static void Box(Rect position, Texture image) { }
         public static bool Button(Rect position, string text) => false;
         public static bool Button(Rect position, string text, GUIStyle style) => false;

@@ -130,6 +130,7 @@ namespace UnityEngine
                         try
                         {
                             ForEachRunning(m => m.FixedUpdate);
+                            Rigidbody.Simulate(step);
                             ResumeCoroutines(CoroutinePhase.FixedUpdate);
                         }
                         finally { Time.s_InFixedStep = false; }
