@@ -26,6 +26,17 @@ public sealed class SceneTests
 
     static int AimedY(string aim) => int.Parse(aim.Split(' ')[2], CultureInfo.InvariantCulture);
 
+    /// <summary>Plays <paramref name="input"/> in the scene to the end of the program; its output.</summary>
+    static string Played(string scene, string input)
+    {
+        using var player = new PlayerProcess();
+        var (exit, output) = player.Run(input, "--scene=" + scene);
+        Assert.Equal(0, exit);
+        return output;
+    }
+
+    static void Ends(Process scene) => Assert.Equal(0, PlayerProcess.Finish(scene, "").ExitCode);
+
     [Fact]
     public void TheWorkshopBuildsSculptsPaintsUndoesFromItsPanelAndCaptures()
     {
@@ -39,32 +50,24 @@ public sealed class SceneTests
         // The Undo button hangs on the floating board, up and to the left of the aimed ground.
         string undone = Screen(scene, "look -140 242\nwait 1\nkey E\n");
         string captured = Screen(scene, "look 140 -242\nkey 5\nmouse left\nmouse right\nkey F8\n");
-        var (exit, _) = PlayerProcess.Finish(scene, "");
+        Ends(scene);
 
         Assert.Equal(AimedY(ground) + 1, AimedY(built));
         Assert.Contains("(Workshop Runtime)", built);
-        Assert.Contains("Add micro applied", edits);
-        Assert.Contains("Paint stroke", edits);
-        Assert.Contains("Undo 3", edits);
+        Assert.All(new[] { "Paint stroke", "Add micro applied", "Undo 3" }, status => Assert.Contains(status, edits));
         Assert.Contains("Undo: Sculpt", undone);
         Assert.Contains("Undo 2", undone);
         Assert.Matches("Captured [1-9][0-9]* model bit", captured);
-        Assert.Equal(0, exit);
     }
 
     [Fact]
     public void TheGalleryOpensWithItsSamplesAndItsCloseButtonClosesIt()
     {
-        using var player = new PlayerProcess();
-
-        var (exit, output) = player.Run("wait 5\nscreen\nclick Đóng\nwait 5\nscreen\n", "--scene=UiComponentGallery");
-
-        string[] screens = output.Split("--\n");
+        string[] screens = Played("UiComponentGallery", "wait 5\nscreen\nclick Đóng\nwait 5\nscreen\n").Split("--\n");
         Assert.Contains("THƯ VIỆN GIAO DIỆN HỆ THỐNG", screens[0]);
         Assert.Contains("Không đủ nguyên liệu để chế tạo", screens[0]);
         Assert.Contains("[Thử lại]", screens[0]);
         Assert.DoesNotContain("THƯ VIỆN GIAO DIỆN HỆ THỐNG", screens[1]);
-        Assert.Equal(0, exit);
     }
 
     [Fact]
@@ -76,24 +79,20 @@ public sealed class SceneTests
         string ground = PlayerProcess.Aim(scene, "wait 5\nlook 0 -200\nwait 1\naim\n");
         string now = ground;
         for (int i = 0; i < 20 && now == ground; i++) now = PlayerProcess.Aim(scene, "wait 30\naim\n");
-        var (exit, _) = PlayerProcess.Finish(scene, "");
+        Ends(scene);
 
         Assert.StartsWith("aim 0 ", ground);
         Assert.True(AimedY(now) <= AimedY(ground) - 3, ground + " -> " + now);
-        Assert.Equal(0, exit);
     }
 
     [Fact]
     public void TheConverterTestPlacesItsConvertedTreeBeforeThePlayer()
     {
-        using var player = new PlayerProcess();
-
-        var (exit, output) = player.Run("wait 10\nkey T\nwait 30\nview\n", "--scene=DemoConverterTest");
+        string output = Played("DemoConverterTest", "wait 10\nkey T\nwait 30\nview\n");
 
         Assert.Contains("[ConverterTest] Tree model created: 184 vertices", output);
         Assert.Contains("[ConverterTest] PBR voxel created: 24 vertices", output);
         Assert.Single(Seen(output, "Test_TreeModel"));
-        Assert.Equal(0, exit);
     }
 
     [Fact]
@@ -104,25 +103,21 @@ public sealed class SceneTests
 
         string first = Screen(scene, "wait 90\nview\n");
         string later = WaitNear(scene, "Agent(Clone)", 3f, 5);
-        var (exit, _) = PlayerProcess.Finish(scene, "");
+        Ends(scene);
 
         // The course stands before the player and the agents start 12 to 30 metres out.
         Assert.Contains("\"1 VOXEL DOOR / small only\"", first);
         Assert.DoesNotContain(Seen(first, "Agent(Clone)"), d => d < 3f);
         Assert.True(Seen(later, "Agent(Clone)").Count(d => d < 3f) >= 5, later);
-        Assert.Equal(0, exit);
     }
 
     [Fact]
     public void TheLabelTurnsToFaceThePlayerWhoWalkedPastIt()
     {
-        using var player = new PlayerProcess();
-
-        var (exit, output) = player.Run("wait 5\nhold W 150\nlook 900 0\nwait 1\nview\n", "--scene=DemoLabelBillboard");
+        string output = Played("DemoLabelBillboard", "wait 5\nhold W 150\nlook 900 0\nwait 1\nview\n");
 
         Assert.Contains("\"LABEL / faces the camera\"", output);
         Assert.DoesNotContain("(turned away)", output);
-        Assert.Equal(0, exit);
     }
 
     [Fact]
@@ -133,10 +128,9 @@ public sealed class SceneTests
 
         string first = Screen(scene, "wait 5\nview\n");
         string later = WaitNear(scene, "Foe", 6f);
-        var (exit, _) = PlayerProcess.Finish(scene, "");
+        Ends(scene);
 
         Assert.True(Seen(first, "Foe").Single() > 12f, first);
         Assert.Contains(Seen(later, "Foe"), d => d < 6f);
-        Assert.Equal(0, exit);
     }
 }
