@@ -12,6 +12,8 @@ namespace UnityPlayer
 {
     public static class PlayerScreen
     {
+        static readonly Dictionary<System.Type, MethodInfo> OnGuiMethods = new Dictionary<System.Type, MethodInfo>();
+
         /// <summary>The lines of the active UI, one element a line, in hierarchy order.</summary>
         public static List<string> Lines()
         {
@@ -21,7 +23,9 @@ namespace UnityPlayer
             // Then what the enabled scripts' OnGUI passes label, as the immediate-mode GUI draws it over the rest.
             foreach (MonoBehaviour script in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
             {
-                MethodInfo onGui = script.isActiveAndEnabled ? script.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) : null;
+                if (!script.isActiveAndEnabled) continue;
+                if (!OnGuiMethods.TryGetValue(script.GetType(), out MethodInfo onGui))
+                    OnGuiMethods[script.GetType()] = onGui = script.GetType().GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (onGui == null) continue;
                 try { lines.AddRange(GUI.Read(() => onGui.Invoke(script, null))); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
