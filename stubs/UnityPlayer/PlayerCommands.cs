@@ -11,6 +11,7 @@
 //   mousedown left / mouseup left  hold a mouse button across other commands, let it go
 //   point <text or name>   move the pointer onto a UI element (enter/exit; begin drag and drag while a button is held)
 //   click <text> right     right click a UI element      slider <text or name> <value>  drag a slider to a value
+//   view           print the drawn objects before the camera: `view <name> <metres> m ["<3D text>"]` (PlayerView)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -146,6 +147,9 @@ namespace UnityPlayer
                 case "screen":
                     foreach (string shown in PlayerScreen.Lines()) _output.WriteLine(shown);
                     _output.WriteLine("--");
+                    break;
+                case "view":
+                    foreach (string shown in PlayerView.Lines()) _output.WriteLine(shown);
                     break;
                 case "aim":
                 {

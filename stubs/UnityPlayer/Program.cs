@@ -21,7 +21,9 @@ namespace UnityPlayer
             // no type the start uses.
             System.Reflection.Assembly.Load("VoxelPlay.Demos");
             IxdeZaScene.Register();
-            EngineLoop.Boot(IxdeZaScene.Name);
+            // `--scene=<name>` starts one of the other scenes instead (DemoScenes).
+            DemoScenes.Register();
+            EngineLoop.Boot(DemoScenes.Chosen(args) ?? IxdeZaScene.Name);
             EngineLoop.RunFrame();
             var commands = new PlayerCommands(Console.Out);
             if (Console.IsInputRedirected)
