@@ -209,6 +209,9 @@ namespace IxdeZa.Bootstrap
 
         private bool HasGenerationWorkInProgress()
         {
+            // The entry's structure warmup and view settle are generation work too: the world is
+            // entered, and the player UI built, once they end.
+            if (_structureEntryWarmup || _structureEntryViewWait) return true;
             if (environment == null || environment.world == null) return false;
             VoxelPlayDetailGenerator[] generators = environment.world.detailGenerators;
             if (generators == null) return false;
