@@ -71,12 +71,12 @@ namespace UnityPlayer
             IxdeZaUiComponentGalleryPanel.Create(IxdeZaUiRoot.Create().SafeArea).Open();
         }
 
-        // A grenade (a sphere holding a body and GrenadeExploder) twenty metres over the ground five
+        // A grenade (a sphere holding a body and GrenadeExploder) forty metres over the ground five
         // metres before the player: it falls and explodes where it lands.
         static void GrenadeExploder()
         {
             VoxelPlayScene("GrenadeExploder", out _);
-            GameObject grenade = Placed(PrimitiveType.Sphere, "Grenade", new Vector3(0.5f, GroundY + 20f, 5.5f));
+            GameObject grenade = Placed(PrimitiveType.Sphere, "Grenade", new Vector3(0.5f, GroundY + 40f, 5.5f));
             grenade.transform.localScale = Vector3.one * 0.3f;
             grenade.AddComponent<Rigidbody>();
             grenade.AddComponent<GrenadeExploder>();

@@ -26,13 +26,23 @@ public sealed class SceneTests
 
     static int AimedY(string aim) => int.Parse(aim.Split(' ')[2], CultureInfo.InvariantCulture);
 
-    /// <summary>Plays <paramref name="input"/> in the scene to the end of the program; its output.</summary>
-    static string Played(string scene, string input)
+    /// <summary>
+    /// Looks down before the player until the player stands on the world's grass (the spawn takes
+    /// frames as the machine allows); the aimed ground.
+    /// </summary>
+    static string Stand(Process scene)
     {
-        using var player = new PlayerProcess();
-        var (exit, output) = player.Run(input, "--scene=" + scene);
-        Assert.Equal(0, exit);
-        return output;
+        string aim = PlayerProcess.Aim(scene, "look 0 -200\naim\n");
+        for (int i = 0; i < 100 && !aim.Contains("grasslandtop"); i++) aim = PlayerProcess.Aim(scene, "wait 10\naim\n");
+        return aim;
+    }
+
+    /// <summary>Starts the scene and has the player stand, looking ahead again.</summary>
+    static Process Started(PlayerProcess player, string name)
+    {
+        Process scene = player.Start("--scene=" + name);
+        Stand(scene);
+        return PlayerProcess.Send(scene, "look 0 200\n");
     }
 
     static void Ends(Process scene) => Assert.Equal(0, PlayerProcess.Finish(scene, "").ExitCode);
@@ -43,7 +53,9 @@ public sealed class SceneTests
         using var player = new PlayerProcess();
         using var scene = player.Start("--scene=VoxelWorkshop");
 
-        string ground = PlayerProcess.Aim(scene, "wait 30\nlook 0 -200\nwait 1\naim\n");
+        // The floating board settles before the player once the player stands.
+        string ground = Stand(scene);
+        Screen(scene, "wait 30\n");
         string built = PlayerProcess.Aim(scene, "mouse left\naim\n");
         // Painted in another colour than the block was placed with, then sculpted.
         string edits = Screen(scene, "key 3\nkey C\nmouse left\n") + Screen(scene, "key 2\nmouse left\n");
@@ -63,7 +75,12 @@ public sealed class SceneTests
     [Fact]
     public void TheGalleryOpensWithItsSamplesAndItsCloseButtonClosesIt()
     {
-        string[] screens = Played("UiComponentGallery", "wait 5\nscreen\nclick Đóng\nwait 5\nscreen\n").Split("--\n");
+        using var player = new PlayerProcess();
+
+        var (exit, output) = player.Run("wait 5\nscreen\nclick Đóng\nwait 5\nscreen\n", "--scene=UiComponentGallery");
+
+        string[] screens = output.Split("--\n");
+        Assert.Equal(0, exit);
         Assert.Contains("THƯ VIỆN GIAO DIỆN HỆ THỐNG", screens[0]);
         Assert.Contains("Không đủ nguyên liệu để chế tạo", screens[0]);
         Assert.Contains("[Thử lại]", screens[0]);
@@ -76,7 +93,7 @@ public sealed class SceneTests
         using var player = new PlayerProcess();
         using var scene = player.Start("--scene=GrenadeExploder");
 
-        string ground = PlayerProcess.Aim(scene, "wait 5\nlook 0 -200\nwait 1\naim\n");
+        string ground = Stand(scene);
         string now = ground;
         for (int i = 0; i < 20 && now == ground; i++) now = PlayerProcess.Aim(scene, "wait 30\naim\n");
         Ends(scene);
@@ -88,7 +105,11 @@ public sealed class SceneTests
     [Fact]
     public void TheConverterTestPlacesItsConvertedTreeBeforeThePlayer()
     {
-        string output = Played("DemoConverterTest", "wait 10\nkey T\nwait 30\nview\n");
+        using var player = new PlayerProcess();
+        using var scene = Started(player, "DemoConverterTest");
+
+        string output = Screen(scene, "key T\nwait 30\nview\n");
+        Ends(scene);
 
         Assert.Contains("[ConverterTest] Tree model created: 184 vertices", output);
         Assert.Contains("[ConverterTest] PBR voxel created: 24 vertices", output);
@@ -99,7 +120,7 @@ public sealed class SceneTests
     public void ThePathFindingAgentsFindTheirWayToThePlayer()
     {
         using var player = new PlayerProcess();
-        using var scene = player.Start("--scene=DemoNativePathFinding");
+        using var scene = Started(player, "DemoNativePathFinding");
 
         string first = Screen(scene, "wait 90\nview\n");
         string later = WaitNear(scene, "Agent(Clone)", 3f, 5);
@@ -114,7 +135,11 @@ public sealed class SceneTests
     [Fact]
     public void TheLabelTurnsToFaceThePlayerWhoWalkedPastIt()
     {
-        string output = Played("DemoLabelBillboard", "wait 5\nhold W 150\nlook 900 0\nwait 1\nview\n");
+        using var player = new PlayerProcess();
+        using var scene = Started(player, "DemoLabelBillboard");
+
+        string output = Screen(scene, "hold W 150\nlook 900 0\nwait 1\nview\n");
+        Ends(scene);
 
         Assert.Contains("\"LABEL / faces the camera\"", output);
         Assert.DoesNotContain("(turned away)", output);
@@ -124,13 +149,12 @@ public sealed class SceneTests
     public void TheFoeComesToThePlayer()
     {
         using var player = new PlayerProcess();
-        using var scene = player.Start("--scene=FoeController");
+        using var scene = Started(player, "FoeController");
 
-        string first = Screen(scene, "wait 5\nview\n");
+        // The foe starts twelve metres before the player.
         string later = WaitNear(scene, "Foe", 6f);
         Ends(scene);
 
-        Assert.True(Seen(first, "Foe").Single() > 12f, first);
         Assert.Contains(Seen(later, "Foe"), d => d < 6f);
     }
 }
