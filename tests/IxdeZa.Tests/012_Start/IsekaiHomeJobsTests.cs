@@ -16,10 +16,7 @@ public sealed class IsekaiHomeJobsTests
     [Fact]
     public void ANewIsekaiWorldLaysTheHomeFieldWithoutFault()
     {
-        using var player = new PlayerProcess();
-        using var game = player.Start(DirectStart);
-        string output = PlayerProcess.WaitFor(game, "IXDEZA_VILLAGE_FIELD plot laid");
-        var (exit, _) = PlayerProcess.Finish(game, "");
+        var (exit, output) = PlayUntil("IXDEZA_VILLAGE_FIELD plot laid", "", DirectStart);
 
         Assert.Equal(0, exit);
         Assert.Contains("IXDEZA_VILLAGE_FIELD plot laid", output);
@@ -29,21 +26,14 @@ public sealed class IsekaiHomeJobsTests
     [Fact]
     public void WildlifeSpawnsInANewIsekaiWorld()
     {
-        using var player = new PlayerProcess();
-        using var game = player.Start(DirectStart);
-        string output = PlayerProcess.WaitFor(game, "IXDEZA_WILDLIFE spawned isekai:wildlife/");
-        PlayerProcess.Finish(game, "");
-
-        Assert.Contains("IXDEZA_WILDLIFE spawned isekai:wildlife/", output);
+        Assert.Contains("IXDEZA_WILDLIFE spawned isekai:wildlife/", PlayUntil("IXDEZA_WILDLIFE spawned isekai:wildlife/", "", DirectStart).Output);
     }
 
     [Fact]
     public void F8ReviewsAStructureInAnIsekaiWorld()
     {
-        using var player = new PlayerProcess();
-        using var game = player.Start("--ixdeza-pack=isekai", "--ixdeza-identity-offline=new", "--ixdeza-content-review");
-        PlayerProcess.WaitFor(game, "IXDEZA_STRUCTURE_PLACED site=isekai:site/village_hall");
-        var (exit, output) = PlayerProcess.Finish(game, "key F8\nwait 5\nscreen\n");
+        var (exit, output) = PlayUntil("IXDEZA_STRUCTURE_PLACED site=isekai:site/village_hall", "key F8\nwait 5\nscreen\n",
+            "--ixdeza-pack=isekai", "--ixdeza-identity-offline=new", "--ixdeza-content-review");
 
         Assert.Equal(0, exit);
         Assert.Contains("Đánh giá công trình", output);
@@ -85,6 +75,17 @@ public sealed class IsekaiHomeJobsTests
 
         Assert.Equal(0, exit);
         Assert.Contains("IXDEZA_EQUIP wore=isekai:item/water_jade_ring slot=Ring1", output);
+    }
+
+    /// <summary>A new world started with <paramref name="args"/>, played until the output shows
+    /// <paramref name="seen"/>, then fed <paramref name="then"/> to its end.</summary>
+    static (int Exit, string Output) PlayUntil(string seen, string then, params string[] args)
+    {
+        using var player = new PlayerProcess();
+        using var game = player.Start(args);
+        string output = PlayerProcess.WaitFor(game, seen);
+        var (exit, rest) = PlayerProcess.Finish(game, then);
+        return (exit, output + rest);
     }
 
     /// <summary>A creative Isekai world from the menu, with one <paramref name="item"/> granted
