@@ -10,7 +10,8 @@ public static partial class BuiltInWorldPackFactory
 
     /// <summary>
     /// The six spells and the meditation skill of the Isekai pack, paid in mana, with their
-    /// effects and the three statuses the wards and the bind apply. Ticks run at 20 a second.
+    /// effects and the three statuses the wards and the bind apply. Ticks run at 20 a second; a
+    /// projectile's magnitude is its speed and a knockback's its distance, in thousandths of a metre.
     /// </summary>
     private static void AddIsekaiAbilities(List<ContentDeclaration> declarations, out AbilityDefinition[] abilities,
         out AbilityEffectDefinition[] effects, out StatusEffectDefinition[] statuses)
@@ -25,11 +26,11 @@ public static partial class BuiltInWorldPackFactory
         {
             new(BuiltInWorldPackIds.ApplyArcaneWardEffect, AbilityEffectFamily.ApplyStatus, 1, BuiltInWorldPackIds.ArcaneWardStatus),
             new(BuiltInWorldPackIds.EmberDamageEffect, AbilityEffectFamily.Damage, 12, Health),
-            new(BuiltInWorldPackIds.EmberProjectileEffect, AbilityEffectFamily.SpawnProjectile, 1, durationTicks: 60, childEffectKeys: new[] { BuiltInWorldPackIds.EmberDamageEffect }),
+            new(BuiltInWorldPackIds.EmberProjectileEffect, AbilityEffectFamily.SpawnProjectile, 8_000, durationTicks: 60, childEffectKeys: new[] { BuiltInWorldPackIds.EmberDamageEffect }),
             new(BuiltInWorldPackIds.ApplyFrostBindEffect, AbilityEffectFamily.ApplyStatus, 1, BuiltInWorldPackIds.FrostBindStatus),
             new(BuiltInWorldPackIds.ApplyStoneSkinEffect, AbilityEffectFamily.ApplyStatus, 1, BuiltInWorldPackIds.StoneSkinStatus),
             new(BuiltInWorldPackIds.HealingLightEffect, AbilityEffectFamily.Heal, 15, Health),
-            new(BuiltInWorldPackIds.WindStepEffect, AbilityEffectFamily.Knockback, 6),
+            new(BuiltInWorldPackIds.WindStepEffect, AbilityEffectFamily.Knockback, 6_000),
             new(BuiltInWorldPackIds.MeditationRestoreManaEffect, AbilityEffectFamily.ModifyStat, 20, Mana),
         };
         AbilityTargetingDefinition self = new(AbilityTargetMode.Self, 0, false);

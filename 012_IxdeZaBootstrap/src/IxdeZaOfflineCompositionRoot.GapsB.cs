@@ -715,7 +715,8 @@ namespace IxdeZa.Bootstrap
         /// <summary>
         /// The arrival for a summoning outcome: the outcome is recorded on the summoning quest
         /// (once), the card closes, the player travels through the outcome's portal, wears its
-        /// arrival outfit, and its card and (unless skipped) its arrival dialogue follow.
+        /// arrival outfit, its hero trial begins, and its card and (unless skipped) its arrival
+        /// dialogue follow.
         /// </summary>
         private bool TrySummon(ContentKey outcome, out string failureReason)
         {
@@ -745,8 +746,9 @@ namespace IxdeZa.Bootstrap
                     _ => IsekaiSummoningContent.LostSouthPortal,
                 };
             CloseSummoningDialog();
-            if (!TryTriggerPortalTravel(portal, out failureReason)) return false;
+            if (!TryTravelFromPortalSource(portal, out failureReason)) return false;
             WearOutfit(IsekaiSummoningContent.ArrivalOutfit(outcome));
+            BeginHeroTrial(outcome);
             _summoningCardOutcome = outcome;
             _arrivalDialogue = _arrivalDialogueSkipped ? null : IsekaiSummoningContent.CreateArrivalDialogue(outcome);
             _arrivalDialogueSkipped = false;

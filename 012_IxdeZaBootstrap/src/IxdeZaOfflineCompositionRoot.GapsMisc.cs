@@ -35,13 +35,25 @@ namespace IxdeZa.Bootstrap
                 portal = BuiltInWorldPackIds.GroundToSkyPortal;
             else return false;
             // A refused trip is reported as a portal refusal is, and the click stays used.
-            if (!TryTriggerPortalTravel(portal, out string message))
+            if (!TryTravelFromPortalSource(portal, out string message))
             {
                 _worldAudio?.PlayTravel(false);
                 SetRejectedStatus(message);
                 return true;
             }
             return CompleteAcceptedAction(_statusMessage);
+        }
+
+        /// <summary>
+        /// Travels through <paramref name="portal"/> from its own source position: a summoning or a
+        /// crystal is the portal's trigger wherever the player stands.
+        /// </summary>
+        private bool TryTravelFromPortalSource(ContentKey portal, out string failureReason)
+        {
+            AbilityVector? source = null;
+            if (_activePack != null && _activePack.TryGetPortal(portal, out WorldPortalDefinition definition))
+                source = new AbilityVector(definition.SourcePosition.X, definition.SourcePosition.Y, definition.SourcePosition.Z);
+            return TryTriggerPortalTravel(portal, out failureReason, source);
         }
         #endregion
 
