@@ -112,8 +112,8 @@ namespace IxdeZa.Bootstrap
             FarmWorkOrderIdAllocator farmWorkOrderIds =
                 new FarmWorkOrderIdAllocator(0UL);
             _actor = _entityIds.Allocate();
-            // Ability, equipment and creature services exist only for the Isekai pack; later
-            // Isekai-only blocks depend on them.
+            // Formula, equipment, projectile and creature services exist only for the Isekai pack;
+            // later Isekai-only blocks depend on them.
             if (_selectedPack == IxdeZaBuiltInPack.Isekai)
             {
                 _formulaAuthority = new AbilityFormulaAuthority();
@@ -172,6 +172,14 @@ namespace IxdeZa.Bootstrap
                     throw new InvalidOperationException(
                         "Could not spawn the Road Mimic authority record.");
                 }
+            }
+            else
+            {
+                // Other packs keep only the actor's vitals (health, hunger, thirst) in an ability
+                // authority, as an identity launch of any pack does.
+                _abilityAuthority = CreateAbilityAuthority();
+                _abilityAuthority.BindDamageImmunity(IsCreativeDamageImmune);
+                _abilityAuthority.RegisterActor(_actor, ResolveIdentityAbilityPosition(_actor));
             }
             _inventories = CreateInventoryStore();
             _inventories.Create(

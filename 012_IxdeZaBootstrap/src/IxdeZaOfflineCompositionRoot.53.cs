@@ -343,9 +343,9 @@ namespace IxdeZa.Bootstrap
                     }
                     float mapX = 0f, mapZ = 0f;
                     int reward = 20;
-                    // The name key is the settlement key with ".name" appended, for example
-                    // "x:settlement/a" becomes "x:settlement/a.name".
-                    var nameKey = ContentKey.Parse(settlement.Key.Value + ".name");
+                    // The name key is the settlement key itself: the map's name resolver adds the
+                    // display form, "x:settlement/a" giving "x:ui/settlement/a.name".
+                    var nameKey = settlement.Key;
                     // Known settlements get fixed map positions and rewards. Any other settlement
                     // is placed at the origin with a reward of 20.
                     if (settlement.Key == BuiltInWorldPackIds.SettlementMoonfall) { mapX = 0f; mapZ = 0f; reward = WorldSettleMeshStallFrames; }

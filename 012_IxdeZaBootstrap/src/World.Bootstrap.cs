@@ -363,7 +363,11 @@ namespace IxdeZa.Bootstrap
             // only once the commission is ready.
             if (!IsGuildCommissionReadyToTurnIn())
             {
-                return TryTurnInGuildCommission();
+                if (TryTurnInGuildCommission()) return true;
+                // At the board a refused turn-in opens the board's own commissions.
+                if (!IsNearGuildCommissionBoard || _playerUi == null) return false;
+                _playerUi.OpenCommissionBoard(IxdeZa.Packs.Isekai.Runtime.IsekaiLivingVillageCatalog.MoonfallCommissionsBoard);
+                return true;
             }
 
             if (IsNearGuildCommissionBoard)
