@@ -77,7 +77,7 @@ public sealed class StartTests
 
     static string Line(string output, string start) => output.Split('\n').First(line => line.StartsWith(start, StringComparison.Ordinal));
 
-    static string Bag(string output)
+    internal static string Bag(string output)
     {
         int start = output.LastIndexOf("TÚI ĐỒ", StringComparison.Ordinal);
         Assert.True(start >= 0, "The inventory panel was not shown.");
