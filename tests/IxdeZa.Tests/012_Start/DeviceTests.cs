@@ -13,10 +13,11 @@ public sealed class DeviceTests
         using var player = new PlayerProcess();
         string mine = string.Concat(Enumerable.Repeat("mouse left\nwait 30\n", 10));
 
-        var (exit, output) = player.Run("wait 300\nlook 0 -2000\nwait 2\n" + mine + "wait 60\nkey E\nwait 5\nscreen\n" +
+        using var process = player.Start("--ixdeza-pack=built_in");
+        PlayerProcess.WaitFor(process, "IxdeZa offline runtime ready with pack built_in:base.");
+        var (exit, output) = PlayerProcess.Finish(process, "look 0 -2000\nwait 2\n" + mine + "wait 60\nkey E\nwait 5\nscreen\n" +
             "point InventorySlot_0\nmousedown left\npoint InventorySlot_12\nmouseup left\nwait 2\nscreen\n" +
-            "click InventorySlot_12 right\nwait 2\nscreen\npress LeftShift\nclick InventorySlot_12\nrelease LeftShift\nwait 2\nscreen\n",
-            "--ixdeza-pack=built_in", "--ixdeza-identity-offline=new");
+            "click InventorySlot_12 right\nwait 2\nscreen\npress LeftShift\nclick InventorySlot_12\nrelease LeftShift\nwait 2\nscreen\n");
 
         string[] screens = output.Split("\n--\n");
         Assert.Equal(0, exit);
