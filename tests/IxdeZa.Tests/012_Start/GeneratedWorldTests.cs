@@ -19,6 +19,25 @@ public sealed class GeneratedWorldTests
     }
 
     [Fact]
+    public void TreesAndPlantsStandAroundANewWorldsStart()
+    {
+        using var player = new PlayerProcess();
+        using var process = player.Start("--ixdeza-pack=survival", "--ixdeza-identity-offline=new");
+        PlayerProcess.WaitFor(process, "Máu");
+
+        var aimed = new System.Collections.Generic.List<string>();
+        PlayerProcess.Send(process, "look 0 30\n");
+        for (int tilt = 0; tilt < 4; tilt++)
+        {
+            for (int turn = 0; turn < 24; turn++) aimed.Add(PlayerProcess.Aim(process, "look 27 0\naim\n"));
+            PlayerProcess.Send(process, "look 0 12\n");
+        }
+        PlayerProcess.Finish(process, "");
+
+        Assert.Contains(aimed, line => line.Contains("_trees_") || line.Contains("_vegetation_"));
+    }
+
+    [Fact]
     public void TheStartLoadsTheDemoGeneratorsThatTheBootstrapLooksUp()
     {
         using var player = new PlayerProcess();
