@@ -105,7 +105,8 @@ namespace IxdeZa.Bootstrap
                             actors.RegisterActor(targets[index], Ring(center, index, targetCount, 1.5d));
                         }
                         var authority = new TimedProjectileItemAuthority(pack, inventories, actors, health, new[] { definition }, world, 1024, TicksPerSecond, 256);
-                        long healthBefore = TotalHealth(actors, targets, health);
+                        // A blast reaches owners as well as targets, so the health of both is counted.
+                        long healthBefore = TotalHealth(actors, owners, health) + TotalHealth(actors, targets, health);
                         var query = new CountingQuery(world);
                         ulong tick = 0;
 
@@ -173,7 +174,7 @@ namespace IxdeZa.Bootstrap
                         {
                             result.damageRecords += damageRecords;
                             result.stoppedBeforeFuse += stopped;
-                            result.actualDamage += (int)(healthBefore - TotalHealth(actors, targets, health));
+                            result.actualDamage += (int)(healthBefore - TotalHealth(actors, owners, health) - TotalHealth(actors, targets, health));
                         }
                         yield return null;
                     }
