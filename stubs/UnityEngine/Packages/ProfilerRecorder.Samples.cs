@@ -1,6 +1,6 @@
 // Stand-in for Unity.Profiling.ProfilerRecorder.UnitType and GetSample: the memory counters are in
-// bytes, the script markers in nanoseconds; a marker's sample reads its value and a count of zero,
-// since the stand-in records no marker hits.
+// bytes, the script markers in nanoseconds; a marker's sample reads its value and its hits in the
+// last finished frame.
 using System;
 
 namespace Unity.Profiling
@@ -15,7 +15,8 @@ namespace Unity.Profiling
         public ProfilerRecorderSample GetSample(int index)
         {
             if (index < 0 || index >= Count) throw new ArgumentOutOfRangeException(nameof(index));
-            return new ProfilerRecorderSample { Value = Read(), Count = 0 };
+            ProfilerFrameSamples.Read(m_Name, out _, out long hits);
+            return new ProfilerRecorderSample { Value = Read(), Count = UnitType == ProfilerMarkerDataUnit.Bytes ? 0 : hits };
         }
     }
 }

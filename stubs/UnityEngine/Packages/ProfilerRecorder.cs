@@ -1,5 +1,6 @@
 // Stand-in for Unity.Profiling.ProfilerRecorder: reads a counter. The memory counters report this
-// process's managed memory; the others read zero.
+// process's managed memory ("GC Allocated In Frame": the bytes allocated in the last finished
+// frame); the others read the last finished frame's summed time of the ProfilerMarker of that name.
 using System;
 
 namespace Unity.Profiling
@@ -20,9 +21,11 @@ namespace Unity.Profiling
         long Read()
         {
             if (!m_Valid || m_Name == null) return 0;
+            if (m_Name.EndsWith("In Frame", StringComparison.Ordinal)) return ProfilerFrameSamples.LastFrameAllocatedBytes;
             if (m_Name.IndexOf("Memory", StringComparison.OrdinalIgnoreCase) >= 0) return GC.GetTotalMemory(false);
             if (m_Name.IndexOf("GC", StringComparison.Ordinal) >= 0) return GC.GetTotalMemory(false);
-            return 0;
+            ProfilerFrameSamples.Read(m_Name, out long nanoseconds, out _);
+            return nanoseconds;
         }
 
         public long LastValue => Read();

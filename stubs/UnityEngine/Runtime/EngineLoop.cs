@@ -109,6 +109,7 @@ namespace UnityEngine
         {
             if (s_HasQuit) return;
             InFrame = true;
+            Unity.Profiling.ProfilerFrameSamples.BeginFrame();
             try
             {
                 Time.s_FrameCount++;
@@ -147,7 +148,7 @@ namespace UnityEngine
                 if (s_QuitRequested) CarryOutQuit();
                 Compact();
             }
-            finally { InFrame = false; }
+            finally { InFrame = false; Unity.Profiling.ProfilerFrameSamples.EndFrame(); }
         }
 
         /// <summary>Runs frames until the predicate holds or the count runs out; true if the predicate held.</summary>
