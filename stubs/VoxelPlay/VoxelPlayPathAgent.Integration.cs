@@ -18,6 +18,8 @@ namespace VoxelPlay {
                 if (e == null || !e.initialized) return false;
                 Vector3 feet = feetPosition;
                 feetResolvedFlag = e.GetVoxel(new Vector3d(feet.x, feet.y - 0.5f, feet.z), false).isSolid;
+                // Feet found standing are the feet's height until the next grounding.
+                if (feetResolvedFlag) currentFeet = feet.y;
                 return feetResolvedFlag;
             }
             set { feetResolvedFlag = value; }
