@@ -137,13 +137,13 @@ namespace IxdeZa.Tests.UI
 
         sealed class ProgressionSession : Session, IIxdeZaCharacterProgressionUiSession
         {
-            // Every authored mastery at no experience, which its first threshold (0) makes level 1.
+            // Every authored mastery at no experience, below its first threshold (100): level 0.
             static readonly IxdeZaMasteryUiSnapshot[] Masteries = new[]
             {
                 BuiltInWorldPackIds.MasterySword, BuiltInWorldPackIds.MasteryBow, BuiltInWorldPackIds.MasteryArcaneFormula,
                 BuiltInWorldPackIds.MasteryGathering, BuiltInWorldPackIds.MasteryFarming, BuiltInWorldPackIds.MasteryCrafting,
                 BuiltInWorldPackIds.MasteryExploration,
-            }.Select(key => new IxdeZaMasteryUiSnapshot(key, 0L, 1)).ToArray();
+            }.Select(key => new IxdeZaMasteryUiSnapshot(key, 0L, 0)).ToArray();
 
             public readonly List<IxdeZaCharacterProgressionAction> Requests = new List<IxdeZaCharacterProgressionAction>();
 
