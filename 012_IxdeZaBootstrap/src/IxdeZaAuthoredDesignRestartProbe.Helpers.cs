@@ -411,8 +411,9 @@ namespace IxdeZa.Bootstrap
         /// <summary>Restore runs with the publication and producer profiles its prepare ran with.</summary>
         private static void ValidatePublicationPair(Report report, Report prior)
         {
-            Require(prior.publicationProfile == report.publicationProfile &&
-                    prior.producerProfile == report.producerProfile,
+            // A profile not given is null here and reads back empty from the prior report.
+            Require((prior.publicationProfile ?? "") == (report.publicationProfile ?? "") &&
+                    (prior.producerProfile ?? "") == (report.producerProfile ?? ""),
                 "Prepare and restore publication and producer profiles must match.");
         }
 

@@ -3,11 +3,13 @@ namespace VoxelPlay {
     public enum SmoothGeometryMode {
         Disabled = 0,
         Enabled = 1,
-        Always = 2,
         SubVoxel = 3,
         NoSmoothing = Disabled,
         Off = Disabled,
         /// <summary>Blocky geometry with smooth lighting (no smooth geometry).</summary>
-        SmoothLighting = Disabled
+        SmoothLighting = Disabled,
+        /// <summary>The authored-design generator's name for the palette voxels' mode, which the world
+        /// content registry checks as NoSmoothing before it hands the same voxels on.</summary>
+        Always = Disabled
     }
 }
