@@ -90,12 +90,7 @@ namespace VoxelPlay {
 
         protected virtual void LateUpdate() {
             Camera cam = env != null && env.cameraMain != null ? env.cameraMain : Camera.main;
-            if (cam == null || cam.transform == transform) return;
-            // A camera held under the player (as Voxel Play's first-person scenes hold it) only tilts.
-            if (cam.transform.IsChildOf(transform)) {
-                cam.transform.localRotation = Quaternion.Euler(mouseLook != null ? mouseLook.pitch : 0f, 0, 0);
-                return;
-            }
+            if (cam == null || cam.transform == transform || cam.transform.IsChildOf(transform)) return;
             cam.transform.position = transform.position + new Vector3(0, GetCharacterHeight() * 0.4f, 0);
             cam.transform.rotation = Quaternion.Euler(mouseLook != null ? mouseLook.pitch : 0f, transform.eulerAngles.y, 0);
         }
