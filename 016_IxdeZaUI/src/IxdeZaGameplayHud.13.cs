@@ -846,10 +846,12 @@ namespace IxdeZa.UI
 
         private void BindRegionalMapPanel(IxdeZaRegionalMapSnapshot snapshot)
         {
+            // Settlement names keep their key's slashes ("isekai:ui/settlement/moonfall.name"), as
+            // market names do.
             _regionalMapPanel.Bind(
                 snapshot,
                 _regionalMapSession,
-                ResolveCharacterContentName,
+                ResolveMarketContentName,
                 BuildRegionalMapLabels());
             _regionalMapPresentationSignature = BuildRegionalMapPresentationSignature(snapshot);
         }

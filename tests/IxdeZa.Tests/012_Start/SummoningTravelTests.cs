@@ -1,0 +1,27 @@
+using Xunit;
+using static IxdeZa.Tests.Start.PlayerProcess;
+
+namespace IxdeZa.Tests.Start;
+
+public sealed class SummoningTravelTests
+{
+    [Fact]
+    public void AnsweringTheSummoningTakesThePlayerToTheKingdomWhereEmberBoltCasts()
+    {
+        PackStartTests.Play(new[] { "--ixdeza-pack=isekai", "--ixdeza-identity-offline=new", "--ixdeza-capture" }, game =>
+        {
+            // The capture kit's F7 opens the summoning card in the home village, far from the
+            // summoning portals' nominal source; the answer takes the player over all the same.
+            Assert.Contains("Gặt lúa chín", WaitFor(game, "Gặt lúa chín"));
+            Assert.Contains("Đáp lời triệu hồi", Screen(game, "key F7\nwait 5\n"));
+            string arrived = Screen(game, "click Đáp lời triệu hồi\nwait 5\n") + WaitFor(game, "Anh hùng được triệu hồi");
+            Assert.Contains("Vương quốc Thượng Khung", arrived);
+            Assert.Contains("Pháp lực  100 / 100", arrived);
+
+            // Mana flows there: X casts Ember Bolt, spends its mana and starts its cooldown.
+            string cast = Screen(game, "key X\nwait 10\n");
+            Assert.Contains("Pháp lực  90 / 100", cast);
+            Assert.Contains("Đã phát Hỏa tinh Tiễn", cast);
+        });
+    }
+}
