@@ -120,7 +120,9 @@ namespace VoxelPlay {
             float half = GetCharacterHeight() * 0.5f;
             Vector3 p = transform.position;
             Vector3 horizontal = new Vector3(p.x + deltaPosition.x, p.y, p.z + deltaPosition.z);
-            if (!BodyBlocked(horizontal, half)) p = horizontal;
+            // A body already standing in solid voxels (set there, as a teleport can) is not held by
+            // them: the character controller's overlap recovery lets it out.
+            if (!BodyBlocked(horizontal, half) || BodyBlocked(p, half)) p = horizontal;
             float feet = p.y - half + deltaPosition.y;
             isGrounded = false;
             if (deltaPosition.y <= 0) {
