@@ -90,7 +90,7 @@ public sealed class IsekaiHomeJobsTests
 
     /// <summary>A creative Isekai world from the menu, with one <paramref name="item"/> granted
     /// from the item catalog; the bag is left open.</summary>
-    static Process CreativeWorldWith(PlayerProcess player, string item)
+    internal static Process CreativeWorldWith(PlayerProcess player, string item)
     {
         var game = player.Start();
         PlayerProcess.Screen(game, "wait 5\nclick Tạo thế giới\nwait 5\ntype Thu\nwait 5\nclick Sáng tạo\nwait 5\nclick Tạo và bắt đầu\n");
