@@ -161,6 +161,11 @@ public static partial class BuiltInWorldPackFactory
         {
             new(BuiltInWorldPackIds.HealingSalveRecipe, new[] { new CraftingIngredient(BuiltInWorldPackIds.SpiritHerbItem, 2) },
                 BuiltInWorldPackIds.HealingSalveItem, requiredStationKey: BuiltInWorldPackIds.ApothecaryTableVoxel, requiredStationTier: 1),
+            // The built-in gold block, smelted at the forge (it supersedes the station-less built_in:recipe/gold_block).
+            new(IsekaiMaterialContent.ReplacementFor(BuiltInCraftingContent.GoldBlockRecipeKey), new[]
+            {
+                new CraftingIngredient(BuiltInCraftingContent.GoldOreItemKey, 4), new CraftingIngredient(BuiltInCraftingContent.CoalItemKey, 1),
+            }, BuiltInCraftingContent.GoldBlockItemKey, requiredStationKey: BuiltInWorldPackIds.ForgeVoxel),
         };
         // Furniture is joined from planks at the carpenter's bench; roof slopes come four to a
         // craft from their material, at the station the material names.
