@@ -58,6 +58,19 @@ public class BuiltInWorldPackTests
     }
 
     [Fact]
+    public void IsekaiForgeSmeltsTheGoldBlockOfTheRecipeItSupersedes()
+    {
+        ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Isekai, SampleHash);
+        FrozenContentRegistry content = active.Content;
+        Assert.True(active.TryGetCraftingRecipe(content.Resolve(BuiltInCraftingContent.GoldBlockRecipeKey), out var legacy));
+        Assert.True(active.TryGetCraftingRecipe(content.Resolve(IsekaiMaterialContent.ReplacementFor(BuiltInCraftingContent.GoldBlockRecipeKey)), out var forge));
+        Assert.Equal(content.Resolve(BuiltInWorldPackIds.ForgeVoxel), forge.RequiredStation);
+        Assert.Equal(legacy.ResultItem, forge.ResultItem);
+        Assert.Equal(legacy.Ingredients, forge.Ingredients);
+        Assert.True(IsekaiMaterialContent.IsSupersededIn(content, BuiltInCraftingContent.GoldBlockRecipeKey));
+    }
+
+    [Fact]
     public void IsekaiPackResolvesCreatureQuestAndVoxelItemPair()
     {
         ActiveWorldPackSet active = BuiltInWorldPackFactory.Activate(IxdeZaBuiltInPack.Isekai, SampleHash);
