@@ -202,10 +202,10 @@ namespace IxdeZa.Core.Persistence
                             int localIndex = reader.ReadInt32();
                             uint cropId = reader.ReadUInt32();
                             CropStage stage = (CropStage)reader.ReadByte();
-                            // Only a zero ID on a harvested crop becomes ContentHandle.Invalid.
-                            // Any other value, including zero at another stage, becomes a handle
-                            // as stored.
-                            ContentHandle resolvedCrop = cropId == 0 && stage == CropStage.Harvested ? ContentHandle.Invalid : new ContentHandle(cropId);
+                            // A zero ID on a harvested crop or on prepared soil (which holds no
+                            // crop) becomes ContentHandle.Invalid. Any other value becomes a
+                            // handle as stored.
+                            ContentHandle resolvedCrop = cropId == 0 && (stage == CropStage.Harvested || stage == CropStage.Prepared) ? ContentHandle.Invalid : new ContentHandle(cropId);
                             uint stageStartedTick = reader.ReadUInt32();
                             bool careAccepted = reader.ReadBoolean();
                             CropQuality quality = CropQuality.Standard;

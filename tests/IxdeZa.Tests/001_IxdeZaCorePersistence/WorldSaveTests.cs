@@ -161,6 +161,22 @@ public class OfflineWorldSaveTests
         Assert.Equal(6, migrated.Header.SchemaVersion);
         Assert.Equal(WorldSaveCompatibilityError.MappingMismatch, WorldSaveCompatibility.Validate(migrated.Header, SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, SmallWorld.Content("test:marble")));
     }
+
+    [Fact]
+    public void PreparedSoilWithNoCropRoundTrips()
+    {
+        var content = SmallWorld.Content();
+        var world = new SmallWorld(content);
+        world.Place(5);
+        WorldSaveImage current = Service().PrepareCapture(SmallWorld.Pack, SmallWorld.Version, SmallWorld.PackSet, content, world.Backend, world.Revisions).Image;
+        // A harvested plot that does not regrow goes back to prepared soil with no crop.
+        var soil = new IxdeZa.Core.Simulation.CropState(new IxdeZa.Core.Simulation.CropInstanceId(1), new EntityId(1),
+            new VoxelAddress(SmallWorld.Chunk, 5), ContentHandle.Invalid, IxdeZa.Core.Simulation.CropStage.Prepared, 7);
+
+        WorldSaveImage decoded = WorldSaveCodec.Decode(WorldSaveCodec.Encode(new WorldSaveImage(current.Header, current.Chunks, new[] { soil })));
+        Assert.Equal(IxdeZa.Core.Simulation.CropStage.Prepared, decoded.Crops[0].Stage);
+        Assert.False(decoded.Crops[0].Crop.IsValid);
+    }
 }
 
 public class SaveGenerationCoordinatorTests
