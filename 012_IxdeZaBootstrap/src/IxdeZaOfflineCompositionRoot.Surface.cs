@@ -29,9 +29,9 @@ namespace IxdeZa.Bootstrap
 
         internal RootVoxelCallerBinding VoxelCallers => _voxelCallers;
 
-        /// <summary>A site without its own dimension stands in the ground dimension.</summary>
+        /// <summary>A site without its own dimension stands on the floating islands (as its placement does).</summary>
         private static ContentKey StructureSiteDimension(IsekaiStructureSite site) =>
-            site.Options.Dimension.IsValid ? site.Options.Dimension : BuiltInWorldPackIds.GroundDimension;
+            site.Options.Dimension.IsValid ? site.Options.Dimension : BuiltInWorldPackIds.FloatingIslandsDimension;
 
         /// <summary>System line for the player: logged and shown on the HUD, urgent lines in red.</summary>
         private void AnnounceSystem(string line, bool urgent) => AnnounceSystemNow(line, urgent);
