@@ -14,12 +14,14 @@ public sealed class SummoningTravelTests
             // summoning portals' nominal source; the answer takes the player over all the same.
             Assert.Contains("Gặt lúa chín", WaitFor(game, "Gặt lúa chín"));
             Assert.Contains("Đáp lời triệu hồi", Screen(game, "key F7\nwait 5\n"));
-            string arrived = Screen(game, "click Đáp lời triệu hồi\nwait 5\n") + WaitFor(game, "Anh hùng được triệu hồi");
+            // The kingdom's hall stands on the islands: the player lands on ground, before the king.
+            string arrived = Screen(game, "click Đáp lời triệu hồi\nwait 5\n") + WaitFor(game, "summon_accepted_arrival");
+            Assert.Contains("IXDEZA_TRAVEL_VEIL end reason=arrived", arrived);
             Assert.Contains("Vương quốc Thượng Khung", arrived);
             Assert.Contains("Pháp lực  100 / 100", arrived);
 
             // Mana flows there: X casts Ember Bolt, spends its mana and starts its cooldown.
-            string cast = Screen(game, "key X\nwait 10\n");
+            string cast = Screen(game, "click » Bỏ qua\nwait 30\nclick » Bỏ qua\nwait 30\nkey X\nwait 10\n");
             Assert.Contains("Pháp lực  90 / 100", cast);
             Assert.Contains("Đã phát Hỏa tinh Tiễn", cast);
         });
