@@ -143,9 +143,16 @@ namespace VoxelPlay {
         bool BodyBlocked(Vector3 center, float half) {
             int feet = Mathf.FloorToInt(center.y - half + 0.01f), head = Mathf.FloorToInt(center.y + half - 0.01f);
             for (int y = feet; y <= head; y++) {
-                if (env.GetVoxel(new Vector3d(center.x, y + 0.5, center.z), true, false).isSolid) return true;
+                Voxel v = env.GetVoxel(new Vector3d(center.x, y + 0.5, center.z), true, false);
+                if (v.isSolid && !LiesAlongSide(v.type)) return true;
             }
             return false;
+        }
+
+        /// <summary>True for a custom voxel whose model is posed a quarter turn about Y (an open door's
+        /// leaf, turned on its hinge): the leaf lies along the cell's side and the body walks through.</summary>
+        static bool LiesAlongSide(VoxelDefinition type) {
+            return type.renderType == RenderType.Custom && type.model != null && Mathf.Abs(Mathf.DeltaAngle(0, type.model.transform.localRotation.eulerAngles.y)) == 90f;
         }
 
         public override void MoveTo(Vector3 newPosition) {
