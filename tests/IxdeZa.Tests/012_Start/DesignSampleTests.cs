@@ -17,7 +17,7 @@ public sealed class DesignSampleTests
     {
         using var player = new PlayerProcess();
         string report = Path.Combine(player.Home, "samples.json");
-        var (exitCode, output) = player.Run("run 120\n",
+        var (exitCode, output) = player.Run("run 240\n",
             "--ixdeza-design-samples-catalog=" + Path.Combine(player.Home, "catalog"),
             "--ixdeza-design-samples-report=" + report);
 
