@@ -12,6 +12,7 @@
 //   point <text or name>   move the pointer onto a UI element (enter/exit; begin drag and drag while a button is held)
 //   click <text> right     right click a UI element      slider <text or name> <value>  drag a slider to a value
 //   view           print the drawn objects before the camera: `view <name> <metres> m ["<3D text>"]` (PlayerView)
+//   focus off / focus on   the window loses / regains the OS focus
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -159,6 +160,12 @@ namespace UnityPlayer
                         Math.Floor(aim.voxelCenter.x), Math.Floor(aim.voxelCenter.y), Math.Floor(aim.voxelCenter.z), aim.voxel.type != null ? aim.voxel.type.name : "?"));
                     break;
                 }
+                case "focus":
+                    // The window loses (off) or regains the OS focus; the buttons held let go with it.
+                    if (rest == "off") _held = default;
+                    Application.SetFocus(rest != "off");
+                    Frames(1);
+                    break;
                 case "quit":
                     Application.Quit();
                     break;

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Application: the running player (paths, batch mode, quitting, log events).
-#pragma warning disable CS0067, CS0414 // events kept for callers; the stand-in never raises them
+#pragma warning disable CS0067, CS0414 // events kept for callers; the stand-in raises only focusChanged
 using System;
 using System.IO;
 
@@ -27,7 +27,6 @@ namespace UnityEngine
         public static string buildGUID => "";
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isFocused => true;
         public static bool isMobilePlatform => false;
         public static bool isConsolePlatform => false;
         public static bool genuine => true;
@@ -131,6 +130,7 @@ namespace UnityEngine
             wantsToQuit = null;
             focusChanged = null;
             unloading = null;
+            s_Focused = true;
         }
     }
 }

@@ -22,6 +22,7 @@ namespace UnityEngine.InputSystem
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1) where TState : struct, IInputStateTypeInfo
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
+            if (!Application.isFocused && Application.InputDevicesFollowFocus) return;
             s_Queued.Add(new KeyValuePair<InputDevice, InputEventPtr>(device, new InputEventPtr(state, device.deviceId, false, time < 0 ? Time.realtimeSinceStartupAsDouble : time)));
         }
 
