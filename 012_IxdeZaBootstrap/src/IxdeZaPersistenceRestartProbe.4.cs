@@ -405,7 +405,11 @@ namespace IxdeZa.Bootstrap
                 {
                     root = FindAnyObjectByType<IxdeZaOfflineCompositionRoot>();
                 }
-                if (root != null && root.IsReady)
+                // A menu launch is entered once the root's generation work, the entry's warmup
+                // among it, is done: the HUD is built then.
+                if (root != null && root.IsReady && !(menuRoute && (bool)typeof(IxdeZaOfflineCompositionRoot)
+                    .GetMethod("HasGenerationWorkInProgress", System.Reflection.BindingFlags.Instance
+                        | System.Reflection.BindingFlags.NonPublic).Invoke(root, null)))
                 {
                     break;
                 }

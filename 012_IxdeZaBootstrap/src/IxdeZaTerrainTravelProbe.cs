@@ -605,7 +605,8 @@ namespace IxdeZa.Bootstrap
             root.ConfigureInteractiveWorldCatalogForTests(catalog);
             if(phase=="create")root.InteractiveLaunchShell.RequestNewWorld("Player terrain travel",IxdeZaBuiltInPack.Mmo,WorldGameplayMode.LowPopulation,true);
             else root.InteractiveLaunchShell.RequestLoadWorld(entries[0].WorldSlot);
-            while((!root.IsReady||root.Environment.world.detailGenerators.OfType<IsekaiLandmarkGenerator>().Any(g=>g.IsGenerationInProgress))&&Time.realtimeSinceStartup<deadline)yield return null;
+            // The root's generation work is the landmark's and the entry's (its warmup holds the controller).
+            while((!root.IsReady||(bool)typeof(IxdeZaOfflineCompositionRoot).GetMethod("HasGenerationWorkInProgress",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(root,null))&&Time.realtimeSinceStartup<deadline)yield return null;
             Require(root.IsReady&&(phase=="create"||root.HasRestoredSave)&&root.Controller!=null&&root.Controller.enabled,"Runtime not ready: "+(root==null?"missing":root.StatusMessage));
             // Saving immediately gives ReadWorld files to decode below.
             if(phase=="create")Require(root.SaveNow(),"Initial Player world save failed: "+(root==null?"missing":root.StatusMessage));
@@ -728,7 +729,7 @@ namespace IxdeZa.Bootstrap
         private static WorldSaveImage ReadWorld(string basePath)
         {
             var manifest=IdentityAwareGenerationCodec.Decode(File.ReadAllBytes(WorldSaveGenerationCoordinator.GetManifestPath(basePath)));
-            return WorldSaveCodec.Decode(File.ReadAllBytes(WorldSaveGenerationCoordinator.GetWorldSlotPath(basePath,manifest.Slot)));
+            return IdentityAwareWorldBundle.DecodeActiveWorld(manifest,File.ReadAllBytes(WorldSaveGenerationCoordinator.GetWorldSlotPath(basePath,manifest.Slot)));
         }
 
         /// <summary>
