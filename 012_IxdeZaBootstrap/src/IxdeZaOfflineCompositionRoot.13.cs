@@ -366,6 +366,8 @@ namespace IxdeZa.Bootstrap
                 SetRejectedStatus("Đang hoàn tất sinh công trình; hãy thử đặt hoặc phá lại sau.");
                 return false;
             }
+            // The block commit builds on the committed inventory, as the inventory commit does.
+            if (inventorySnapshot.Revision != _identitySession.CommittedInventoryRevision && !SaveNow()) return false;
             var blockSound = _blockAudio.Capture(
                 _backend, address, inventorySnapshot, _itemBlockCatalog,
                 operation == CreativeOperation.PlaceVoxel);
@@ -407,6 +409,9 @@ namespace IxdeZa.Bootstrap
                         SetRejectedStatus(result.Message);
                         return false;
                     }
+                    // The applied edit is published as its own generation before it completes.
+                    if (!TryPublishCreativeBlockEdit(address, operation, voxelRevision,
+                            voxelRevisionBeforeEdit, preparedMutation)) return false;
 
                     preparedMutation.Complete();
                     mutationApplied = true;
