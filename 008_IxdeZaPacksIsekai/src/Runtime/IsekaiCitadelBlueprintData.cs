@@ -106,6 +106,16 @@ namespace IxdeZa.Packs.Isekai.Runtime
                 text.Anchor(Keepers[i], 10 + 4 * i, wallBottom, 80);
             }
 
+            // The market before the hall's door: three stalls each side of the way to the gate
+            // (stall_2 and stall_3 nearest the door), facing the lane south of them, and the well
+            // beyond the ward crystal.
+            for (int i = 0; i < 6; i++)
+            {
+                text.Anchor("stall_" + i, i < 3 ? 38 + 3 * i : 41 + 3 * i, wallBottom, 36);
+            }
+
+            text.Anchor(IsekaiFigures.TownWellAnchor, 47, wallBottom, 20);
+
             return text.ToString();
         }
     }
