@@ -580,6 +580,7 @@ namespace IxdeZa.Bootstrap
             ServiceVillageGrounds(actor);
             ServiceKingdomRoads(actor);
             ServiceStructureFarLand();
+            SweepGeneratedChunkRedraws();
             Stopwatch budget = Stopwatch.StartNew();
             do
             {

@@ -1014,8 +1014,9 @@ namespace IxdeZa.Bootstrap
 
         /// <summary>
         /// Sweeps stray trees out of generated chunks, releases structure chunks in view, and every
-        /// few frames redraws the ready chunks that generated structures changed, skipping those
-        /// beyond the structure view box while the sight is free.
+        /// few frames gives each ready registered chunk its writes once and redraws the ready chunks
+        /// that generated structures changed, skipping those beyond the structure view box while the
+        /// sight is free.
         /// </summary>
         private void SweepGeneratedChunkRedraws()
         {
@@ -1053,6 +1054,13 @@ namespace IxdeZa.Bootstrap
                     && chunk != null && chunk.isPopulated
                     && !chunk.inqueue && chunk.renderState == VoxelPlay.ChunkRenderState.Ready)
                 {
+                    // A registered chunk made since takes its structure's writes once.
+                    if (_backend != null && _structureGenerationRepairedChunks.Add(coordinate)
+                        && _backend.TryApplyGeneratedWritesToCreatedChunk(coordinate))
+                    {
+                        _structureGenerationLateApplied++;
+                    }
+
                     // While the sight is free, chunks beyond the view box are skipped. They stay
                     // registered and are tried again on a later sweep.
                     if (StructureSightFree && IsBeyondStructureViewBox(coordinate))
