@@ -24,6 +24,16 @@ public sealed class SummoningTravelTests
             string cast = Screen(game, "click » Bỏ qua\nwait 30\nclick » Bỏ qua\nwait 30\nkey X\nwait 10\n");
             Assert.Contains("Pháp lực  90 / 100", cast);
             Assert.Contains("Đã phát Hỏa tinh Tiễn", cast);
+
+            // The appraisal (P) awakens Magic Eye (V) and Earth Rend (N). V marks those around; the
+            // royal citadel round the hall is warded, so N breaks nothing of the hall's floor.
+            string trial = cast + (cast.Contains("hero_trial_request lines") ? "" : WaitFor(game, "hero_trial_request lines"));
+            if (!trial.Contains("closed sequence=isekai:dialogue/hero_trial_request")) Screen(game, "click » Bỏ qua\nwait 30\n");
+            string appraised = Screen(game, "key P\nwait 150\nkey Escape\nwait 10\n");
+            Assert.Contains("Địa phá (N)", appraised.Contains("Địa phá (N)") ? appraised : WaitFor(game, "Địa phá (N)"));
+            string spells = Screen(game, "click » Bỏ qua\nwait 30\nlook 0 -200\nkey N\nwait 5\nkey V\nwait 5\n");
+            Assert.Contains("IXDEZA_MAGIC_EYE", spells);
+            Assert.DoesNotContain("IXDEZA_EARTH_REND", spells);
         });
     }
 }
