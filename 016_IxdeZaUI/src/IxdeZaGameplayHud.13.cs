@@ -596,11 +596,12 @@ namespace IxdeZa.UI
 
         private void BindCommissionBoardPanel(IxdeZaCommissionBoardSnapshot snapshot)
         {
-            // Board entries are named with the character content resolver.
+            // Board entries are named as market entries are: reward item keys by the item's name,
+            // other keys with their slashes kept ("isekai:ui/item/copper_coin.name").
             _commissionPanel.Bind(
                 snapshot,
                 _commissionSession,
-                ResolveCharacterContentName,
+                ResolveMarketContentName,
                 BuildCommissionBoardLabels());
             _commissionPresentationSignature = BuildCommissionPresentationSignature(snapshot);
         }
