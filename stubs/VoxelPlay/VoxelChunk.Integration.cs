@@ -1,5 +1,5 @@
 // Stand-in for Voxel Play's VoxelChunk: a component (as in Voxel Play), the per-voxel properties
-// and placeholders a chunk keeps, its render state and its (never built) mesh and collider.
+// and placeholders a chunk keeps, its render state, its (never built) mesh and its collider.
 using UnityEngine;
 
 namespace VoxelPlay {
@@ -18,7 +18,7 @@ namespace VoxelPlay {
         /// <summary>A user edit not yet sent to the mesh (the stand-in applies edits at once).</summary>
         public bool userEditAwaitingUpload;
 
-        /// <summary>The stand-in builds no collider meshes.</summary>
+        /// <summary>The collider's mesh, made at each render (VoxelPlayEnvironment.Colliders).</summary>
         public bool hasColliderMesh => mc != null && mc.sharedMesh != null;
         public MeshFilter mf;
         public MeshCollider mc;

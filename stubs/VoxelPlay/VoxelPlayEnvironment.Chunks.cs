@@ -184,7 +184,7 @@ namespace VoxelPlay {
             return Math.Abs(position.x - c.x) < e.x && Math.Abs(position.y - c.y) < e.y && Math.Abs(position.z - c.z) < e.z;
         }
 
-        /// <summary>The stand-in draws nothing; it marks the chunk rendered and raises OnChunkRender (and
+        /// <summary>The stand-in draws nothing; it marks the chunk rendered, makes its collider, raises OnChunkRender (and
         /// OnChunkAfterFirstRender the first time).</summary>
         void RenderChunk(VoxelChunk chunk) {
             bool first = !chunk.isRendered;
@@ -192,6 +192,7 @@ namespace VoxelPlay {
             chunk.ApplyNextGeometryRevision();
             chunk.isRendered = true;
             chunk.renderingFrame = Time.frameCount;
+            UpdateChunkCollider(chunk);
             if (OnChunkRender != null) OnChunkRender(chunk);
             if (first && OnChunkAfterFirstRender != null) OnChunkAfterFirstRender(chunk);
         }

@@ -4,7 +4,7 @@ namespace UnityEngine
 {
     public partial class Collider
     {
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        public virtual bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default(RaycastHit);
             Bounds b = bounds;

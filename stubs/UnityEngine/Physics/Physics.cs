@@ -23,7 +23,7 @@ namespace UnityEngine
 
         static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q)
         {
-            if (!c.enabled || !c.gameObject.activeInHierarchy) return false;
+            if (!c.enabled || !c.gameObject.activeInHierarchy || c is MeshCollider m && m.staticGeometry) return false;
             if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
             if (c.isTrigger)
             {
