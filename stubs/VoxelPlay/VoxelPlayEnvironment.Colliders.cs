@@ -1,7 +1,7 @@
 // Stand-in for Voxel Play's chunk colliders: with enableColliders a chunk's game object holds a
-// MeshCollider (chunk.mc) whose mesh, made again at each render, has the faces its solid voxels turn
-// to cells that are not solid (a neighbour chunk not generated yet counts as open); a chunk with none
-// has no collider mesh. Bodies meet the terrain through Physics.staticGeometryOverlap, so the queries
+// MeshCollider (chunk.mc) whose mesh, made anew after each render the first time it is read, has the
+// faces its solid voxels turn to cells that are not solid (a neighbour chunk not generated yet counts
+// as open); a chunk with none has no collider mesh. Bodies meet the terrain through Physics.staticGeometryOverlap, so the queries
 // over colliders leave these out; a ray cast on the collider itself meets its faces.
 using System.Collections.Generic;
 using UnityEngine;
@@ -19,6 +19,10 @@ namespace VoxelPlay {
         void UpdateChunkCollider(VoxelChunk chunk) {
             if (!enableColliders || chunk.voxels == null) return;
             if (chunk.mc == null) { chunk.mc = chunk.gameObject.AddComponent<MeshCollider>(); chunk.mc.staticGeometry = true; }
+            chunk.mc.SetMeshSource(() => BuildColliderMesh(chunk));
+        }
+
+        static Mesh BuildColliderMesh(VoxelChunk chunk) {
             var vertices = new List<Vector3>();
             var triangles = new List<int>();
             for (int i = 0; i < chunk.voxels.Length; i++) {
@@ -35,13 +39,14 @@ namespace VoxelPlay {
                     triangles.Add(first); triangles.Add(first + 2); triangles.Add(first + 3);
                 }
             }
-            if (vertices.Count == 0) { chunk.mc.sharedMesh = null; return; }
+            if (vertices.Count == 0) return null;
+            // The mesh made before is filled again (the source is let go before it runs).
             Mesh mesh = chunk.mc.sharedMesh != null ? chunk.mc.sharedMesh : new Mesh();
             mesh.Clear();
             mesh.SetVertices(vertices);
             mesh.SetTriangles(triangles, 0);
             mesh.RecalculateBounds();
-            chunk.mc.sharedMesh = mesh;
+            return mesh;
         }
 
         static bool IsSolidBeside(VoxelChunk chunk, int x, int y, int z) {

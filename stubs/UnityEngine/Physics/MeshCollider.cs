@@ -4,7 +4,24 @@ namespace UnityEngine
 {
     public partial class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
+        Mesh m_SharedMesh;
+        System.Func<Mesh> m_MeshSource;
+
+        public Mesh sharedMesh
+        {
+            get
+            {
+                System.Func<Mesh> source = m_MeshSource;
+                m_MeshSource = null;
+                if (source != null) m_SharedMesh = source();
+                return m_SharedMesh;
+            }
+            set { m_MeshSource = null; m_SharedMesh = value; }
+        }
+
+        /// <summary>Not a Unity member: the mesh is made by source when it is next read (a Voxel Play
+        /// chunk's collider, made anew after each render of the chunk).</summary>
+        public void SetMeshSource(System.Func<Mesh> source) => m_MeshSource = source;
         public bool convex { get; set; }
         /// <summary>Not a Unity member: a Voxel Play chunk's collider, which the physics meets through
         /// Physics.staticGeometryOverlap, so the queries over colliders leave it out.</summary>
