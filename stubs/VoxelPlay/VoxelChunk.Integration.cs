@@ -18,7 +18,7 @@ namespace VoxelPlay {
         /// <summary>A user edit not yet sent to the mesh (the stand-in applies edits at once).</summary>
         public bool userEditAwaitingUpload;
 
-        /// <summary>The collider's mesh, made at each render (VoxelPlayEnvironment.Colliders).</summary>
+        /// <summary>The collider's mesh, made anew after each render when first read (VoxelPlayEnvironment.Colliders).</summary>
         public bool hasColliderMesh => mc != null && mc.sharedMesh != null;
         public MeshFilter mf;
         public MeshCollider mc;

@@ -184,7 +184,7 @@ namespace VoxelPlay {
             return Math.Abs(position.x - c.x) < e.x && Math.Abs(position.y - c.y) < e.y && Math.Abs(position.z - c.z) < e.z;
         }
 
-        /// <summary>The stand-in draws nothing; it marks the chunk rendered, makes its collider, raises OnChunkRender (and
+        /// <summary>The stand-in draws nothing; it marks the chunk rendered, renews its collider, raises OnChunkRender (and
         /// OnChunkAfterFirstRender the first time).</summary>
         void RenderChunk(VoxelChunk chunk) {
             bool first = !chunk.isRendered;
