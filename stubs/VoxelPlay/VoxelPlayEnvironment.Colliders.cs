@@ -2,7 +2,8 @@
 // MeshCollider (chunk.mc) whose mesh, made anew after each render the first time it is read, has the
 // faces its solid voxels turn to cells that are not solid (a neighbour chunk not generated yet counts
 // as open); a chunk with none has no collider mesh. Bodies meet the terrain through Physics.staticGeometryOverlap, so the queries
-// over colliders leave these out; a ray cast on the collider itself meets its faces.
+// over colliders leave these out, but for the ray queries (Physics.Raycast and kin, and a ray cast on the
+// collider itself), which meet its faces.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,7 +20,7 @@ namespace VoxelPlay {
         void UpdateChunkCollider(VoxelChunk chunk) {
             if (!enableColliders || chunk.voxels == null) return;
             if (chunk.mc == null) { chunk.mc = chunk.gameObject.AddComponent<MeshCollider>(); chunk.mc.staticGeometry = true; }
-            chunk.mc.SetMeshSource(() => BuildColliderMesh(chunk));
+            chunk.mc.SetMeshSource(() => BuildColliderMesh(chunk), new Bounds(Vector3.zero, Vector3.one * CHUNK_SIZE));
         }
 
         static Mesh BuildColliderMesh(VoxelChunk chunk) {

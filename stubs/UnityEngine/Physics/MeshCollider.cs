@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.MeshCollider (a mesh shape): a ray meets its mesh's triangles, front faces
-// only unless Physics.queriesHitBackfaces.
+// only unless Physics.queriesHitBackfaces; the physics ray queries test its bounds first.
 namespace UnityEngine
 {
     public partial class MeshCollider : Collider
@@ -19,9 +19,12 @@ namespace UnityEngine
             set { m_MeshSource = null; m_SharedMesh = value; }
         }
 
+        Bounds m_SourceBounds;
+
         /// <summary>Not a Unity member: the mesh is made by source when it is next read (a Voxel Play
-        /// chunk's collider, made anew after each render of the chunk).</summary>
-        public void SetMeshSource(System.Func<Mesh> source) => m_MeshSource = source;
+        /// chunk's collider, made anew after each render of the chunk); till then the collider's bounds
+        /// are `within` (in the mesh's space), so a ray that passes by does not make it.</summary>
+        public void SetMeshSource(System.Func<Mesh> source, Bounds within) { m_MeshSource = source; m_SourceBounds = within; }
         public bool convex { get; set; }
         /// <summary>Not a Unity member: a Voxel Play chunk's collider, which the physics meets through
         /// Physics.staticGeometryOverlap, so the queries over colliders leave it out.</summary>
@@ -57,7 +60,7 @@ namespace UnityEngine
         {
             get
             {
-                Bounds local = sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+                Bounds local = m_MeshSource != null ? m_SourceBounds : sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
                 return new Bounds(transform.TransformPoint(local.center), Vector3.Scale(local.size, transform.lossyScale));
             }
         }

@@ -21,9 +21,9 @@ namespace UnityEngine
         public static void SyncTransforms() { }
         public static void Simulate(float step) { }
 
-        static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q)
+        static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q, bool rays)
         {
-            if (!c.enabled || !c.gameObject.activeInHierarchy || c is MeshCollider m && m.staticGeometry) return false;
+            if (!c.enabled || !c.gameObject.activeInHierarchy || !rays && c is MeshCollider m && m.staticGeometry) return false;
             if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
             if (c.isTrigger)
             {
@@ -33,12 +33,12 @@ namespace UnityEngine
             return true;
         }
 
-        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
+        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q, bool rays = false)
         {
             foreach (Object o in EngineLoop.EnumerateLiveObjects(typeof(Collider), false))
             {
                 var c = (Collider)o;
-                if (Accepts(c, layerMask, q)) yield return c;
+                if (Accepts(c, layerMask, q, rays)) yield return c;
             }
         }
 
@@ -53,16 +53,22 @@ namespace UnityEngine
             return new Vector3(0f, 0f, Mathf.Sign(d.z));
         }
 
-        // Casts a ray against every collider's bounds widened by `widen`; hits sorted by distance.
+        // Casts a ray against every collider's bounds widened by `widen`; hits sorted by distance. A bare
+        // ray (no widening) also meets the chunk colliders, by their triangles where it passes their bounds.
         static List<RaycastHit> Sweep(Vector3 origin, Vector3 direction, float maxDistance, Vector3 widen, int layerMask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f) return hits;
             var ray = new Ray(origin, direction);
-            foreach (Collider c in Colliders(layerMask, q))
+            foreach (Collider c in Colliders(layerMask, q, widen == Vector3.zero))
             {
                 Bounds b = c.bounds;
                 b.Expand(widen * 2f);
+                if (c is MeshCollider m && m.staticGeometry)
+                {
+                    if (b.IntersectRay(ray, out float near) && near <= maxDistance && m.Raycast(ray, out RaycastHit hit, maxDistance)) hits.Add(hit);
+                    continue;
+                }
                 if (b.Contains(origin)) continue;
                 if (!b.IntersectRay(ray, out float d) || d > maxDistance) continue;
                 Vector3 p = ray.GetPoint(d);
