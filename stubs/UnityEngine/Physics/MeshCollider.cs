@@ -27,7 +27,8 @@ namespace UnityEngine
         public void SetMeshSource(System.Func<Mesh> source, Bounds within) { m_MeshSource = source; m_SourceBounds = within; }
         public bool convex { get; set; }
         /// <summary>Not a Unity member: a Voxel Play chunk's collider, which the physics meets through
-        /// Physics.staticGeometryOverlap, so the queries over colliders leave it out.</summary>
+        /// Physics.staticGeometryOverlap, so the queries over colliders leave it out, but for the ray
+        /// queries, which meet its triangles.</summary>
         public bool staticGeometry { get; set; }
 
         public override bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
