@@ -146,7 +146,7 @@ public static partial class BuiltInWorldPackFactory
         List<WorldQuestDefinition> quests = new(BuiltInGameplayDataTables.CreateIsekaiQuests());
         quests.Add(new WorldQuestDefinition(BuiltInWorldPackIds.GuildFirstCommissionQuest,
             new[] { BuiltInWorldPackIds.DefeatMonsterOutcome, BuiltInWorldPackIds.PacifyMonsterOutcome },
-            BuiltInWorldPackIds.ArcaneWardTechnique, BuiltInWorldPackIds.MoonfallAdventurersGuildFaction, 1));
+            BuiltInWorldPackIds.ArcaneWardTechnique, BuiltInWorldPackIds.MoonfallAdventurersGuildFaction, 1, 1));
         foreach (WorldQuestDefinition quest in quests) declarations.Add(BuiltInGameplayDataTables.CreateQuestDeclaration(quest));
         declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.DefeatMonsterOutcome, ContentKind.QuestOutcome, 1, SourceHash(BuiltInWorldPackIds.DefeatMonsterOutcome.Value)));
         declarations.Add(new ContentDeclaration(BuiltInWorldPackIds.PacifyMonsterOutcome, ContentKind.QuestOutcome, 1, SourceHash(BuiltInWorldPackIds.PacifyMonsterOutcome.Value)));

@@ -48,6 +48,13 @@ public sealed class NetworkCommissionTests
             shown = WaitFor(client, "Ủy thác đã hoàn thành.", "", shown);
             Assert.Contains("Ủy thác đã hoàn thành.", shown);
             Assert.DoesNotContain("[1 Kết giới Hội]", shown);
+
+            // The commission's attribute point is spent from the character panel (P) and retrained at the board.
+            Assert.Contains("Điểm thuộc tính chưa dùng: 1", PlayerProcess.Screen(client, "key P\nrun 1\n"));
+            shown = WaitFor(client, "Điểm thuộc tính chưa dùng: 0", "click Cộng điểm\n");
+            Assert.Contains("Cấp bậc: 1 / 10", shown);
+            shown = WaitFor(client, "Điểm thuộc tính chưa dùng: 1", "click Tái rèn\n");
+            Assert.Contains("Điểm thuộc tính chưa dùng: 1", shown);
         }
         finally
         {
