@@ -566,9 +566,9 @@ namespace IxdeZa.UI
             _quantityText.text = _quantity.ToString();
             // Most is pressable only when more than one is possible.
             _less.interactable = _quantity > 1; _more.interactable = _quantity < possible; _most.interactable = possible > 1; _make.interactable = canStart; _continuous.interactable = canStart;
-            Text rq = _make.GetComponentInChildren<Text>(); rq.text = _holding ? Label("Bỏ vào", "Put in") : Label("Chế tạo", "Craft");
+            Text rq = _make.GetComponentInChildren<Text>(true); rq.text = _holding ? Label("Bỏ vào", "Put in") : Label("Chế tạo", "Craft");
             ((Graphic)rq).color = canStart ? IxdeZaUiTheme.TextBright : IxdeZaUiTheme.TextDisabled;
-            ((Graphic)_continuous.GetComponentInChildren<Text>()).color = canStart ? IxdeZaUiTheme.TextPrimary : IxdeZaUiTheme.TextDisabled;
+            ((Graphic)_continuous.GetComponentInChildren<Text>(true)).color = canStart ? IxdeZaUiTheme.TextPrimary : IxdeZaUiTheme.TextDisabled;
             float progress = _holding ? _state.Progress : _table != null ? _table.Progress : 0f;
             // The fill's right anchor is the progress fraction, so progress is read as a value
             // from 0 to 1.
