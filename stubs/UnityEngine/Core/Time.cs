@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Time: the player loop's clock (each frame lasts 1/60 s of game time).
+// Stand-in for UnityEngine.Time: the player loop's clock (each frame lasts 1/60 s of game time; unscaledDeltaTime
+// is the real length of the last finished frame's work, as on a 60 Hz vsync'd display never below 1/60 s).
 using System.Diagnostics;
 
 namespace UnityEngine
@@ -26,7 +27,8 @@ namespace UnityEngine
         public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
         public static double timeSinceLevelLoadAsDouble => s_Time - s_LevelLoadTime;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : FrameDuration * s_TimeScale;
-        public static float unscaledDeltaTime => FrameDuration;
+        public static float unscaledDeltaTime => s_FrameCount > 1
+            ? Mathf.Max(FrameDuration, (float)(Unity.Profiling.ProfilerFrameSamples.LastFrameMilliseconds / 1000d)) : FrameDuration;
         public static float smoothDeltaTime => FrameDuration * s_TimeScale;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
