@@ -399,6 +399,9 @@ namespace IxdeZa.Bootstrap
             }
             var startupDiagnosticStart = Time.realtimeSinceStartup;
             var nextStartupDiagnostic = startupDiagnosticStart + 5f;
+            // The root's generation work is private and found by name once, before the wait.
+            var generationBusy = typeof(IxdeZaOfflineCompositionRoot).GetMethod("HasGenerationWorkInProgress",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             while (Time.realtimeSinceStartup < deadline)
             {
                 if (root == null)
@@ -407,9 +410,7 @@ namespace IxdeZa.Bootstrap
                 }
                 // A menu launch is entered once the root's generation work, the entry's warmup
                 // among it, is done: the HUD is built then.
-                if (root != null && root.IsReady && !(menuRoute && (bool)typeof(IxdeZaOfflineCompositionRoot)
-                    .GetMethod("HasGenerationWorkInProgress", System.Reflection.BindingFlags.Instance
-                        | System.Reflection.BindingFlags.NonPublic).Invoke(root, null)))
+                if (root != null && root.IsReady && !(menuRoute && (bool)generationBusy.Invoke(root, null)))
                 {
                     break;
                 }

@@ -606,7 +606,8 @@ namespace IxdeZa.Bootstrap
             if(phase=="create")root.InteractiveLaunchShell.RequestNewWorld("Player terrain travel",IxdeZaBuiltInPack.Mmo,WorldGameplayMode.LowPopulation,true);
             else root.InteractiveLaunchShell.RequestLoadWorld(entries[0].WorldSlot);
             // The root's generation work is the landmark's and the entry's (its warmup holds the controller).
-            while((!root.IsReady||(bool)typeof(IxdeZaOfflineCompositionRoot).GetMethod("HasGenerationWorkInProgress",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(root,null))&&Time.realtimeSinceStartup<deadline)yield return null;
+            MethodInfo generationBusy=typeof(IxdeZaOfflineCompositionRoot).GetMethod("HasGenerationWorkInProgress",BindingFlags.Instance|BindingFlags.NonPublic);
+            while((!root.IsReady||(bool)generationBusy.Invoke(root,null))&&Time.realtimeSinceStartup<deadline)yield return null;
             Require(root.IsReady&&(phase=="create"||root.HasRestoredSave)&&root.Controller!=null&&root.Controller.enabled,"Runtime not ready: "+(root==null?"missing":root.StatusMessage));
             // Saving immediately gives ReadWorld files to decode below.
             if(phase=="create")Require(root.SaveNow(),"Initial Player world save failed: "+(root==null?"missing":root.StatusMessage));
