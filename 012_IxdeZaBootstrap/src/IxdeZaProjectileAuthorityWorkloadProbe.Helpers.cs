@@ -72,11 +72,23 @@ namespace IxdeZa.Bootstrap
             yield return null;
 
             report.byteCounterSupported = IxdeZaProjectileWorkloadProbe.ByteCounterWorks();
-            var center = new AbilityVector(report.position.x, report.position.y, report.position.z);
             var health = pack.CombatProfile.Health;
             var cases = new List<Case>();
             using (var world = new IxdeZaTimedProjectileWorldQuery(environment, actor => null, (owner, target) => true))
             {
+                // Without a recorded centre, the controller's is raised a metre at a time, within
+                // the prepared reach, until the launch check clears every owner of the widest ring
+                // (whose points hold the smaller rings'): 3 m from the player an owner can stand in
+                // bamboo, a tree or a wall.
+                int widest = Cases[Cases.Length - 1].owners;
+                for (int lift = 0; !report.replayedCenter && lift < reach; lift++, report.position += Vector3.up)
+                {
+                    var at = new AbilityVector(report.position.x, report.position.y, report.position.z);
+                    bool clear = true;
+                    for (int index = 0; index < widest; index++) clear &= world.TryGetLaunchOrigin(new EntityId(1UL), Ring(at, index, widest, 3d), definition.CollisionRadius, out _);
+                    if (clear) break;
+                }
+                var center = new AbilityVector(report.position.x, report.position.y, report.position.z);
                 foreach (var (ownerCount, targetCount) in Cases)
                 {
                     var result = new Case { owners = ownerCount, targets = targetCount, warmup = Warmup };
