@@ -561,7 +561,29 @@ namespace IxdeZa.Packs.BuiltIn
                 "Quái thú Bóng Ma",
                 "Vực Sâu Bóng Tối",
                 "Bóng Ma Hỗn Hợp",
-                "Cổng vào Vực Sâu Bóng Tối");
+                "Cổng vào Vực Sâu Bóng Tối",
+
+                // Moonfall commission board.
+                "Ủy thác Moonfall",
+                "Vào Tàn tích Thì Thầm và hạ Cổ Giác Thạch Thần.",
+                "Dọn slime đồng cỏ",
+                "Hạ slime trên đồng cỏ quanh làng Moonfall.",
+                "Canh chừng yêu tinh",
+                "Hạ yêu tinh thám thính trên đồi gần làng.",
+                "Hái linh thảo",
+                "Mang linh thảo về cho làng.",
+                "Gặt lúa",
+                "Gặt lúa chín ngoài ruộng làng.",
+                "Cung cấp cao hồi phục",
+                "Chế cao hồi phục cho làng.",
+                "Tìm mèo lạc",
+                "Tìm con mèo lạc và đưa nó về nhà.",
+                "Hạ Slime đồng cỏ",
+                "Hạ Yêu tinh thám thính",
+                "Thu thập Linh thảo",
+                "Gặt Lúa Isekai",
+                "Chế Cao hồi phục",
+                "Đưa Mèo lạc về");
         }
 
         /// <summary>
@@ -740,7 +762,29 @@ namespace IxdeZa.Packs.BuiltIn
                 "Shadow Chimera",
                 "Shadow Crag Depths",
                 "Shadow Chimera",
-                "Shadow Crag Entrance");
+                "Shadow Crag Entrance",
+
+                // Moonfall commission board.
+                "Moonfall Commissions",
+                "Enter the Whispering Ruins and defeat the Ancient Ruin Golem.",
+                "Slime Cull",
+                "Defeat the slimes on the meadow around Moonfall.",
+                "Goblin Watch",
+                "Defeat the goblin scouts in the hills near the village.",
+                "Herb Gathering",
+                "Bring spirit herbs to the village.",
+                "Rice Harvest",
+                "Harvest ripe rice in the village fields.",
+                "Salve Supply",
+                "Craft healing salves for the village.",
+                "Lost Cat",
+                "Find the lost cat and bring it home.",
+                "Defeat Meadow Slimes",
+                "Defeat Goblin Scouts",
+                "Gather Spirit Herbs",
+                "Harvest Isekai Rice",
+                "Craft Healing Salves",
+                "Return the Lost Cat");
         }
 
         /// <summary>

@@ -442,6 +442,43 @@ public static class BuiltInLocalizationKeys
     public static readonly ContentKey BossShadowChimera = Isekai("boss.shadow_chimera");
     public static readonly ContentKey LandmarkShadowCragEntrance =
         Isekai("landmark.shadow_crag_entrance");
+    /// <summary>
+    /// The Moonfall board's heading and objectives take the key the board reads for a content key,
+    /// "ns:ui/" with the path's slashes kept and ".name" after it.
+    /// </summary>
+    public static readonly ContentKey BoardMoonfallCommissions = Isekai("board/moonfall_commissions.name");
+    public static readonly ContentKey CommissionDungeonExpeditionDescription =
+        Isekai("commission.dungeon_expedition.description");
+    public static readonly ContentKey CommissionMoonfallSlimeCull = Isekai("commission.moonfall_slime_cull");
+    public static readonly ContentKey CommissionMoonfallSlimeCullDescription =
+        Isekai("commission.moonfall_slime_cull.description");
+    public static readonly ContentKey CommissionMoonfallGoblinWatch = Isekai("commission.moonfall_goblin_watch");
+    public static readonly ContentKey CommissionMoonfallGoblinWatchDescription =
+        Isekai("commission.moonfall_goblin_watch.description");
+    public static readonly ContentKey CommissionMoonfallHerbGathering = Isekai("commission.moonfall_herb_gathering");
+    public static readonly ContentKey CommissionMoonfallHerbGatheringDescription =
+        Isekai("commission.moonfall_herb_gathering.description");
+    public static readonly ContentKey CommissionMoonfallRiceHarvest = Isekai("commission.moonfall_rice_harvest");
+    public static readonly ContentKey CommissionMoonfallRiceHarvestDescription =
+        Isekai("commission.moonfall_rice_harvest.description");
+    public static readonly ContentKey CommissionMoonfallSalveSupply = Isekai("commission.moonfall_salve_supply");
+    public static readonly ContentKey CommissionMoonfallSalveSupplyDescription =
+        Isekai("commission.moonfall_salve_supply.description");
+    public static readonly ContentKey CommissionMoonfallLostCat = Isekai("commission.moonfall_lost_cat");
+    public static readonly ContentKey CommissionMoonfallLostCatDescription =
+        Isekai("commission.moonfall_lost_cat.description");
+    public static readonly ContentKey ObjectiveMoonfallDefeatSlimes =
+        Isekai("objective/moonfall_slime_cull/defeat_slimes.name");
+    public static readonly ContentKey ObjectiveMoonfallDefeatScouts =
+        Isekai("objective/moonfall_goblin_watch/defeat_scouts.name");
+    public static readonly ContentKey ObjectiveMoonfallGatherHerbs =
+        Isekai("objective/moonfall_herb_gathering/gather_herbs.name");
+    public static readonly ContentKey ObjectiveMoonfallHarvestRice =
+        Isekai("objective/moonfall_rice_harvest/harvest_rice.name");
+    public static readonly ContentKey ObjectiveMoonfallCraftSalves =
+        Isekai("objective/moonfall_salve_supply/craft_salves.name");
+    public static readonly ContentKey ObjectiveMoonfallReturnCat =
+        Isekai("objective/moonfall_lost_cat/return_cat.name");
 
     /// <summary>
     /// Must stay below every key it lists. If it moved above them, the array would be built first
@@ -544,6 +581,16 @@ public static class BuiltInLocalizationKeys
             DungeonModuleExtraction, BossAncientRuinGolem, CollapseProfileStandard,
             CollapseProfileAccelerated, CommissionDungeonExpedition, CropMoonberry,
             ItemMoonberrySeed, ItemMoonberry, GatheringNodeBambooCulm, CreatureShadowChimera,
-            DungeonShadowCrag, BossShadowChimera, LandmarkShadowCragEntrance
+            DungeonShadowCrag, BossShadowChimera, LandmarkShadowCragEntrance,
+            BoardMoonfallCommissions, CommissionDungeonExpeditionDescription,
+            CommissionMoonfallSlimeCull, CommissionMoonfallSlimeCullDescription,
+            CommissionMoonfallGoblinWatch, CommissionMoonfallGoblinWatchDescription,
+            CommissionMoonfallHerbGathering, CommissionMoonfallHerbGatheringDescription,
+            CommissionMoonfallRiceHarvest, CommissionMoonfallRiceHarvestDescription,
+            CommissionMoonfallSalveSupply, CommissionMoonfallSalveSupplyDescription,
+            CommissionMoonfallLostCat, CommissionMoonfallLostCatDescription,
+            ObjectiveMoonfallDefeatSlimes, ObjectiveMoonfallDefeatScouts,
+            ObjectiveMoonfallGatherHerbs, ObjectiveMoonfallHarvestRice,
+            ObjectiveMoonfallCraftSalves, ObjectiveMoonfallReturnCat
         });
 }

@@ -120,8 +120,9 @@ namespace IxdeZa.UI
         }
 
         /// <summary>
-        /// Formula names are shown as given, without localization. A null or whitespace-only name
-        /// falls back to the unavailable label.
+        /// Formula names are shown as given, except that a name that is a localization key (a
+        /// copied template's) is resolved, as the formula editor does. A null or whitespace-only
+        /// name falls back to the unavailable label.
         /// </summary>
         private string AbilityDisplayName(IxdeZaAbilityUiSnapshot ability)
         {
@@ -132,7 +133,9 @@ namespace IxdeZa.UI
 
             if (!string.IsNullOrWhiteSpace(ability.DisplayName))
             {
-                return ability.DisplayName;
+                return ContentKey.TryParse(ability.DisplayName, out ContentKey nameKey)
+                    ? _localization.Resolve(nameKey)
+                    : ability.DisplayName;
             }
 
             return _localization.Resolve(BuiltInLocalizationKeys.CommonUnavailable);

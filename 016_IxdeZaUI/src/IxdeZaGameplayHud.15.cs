@@ -587,7 +587,9 @@ namespace IxdeZa.UI
                 IxdeZaFormulaDraftUiSnapshot entry = _formulaDraftLibrary[currentIndex];
                 string label = string.IsNullOrWhiteSpace(entry.DisplayName)
                     ? "#" + entry.FormulaId.Value.ToString(CultureInfo.InvariantCulture)
-                    : entry.DisplayName;
+                    : ContentKey.TryParse(entry.DisplayName, out ContentKey nameKey)
+                        ? _localization.Resolve(nameKey)
+                        : entry.DisplayName;
                 // Shows position, name and revision, for example "2/5 · <name> · r3". A blank name
                 // falls back to "#" followed by the numeric id.
                 _formulaDraftLibraryText.text =

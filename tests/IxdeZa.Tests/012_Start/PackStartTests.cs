@@ -42,11 +42,13 @@ public sealed class PackStartTests
             Assert.Contains("Pháp lực  10 / 100", bolts);
             Assert.DoesNotContain("Làm suy yếu", bolts);
 
-            // Inside the hall, 7 m north of its door, T opens the board's commissions: two are
-            // accepted and one of them abandoned.
+            // Inside the hall, 7 m north of its door, T opens the board's commissions under its
+            // Vietnamese title: two are accepted and one of them abandoned.
             walk.To(58.5, 0.5, 0.8);
             walk.To(58.5, 7.5, 1);
-            Assert.Contains("Hạn ngạch: 0/3", Screen(game, "key T\nwait 5\n"));
+            string board = Screen(game, "key T\nwait 5\n");
+            Assert.Contains("Ủy thác Moonfall", board);
+            Assert.Contains("Hạn ngạch: 0/3", board);
             Assert.Contains("Hạn ngạch: 2/3", Screen(game, "click Nhận\nwait 5\nclick Nhận\nwait 5\n"));
             Assert.Contains("Hạn ngạch: 1/3", Screen(game, "click Hủy\nwait 5\n"));
         });
