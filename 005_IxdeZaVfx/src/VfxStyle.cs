@@ -23,10 +23,6 @@ namespace IxdeZa.Vfx
         Shadow = 8,
         Water = 9,
         Physical = 10,
-        // Names the Isekai styles and the style panel use for the same elements.
-        Ice = Frost,
-        Storm = Lightning,
-        Force = Physical,
     }
 
     public enum VfxMotif : byte
@@ -35,15 +31,6 @@ namespace IxdeZa.Vfx
         Shard = 1,
         Arrow = 2,
         Spark = 3,
-        // Names the Isekai styles and the style panel use for the same motifs: a projectile or
-        // nova is the round body, a shot flies as an arrow, a strike or bolt as a shard, a flare
-        // as a spark.
-        Projectile = Orb,
-        Nova = Orb,
-        Shot = Arrow,
-        Strike = Shard,
-        Bolt = Shard,
-        Flare = Spark,
     }
 
     public enum VfxImpactShape : byte
@@ -51,9 +38,6 @@ namespace IxdeZa.Vfx
         Burst = 0,
         Ring = 1,
         Pillar = 2,
-        // Names for the same shapes: an upward burst or a column of light is the pillar.
-        BurstUp = Pillar,
-        Column = Pillar,
     }
 
     public enum VfxPulseKind : byte

@@ -31,7 +31,7 @@ namespace IxdeZa.Packs.Isekai
         /// </summary>
         public static VfxSkillStyle Derive(AbilityFormulaBlueprint blueprint, Func<ContentHandle, ContentKey?> keyOf)
         {
-            VfxSkillStyle style = VfxSkillStyle.For(VfxElement.Arcane, VfxMotif.Projectile);
+            VfxSkillStyle style = VfxSkillStyle.For(VfxElement.Arcane, VfxMotif.Orb);
             if (blueprint == null)
             {
                 return style;
@@ -104,27 +104,27 @@ namespace IxdeZa.Packs.Isekai
             // deliberate, stable priority.
             if (hasFrost)
             {
-                Set(style, VfxElement.Frost, VfxMotif.Nova);
+                Set(style, VfxElement.Frost, VfxMotif.Orb);
             }
             else if (hasStoneSkin)
             {
-                Set(style, VfxElement.Earth, VfxMotif.Nova);
+                Set(style, VfxElement.Earth, VfxMotif.Orb);
             }
             else if (hasHeal)
             {
-                Set(style, VfxElement.Holy, VfxMotif.Projectile);
+                Set(style, VfxElement.Holy, VfxMotif.Orb);
             }
             else if (hasKnockback)
             {
-                Set(style, VfxElement.Force, VfxMotif.Projectile);
+                Set(style, VfxElement.Physical, VfxMotif.Orb);
             }
             else if (hasArcaneWard)
             {
-                Set(style, VfxElement.Arcane, VfxMotif.Projectile);
+                Set(style, VfxElement.Arcane, VfxMotif.Orb);
             }
             else if (hasDomain)
             {
-                Set(style, VfxElement.Storm, VfxMotif.Projectile);
+                Set(style, VfxElement.Lightning, VfxMotif.Orb);
             }
 
             // Power and speed are the formula's own numbers: a skill composed with a doubled
@@ -151,34 +151,34 @@ namespace IxdeZa.Packs.Isekai
                 ContentKey template = templateKey.Value;
                 if (template == EmberBolt)
                 {
-                    Set(style, VfxElement.Fire, VfxMotif.Projectile);
+                    Set(style, VfxElement.Fire, VfxMotif.Orb);
                 }
                 else if (template == HuntersShot)
                 {
-                    Set(style, VfxElement.Physical, VfxMotif.Shot);
+                    Set(style, VfxElement.Physical, VfxMotif.Arrow);
                 }
                 else if (template == GuidedShot)
                 {
-                    Set(style, VfxElement.Arcane, VfxMotif.Shot);
+                    Set(style, VfxElement.Arcane, VfxMotif.Arrow);
                 }
                 else if (template == ScoutFlare)
                 {
-                    Set(style, VfxElement.Fire, VfxMotif.Flare);
+                    Set(style, VfxElement.Fire, VfxMotif.Spark);
                     // Set does not touch impact, so the flare's upward burst has to be assigned
                     // after it.
-                    style.impact = VfxImpactShape.BurstUp;
+                    style.impact = VfxImpactShape.Pillar;
                 }
                 else if (template == GentleRain)
                 {
-                    Set(style, VfxElement.Storm, VfxMotif.Projectile);
+                    Set(style, VfxElement.Lightning, VfxMotif.Orb);
                 }
                 else if (template == SwordStrike)
                 {
-                    Set(style, VfxElement.Physical, VfxMotif.Strike);
+                    Set(style, VfxElement.Physical, VfxMotif.Shard);
                 }
                 else if (template == HealingLight)
                 {
-                    Set(style, VfxElement.Holy, VfxMotif.Projectile);
+                    Set(style, VfxElement.Holy, VfxMotif.Orb);
                 }
             }
 
@@ -203,7 +203,7 @@ namespace IxdeZa.Packs.Isekai
 
                 // A shot with no element of its own reads as physical, unless it comes
                 // from the guided shot template.
-                if (style.motif == VfxMotif.Shot && style.element == VfxElement.Arcane && !nameOwnsElement
+                if (style.motif == VfxMotif.Arrow && style.element == VfxElement.Arcane && !nameOwnsElement
                     && !(templateKey.HasValue && templateKey.Value == GuidedShot))
                 {
                     style.element = VfxElement.Physical;

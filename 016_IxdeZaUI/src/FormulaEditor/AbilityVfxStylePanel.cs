@@ -423,7 +423,7 @@ namespace IxdeZa.UI.FormulaEditor
         private string ElementName(VfxElement e) => _vietnamese ? e switch
         {
             VfxElement.Fire => "Lửa",
-            VfxElement.Ice => "Băng",
+            VfxElement.Frost => "Băng",
             VfxElement.Lightning => "Sét",
             VfxElement.Holy => "Thánh quang",
             VfxElement.Nature => "Mộc",
@@ -437,7 +437,7 @@ namespace IxdeZa.UI.FormulaEditor
 
         private string MotifName(VfxMotif m) => _vietnamese ? m switch
         {
-            VfxMotif.Bolt => "Mảnh nhọn",
+            VfxMotif.Shard => "Mảnh nhọn",
             VfxMotif.Arrow => "Mũi tên",
             VfxMotif.Spark => "Tia lửa điện",
             _ => "Quả cầu",
@@ -446,7 +446,7 @@ namespace IxdeZa.UI.FormulaEditor
         private string ImpactName(VfxImpactShape i) => _vietnamese ? i switch
         {
             VfxImpactShape.Ring => "Vòng sóng",
-            VfxImpactShape.Column => "Cột sáng",
+            VfxImpactShape.Pillar => "Cột sáng",
             _ => "Nổ tung",
         } : i.ToString();
     }
