@@ -371,7 +371,7 @@ namespace IxdeZa.Packs.BuiltIn
         public enum Gesture { None, Wave, Bow }
 
         /// <summary>Bước vận động phải thử, theo đúng thứ tự kịch bản. Số của từng giá trị được so với số bước đã làm; đừng đổi thứ tự.</summary>
-        public enum Move { Look, Walk, Jump, Sprint, Turn = Look, Crouch = Sprint }
+        public enum Move { Look, Walk, Jump, Sprint }
 
         /// <summary>Các bước của cảnh mở đầu (theo kịch bản). Giá trị số được lưu lại (xem <see cref="FromSaved"/>) — đừng đổi.</summary>
         public enum Step

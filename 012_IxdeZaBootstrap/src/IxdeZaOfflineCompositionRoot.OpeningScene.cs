@@ -169,7 +169,7 @@ namespace IxdeZa.Bootstrap
             // hands over to BedroomCall.
             switch ((IsekaiOpeningContent.Move)_openingMoves)
             {
-                case IsekaiOpeningContent.Move.Turn:
+                case IsekaiOpeningContent.Move.Look:
                     float yaw = (environment != null && environment.cameraMain != null
                         ? environment.cameraMain.transform : controller.transform).eulerAngles.y;
                     if (!float.IsNaN(_openingLastYaw))
@@ -189,13 +189,13 @@ namespace IxdeZa.Bootstrap
                             keyboard))
                         NextOpeningMove();
                     break;
-                case IsekaiOpeningContent.Move.Crouch:
-                    // Crouch counts only while a move key and crouch are held together, for 1
+                case IsekaiOpeningContent.Move.Sprint:
+                    // Sprint counts only while a move key and sprint are held together, for 1
                     // second in total.
                     if (heldWalk
                         && keyboard != null
                         && bindings.IsHeld(
-                            IxdeZaGameplayInputAction.Crouch,
+                            IxdeZaGameplayInputAction.Sprint,
                             keyboard))
                         _openingMoveHeld += Time.deltaTime;
                     if (_openingMoveHeld >= 1f) NextOpeningMove();
@@ -206,7 +206,7 @@ namespace IxdeZa.Bootstrap
         private void NextOpeningMove()
         {
             _openingMoves++;
-            // Held time resets on each advance, so seconds from Walk do not carry into Crouch.
+            // Held time resets on each advance, so seconds from Walk do not carry into Sprint.
             _openingMoveHeld = 0f;
             Debug.Log("IXDEZA_OPENING move " + _openingMoves + "/" + 4);
             if (_openingMoves < 4) return;
