@@ -133,7 +133,7 @@ namespace IxdeZa.Core.Simulation
 
             var prepared = default(SurfaceAttachmentPlan);
             if (SurfaceAttachmentPlacement.TryPlan(_view, _layout, support, face,
-                definition.Faces, ref prepared) != AttachmentPlacementStatus.Accepted ||
+                definition.Faces, ref prepared) != AttachmentPlacementStatus.Ready ||
                 _objects.ContainsKey(prepared.Target))
                 return Reject(InventoryTransactionStatus.BackendRejected, "Attachment position unavailable.");
             EntityId id = _ids.Allocate();
@@ -142,7 +142,7 @@ namespace IxdeZa.Core.Simulation
                 return Reject(InventoryTransactionStatus.BackendRejected, "Allocator returned an invalid/duplicate ID.");
             // Support may change during callback-owned allocation; re-check before commit.
             if (SurfaceAttachmentPlacement.TryPlan(_view, _layout, support, face,
-                definition.Faces, ref prepared) != AttachmentPlacementStatus.Accepted ||
+                definition.Faces, ref prepared) != AttachmentPlacementStatus.Ready ||
                 _objects.ContainsKey(prepared.Target))
                 return Reject(InventoryTransactionStatus.BackendRejected, "Attachment support changed.");
             // Allocation can run callbacks, so re-read the live inventory. If revision, selected

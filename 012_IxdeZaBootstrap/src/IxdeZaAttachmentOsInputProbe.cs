@@ -355,7 +355,7 @@ namespace IxdeZa.Bootstrap
                             // clear. The ray is 3 long and the top face is 1.7 below.
                             if (SurfaceAttachmentPlacement.TryPlan(view, grids, address,
                                     VoxelHitFace.PositiveY, AttachmentFaces.LowerBeam,
-                                    ref plan) != AttachmentPlacementStatus.Planned ||
+                                    ref plan) != AttachmentPlacementStatus.Ready ||
                                 !_root.Environment.RayCast(center + Vector3.up * 2.2f, Vector3.down,
                                     out var probe, 3f, 0, VoxelPlay.ColliderTypes.IgnorePlayer,
                                     _root.Controller.crosshairHitLayerMask, false, false,

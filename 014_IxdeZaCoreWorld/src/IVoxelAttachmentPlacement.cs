@@ -9,7 +9,7 @@ namespace IxdeZa.Core.World
     [System.Flags] public enum AttachmentFaces : byte { None=0, NegativeX=1, PositiveX=2, NegativeY=4, PositiveY=8, NegativeZ=16, PositiveZ=32, All=63,
         // Names for where an attachment stands: on a floor (the support's top), under a ceiling, on walls.
         Floor=PositiveY, PositiveYPlanar=PositiveY, LowerBeam=PositiveY, Ceiling=NegativeY, Walls=NegativeX|PositiveX|NegativeZ|PositiveZ }
-    public enum AttachmentPlacementStatus { InvalidRequest, FaceNotAllowed, Unavailable, UnsupportedFace, Occupied, Ready, Accepted=Ready, Planned=Ready }
+    public enum AttachmentPlacementStatus { InvalidRequest, FaceNotAllowed, Unavailable, UnsupportedFace, Occupied, Ready }
     /// <summary>
     /// occupied is reported together with the supporting faces in one read.
     /// </summary>
