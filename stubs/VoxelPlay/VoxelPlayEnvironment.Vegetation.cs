@@ -31,8 +31,8 @@ namespace VoxelPlay {
                     continue;
                 }
                 if (c.voxels[index].hasContent && c.voxels[index].isSolid) continue;
+                // A tree is generated content, as its deferred bits are: the chunk stays unmodified.
                 c.voxels[index].Set(bit.voxelDefinition, bit.color.a == 0 ? bit.voxelDefinition.tintColor : bit.color);
-                c.modified = true;
                 // A generated chunk other than the one being painted is refreshed at the end of the frame.
                 if (c != chunk) deferredVoxelWriteRefreshChunks.Add(c);
                 indices.Add(new VoxelIndex { chunk = c, voxelIndex = index, position = p, typeIndex = bit.voxelDefinition.index });
