@@ -520,6 +520,11 @@ namespace IxdeZa.Bootstrap
                 }
                 yield return null;
             }
+            // Server and client each build the world's landmark (Moonfall) from the same seed; the
+            // runtime and network start once it is built, so no chunk or edit crosses before it
+            // (and no late landmark write covers one), as the offline root enters its world then.
+            foreach (VoxelPlayDetailGenerator generator in _environment.world.detailGenerators ?? new VoxelPlayDetailGenerator[0])
+                while (generator is IsekaiLandmarkGenerator landmark && landmark.IsGenerationInProgress) yield return null;
             // Once the loop exits, native initialization must be complete. An incomplete owner
             // throws here and is reported through the general handler with its exception type
             // name.

@@ -493,9 +493,10 @@ namespace IxdeZa.Bootstrap
         }
 
         /// <summary>
-        /// Without an environment, the position keeps its own height.
+        /// The walkable surface, searched from 8 above the terrain height so that a village floor
+        /// laid over the terrain counts; without an environment, the position keeps its own height.
         /// </summary>
         private float ResolveCreatureGroundHeight(Vector3 position)
-            => _environment == null ? position.y : _environment.GetTerrainHeight(position, false);
+            => _environment == null ? position.y : _environment.GetSpawnCenterY(position.x, position.z, 0f, _environment.GetTerrainHeight(position, false) + 8f);
     }
 }

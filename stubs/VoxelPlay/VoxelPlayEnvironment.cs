@@ -86,8 +86,10 @@ namespace VoxelPlay {
         void Update() {
             if (!initialized) return;
             long endTime = stopWatch.ElapsedMilliseconds + maxCPUTimePerFrame;
-            UpdateChunkStreaming(endTime);
+            // The detail generators' work comes first: after the streaming of every chunk in view
+            // it would get no time for half a minute, and a landmark would be built that late.
             UpdateDetailGenerators(endTime);
+            UpdateChunkStreaming(endTime);
             CreateDeferredWriteChunks(endTime);
             RefreshDeferredWriteChunks();
         }

@@ -20,10 +20,9 @@ public sealed class NetworkCommissionTests
         try
         {
             // From the village approach the player walks to the supply rack before the guild gate and
-            // faces its paper wall, once the village stands.
-            PlayerProcess.Screen(client, "run 10\nhold W 228\nrun 0.5\nlook -900 0\nrun 0.2\nhold W 48\nrun 0.5\nlook 900 240\nrun 0.3\n");
+            // faces its paper wall.
+            PlayerProcess.Screen(client, "run 10\nhold W 228\nrun 0.5\nlook -900 0\nrun 0.2\nhold W 48\nrun 0.5\nlook 900 140\nrun 0.3\n");
             string aimed = Aim(client, "aim\n");
-            for (int i = 0; i < 60 && !aimed.EndsWith("PaperWall"); i++) aimed = Aim(client, "run 2\naim\n");
             Assert.EndsWith("PaperWall", aimed);
             Hit(client, aimed);
             // It climbs onto the rack, where the drop lies, and gathers the other two supplies there.
@@ -40,7 +39,7 @@ public sealed class NetworkCommissionTests
                 "hold W 15\nrun 1\nlook -226 -150\nrun 0.5\n");
             for (int i = 0; i < 12 && !shown.Contains("Làm suy yếu"); i++) shown = PlayerProcess.Screen(client, "look 0 -25\nrun 0.3\n");
             // A little further down the crosshair rests on the creature's body, not on its edge.
-            Assert.Contains("Làm suy yếu", PlayerProcess.Screen(client, "look 0 -100\nrun 0.3\n"));
+            Assert.Contains("Làm suy yếu", PlayerProcess.Screen(client, "look 0 -25\nrun 0.3\n"));
             Assert.Contains("Trở về Hội để nộp ủy thác.", WaitFor(client, "Trở về Hội để nộp ủy thác.", "key Q\nrun 1\n"));
 
             // At the commission board inside the guild hall it turns the commission in (T): the ward is spent.
