@@ -228,12 +228,13 @@ namespace IxdeZa.Bootstrap
             {
                 bool foundGround=false;
                 // Scanning downward, the first cell with content is that column's ground.
-                // maximumGround keeps the highest of the 75 columns.
+                // maximumGround keeps the highest of the 75 columns. A plant holds nothing up (a
+                // block is refused on it), so its column counts one higher: air above it.
                 for(int y=support.y+31;y>=support.y-15;y--)
                 {
                     if(!root.Environment.GetVoxelIndex(Center(new Vector3Int(x,y,z)),out var chunk,out var index,false)||chunk==null||!chunk.isPopulated)
                         throw new InvalidOperationException("Prepared terrain sample is unavailable at "+x+","+y+","+z+".");
-                    if(chunk.voxels[index].hasContent){maximumGround=Math.Max(maximumGround,y);foundGround=true;break;}
+                    if(chunk.voxels[index].hasContent){maximumGround=Math.Max(maximumGround,chunk.voxels[index].type.isVegetation?y+1:y);foundGround=true;break;}
                 }
                 Require(foundGround,"No supported terrain found beneath sample footprint column "+x+","+z+".");
             }
