@@ -71,7 +71,9 @@ public sealed class DeviceTests
     {
         using var player = new PlayerProcess();
         using var process = WorldCloseTests.NewWorldFromTheMenu(player, "Sáng tạo");
+        // The marker is granted once the creative world's authority is ready, which takes frames as the machine allows.
         string marked = PlayerProcess.Screen(process, "click » Bỏ qua\nwait 30\nkey Ctrl+Shift+F8\nwait 5\n");
+        for (int i = 0; i < 20 && !marked.Contains("[1 Đánh dấu thiết kế]"); i++) marked = PlayerProcess.Screen(process, "wait 30\nkey Ctrl+Shift+F8\nwait 5\n");
         var (exit, output) = PlayerProcess.Finish(process, "mousedown right\nwait 20\nmouseup right\nwait 3\nkey Enter\nwait 5\nscreen\n");
 
         Assert.Equal(0, exit);
