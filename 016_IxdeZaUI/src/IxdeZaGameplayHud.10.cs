@@ -133,13 +133,15 @@ namespace IxdeZa.UI
 
             if (!string.IsNullOrWhiteSpace(ability.DisplayName))
             {
-                return ContentKey.TryParse(ability.DisplayName, out ContentKey nameKey)
-                    ? _localization.Resolve(nameKey)
-                    : ability.DisplayName;
+                return ResolveFormulaName(ability.DisplayName);
             }
 
             return _localization.Resolve(BuiltInLocalizationKeys.CommonUnavailable);
         }
+
+        /// <summary>A formula's name slot holds either the player's own text or a localization key.</summary>
+        private string ResolveFormulaName(string displayName)
+            => ContentKey.TryParse(displayName, out ContentKey nameKey) ? _localization.Resolve(nameKey) : displayName;
 
         /// <summary>
         /// The glyph depends on the visible position, not the ability; positions 2 and up share one

@@ -587,9 +587,7 @@ namespace IxdeZa.UI
                 IxdeZaFormulaDraftUiSnapshot entry = _formulaDraftLibrary[currentIndex];
                 string label = string.IsNullOrWhiteSpace(entry.DisplayName)
                     ? "#" + entry.FormulaId.Value.ToString(CultureInfo.InvariantCulture)
-                    : ContentKey.TryParse(entry.DisplayName, out ContentKey nameKey)
-                        ? _localization.Resolve(nameKey)
-                        : entry.DisplayName;
+                    : ResolveFormulaName(entry.DisplayName);
                 // Shows position, name and revision, for example "2/5 · <name> · r3". A blank name
                 // falls back to "#" followed by the numeric id.
                 _formulaDraftLibraryText.text =
