@@ -1268,9 +1268,13 @@ namespace IxdeZa.Core.Persistence
                         if (structurePresence > 1) throw Format("Structure placement presence marker must be 0 or 1.");
                         byte parkedPresence = schemaVersion >= 13 ? reader.ReadByte() : (byte)0;
                         if (parkedPresence > 1) throw Format("Parked dimension presence marker must be 0 or 1.");
+                        byte householdPresence = schemaVersion >= 14 ? reader.ReadByte() : (byte)0;
+                        if (householdPresence > 1) throw Format("Household presence marker must be 0 or 1.");
+                        byte appearancePresence = schemaVersion >= 15 ? reader.ReadByte() : (byte)0;
+                        if (appearancePresence > 1) throw Format("Appearance presence marker must be 0 or 1.");
                         if (projectilePresence == 0 && attachmentPresence == 0 && dropPresence == 0
                             && templatePresence == 0 && workstationPresence == 0 && structurePresence == 0
-                            && parkedPresence == 0)
+                            && parkedPresence == 0 && householdPresence == 0 && appearancePresence == 0)
                         {
                             if (stream.Position != stream.Length)
                                 throw Format("Ability save body contains trailing bytes.");
