@@ -40,6 +40,11 @@ public sealed partial class LinuxOwnedFileStaging : IDisposable, IVoxelAuthority
     const string Libc = "libc.so.6";
     public static long QuoteNewFilePublicationBytes(int pathCapacity, int scratchCapacity)
     {
+        // Reconciling a publication stats names into _scratch, which needs MinimumStatScratch bytes.
+        if (scratchCapacity < MinimumStatScratch)
+        {
+            throw new ArgumentOutOfRangeException(nameof(scratchCapacity));
+        }
         checked
         {
             return QuoteOwnedBytes(pathCapacity, scratchCapacity) + AlignArray(256L);
@@ -1579,6 +1584,7 @@ public sealed partial class LinuxOwnedFileStaging : IDisposable, IVoxelAuthority
                 _publicationName = null;
                 _backupName = null;
                 _backupStageName = null;
+                _control?.Dispose();
             }
             // The storage reservation is released only once disposal got past the pending check
             // above.
