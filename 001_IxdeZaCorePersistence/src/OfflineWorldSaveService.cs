@@ -782,8 +782,8 @@ namespace IxdeZa.Core.Persistence
         /// <summary>
         /// Does nothing in legacy mode. Refuses to retire while a view, an operation or host
         /// custody is pending. Buffers holding save bytes are zeroed before they are dropped. The
-        /// storage payment is released last, under _ownedBusy, so a nested call made during that
-        /// release is rejected.
+        /// storage payment, then the control payment (on the first call only), is released last,
+        /// under _ownedBusy, so a nested call made during that release is rejected.
         /// </summary>
         public void Dispose()
         {
@@ -797,6 +797,7 @@ namespace IxdeZa.Core.Persistence
                     throw new InvalidOperationException(
                         "Owned I/O custody or uncertainty remains unresolved.");
             }
+            IDisposable? control = _ownedRetired ? null : _ownedControl;
             _ownedRetired = true; _ownedReady = false;
             if (_ownedEncoded != null) Array.Clear(_ownedEncoded, 0, _ownedEncoded.Length);
             if (_ownedBaselineDigestBytes != null) Array.Clear(_ownedBaselineDigestBytes, 0, _ownedBaselineDigestBytes.Length);
@@ -816,7 +817,7 @@ namespace IxdeZa.Core.Persistence
             _ownedBaseProvenance = _ownedNextProvenance = default;
             DropOwnedHasher();
             _ownedBusy = true;
-            try { _ownedStorage?.Dispose(); _ownedStorage = null; }
+            try { _ownedStorage?.Dispose(); _ownedStorage = null; control?.Dispose(); }
             finally { _ownedBusy = false; }
         }
 
@@ -2759,6 +2760,7 @@ namespace IxdeZa.Core.Persistence
                     _snapshots.Add(snapshot.Chunk, snapshot);
                     revisions.RestoreRevision(snapshot.Chunk, snapshot.Revision, false);
                 }
+                _crops = CopyCrops(package.Image);
                 AdoptBaselineFamily(package.Image);
             }
         }
