@@ -1142,6 +1142,7 @@ public sealed class OwnedSaveIoCustodyHost : IDisposable, IVoxelAuthorityProofBu
                 // The channel is disposed with the host, including one passed in through the
                 // testing factory.
                 _channel.Dispose();
+                _control.Dispose();
             }
 
             // Runs on every call, not only the first, so the storage payment is released even on a
