@@ -1612,7 +1612,8 @@ public sealed partial class AbilityAuthority
     public AbilityExecutionPlan GetExecutionPlan(AbilityInvocation invocation)
     {
         if (invocation.IsAuthored)
-            return GetExecutionPlan(invocation.AuthoredAbility);
+            return _packSet.TryGetAbility(invocation.AuthoredAbility, out _)
+                ? GetExecutionPlan(invocation.AuthoredAbility) : null;
         if (_formulaAuthority != null
                 && _formulaAuthority.TryGetCompiled(
                     invocation.FormulaId, out CompiledAbilityFormula compiled)
