@@ -362,7 +362,7 @@ namespace IxdeZa.Core.Simulation
 
             // 5. Hard Budget Enforcement (Potency, Reach, Cost and Cooldown)
             int totalActions = 0;
-            ushort totalPotency = 0;
+            long totalPotency = 0;
             uint maxReach = 0;
             int baseCost = 0;
             uint scaledCooldown = 0;
@@ -374,10 +374,9 @@ namespace IxdeZa.Core.Simulation
                     if (def4.Category == FormulaPieceCategory.Action || def4.Category == FormulaPieceCategory.Effect)
                     {
                         totalActions++;
-                        // Negative literals add nothing. Because of checked, a literal above 65535
-                        // or a running total above 65535 throws OverflowException instead of
-                        // adding a diagnostic.
-                        totalPotency = checked((ushort)(totalPotency + (ushort)Math.Max(0, cell.LiteralValue)));
+                        // Negative literals add nothing. A total above 65535 is reported as
+                        // PotencyExceeded.
+                        totalPotency += Math.Max(0, cell.LiteralValue);
                     }
 
                     // Each ApplyCost or ApplyCooldown piece adds 10 to both cost and cooldown, and
@@ -405,7 +404,7 @@ namespace IxdeZa.Core.Simulation
             {
                 diagnostics.Add(new FormulaDiagnostic(FormulaDiagnosticCode.ComplexityExceeded, new FormulaCoordinate(0, 0), 0));
             }
-            if (totalPotency > context.Budget.MaximumPotency)
+            if (totalPotency > ushort.MaxValue || (ushort)totalPotency > context.Budget.MaximumPotency)
             {
                 diagnostics.Add(new FormulaDiagnostic(FormulaDiagnosticCode.PotencyExceeded, new FormulaCoordinate(0, 0), 0));
             }
@@ -533,7 +532,7 @@ namespace IxdeZa.Core.Simulation
                 (ushort)compiledOperations.Count,
                 footprintWidth,
                 footprintHeight,
-                totalPotency,
+                (ushort)totalPotency,
                 maxReach,
                 baseCost,
                 cooldownDef.DurationTicks
