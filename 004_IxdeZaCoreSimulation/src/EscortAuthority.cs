@@ -329,7 +329,7 @@ namespace IxdeZa.Core.Simulation
             // Revival restores half of max health, rounded down but at least 1, for example 100
             // gives 50 and 1 gives 1.
             session.CurrentHealth = Math.Max(1, session.Definition.MaxHealth / 2);
-            session.State = EscortState.Moving;
+            session.State = session.AssignedPlayer.IsValid ? EscortState.Moving : EscortState.Waiting;
             session.RecoveryTimeRemaining = 0f;
             session.LeashTimer = 0f;
             return true;
