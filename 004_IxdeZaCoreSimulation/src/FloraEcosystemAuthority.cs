@@ -485,6 +485,7 @@ public sealed class FloraEcosystemAuthority
             }
 
             writes.Add(new VoxelWrite(above, VoxelValue.Empty));
+            _trackedFlora.Remove(above);
             current = above;
         }
 
@@ -507,8 +508,8 @@ public sealed class FloraEcosystemAuthority
             current = below;
         }
 
-        // Only a tracker keyed exactly at the broken address is dropped, and this happens even
-        // when no writes are produced.
+        // A tracker keyed at the broken address is dropped, and this happens even when no writes
+        // are produced. Trackers at cleared upward voxels were dropped during the scan.
         _trackedFlora.Remove(brokenAddress);
         cascadeWrites = writes;
         // cascadeWrites is never null; false means the list is empty.
