@@ -78,7 +78,7 @@ public sealed class SettlementAuthority
             return false;
         }
 
-        if (_disabledServiceMasks.TryGetValue(handle, out var disabled) && disabled.HasFlag(service))
+        if (_disabledServiceMasks.TryGetValue(handle, out var disabled) && (disabled & service) != SettlementServiceKind.None)
         {
             return false;
         }
