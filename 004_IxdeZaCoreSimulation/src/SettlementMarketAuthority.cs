@@ -267,7 +267,6 @@ public sealed partial class SettlementMarketAuthority
 
         // Advance market trade revision strictly
         market.Revision = NextRevision(market.Revision);
-        market.LastUpdatedTick = currentTick;
 
         result = new MarketTradeResult(
             MarketTradeStatus.Success,
