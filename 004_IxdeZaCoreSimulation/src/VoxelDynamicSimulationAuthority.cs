@@ -543,6 +543,9 @@ public sealed class VoxelDynamicSimulationAuthority
 
                 if (TryStepFall(address, out var fallWrites))
                 {
+                    // A move touching a cell already written this pass is skipped whole.
+                    if (AnyResolved(fallWrites, resolvedAddresses))
+                        continue;
                     foreach (var w in fallWrites)
                     {
                         // Each address is written at most once per pass; the first write wins and
@@ -557,6 +560,8 @@ public sealed class VoxelDynamicSimulationAuthority
 
                 if (TryStepSlide(address, out var slideWrites))
                 {
+                    if (AnyResolved(slideWrites, resolvedAddresses))
+                        continue;
                     foreach (var w in slideWrites)
                     {
                         if (resolvedAddresses.Add(w.Address))
@@ -619,5 +624,16 @@ public sealed class VoxelDynamicSimulationAuthority
         writes = allWrites;
         // The count always equals writes.Count.
         return allWrites.Count;
+    }
+
+    private static bool AnyResolved(IReadOnlyList<VoxelWrite> moveWrites, HashSet<VoxelAddress> resolved)
+    {
+        foreach (var w in moveWrites)
+        {
+            if (resolved.Contains(w.Address))
+                return true;
+        }
+
+        return false;
     }
 }
