@@ -103,7 +103,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
                     {
                         lock (gate)
                         {
-                            currentReservedLogicalBytes = 0;
+                            currentReservedLogicalBytes -= bytes;
                             global?.Dispose();
                         }
                     });
