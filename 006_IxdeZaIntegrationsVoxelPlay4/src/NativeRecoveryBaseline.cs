@@ -404,6 +404,7 @@ public sealed class NativeRecoveryBackendPreparation:IDisposable
   // A null or foreign ticket is ignored. This lets Dispose pass _issuer even when nothing is
   // staged.
   if(ticket is null||!ReferenceEquals(_issuer,ticket))return;
+  if(ReferenceEquals(_aggregateIssuer,ticket))throw new InvalidOperationException("Enrolled issuer ticket requires aggregate abort.");
   _issuer!.Dispose();_issuer=null;
  }
  public void RequireJournal(INativeBaselineBoundJournal journal)
