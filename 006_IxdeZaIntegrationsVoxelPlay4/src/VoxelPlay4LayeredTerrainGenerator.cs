@@ -17,6 +17,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
         private Action<VoxelPlayEnvironment, int, bool> _capturedSkyGuard;
         private bool _capturedSkyClosed;
         private ICanonicalChunkPaintScope _canonicalPaintScope;
+        private readonly object _stepsSwapLock = new object();
 
         internal void InstallCanonicalPaintScope(ICanonicalChunkPaintScope scope)
         {
@@ -210,6 +211,8 @@ namespace IxdeZa.Integrations.VoxelPlay4
                 return;
             }
             if (!isInitialized) Initialize();
+            lock (_stepsSwapLock)
+            {
             var steps = Steps;
             bool hasVariantHeight = false;
             if (steps != null)
@@ -232,6 +235,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
             }
             try { Steps = sequenceProbe; base.GetHeightAndMoisture(x, z, out altitude, out moisture); }
             finally { Steps = steps; }
+            }
         }
 
         internal static bool RequiresNativeCompletion(VoxelPlayEnvironment environment, VoxelChunk chunk)
