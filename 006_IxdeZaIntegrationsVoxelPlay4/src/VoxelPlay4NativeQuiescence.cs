@@ -118,10 +118,12 @@ namespace IxdeZa.Integrations.VoxelPlay4
                     "Cannot resume from a native quiescence callback.");
                 // _closed is set only after Resume returns. If Resume throws, the request stays
                 // open and the owner is left in RecoveryRequired.
+                bool recovery=_owner.State==VoxelPlay4NativeQuiescenceState.RecoveryRequired;
                 _owner.State=VoxelPlay4NativeQuiescenceState.Resuming;
                 _owner._inCallback=true;
                 try{_drain.Resume();_closed=true;
-                    _owner.State=VoxelPlay4NativeQuiescenceState.Running;}
+                    _owner.State=recovery?VoxelPlay4NativeQuiescenceState.RecoveryRequired:
+                        VoxelPlay4NativeQuiescenceState.Running;}
                 catch
                 {
                     _owner.State=VoxelPlay4NativeQuiescenceState.RecoveryRequired;
