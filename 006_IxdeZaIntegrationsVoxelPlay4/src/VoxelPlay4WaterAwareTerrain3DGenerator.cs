@@ -1520,7 +1520,14 @@ namespace IxdeZa.Integrations.VoxelPlay4
             _prefetchPeek = new Vector3Int[PrefetchPeek];
             for (int i = 0; i < PrefetchSlots; i++)
             {
-                ColumnJob job = new ColumnJob { Clone = CreateWorkerClone() };
+                ColumnJob job;
+                try { job = new ColumnJob { Clone = CreateWorkerClone() }; }
+                catch (Exception)
+                {
+                    DisposeColumnPrefetch();
+                    _prefetchRefusal = "worker clone did not initialize";
+                    return false;
+                }
                 // Each clone must also support split recovery with replay; otherwise prefetch
                 // stays off for this generator.
                 if (!job.Clone.CanSplitColumnRecovery(out split) || !split || !job.Clone.PrepareColumnReplayArguments())
@@ -3774,7 +3781,7 @@ namespace IxdeZa.Integrations.VoxelPlay4
             if (_farSurfaceScratch == null || _farSurfaceScratch.Length < stepCount) _farSurfaceScratch = new float[stepCount];
             // Example: altitude 0.25 at maxHeight 256 scans down to height 64 and returns the
             // recovered height divided by 256.
-            altitude = RecoverMissedSurface(x, z, altitude * maxHeight, _farSurfaceScratch) / maxHeight;
+            altitude = (RecoverMissedSurface(x, z, altitude * maxHeight + groundOffset.y, _farSurfaceScratch) - groundOffset.y) / maxHeight;
             }
         }
 
