@@ -149,7 +149,7 @@ namespace IxdeZa.Packs.Isekai.Runtime
         /// <summary>The abyss' soil: deep rock toward the core, ash toward the rim.</summary>
         public static ContentKey SoilVoxel(float weight)
         {
-            return weight > ShadowShare ? AshVoxel : DeepRockVoxel;
+            return weight > ShadowShare ? DeepRockVoxel : AshVoxel;
         }
 
         /// <summary>Whether a column is blighted: always at the core, never outside, and in
