@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Kernel;
@@ -36,7 +37,7 @@ namespace IxdeZa.Packs.BuiltIn
                 if (!byKey.TryGetValue(door.ClosedKey, out source)) throw new InvalidOperationException("Door source voxel is missing: " + door.ClosedKey);
                 // The fingerprint covers schema, both keys, the closed source's hash and yaw (-90
                 // gives "yaw=-90"), so changing any of these changes every open state's hash.
-                var material = Schema + "|" + door.ClosedKey.Value + "|" + door.OpenKey.Value + "|" + source.SourceHash + "|yaw=" + door.OpenYawDegrees;
+                var material = Schema + "|" + door.ClosedKey.Value + "|" + door.OpenKey.Value + "|" + source.SourceHash + "|yaw=" + door.OpenYawDegrees.ToString(CultureInfo.InvariantCulture);
                 yield return new ContentDeclaration(door.OpenKey, ContentKind.Voxel, 1, Hash256.Compute(Encoding.UTF8.GetBytes(material)), Array.Empty<ContentKey>());
             }
         }
