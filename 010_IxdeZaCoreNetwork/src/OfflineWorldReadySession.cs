@@ -1327,6 +1327,12 @@ public sealed class OfflineWorldReadySession : IDisposable
                         "The fenced inventory does not contain the requested removal quantity in the target slot.",
                         nameof(mutation));
                 }
+                if (result.Quantity != originalStack.Quantity - mutation.Quantity)
+                {
+                    throw new ArgumentException(
+                        "A staged Creative removal result must leave the fenced quantity less the requested quantity.",
+                        nameof(result));
+                }
                 // Every slot other than the target must be identical to the fenced generation.
                 for (int slot = 0; slot < stagedSnapshot.SlotCount; slot++)
                 {
