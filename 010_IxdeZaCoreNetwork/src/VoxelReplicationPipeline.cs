@@ -244,14 +244,15 @@ namespace IxdeZa.Core.Network
             // _snapshots.
             if (_busy || _uses != 0) throw new InvalidOperationException("Snapshot directory operation is active.");
             _busy = true;
+            var wasRetired = _retired;
             try
             {
                 _retired = true;
                 _ready = false;
                 _snapshots = null;
                 PayloadBytes = 0;
-                _storage?.Dispose();
-                _storage = null;
+                try { _storage?.Dispose(); _storage = null; }
+                finally { if (!wasRetired) _controlPayment?.Dispose(); }
             }
             finally { _busy = false; }
         }
@@ -556,6 +557,7 @@ namespace IxdeZa.Core.Network
             // Refused mid-Apply because the store commit is still reading _capture.
             if (_active)
                 throw new InvalidOperationException("Session request is active.");
+            var wasRetired = _retired;
             _retired = true;
             _ready = false;
             _coordinates = null;
@@ -564,8 +566,8 @@ namespace IxdeZa.Core.Network
             try { _store.Dispose(); }
             finally
             {
-                _storage?.Dispose();
-                _storage = null;
+                try { _storage?.Dispose(); _storage = null; }
+                finally { if (!wasRetired) _control.Dispose(); }
             }
         }
 
