@@ -247,7 +247,7 @@ namespace IxdeZa.Bootstrap
                     int x = baseX + lx, z = baseZ + lz;
                     float weight = IsekaiAbyss.Weight(x + 0.5, z + 0.5);
                     if (!IsekaiAbyss.IsBlighted(x, z, weight)) continue;
-                    var turf = _surface[Slot(x, z, weight)];
+                    var turf = _surface[Slot(x, z, weight)] ?? _surface[0];
                     var soil = weight > 0.6f ? _deepRock : _ash;
 
                     // True while the cell above is open (air, or foliage just cleared). It starts
