@@ -467,7 +467,7 @@ namespace IxdeZa.Bootstrap
                         _report.soakChecks++; _report.soakElapsedSeconds = Time.realtimeSinceStartupAsDouble - _firstMutationStartedAt; _report.mutatedRows = expected; _report.revision = _replication.ClientObserverRevision;
                         // Progress is written beside the report each second, so a long soak leaves
                         // partial results if the process dies.
-                        File.WriteAllText(_path + ".progress.json", UnityEngine.JsonUtility.ToJson(_report, true));
+                        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))); File.WriteAllText(_path + ".progress.json", UnityEngine.JsonUtility.ToJson(_report, true));
                     }
                     catch (Exception exception) { Finish(false, exception.ToString()); yield break; }
                     yield return new WaitForSecondsRealtime(1f);
