@@ -309,7 +309,7 @@ namespace IxdeZa.Bootstrap
                 measured > 0.15f ? 1f : 0f, 0.2f);
             // Home counts only within 2 units of the lair with the walker stopped, or with no
             // walker at all. Until then it keeps healing on the way.
-            if (homeWeight.magnitude >= 2f && (Animal.Walker == null || Animal.Walker.Going)) return;
+            if (homeWeight.magnitude >= 2f && Animal.Walker != null && Animal.Walker.Going) return;
             Animal.Health = MaxHealth;
             // Phase and the entered phase reset together, so the next fight re-enters every phase.
             Phase = 0;
