@@ -552,7 +552,7 @@ namespace IxdeZa.Bootstrap
                 _leftFore = Bone("leftforearm");
                 if (_leftFore != null)
                 {
-                    _restLeftFore = _leftFore.localRotation;
+                    _restLeftFore = RestLocal("leftforearm").rotation;
                 }
             }
 
