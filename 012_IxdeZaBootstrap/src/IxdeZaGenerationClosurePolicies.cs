@@ -139,8 +139,8 @@ namespace IxdeZa.Bootstrap
             if (type == typeof(int)) { Add(rows, path, "i32", ((int)value).ToString(CultureInfo.InvariantCulture), resolver, expected); return; }
             // Enums are recorded by numeric value, not by name.
             if (type.IsEnum) { Add(rows, path, "enum:" + type.FullName, Convert.ToInt64(value).ToString(CultureInfo.InvariantCulture), resolver, expected); return; }
-            // Strings and non-serializable types are rejected.
-            if (!type.IsSerializable || type == typeof(string)) throw new InvalidDataException("Unsupported serialized policy field: " + path + " / " + type.FullName);
+            // Strings, other primitives and non-serializable types are rejected.
+            if (!type.IsSerializable || type == typeof(string) || type.IsPrimitive) throw new InvalidDataException("Unsupported serialized policy field: " + path + " / " + type.FullName);
             Add(rows, path, "object", type.FullName, resolver, expected);
             foreach (var field in Fields(type)) AddTree(rows, path + "." + field.Name, field.FieldType, field.GetValue(value), depth + 1, resolver, expected);
         }
