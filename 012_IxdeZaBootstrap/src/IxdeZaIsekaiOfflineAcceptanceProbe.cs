@@ -149,15 +149,17 @@ namespace IxdeZa.Bootstrap
             }
 
             IxdeZaIsekaiAcceptanceReport report = null;
+            Exception phaseError = null;
             if (_options.Phase == "initial")
-                yield return RunInitialPhase(root, r => report = r);
+                yield return RunGuarded(RunInitialPhase(root, r => report = r), e => phaseError = e);
             else
-                yield return RunRestorePhase(root, r => report = r);
+                yield return RunGuarded(RunRestorePhase(root, r => report = r), e => phaseError = e);
+            if (phaseError != null) UnityEngine.Debug.LogException(phaseError);
 
             // The report stays null if the phase ends without calling onComplete. A failure report
             // is then written instead.
             if (report == null)
-                report = new IxdeZaIsekaiAcceptanceReport { role = "offline-" + _options.Phase, success = false, complete = false, failure = "Acceptance phase failed to complete.", timestampUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture), processId = Process.GetCurrentProcess().Id };
+                report = new IxdeZaIsekaiAcceptanceReport { role = "offline-" + _options.Phase, success = false, complete = false, failure = phaseError != null ? "Acceptance phase failed: " + phaseError.Message : "Acceptance phase failed to complete.", timestampUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture), processId = Process.GetCurrentProcess().Id };
 
             // The screenshot is taken before the report is written, and writing the report is the
             // last step before exiting.
@@ -168,6 +170,32 @@ namespace IxdeZa.Bootstrap
             File.WriteAllText(_options.ReportPath, json);
             // The process exits with 0 only when the report says success, and with 1 otherwise.
             Exit(report.success ? 0 : 1);
+        }
+
+        private static IEnumerator RunGuarded(IEnumerator routine, Action<Exception> onError)
+        {
+            var stack = new Stack<IEnumerator>();
+            stack.Push(routine);
+            while (stack.Count > 0)
+            {
+                object current = null;
+                bool failed = false, finished = false;
+                try
+                {
+                    if (!stack.Peek().MoveNext()) finished = true;
+                    else current = stack.Peek().Current;
+                }
+                catch (Exception e)
+                {
+                    failed = true;
+                    foreach (var pending in stack) (pending as IDisposable)?.Dispose();
+                    onError(e);
+                }
+                if (failed) yield break;
+                if (finished) { stack.Pop(); continue; }
+                if (current is IEnumerator nested) stack.Push(nested);
+                else yield return current;
+            }
         }
 
         private IEnumerator WaitForSaveProducers(IxdeZaOfflineCompositionRoot root)
