@@ -125,7 +125,7 @@ namespace IxdeZa.Bootstrap
 
         public static IxdeZaMiningFeedback For(GameObject owner)
         {
-            return owner.GetComponent<IxdeZaMiningFeedback>() ??
+            return owner.TryGetComponent(out IxdeZaMiningFeedback feedback) ? feedback :
                    owner.AddComponent<IxdeZaMiningFeedback>();
         }
 
