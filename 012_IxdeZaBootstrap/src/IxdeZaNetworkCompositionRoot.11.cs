@@ -149,7 +149,7 @@ namespace IxdeZa.Bootstrap
             ulong actorId,
             string resumeToken)
         {
-            // The replica lifecycle is built lazily because a Starting transition disposes it. If
+            // The replica lifecycle is built lazily because a Stopped transition disposes it. If
             // the environment or backend is missing it stays null, and the next acceptance tries
             // again.
             if (_clientReplicaLifecycle == null &&
@@ -284,10 +284,10 @@ namespace IxdeZa.Bootstrap
 
         private void HandleClientConnectionState(ClientConnectionStateArgs args)
         {
-            // Only the Starting transition tears down per-connection client state, so each new
+            // Only the Stopped transition tears down per-connection client state, so each new
             // attempt begins with no replica lifecycle, no cached recovery snapshots and no
             // leftover attachment, projectile, portal or audio presentation.
-            if (args.ConnectionState != LocalConnectionState.Starting)
+            if (args.ConnectionState != LocalConnectionState.Stopped)
             {
                 return;
             }
@@ -360,7 +360,7 @@ namespace IxdeZa.Bootstrap
 
         /// <summary>
         /// Skips zero on wraparound, so this method never produces generation 0; after the maximum
-        /// value the next generation is 1. Every Starting transition and every accepted session
+        /// value the next generation is 1. Every Stopped transition and every accepted session
         /// advances it, so callbacks tagged with an older generation no longer match.
         /// </summary>
         private void AdvanceClientSessionGeneration()
@@ -386,7 +386,7 @@ namespace IxdeZa.Bootstrap
 
             _clientSessionAccepted = false;
             // The accepted flag is cleared first, so if this attempt ends before acceptance the
-            // Starting handler shows a connection failure.
+            // Stopped handler shows a connection failure.
             if (!_networkManager.ClientManager.StartConnection(
                     Address,
                     Port))
