@@ -265,6 +265,7 @@ namespace IxdeZa.Bootstrap
             _report.localTick = _network.TimeManager.LocalTick;
             _report.inventoryReady = _root.ClientInventory != null;
             _report.elapsed = Time.realtimeSinceStartupAsDouble;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             System.IO.File.WriteAllText(_path + ".diagnostics.json", JsonUtility.ToJson(_report, true));
         }
 
