@@ -621,9 +621,10 @@ namespace IxdeZa.Bootstrap
                 {
                     inAnyZone = true;
                     // Travel fires only within 1.2 of the portal point, and only once the actor
-                    // has been outside every zone since the last trip.
+                    // has been outside every zone since the last attempt.
                     if (distanceSquared <= 1.2 * 1.2 && _actorExitedPortalZone)
                     {
+                        _actorExitedPortalZone = false;
                         _portalInteractionTarget = new PortalInteractionTarget(candidate.Key, Math.Sqrt(distanceSquared));
                         TryExecutePortalInteraction();
                         return;
