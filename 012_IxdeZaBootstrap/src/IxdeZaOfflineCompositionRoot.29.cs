@@ -198,7 +198,9 @@ namespace IxdeZa.Bootstrap {
                     }
                 }
                 if (result.IsSuccess) {
-                    _chunkRevisions.CommitAccepted(coord);
+                    if (_chunkRevisions != null) {
+                        _chunkRevisions.CommitAccepted(coord);
+                    }
                     _structureProgress++;
                 }
                 profile.CommitMs += StructureElapsedMs(commitStart);
