@@ -92,7 +92,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         if (!VoxelCallers.TryRead(standing, out var current)) return false;
         // A crop past Seed already occupies the crown, and sowing would overwrite it.
         if (_farmingAuthority.TryGetCrop(crown, out var crownCrop)
-            && crownCrop.Stage != CropStage.Seed)
+            && crownCrop.Stage > CropStage.Seed)
             return false;
         // A crown holding anything but a crop look or village growth is treated as built on and is
         // left alone.
@@ -115,7 +115,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         if (!CommitVillageFieldWrites()) return false;
 
         var tick = (uint)CurrentAbilityTick;
-        if (_farmingAuthority.TryPrepareSoil(_actor, standing, tick, ContentHandle.Invalid, tilled).IsAccepted
+        if (_farmingAuthority.TryPrepareSoil(_actor, crown, tick, ContentHandle.Invalid, tilled).IsAccepted
             && _farmingAuthority.TryPlant(
                 _actor,
                 crown,
@@ -327,13 +327,14 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
         if (!_farmingAuthority.TryGetCrop(crown, out var crop) || crop.Stage != CropStage.Mature) return;
         if (!_farmingAuthority.TryHarvest(_actor, crown, (uint)CurrentAbilityTick, out var yield).IsAccepted)
             return;
-        _farmingAuthority.TrySettleHarvest(_actor, crown, (uint)CurrentAbilityTick, CropStage.Vegetative);
+        _farmingAuthority.TrySettleHarvest(_actor, crown, (uint)CurrentAbilityTick, CropStage.Seed);
         VillageRiceStore += yield;
         PaddyHarvests++;
         // The cell is sown again right away. If that is refused, the crown voxel is cleared and
         // the chunk revision bumped so the empty cell is recorded.
         if (!SowPaddyCell(work.Paddy, work.X, work.Z))
         {
+            _farmingAuthority.TryRemoveCrop(crown);
             VoxelCallers.Commit(work.Address.Chunk,
                 new[] { new VoxelWrite(work.Address, VoxelValue.Empty) });
             _chunkRevisions.CommitAccepted(work.Address.Chunk);
