@@ -357,14 +357,22 @@ namespace IxdeZa.Bootstrap
             {
                 return;
             }
-            // The held list is copied and cleared before re-dropping, because DropItemsAt can
+            if (!TryEnterTemplateRootSceneMutation()) return;
+            // The held list is copied and cleared before re-dropping, because DropItemsAtCore can
             // append to _heldDrops again when an id still cannot be allocated. Iterating
             // _heldDrops directly would then modify it mid-loop.
             var ready = new List<(ContentKey Item, int Count, Vector3 Spot)>(_heldDrops);
             _heldDrops.Clear();
-            foreach (var (item, count, spot) in ready)
+            try
             {
-                DropItemsAt(new List<(ContentKey, int)> { (item, count) }, spot);
+                foreach (var (item, count, spot) in ready)
+                {
+                    DropItemsAtCore(new List<(ContentKey, int)> { (item, count) }, spot);
+                }
+            }
+            finally
+            {
+                ExitTemplateRootSceneMutation();
             }
             if (_heldDrops.Count == 0)
             {
@@ -563,7 +571,7 @@ namespace IxdeZa.Bootstrap
                 return;
             }
             elapsed = Math.Min(elapsed, WorkstationCatchUpLimitSeconds);
-            var batches = AdvanceWorkstations((ulong)(elapsed * StructureSiteFrameBudgetMs)); // 20 ticks per second
+            var batches = AdvanceWorkstations((ulong)(elapsed * WorkstationTicksPerSecond));
             Debug.Log("IXDEZA_WORKSTATION caught up seconds=" + elapsed + " batches=" + batches
                 + " stations=" + HoldingWorkstationCount);
         }
