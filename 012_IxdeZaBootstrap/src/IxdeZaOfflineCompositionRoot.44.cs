@@ -367,6 +367,10 @@ public sealed partial class IxdeZaOfflineCompositionRoot : MonoBehaviour, IHotba
                         yield break;
                     }
                     yield return null;
+                    if (attemptEpoch != _runtimeAttemptEpoch)
+                    {
+                        yield break;
+                    }
                 }
             }
             if (_identityNewPreparation is not null &&
