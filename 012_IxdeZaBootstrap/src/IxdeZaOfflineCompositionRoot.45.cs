@@ -54,8 +54,9 @@ namespace IxdeZa.Bootstrap
             // built backend.
             var voxelBindings = new List<VoxelPlay4Binding>(
                 _packBindings.VoxelBindings);
-            _blockAudio = GetComponent<IxdeZaBlockAudio>() ??
-                gameObject.AddComponent<IxdeZaBlockAudio>();
+            _blockAudio = GetComponent<IxdeZaBlockAudio>();
+            if (_blockAudio == null)
+                _blockAudio = gameObject.AddComponent<IxdeZaBlockAudio>();
             _blockAudio.Configure(_content, voxelBindings, environment);
             _voxelVfx = IxdeZaVoxelVfx.For(gameObject);
             _voxelVfx.Configure(
