@@ -84,8 +84,8 @@ namespace IxdeZa.Bootstrap
             // Reuse an existing host component so a second rebind on the same object does not
             // stack components.
             IxdeZaOfflineAgentHost owner =
-                host.GetComponent<IxdeZaOfflineAgentHost>() ??
-                host.AddComponent<IxdeZaOfflineAgentHost>();
+                host.GetComponent<IxdeZaOfflineAgentHost>();
+            if (owner == null) owner = host.AddComponent<IxdeZaOfflineAgentHost>();
             owner.Run(this, actor, compose, offset, true);
             return owner;
         }
@@ -305,8 +305,8 @@ namespace IxdeZa.Bootstrap
                     // Read the share before StopDrawing: StopDrawing zeroes _bowHeld and clears
                     // _bowDrawing, after which BowDrawShare reads 0.
                     float released = BowDrawShare;
-                    StopDrawing();
                     if (BowDrawRule.CanLoose(released)) Loose(released);
+                    StopDrawing();
                 }
             }
 
