@@ -868,8 +868,9 @@ namespace IxdeZa.Bootstrap
                             ResolveAbility(quickReadAbilityId, out var quickReadAbility) &&
                             _authority.TryStartAbility(_actor, quickReadAbility);
                         decimal expectedRange = toolPickupWasAttempted ? 0.75m : 0.13m;
-                        if (IntegrationQuery("self", ".conditions.actor.speed", out var speedText))
-                            TryParseFixedPointDecimal(speedText, out speedRank);
+                        if (IntegrationQuery("self", ".conditions.actor.speed", out var speedText) &&
+                            TryParseFixedPointDecimal(speedText, out int parsedSpeed) && parsedSpeed > 0)
+                            speedRank = parsedSpeed;
                         // The pickup timeout is derived from range and speed. With range 0.13 and
                         // speed 10: (3 + 0.013 / 0.05) × 0.05 + 0.5 = 0.663 s. With range 0.75 it
                         // is 0.725 s.
