@@ -123,7 +123,7 @@ public sealed partial class IxdeZaOfflineCompositionRoot {
             // A hosted job with no settled chunk list yet cannot be checked, so it is treated as
             // writing.
             if (!job.Settled || job.Chunks == null) return true;
-            for (int index = job.Cursor; index < job.Chunks.Count - 1; index++) {
+            for (int index = job.Cursor; index < job.Chunks.Count; index++) {
                 var chunk = job.Chunks[index];
                 // Chunks more than one away from the arrival chunk on X or Z are ignored, which
                 // leaves a 3x3 column.
