@@ -579,7 +579,7 @@ namespace IxdeZa.Bootstrap
             }
 
             // Chunk requests are issued only after the batch is disposed.
-            if (requestChunks)
+            if (requestChunks && _timedProjectileReadiness != null)
                 _timedProjectileReadiness.RequestCapturedChunks();
             return string.IsNullOrEmpty(notReadyMessage);
         }
