@@ -199,10 +199,11 @@ namespace IxdeZa.Bootstrap
         internal void Delete(string worldSlot)
         {
             string slot = ValidateWorldSlot(worldSlot);
-            // Only the exact stored slot is accepted. Surrounding spaces, a trailing dot or "~"
-            // are refused, because Windows can resolve such names to a different directory.
+            // Only the exact stored slot is accepted. Surrounding spaces, a trailing dot or a "~"
+            // name short enough to be an 8.3 short name are refused, because Windows can resolve
+            // such names to a different directory.
             if (!string.Equals(slot, worldSlot, StringComparison.Ordinal) ||
-                slot.EndsWith(".", StringComparison.Ordinal) || slot.Contains("~"))
+                slot.EndsWith(".", StringComparison.Ordinal) || (slot.Contains("~") && slot.Length <= 12))
                 throw new ArgumentException("Deletion requires an exact, unaliased catalog slot.", nameof(worldSlot));
             string directory = ResolveContainedDirectory(slot, true);
             // This first check refuses an unsuitable slot before any lock file is created.
