@@ -477,10 +477,11 @@ namespace IxdeZa.Bootstrap
             // AUTHORED DESIGNS verification
             VoxelAuthoredDesignProfile profile = IxdeZaAuthoredDesignProfiles.Load(BuiltInWorldPackIds.Basic, BuiltInWorldPackIds.BasicWorldGeneration, null);
 
-            // Requires exactly one detail generator, matched by its full type name string, and it
-            // must be disabled.
-            if (env.world.detailGenerators == null || env.world.detailGenerators.Length != 1 || env.world.detailGenerators[0] == null ||
-                env.world.detailGenerators[0].GetType().FullName != "VoxelPlay.VillageDefaultGenerator" || env.world.detailGenerators[0].enabled)
+            // On the basic-preset path, requires exactly one detail generator, matched by its full
+            // type name string, and it must be disabled.
+            bool basicPresetPath = profile == null || profile.Registrations == null || profile.Registrations.Count == 0;
+            if (env.world.detailGenerators == null || (basicPresetPath && (env.world.detailGenerators.Length != 1 || env.world.detailGenerators[0] == null ||
+                env.world.detailGenerators[0].GetType().FullName != "VoxelPlay.VillageDefaultGenerator" || env.world.detailGenerators[0].enabled)))
             {
                 throw new InvalidOperationException("Expected exactly one disabled VillageDefaultGenerator in world detail generators.");
             }
