@@ -114,12 +114,17 @@ namespace IxdeZa.Bootstrap
             foreach (MeshRenderer candidate in _scan) _builder.Add(candidate);
 
             var consumed = new HashSet<MeshRenderer>();
+            foreach (var pair in _builder.Groups)
+                if (pair.Value.Sources.Count >= 2)
+                    foreach (MeshRenderer source in pair.Value.Sources) consumed.Add(source);
             int groupIndex = 0;
             Matrix4x4 rootToWorld = root.localToWorldMatrix;
             foreach (var pair in _builder.Groups)
             {
-                // A group with one source would save no draw calls, so it stays as it is.
-                if (pair.Value.Sources.Count < 2) continue;
+                // A group with one source would save no draw calls, so it stays as it is unless
+                // its renderer is hidden because another of its submeshes is merged.
+                if (pair.Value.Sources.Count < 2 &&
+                    (pair.Value.Sources.Count == 0 || !consumed.Contains(pair.Value.Sources[0]))) continue;
                 // Merged holders are reused by index and are only created when there are more
                 // groups than before.
                 if (groupIndex == _merged.Count) _merged.Add(CreateMerged());
