@@ -21,9 +21,12 @@ namespace IxdeZa.Bootstrap
   public IReadOnlyList<SourceAsset> SourceAssets=>Array.AsReadOnly(sourceAssets??Array.Empty<SourceAsset>());
   public void ReplacePreparedInventory(IEnumerable<NativeSource> sources,IEnumerable<TextureImporter> importers,IEnumerable<SourceAsset> assets)
   {if(sources==null||importers==null||assets==null)throw new ArgumentNullException("Prepared metadata inventories are required.");
-   nativeSources=sources.Select(source=>new NativeSource{path=source.path,sha256=source.sha256}).ToArray();
-   textureImporters=importers.Select(row=>new TextureImporter{assetIdentity=row.assetIdentity,importerJsonSha256=row.importerJsonSha256}).ToArray();
-   sourceAssets=assets.Select(row=>new SourceAsset{assetIdentity=row.assetIdentity,sha256=row.sha256}).ToArray();Validate();}
+   var newSources=sources.Select(source=>new NativeSource{path=source.path,sha256=source.sha256}).ToArray();
+   var newImporters=importers.Select(row=>new TextureImporter{assetIdentity=row.assetIdentity,importerJsonSha256=row.importerJsonSha256}).ToArray();
+   var newAssets=assets.Select(row=>new SourceAsset{assetIdentity=row.assetIdentity,sha256=row.sha256}).ToArray();
+   var oldSources=nativeSources;var oldImporters=textureImporters;var oldAssets=sourceAssets;
+   nativeSources=newSources;textureImporters=newImporters;sourceAssets=newAssets;
+   try{Validate();}catch{nativeSources=oldSources;textureImporters=oldImporters;sourceAssets=oldAssets;throw;}}
   /// <summary>
   /// Returns null when no row matches. Two matching rows would make SingleOrDefault throw, which is
   /// why Validate rejects repeated identities.
