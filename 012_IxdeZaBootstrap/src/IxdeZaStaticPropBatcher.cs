@@ -55,7 +55,8 @@ namespace IxdeZa.Bootstrap
 
         public static IxdeZaStaticPropBatcher For(GameObject host)
         {
-            return host.GetComponent<IxdeZaStaticPropBatcher>() ?? host.AddComponent<IxdeZaStaticPropBatcher>();
+            IxdeZaStaticPropBatcher existing = host.GetComponent<IxdeZaStaticPropBatcher>();
+            return existing != null ? existing : host.AddComponent<IxdeZaStaticPropBatcher>();
         }
 
         public int BatchedChunkCount { get; private set; }
