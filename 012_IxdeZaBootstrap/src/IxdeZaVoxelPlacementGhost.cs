@@ -50,8 +50,11 @@ namespace IxdeZa.Bootstrap
                 return null;
             }
 
-            var component = hud.GetComponent<IxdeZaVoxelPlacementGhost>()
-                ?? hud.gameObject.AddComponent<IxdeZaVoxelPlacementGhost>();
+            var component = hud.GetComponent<IxdeZaVoxelPlacementGhost>();
+            if (component == null)
+            {
+                component = hud.gameObject.AddComponent<IxdeZaVoxelPlacementGhost>();
+            }
             component._hud = hud;
             component._context = context;
             component._view ??= new VoxelPlay4PlacementGhostView();
