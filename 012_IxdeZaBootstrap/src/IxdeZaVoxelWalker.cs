@@ -92,7 +92,7 @@ namespace IxdeZa.Bootstrap
             // is taken into account as slow terrain and handled by the walk
             // itself: a body this size moves slowly through it already, and one
             // holding still stays put.
-            walker.fluidTraversal = FluidTraversal.SwimIfBuoyant;
+            walker.fluidTraversal = FluidTraversal.Ignore;
             walker.maxWadeDepth = 1;
 
             // Lets it step a single raised cell without a hop.
