@@ -457,7 +457,7 @@ sealed class NativeCurrentBoundaryPrepared : IDisposable {
         typeof(LightQueueContext),
         typeof(LightQueueGraphs)}){
         var fs=type.GetFields(
-          BindingFlags.Instance|BindingFlags.Static|BindingFlags.Public|
+          BindingFlags.Instance|BindingFlags.Public|
           BindingFlags.NonPublic|BindingFlags.DeclaredOnly);
         try{
           fields=checked(fields+fs.Length);
