@@ -201,9 +201,10 @@ namespace IxdeZa.Bootstrap
             for (int i = 0; i < Count; i++)
             {
                 Ceiling(); VoxelDefinition d = Definitions[i]; Need(ReferenceEquals(Table[i], d));
-                // A slot that is null now must have been a plain null at capture, with no key
-                // recorded.
-                if (d == null) { Need(Kinds[i] == 1 && Keys[i] == null); continue; }
+                // A slot that is null now must have been the same kind of null at capture (1 for a
+                // true null, 2 for a destroyed one), with no key recorded.
+                if (ReferenceEquals(d, null)) { Need(Kinds[i] == 1 && Keys[i] == null); continue; }
+                if (d == null) { Need(Kinds[i] == 2 && Keys[i] == null); continue; }
                 Need(d != null && d.index == Indices[i] && d.lightIntensity == Emissions[i]);
                 byte f = 0; if (i < 3) f |= 1 << 2; if (d.index != i) f |= 1 << 3; int count = 0; string key = null;
                 for (int j = 0; j < CatalogSnapshot.Length; j++)
