@@ -327,9 +327,9 @@ namespace IxdeZa.Bootstrap
                             !SameTopology(accepted.Image.Topology, baseline.InitialImages[index].Topology))
                             throw new InvalidOperationException("Accepted image is outside its exact selected closure/lineage.");
                         // An accepted row from the resolved transaction is tolerated only when the
-                        // outcome is ErasedByCoreFallback.
+                        // outcome is not ErasedByCoreFallback.
                         if (accepted.TransactionId == transaction &&
-                            resolution.Outcome != VoxelDurablePublicationOutcome.ErasedByCoreFallback)
+                            resolution.Outcome == VoxelDurablePublicationOutcome.ErasedByCoreFallback)
                             throw new InvalidOperationException("Local acceptance is irreversible; it cannot select the previous image.");
                         acceptedByBaseline[index] = accepted;
                         created._chunks[index] = new NativeResolvedChunkState(
