@@ -575,7 +575,7 @@ internal sealed class NativeRootColumnInputs : IDisposable {
         long expected=includeCaves?InitializedFullColumnWithCavesAndParentHeightCacheRetainedBytes():InitializedFullColumnWithParentHeightCacheRetainedBytes();if(paidBytes!=expected)RejectHeight();
         // Setting _heightConstructing makes every HeightWork in this copy share a single work
         // total.
-        _heightBusy=true;_heightConstructing=true;VoxelFrozenColumnInputs.ParentHeightImage image=null;
+        _heightBusy=true;_heightConstructionWork=0L;_heightConstructing=true;VoxelFrozenColumnInputs.ParentHeightImage image=null;
         try{
             FieldInfo generation=typeof(TerrainDefaultGenerator).GetField("generation",HeightFields);
             // The seed is captured before copying and re-checked after, so the whole copy is
