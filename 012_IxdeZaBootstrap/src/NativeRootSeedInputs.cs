@@ -50,11 +50,13 @@ namespace IxdeZa.Bootstrap
             IDisposable retained=null;OwnedSeedCleanup owner2=null;
             VoxelFrozenNativeSeedContext context=null;
             try{
-                retained=budget.ReserveAuthorityProof(65536L);
+                retained=budget.ReserveAuthorityProof(65536L)
+                    ?? throw new InvalidOperationException("Seed retained storage was not admitted.");
                 // Each reservation and the result move into owner2 and the local is nulled, so
                 // exactly one holder ever releases it.
                 owner2=new OwnedSeedCleanup(){Retained=retained};retained=null;
-                owner2.Scratch=budget.ReserveAuthorityProof(1048576L);
+                owner2.Scratch=budget.ReserveAuthorityProof(1048576L)
+                    ?? throw new InvalidOperationException("Seed scratch storage was not admitted.");
                 owner2.Result=new NativeRootSeedInputs();owner2.Result._retained=owner2.Retained;owner2.Retained=null;
                 context=VoxelFrozenNativeSeedContext.Capture(owner,seed);
                 owner2.Result._context=context;context=null;
