@@ -72,9 +72,10 @@ namespace IxdeZa.Bootstrap
             }
             String topologyFailure;
             IxdeZaNativeLightingDrain.PublicationReport probe;
-            IxdeZaNativeLightingDrain.TryCaptureSettledPublication(
-                environment, expectedWaterPolicyAttached,
-                out probe, out topologyFailure);
+            if (!IxdeZaNativeLightingDrain.TryCaptureSettledPublication(
+                    environment, expectedWaterPolicyAttached,
+                    out probe, out topologyFailure) || probe == null)
+                throw new InvalidOperationException(topologyFailure ?? "A settled native publication is required.");
             // The boundary rows are pinned as JSON text, so the later string comparison also fails
             // when row order or any field differs.
             _topology = UnityEngine.JsonUtility.ToJson(new BoundaryImage { rows = probe.boundary });
