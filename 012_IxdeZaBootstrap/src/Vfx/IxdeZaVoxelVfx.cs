@@ -61,7 +61,7 @@ public sealed class IxdeZaVoxelVfx : MonoBehaviour
 
 	public static IxdeZaVoxelVfx For(GameObject owner)
 	{
-		return owner.GetComponent<IxdeZaVoxelVfx>() ?? owner.AddComponent<IxdeZaVoxelVfx>();
+		return owner.TryGetComponent(out IxdeZaVoxelVfx existing) ? existing : owner.AddComponent<IxdeZaVoxelVfx>();
 	}
 
 	public void Configure(
