@@ -271,14 +271,22 @@ public sealed partial class ChunkRevisionStore : IDisposable, IVoxelAuthorityPro
         {
             // Once marked discarded, every later RequireLive throws ObjectDisposedException.
             // Repeating Dispose only repeats these assignments.
+            var releaseControl = !_recoveryDiscarded;
             _recoveryDiscarded = true;
             _recoveryClosed = true;
             _directoryReady = false;
             _revisions = default!;
             _dirty = default!;
             _dirtyRows = null;
-            _directoryStorage?.Dispose();
-            _directoryStorage = null;
+            try
+            {
+                _directoryStorage?.Dispose();
+                _directoryStorage = null;
+            }
+            finally
+            {
+                if (releaseControl) _directoryControl?.Dispose();
+            }
         }
         finally
         {

@@ -136,7 +136,7 @@ public class ChunkRevisionStoreTests
             Assert.Throws<InvalidOperationException>(() => dirty.RequireBackend(new InMemoryVoxelBackend()));
         }
         store.Dispose();
-        Assert.Equal(ChunkRevisionStore.ControlBytes, budget.Reserved);
+        Assert.Equal(0, budget.Reserved);
     }
 
     [Fact]
