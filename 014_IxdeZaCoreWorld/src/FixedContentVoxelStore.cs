@@ -51,9 +51,9 @@ public sealed class FixedContentVoxelStore:IVoxelBackend,IVoxelAuthorityProofBud
  public VoxelBackendResult CaptureChunk(ChunkCoord chunk,out byte[]? payload){RequireThread();payload=null;return VoxelBackendResult.Reject(VoxelBackendResultCode.Failure,"Fixed content store has no stable snapshot capability.");}
  public VoxelBackendResult ApplyVerifiedChunk(ChunkCoord chunk,byte[] payload){RequireThread();return VoxelBackendResult.Reject(VoxelBackendResultCode.Failure,"Fixed content store has no stable snapshot capability.");}
  /// <summary>
- /// Only the array payment is released here, and the control payment stays held. A second call
+ /// The array payment and the control payment are both released here. A second call
  /// finds _payment null and releases nothing.
  /// </summary>
- public void Dispose(){RequireThread();if(_inCommit)throw new InvalidOperationException("Fixed store request is active.");_retired=true;_ready=false;_coordinates=_indices=null;_contents=_cells=_values=null;_dirty=null;_payment?.Dispose();_payment=null;}
+ public void Dispose(){RequireThread();if(_inCommit)throw new InvalidOperationException("Fixed store request is active.");_retired=true;_ready=false;_coordinates=_indices=null;_contents=_cells=_values=null;_dirty=null;var payment=_payment;_payment=null;if(payment!=null){try{payment.Dispose();}finally{_controlPayment.Dispose();}}}
 }
 }
