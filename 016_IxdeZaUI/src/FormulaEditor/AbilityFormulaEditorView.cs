@@ -1107,8 +1107,8 @@ namespace IxdeZa.UI.FormulaEditor
                 // Enter reuses the same placement/selection path as a click.
                 case AbilityFormulaEditorKeyboardCommand.Left: MoveKeyboardCursor(new FormulaCoordinate((byte)Mathf.Max(0, _keyboardCoordinate.X - 1), _keyboardCoordinate.Y)); break;
                 case AbilityFormulaEditorKeyboardCommand.Right: MoveKeyboardCursor(new FormulaCoordinate((byte)Mathf.Min((GridSideLength - 1), _keyboardCoordinate.X + 1), _keyboardCoordinate.Y)); break;
-                case AbilityFormulaEditorKeyboardCommand.Up: MoveKeyboardCursor(new FormulaCoordinate(_keyboardCoordinate.X, (byte)Mathf.Max(0, _keyboardCoordinate.Y - 1))); break;
-                case AbilityFormulaEditorKeyboardCommand.Down: MoveKeyboardCursor(new FormulaCoordinate(_keyboardCoordinate.X, (byte)Mathf.Min((GridSideLength - 1), _keyboardCoordinate.Y + 1))); break;
+                case AbilityFormulaEditorKeyboardCommand.Up: MoveKeyboardCursor(new FormulaCoordinate(_keyboardCoordinate.X, (byte)Mathf.Min((GridSideLength - 1), _keyboardCoordinate.Y + 1))); break;
+                case AbilityFormulaEditorKeyboardCommand.Down: MoveKeyboardCursor(new FormulaCoordinate(_keyboardCoordinate.X, (byte)Mathf.Max(0, _keyboardCoordinate.Y - 1))); break;
                 case AbilityFormulaEditorKeyboardCommand.Enter: OnCellClicked(_keyboardCoordinate); break;
                 case AbilityFormulaEditorKeyboardCommand.Rotate:
                     // Rotate and Delete act only when the selection holds a piece. Rotation is one
