@@ -40,8 +40,8 @@ namespace IxdeZa.UI
         /// </summary>
         public static void Bind(AudioSource source, IxdeZaAudioGroup group, float gain = 1.0F)
         {
-            IxdeZaAudioChannel channel = source.GetComponent<IxdeZaAudioChannel>()
-                ?? source.gameObject.AddComponent<IxdeZaAudioChannel>();
+            IxdeZaAudioChannel channel = source.GetComponent<IxdeZaAudioChannel>();
+            if (channel == null) channel = source.gameObject.AddComponent<IxdeZaAudioChannel>();
             channel._source = source;
             channel._group = group;
             channel._gain = Mathf.Clamp01(gain);
