@@ -703,14 +703,16 @@ namespace IxdeZa.UI
 
         private static void ConfigureLayout(GameObject target, float minWidth, float flexibleWidth)
         {
-            var element = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            var element = target.GetComponent<LayoutElement>();
+            if (element == null) element = target.AddComponent<LayoutElement>();
             element.minWidth = minWidth;
             element.flexibleWidth = flexibleWidth;
         }
 
         private static void ConfigureButtonSize(GameObject target, float width, float height)
         {
-            var element = target.GetComponent<LayoutElement>() ?? target.AddComponent<LayoutElement>();
+            var element = target.GetComponent<LayoutElement>();
+            if (element == null) element = target.AddComponent<LayoutElement>();
             element.preferredWidth = width;
             element.preferredHeight = height;
             // Minimum equals preferred, so the layout never shrinks buttons below their set size.
