@@ -215,6 +215,11 @@ namespace IxdeZa.UI
                 DeactivateQuestJournal();
             }
 
+            if (_activePanel == IxdeZaGameplayPanel.Spells)
+            {
+                DeactivateSpellBook();
+            }
+
             if (_activePanel == IxdeZaGameplayPanel.CommissionBoard)
             {
                 DeactivateCommissionBoardPanel();
