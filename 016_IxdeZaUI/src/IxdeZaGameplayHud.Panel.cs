@@ -83,6 +83,7 @@ namespace IxdeZa.UI
                 child.SetActive(false);
                 if (Application.isPlaying)
                 {
+                    child.transform.SetParent(null, false);
                     Destroy(child);
                 }
                 else
