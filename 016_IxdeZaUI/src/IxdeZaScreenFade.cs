@@ -52,7 +52,8 @@ namespace IxdeZa.UI
             rect.offsetMin = rect.offsetMax = Vector2.zero;
 
             // The fade covers the whole screen.
-            _veil = gameObject.GetComponent<Image>() ?? gameObject.AddComponent<Image>();
+            _veil = gameObject.GetComponent<Image>();
+            if (_veil == null) _veil = gameObject.AddComponent<Image>();
             _veil.color = new Color(0f, 0f, 0f, 0f);
             // The veil must not catch pointer events, so clicks still reach the UI underneath.
             _veil.raycastTarget = false;
