@@ -249,7 +249,7 @@ namespace IxdeZa.UI
             foreach (Button button in window.GetComponentsInChildren<Button>(true))
             {
                 var rect = (RectTransform)button.transform;
-                if (rect == window)
+                if (rect == window || rect.name == "WindowPin")
                 {
                     continue;
                 }
