@@ -412,7 +412,7 @@ namespace IxdeZa.UI
             if (_background != null) _background.color = IxdeZaUiTheme.SurfaceRaised;
             if (_border != null)
             {
-                _accent.color = IxdeZaUiTheme.SystemBorder;
+                if (_accent != null) _accent.color = IxdeZaUiTheme.SystemBorder;
                 _border.effectColor = IxdeZaUiTheme.HudBorder;
             }
             if (TitleLabel != null)
@@ -443,7 +443,7 @@ namespace IxdeZa.UI
             if (_background != null) _background.color = IxdeZaUiTheme.ToastErrorBackground;
             if (_border != null)
             {
-                _accent.color = IxdeZaUiTheme.Danger;
+                if (_accent != null) _accent.color = IxdeZaUiTheme.Danger;
                 _border.effectColor = IxdeZaUiTheme.Danger;
             }
             if (TitleLabel != null)
