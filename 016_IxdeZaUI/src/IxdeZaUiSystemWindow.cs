@@ -44,6 +44,8 @@ namespace IxdeZa.UI
             {
                 background = surface.gameObject.AddComponent<Image>();
             }
+            background.sprite = IxdeZaUiSprites.Plate;
+            background.type = Image.Type.Sliced;
             background.color = IxdeZaUiTheme.SystemSurface;
 
             // An Outline left on the surface would draw a second edge beside the hairline border.
