@@ -308,11 +308,11 @@ namespace IxdeZa.Core.Generation
 
             // 5. Hash the generated dungeon layout
             System.Text.StringBuilder hashBuilder = new System.Text.StringBuilder();
-            hashBuilder.Append($"Seed:{seed};Dungeon:{dungeonDef.Handle.Value};");
+            hashBuilder.Append(FormattableString.Invariant($"Seed:{seed};Dungeon:{dungeonDef.Handle.Value};"));
             for (int i = 0; i < nodes.Count; i++)
             {
                 DungeonLayoutNode node = nodes[i];
-                hashBuilder.Append($"N{node.NodeIndex}:M{node.ModuleHandle.Value}:K{(byte)node.Kind}:X{node.GridX}Y{node.GridY}Z{node.GridZ}:C{string.Join(",", node.ConnectedNodeIndices)};");
+                hashBuilder.Append(FormattableString.Invariant($"N{node.NodeIndex}:M{node.ModuleHandle.Value}:K{(byte)node.Kind}:X{node.GridX}Y{node.GridY}Z{node.GridZ}:C{string.Join(",", node.ConnectedNodeIndices)};"));
             }
 
             string serialized = hashBuilder.ToString();
