@@ -124,7 +124,7 @@ public void Initialize(ChunkCoord[]c,FrozenContentRegistry r,ContentHandle[]h)
             // called again.
             if(CloseDelivery()!=RawCloseStatus.Success)throw new InvalidOperationException("Raw delivery has not quiesced.");
             _retired=true;_ready=false;
-            _ingress.Dispose();
+            try{_ingress.Dispose();}finally{_control.Dispose();}
         }
     }
 }
