@@ -206,11 +206,11 @@ namespace IxdeZa.Integrations.FishNet
         public bool IsDirty(ChunkCoord chunk){RequireThread();return _ready&&!_retired&&_session.IsDirty(chunk);}
         public void Dispose()
         {
-            // The session is disposed before storage, and storage is released even if the session
-            // throws.
+            // The session is disposed before storage, and storage and the control payment are
+            // released even if the session throws.
             RequireThread();if(_active)throw new InvalidOperationException("Ingress request is active.");
             _retired=true;_ready=false;_client=null;_handles=null;_keyLengths=null;_keys=null;_indices=null;_requestLengths=null;_requestKeys=null;_decoded=null;
-            try{_session.Dispose();}finally{_storage?.Dispose();_storage=null;}
+            try{_session.Dispose();}finally{var storage=_storage;_storage=null;try{storage?.Dispose();}finally{if(storage!=null)_control.Dispose();}}
         }
         /// <summary>
         /// Read-only window over the decoded writes. Enumeration throws, so consumers must index by
