@@ -105,7 +105,7 @@ namespace IxdeZa.Integrations.FishNet
         [ServerRpc]
         private void SubmitMoveServerRpc(float x, float y, float z, uint sequence, uint clientTick)
         {
-            var actorId = ResolveActorId();
+            var actorId = ActorId;
             // 1000 permille applies the base speed cap unchanged; for example, 1500 would allow
             // 1.5 times the cap.
             ushort movementSpeedPermille = 1000;
