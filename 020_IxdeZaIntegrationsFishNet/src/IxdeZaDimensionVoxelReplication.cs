@@ -28,6 +28,7 @@ namespace IxdeZa.Integrations.FishNet
         private ulong _nextRequestId = 1;
         private IxdeZaDimensionVoxelServerRoute _serverRoute;
         private ChunkReplicationClient _clientReplication;
+        private IxdeZaFishNetAuthenticator _authenticator;
         private bool _registered;
 
         /// <summary>Active client scope gate. Suspended/closed scope drops ingress until reopened.</summary>
@@ -97,6 +98,7 @@ namespace IxdeZa.Integrations.FishNet
                 throw new ArgumentNullException(nameof(authenticator));
             }
 
+            _authenticator = authenticator;
             _serverRoute = new IxdeZaDimensionVoxelServerRoute(
                 router,
                 conn => authenticator.TryGetActor(conn, out ulong actor) ? actor : null,
@@ -266,7 +268,10 @@ namespace IxdeZa.Integrations.FishNet
                 out DimensionRouteScope executingScope,
                 out ulong requestId);
 
-            ServerCommandCompleted?.Invoke(new EntityId(wire.RequestId), requestId, result);
+            EntityId actorId = _authenticator != null && _authenticator.TryGetActor(connection, out ulong actor)
+                ? new EntityId(actor)
+                : default;
+            ServerCommandCompleted?.Invoke(actorId, requestId, result);
 
             // When the command was rejected before decoding, the client's own wire scope is echoed
             // so its gate can still accept the result.
