@@ -277,9 +277,8 @@ namespace IxdeZa.UI
                     RefreshPanel();
             });
             searchRoot.SetActive(false);
-            var responsiveTracker =
-                root.gameObject.GetComponent<PanelResponsiveTracker>()
-                ?? root.gameObject.AddComponent<PanelResponsiveTracker>();
+            var responsiveTracker = root.gameObject.GetComponent<PanelResponsiveTracker>();
+            if (responsiveTracker == null) responsiveTracker = root.gameObject.AddComponent<PanelResponsiveTracker>();
             // This is assignment, not +=, so building again over the same root replaces the
             // callback instead of stacking refreshes. A resize only refreshes while a panel is
             // open.
