@@ -52,7 +52,8 @@ namespace IxdeZa.Bootstrap
                 _content.ContentHash);
             _packBindings = IxdeZaWorldSelection.PackBindingRegistry.Build(_activePack);
             List<VoxelPlay4Binding> voxelBindings = new List<VoxelPlay4Binding>(_packBindings.VoxelBindings);
-            _blockAudio = GetComponent<IxdeZaBlockAudio>() ?? gameObject.AddComponent<IxdeZaBlockAudio>();
+            _blockAudio = GetComponent<IxdeZaBlockAudio>();
+            if (_blockAudio == null) _blockAudio = gameObject.AddComponent<IxdeZaBlockAudio>();
             _blockAudio.Configure(_content, voxelBindings, _environment);
             VoxelPlay4ItemCatalog voxelItems = VoxelPlay4ItemCatalog.Build(
                 _content,
@@ -146,7 +147,8 @@ namespace IxdeZa.Bootstrap
                 _hotbarPresenter = new HotbarPresenter(this);
                 if (!Application.isBatchMode)
                 {
-                    _worldAudio = GetComponent<IxdeZaWorldAudio>() ?? gameObject.AddComponent<IxdeZaWorldAudio>();
+                    _worldAudio = GetComponent<IxdeZaWorldAudio>();
+                    if (_worldAudio == null) _worldAudio = gameObject.AddComponent<IxdeZaWorldAudio>();
                     _worldAudio.enabled = true;
                     _portalPresentation = new IxdeZaPortalPresentation(transform, _activePack, _worldAudio.PortalLoop);
                 }
