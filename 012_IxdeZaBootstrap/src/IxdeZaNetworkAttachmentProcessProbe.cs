@@ -92,6 +92,7 @@ namespace IxdeZa.Bootstrap {
             var p = go.AddComponent<IxdeZaNetworkAttachmentProcessProbe>();
             // The path is everything after the first '='.
             p._path = report.Substring(report.IndexOf('=') + 1);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(p._path)));
             // Flag options must match a whole argument exactly and case-sensitively, unlike the
             // case-insensitive report and os-ready prefixes.
             p._role = cmd.Contains("--ixdeza-attachment-network-role=observer") ? Observer : Actor;
