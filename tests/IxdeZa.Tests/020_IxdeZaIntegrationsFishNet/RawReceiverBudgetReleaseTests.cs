@@ -1,29 +1,15 @@
-using IxdeZa.Core.World;
 using IxdeZa.Integrations.FishNet;
+using IxdeZa.Tests.World;
 using Xunit;
 
 namespace IxdeZa.Tests.IntegrationsFishNet;
 
 public sealed class RawReceiverBudgetReleaseTests
 {
-    sealed class Budget : IVoxelAuthorityProofBudget
-    {
-        public long Reserved;
-        public IDisposable ReserveAuthorityProof(long modeledBytes)
-        {
-            Reserved += modeledBytes;
-            return new Release(this, modeledBytes);
-        }
-        sealed class Release(Budget owner, long bytes) : IDisposable
-        {
-            public void Dispose() => owner.Reserved -= bytes;
-        }
-    }
-
     [Fact]
     public void ADisposedReceiverReturnsItsWholeReservationToTheBudget()
     {
-        var budget = new Budget();
+        var budget = new CountingProofBudget();
         var receiver = BoundedRawVoxelReceiver.Reserve(budget, Guid.NewGuid(), 1, 1, 1);
         Assert.Equal(BoundedRawVoxelReceiver.QuoteOwnedBytes(1, 1, 1), budget.Reserved);
 
