@@ -59,9 +59,12 @@ public sealed class SceneTests
         string built = PlayerProcess.Aim(scene, "mouse left\naim\n");
         // Painted in another colour than the block was placed with, then sculpted.
         string edits = Screen(scene, "key 3\nkey C\nmouse left\n") + Screen(scene, "key 2\nmouse left\n");
-        // The Undo button hangs on the floating board, up and to the left of the aimed ground.
-        string undone = Screen(scene, "look -140 242\nwait 1\nkey E\n");
-        string captured = Screen(scene, "look 140 -242\nkey 5\nmouse left\nmouse right\nkey F8\n");
+        // The Undo button hangs on the floating board, up and to the left of the aimed ground. The
+        // board bobs 0.06 m with real time, so the look rises a little at a time until E meets it.
+        string undone = Screen(scene, "look -140 240\nwait 1\nkey E\n");
+        int raised = 240;
+        for (; raised < 272 && !undone.Contains("Undo: Sculpt"); raised += 8) undone = Screen(scene, "look 0 8\nwait 1\nkey E\n");
+        string captured = Screen(scene, $"look 140 -{raised}\nkey 5\nmouse left\nmouse right\nkey F8\n");
         Ends(scene);
 
         Assert.Equal(AimedY(ground) + 1, AimedY(built));
