@@ -12,9 +12,9 @@ namespace IxdeZa.Core.Persistence
     /// </summary>
     public readonly struct WorldSaveHeader
     {
-        /// <summary>Original Slice 0 schema retained for existing saves/tests.</summary>
+        /// <summary>Original schema retained for existing saves/tests.</summary>
         public const ushort LegacySchemaVersion = 4;
-        /// <summary>Prequel-02 schema persisting generation provenance without inventing a WorldId.</summary>
+        /// <summary>Schema persisting generation provenance without inventing a WorldId.</summary>
         public const ushort LegacyGenerationAwareSchemaVersion = 5;
         /// <summary>Current schema adding resource-node authority state.</summary>
         public const ushort CurrentSchemaVersion = 6;

@@ -7,7 +7,7 @@ using UnityEngine.Profiling;
 namespace IxdeZa.Integrations.VoxelPlay4
 {
     /// <summary>
-    /// M0 macOS/headless runtime smoke test. Enabled only by
+    /// macOS/headless runtime smoke test. Enabled only by
     /// --ixdeza-m0-probe. It intentionally avoids gameplay authority
     /// systems, networking, persistence, WEC rendering, physics, and Netcode.
     /// </summary>

@@ -392,7 +392,7 @@ namespace IxdeZa.Packs.BuiltIn
             // {spirit_stone}, {item}, {count}) match the English table name for name.
             return Entries(
                 BuiltInLocalizationKeys.IsekaiKeys,
-                // HUD, directions, commission, and M7 guidance.
+                // HUD, directions, commission, and playtest route guidance.
                 "Pháp lực",
                 "CÔNG HỘI  {arrow}  {distance} m",
                 "Ủy thác đầu tiên của Hội",
@@ -595,7 +595,7 @@ namespace IxdeZa.Packs.BuiltIn
         {
             return Entries(
                 BuiltInLocalizationKeys.IsekaiKeys,
-                // HUD, directions, commission, and M7 guidance.
+                // HUD, directions, commission, and playtest route guidance.
                 "Mana",
                 "GUILD  {arrow}  {distance} m",
                 "The Guild's First Commission",

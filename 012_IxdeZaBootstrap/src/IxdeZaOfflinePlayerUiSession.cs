@@ -11,7 +11,7 @@ using IxdeZa.Vfx;
 namespace IxdeZa.Bootstrap
 {
     /// <summary>
-    /// Single-player Phase 5B adapter from the Bootstrap authority to the UI boundary.
+    /// Single-player adapter from the Bootstrap authority to the UI boundary.
     /// It deliberately exposes only copied snapshots and intent submissions, keeping
     /// Unity GameObjects, ECS entities, services, scenes, and files away from UI.
     /// </summary>

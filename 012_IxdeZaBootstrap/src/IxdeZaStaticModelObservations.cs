@@ -11,7 +11,7 @@ using IxdeZa.Integrations.VoxelPlay4;
 
 namespace IxdeZa.Bootstrap
 {
-    /// <summary>Captures the minimum predicted M3 target state.</summary>
+    /// <summary>Captures the minimum predicted target state.</summary>
     public static class IxdeZaStaticModelObservations
     {
         private const int MaximumInstances = 4096;
