@@ -653,7 +653,7 @@ namespace IxdeZa.Bootstrap
                 return BehaviorStatus.Failure;
             }
 
-#if IXDEZA_SECOND_COPY // A second copy of ComposeHarvest; the one built stands in IxdeZaOfflineCompositionRoot.58.cs.
+#if IXDEZA_SECOND_COPY // A second copy of ComposeHarvest; the one built stands in IxdeZaOfflineCompositionRoot.RecipePlanningAndHarvestGoals.cs.
             /// <summary>
             /// The locals below are captured by every step and persist across ticks of the returned
             /// tree, so each tree serves one target. Each run resets most of them, but
