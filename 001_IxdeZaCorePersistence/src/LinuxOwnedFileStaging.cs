@@ -34,7 +34,7 @@ public sealed partial class LinuxOwnedFileStaging : IDisposable, IVoxelAuthority
     bool _started, _ready, _busy, _disposed, _created;
     LinuxFileResult _lastRetirement;
     const int Prepared = 1, Opened = 2, Verified = 3, Failed = 4, Retired = 5, AtCwd = -100, Flags = 655554;
-    const int ErrorNoEntry = 2, ErrorInterrupted = 4, ErrorExists = 17, StatBufferBytes = 256, MinimumStatScratch = 144;
+    const int ErrorNoEntry = 2, ErrorInterrupted = 4, ErrorExists = 17, SymlinkNoFollow = 256, MinimumStatScratch = 144;
     const int DirectoryFlags = 720896, ReadOnlyFileFlags = 657408;
     const uint ModeTypeMask = 61440, ModeRegularFile = 32768, RenameNoReplace = 1, RenameReplace = 0;
     const string Libc = "libc.so.6";
@@ -496,7 +496,7 @@ public sealed partial class LinuxOwnedFileStaging : IDisposable, IVoxelAuthority
         fixed (byte* buffer = _scratch)
         {
             if (_syscalls.FstatAt(_directoryFd, (IntPtr)name,
-                    (IntPtr)buffer, StatBufferBytes,
+                    (IntPtr)buffer, SymlinkNoFollow,
                     out error) != 0)
             {
                 device = inode = 0;
