@@ -383,7 +383,6 @@ namespace IxdeZa.Bootstrap
             // Later calls return immediately, so only the first verdict is written.
             _finishing = true; _report.complete = true; _report.success = success; _report.failure = failure;
             WriteDiagnostic();
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
             File.WriteAllText(_path, JsonUtility.ToJson(_report, true));
             if (_root != null && _root.IsServer && _connection != null) _network.ServerManager.Broadcast(_connection, new IxdeZaToolProbeControl { Step = StepCount, Success = success, Message = failure }, true, Channel.Reliable);
             StartCoroutine(Quit(success));

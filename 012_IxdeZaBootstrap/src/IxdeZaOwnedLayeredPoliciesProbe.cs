@@ -488,7 +488,7 @@ namespace IxdeZa.Bootstrap
 
             // No registrations means the basic-preset path. The terrain must then carry no
             // authored designs policy, and the report gets fixed "none" identities and slot -1.
-            if (profile == null || profile.Registrations == null || profile.Registrations.Count == 0)
+            if (basicPresetPath)
             {
                 if (generator.AuthoredDesigns != null)
                 {
