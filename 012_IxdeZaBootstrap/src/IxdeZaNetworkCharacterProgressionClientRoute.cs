@@ -255,8 +255,8 @@ namespace IxdeZa.Bootstrap
         public bool ObserveSessionGeneration(uint sessionGeneration, EntityId owner)
         {
             // The generation check runs first and clears any pending request when the generation
-            // moved. If the generation is unchanged but the owner differs, canonical data is
-            // dropped while the pending request id is kept.
+            // moved. If the generation is unchanged but the owner differs, canonical data and the
+            // pending request id are both dropped.
             if (!_requests.ObserveSessionGeneration(sessionGeneration) && owner == _owner)
             {
                 return false;
@@ -265,6 +265,7 @@ namespace IxdeZa.Bootstrap
             // state cannot be reused merely because mechanical handles retained values.
             _owner = owner;
             _canonical = null;
+            _requests.ObserveCompletion(_requests.PendingRequestId);
             return true;
         }
     }
