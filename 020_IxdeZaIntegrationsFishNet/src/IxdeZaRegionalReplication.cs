@@ -273,6 +273,7 @@ namespace IxdeZa.Integrations.FishNet
                 _networkManager.ClientManager.RegisterBroadcast<IxdeZaFactionFrontDeltaBroadcast>(OnClientReceiveFrontDelta);
                 _networkManager.ClientManager.RegisterBroadcast<IxdeZaEliteBossSnapshotBroadcast>(OnClientReceiveBossSnapshot);
                 _networkManager.ClientManager.RegisterBroadcast<IxdeZaMultiMarketSnapshotBroadcast>(OnClientReceiveMultiMarket);
+                _networkManager.ClientManager.RegisterBroadcast<IxdeZaMarketSnapshotBroadcast>(OnClientReceiveMarket);
             }
 
             _registered = true;
@@ -299,6 +300,7 @@ namespace IxdeZa.Integrations.FishNet
                 _networkManager.ClientManager.UnregisterBroadcast<IxdeZaFactionFrontDeltaBroadcast>(OnClientReceiveFrontDelta);
                 _networkManager.ClientManager.UnregisterBroadcast<IxdeZaEliteBossSnapshotBroadcast>(OnClientReceiveBossSnapshot);
                 _networkManager.ClientManager.UnregisterBroadcast<IxdeZaMultiMarketSnapshotBroadcast>(OnClientReceiveMultiMarket);
+                _networkManager.ClientManager.UnregisterBroadcast<IxdeZaMarketSnapshotBroadcast>(OnClientReceiveMarket);
             }
 
             _registered = false;
@@ -350,6 +352,11 @@ namespace IxdeZa.Integrations.FishNet
         private void OnClientReceiveMultiMarket(IxdeZaMultiMarketSnapshotBroadcast broadcast, Channel channel)
         {
             _clientCache.ApplyMultiMarketSnapshot(broadcast);
+        }
+
+        private void OnClientReceiveMarket(IxdeZaMarketSnapshotBroadcast broadcast, Channel channel)
+        {
+            _clientCache.ApplyMarketSnapshot(broadcast);
         }
 
         private void EnsureClientStarted()

@@ -4,6 +4,7 @@ using IxdeZa.Core.Kernel;
 using IxdeZa.Core.Simulation;
 using IxdeZa.Core.World;
 using IxdeZa.Integrations.FishNet;
+using IxdeZa.Tests.Simulation;
 using UnityEngine;
 using Xunit;
 
@@ -83,6 +84,42 @@ public sealed class ReplicatedStateTests
         Assert.Equal(("t:faction/wolves", (byte)FrontState.Contested, 70, (ushort)600),
             (received.FactionKey, received.State, received.Pressure, received.RouteThreatPermille));
         Assert.Equal(32u, cache.LastServerTick);
+        EngineLoop.Reset();
+    }
+
+    [Fact]
+    public void AMarketTradeOnTheServerReachesTheRegionalCacheBeforeTheNextBundle()
+    {
+        EngineLoop.Reset();
+        Loopback.RegisterSerializers();
+        var pack = TestPack.Enable(new WorldPackDefinition(TestPack.Manifest(),
+            new[] { TestPack.Declare("item/bread", ContentKind.Item), TestPack.Declare("market/square", ContentKind.Market, TestPack.Key("item/bread")) },
+            markets: new[] { new MarketDefinition(TestPack.Key("market/square"), 1000, 1000, 5000, 5,
+                new[] { new MarketCommodityDefinition(TestPack.Key("item/bread"), 10, 20, 20, 50) }) }));
+        var square = TestPack.Key("market/square");
+        var market = new SettlementMarketAuthority(pack);
+        var inventories = new InventoryStore();
+        inventories.Create(Player, 9, 9);
+        ushort port = Loopback.FreePort();
+        IxdeZaRegionalReplication serverRegional = null!, clientRegional = null!;
+        var server = Loopback.Server(port, Loopback.Compatibility(), root => serverRegional = root.AddComponent<IxdeZaRegionalReplication>());
+        serverRegional.InitializeServer(null, null, null, market, pack, server.GetComponent<IxdeZaFishNetAuthenticator>(), () => 1u);
+        Loopback.Client(port, Loopback.Compatibility(), root =>
+        {
+            clientRegional = root.AddComponent<IxdeZaRegionalReplication>();
+            clientRegional.InitializeClient(root.GetComponent<IxdeZaFishNetAuthenticator>());
+        });
+        // The accepted session's bundle brings the market as it stands.
+        Assert.True(Loopback.Pump(() => clientRegional.ClientCache.Markets.ContainsKey(square.Value)));
+        Assert.Equal(20, clientRegional.ClientCache.Markets[square.Value].Commodities[0].CurrentStock);
+
+        Assert.True(market.TryCreateQuote(square, MarketTradeType.Buy, TestPack.Key("item/bread"), 2, 1, out var quote, out _));
+        long coins = 100;
+        Assert.True(market.TryExecuteTrade(Player, quote, 2, ref coins, inventories, out _));
+        serverRegional.PublishServerAuthorityStep(2);
+
+        Assert.True(Loopback.Pump(() => clientRegional.ClientCache.Markets[square.Value].Revision == market.GetMarketRevision(square)));
+        Assert.Equal(18, clientRegional.ClientCache.Markets[square.Value].Commodities[0].CurrentStock);
         EngineLoop.Reset();
     }
 
