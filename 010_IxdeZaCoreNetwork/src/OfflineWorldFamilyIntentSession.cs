@@ -262,8 +262,9 @@ namespace IxdeZa.Core.Network
                     leaseObserver.OnLeaseAcquired(OfflineWorldFamilyLeaseStage.WorldFamily, worldPath);
                 }
 
-                // The family marker is verified only on the recovery path, where a caller-supplied
-                // identity replaces the manifest.
+                // The family marker is verified on both paths: here on the recovery path, where a
+                // caller-supplied identity replaces the manifest, and inside
+                // ReadExistingManifestHint before the hint is read.
                 var familyIntent = new IdentityAwareWorldFamilyIntent(intentFileSystem);
                 if (expectedWorld.HasValue)
                 {
