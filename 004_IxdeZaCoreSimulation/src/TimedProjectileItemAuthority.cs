@@ -1744,6 +1744,7 @@ public sealed partial class TimedProjectileItemAuthority
         if (_closed) throw new ObjectDisposedException(nameof(TimedProjectileItemAuthority));
     }
     internal bool CanPublishProjectileFor(AbilityAuthority owner) => IsRawOwnerThread && !_closed && ReferenceEquals(_actors, owner);
+    internal bool TryGetActor(EntityId actor, out AbilityActorRuntimeSnapshot snapshot) => _actors!.TryGetActor(actor, out snapshot);
     public static CoreMemoryStatus TryCreateWithOwnedRawRetirement(
         CoreMemoryAccount originalAccount,
         ActiveWorldPackSet pack,

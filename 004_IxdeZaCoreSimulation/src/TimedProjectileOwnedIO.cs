@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using IxdeZa.Core.Content;
 using IxdeZa.Core.Entities;
@@ -490,8 +491,17 @@ public readonly struct TimedProjectileOwnedIO
         ITimedProjectileWorldQuery world,
         in ProjectileCaptureView capture)
     {
-        // The outcome is held locally, so draining the queues below does not lose it. The boolean
-        // result is not needed because the outcome carries the status.
+        // Output left by earlier calls is discarded before the advance, so it cannot fill the
+        // fixed-depth queues this advance writes its own advance and damage rows to.
+        while (TryTakeAdvanceOutput(
+            out var discardAdvancePresent,
+            out _) == CoreMemoryStatus.Ok && discardAdvancePresent) ;
+        // Each drain stops at the first non-Ok status or when the queue is empty.
+        while (TryTakeDamageOutput(
+            out var discardDamagePresent,
+            out _) == CoreMemoryStatus.Ok && discardDamagePresent) ;
+
+        // The boolean result is not needed because the outcome carries the status.
         TryAdvanceWithCapture(
             authority,
             instanceId,
@@ -500,15 +510,13 @@ public readonly struct TimedProjectileOwnedIO
             in capture,
             out var outcome);
 
-        // One operation needs at most one detonation and one damage row; keep
-        // retained array-adapter output from occupying the fixed depth of two.
-        while (TryTakeAdvanceOutput(
-            out var discardAdvancePresent,
-            out _) == CoreMemoryStatus.Ok && discardAdvancePresent) ;
-        // Each drain stops at the first non-Ok status or when the queue is empty.
-        while (TryTakeDamageOutput(
-            out var discardDamagePresent,
-            out _) == CoreMemoryStatus.Ok && discardDamagePresent) ;
+        // This advance's own advance row is the outcome above; its damage rows become the
+        // detonation's damage list, each with its target as the blast left it.
+        TryTakeAdvanceOutput(out _, out _);
+        var damage = new List<DirectDamageResult>();
+        while (TryTakeDamageOutput(out var damagePresent, out var row) == CoreMemoryStatus.Ok && damagePresent)
+            if (authority.TryGetActor(row.Target, out var target))
+                damage.Add(new DirectDamageResult(target, row.ActualDamage));
 
         // A rejected advance returns a decision with no projectile and no detonation.
         if (!outcome.IsAccepted)
@@ -528,13 +536,11 @@ public readonly struct TimedProjectileOwnedIO
             outcome.DetonatesAt,
             outcome.AdvancedThrough,
             outcome.IsStopped);
-        // Queued damage rows were discarded above, so this detonation always carries an empty
-        // damage list.
         TimedProjectileDetonation? detonation = outcome.HasDetonation
             ? new TimedProjectileDetonation(
                 projectile,
                 outcome.AdvancedThrough,
-                Array.Empty<DirectDamageResult>())
+                damage.AsReadOnly())
             : null;
         return new TimedProjectileAdvanceDecision(
             TimedProjectileItemStatus.Accepted,

@@ -120,6 +120,31 @@ public class CombatTests
     }
 
     [Fact]
+    public void TimedProjectileDetonationThroughOwnedIOReportsTheBlastDamage()
+    {
+        long bootstrap = CoreMemoryAccount.QuoteControl(8) + ProjectileCapturePool.QuoteControl(8);
+        var account = CoreMemoryAccount.Create(bootstrap + 65536, 8, bootstrap);
+        Assert.Equal(CoreMemoryStatus.Success, ProjectileCapturePool.TryCreate(account, out var pool));
+        Assert.Equal(CoreMemoryStatus.Success, TimedProjectileOwnedIO.TryCreate(account, 1, 1, 4, 4, 4, out var io));
+        var arena = new Arena();
+        var inventory = arena.Hold("item/bomb", 3);
+        var bombs = new TimedProjectileItemAuthority(arena.Pack, arena.Inventories, arena.Abilities, arena.Health,
+            new[] { new TimedProjectileItemDefinition(arena.Pack.Handle("item/bomb"), 40, 5, 10, 9.8, 0.2, 10, 3) }, arena);
+        var id = bombs.Execute(Attacker, new TimedProjectileItemRequest(new AbilityVector(1, 0, 0), inventory.Revision, inventory.SelectedHotbarSlot, 1), 0).Projectile!.InstanceId;
+
+        TimedProjectileAdvanceDecision? step = null;
+        for (ulong tick = 1; tick <= 3 && step?.Detonation is null; tick++)
+        {
+            arena.Abilities.AdvanceTo(tick);
+            Assert.Equal(CoreMemoryStatus.Success, bombs.TryCaptureProjectiles(pool, out var capture));
+            using (capture) step = io.AdvanceWithCaptureThroughOwnedIO(bombs, id, tick, arena, in capture);
+        }
+        Assert.True(step!.Detonation is not null, step.Status + " " + step.Message);
+        Assert.True(arena.TargetHealth() < 100);
+        Assert.Contains(step.Detonation!.Damage, hit => hit.Target.AbilityState.Actor == Target && hit.ActualDamage == 100 - arena.TargetHealth());
+    }
+
+    [Fact]
     public void BowDrawRisesWithHoldTimeAndLoosesOnlyPastTheLeastDraw()
     {
         Assert.False(BowDrawRule.CanLoose(BowDrawRule.Draw(0.05f)));
