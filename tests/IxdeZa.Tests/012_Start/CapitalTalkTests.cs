@@ -64,12 +64,13 @@ public sealed class CapitalTalkTests
         PackStartTests.Play(new[] { "--ixdeza-pack=isekai", "--ixdeza-identity-offline=new", "--ixdeza-capture" }, game =>
         {
             WaitFor(game, "Gặt lúa chín");
-            Screen(game, "key F7\nwait 5\nclick Đáp lời triệu hồi\nwait 5\n");
-            WaitFor(game, "summon_accepted_arrival");
-            Screen(game, "click » Bỏ qua\nwait 30\nclick » Bỏ qua\nwait 30\n");
-            WaitFor(game, "hero_trial_request");
-            Screen(game, "click » Bỏ qua\nwait 30\nkey P\nwait 30\nkey Escape\nwait 10\n");
-            WaitFor(game, "hero_trial_verdict");
+            // A scene that opened while the last keys were read is not waited for again.
+            string shown = Screen(game, "key F7\nwait 5\nclick Đáp lời triệu hồi\nwait 5\n");
+            if (!shown.Contains("summon_accepted_arrival")) WaitFor(game, "summon_accepted_arrival");
+            shown = Screen(game, "click » Bỏ qua\nwait 30\nclick » Bỏ qua\nwait 30\n");
+            if (!shown.Contains("hero_trial_request")) WaitFor(game, "hero_trial_request");
+            shown = Screen(game, "click » Bỏ qua\nwait 30\nkey P\nwait 30\nkey Escape\nwait 10\n");
+            if (!shown.Contains("hero_trial_verdict")) WaitFor(game, "hero_trial_verdict");
             Screen(game, "click » Bỏ qua\nwait 30\nlook 1800 0\nwait 5\n");
             play(game);
         });
